@@ -1,0 +1,516 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TalleNo.Core;
+using TalleNo.Net;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace TalleNo.App
+{
+    public partial class ChatWindowUI : MonoBehaviour
+    {
+        private void TaechoResultUI(TalleNo.Net.AscendResult r)
+        {
+            string str = ((r.used == null) ? "" : string.Join(", ", Array.ConvertAll(r.used, new Converter<string, string>(Items.NameOf))));
+            // A burst or a missing reward both count as failure. The used items are gone either
+            // way, and only the moon-stone refund differs.
+            if (r.burst || string.IsNullOrEmpty(r.reward))
+            {
+                string str2 = ((r.refund > 0) ? (" 월장석 " + r.refund + "개를 돌려받았습니다.") : "");
+                Sys("태초 승급 실패 — " + str + Josa.Ee(str) + " 사라졌습니다." + str2);
+                if (!_ascQuiet)
+                {
+                    // The toast icon is the refund ore if there is a refund, otherwise the first
+                    // lost item, or none when the list is empty.
+                    Toast("승급 실패…", str + "\n사라졌습니다" + ((r.refund > 0) ? ("\n월장석 " + r.refund + "개 돌려받음") : ""), false, (Color?)null, (r.refund > 0) ? "ore_moon" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
+                }
+                return;
+            }
+            string str3 = Items.NameOf(r.reward);
+            Sys("태초 승급 성공 — " + str + " → " + str3 + "\n미감정 상태입니다. 가방에서 감정하세요.");
+            if (!_ascQuiet)
+            {
+                // The count is 0 when used is null.
+                Toast("태초!  " + str3, "아티팩트 " + (r.used?.Length ?? 0) + "개 + 월장석 → 태초 · 미감정", true, (Color?)Rarities.Color(Rarity.태초), r.reward);
+            }
+        }
+        private void AscendResultUI(TalleNo.Net.AscendResult r)
+        {
+            string str = ((r.used == null) ? "" : string.Join(", ", Array.ConvertAll(r.used, new Converter<string, string>(Items.NameOf))));
+            if (r.burst || string.IsNullOrEmpty(r.reward))
+            {
+                string str2 = ((r.prism > 0) ? (" 대신 프리즘 원석 " + r.prism + "개를 받았습니다.") : "");
+                Sys("아티팩트 승급 실패 — " + str + Josa.Ee(str) + " 사라졌습니다." + str2);
+                if (!_ascQuiet)
+                {
+                    // Same failure rule as the primordial path, but the consolation here is prism
+                    // ore.
+                    Toast("승급 실패…", str + "\n사라졌습니다" + ((r.prism > 0) ? ("\n대신 프리즘 원석 " + r.prism + "개") : ""), false, (Color?)null, (r.prism > 0) ? "prism" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
+                }
+                return;
+            }
+            string str3 = Items.NameOf(r.reward);
+            Sys("아티팩트 승급 성공 — " + str + " → " + str3 + "\n미감정 상태입니다. 가방에서 감정하세요.");
+            if (!_ascQuiet)
+            {
+                Toast("승급 성공!  " + str3, "신화 " + (r.used?.Length ?? 0) + "개 → 아티팩트 · 미감정", true, (Color?)Rarities.Color(Rarity.아티팩트), r.reward);
+            }
+        }
+        private static float FBounce(float k)
+        {
+            k = Mathf.Clamp01(k);
+            // Piecewise bounce ease-out. The input is clamped to 0..1 and the result reaches 1 at
+            // k = 1.
+            if (k < 4f / 11f)
+            {
+                return 7.5625f * k * k;
+            }
+            if (k < 8f / 11f)
+            {
+                k -= 0.54545456f;
+                return 7.5625f * k * k + 0.75f;
+            }
+            if (k < 20f / 22f)
+            {
+                k -= 0.8181818f;
+                return 7.5625f * k * k + 15f / 16f;
+            }
+            k -= 21f / 22f;
+            return 7.5625f * k * k + 63f / 64f;
+        }
+        private void BagDropFx(TalleNo.Net.Drop[] drops)
+        {
+            List<string> list;
+            // Skipped when the window is hidden, when the sheet is open, or when the bag button
+            // has no usable layout yet. A NaN or zero width means the button has not been laid
+            // out, so there is no target to fly to.
+            if (drops == null || _root == null || WindowShell.IsHidden || _lupinOn)
+            {
+                return;
+            }
+            if (_sheet != null && _sheet.ClassListContains("open"))
+            {
+                return;
+            }
+            VisualElement visualElement2 = _root.Q<VisualElement>("btn-bag");
+            if (visualElement2 == null || visualElement2.resolvedStyle.display == DisplayStyle.None || (float.IsNaN(visualElement2.worldBound.width) || visualElement2.worldBound.width <= 0f))
+            {
+                return;
+            }
+            list = new List<string>();
+            foreach (Drop drop in drops)
+            {
+                // Drops are de-duplicated by id, and only items with art fly.
+                if (drop != null && !string.IsNullOrEmpty(drop.id) && !list.Contains(drop.id) && ItemArt.Tex(drop.id) != null)
+                {
+                    list.Add(drop.id);
+                }
+            }
+            // The highest rarity comes first, so the cap of three keeps the rarest drops.
+            list.Sort((string a, string b) => Items.RarityOf(b).CompareTo(Items.RarityOf(a)));
+            if (list.Count > 3)
+            {
+                list.RemoveRange(3, list.Count - 3);
+            }
+            for (int j = 0; j < list.Count; j++)
+            {
+                string text = list[j];
+                // Icons are staggered by 0.12 s so they do not overlap.
+                float num = (float)j * 0.12f;
+                // A single icon gets a little jitter. Several icons fan out 14 px apart around the
+                // centre. Example: with three icons, sides are −14, 0 and 14, each ±3.
+                float num2 = ((list.Count == 1) ? UnityEngine.Random.Range(-6f, 6f) : (((float)j - (float)(list.Count - 1) * 0.5f) * 14f + UnityEngine.Random.Range(-3f, 3f)));
+                BagFlyOne(visualElement2, text, num, num2);
+            }
+        }
+        private void BagFlyOne(VisualElement bag, string id, float delay, float side)
+        {
+            VisualElement icon = new VisualElement
+            {
+                pickingMode = PickingMode.Ignore
+            };
+            icon.style.position = Position.Absolute;
+            icon.style.width = BagFxIcon;
+            icon.style.height = BagFxIcon;
+            icon.style.backgroundImage = new StyleBackground(ItemArt.Tex(id));
+            icon.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain));
+            icon.style.opacity = 0f;
+            _root.Add(icon);
+            float t0 = Time.realtimeSinceStartup + delay;
+            bool bumped = false;
+            IVisualElementScheduledItem job = null;
+            job = icon.schedule.Execute(delegate
+            {
+                // The move lasts 0.8 s of real time, so it keeps running while timeScale is 0.
+                // While num is below 0 the delay has not passed yet, and the icon stays invisible.
+                float num = (Time.realtimeSinceStartup - t0) / 0.8f;
+                if (!(num < 0f))
+                {
+                    // Ends at the finish, or as soon as the bag button leaves its panel. The job
+                    // pauses itself through the captured handle, and the icon is then removed.
+                    if (num >= 1f || bag.panel == null)
+                    {
+                        job?.Pause();
+                        icon.RemoveFromHierarchy();
+                        return;
+                    }
+                    UnityEngine.Rect worldBound = bag.worldBound;
+                    // Aims at 36% down from the top of the bag's box. This is read each frame, so
+                    // the path follows the bag if it moves.
+                    Vector2 vector = VisualElementExtensions.WorldToLocal(_root, new Vector2(worldBound.center.x, worldBound.yMin + worldBound.height * 0.36f));
+                    float dx;
+                    float dy;
+                    float s;
+                    float alpha;
+                    // Three phases: rise with ease-out until 0.42, a short hover to 0.52, then an
+                    // ease-in drop into the bag that fades over its last 20%.
+                    if (num < 0.42f)
+                    {
+                        float ka = num / 0.42f;
+                        float ka2 = 1f - (1f - ka) * (1f - ka);
+                        dx = side * ka2;
+                        dy = -34f * ka2;
+                        s = Mathf.Lerp(0.5f, 1.15f, Mathf.Min(1f, ka * 1.6f));
+                        alpha = Mathf.Min(1f, ka * 4f);
+                    }
+                    else if (num < 0.52f)
+                    {
+                        float kb = (num - 0.42f) / 0.1f;
+                        dx = side;
+                        dy = -34f + 1.5f * kb;
+                        s = Mathf.Lerp(1.15f, 1f, kb);
+                        alpha = 1f;
+                    }
+                    else
+                    {
+                        float kc = (num - 0.52f) / 0.48f;
+                        float kc2 = kc * kc;
+                        dx = side * (1f - kc2);
+                        dy = Mathf.Lerp(-32.5f, 2f, kc2);
+                        s = Mathf.Lerp(1f, 0.35f, kc2);
+                        alpha = ((kc < 0.8f) ? 1f : Mathf.Lerp(1f, 0f, (kc - 0.8f) / 0.2f));
+                        // The bag bumps once per icon, near the end of its fall.
+                        if (kc >= 0.85f && !bumped)
+                        {
+                            bumped = true;
+                            BagBump(bag);
+                        }
+                    }
+                    // The 8 px shift centres the icon on its path point.
+                    icon.style.left = vector.x + dx - 8f;
+                    icon.style.top = vector.y + dy - 8f;
+                    icon.style.scale = new Scale(new Vector3(s, s, 1f));
+                    icon.style.opacity = alpha;
+                }
+            }).Every(16L);
+        }
+        private void BagBump(VisualElement bag)
+        {
+            // A new bump restarts the timer; if one is already running, the job keeps going and
+            // uses the fresh start time.
+            _bagBumpAt = Time.realtimeSinceStartup;
+            if (_bagBumpJob != null)
+            {
+                return;
+            }
+            _bagBumpJob = bag.schedule.Execute(delegate
+            {
+                float num = (Time.realtimeSinceStartup - _bagBumpAt) / 0.28f;
+                if (num >= 1f)
+                {
+                    // Clearing to Null hands the scale back to the stylesheet.
+                    bag.style.scale = StyleKeyword.Null;
+                    _bagBumpJob.Pause();
+                    _bagBumpJob = null;
+                }
+                else
+                {
+                    // Squash curve: up to about 12% taller, with the peak damped as t grows. Width
+                    // gets 70% of the stretch.
+                    float num2 = 1f + 0.12f * Mathf.Sin(num * (float)Math.PI) * (1f - num * 0.5f);
+                    bag.style.scale = new Scale(new Vector3(1f + (num2 - 1f) * 0.7f, num2, 1f));
+                }
+            }).Every(16L);
+        }
+        private void BonusRoulette(TalleNo.Net.EnhanceBonus b, Action done)
+        {
+            // Simple mode and a missing bonus both skip the animation, but done must still run so
+            // the caller can continue.
+            if (Simple || b == null)
+            {
+                done?.Invoke();
+                return;
+            }
+            // An overlay is already up, so nothing is played; done still fires after 300 ms so the
+            // caller's chain keeps moving.
+            if (_gacha != null)
+            {
+                _root.schedule.Execute(delegate
+                {
+                    done?.Invoke();
+                }).ExecuteLater(300L);
+                return;
+            }
+            CloseToast();
+            _roulette?.RemoveFromHierarchy();
+            // Clamped because opt indexes the three-slot gem, colour and icon arrays; an
+            // out-of-range value would throw there.
+            int pick = Mathf.Clamp(b.opt, 0, 2);
+            Texture2D raw = Resources.Load<Texture2D>("fuse/forge_bg");
+            Texture2D socket = Resources.Load<Texture2D>("bonus/socket");
+            Texture2D[] gemArt = new Texture2D[3];
+            for (int ge = 0; ge < 3; ge++)
+            {
+                gemArt[ge] = Resources.Load<Texture2D>("bonus/gem_" + ge);
+            }
+            string equipped = _s.GetEquipped(EquipSlot.Pickaxe);
+            if (string.IsNullOrEmpty(equipped))
+            {
+                // Falls back to the basic pickaxe so the overlay always has an item id to draw.
+                equipped = "eq_pick_basic";
+            }
+            Texture2D pickIcon = ItemArt.Tex(equipped);
+            Texture2D glowTex = FxSoft();
+            Texture2D whiteTex = FxWhite(pickIcon);
+            float SX = 172f;
+            float SY = 228f;
+            // Bonus ranges grow with the enhancement level in steps of bonusEvery, never below 1×.
+            // Example: plus 15 with bonusEvery 5 gives 3×. Max(1, …) keeps a zero bonusEvery from
+            // dividing by zero.
+            float scale = Mathf.Max(1f, (float)b.plus / (float)Mathf.Max(1, _s.bonusEvery));
+            float lo = ((_s.bonusMin != null && _s.bonusMin.Length > pick) ? (_s.bonusMin[pick] * scale) : 0f);
+            // With no max configured, the gain itself becomes the upper bound, so the bar lands at
+            // the end.
+            float hi = ((_s.bonusMax != null && _s.bonusMax.Length > pick) ? (_s.bonusMax[pick] * scale) : b.gain);
+            // Where the gain falls within the scaled range, from 0 to 1. Example: lo 2, hi 6, gain
+            // 5 gives k = 0.75. If the range is empty or inverted, k is 1, so the stamp reads as
+            // the top tier.
+            float k = ((hi > lo) ? Mathf.Clamp01((b.gain - lo) / (hi - lo)) : 1f);
+            UnityEngine.Color c = BonusCol[pick];
+            UnityEngine.Color c2 = BonusDark[pick];
+            VisualElement visualElement = new VisualElement();
+            visualElement.AddToClassList("gacha");
+            visualElement.AddToClassList("bonusfx");
+            visualElement.style.backgroundColor = new UnityEngine.Color(0.03f, 0.03f, 0.05f, 1f);
+            visualElement.style.overflow = Overflow.Hidden;
+            _roulette = visualElement;
+            VisualElement pocket = FxEl(visualElement, null);
+            pocket.style.transformOrigin = new TransformOrigin(0f, 0f);
+            FxPlace(pocket, 0f, 0f, 380f, 640f);
+            VisualElement element = FxEl(pocket, raw);
+            FxPlace(element, -20f, -30f, 420f, 630f);
+            VisualElement element2 = FxEl(pocket, null);
+            FxPlace(element2, -300f, 598f, 980f, 400f);
+            element2.style.backgroundColor = new UnityEngine.Color(0.055f, 0.06f, 0.08f, 1f);
+            VisualElement glow = FxEl(pocket, glowTex);
+            FxPlace(glow, -270f, 300f, 520f, 520f);
+            VisualElement dim = FxEl(pocket, null);
+            FxPlace(dim, -400f, -400f, 1180f, 1440f);
+            dim.style.backgroundColor = new UnityEngine.Color(0.016f, 0.016f, 0.04f, 1f);
+            VisualElement halo = FxEl(pocket, glowTex);
+            FxCanvas trailCv = new FxCanvas();
+            pocket.Add(trailCv);
+            VisualElement backGems = FxEl(pocket, null);
+            FxPlace(backGems, 0f, 0f, 380f, 640f);
+            VisualElement pickBox = FxEl(pocket, null);
+            FxPlace(pickBox, 121f, 193f, 138f, 138f);
+            pickBox.style.transformOrigin = new TransformOrigin(Length.Percent(50f), Length.Percent(50f));
+            VisualElement pickEl = FxEl(pickBox, pickIcon);
+            pickEl.style.left = 0f;
+            pickEl.style.top = 0f;
+            pickEl.style.right = 0f;
+            pickEl.style.bottom = 0f;
+            // Without a texture, ItemArt draws the item itself at the box size.
+            if (pickIcon == null)
+            {
+                pickBox.Add(new ItemArt(equipped, 138f));
+            }
+            VisualElement pickHot = FxEl(pickBox, whiteTex);
+            pickHot.style.left = 0f;
+            pickHot.style.top = 0f;
+            pickHot.style.right = 0f;
+            pickHot.style.bottom = 0f;
+            pickHot.style.opacity = 0f;
+            VisualElement sockGlow = FxEl(pocket, glowTex);
+            VisualElement sock = FxEl(pocket, socket);
+            VisualElement sockGem = FxEl(pocket, gemArt[pick]);
+            sockGem.style.display = DisplayStyle.None;
+            VisualElement frontGems = FxEl(pocket, null);
+            FxPlace(frontGems, 0f, 0f, 380f, 640f);
+            VisualElement[] gemGlow = new VisualElement[3];
+            VisualElement[] gmEl = new VisualElement[3];
+            VisualElement[] gmIc = new VisualElement[3];
+            for (int gi = 0; gi < 3; gi++)
+            {
+                gemGlow[gi] = FxEl(backGems, glowTex);
+                gemGlow[gi].style.unityBackgroundImageTintColor = WithA(BonusCol[gi], 0.3f);
+                gmEl[gi] = FxEl(backGems, gemArt[gi]);
+                gmEl[gi].style.transformOrigin = new TransformOrigin(Length.Percent(50f), Length.Percent(50f));
+                gmIc[gi] = FxEl(backGems, Resources.Load<Texture2D>(BonusIcon[gi]));
+            }
+            VisualElement fly = FxEl(pocket, gemArt[pick]);
+            fly.style.display = DisplayStyle.None;
+            fly.style.transformOrigin = new TransformOrigin(Length.Percent(50f), Length.Percent(50f));
+            FxCanvas fxCv = new FxCanvas();
+            pocket.Add(fxCv);
+            VisualElement vg = FxEl(visualElement, FxVignette());
+            vg.style.left = 0f;
+            vg.style.top = 0f;
+            vg.style.right = 0f;
+            vg.style.bottom = 0f;
+            VisualElement flash = FxEl(visualElement, null);
+            flash.style.left = 0f;
+            flash.style.top = 0f;
+            flash.style.right = 0f;
+            flash.style.bottom = 0f;
+            flash.style.opacity = 0f;
+            VisualElement ui = FxEl(visualElement, null);
+            ui.style.left = 0f;
+            ui.style.top = 0f;
+            ui.style.right = 0f;
+            ui.style.bottom = 0f;
+            Label title = new Label("+" + b.plus + " 보너스");
+            title.AddToClassList("bfx-title");
+            title.pickingMode = PickingMode.Ignore;
+            ui.Add(title);
+            Label sub = new Label("옵션 셋 중 하나가 곡괭이에 붙는다");
+            sub.AddToClassList("bfx-sub");
+            sub.pickingMode = PickingMode.Ignore;
+            ui.Add(sub);
+            Label cap = new Label("");
+            cap.AddToClassList("fx-cap");
+            cap.pickingMode = PickingMode.Ignore;
+            visualElement.Add(cap);
+            cap.style.opacity = 0f;
+            Label skipTip = new Label("화면을 누르면 바로 결과");
+            skipTip.AddToClassList("ap-skip");
+            skipTip.pickingMode = PickingMode.Ignore;
+            visualElement.Add(skipTip);
+            VisualElement visualElement2 = FxEl(ui, null);
+            visualElement2.style.left = 0f;
+            visualElement2.style.right = 0f;
+            visualElement2.style.height = 140f;
+            visualElement2.style.opacity = 0f;
+            VisualElement element3 = new VisualElement
+            {
+                pickingMode = PickingMode.Ignore
+            };
+            element3.style.flexDirection = FlexDirection.Row;
+            element3.style.justifyContent = Justify.Center;
+            visualElement2.Add(element3);
+            VisualElement element4 = new VisualElement();
+            element4.AddToClassList("bfx-pill");
+            element4.pickingMode = PickingMode.Ignore;
+            element4.style.backgroundColor = WithA(c2, 0.92f);
+            StyleColor topColor = new StyleColor(c);
+            StyleColor rightColor = (element4.style.borderLeftColor = (element4.style.borderRightColor = (element4.style.borderBottomColor = (element4.style.borderTopColor = topColor))));
+            element3.Add(element4);
+            VisualElement element5 = new VisualElement();
+            element5.pickingMode = PickingMode.Ignore;
+            element5.style.width = 16f;
+            element5.style.height = 16f;
+            element5.style.marginRight = 5f;
+            Texture2D texture2D = Resources.Load<Texture2D>(BonusIcon[pick]);
+            if (texture2D != null)
+            {
+                element5.style.backgroundImage = new StyleBackground(texture2D);
+                element5.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(Length.Percent(100f), Length.Percent(100f)));
+            }
+            element4.Add(element5);
+            Label label = new Label(b.optName);
+            label.AddToClassList("bfx-pill-t");
+            label.pickingMode = PickingMode.Ignore;
+            element4.Add(label);
+            Label num = new Label("");
+            num.AddToClassList("bfx-num");
+            num.pickingMode = PickingMode.Ignore;
+            num.style.textShadow = new TextShadow
+            {
+                color = WithA(c, 0.9f),
+                blurRadius = 14f
+            };
+            visualElement2.Add(num);
+            VisualElement visualElement3 = new VisualElement();
+            visualElement3.AddToClassList("bfx-bar");
+            visualElement3.pickingMode = PickingMode.Ignore;
+            visualElement2.Add(visualElement3);
+            VisualElement fillEl = new VisualElement();
+            fillEl.AddToClassList("bfx-bar-fill");
+            fillEl.pickingMode = PickingMode.Ignore;
+            fillEl.style.backgroundColor = c;
+            visualElement3.Add(fillEl);
+            VisualElement mark = new VisualElement();
+            mark.AddToClassList("bfx-mark");
+            mark.pickingMode = PickingMode.Ignore;
+            visualElement3.Add(mark);
+            VisualElement element6 = new VisualElement
+            {
+                pickingMode = PickingMode.Ignore
+            };
+            element6.AddToClassList("bfx-rng");
+            visualElement2.Add(element6);
+            Label label2 = new Label(Pct(lo));
+            label2.AddToClassList("bfx-rng-t");
+            element6.Add(label2);
+            Label label3 = new Label("+" + b.plus + " 보너스 범위");
+            label3.AddToClassList("bfx-rng-t");
+            element6.Add(label3);
+            Label label4 = new Label(Pct(hi));
+            label4.AddToClassList("bfx-rng-t");
+            element6.Add(label4);
+            // Tiers for the result stamp by k: 0.8 and above, 0.45 and above, 0.2 and above, else
+            // the lowest. The colour tiers on the next line use the same cut-offs.
+            string text = ((k >= 0.8f) ? "대박!" : ((k >= 0.45f) ? "좋아요" : ((k >= 0.2f) ? "무난" : "아쉬움")));
+            UnityEngine.Color color = ((k >= 0.8f) ? new Color32(byte.MaxValue, 201, 60, byte.MaxValue) : ((k >= 0.45f) ? new Color32(120, 200, byte.MaxValue, byte.MaxValue) : ((k >= 0.2f) ? new Color32(190, 200, 212, byte.MaxValue) : new Color32(150, 158, 170, byte.MaxValue))));
+            Label stamp = new Label(text);
+            stamp.AddToClassList("bfx-stamp");
+            stamp.pickingMode = PickingMode.Ignore;
+            stamp.style.color = color;
+            StyleColor rightColor2 = new StyleColor(color);
+            StyleColor rightColor3 = (stamp.style.borderLeftColor = (stamp.style.borderRightColor = (stamp.style.borderBottomColor = (stamp.style.borderTopColor = rightColor2))));
+            stamp.style.opacity = 0f;
+            ui.Add(stamp);
+            // _gacha is set here; while it is set, later calls take the early-return branch above.
+            _gacha = visualElement;
+            _root.Add(visualElement);
+            System.Random rnd = new System.Random();
+            List<FxQ> parts = new List<FxQ>();
+            List<(float, float, float)> shakes = new List<(float, float, float)>();
+            float t = 0f;
+            float stopUntil = 0f;
+            float lastReal = Time.realtimeSinceStartup;
+            bool done2 = false;
+            bool skipped = false;
+            IVisualElementScheduledItem btns = null;
+            const float sp = (float)Math.PI / 2f;
+            // Base angles of the three gems, spaced a third of a turn apart (0, 2π/3, 4π/3 in
+            // radians).
+            float[] baseA = new float[3] { 0f, 2.094f, 4.189f };
+            // Spin target in radians: about ten half-turns (31.415 ≈ 10π) plus the offset that
+            // brings the picked gem's base angle to π/2. Example: pick 1 gives 31.415 + (1.571 −
+            // 2.094) ≈ 30.892.
+            float total = 31.415f + (sp - baseA[pick]);
+            // Both click and pointer-down set the skip flag, so any tap on the overlay counts.
+            visualElement.RegisterCallback<ClickEvent>(delegate
+            {
+                skipped = true;
+            });
+            visualElement.RegisterCallback<PointerDownEvent>(delegate
+            {
+                skipped = true;
+            });
+            trailCv.Draw = DrawBonusTrail;
+            fxCv.Draw = DrawBonusFx;
+            IVisualElementScheduledItem job = null;
+            // Ticks every 16 ms; BonusTick is taken to read the captured locals (t, stopUntil,
+            // skipped, parts, shakes), so those must be declared before this line.
+            job = visualElement.schedule.Execute(BonusTick).Every(16L);
+        }
+        private static UnityEngine.Color Hex(uint rgb, float a = 1f)
+        {
+            // Takes 0xRRGGBB; any upper byte is ignored.
+            return new Color((float)(rgb >> 16 & 0xFFu) / 255f, (float)(rgb >> 8 & 0xFFu) / 255f, (float)(rgb & 0xFFu) / 255f, a);
+        }
+    }
+}
