@@ -158,13 +158,14 @@ static class Launcher
         {
             var manifest = Path.Combine(gameDir, "removed.txt");
             if (!File.Exists(manifest)) return;
-            var rootFull = Path.GetFullPath(gameDir).TrimEnd('\\') + "\\";
+            var sep = Path.DirectorySeparatorChar;
+            var rootFull = Path.GetFullPath(gameDir).TrimEnd(sep) + sep;
             foreach (var raw in File.ReadAllLines(manifest))
             {
                 var rel = raw.Trim();
                 if (rel.Length == 0 || rel.StartsWith("#") || rel.Contains("..") || rel.Contains(":")) continue;
                 string full;
-                try { full = Path.GetFullPath(Path.Combine(rootFull, rel.Replace('/', '\\'))); } catch { continue; }
+                try { full = Path.GetFullPath(Path.Combine(rootFull, rel.Replace('/', sep).Replace('\\', sep))); } catch { continue; }
                 if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) continue;
                 var name = Path.GetFileName(full);
                 if (string.Equals(full, self, StringComparison.OrdinalIgnoreCase)) continue;
@@ -174,7 +175,7 @@ static class Launcher
                 if (string.Equals(name, "removed.txt", StringComparison.OrdinalIgnoreCase)) continue;
                 try { if (File.Exists(full)) File.Delete(full); } catch { continue; }
                 for (var d = Path.GetDirectoryName(full);
-                    d != null && (d + "\\").Length > rootFull.Length && (d + "\\").StartsWith(rootFull, StringComparison.OrdinalIgnoreCase);
+                    d != null && (d + sep).Length > rootFull.Length && (d + sep).StartsWith(rootFull, StringComparison.OrdinalIgnoreCase);
                     d = Path.GetDirectoryName(d))
                 {
                     try { if (!Directory.Exists(d) || Directory.GetFileSystemEntries(d).Length > 0) break; Directory.Delete(d); } catch { break; }
