@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using TalleNo.Core;
-using TalleNo.Infra;
 using TalleNo.Net;
 
 namespace TalleNo.App {

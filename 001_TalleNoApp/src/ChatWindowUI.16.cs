@@ -292,7 +292,7 @@ namespace TalleNo.App
             _sheetBody.Add(sec);
         }
         // 보상 알약 — 머리말 + 아이콘(호버 툴팁)
-        private VisualElement GRaidPill(string head, GRaidItem[] items)
+        private VisualElement GRaidPill(string head, RaidItem[] items)
         {
             var pill = new VisualElement();
             pill.AddToClassList("gr-pill");

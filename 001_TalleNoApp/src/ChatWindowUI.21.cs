@@ -5,10 +5,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using TalleNo.Core;
-using TalleNo.Features;
-using TalleNo.Story;
 using TalleNo.Net;
-using TalleNo.World;
 
 namespace TalleNo.App
 {

@@ -233,7 +233,7 @@ namespace TalleNo.App
             {
                 // Only pet-food items are listed, and "prism" is always excluded even though it
                 // has that kind.
-                if (it == null || it.Kind != Item.Pet || it.id == "prism") continue;
+                if (it == null || it.Kind != ItemKind.Ore || it.id == "prism") continue;
                 int have = 0;
                 // Counts are summed across every bag slot with the same id, since one item may
                 // fill several slots.

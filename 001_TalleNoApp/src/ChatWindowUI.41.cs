@@ -157,7 +157,7 @@ namespace TalleNo.App {
       sv.style.maxHeight = 360;
       Sec("내 거래", msg.mine, true); Sec("최근 거래 (전체)", msg.all, false);
       //행 클릭이 거래소에서 그 거래를 펼친다
-      void Sec(string label, MkHistItem[] list, bool mine) {
+      void Sec(string label, MkHistRec[] list, bool mine) {
         var head = new Label(label + (list != null ? "  " + list.Length : ""));
         // The first section gets less top margin than later ones.
         head.AddToClassList("label"); head.style.marginTop = sv.childCount > 0 ? 10 : 4; sv.Add(head);
@@ -168,7 +168,7 @@ namespace TalleNo.App {
           string line = (r.done ? "✓ " : "") + (r.name ?? id) + "  " + r.price.ToString("N0") + " 골드" + (r.buyer != null ? " · 낙찰 " + r.buyer : "");
           // The id and price are copied per row so each click opens its own trade. Unknown ids
           // show no art.
-          sv.Add(MkRow(line, ItemIds.Has(id) ? id : null, default, default, () => { ClosePop(); OpenExchange(id, mine, price, r.done); }));
+          sv.Add(MkRow(line, Items.Get(id) != null ? id : null, default, default, () => { ClosePop(); OpenExchange(id, mine, price, r.done); }));
         }
       }
       card.Add(sv);
@@ -232,7 +232,7 @@ namespace TalleNo.App {
         // characters or ones padded with spaces.
         if (nm.Length < 2 || nm.Length > 12) { Toast("2~12자로 정해 주세요."); return; }
         // The dialog reopens only when no toast is pending after the action.
-        Act(() => { _chat.CmdRename(nm); _chat.WakePeek("me"); }, () => { if (_toast == null) NicknameDialog(first); }); }
+        Act(() => { _chat.Rename(nm); _chat.Peek("me", _chat.MyUid, null, -1, null, nm); }, () => { if (_toast == null) NicknameDialog(first); }); }
       var go = PopButton(first ? "정하기" : "변경 (" + cost.ToString("N0") + " 골드)", Submit);
       btns.Add(go);
       var no = PopButton(first ? "나중에" : "취소", ClosePop); no.AddToClassList("confirm-no");

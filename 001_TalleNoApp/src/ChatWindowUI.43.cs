@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using TalleNo.Auth;
 using TalleNo.Core;
-using TalleNo.Game.View;
 using TalleNo.Net;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -171,7 +171,7 @@ namespace TalleNo.App
             // The popup closes first. A price under 1 then sends nothing. The quantity falls back
             // to the suggested amount if the field can't be parsed. Equipment is always posted one
             // at a time.
-            var ok = PopButton("올리기", () => { pop.RemoveFromHierarchy(); int px = Num(pf.value); if (px < 1) return; _chat.MkSell(slot.id, slot.plus, px, stack ? Num(qf.value, qty) : 1); });
+            var ok = PopButton("올리기", () => { pop.RemoveFromHierarchy(); int px = Num(pf.value); if (px < 1) return; _chat.MkPost(at, stack ? Num(qf.value, qty) : 1, px); });
             ok.AddToClassList("confirm-ok"); btns.Add(ok);
             var no = PopButton("취소", ClosePop); no.AddToClassList("confirm-no"); btns.Add(no);
             pop.Add(btns);
@@ -375,7 +375,7 @@ namespace TalleNo.App
             p.Add(clock);
             // The time is clamped at zero so the countdown never shows a negative value once the
             // tick time has passed and the next market update has not come in yet.
-            void Tick() { float s = Mathf.Max(0f, CompanyStake.NextTickAt - _nowS); clock.text = "다음 시세 반영까지 " + Min(TimeSpan.FromSeconds(s)); }
+            void Tick() { float s = Mathf.Max(0f, (mv.next - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000f); clock.text = "다음 시세 반영까지 " + Min(TimeSpan.FromSeconds(s)); }
             Tick();
             // Every redraw makes a new clock label, so the old scheduler is paused first.
             // Otherwise several one-second timers would keep running, one per past redraw.

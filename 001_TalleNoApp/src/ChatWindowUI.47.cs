@@ -273,7 +273,7 @@ namespace TalleNo.App
                 if (ids.Count == 0) return;
                 Act(() =>
                 {
-                    _chat.SellOresBulk(ids.ToArray());
+                    _chat.SellOres(ids.ToArray());
                     _hub?.Bump("shop", 0, 1);
                     // The onboarding overlay is shown only once per device, using a PlayerPrefs
                     // flag that is set before the overlay opens.
@@ -389,8 +389,8 @@ namespace TalleNo.App
             });
             // Blur runs only while the field is still attached to a panel. It commits any text
             // being typed before the trade is sent.
-            buyBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => { _chat.BuyOre(d.name, qty); _hub?.Bump("shop", 0, qty); }, after); };
-            sellBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => { _chat.SellOre(d.name, qty); _hub?.Bump("shop", 0, 1); }, after); }; // 서버가 다시 확인
+            buyBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => { _chat.Buy(id, qty); _hub?.Bump("shop", 0, qty); }, after); };
+            sellBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => { _chat.Sell(id, qty); _hub?.Bump("shop", 0, 1); }, after); }; // 서버가 다시 확인
             Upd();
             CenterOnRoot(pop);
         }

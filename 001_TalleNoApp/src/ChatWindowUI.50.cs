@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalleNo.Alarm;
 using TalleNo.Core;
 using TalleNo.Net;
 using UnityEngine;

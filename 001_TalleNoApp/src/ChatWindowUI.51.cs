@@ -219,7 +219,7 @@ namespace TalleNo.App
             // A zero or negative setting falls back to 1 so the division cannot fail.
             float rMul = _s.rarityGainMul > 0 ? _s.rarityGainMul : 1f;
             float g = defG[ri] / rMul;
-            if (d != null && d.Slot != Slot.Weapon)
+            if (d != null && d.Slot != EquipSlot.Pickaxe)
                 g *= _s.gearEnhanceMul > 0 ? _s.gearEnhanceMul : 0.4f;
             return g;
         }

@@ -717,7 +717,7 @@ namespace TalleNo.App
             }
 
             // 자리표시는 '고를 도구'를 보여 줄 뿐 — 제작 대상·만들 수 있음 아님.
-            if (!BagCatalog.IsAssetKind(id))
+            if (Items.Get(id) == null)
             {
                 return;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 using TalleNo.Core;
+using TalleNo.Net;
 
 namespace TalleNo.App
 {
@@ -150,7 +151,7 @@ namespace TalleNo.App
             box.Add(HintRow("문장"));
             box.Add(EmblemPicker(emb, v => emb = v));
             var ok = new VisualElement(); ok.AddToClassList("confirm-btns");
-            Button save = PopButton("저장", () => { ClosePop(); _chat.GEdit(tf.value, mode, emb); });
+            Button save = PopButton("저장", () => { ClosePop(); _chat.GSet(tf.value, mode, emb); });
             ok.Add(save);
             Button no = PopButton("취소", ClosePop); no.AddToClassList("confirm-no"); ok.Add(no);
             box.Add(ok);
