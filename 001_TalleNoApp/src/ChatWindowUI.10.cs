@@ -326,37 +326,23 @@ namespace TalleNo.App
             var leftLine = new Label();
             leftLine.AddToClassList("opt-hint");
             p.Add(leftLine);
-            System.Action refresh = () =>
-            {
-                field.SetValueWithoutNotify(qty.ToString());
-                // Ore used is lots times ore per lot. For example, 4 lots at 5 ore each use 20 ore
-                // and yield 4 pieces of gear.
-                int tot = qty * need;
-                costLine.text = Items.NameOf(id) + " " + tot.ToString("N0") + "개 → 장비 " + qty + "개";
-                leftLine.text = "남는 광석 " + Mathf.Max(0, have - tot).ToString("N0") + "개";
-            };
+            // FusePop keeps the lots within 1..maxN, shows the ore used and what is left, and on
+            // confirm closes the popup, plays the ore-fuse effect and then sends the lots.
+            var fp = new FusePop { owner = this, qty = qty, maxN = maxN, field = field, costLine = costLine, leftLine = leftLine, id = id, need = need, have = have };
             var btns = new VisualElement();
             btns.AddToClassList("confirm-btns");
-            var ok = PopButton("조합", null);
+            var ok = PopButton("조합", fp.Confirm);
             ok.AddToClassList("confirm-ok");
             var no = PopButton("취소", ClosePop);
             no.AddToClassList("confirm-no");
             btns.Add(ok);
             btns.Add(no);
             p.Add(btns);
-            minus.clicked += () => { qty = Mathf.Max(1, qty - 1); refresh(); };
-            plus.clicked += () => { qty = Mathf.Clamp(qty + 1, 1, maxN); refresh(); };
-            capBtn.clicked += () => { qty = maxN; refresh(); };
-            field.RegisterValueChangedCallback(e =>
-            {
-                if (int.TryParse(e.newValue, out int v)) qty = Mathf.Clamp(v, 1, maxN);
-                field.SetValueWithoutNotify(qty.ToString());
-            });
-            // The popup closes, then the fuse effect plays with four copies of the ore's art, then
-            // the request for n lots is sent.
-            ok.clicked += () => { int n = Mathf.Clamp(qty, 1, maxN); ClosePop(); ForgeFx(new[] { id, id, id, id }, false,
-                () => Act(() => _chat.Fuse(id, n), OpenForge)); };
-            refresh();
+            minus.clicked += fp.Minus;
+            plus.clicked += fp.Plus;
+            capBtn.clicked += fp.ToMax;
+            field.RegisterValueChangedCallback(fp.OnInput);
+            fp.Refresh();
             CenterOnRoot(p);
         }
 

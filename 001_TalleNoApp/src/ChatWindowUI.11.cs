@@ -68,13 +68,8 @@ namespace TalleNo.App
                 // While a held result is pending, a second press is ignored so two requests can't
                 // overlap one animation.
                 if (_forgeHold != null) return;                   // 연출이 도는 동안엔 한 번에 하나씩
-                // The ids are captured at click time from the first need candidates; they only
-                // feed the animation's material icons, while the request itself sends just the
-                // count.
-                var pickIds = cands.Take(need).Select(i => _s.bag[i].id).ToArray();
-                // The subtitle is set only if the overlay actually opened; in Simple mode ForgeFx
-                // sends immediately and no overlay exists.
-                ForgeFx(pickIds, false, () => { if (ForgeFxRunning) _forgeSub = "신화 " + need + "개 → 아티팩트…"; SendMsg(new { type = "ascend", need = need }); });
+                // 제단 연출(AscendFx)을 띄우고 첫 후보로 _chat.Ascend를 보낸다 — 결과는 AscendFxTake가 받는다
+                new AscendPop { owner = this, cands = cands, need = need }.Ascend();
             });
             abtn.SetEnabled(cands.Count >= need); btns.Add(abtn);
             a.Add(btns);
@@ -130,12 +125,8 @@ namespace TalleNo.App
                 // The shortfall is rechecked inside the handler as well as through SetEnabled,
                 // using the counts captured when the panel was built.
                 if (arts.Count < taechoNeed || moon < taechoOre) return;
-                // 연출엔 재료를 보여 준다 — 아티팩트(있는 만큼, 없으면 빈 칸) + 월장석 한 덩이
-                var taechoMats = new List<string>();
-                for (int i = 0; i < Mathf.Min(arts.Count, taechoNeed); i++) taechoMats.Add(_s.bag[arts[i]].id);
-                while (taechoMats.Count < taechoNeed) taechoMats.Add(null);     // 빈 칸 마커
-                taechoMats.Add("ore_moon");
-                ForgeFx(taechoMats.ToArray(), false, () => { if (ForgeFxRunning) _forgeSub = $"아티팩트 {taechoNeed}개 + 월장석 {taechoOre}개 → 태초…"; SendMsg(new { type = "taecho" }); });
+                // 태초 연출(TaechoFx)을 띄우고 첫 아티팩트로 _chat.Taecho를 보낸다
+                new TaechoPop { pop = new AscendPop { owner = this }, can = tcan, arts = arts }.Taecho();
             });
             tbtn.SetEnabled(tcan); bbtns.Add(tbtn);
             b.Add(bbtns);
@@ -164,9 +155,8 @@ namespace TalleNo.App
             var cbtn = PopButton(own >= pn ? $"합성 ({pn}개)" : $"합성 ({pn - own}개 더)", () =>
             {
                 if (_forgeHold != null) return;                   // 연출이 도는 동안엔 한 번에 하나씩
-                // The prism icon is repeated pn times for the animation, but ForgeFx draws at most
-                // 6 of them.
-                ForgeFx(Enumerable.Repeat("prism", pn).ToArray(), false, () => { if (ForgeFxRunning) _forgeSub = $"원석 {pn}개 → 아티팩트…"; SendMsg(new { type = "fusePrism", need = pn }); });
+                // 합성 연출(AscendFx craft)을 띄우고 _chat.Craft를 보낸다
+                new PrismPop { pop = new AscendPop { owner = this }, own = own, pn = pn }.Prism();
             });
             cbtn.SetEnabled(own >= pn); btns2.Add(cbtn);
             c.Add(btns2);
@@ -311,9 +301,21 @@ namespace TalleNo.App
             bool sent = false, done = false, built = false, burst = false, up = false, down = false, skipReq = false;
             var fired = new HashSet<string>();
             var rc = Color.white;
-            // A tap requests a skip and also marks the result as taken with no handler, so the
-            // animation can finish without waiting for the server reply.
-            over.RegisterCallback<ClickEvent>(_ => { skipReq = true; ForgeFxTake(null, null, false); });
+            // 나머지(틱·그리기·결과·버튼)는 ForgeFxScope가 이 상태를 받아 돌린다
+            var fx = new ForgeFxScope { owner = this, mats = mats, recomb = recomb, send = send, title = title, lumpT = lumpT,
+                FACE = FACE, IY = IY, N = N, GAP = GAP, B0 = B0, FLY = FLY, TM = TM, ups = ups, h0 = h0, h1 = h1, h2b = h2b,
+                over = over, cam = cam, dim = dim, fireA = fireA, fireB = fireB, anvSh = anvSh, anvil = anvil, faceGlow = faceGlow, backCv = backCv,
+                matGlow = matGlow, matEl = matEl, matHot = matHot, from = from, ingGlow = ingGlow, ingot = ingot, ingHot = ingHot, ingRar = ingRar,
+                crackCv = crackCv, shardBox = shardBox, ghost = ghost, hammer = hammer, sparkCv = sparkCv, revGlow = revGlow, raysCv = raysCv,
+                revAura = revAura, confCv = confCv, revItem = revItem, revWhite = revWhite, flash = flash, cap = cap, ui = ui, skipTip = skipTip,
+                rnd = rnd, parts = parts, puffs = puffs, confs = confs, made = made, flashes = flashes, shakes = shakes, t = t, wait = wait,
+                stopUntil = stopUntil, lastReal = lastReal, sent = sent, done = done, built = built, burst = burst, up = up, down = down,
+                skipReq = skipReq, fired = fired, rc = rc };
+            backCv.Draw = fx.DrawBack; crackCv.Draw = fx.DrawCrack; sparkCv.Draw = fx.DrawSparks; raysCv.Draw = fx.DrawRays; confCv.Draw = fx.DrawConf;
+            // A tap asks for a skip, honoured once the result is built (an early tap waits for the
+            // reply, or the 6 s give-up); after the reveal a tap closes the effect.
+            over.RegisterCallback<ClickEvent>(fx.OnClick);
+            fx.job = over.schedule.Execute(fx.asb).Every(16);
         }
     }
 }

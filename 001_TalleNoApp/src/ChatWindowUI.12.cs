@@ -237,8 +237,8 @@ namespace TalleNo.App {
             const float CW = 140f; float CH = crucSpr != null ? CW * crucSpr.height / crucSpr.width : 124f;
             // 도가니 피벗(px)
             float CPX = 70.72539f, CPY = 72.53886f;
-            var PV = new UnityEngine.Vector2(122, 212), LIP = new UnityEngine.Vector2(66, -47);
-            var SPRUE = new UnityEngine.Vector2(200, 374), MOLD = new UnityEngine.Vector2(75, 362), MC = new UnityEngine.Vector2(200, 470);
+            UnityEngine.Vector2 PV = new UnityEngine.Vector2(122, 212), LIP = new UnityEngine.Vector2(66, -47);
+            UnityEngine.Vector2 SPRUE = new UnityEngine.Vector2(200, 374), MOLD = new UnityEngine.Vector2(75, 362), MC = new UnityEngine.Vector2(200, 470);
             var OPEN = new UnityEngine.Vector2(-6, -52);
             // Multi-lot fusions show more ores, at 9 + lots clamped to 10..30. For example, 5 lots
             // give 14, and single fusions always show 10.
@@ -256,7 +256,7 @@ namespace TalleNo.App {
             FxPlace(cam, 0, 0, 380, 640);
             var bgE = FxEl(cam, bgTex); FxPlace(bgE, -40, -15, 460, 690);
             bgE.style.unityBackgroundImageTintColor = new Color(0.8f, 0.8f, 0.8f); // 카메라 줌으로 가장자리 잘리므로 패딩
-            var lightA = FxEl(cam, softT), lightB = FxEl(cam, softT);
+            VisualElement lightA = FxEl(cam, softT), lightB = FxEl(cam, softT);
             var moldSh = FxEl(cam, softT); FxPlace(moldSh, 130 - 66, 522, 272, 26);
             moldSh.style.unityBackgroundImageTintColor = new Color(0, 0, 0, 0.8f);
             var moldBox = FxEl(cam); FxPlace(moldBox, MOLD.x, MOLD.y, 250, 171);
@@ -269,7 +269,7 @@ namespace TalleNo.App {
             cavDark.style.unityBackgroundImageTintColor = (Color)new Color32(30, 19, 11, 255); cavDark.style.opacity = 0;
             var moldCv = new FxCanvas(); moldBox.Add(moldCv);
             var fillBox = FxEl(moldBox); fillBox.style.overflow = Overflow.Hidden;
-            var fillSil = FxEl(fillBox), fillDet = FxEl(fillBox); // 용탕 실루엣 + 디테일
+            VisualElement fillSil = FxEl(fillBox), fillDet = FxEl(fillBox); // 용탕 실루엣 + 디테일
             var speckCv = new FxCanvas(); fillBox.Add(speckCv);
             var fillGlow = FxEl(moldBox, softT); FxPlace(fillGlow, 31, 14, 188, 188); fillGlow.style.opacity = 0;
             // Index 0 is the mold art, so the glow sits just above it and below the cavity layers.
@@ -332,10 +332,10 @@ namespace TalleNo.App {
             var flashes = new List<(Color c, float applied, float start, float dur)>(); // 동적 플래시 풀
             var shakes = new List<(float amp, float applied, float start)>(); // 카메라 흔들림 풀
             var cracks = MakeCracks(5, 250, 171); // 균열(250 × 171)
-            List<List<UnityEngine.Vector2>> shards = null; // 결과 파편
+            List<FxShard> shards = null; // 결과 파편
             float t = 0, speed = 1, wait = 0, stopUntil = 0, lastReal = Time.realtimeSinceStartup;
             float wob = 0, wobV = 0; bool sent = false, done = false, built = false, cavShown = false, skipReq = false;
-            int landed = 0; string shapeId = null, itemT = null, silT = null; Color rc = Color.white; bool up = false, burst = false;
+            int landed = 0; string shapeId = null; Texture2D itemT = null, silT = null; Color rc = Color.white; bool up = false, burst = false;
             var fired = new HashSet<string>();
             // The last ore starts at TDrop + (N−1)·GAP and falls for 0.45 s. For example, N = 10
             // and GAP = 0.14 give 0.6 + 1.26 + 0.45 = 2.31.
@@ -343,8 +343,24 @@ namespace TalleNo.App {
             var CAM = new List<float[]>();
             IVisualElementScheduledItem job = null;
 
-            // A skip is only accepted after the request is sent and before the animation is done.
-            over.RegisterCallback<ClickEvent>(_ => { if (sent && !done) skipReq = true; }, TrickleDown.NoTrickleDown); // SKIP 평가는 프레임 시작에서(클릭·프레임 엇갈림 방지)
+            // 나머지(틱·그리기·결과·버튼)는 FuseFxScope가 이 상태를 받아 돌린다
+            var fx = new FuseFxScope { asc = this, oreId = oreId, lots = lots, send = send, moldT = moldT,
+                CPX = CPX, CPY = CPY, PV = PV, LIP = LIP, SPRUE = SPRUE, MOLD = MOLD, MC = MC, OPEN = OPEN, N = N, GAP = GAP, oreTotal = oreTotal,
+                over = over, cam = cam, lightA = lightA, lightB = lightB, moldSh = moldSh, moldBox = moldBox, cavEdge = cavEdge, cavDark = cavDark,
+                moldCv = moldCv, fillBox = fillBox, fillSil = fillSil, fillDet = fillDet, speckCv = speckCv, fillGlow = fillGlow, coolArt = coolArt,
+                finGlow = finGlow, ores = ores, hangCv = hangCv, cru = cru, cruCv = cruCv, streamCv = streamCv, dim = dim, shardBox = shardBox,
+                revGlow = revGlow, pillar = pillar, raysCv = raysCv, revItem = revItem, slagL = slagL, slagLi = slagLi, slagR = slagR, slagRi = slagRi,
+                sparkCv = sparkCv, flash = flash, confCv = confCv, cap = cap, ui = ui, skipTip = skipTip,
+                rnd = rnd, parts = parts, steam = steam, beams = beams, confs = confs, glints = glints, bubbles = bubbles, ripples = ripples,
+                flashes = flashes, shakes = shakes, cracks = cracks, shards = shards, t = t, speed = speed, wait = wait, stopUntil = stopUntil,
+                lastReal = lastReal, wob = wob, wobV = wobV, sent = sent, done = done, built = built, cavShown = cavShown, skipReq = skipReq,
+                landed = landed, shapeId = shapeId, itemT = itemT, silT = silT, rc = rc, up = up, burst = burst, fired = fired,
+                TDrop = TDrop, TDropEnd = TDropEnd, CAM = CAM };
+            hangCv.Draw = fx.DrawChains; cruCv.Draw = fx.DrawPour; moldCv.Draw = fx.DrawMold; speckCv.Draw = fx.DrawScorch;
+            streamCv.Draw = fx.DrawMain; raysCv.Draw = fx.DrawHalo; sparkCv.Draw = fx.DrawStars; confCv.Draw = fx.DrawConfetti;
+            // Before the result is up a tap only asks to skip; after it, a tap closes the overlay.
+            over.RegisterCallback<ClickEvent>(fx.OnClick, TrickleDown.NoTrickleDown); // SKIP 평가는 프레임 시작에서(클릭·프레임 엇갈림 방지)
+            fx.job = job = over.schedule.Execute(fx.auf).Every(16);
         }
 
         /// <summary>

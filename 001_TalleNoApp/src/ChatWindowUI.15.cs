@@ -88,14 +88,8 @@ namespace TalleNo.App
             cb.Add(sw);
 
             // 밴드 위·아래 경계선
-            Func<float, VisualElement> edgeLine = (y) =>
-            {
-                var bx = new VisualElement(); GIgnore(bx);
-                bx.style.left = 0; bx.style.right = 0; bx.style.top = y; bx.style.height = 1;
-                bx.style.backgroundColor = (Color)new Color32(255, 201, 60, 120);
-                root.Add(bx); return bx;
-            };
-            VisualElement l1 = edgeLine(by0), l2 = edgeLine(by0 + band);
+            var run = new ZoneFxRun { owner = this, root = root, t0 = t0 };
+            VisualElement l1 = run.MakeLine(by0), l2 = run.MakeLine(by0 + band);
 
             // 구역 번호·층 범위 + 이름 타이핑 + 밑줄
             int g = (z - 1) * 25 + 1;
@@ -121,31 +115,9 @@ namespace TalleNo.App
             // 효과 설명
             var desc = GLabel(f.desc, "zfx-desc", root);
             desc.style.position = Position.Absolute; desc.style.left = 0; desc.style.right = 0; desc.style.top = by0 + band + 12;
-            float t = 0; bool popped = false;
-            IVisualElementScheduledItem job = null;
-            job = root.schedule.Execute(() =>
-            {
-                // Time advances a fixed 16 ms per tick rather than by measured elapsed time. If
-                // ticks arrive late, the effect runs longer in wall time than the 3.6 s set in
-                // _growBusyUntil.
-                t += 16f / 1000;
-                // The sweep starts at 0.3 s and crosses in 1.1 s. It runs from -160 (its own
-                // width, fully hidden) to 20 px past the right edge.
-                sw.style.left = Mathf.Lerp(-160, rc.width + 20, Mathf.Clamp01((t - 0.3f) / 1.1f));
-                // Typing starts at 0.45 s and lasts 1.4 s. For example, 8 letters at p = 0.5 show
-                // 4.
-                float p = Mathf.Clamp01((t - 0.45f) / 1.4f);
-                int nc = Mathf.RoundToInt(p * chars.Count);
-                for (int i = 0; i < chars.Count; i++)
-                { chars[i].style.opacity = i < nc ? 1 : 0; chars[i].style.translate = new Translate(0, i < nc ? 0 : -16); }
-                ul.style.left = 0; ul.style.width = Mathf.Lerp(0, rc.width, p);
-                // The zone-pop class is added once, at 2.05 s. The popped flag keeps it from being
-                // re-added on every later tick.
-                if (!popped && t >= 2.05f) { popped = true; root.AddToClassList("zone-pop"); }
-                // The job is paused before the overlay is removed, so the callback stops touching
-                // detached elements.
-                if (t >= 3.6f) { job.Pause(); root.RemoveFromHierarchy(); }
-            }).Every(16);
+            run.dark = dark; run.band = cb; run.l1 = l1; run.l2 = l2; run.art = art; run.aw = galW; run.lr = rc;
+            run.sweep = sw; run.sub = sub; run.chars = chars; run.ul = ul; run.desc = desc;
+            run.job = root.schedule.Execute(run.Tick).Every(16);
         }
 
         // ---- 길드 ------------------------------------------------------------------
@@ -353,8 +325,8 @@ namespace TalleNo.App
             // Cont marks a consecutive message from the same sender, so the bubble is drawn as a
             // continuation.
             bool cont = _lastGuildSender == key; _lastGuildSender = key;
-            var el = me ? Bubble(null, m.text, true, cont, time: m.at, pet: m.pet, pr: m.pr)
-                        : Bubble(m.name, m.text, false, cont, badge: m.name, time: m.at, title: m.title, av: m.avatar, tt: string.IsNullOrEmpty(m.title) ? -1 : m.tt, lv: m.lv, pet: m.pet, pr: m.pr);
+            var el = me ? Bubble(null, m.text, true, cont, at: m.at, pet: m.pet, pr: m.pr)
+                        : Bubble(m.name, m.text, false, cont, profile: m.name, at: m.at, title: m.title, avatar: m.avatar, titleTier: string.IsNullOrEmpty(m.title) ? -1 : m.tt, lv: m.lv, pet: m.pet, pr: m.pr);
             Push(_guildRows, el);
         }
 

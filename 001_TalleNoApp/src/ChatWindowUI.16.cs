@@ -380,138 +380,59 @@ namespace TalleNo.App
             tag.pickingMode = PickingMode.Ignore;
             stage.Add(tag);
             wrap.Add(stage);
-            // 보스는 위아래로 조금씩 출렁인다 — 시트가 닫히면 멈춘다
-            float bob0 = Time.realtimeSinceStartup;
-            float fade = 1f;   // 단계를 넘기면 새 보스가 가운데에서 자라난다
-            IVisualElementScheduledItem bobJob = null;
-            bobJob = boss.schedule.Execute(() =>
-            {
-                // The job pauses once the sheet is hidden. Nothing here resumes it, so closing the
-                // sheet ends the bob for good.
-                if (WindowShell.SheetVisible != true) { bobJob?.Pause(); return; }
-                // The bob has a 2.6-second period. When UiPeriod is zero or less the boss holds
-                // the midpoint pose.
-                float k = MtTime.UiPeriod <= 0f ? 0.5f : 0.5f + 0.5f * Mathf.Sin((Time.realtimeSinceStartup - bob0) * Mathf.PI * 2f / 2.6f);
-                boss.style.translate = new Translate(0f, -18f * k);
-                if (fade < 1f)
-                {
-                    // Growth steps by 0.02 every 16 ms, which is about 50 ticks or 0.8 s. Scale
-                    // goes from 0.4 to 1 while opacity fades in.
-                    fade = Mathf.Min(1f, fade + 0.02f);
-                    boss.style.scale = new StyleScale(new Vector2(0.4f + 0.6f * fade, 0.4f + 0.6f * fade));
-                    boss.style.opacity = fade;
-                }
-            }).Every(16);
+            // The fight lives in RaidFightScope: the boss breathes and swells on each hit (and grows
+            // back in after a stage break), the bar and timer follow the hits one per second with a
+            // damage pop each, and the end shows this fight's damage, the guild's stage and the gold.
+            var g = new RaidFightScope { owner = this, boss = boss, stage = stage, wrap = wrap, tag = tag, r = r,
+                                         hp0 = hp0, mul = mul, gname = gname, fade = 1f, rnd = new System.Random() };
+            g.bob0 = Time.realtimeSinceStartup;
+            g.bobJob = boss.schedule.Execute(g.BobTick).Every(16);
             // 보스 이름과 체력바는 한 묶음으로
             var name = new Label(r.boss);
             name.AddToClassList("dg-fight-name");
             wrap.Add(name);
             var hpbar = new VisualElement();
             hpbar.AddToClassList("dg-hp");
-            var fill = new VisualElement();
-            fill.AddToClassList("dg-hp-fill");
-            fill.AddToClassList("gr-hp-fill");
-            hpbar.Add(fill);
-            var hpl = new Label();
-            hpl.AddToClassList("dg-hp-t");
-            hpbar.Add(hpl);
+            g.fill = new VisualElement();
+            g.fill.AddToClassList("dg-hp-fill");
+            g.fill.AddToClassList("gr-hp-fill");
+            hpbar.Add(g.fill);
+            g.hpl = new Label();
+            g.hpl.AddToClassList("dg-hp-t");
+            hpbar.Add(g.hpl);
             wrap.Add(hpbar);
             // Damage from before this fight is the starting point, so the bar opens where the
-            // guild left off.
-            long cur = System.Math.Max(0, r.before);
-            // This records the starting stage, so that only a stage change caused by this fight
-            // triggers the grow-in.
-            int shownStage = GStage(cur, hp0, mul).stage;
-            void Paint()
-            {
-                var st = GStage(cur, hp0, mul);
-                fill.style.width = Length.Percent(Mathf.Clamp01((float)st.into / st.need) * 100f);
-                hpl.text = $"HP  {Thousands(st.need - st.into)} / {Thousands(st.need)}";
-                tag.text = gname + "  ·  " + st.stage + "단계";
-            }
-            Paint();
+            // guild left off, and only a stage this fight reaches shows a break.
+            g.cur = System.Math.Max(0, r.before);
+            g.shownStage = GStage(g.cur, hp0, mul).stage;
+            g.UpdateHp();
             // 타 수 = 초 — 서버가 준 한도만큼 시간 바가 찬다
-            int limit = r.hits > 0 ? r.hits : 60;
-            var tbar = new VisualElement();
-            tbar.AddToClassList("dg-tbar");
-            var tfill = new VisualElement();
-            tfill.AddToClassList("dg-tbar-fill");
-            tbar.Add(tfill);
-            var tl = new Label(limit + "초");
-            tl.AddToClassList("dg-tbar-t");
-            tbar.Add(tl);
-            wrap.Add(tbar);
-            var tStart = Time.realtimeSinceStartup;
-            IVisualElementScheduledItem tjob = null;
-            tjob = tbar.schedule.Execute(() =>
-            {
-                if (WindowShell.SheetVisible != true) { tjob?.Pause(); return; }
-                // Elapsed time is clamped to [0, limit], so the countdown never goes negative. The
-                // job stops itself once it is full.
-                float at = Mathf.Clamp(Time.realtimeSinceStartup - tStart, 0f, limit);
-                tfill.style.scale = new StyleScale(new Vector2(Mathf.Clamp01(at / limit), 1f));
-                tl.text = $"{Mathf.CeilToInt(limit - at)}초";
-                if (at >= limit) tjob?.Pause();
-            }).Every(33);
+            g.limit = r.hits > 0 ? r.hits : 60;
+            g.tbar = new VisualElement();
+            g.tbar.AddToClassList("dg-tbar");
+            g.tfill = new VisualElement();
+            g.tfill.AddToClassList("dg-tbar-fill");
+            g.tbar.Add(g.tfill);
+            g.tl = new Label(g.limit + "초");
+            g.tl.AddToClassList("dg-tbar-t");
+            g.tbar.Add(g.tl);
+            wrap.Add(g.tbar);
+            g.tStart = Time.realtimeSinceStartup;
+            g.tjob = g.tbar.schedule.Execute(g.TimerTick).Every(33);
             _sheetBody.Add(wrap);
 
-            int n = r.hitDmg == null ? 0 : r.hitDmg.Length;
-            int i = 0;
-            var rnd = new System.Random();
-            IVisualElementScheduledItem job = null;
-            bool ended = false;
-
-            // 끝(또는 건너뛰기) — 남은 타를 한꺼번에 반영하고 결과를 보인다
-            void End()
-            {
-                // End can be reached from a tap skip, from the last hit, or right away when there
-                // are no hits. The flag makes the later calls no-ops.
-                if (ended) return;
-                ended = true;
-                job?.Pause();
-                tjob?.Pause();
-                // The skip hooks are cleared before finishing, so a second tap cannot re-enter.
-                _dgSkip = null;
-                FightTapSkip(wrap, null);
-                // Any hits not yet played are applied at once, so a skipped fight ends on the same
-                // HP as a full one.
-                if (r.hitDmg != null) for (; i < n; i++) cur += (long)r.hitDmg[i];
-                Paint();
-                var end = new VisualElement();
-                end.AddToClassList("end-card");
-                { var t = new Label(tag.text); t.AddToClassList("pet-egg-name"); end.Add(t); }
-                wrap.Add(end);
-            }
-            FightTapSkip(wrap, End);
-            _dgSkip = End;
+            g.n = r.hitDmg == null ? 0 : r.hitDmg.Length;
+            // A tap skips to the end, which settles the bar on the server's total.
+            FightTapSkip(wrap, g.End);
+            _dgSkip = g.End;
             // With no hit data, the result is shown immediately instead of starting the one-second
             // timer.
-            if (n == 0)
+            if (g.n == 0)
             {
-                End();
+                g.End();
                 return;
             }
-            job = wrap.schedule.Execute(() =>
-            {
-                if (ended) return;
-                if (WindowShell.SheetVisible != true) { job?.Pause(); return; }
-                // This guard covers a tick that fires after the last hit was applied.
-                if (i >= n) { End(); return; }
-                cur += (long)r.hitDmg[i];
-                i++;
-                boss.KickThrob();
-                // A stage change restarts the grow-in by zeroing fade, which the bob job then
-                // animates.
-                var st = GStage(cur, hp0, mul);
-                if (st.stage != shownStage)
-                {
-                    shownStage = st.stage;
-                    fade = 0f;
-                }
-                Paint();
-                // The fight ends on the tick of the last hit rather than one second later.
-                if (i >= n) End();
-            }).Every(1000);
+            g.job = wrap.schedule.Execute(g.HitTick).Every(1000);
         }
 
         private void LupinChat(string who, string say)

@@ -212,8 +212,8 @@ namespace TalleNo.App
             _lpLines.Clear();
             for (var i = 0; i < _lpChat.Count; i++)
             {
-                var who = _lpChat[i].who;
-                var say = _lpChat[i].say;
+                var who = _lpChat[i].name;
+                var say = _lpChat[i].text;
                 _lpLines.Add(LupinRow(who, say));
             }
             LupinScrollEnd();
@@ -259,29 +259,10 @@ namespace TalleNo.App
             _sheetBody.Add(MemRow("그래픽 드라이버", MB(UnityEngine.Profiling.Profiler.GetAllocatedMemoryForGraphicsDriver())));
             var by = new Dictionary<string, long>(); var cnt = new Dictionary<string, int>();
             var top = new List<KeyValuePair<string, long>>();
-            void Bucket<T>(string name) where T : UnityEngine.Object
-            {
-                // FindObjectsOfTypeAll also includes inactive and unloaded-scene objects. An
-                // object that matches more than one bucket type is counted in each of them.
-                var uo = Resources.FindObjectsOfTypeAll<T>();
-                long s = 0;
-                for (var i = 0; i < uo.Length; i++)
-                {
-                    var b = UnityEngine.Profiling.Profiler.GetRuntimeMemorySizeLong(uo[i]);
-                    s += b;
-                    // Objects over 256,000 bytes, about 0.24 MB, are also listed one by one under
-                    // the large-items section.
-                    if (b > 256000)
-                    {
-                        var o = uo[i];
-                        var n = string.IsNullOrEmpty(o.name) ? o.GetType().Name : o.name;
-                        top.Add(new KeyValuePair<string, long>(o.GetType().Name + "  " + n, b));
-                    }
-                }
-                by[name] = s; cnt[name] = uo.Length;
-            }
-            Bucket<Texture>("텍스처"); Bucket<Mesh>("메시"); Bucket<Font>("폰트");
-            Bucket<Material>("머티리얼"); Bucket<AudioClip>("소리"); Bucket<ScriptableObject>("설정 개체");
+            // Each kind's total, count and large objects go into these three.
+            var mem = new hg { top = top, by = by, cnt = cnt };
+            Bucket<Texture>("텍스처", ref mem); Bucket<Mesh>("메시", ref mem); Bucket<Font>("폰트", ref mem);
+            Bucket<Material>("머티리얼", ref mem); Bucket<AudioClip>("소리", ref mem); Bucket<ScriptableObject>("설정 개체", ref mem);
             var ts = new VisualElement(); ts.AddToClassList("inv2-sec");
             var tsT = new Label("종류별"); tsT.AddToClassList("inv2-sec-t"); ts.Add(tsT);
             _sheetBody.Add(ts);

@@ -199,7 +199,7 @@ namespace TalleNo.App
             var btns = ApBox(over, "ap-btns"); btns.pickingMode = PickingMode.Ignore;
             btns.style.display = DisplayStyle.None;
             _gacha = over; _root.Add(over);
-            var parts = new List<FxP>(); var confs = new List<ApConf>(); var glints = new List<Vector3>();
+            var parts = new List<FxQ>(); var confs = new List<ApConf>(); var glints = new List<Vector3>();
             var rnd = new System.Random(); float t = 0f, speed = 1f, wait = 0f;
             float lastReal = Time.realtimeSinceStartup; float glT = -1f;
             bool sent = false, done = false, built = false, sparked = false, tierFx = false;
@@ -209,32 +209,25 @@ namespace TalleNo.App
             // Layout is in a 380x640 frame. IX and IY put the 128 px item box centred on (CX, CY),
             // e.g. IX = 190 - 64 = 126.
             float W = 380, H = 640, CX = W / 2f, CY = 250f, IX = CX - 64f, IY = CY - 64f;
-            IVisualElementScheduledItem job = null;
-            bool skipReq = false;
-            // A tap after the animation has finished does not set a skip request.
-            over.RegisterCallback<ClickEvent>(_ => skipReq = !done);
-            backCv.Draw = (p, w, hgt) =>
+            // 나머지(틱·결과 카드·버튼)는 ApShow가 이 값들을 넘겨받아 돌린다
+            var fx = new ApShow
             {
-                // Glow and hero are drawn only while the shown item is the requested one or the
-                // sequence is done.
-                if (done || shownId == itemId) GlowOnly(p, t, w, hgt);
+                owner = this, send = send, itemId = itemId, reroll = reroll, rrAt = rrAt, rrSlot = rrSlot,
+                over = over, backCv = backCv, hero = hero, heroCv = heroCv, ibox = ibox, outl = outl, sil = sil0,
+                col = col, q = q, pt = pt, pb = pb, pbi = pbi, chips = chips, NC = NC, lens = lens, handle = handle,
+                limg = limg, rmask = rmask, rimg = rimg, n1 = n1, n2 = n2, rows = rows, topCv = topCv, flash = flash,
+                skipTip = skipTip, btns = btns, parts = parts, confs = confs, glints = glints, rnd = rnd, t = t,
+                speed = speed, wait = wait, lastReal = lastReal, glT = glT, sent = sent, done = done, built = built,
+                sparked = sparked, tierFx = tierFx, tier = tier, top = top, shownId = shownId, rc = rc,
+                W = W, H = H, CX = CX, CY = CY, IX = IX, IY = IY
             };
-            heroCv.Draw = (p, w, hgt) => {
-                if (done || shownId == itemId) Hero(p, t, w, hgt, tierFx);
-            };
-            topCv.Draw = (p, w, hgt) => FxTop(p, () => t, parts, confs, glints, skipReq, W, H, CX, CY, 0,
-                tierFx ? (Color?)Rarities.Color(Items.RarityOf(shownId)) : null);
-            job = over.schedule.Execute(() =>
-            {
-                // Real time is used, so Time.timeScale has no effect. dt is capped at 0.05 s so a
-                // stall does not jump the timeline.
-                float real = Time.realtimeSinceStartup,
-                    dt = Mathf.Min(real - lastReal, 0.05f); lastReal = real;
-                if (done) { job?.Pause(); return; }
-                // While wait is positive the timeline is held.
-                if (wait > 0f) { wait -= dt; }
-                else t += dt * speed;
-            }).Every(16);
+            // A tap during the animation asks for a skip; after the end it closes.
+            over.RegisterCallback<ClickEvent>(fx.OnClick);
+            backCv.Draw = fx.DrawDust;
+            heroCv.Draw = fx.DrawGlow;
+            topCv.Draw = fx.DrawSparks;
+            // Real time is used, so Time.timeScale has no effect; Tick caps dt at 0.05 s.
+            fx.job = over.schedule.Execute(fx.Tick).Every(16);
         }
 
         // ── 승급 ─────────────────────────────────────────
@@ -276,7 +269,7 @@ namespace TalleNo.App
             // Pedestal centres; the middle one sits 30 px lower.
             var PEDS = new[] { new Vector2(74, 486), new Vector2(190, 516), new Vector2(306, 486) };
             float[] BEATS = { 0.90f, 1.45f, 2.00f };
-            var PINK = new Color32(0xE8, 0x36, 0x7D, 0xFF), PINKL = new Color32(0xFF, 0x96, 0xC4, 0xFF);
+            Color32 PINK = new Color32(0xE8, 0x36, 0x7D, 0xFF), PINKL = new Color32(0xFF, 0x96, 0xC4, 0xFF);
             var CYANL = tae ? new Color32(0xFF, 0x8A, 0x50, 0xFF) : new Color32(0x50, 0xD7, 0xF0, 0xFF);
             var GOLD = new Color32(0xFF, 0xD4, 0x78, 0xFF);
             // The tae variant swaps the pink pair for a cyan pair.
@@ -397,27 +390,36 @@ namespace TalleNo.App
                     cracks.Add(pt);
                 }
             }
-            IVisualElementScheduledItem job = null;
-            // 진행 중 타임아웃/만료 시 닫기
-            _ascAbort = () => Fail(() => EndAscend());
-            over.RegisterCallback<ClickEvent>(_ => skipReq = !done);
-            // The back layer reads the camera's current scale each frame.
-            backCv.Draw = (p, w, h) => FxBack(p, w, h, cam.style.scale.value.value.x, t, BEATS, FxWhite(prT), PEDS);
-            crackCv.Draw = (p, w, h) => FxCracks(p, t, cracks);
-            coneCv.Draw = (p, w, h) => FxCone(p, t, PEDS, pillar.style.opacity.value);
-            raysCv.Draw = (p, w, h) => FxRays(p, t, rot, BEATS, true);
-            frontCv.Draw = (p, w, h) => FxFront(p, w, h, t, parts, revAura.style.opacity.value, rot, 60f, 148f, shakes, lvlC, ok);
-            confCv.Draw = (p, w, h) => plinko.Confetti(p, w, h, confs);
-
-            job = over.schedule.Execute(() =>
+            // 나머지(틱·결과·버튼)는 AscendFxScope가 이 값들을 넘겨받아 돌린다
+            var fx = new AscendFxScope
             {
-                // Same timing rule as the appraisal: real time, dt capped at 0.05 s, held while
-                // wait is positive.
-                float real = Time.realtimeSinceStartup, dt = Mathf.Min((float)(real - lastReal), 0.05f);
-                lastReal = real; if (done) { job?.Pause(); return; }
-                if (wait > 0f) wait -= dt; else t += dt;
-            }).Every(16);
+                owner = this, send = send, mats = mats, craft = craft, tae = tae, chance0 = chance0, prT = prT,
+                peds = PEDS, beats = BEATS, PINK = PINK, PINKL = PINKL, CYANL = CYANL, GOLD = GOLD, matC = matC,
+                over = over, cam = cam, dim = dim, pedGlow = pedGlow, pedSh = pedSh, pedEl = pedEl, halo = halo,
+                matGlow = matGlow, matEl = matEl, matWhite = matWhite, prBox = prBox, prDark = prDark, prHot = prHot,
+                shardBox = shardBox, coneGlow = coneGlow, pillar = pillar, revGlow = revGlow, revAura = revAura,
+                revItem = revItem, oreSh = oreSh, oreEl = oreEl, flash = flash, cap = cap, ui = ui, skipTip = skipTip,
+                backCv = backCv, crackCv = crackCv, coneCv = coneCv, raysCv = raysCv, frontCv = frontCv, confCv = confCv,
+                rnd = rnd, parts = parts, confs = confs, flashes = flashes, shakes = shakes, t = t, wait = wait,
+                stopUntil = stopUntil, lastReal = (float)lastReal, rot = rot, sent = sent, done = done, built = built,
+                ok = ok, skipReq = skipReq, fired = fired, cracks = cracks
+            };
+            // 진행 중 타임아웃/만료 시 닫기
+            _ascAbort = fx.Finish;
+            over.RegisterCallback<ClickEvent>(fx.OnClick);
+            backCv.Draw = fx.PaintCharge;
+            crackCv.Draw = fx.PaintCracks;
+            coneCv.Draw = fx.PaintBeam;
+            raysCv.Draw = fx.PaintRays;
+            frontCv.Draw = fx.PaintParticles;
+            confCv.Draw = fx.PaintConfetti;
+            // Same timing rule as the appraisal: real time, dt capped at 0.05 s, held while
+            // waiting for the result.
+            fx.job = over.schedule.Execute(fx.Tick).Every(16);
         }
+
+        // 태초 승급 — 승급 연출의 태초판(월장석 · 용암빛)으로 보여 준다
+        void TaechoFx(string[] mats, Action send) { AscendFx(mats, false, send, true); }
 
         void CraftResultUI(CraftResult r)
         {

@@ -371,23 +371,13 @@ namespace TalleNo.App
             int cur = NotifyMin;
             var chips = new VisualElement();
             chips.AddToClassList("nt-chips");
-            // The local function captures cur, so only the chip matching the saved minimum is
-            // drawn as selected.
-            void AddChip(int min, string label, Color? color)
-            {
-                var chip = Chip(label, color, cur == min);
-                chip.RegisterCallback<ClickEvent>(e =>
-                {
-                    e.StopPropagation();
-                    SetNotifyMin(min);
-                    OpenNotifySettings();
-                });
-                chips.Add(chip);
-            }
+            // The scope holds cur, so only the chip matching the saved minimum is drawn as selected;
+            // a chip saves its minimum and redraws this sheet.
+            var ns = new NotifySettingsScope { cur = cur, owner = this, chips = chips };
             // -1 turns item alerts off. 0..6 set the lowest rarity that triggers one.
-            AddChip(-1, "끄기", null);
+            ns.AddChip(-1, "끄기", null);
             for (int r = 0; r <= 6; r++)
-                AddChip(r, Rarities.Name((Rarity)r), Rarities.Color((Rarity)r));
+                ns.AddChip(r, Rarities.Name((Rarity)r), Rarities.Color((Rarity)r));
             _sheetBody.Add(chips);
 
             var cap = new Label(cur < 0 ? "아이템 알림을 띄우지 않아요"
@@ -415,17 +405,11 @@ namespace TalleNo.App
                 desc.AddToClassList("nt-row-d");
                 col.Add(desc);
                 row.Add(col);
-                row.Add(Switch(NotifyOn(kind.Item1), () =>
-                {
-                    // The switch flips the stored value by reading it back, so the stored value is
-                    // what changes, not a cached copy.
-                    PlayerPrefs.SetInt("talleno.notify." + kind.Item1, NotifyOn(kind.Item1) ? 0 : 1);
-                    PlayerPrefs.Save();
-                }));
+                row.Add(Switch(NotifyOn(kind.Item1), new NotifyToggleScope { kind = kind, parent = ns }.Toggle));
                 _sheetBody.Add(row);
             }
 
-            var preview = new Button(() => NotifyPreview()) { text = "미리 보기" };
+            var preview = new Button(ns.Preview) { text = "미리 보기" };
             preview.AddToClassList("nt-preview");
             _sheetBody.Add(preview);
             var previewCap = new Label("누를 때마다 아이템 → 파견 → 털림 → 레이드 → 판매 순서로 띄워요");

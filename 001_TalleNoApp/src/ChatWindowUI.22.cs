@@ -19,7 +19,7 @@ namespace TalleNo.App
             // The note is no longer in the list, so the patch-note list is drawn again instead of
             // opening an empty sheet.
             if (n == null) { DrawPatchNotes(); return; }  // 목록이 이미 바뀐 탭 — 다시 그림
-            OpenSheet("패치 노트", kind: "note:" + id);
+            OpenSheet("패치 노트", key: "note:" + id);
             // _reopen lets the sheet be rebuilt for the same note id later.
             _reopen = () => OpenPatchNote(id);
             var card = new VisualElement();
@@ -71,7 +71,7 @@ namespace TalleNo.App
 
         void OpenPetSheet()
         {
-            OpenSheet("펫", kind: "pet");
+            OpenSheet("펫", key: "pet");
             _reopen = OpenPetSheet;
             var P = _s.pet;
             if (P == null || P.species == null) { _sheetBody.Add(HintRow("펫을 불러오는 중…")); return; }
@@ -101,7 +101,7 @@ namespace TalleNo.App
                 var grid = new VisualElement();
                 grid.AddToClassList("pet-grid");
                 if (P.list != null) foreach (var x in P.list)
-                    if (x != null && x.u != P.on) grid.Add(PetTile(x, P, selectable: false));
+                    if (x != null && x.u != P.on) grid.Add(PetTile(x, P));
                 _sheetBody.Add(grid);
                 _sheetBody.Add(ForgeSec("합성", "같은 등급 셋 → 한 등급 위 (종 무관)"));
                 // Fusion cards here are built from a fresh PetFuseGroups call, separate from the
@@ -194,7 +194,7 @@ namespace TalleNo.App
                 // ordered by r descending.
                 return ar != br ? ar - br : b.r - a.r;
             });
-            foreach (var x in mine) digit.Add(PetTile(x, P, selectable: false));
+            foreach (var x in mine) digit.Add(PetTile(x, P));
             _sheetBody.Add(digit);
             // The fusion note appears only when at least one group of three exists.
             if (groups.Count > 0)
@@ -273,7 +273,7 @@ namespace TalleNo.App
                 // sit 15 px apart, at left offsets 0, 15 and 30.
                 for (int i = 0; i < 3; i++)
                 {
-                    var f = PetPic(g.sps[i], g.r, size: 34f, showBand: true);
+                    var f = PetPic(g.sps[i], g.r, size: 34f, ring: true);
                     f.style.position = Position.Absolute;
                     f.style.left = i * 15f;
                     f.style.top = 0f;

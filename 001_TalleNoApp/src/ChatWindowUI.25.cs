@@ -44,8 +44,14 @@ namespace TalleNo.App
             VisualElement over = new VisualElement();
             over.AddToClassList("p3");
             over.AddToClassList("p3-clear");
-            // Clicks are stopped at the overlay so they never reach the chat UI underneath.
-            over.RegisterCallback<ClickEvent>(ev => ev.StopPropagation());
+            VisualElement row = new VisualElement();
+            // The screen's state and handlers live in jk: the overlay, the row, the candidates and
+            // whether the flips have started.
+            var pk = new jk { bgx = this, over = over, row = row, cands = cands };
+            // Clicks are stopped at the overlay so they never reach the chat UI underneath; once
+            // a pick is done a click closes the screen, during the intro it skips the deal.
+            over.RegisterCallback<ClickEvent>(pk.bgy);
+            over.RegisterCallback<PointerDownEvent>(pk.bgz);
             // 터치 눌림이 p3로 흐르지 않게 함
             over.RegisterCallback<PointerDownEvent>(ev => ev.StopPropagation(), TrickleDown.TrickleDown);
 
@@ -57,7 +63,6 @@ namespace TalleNo.App
             _pick3Sub.AddToClassList("p3-sub");
             over.Add(_pick3Sub);
 
-            VisualElement row = new VisualElement();
             row.AddToClassList("p3-row");
             over.Add(row);
             _pick3Cards = new VisualElement[cands.Length];
@@ -66,7 +71,7 @@ namespace TalleNo.App
                 // instead of sharing the loop variable.
                 int at = c;
                 VisualElement card = Pick3BackCard();
-                card.RegisterCallback<ClickEvent>(ev => TryFlip(at));
+                card.RegisterCallback<ClickEvent>(new jl { card = card, at = at, bhd = pk }.bhe);
                 // Cards start invisible so the intro can reveal them.
                 card.style.opacity = 0f;              // intro reveals
                 row.Add(card);
@@ -75,7 +80,7 @@ namespace TalleNo.App
 
             // The selected index is read when the button is clicked, not when it is built. The
             // button starts hidden (display None).
-            _pick3Ok = new Button(() => { Pick3Take(_pick3Cands[_pick3Sel]); });
+            _pick3Ok = new Button(pk.bha);
             _pick3Ok.text = "이걸로!";
             _pick3Ok.AddToClassList("p3-ok");
             _pick3Ok.style.display = DisplayStyle.None;
@@ -86,13 +91,12 @@ namespace TalleNo.App
 
             _root.Add(over);
             _pick3 = over;
-            bool flipsStarted = false;
             
             // Both operands are plain bools, so the non-short-circuit `|` gives the same result as
             // `||`. In simple mode, or when resuming, the deck intro is skipped and flipping
             // starts at once.
             if (Simple | resumed) {
-                BeginFlips();
+                pk.bhb();
                 return;
             }
 
@@ -100,15 +104,10 @@ namespace TalleNo.App
             _pick3Hint.text = "누르면 건너뛰기";
             _pick3Hint.style.marginTop = 236f;
             
-            bool started = false;
-            row.RegisterCallback<GeometryChangedEvent>(ev => {
-                // Layout width is 0 before the first layout pass. The `started` flag lets this
-                // body run only once, even though geometry-change events keep firing.
-                if (started || row.layout.width <= 0f) {
-                    return;
-                }
-                started = true;
-            });
+            // Layout width is 0 before the first layout pass. The `started` flag lets the deal
+            // start only once, even though geometry-change events keep firing; when it ends the
+            // flips begin.
+            row.RegisterCallback<GeometryChangedEvent>(pk.bhc);
         }
 
         /// <summary>
@@ -157,9 +156,7 @@ namespace TalleNo.App
                 deck[i] = v;
             }
 
-            bool skipped = false;
             _pick3Intro = true;
-            _pick3IntroSkip = SkipPick3Intro;
             List<IVisualElementScheduledItem> jobs = new List<IVisualElementScheduledItem>();
 
             int half = 6;
@@ -171,8 +168,12 @@ namespace TalleNo.App
             }
             bool[] moved = new bool[12];
 
-            Wait(0.45f, 0f, _ => { },   
-                () => { if (_pick3Intro && !skipped) { done(); } });
+            // jn runs the deal: the deck rises, splits, riffles, is cut and deals one card to each
+            // slot; a skip ends it at once and calls done.
+            var dk = new jn { px = px, py = py, deck = deck, bhh = this, over = over, layer = layer, done = done, jobs = jobs,
+                              deckX = deckX, deckY = deckY, half = half, order = order, moved = moved, slots = slots };
+            _pick3IntroSkip = dk.bhq;
+            dk.bhr(0.45f, 0f, dk.bhs, dk.bht);
         }
         
         

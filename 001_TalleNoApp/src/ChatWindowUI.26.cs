@@ -125,8 +125,10 @@ namespace TalleNo.App
                 thumb.Add(chunk);
                 front.Add(thumb);
                 card.Add(front);
-                glow.SetBase(col);
-                cracks.SetProgress(t);
+                // Clear() took the cracks off as well, so they go back on top of the new face.
+                card.Add(cracks);
+                glow.Tint = col;
+                cracks.Grow = t;
                 if (s > 0) front.style.backgroundColor = col * 0.22f;
                 if (s <= 1) return;
                 // g is the build-up strength for steps 2 and above. For tier 4 at step 4, g =
@@ -158,6 +160,9 @@ namespace TalleNo.App
                 chunk.style.rotate = new StyleRotate(new Rotate(Angle.Degrees(90f)));
                 chunk.style.opacity = 1f - g * 1.6f;
             }, () => {
+                // The hold ends on the real face, which marks the card as flipped.
+                Pick3ShowFront(card, id);
+                Pick3Bio();
                 // Falling particles appear only from tier 2 up. The flash plays for every tier.
                 if (tier >= 2) Pick3Rain(fx, tier, c);
                 var flash = new VisualElement();
@@ -225,6 +230,16 @@ namespace TalleNo.App
                 }
                 if (!any) job.Pause();
             }).Every(16);
+        }
+        // One more card is face up. Once every card is, the player may pick one.
+        void Pick3Bio()
+        {
+            if (_pick3 == null || _pick3Done) return;
+            _pick3Flipped++;
+            if (_pick3Flipped < _pick3Cards.Length) { _pick3Hint.text = "남은 카드도 눌러 확인하세요"; return; }
+            _pick3AllUp = true;
+            _pick3Cap.text = "하나를 고르세요";
+            _pick3Hint.text = "고른 카드로 [이걸로!]를 누르세요";
         }
         void Pick3Select(int i)
         {

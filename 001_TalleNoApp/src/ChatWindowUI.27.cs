@@ -347,6 +347,34 @@ namespace TalleNo.App
             var rnd = new System.Random();
             IVisualElementScheduledItem job = null;
             bool ended = false;
+            // 결과 — 막대를 서버가 준 마지막 체력에 맞추고, 피해·순위·골드를 적고, 레이드로 돌아갈 단추를 둔다.
+            void EndFight()
+            {
+                // Reached from Skip or from the last step. The flag makes a later tap a no-op.
+                ended = true;
+                job?.Pause();
+                tjob?.Pause();
+                _dgSkip = null;
+                hp = r.hpAfter;
+                Show();
+                var res = new Label(r.killed ? r.boss + Josa.Eul(r.boss) + " 쓰러뜨렸습니다!"
+                                             : "이번 피해 " + r.myDmg.ToString("N0") + " · 기여 " + (r.myShare * 100f).ToString("0.#") + "%");
+                res.AddToClassList("dg-result");
+                wrap.Add(res);
+                var rank = new Label((r.rank > 0 ? r.rank + "위 · " : "") + "참여 " + r.joined + "명" + (r.phaseTo > r.phaseFrom ? " · 다음 단계로!" : ""));
+                rank.AddToClassList("dg-gold");
+                wrap.Add(rank);
+                var gold = new Label("싸우며 캔 골드 +" + r.gold.ToString("N0"));
+                gold.AddToClassList("dg-gold");
+                wrap.Add(gold);
+                Sys("[레이드] " + r.boss + "에게 " + r.myDmg.ToString("N0") + " 피해" + (r.killed ? " · 처치!" : "") + " · 골드 +" + r.gold.ToString("N0"));
+                // The raid state is asked for again; its reply redraws the raid tab with the new HP.
+                var back = new Button(() => { _dgTab = 2; _raidSel = 0; OpenDungeons(); if (_loggedIn) _chat.RaidView(); }) { text = "레이드로" };
+                back.AddToClassList("quest-btn");
+                back.AddToClassList("quest-btn-on");
+                back.AddToClassList("dg-back");
+                wrap.Add(back);
+            }
             void Skip()
             {
                 // Guards against a second run: a tap after the animation already ended, or Skip

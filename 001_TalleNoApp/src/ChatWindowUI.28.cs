@@ -76,7 +76,7 @@ namespace TalleNo.App
                         // The name and the "me" flag are copied to locals so each click handler
                         // opens its own row's profile.
                         string who = r.name; bool me = r.name == _chat.MyName;
-                        col.RegisterCallback<ClickEvent>(_ => ShowProfile(who, me));
+                        col.RegisterCallback<ClickEvent>(new ProfileClick { me = me, who = who, owner = this }.OnClick);
                         pod.Add(col);
                     }
                     _sheetBody.Add(pod);
@@ -112,7 +112,7 @@ namespace TalleNo.App
                         row.Add(lbl);
                     }
                     string who = r.name; bool meRow = r.name == _chat.MyName;
-                    row.RegisterCallback<ClickEvent>(_ => ShowProfile(who, meRow));
+                    row.RegisterCallback<ClickEvent>(new ProfileClickAlt { me = meRow, who = who, owner = this }.OnClick);
                     list.Add(row);
                 }
                 _sheetBody.Add(list);

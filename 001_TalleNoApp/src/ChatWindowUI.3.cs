@@ -140,7 +140,7 @@ namespace TalleNo.App
             float t0 = Time.realtimeSinceStartup + delay;
             bool bumped = false;
             IVisualElementScheduledItem job = null;
-            job = icon.schedule.Execute(delegate
+            job = icon.schedule.Execute(() =>
             {
                 // The move lasts 0.8 s of real time, so it keeps running while timeScale is 0.
                 // While num is below 0 the delay has not passed yet, and the icon stays invisible.
@@ -214,7 +214,7 @@ namespace TalleNo.App
             {
                 return;
             }
-            _bagBumpJob = bag.schedule.Execute(delegate
+            _bagBumpJob = bag.schedule.Execute(() =>
             {
                 float num = (Time.realtimeSinceStartup - _bagBumpAt) / 0.28f;
                 if (num >= 1f)
@@ -246,7 +246,7 @@ namespace TalleNo.App
             // caller's chain keeps moving.
             if (_gacha != null)
             {
-                _root.schedule.Execute(delegate
+                _root.schedule.Execute(() =>
                 {
                     done?.Invoke();
                 }).ExecuteLater(300L);
@@ -477,12 +477,7 @@ namespace TalleNo.App
             System.Random rnd = new System.Random();
             List<FxQ> parts = new List<FxQ>();
             List<(float, float, float)> shakes = new List<(float, float, float)>();
-            float t = 0f;
-            float stopUntil = 0f;
             float lastReal = Time.realtimeSinceStartup;
-            bool done2 = false;
-            bool skipped = false;
-            IVisualElementScheduledItem btns = null;
             const float sp = (float)Math.PI / 2f;
             // Base angles of the three gems, spaced a third of a turn apart (0, 2π/3, 4π/3 in
             // radians).
@@ -491,21 +486,26 @@ namespace TalleNo.App
             // brings the picked gem's base angle to π/2. Example: pick 1 gives 31.415 + (1.571 −
             // 2.094) ≈ 30.892.
             float total = 31.415f + (sp - baseA[pick]);
-            // Both click and pointer-down set the skip flag, so any tap on the overlay counts.
-            visualElement.RegisterCallback<ClickEvent>(delegate
+            // The scene's state goes to BonusRouletteState, whose tick, painters and skip handlers
+            // run the rest of the effect.
+            BonusRouletteState st = new BonusRouletteState
             {
-                skipped = true;
-            });
-            visualElement.RegisterCallback<PointerDownEvent>(delegate
-            {
-                skipped = true;
-            });
-            trailCv.Draw = DrawBonusTrail;
-            fxCv.Draw = DrawBonusFx;
-            IVisualElementScheduledItem job = null;
-            // Ticks every 16 ms; BonusTick is taken to read the captured locals (t, stopUntil,
-            // skipped, parts, shakes), so those must be declared before this line.
-            job = visualElement.schedule.Execute(BonusTick).Every(16L);
+                host = this, b = b, done = done, pick = pick, rnd = rnd, baseA = baseA, total = total,
+                parts = parts, shakes = shakes, lastReal = lastReal, SX = SX, SY = SY, oc = c, lo = lo, kv = k,
+                over = visualElement, cam = pocket, dim = dim, fire = glow, halo = halo, pickBox = pickBox, pickHot = pickHot,
+                sock = sock, sockGlow = sockGlow, sockGem = sockGem, gemEl = gmEl, gemGlow = gemGlow, gemIc = gmIc,
+                frontGems = frontGems, backGems = backGems, fly = fly, flash = flash, title = title, sub = sub, cap = cap,
+                card = visualElement2, num = num, fillEl = fillEl, mark = mark, stamp = stamp, ui = ui, skipTip = skipTip,
+                trailCv = trailCv, fxCv = fxCv
+            };
+            // A click jumps to the result and, once it shows, closes; a right click closes the
+            // result.
+            visualElement.RegisterCallback<ClickEvent>(st.Skip);
+            visualElement.RegisterCallback<PointerDownEvent>(st.SkipRight);
+            trailCv.Draw = st.DrawTrails;
+            fxCv.Draw = st.DrawFront;
+            // Ticks every 16 ms on real time.
+            st.job = visualElement.schedule.Execute(st.BonusTick).Every(16L);
         }
         private static UnityEngine.Color Hex(uint rgb, float a = 1f)
         {

@@ -209,7 +209,7 @@ namespace TalleNo.App {
       if (have < needN) chip.AddToClassList("rf-chip-bad");
       chip.Add(new ItemArt(oid, 18f));
       var ct = new Label(Items.NameOf(oid) + " " + have + "/" + needN); ct.AddToClassList("rf-chip-t"); chip.Add(ct);
-      chip.RegisterCallback<ClickEvent>((ev) => { ev.StopPropagation(); Place(MakePop(oid, 0, null, presenter: true), chip); }, TrickleDown.NoTrickleDown);
+      chip.RegisterCallback<ClickEvent>((ev) => { ev.StopPropagation(); Place(MakePop(oid, 0, null, true), chip); }, TrickleDown.NoTrickleDown);
       need.Add(chip);
 
       // 골드 칸
@@ -257,6 +257,88 @@ namespace TalleNo.App {
       if (Simple) { RefineGo(new RefTarget { id = id, star = star, plus = plus, roll = roll, slot = slot, at = at }); return; }
       // 연출을 거친 뒤 서버에 재련을 보낸다
       RefineFx(id, star, plus, roll, slot, at, () => Act(() => _chat.Refine(at, slot), () => OpenRefineAt(-2, -1)));
+    }
+
+    // 재련 연출 무대 — 광석이 솟아 부서지고, 가루가 대상을 돌다 다음 별 칸으로 날아든다. 진행·결과·버튼은 RefineFxScope가 잇는다
+    private void RefineFx(string id, int star, int plus, float[] roll, int slot, int at, Action send)
+    {
+      if (_gacha != null) return;
+      CloseToast(); ClosePop();
+      _rfxHold = null; _rfxRes = null; _rfxGot = false;
+      string oid = _s.refineOreId != null && star < _s.refineOreId.Length ? _s.refineOreId[star] : "ore_moon";
+      var cur = RefTargets(slot >= 0 ? 0 : 1).Find(r => slot >= 0 ? r.slot == slot : r.at == at && r.id == id);
+      var fx = new RefineFxScope
+      {
+        owner = this, send = send, itemId = id, plus = plus, roll = roll, slot = slot, at = at, oreId = oid,
+        from = star, to = star + 1, chance0 = RefineChance(star, cur != null ? cur.sf : 0), oreT = ItemArt.Tex(oid),
+        rnd = new System.Random(), parts = new List<FxQ>(), flashes = new List<(Color c, float a, float t0, float d)>(),
+        shakes = new List<(float a, float t0, float d)>(), fired = new HashSet<string>(), lastReal = Time.realtimeSinceStartup,
+        OC = Rarities.Color(Items.RarityOf(oid)), GOLD = new Color32(0xFF, 0xD4, 0x78, 0xFF),
+        GOLDL = new Color32(0xFF, 0xEC, 0xB0, 0xFF), MOONB = new Color32(0x6E, 0x9C, 0xFF, 0xFF)
+      };
+      fx.OC2 = Color.Lerp(fx.OC, Color.white, .5f);
+      var gl = FxSoft();
+      var over = fx.over = new VisualElement();
+      over.AddToClassList("gacha"); over.AddToClassList("rfx");
+      over.style.backgroundColor = new StyleColor(new Color(.02f, .025f, .05f, 1f));
+      over.style.overflow = Overflow.Hidden;
+      // 380×640 무대 — 틱이 가운데로 옮기고 흔든다
+      var cam = fx.cam = FxEl(over); FxPlace(cam, 0, 0, 380, 640);
+      fx.skyGlow = FxEl(cam, gl); FxPlace(fx.skyGlow, -80f, 60f, 540f, 520f);
+      fx.dim = FxEl(cam); FxPlace(fx.dim, -400f, -400f, 1180f, 1440f);
+      fx.dim.style.backgroundColor = new StyleColor(Color.black);
+      // 별 칸 다섯 — 빈 칸은 dustCv가 그리고, 새긴 별은 gems가 덮는다
+      fx.dustCv = new FxCanvas(); cam.Add(fx.dustCv);
+      fx.sock = new Vector2[5]; fx.gems = new VisualElement[5]; fx.gemGlow = new VisualElement[5];
+      for (int i = 0; i < 5; i++)
+      {
+        fx.sock[i] = new Vector2(190f + (i - 2) * 48f, 424f);
+        fx.gemGlow[i] = FxEl(cam, gl);
+        fx.gems[i] = new StarRow(1, 1, 28f);
+        fx.gems[i].style.position = Position.Absolute;
+        FxPlace(fx.gems[i], fx.sock[i].x - 14f, fx.sock[i].y - 14f, 28f, 28f);
+        cam.Add(fx.gems[i]);
+      }
+      fx.tgt = fx.sock[Mathf.Clamp(star, 0, 4)];
+      // 대상 장비 — 흰 실루엣(itemHot)이 별이 찰 때 달아오른다
+      var itT = ItemArt.Tex(id);
+      fx.itemGlow = FxEl(cam, gl);
+      fx.itemBox = FxEl(cam); FxPlace(fx.itemBox, 134f, 262f, 112f, 112f);
+      if (itT != null) FxPlace(FxEl(fx.itemBox, itT), 0, 0, 112f, 112f);
+      else fx.itemBox.Add(new ItemArt(id, 112f) { pickingMode = PickingMode.Ignore });
+      fx.itemHot = FxEl(fx.itemBox, FxWhite(itT)); FxPlace(fx.itemHot, 0, 0, 112f, 112f);
+      fx.beamCv = new FxCanvas(); cam.Add(fx.beamCv);
+      // 부술 광석
+      fx.oreGlow = FxEl(cam, gl);
+      if (fx.oreT != null) fx.oreEl = FxEl(cam, fx.oreT);
+      else { fx.oreEl = new ItemArt(oid, 52f) { pickingMode = PickingMode.Ignore }; fx.oreEl.style.position = Position.Absolute; cam.Add(fx.oreEl); }
+      fx.shardBox = FxEl(cam); FxPlace(fx.shardBox, 0f, 0f, 380f, 640f);
+      fx.frontCv = new FxCanvas(); cam.Add(fx.frontCv);
+      var vig = FxEl(over, FxVignette());
+      vig.style.left = 0; vig.style.top = 0; vig.style.right = 0; vig.style.bottom = 0;
+      fx.flash = FxEl(over);
+      fx.flash.style.left = 0; fx.flash.style.top = 0; fx.flash.style.right = 0; fx.flash.style.bottom = 0;
+      fx.flash.style.opacity = 0f;
+      fx.cap = new Label(""); fx.cap.AddToClassList("fx-cap"); fx.cap.pickingMode = PickingMode.Ignore;
+      fx.cap.style.opacity = 0f; over.Add(fx.cap);
+      fx.ui = FxEl(over); fx.ui.style.left = 0; fx.ui.style.top = 0; fx.ui.style.right = 0; fx.ui.style.bottom = 0;
+      fx.skipTip = new Label("화면을 누르면 바로 결과"); fx.skipTip.AddToClassList("ap-skip");
+      fx.skipTip.pickingMode = PickingMode.Ignore; over.Add(fx.skipTip);
+
+      over.RegisterCallback<ClickEvent>(fx.OnClick);
+      fx.dustCv.Draw = fx.DrawSockets; fx.beamCv.Draw = fx.DrawBeams; fx.frontCv.Draw = fx.DrawFront;
+      // 결과 없이 요청이 끊기면(RefineFxFail) 연출을 닫는다
+      _rfxAbort = fx.Close;
+      _gacha = over; _root.Add(over);
+      fx.job = over.schedule.Execute(fx.Tick).Every(16);
+    }
+
+    // 연출의 [이어서]·[다시 각인] — 방금 그 장비를 지금 상태(새 별·실패 누적)로 다시 찾아 재련을 건다
+    private void RefineAgain(string id, int slot, int at)
+    {
+      var cur = RefTargets(slot >= 0 ? 0 : 1).Find(r => slot >= 0 ? r.slot == slot : r.at == at && r.id == id);
+      if (cur == null) { OpenRefineAt(-2, -1); return; }
+      RefineStart(cur.id, cur.star, cur.plus, cur.roll, cur.slot, cur.at);
     }
 
     // 간단 UI — 연출 없이 곧 보내고, 답이 없으면 8초 뒤 버튼을 풀어 준다

@@ -427,7 +427,7 @@ namespace TalleNo.App
         /// <summary>
         /// 로그 제한
         /// </summary>
-        void Push(List<VisualElement> rows, VisualElement row, bool isTalkList)
+        void Push(List<VisualElement> rows, VisualElement row, bool isTalkList = false, bool forceBottom = false)
         {
             rows.Add(row);
             VisualElement trimmed = null;
@@ -443,7 +443,7 @@ namespace TalleNo.App
             if (_log.childCount != rows.Count - 1 + (trimmed != null ? 1 : 0)) { RedrawLog(); return; }
             if (trimmed != null) trimmed.RemoveFromHierarchy();
             _log.Add(row);
-            if (_stickBottom) ScrollToEnd();
+            if (_stickBottom || forceBottom) ScrollToEnd();
             else UpdateJump();
         }
 

@@ -237,7 +237,7 @@ namespace TalleNo.App
                 case "recombDone": {
                     var r = p.recombDone;
                     if (r == null || !r.ok || string.IsNullOrEmpty(r.reward)) break;
-                    if (!ForgeFxTake(() => RecombResultUI(r), r.reward)) RecombResultUI(r);
+                    if (!ForgeFxTake(() => RecombResultUI(r), r.reward, false)) RecombResultUI(r);
                     break;
                 }
                 case "fuseEquipAllDone": {
@@ -482,13 +482,13 @@ namespace TalleNo.App
                         string sum = string.Join(" · ", sums);
                         landAndReward = () => {
                             Sys(boxName + Josa.Eul(boxName) + " " + queued + "개 열었습니다 — " + sum);
-                            if (_reelJack) Toast(boxName + " 대박!", "+" + Items.NameOf(best) + " · " + boxName + " ×" + queued, true, null, reward, 2, lines);
+                            if (_reelJack > 1) Toast(boxName + " 대박!", "+" + Items.NameOf(best) + " · " + boxName + " ×" + queued, true, null, reward, 2, lines);
                             else Toast(boxName + " ×" + queued + " 완료", sum, true, null, null, 0, lines);
                         };
                     } else {
                         landAndReward = () => {
                             Sys(boxName + Josa.Eul(boxName) + " 열어 " + nm + " 을(를) 얻었습니다.");
-                            if (_reelJack) {
+                            if (_reelJack > 1) {
                                 Toast(nm + " 대박!", "+" + nm + " · " + boxName, true, null, reward, 2);
                             } else {
                                 Toast(nm + Josa.Ie(nm) + " 나왔습니다", "+" + nm + " · " + boxName, true, null, reward);
@@ -496,7 +496,8 @@ namespace TalleNo.App
                         };
                     }
                     // _reelJack must be set before the reel lands or the non-reel path runs,
-                    // because landAndReward reads it to pick the jackpot toast.
+                    // because landAndReward reads it to pick the jackpot toast. It is the jackpot
+                    // multiplier: above 1 is a jackpot, as CountAura reads it on the landing cell.
                     _reelJack = cr.jackpot;
                     // The object cast tests the actual reference rather than Unity's overloaded
                     // null check. The reward and the chat lines wait for the reel to land when one

@@ -189,10 +189,11 @@ namespace TalleNo.App
         /// Adds a cheer button to a card. Shouts without an id can't be cheered, so no button is
         /// added for them.
         /// </summary>
-        void AddCheer(VisualElement card, Shout sh, bool consol = false)
+        void AddCheer(VisualElement card, Shout sh, bool consol = false, bool disabled = false)
         {
             if (sh == null || string.IsNullOrEmpty(sh.id)) return;
             var b = new Button(); b.AddToClassList("cheer");
+            b.SetEnabled(!disabled);
             var ico = new Icon(IconKind.Party, 14f) { Tint = new Color32(0xFF, 0xFF, 0xFF, 0xFF) };
             ico.pickingMode = PickingMode.Ignore;
             b.Add(ico);

@@ -155,22 +155,10 @@ namespace TalleNo.App {
       var title = new Label("거래 기록"); title.AddToClassList("item-name"); card.Add(title);
       var sv = new ScrollView(ScrollViewMode.Vertical); sv.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
       sv.style.maxHeight = 360;
-      Sec("내 거래", msg.mine, true); Sec("최근 거래 (전체)", msg.all, false);
-      //행 클릭이 거래소에서 그 거래를 펼친다
-      void Sec(string label, MkHistRec[] list, bool mine) {
-        var head = new Label(label + (list != null ? "  " + list.Length : ""));
-        // The first section gets less top margin than later ones.
-        head.AddToClassList("label"); head.style.marginTop = sv.childCount > 0 ? 10 : 4; sv.Add(head);
-        if (list == null || list.Length == 0) { var none = new Label("아직 없어요"); none.AddToClassList("hint"); sv.Add(none); return; }
-        foreach (var r in list) {
-          var id = r.id;
-          int price = r.price;
-          string line = (r.done ? "✓ " : "") + (r.name ?? id) + "  " + r.price.ToString("N0") + " 골드" + (r.buyer != null ? " · 낙찰 " + r.buyer : "");
-          // The id and price are copied per row so each click opens its own trade. Unknown ids
-          // show no art.
-          sv.Add(MkRow(line, Items.Get(id) != null ? id : null, default, default, () => { ClosePop(); OpenExchange(id, mine, price, r.done); }));
-        }
-      }
+      // oq lists each section: the item, when and with whom, the price (a sale shows the net
+      // gain), and a click opens the item as it was at trade time.
+      var hist = new oq { sv = sv, buv = this };
+      hist.buw("내 거래", msg.mine, true); hist.buw("최근 거래 (전체)", msg.all, false);
       card.Add(sv);
       var x = PopButton("닫기", ClosePop); x.AddToClassList("confirm-no");
       var row = new VisualElement(); row.AddToClassList("confirm-btns"); row.Add(x); card.Add(row);
@@ -230,7 +218,7 @@ namespace TalleNo.App {
         var nm = (tf.value ?? "").Trim();
         // Trimmed length is checked here. The field's maxLength alone does not stop names of 0–1
         // characters or ones padded with spaces.
-        if (nm.Length < 2 || nm.Length > 12) { Toast("2~12자로 정해 주세요."); return; }
+        if (nm.Length < 2 || nm.Length > 12) { Toast("2~12자", "2~12자로 정해 주세요.", false); return; }
         // The dialog reopens only when no toast is pending after the action.
         Act(() => { _chat.Rename(nm); _chat.Peek("me", _chat.MyUid, null, -1, null, nm); }, () => { if (_toast == null) NicknameDialog(first); }); }
       var go = PopButton(first ? "정하기" : "변경 (" + cost.ToString("N0") + " 골드)", Submit);
@@ -270,10 +258,11 @@ namespace TalleNo.App {
       return 0;
     }
     //닉네임 앞에 달리는 칭호 뱃지(등급 색)
-    VisualElement TitleTag(string name, int tier, bool big = false, bool anim = true) {
+    VisualElement TitleTag(string name, int tier, bool big = false, bool anim = true, bool nameMuted = false, bool bracket = false) {
       var tag = new VisualElement(); tag.AddToClassList("title-tag"); if (big) tag.AddToClassList("title-tag-big");
-      var lbl = new Label(name); lbl.AddToClassList("title-tag-txt"); lbl.pickingMode = PickingMode.Ignore;
-      tag.Add(lbl); tag.style.backgroundColor = TierColor(tier); lbl.style.color = Color.white;
+      // bracket writes the title as [name]; nameMuted dims the title text.
+      var lbl = new Label(bracket ? "[" + name + "]" : name); lbl.AddToClassList("title-tag-txt"); lbl.pickingMode = PickingMode.Ignore;
+      tag.Add(lbl); tag.style.backgroundColor = TierColor(tier); lbl.style.color = nameMuted ? new Color(1f, 1f, 1f, 0.6f) : Color.white;
       // Tier 3 and above get bold text.
       if (tier >= 3) { lbl.style.fontSize = big ? 12 : 12; lbl.style.unityFontDefinition = BoldFont; }
       // Tier 5 and above use the special animation, and tiers 3–4 use the tag animation.

@@ -177,7 +177,7 @@ namespace TalleNo.App
         }
 
         /// 버튼 공통 — 되돌아올 자리를 정하고 보낸다.
-        void Act(Action send, Action reopen)
+        void Act(Action send, Action reopen = null)
         {
             // While frozen, clicks do nothing. Before login a system line explains why, and
             // _reopen is left untouched.
@@ -306,10 +306,13 @@ namespace TalleNo.App
             // The cap applies only to non-pickaxe gear, and only when the server sets a positive
             // max.
             bool maxed = !isPick && _s.gearEnhanceMax > 0 && g.plus >= _s.gearEnhanceMax;
-            EquipSlot slot = isPick ? EquipSlot.Pickaxe : g.slot;
+            EquipSlot slot = isPick ? EquipSlot.Pickaxe : (EquipSlot)g.slot;
             VisualElement heroEl = null, heroBig = null;
             var hero = new VisualElement(); hero.AddToClassList("enh-hero"); heroEl = hero;
             var big = new VisualElement(); big.AddToClassList("pop-big"); big.AddToClassList("enh-hero-big"); heroBig = big;
+            // The view holds what the go button needs: the hero to charge, the slot, the odds and
+            // the scrolls and guard to send.
+            var view = new EnhanceView { ui = this, maxed = maxed, heroEl = heroEl, heroBig = heroBig, slot = (int)slot };
             Rarities.Color(Items.RarityOf(id));
             RarityBox(big, Items.RarityOf(id));
             var art = new ItemArt(id, 38f);
@@ -327,14 +330,14 @@ namespace TalleNo.App
                 foreach (var opt in PickOptions.All)
                 {
                     var o = _s.Opt(opt);
-                    AddHeroOptLine(hTxt, opt, o.total, o.added, lineMap);
+                    view.AddLine(opt, o.total, o.added, hTxt, lineMap);
                 }
             }
             else
             {
                 var opt = (PickOption)g.opt;
                 var o = _s.Opt(opt);
-                AddHeroOptLine(hTxt, opt, o.total, g.added, lineMap);
+                view.AddLine(opt, o.total, g.added, hTxt, lineMap);
                 if (_s.gearEnhanceMax > 0)
                 {
                     var capEl = new Label("+" + _s.gearEnhanceMax + " 까지");
@@ -430,15 +433,12 @@ namespace TalleNo.App
                 long worst = BatchMax(modeCost, times);
                 // Gold must cover the worst case of the whole batch, not the base cost × times.
                 bool can = pickedMode && !maxed && (_s.gold >= worst || (tut && _enhMode == "dopa"));
-                // Mode is captured now, so a click sends the mode shown on this render.
+                // Mode is captured now, so a click sends the mode shown on this render. The go button
+                // explains what is missing, charges the hero (risky when it can break or drop) and
+                // sends the scrolls, mode, times, slot and guard of this render.
                 string enhMode = _enhMode;
-                var btn = new Button(() =>
-                {
-                    if (!pickedMode) return; // 방식을 고르기 전엔 힌트만
-                    if (maxed) return;
-                    Act(() => _chat.Enhance(slot, enhMode, times, useScroll, armed),
-                        () => { _enhSlot = slot; OpenPickaxe(); });
-                });
+                view.b = b; view.d2 = dc; view.use = useScroll; view.guardOn = armed;
+                var btn = new Button(new EnhanceGo { view = view, picked = pickedMode, can = can, worst = worst, times = times, mode = enhMode }.Try);
                 btn.AddToClassList("enh-go");
                 btn.SetEnabled(can);
                 var go = new Label(!pickedMode ? "강화 방식을 고르세요"

@@ -39,6 +39,9 @@ namespace TalleNo.App
             var pop = NewPop();
             pop.AddToClassList("confirm");
             pop.style.width = 340;
+            // 한 줄 — 제목과 칸들, 칸마다 확률(아는 경우).
+            var rows = new rg { pop = pop };
+            void Row(string title, IList<string> ids, IList<float> pcts, float special) => ChestRow(title, ids, pcts, special, ref rows);
             var t = new Label(Items.NameOf(chestId) + " 구성품");
             t.AddToClassList("item-name");
             pop.Add(t);
@@ -188,7 +191,7 @@ namespace TalleNo.App
             hc.style.flexGrow = 1;
             hc.style.flexShrink = 1;
             head.Add(hc);
-            var opnBtn = new Button(() => ChestContentsPop(id)) { text = "구성품" };
+            var opnBtn = new Button() { text = "구성품" };
             opnBtn.AddToClassList("bag-tab");
             opnBtn.style.alignSelf = Align.FlexStart;
             opnBtn.style.flexShrink = 0;
@@ -196,7 +199,7 @@ namespace TalleNo.App
             head.Add(opnBtn);
             box.Add(head);
             // The starting quantity is always 1, even when maxBuy is 0. In that case the buy
-            // button is disabled by refreshBuy.
+            // button is disabled by Refresh.
             int qty = Mathf.Max(1, Mathf.Min(1, maxBuy));
             var qrow = new VisualElement();
             qrow.AddToClassList("qty-row");
@@ -233,47 +236,17 @@ namespace TalleNo.App
             bts.Add(buyBtn);
             bts.Add(cancel);
             box.Add(bts);
-            Action refreshBuy = () =>
-            {
-                // Multiplies in long so a large qty × price cannot overflow int.
-                long total = (long)qty * each;
-                if (swap)
-                {
-                    // A swapGold of 0 or less counts as 1 per unit for the displayed value.
-                    long gold = (long)qty * Mathf.Max(1, d.swapGold);
-                    sum.text = "지불 " + Items.NameOf(d.swapId) + " " + ((long)qty * d.swapN).ToString("N0") + " → 받는 것 " + Items.NameOf(id) + " " + qty + "개 (" + gold.ToString("N0") + " 골드 가치). 구성품을 연다 — 나오는 것의 등급·양은 목록 몫만큼 빠진다.";
-                    sum.style.color = new Color(0.36f, 0.78f, 0.5f);
-                    sum.enableRichText = false;
-                    left.text = "갈아 넣고 " + (d.swapId == Items.ShapeBits ? "등급을 살린다 — 실버 연금이 남긴 등급 부스러기 12개 → 은 1개, 값비싼 쪽부터 채워 나온다. 등급 부스러기가 모자라 채운 만큼, 실버를 붙여 베이스에 꽂으면 그 실버도 같이 옮겨진다 (빼도 따라온다)." : "흡착 판으로 판다") + ". 사둔 광석은 메인의 광석 상자를 연다 — 나오는 건 목록 몫 등급뿐이라 등급 높은 게 여기서 나오지는 않는다. 자동으로 팔리지 않는다.";
-                    // Re-checked on every change because the quantity can exceed maxBuy when
-                    // maxBuy is 0.
-                    buyBtn.SetEnabled(qty <= maxBuy);
-                }
-                else
-                {
-                    sum.text = "지불 " + total.ToString("N0") + " 골드. 구성품을 연다 — 장비는 등급이 고르게, 나머지는 메인 판매가의 맛을 보는 최저가 도박 — 잘 뽑으면 값이 매겨지지 않는 배율이 붙는다 (상한을 만지지는 않는다 — 파는 값이 보존) (광석 상자는 광석만, 강화 스크롤은 그것만, 전용 상자 · 이용권은 썩지 않는 것 + 몫 작은 도박).";
-                    sum.style.color = new Color(0.95f, 0.8f, 0.3f);
-                    sum.enableRichText = false;
-                    left.text = "파노라마의 창고로. 이것은 쌓인다";
-                    buyBtn.SetEnabled(qty <= maxBuy);
-                }
-            };
-            // An unparsable field counts as 0 after TryParse fails, so minus lands on the clamp
-            // floor. Mathf.Clamp with max below min returns the max, so qty becomes 0 when maxBuy
-            // is 0.
-            HoldRepeat(minus, () => { int v = 1; int.TryParse(field.value, out v); qty = Mathf.Clamp(v - 1, 1, maxBuy); field.value = qty.ToString(); refreshBuy(); });
-            HoldRepeat(plus, () => { int v = 1; int.TryParse(field.value, out v); qty = Mathf.Clamp(v + 1, 1, maxBuy); field.value = qty.ToString(); refreshBuy(); });
-            mx.clicked += () => { qty = Mathf.Max(1, maxBuy); field.value = qty.ToString(); refreshBuy(); };
-            // Unparsable text resets qty to 1 but leaves the field text as typed.
-            field.RegisterValueChangedCallback(c => { int v; qty = int.TryParse(c.newValue, out v) ? Mathf.Clamp(v, 1, maxBuy) : 1; refreshBuy(); });
-            buyBtn.clicked += () =>
-            {
-                // The shop is reopened on tab 2 whether the action succeeds or fails, so the
-                // dialog state is redrawn.
-                Act(() => { BuyItem(id, qty); OpenShop(2); },
-                    () => OpenShop(2));
-            };
-            refreshBuy();
+            // BuyDialog keeps the quantity in 1..1000 (buying stops past maxBuy), shows what is
+            // paid and what is left after, opens the contents and sends the purchase.
+            var dlg = new BuyDialog { ui = this, id = id, qty = qty, field = field, each = each, swap = swap, d = d,
+                                      buyLine = sum, left = left, haveOre = haveOre, buyBtn = buyBtn, maxBuy = maxBuy };
+            opnBtn.clicked += dlg.ShowContents;
+            HoldRepeat(minus, dlg.Less);
+            HoldRepeat(plus, dlg.More);
+            mx.clicked += dlg.Most;
+            field.RegisterValueChangedCallback(dlg.OnField);
+            buyBtn.clicked += dlg.Buy;
+            dlg.Refresh();
             CenterOnRoot(box);
         }
 

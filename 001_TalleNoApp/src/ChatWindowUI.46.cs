@@ -140,6 +140,10 @@ namespace TalleNo.App
             hi.Add(lm2);
             host.Add(hi); pop.Add(host);
             TextField qf = null;
+            var recv = new Label(); recv.AddToClassList("ore-dlg-line");
+            // The scope keeps the count within 1..canPost and the bundle price within 1..1e9,
+            // shows what a sale brings after the fee, and posts.
+            var post = new PostDialogScope { ui = this, at = at, qty = qty, canPost = canPost, price = price, fee = fee, recv = recv };
             if (stack)
             {
                 var qrow = new VisualElement(); qrow.AddToClassList("qty-row");
@@ -149,14 +153,13 @@ namespace TalleNo.App
                 var qp = new Button { text = "+" }; qp.AddToClassList("qty-btn"); qrow.Add(qp);
                 var qmax = new Button { text = "전부" }; qmax.AddToClassList("qty-btn"); qmax.AddToClassList("qty-max"); qrow.Add(qmax);
                 pop.Add(qrow);
-                // The minus button never goes below 1. The plus button has no upper limit here,
-                // while "전부" sets the count to the sellable amount.
-                HoldRepeat(qm, () => { int v = Num(qf.value, 1); if (v > 1) qf.value = (v - 1).ToString(); });
-                HoldRepeat(qp, () => qf.value = (Num(qf.value, 1) + 1).ToString());
-                qmax.clicked += () => qf.value = canPost.ToString();
-                // Input is cut to at most 9 digits so the parsed value stays within int range,
-                // since 999,999,999 is below int.MaxValue.
-                qf.RegisterValueChangedCallback(e => { string n = Digits(e.newValue, 9); if (n != e.newValue) qf.SetValueWithoutNotify(n); UpdateRecv(qf, fee); });
+                post.qf = qf;
+                // The minus button never goes below 1, the plus button stops at the sellable
+                // amount, and "전부" sets the count to it.
+                HoldRepeat(qm, post.Less);
+                HoldRepeat(qp, post.More);
+                qmax.clicked += post.All;
+                qf.RegisterValueChangedCallback(post.OnQty);
             }
             var prow = new VisualElement(); prow.AddToClassList("qty-row");
             var pl = new Label(stack ? "묶음 값" : "값"); pl.AddToClassList("qty-label"); prow.Add(pl);
@@ -164,14 +167,12 @@ namespace TalleNo.App
             prow.Add(pf);
             var pu = new Label("골드"); pu.AddToClassList("qty-label"); prow.Add(pu);
             pop.Add(prow);
-            var recv = new Label(); recv.AddToClassList("ore-dlg-line"); pop.Add(recv);
-            pf.RegisterValueChangedCallback(e => { string n = Digits(e.newValue, 9); if (n != e.newValue) pf.SetValueWithoutNotify(n); UpdateRecv(qf, fee); });
-            UpdateRecv(qf, fee);
+            pop.Add(recv);
+            pf.RegisterValueChangedCallback(post.OnPrice);
+            post.ShowRecv();
             var btns = new VisualElement(); btns.AddToClassList("confirm-btns");
-            // The popup closes first. A price under 1 then sends nothing. The quantity falls back
-            // to the suggested amount if the field can't be parsed. Equipment is always posted one
-            // at a time.
-            var ok = PopButton("올리기", () => { pop.RemoveFromHierarchy(); int px = Num(pf.value); if (px < 1) return; _chat.MkPost(at, stack ? Num(qf.value, qty) : 1, px); });
+            // The popup closes first. Equipment is always posted one at a time.
+            var ok = PopButton("올리기", () => { ClosePop(); post.Post(); });
             ok.AddToClassList("confirm-ok"); btns.Add(ok);
             var no = PopButton("취소", ClosePop); no.AddToClassList("confirm-no"); btns.Add(no);
             pop.Add(btns);
@@ -243,7 +244,11 @@ namespace TalleNo.App
             OpenSheet("일괄 판매  ·  등급 고르기", null);
             _reopen = OpenSellEquip;
             var tiers = new VisualElement(); tiers.AddToClassList("mk-tiers");
-            foreach (Rarity rr in Enum.GetValues(typeof(Rarity)))
+            // Rarity has alias names (Common = 일반, ...) with the same values, so each grade is
+            // taken once.
+            var grades = new List<Rarity>();
+            foreach (Rarity g in Enum.GetValues(typeof(Rarity))) if (!grades.Contains(g)) grades.Add(g);
+            foreach (Rarity rr in grades)
             {
                 // The tier is copied so each button confirms its own rarity.
                 Rarity b = rr;
@@ -344,6 +349,8 @@ namespace TalleNo.App
             head.Add(TkCell("광석", "pr-name")); head.Add(TkCell("현재가", "pr-price")); head.Add(TkCell("등락", "pr-chg"));
             head.Add(TkCell("기준 대비", "pr-base"));
             p.Add(head);
+            // The board counts down to the next price change; a row click charts that ore.
+            var board = new PriceBoard { ui = this, mv = mv };
             foreach (var d in Items.All)
             {
                 if (d.Kind != ItemKind.Ore || d.price <= 0 || d.drop <= 0f) continue;
@@ -362,11 +369,10 @@ namespace TalleNo.App
                 row.Add(TkCell(now.ToString("N0"), "pr-price"));
                 row.Add(TkChange(now, prev, "pr-chg"));
                 row.Add(TkChange(now, basis, "pr-base"));
-                string id = d.id;
                 // Clicking a row toggles its chart: a closed chart or a different ore opens this
                 // ore's chart, and clicking the ore already shown closes it. The sheet is then
                 // redrawn.
-                row.RegisterCallback<ClickEvent>(_ => { _mkChart = !_mkChart || _chartOre != id; if (_mkChart) _chartOre = id; OpenPrices(); });
+                row.RegisterCallback<ClickEvent>(new PriceRow { board = board, id = d.id }.OnClick);
                 p.Add(row);
                 _tkRows[d.id] = row;                 // 값이 바뀌면 이 줄을 깜빡인다
                 if (on && m != null) p.Add(ChartCard(m, d));
@@ -375,12 +381,12 @@ namespace TalleNo.App
             p.Add(clock);
             // The time is clamped at zero so the countdown never shows a negative value once the
             // tick time has passed and the next market update has not come in yet.
-            void Tick() { float s = Mathf.Max(0f, (mv.next - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000f); clock.text = "다음 시세 반영까지 " + Min(TimeSpan.FromSeconds(s)); }
-            Tick();
+            board.clock = clock;
+            board.UpdateClock();
             // Every redraw makes a new clock label, so the old scheduler is paused first.
             // Otherwise several one-second timers would keep running, one per past redraw.
             _tkClock?.Pause();
-            _tkClock = clock.schedule.Execute(Tick).Every(1000);
+            _tkClock = clock.schedule.Execute(board.UpdateClock).Every(1000);
             return p;
         }
     }

@@ -126,13 +126,11 @@ namespace TalleNo.App
             clock.style.marginTop = 0;
             sec.Add(clock);
             _sheetBody.Add(sec);
-            void Clock()
-            {
-                clock.text = MarketTxt(mv);
-            }
+            // The board counts down to the next price change on the clock and opens the dialogs.
+            var board = new OreBoard { ui = this, mv = mv, clock = clock };
             // Any earlier clock ticker is paused before a new one is scheduled, so a redraw never
             // leaves two tickers updating the label every second.
-            if (mv != null) { Clock(); _tkClock?.Pause(); _tkClock = clock.schedule.Execute(Clock).Every(1000); }
+            if (mv != null) { board.UpdateClock(); _tkClock?.Pause(); _tkClock = clock.schedule.Execute(board.UpdateClock).Every(1000); }
 
             int total = 0;
             foreach (var d in Items.All)
@@ -169,29 +167,24 @@ namespace TalleNo.App
                 var chg = TkChange(now, prev, "ore-chg");
                 pc.Add(chg);
                 o.Add(pc);
-                var buy = new Button(() => OreDialog(oid, false)) { text = "구매" };
+                // A click elsewhere on the row opens sell first when some ore is held, and buy
+                // otherwise; the row's own buttons are left to themselves.
+                var orow = new OreRow { board = board, id = oid, sellFirst = hold > 0 };
+                var buy = new Button(orow.Buy) { text = "구매" };
                 buy.AddToClassList("ore-act");
                 o.Add(buy);
-                var sb = new Button(() => OreDialog(oid, true)) { text = "판매" };
+                var sb = new Button(orow.Sell) { text = "판매" };
                 sb.AddToClassList("ore-act");
                 sb.AddToClassList("ore-act-sell");
                 sb.SetEnabled(sell > 0);
                 o.Add(sb);
-                bool sellFirst = hold > 0;
-                o.RegisterCallback<ClickEvent>(e =>
-                {
-                    // A click on the buy or sell button is ignored here so the dialog opens only
-                    // once. A click elsewhere on the row opens sell first when some ore is held,
-                    // and buy otherwise.
-                    if (e.target == buy || e.target == sb) return;
-                    OreDialog(oid, sellFirst);
-                });
+                o.RegisterCallback<ClickEvent>(orow.OnClick);
                 _sheetBody.Add(o);
                 // The row is registered for the ticker so it can be updated in place.
                 _tkRows[d.id] = o; // 시세판 — 행은 제자리에서만 바꾼다(리빌드 금지)
             }
 
-            var bulk = new Button(OreBulkDialog);
+            var bulk = new Button(board.Bulk);
             bulk.AddToClassList("enh-go");
             bulk.AddToClassList("shop-go");
             bulk.SetEnabled(total > 0);
@@ -224,15 +217,9 @@ namespace TalleNo.App
             var sum = new Label();
             sum.AddToClassList("confirm-sum");
             pop.Add(sum);
-
-            void Sum()
-            {
-                int n = 0; long total = 0;
-                // Only ores that are switched on count toward the total. Ores with nothing to sell
-                // never enter picks, so every key here has a matching count and gets entry.
-                foreach (var kv in picks) { if (!kv.Value) continue; n += counts[kv.Key]; total += gets[kv.Key]; }
-                sum.text = n.ToString() + "개 · 총 " + total.ToString("N0") + " 골드";
-            }
+            // OreBulk adds up the switched-on ores (ores with nothing to sell never enter picks, so
+            // every key has a count and a sale value) and sells them.
+            var bulk = new OreBulk { ui = this, picks = picks, counts = counts, gets = gets, sum = sum };
             foreach (var od in Items.All)
             {
                 if (od.Kind != ItemKind.Ore || od.price <= 0 || od.drop <= 0) continue;
@@ -253,37 +240,20 @@ namespace TalleNo.App
                 var pr = new Label(gets[oid].ToString("N0"));
                 pr.AddToClassList("confirm-price");
                 row.Add(pr);
-                // The switch and the row click both toggle picks[oid]. Each flips the stored bool
-                // instead of setting it, so the two stay in step with each other.
-                var sw = Switch(true, () => { picks[oid] = !picks[oid]; Sum(); });
+                // The switch toggles picks[oid]; a click elsewhere on the row is sent on to the
+                // switch, so the switch and the pick stay in step.
+                var br = new OreBulkRow { bulk = bulk, id = oid, row = row };
+                var sw = Switch(true, br.Toggle);
+                br.sw = sw;
                 sw.style.marginLeft = 8;
                 row.Add(sw);
-                row.RegisterCallback<ClickEvent>(e => { picks[oid] = !picks[oid]; Sum(); });
+                row.RegisterCallback<ClickEvent>(br.OnClick);
                 list.Add(row);
             }
-            Sum();
+            bulk.UpdateSum();
             var btns = new VisualElement();
             btns.AddToClassList("confirm-btns");
-            var ok = PopButton("판매", () =>
-            {
-                var ids = new List<string>();
-                foreach (var kv in picks) if (kv.Value) ids.Add(kv.Key);
-                // If every ore is switched off, pressing the button does nothing and no request is
-                // sent.
-                if (ids.Count == 0) return;
-                Act(() =>
-                {
-                    _chat.SellOres(ids.ToArray());
-                    _hub?.Bump("shop", 0, 1);
-                    // The onboarding overlay is shown only once per device, using a PlayerPrefs
-                    // flag that is set before the overlay opens.
-                    if (PlayerPrefs.GetInt("Mt.onb.shop", 0) == 0)
-                    {
-                        PlayerPrefs.SetInt("Mt.onb.shop", 1);
-                        ShowSellDoneOnbOver(ids);
-                    }
-                }, OpenItemShop);
-            });
+            var ok = PopButton("판매", bulk.Sell);
             ok.AddToClassList("confirm-ok");
             btns.Add(ok);
             var no = PopButton("취소", ClosePop);
@@ -389,8 +359,8 @@ namespace TalleNo.App
             });
             // Blur runs only while the field is still attached to a panel. It commits any text
             // being typed before the trade is sent.
-            buyBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => { _chat.Buy(id, qty); _hub?.Bump("shop", 0, qty); }, after); };
-            sellBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => { _chat.Sell(id, qty); _hub?.Bump("shop", 0, 1); }, after); }; // 서버가 다시 확인
+            buyBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => _chat.Buy(id, qty), after); };
+            sellBtn.clicked += () => { if (field.panel != null) field.Blur(); Act(() => _chat.Sell(id, qty), after); }; // 서버가 다시 확인
             Upd();
             CenterOnRoot(pop);
         }
@@ -514,14 +484,14 @@ namespace TalleNo.App
                     // Higher rarity comes first. A missing definition counts as rarity 0.
                     int dr = (db?.rarity ?? 0) - (da?.rarity ?? 0);
                     if (dr != 0) return dr;
-                    int ga = aaw(a), gb = aaw(b); // 묶음
+                    int ga = BagGroup(a), gb = BagGroup(b); // 묶음
                     if (ga != gb) return gb - ga;
                     int dp = _s.bag[b].plus - _s.bag[a].plus;
                     if (dp != 0) return dp;
                 }
                 else
                 {
-                    int ga = aaw(a), gb = aaw(b); // 묶음 먼저
+                    int ga = BagGroup(a), gb = BagGroup(b); // 묶음 먼저
                     if (ga != gb) return gb - ga;
                     // Items without a definition sort after every slot, because they use 99.
                     int sa = da?.slot ?? 99, sb = db?.slot ?? 99; // 묶음 안에서 슬롯순

@@ -262,6 +262,56 @@ namespace TalleNo.App
             _sheetBody.Add(root);
         }
 
+        // 가방 머리의 단추들 — 거르기·정렬을 바꾸면 다시 그린다.
+        private void OnBagTab(int f) { _bagFilter = f; OpenBag(); }
+        private void OnBagSort() { _bagSort = (_bagSort + 1) % BagSortNames.Length; OpenBag(); }
+        private void OnLevelClick(ClickEvent e) { e.StopPropagation(); OpenLevelSheet(); }
+        private void OnAvatarClick(ClickEvent e) { e.StopPropagation(); OpenAvatarPop(); }
+        private void OnTitleClick(ClickEvent e) { e.StopPropagation(); OpenTitleSheet(); }
+        private void OnNameClick(ClickEvent e) { e.StopPropagation(); NicknameDialog(false); }
+
+        // 가방 칸 — 누르면 그 칸의 팝업, 오른쪽 단추로 누르면 바로 쓰기(장착·감정·상자 열기). 빈 칸은 아무 일도 없다.
+        private void OnBagCellClick(ClickEvent e, int at, VisualElement anchor)
+        {
+            e.StopPropagation();
+            if (at < 0 || at >= _s.bag.Count || _s.bag[at] == null) return;
+            ShowBagPop(anchor, at);
+        }
+        private void OnBagCellDown(PointerDownEvent e, int at, VisualElement anchor)
+        {
+            if (e.button != 1) return;
+            e.StopPropagation();
+            QuickBag(at, anchor);
+        }
+
+        // 인형 옆 장비 칸 한 줄 — 낀 것을 보이고, 누르면 그 칸의 팝업.
+        private VisualElement EquipColumn(EquipSlot[] slots)
+        {
+            var col = new VisualElement(); col.AddToClassList("doll2-col");
+            foreach (var slot in slots)
+            {
+                var e = _s.EquippedEntry(slot);
+                bool worn = e != null && !string.IsNullOrEmpty(e.itemId);
+                var cell = MakeCell(worn ? e.itemId : null, SlotName(slot), 0, 30f, worn ? e.plus : 0, false, worn ? e.star : 0);
+                cell.AddToClassList("doll2-slot");
+                // Only a worn slot opens a popup; an empty one is shown but inert.
+                if (worn)
+                {
+                    var s = slot; var anchor = cell;
+                    cell.RegisterCallback<ClickEvent>(ev => { ev.StopPropagation(); ShowEquippedPop(anchor, s); });
+                }
+                col.Add(cell);
+            }
+            return col;
+        }
+
+        // 일괄 감정 — 첫 미감정 장비로 감정 연출을 n개 몫만큼 보이고, 끝나면 한꺼번에 감정을 보낸다.
+        private void AppraiseAll(int n, string firstId)
+        {
+            if (n <= 0 || string.IsNullOrEmpty(firstId)) return;
+            AppraiseFx(firstId, n, () => Act(() => _chat.AppraiseAll(), OpenBag), false, -1, -1);
+        }
+
         private void OpenFusePop()
         {
             OpenForgeAt(_combRecomb ? 1 : 0);

@@ -426,6 +426,48 @@ namespace TalleNo.App
             _reelSpill.Clear(); _reelParts.Clear(); _reelConf.Clear();
         }
 
+        /// 돌던 띠를 보상 칸에 세운다 — 보상을 앞쪽 칸에 깔고, ReelRun이 감속해 그 칸에 멈춘 뒤
+        /// 닫힐 때 then을 부른다.
+        void ChestReelLand(string reward, int count, Action then)
+        {
+            if (_reel == null || _reelStrip == null) { then?.Invoke(); return; }
+            _reelJob?.Pause();
+            _reelLandN = count;
+            float now = Time.realtimeSinceStartup;
+            float x = -_reelStrip.resolvedStyle.translate.x;
+            // The prize goes 14 cells past the one under the marker, farther than the glide needs.
+            int target = Mathf.Clamp(Mathf.FloorToInt((x + ReelMarkOffset()) / ReelStep) + 14, 0, _reelStrip.childCount - 1);
+            var landing = ReelCell(reward, count);
+            _reelStrip.RemoveAt(target); _reelStrip.Insert(target, landing);
+            _reelGhost.RemoveAt(target); _reelGhost.Insert(target, ReelCell(reward, count));
+            // The marker stops somewhere inside the cell, at least 8 px from either edge.
+            float inCell = 8f + (float)new System.Random().NextDouble() * (ReelCellW - 16f);
+            if (_reelNearMiss)
+            {
+                // 튜토리얼 상자: 바로 다음 칸에 신화 곡괭이를 두고, 그 칸 바로 앞에서 멈춘다.
+                _reelNearMiss = false;
+                foreach (var d in Items.All)
+                    if (d.Kind == ItemKind.Equip && d.Slot == EquipSlot.Pickaxe && d.Rarity == Rarity.Myth && target + 1 < _reelStrip.childCount)
+                    {
+                        _reelStrip.RemoveAt(target + 1); _reelStrip.Insert(target + 1, ReelCell(d.id));
+                        _reelGhost.RemoveAt(target + 1); _reelGhost.Insert(target + 1, ReelCell(d.id));
+                        inCell = ReelCellW - 4f;
+                        break;
+                    }
+            }
+            var rar = Items.RarityOf(reward);
+            // The glide starts where the quintic ease-out's opening speed (5 × distance / dur)
+            // equals the spin speed, so the strip slows without a jolt.
+            float dur = 2.4f;
+            var run = new ReelRun
+            {
+                owner = this, strip = _reelStrip, ghost = _reelGhost, landing = landing, reward = reward, count = count,
+                target = target, end = target * ReelStep + inCell - ReelMarkOffset(), x = x, last = now, tLand = now,
+                dur = dur, decelDist = ReelSpeed * dur / 5f, col = Rarities.Color(rar), rar = rar, done = then
+            };
+            _reelJob = _reel.schedule.Execute(run.Step).Every(16);
+        }
+
 
         static int CodexOrder(int rarity)
         {

@@ -158,7 +158,7 @@ namespace TalleNo.App
         /// When last is set, the right margin is dropped so the final cell sits flush with the
         /// row's edge.
         /// </summary>
-        private static void xw(string k, string v, string d, [Optional, DefaultParameterValue(false)] bool last, ref eh a)
+        private static void DgStat(string k, string v, string d, [Optional, DefaultParameterValue(false)] bool last, ref DgStatRow a)
         {
             var cell = new VisualElement();
             cell.AddToClassList("dg-stat");
@@ -183,7 +183,7 @@ namespace TalleNo.App
             a.row.Add(cell);
         }
 
-        private static void yi(Vector2 A, Vector2 B, ref fo a)
+        private static void yi(Vector2 A, Vector2 B, ref fs a)
         {
             float len = (B - A).magnitude;
             // Marks are spaced about 9 units apart, with at least one interval. A length of 90
@@ -241,7 +241,7 @@ namespace TalleNo.App
         }
 
         // 숫자를 콤마 달아 문자열로
-        internal static string yk(long v) => v.ToString("N0");
+        internal static string Thousands(long v) => v.ToString("N0");
 
         /// <summary>
         /// Cubic ease-out with clamped input; 0.5 gives 0.875.
@@ -250,7 +250,7 @@ namespace TalleNo.App
 
         internal static float yp(float k) => FBack(k);
 
-        private static void za<T>(string label, ref hg a) where T : UnityEngine.Object
+        private static void Bucket<T>(string label, ref hg a) where T : UnityEngine.Object
         {
             long sum = 0;
             int cnt = 0;
@@ -270,19 +270,28 @@ namespace TalleNo.App
             a.cnt[label] = cnt;
         }
 
-        internal static float zi(float k) => 1f - Mathf.Pow(1f - Mathf.Clamp01(k), 3f);
+        internal static float Ease(float k) => 1f - Mathf.Pow(1f - Mathf.Clamp01(k), 3f);
 
         /// <summary>
         /// Progress of t through a window that starts at a and lasts d, clamped to 0..1. For
         /// example, t=1.5, a=1, d=2 gives 0.25.
         /// </summary>
-        internal static float zj(float t, float a, float d) => Mathf.Clamp01((t - a) / d);
+        internal static float Ramp(float t, float a, float d) => Mathf.Clamp01((t - a) / d);
 
         /// <summary>
-        /// Unlike yl and zi, k is not clamped here, so inputs outside 0..1 overshoot the 0..1
+        /// Unlike yl and Ease, k is not clamped here, so inputs outside 0..1 overshoot the 0..1
         /// range.
         /// </summary>
         internal static float zk(float k) => 1f - Mathf.Pow(1f - k, 3f);
+
+        // Closure state of the local functions above and below: the painter (and the points) a
+        // path is drawn with, the memory probe's totals, the ECG line's width and midline, and the
+        // chest contents popup.
+        private struct fs { public Painter2D p; }
+        private struct ft { public Vector2[] pts; }
+        private struct hg { public List<KeyValuePair<string, long>> top; public Dictionary<string, long> by; public Dictionary<string, int> cnt; }
+        private struct lp { public float W; public float mid; }
+        private struct rg { public VisualElement pop; }
 
         private static float zu(float x, ref lp a)
         {
@@ -299,10 +308,10 @@ namespace TalleNo.App
         }
 
         // 확률 표시 자릿수 — 10% 이상은 한 자리, 0.01% 이상은 소수 둘째까지
-        internal static string aam(float p)
+        internal static string PctTxt(float p)
             => p >= 0.1f ? (p * 100f).ToString("0.#") + "%" : p >= 0.0001f ? (p * 100f).ToString("0.##") + "%" : "<0.01%";
 
-        private void aan(string title, IList<string> ids, IList<float> pcts, [Optional, DefaultParameterValue(0f)] float special, ref rg a)
+        private void ChestRow(string title, IList<string> ids, IList<float> pcts, [Optional, DefaultParameterValue(0f)] float special, ref rg a)
         {
             var tL = new Label(title);
             tL.AddToClassList("opt-title");
@@ -315,9 +324,9 @@ namespace TalleNo.App
                 item.AddToClassList("chest-item");
                 var c = MakeCell(Items.Unknown(Rarity.스페셜), null, 0, 26f);
                 c.AddToClassList("chest-cell");
-                _tip.Attach(c, "??? — 후보 하나마다 " + aam(special));
+                _tip.Attach(c, "??? — 후보 하나마다 " + PctTxt(special));
                 item.Add(c);
-                var pL = new Label(aam(special));
+                var pL = new Label(PctTxt(special));
                 pL.AddToClassList("chest-pct");
                 item.Add(pL);
                 // The special cell is parked in row.userData so it can be appended after all the
@@ -337,7 +346,7 @@ namespace TalleNo.App
                 item.Add(cell);
                 if (pcts != null && i < pcts.Count)
                 {
-                    var pL = new Label(aam(pcts[i]));
+                    var pL = new Label(PctTxt(pcts[i]));
                     pL.AddToClassList("chest-pct");
                     item.Add(pL);
                 }
@@ -349,7 +358,7 @@ namespace TalleNo.App
             a.pop.Add(row);
         }
 
-        private int aaw(int i)
+        private int BagGroup(int i)
         {
             var d = TalleNo.Core.Items.Get(_s.bag[i].id);
             // Unknown ids and non-equipment both give 0; only equipment gives 1.
@@ -357,7 +366,7 @@ namespace TalleNo.App
             if (d.Kind != ItemKind.Equip) return 0;
             return 1;
         }
-        private float aay(int at)
+        private float WeightOf(int at)
         {
             var it = _s.bag[at];
             // Ungraded items score -1 to set them apart from graded ones.

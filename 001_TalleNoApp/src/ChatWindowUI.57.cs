@@ -65,6 +65,33 @@ namespace TalleNo.App
             public float w;
         }
 
+        // 색종이 한 장 — r은 회전, w는 회전 속도, at부터 보인다
+        private struct FxConf
+        {
+            public float x, y, vx, vy, r, w, at;
+            public Color c;
+        }
+
+        // 감정 연출의 도는 색종이 — rot/vr 회전, life 동안 떨어진다
+        private struct ApConf
+        {
+            public float x, y, vx, rot, vr, life, at;
+            public Color c;
+        }
+
+        // 용광로 김 — r0 크기에서 퍼진다
+        private struct FxSteam
+        {
+            public float x, y, vx, vy, r0, life, at;
+            public bool dark;
+        }
+
+        // 빛줄기 — ang 방향으로 len만큼
+        private struct FxBeam
+        {
+            public float x, y, ang, len, w, life, at;
+        }
+
         private class Vignette : VisualElement
         {
             private readonly Color _c;
@@ -649,6 +676,11 @@ namespace TalleNo.App
             public string title;
             public string text;
             public bool free;
+            // 안내 표의 이름: msg는 본문, hl은 강조할 요소
+            public string msg { set { text = value; } }
+            public string hl { set { target = value; } }
+            public bool pulse;
+            public int iconMode;
             /// <summary>
             /// f defaults to false, so steps are not free unless marked.
             /// </summary>

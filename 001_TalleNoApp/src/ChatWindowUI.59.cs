@@ -8,8 +8,79 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class ck
+        // ===== 파견 복귀 연출: DispatchReturnFx가 만든 장면과 그 상태 =====
+        private sealed class DispatchReturnRun
         {
+            public ChatWindowUI owner;
+            public System.Random rnd;
+            public List<FxQ> parts;
+            public List<Vector4> puffs;
+            public List<Vector4> rocks;
+            public List<(float amp, float at, float dur)> shakes;
+            public float t, stopUntil, lastReal, TL, END, CH;
+            public bool shine, cave, hasEv, closed;
+            public string evId;
+            public Color evC;
+            public IVisualElementScheduledItem job;
+            public VisualElement over, cam, dim, cartBox, cartSh, cartTint, evGlow, ui, row, mat, matFill, btns;
+            public Label tl, sl, stamp, evL, cap, skipTip;
+            public List<CartItem> loot;
+            public List<VisualElement> fly;
+            public List<(VisualElement chip, Label lb, int full)> cells;
+            public FxCanvas fxCv;
+
+            internal float Rnd() => (float)rnd.NextDouble();
+            internal float RndSigned() => Rnd() - 0.5f;
+            internal float Prog(float a, float d) => Mathf.Clamp01((t - a) / d);
+
+            /// <summary>
+            /// n particles from (x, y) at speeds s0..s1, colours alternating c1 and c2. dir is the
+            /// heading in radians, spread over dir ± spread/2; a dir of -99 throws them all round
+            /// with a small upward kick.
+            /// </summary>
+            internal void Burst(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life, float dir, float spread)
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    bool round = dir <= -99f;
+                    float a = round ? Rnd() * 6.283f : dir + RndSigned() * spread;
+                    float s = s0 + Rnd() * (s1 - s0);
+                    parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(a) * s, vy = Mathf.Sin(a) * s - (round ? s * 0.3f : 0f),
+                        g = g, life = life * (0.6f + Rnd() * 0.6f), sz = 1.3f + Rnd() * 1.8f, c = i % 2 == 0 ? c1 : c2 });
+                }
+            }
+
+            /// <summary>
+            /// Dust puffs spread sideways over spread px; z is the start time, w the base radius
+            /// around size.
+            /// </summary>
+            internal void Puff(float x, float y, int n, float spread, float size)
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    puffs.Add(new Vector4(x + RndSigned() * spread, y, t, size * (0.7f + Rnd() * 0.6f)));
+                }
+            }
+
+            /// <summary>
+            /// A tap before END jumps to the result pose, dropping what is in flight; the buttons
+            /// close it after that.
+            /// </summary>
+            internal void Skip(ClickEvent e)
+            {
+                e.StopPropagation();
+                if (t < END) { t = END; parts.Clear(); shakes.Clear(); stopUntil = 0f; }
+            }
+
+            internal void Close()
+            {
+                if (closed) return;
+                closed = true;
+                job?.Pause();
+                over.RemoveFromHierarchy();
+                if (owner._gacha == over) owner._gacha = null;
+            }
+
             internal void DrawFx(Painter2D p, float w, float h)
             {
                 foreach (Vector4 b in puffs)
@@ -84,7 +155,7 @@ namespace TalleNo.App
                 // stops its job.
                 if (over.panel == null)
                 {
-                    akg();
+                    Close();
                     job.Pause();
                 }
                 else
@@ -98,13 +169,13 @@ namespace TalleNo.App
                     lastReal = realtimeSinceStartup;
                     float arg = t;
                     t += num;
-                    if (t > 0.3f && t < 1.7f && akb() < 0.5f)
+                    if (t > 0.3f && t < 1.7f && Rnd() < 0.5f)
                     {
-                        akf(ChatWindowUI.xk(t) - 90f, 324f, 1, TickWatchingSeconds, 8f);
+                        Puff(ChatWindowUI.xk(t) - 90f, 324f, 1, TickWatchingSeconds, 8f);
                     }
-                    if (t > 1.2f && t < 1.7f && akb() < 0.8f)
+                    if (t > 1.2f && t < 1.7f && Rnd() < 0.8f)
                     {
-                        ake(ChatWindowUI.xk(t) - 50f, 322f, 3, new Color(1f, 0.82f, 0.48f), Color.white, ReelCellW, 220f, 700f, 0.4f, 3.4415927f, 0.8f);
+                        Burst(ChatWindowUI.xk(t) - 50f, 322f, 3, new Color(1f, 0.82f, 0.48f), Color.white, ReelCellW, 220f, 700f, 0.4f, 3.4415927f, 0.8f);
                     }
                     // Each one-shot beat fires on the single frame where t crosses its threshold,
                     // comparing the previous t (arg) with the new one. A frozen frame cannot fire
@@ -112,7 +183,7 @@ namespace TalleNo.App
                     if (arg < 1.7f && t >= 1.7f)
                     {
                         shakes.Add((3f, t, 0.2f));
-                        akf(190f, 326f, 8, 150f, 14f);
+                        Puff(190f, 326f, 8, 150f, 14f);
                     }
                     if (hasEv && arg < 2.05f && t >= 2.05f)
                     {
@@ -124,37 +195,37 @@ namespace TalleNo.App
                                 // Start times are pushed back 0.3 s against the 0.35 s fall. The
                                 // first rock appears about 86% of the way down, and each later
                                 // rock starts 0.03 s behind the one before.
-                                rocks.Add(new Vector4(120f + (float)i * 12f, 0f, t - 0.3f + (float)i * 0.03f, akb()));
+                                rocks.Add(new Vector4(120f + (float)i * 12f, 0f, t - 0.3f + (float)i * 0.03f, Rnd()));
                             }
                             for (int j = 0; j < 26; j++)
                             {
-                                float num2 = -(float)Math.PI / 2f + akc() * 2.4f;
-                                float num3 = 80f + akb() * 180f;
+                                float num2 = -(float)Math.PI / 2f + RndSigned() * 2.4f;
+                                float num3 = 80f + Rnd() * 180f;
                                 parts.Add(new FxQ
                                 {
-                                    x = 190f + akc() * 120f,
+                                    x = 190f + RndSigned() * 120f,
                                     y = 180f,
                                     vx = Mathf.Cos(num2) * num3,
                                     vy = Mathf.Sin(num2) * num3,
                                     g = 1100f,
                                     life = 1.1f,
-                                    sz = 2f + akb() * 3f,
+                                    sz = 2f + Rnd() * 3f,
                                     c = ((j % 3 == 0) ? new Color(0.42f, 0.37f, 0.33f) : new Color(0.29f, 0.26f, 0.24f)),
                                     dull = true
                                 });
                             }
-                            akf(190f, 240f, 14, 160f, 20f);
+                            Puff(190f, 240f, 14, 160f, 20f);
                         }
                         else
                         {
                             shakes.Add((evId == "jack" ? 5f : 3f, t, 0.3f));
                             stopUntil = realtimeSinceStartup + 0.08f;
-                            ake(190f, 220f, (evId == "jack") ? 70 : LupinKeep, evC, Color.white, 100f, 360f, 300f, 0.9f, -99f, 1.5f);
+                            Burst(190f, 220f, (evId == "jack") ? 70 : LupinKeep, evC, Color.white, 100f, 360f, 300f, 0.9f, -99f, 1.5f);
                         }
                     }
                     if (arg < TL && t >= TL)
                     {
-                        ake(190f, 230f, 20, Color.white, new Color(1f, 0.89f, 0.63f), ReelCellW, 200f, 400f, 0.6f, -99f, 1.5f);
+                        Burst(190f, 230f, 20, Color.white, new Color(1f, 0.89f, 0.63f), ReelCellW, 200f, 400f, 0.6f, -99f, 1.5f);
                     }
                     // The loop walks backwards so RemoveAt never skips the entry that shifts into
                     // the freed index. The updated entry is written back before the expiry check.
@@ -211,8 +282,8 @@ namespace TalleNo.App
                     // 320), in the overlay.
                     float num8 = width / 2f - 190f;
                     float num9 = height / 2f - 320f;
-                    cam.style.translate = new Translate(num8 + akc() * 2f * num5, num9 + akc() * 2f * num5);
-                    dim.style.opacity = 0.25f + 0.15f * akd(1.7f, 0.8f);
+                    cam.style.translate = new Translate(num8 + RndSigned() * 2f * num5, num9 + RndSigned() * 2f * num5);
+                    dim.style.opacity = 0.25f + 0.15f * Prog(1.7f, 0.8f);
                     float x = ChatWindowUI.xk(t);
                     // 2 px wheel bounce, only while the cart is rolling in. The shadow below keeps
                     // its fixed height.
@@ -223,25 +294,25 @@ namespace TalleNo.App
                     ChatWindowUI.FxPlace(cartSh, x - 88f, 325f, 176f, 14f);
                     if (cave && t > 2.05f)
                     {
-                        cartTint.style.opacity = 0.45f * akd(2.05f, 0.5f);
+                        cartTint.style.opacity = 0.45f * Prog(2.05f, 0.5f);
                         cartTint.style.unityBackgroundImageTintColor = new Color(0.27f, 0.24f, 0.22f);
                     }
                     else if (shine && t > 2.05f)
                     {
-                        float num10 = akd(2.05f, 0.3f);
+                        float num10 = Prog(2.05f, 0.3f);
                         cartTint.style.opacity = 0.3f * num10 * (0.6f + 0.4f * Mathf.Sin(t * 8f));
                         cartTint.style.unityBackgroundImageTintColor = evC;
                         ChatWindowUI.FxPlace(evGlow, 40f, 90f, 300f, 300f);
                         evGlow.style.opacity = 1f;
                         evGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(evC, 0.55f * num10 * (0.8f + 0.2f * Mathf.Sin(t * 5f)));
                     }
-                    float num11 = akd(1.8000001f, 0.3f);
+                    float num11 = Prog(1.8000001f, 0.3f);
                     tl.style.top = num9 + 76f + TickWatchingSeconds * (1f - ChatWindowUI.FOut(num11));
                     sl.style.top = num9 + 106f;
                     tl.style.opacity = (sl.style.opacity = num11);
                     if (stamp != null)
                     {
-                        float num12 = akd(2.05f, 0.35f);
+                        float num12 = Prog(2.05f, 0.35f);
                         stamp.style.left = width / 2f + ReelCellW;
                         stamp.style.top = num9 + 132f;
                         stamp.style.opacity = Mathf.Clamp01(num12 / 0.5f);
@@ -252,7 +323,7 @@ namespace TalleNo.App
                         stamp.style.scale = new Scale(Vector2.one * num13);
                         stamp.style.rotate = new Rotate(-8f);
                         evL.style.top = num9 + 330f + 48f;
-                        evL.style.opacity = akd(2.35f, 0.3f);
+                        evL.style.opacity = Prog(2.35f, 0.3f);
                     }
                     row.style.top = num9 + 410f;
                     int count = loot.Count;
@@ -264,7 +335,7 @@ namespace TalleNo.App
                         // The fly-in runs for 0.45 s and ends exactly at TL + k*BagFxGap. That is
                         // when the same cell's scale-in begins, so each icon lands as its tile
                         // pops.
-                        float num15 = akd(TL - 0.45f + (float)k * BagFxGap, 0.45f);
+                        float num15 = Prog(TL - 0.45f + (float)k * BagFxGap, 0.45f);
                         bool flag = num15 > 0f && num15 < 1f;
                         fly[k].style.display = ((!flag) ? DisplayStyle.None : DisplayStyle.Flex);
                         if (flag)
@@ -283,38 +354,37 @@ namespace TalleNo.App
                             // Rotate.
                             fly[k].style.rotate = new Rotate(num15 * 6f * 57.29578f);
                         }
-                        float num17 = akd(TL + (float)k * BagFxGap, 0.35f);
+                        float num17 = Prog(TL + (float)k * BagFxGap, 0.35f);
                         // Clamped at zero so an easing value below zero can never give a negative
                         // scale.
                         cells[k].Item1.style.scale = new Scale(Vector2.one * Mathf.Max(0f, ChatWindowUI.FBack(num17)));
                         // The count ticks up from 0 to the final amount, starting 0.1 s after its
                         // tile pops. N0 adds group separators.
-                        cells[k].Item2.text = "×" + Mathf.RoundToInt(cells[k].Item3 * ChatWindowUI.FOut(akd(TL + (float)k * BagFxGap + 0.1f, 0.7f))).ToString("N0");
+                        cells[k].Item2.text = "×" + Mathf.RoundToInt(cells[k].Item3 * ChatWindowUI.FOut(Prog(TL + (float)k * BagFxGap + 0.1f, 0.7f))).ToString("N0");
                     }
-                    float num18 = akd(TL + 0.5f, 0.3f);
+                    float num18 = Prog(TL + 0.5f, 0.3f);
                     mat.style.top = num9 + 512f;
                     mat.style.opacity = num18;
-                    matFill.style.width = Length.Percent(80f * ChatWindowUI.FOut(akd(TL + 0.7f, 0.6f)));
+                    matFill.style.width = Length.Percent(80f * ChatWindowUI.FOut(Prog(TL + 0.7f, 0.6f)));
                     cap.text = ((t < 1.7f) ? "광차가 돌아온다…" : ((t < TL) ? (cave ? "돌이 무너진다!" : (hasEv ? "…뭔가 다르다!" : "")) : ""));
                     cap.style.opacity = ((cap.text.Length > 0) ? 1 : 0);
                     cap.style.top = height - 64f;
                     cap.style.left = (width - 240f) / 2f;
                     cap.style.right = StyleKeyword.Auto;
                     // btns is null until the first frame past END, so the buttons are built once.
-                    // ajz caches the delegate.
                     if (t >= END && btns == null)
                     {
                         btns = new VisualElement();
                         btns.AddToClassList("ap-btns");
                         btns.style.position = Position.Absolute;
                         ui.Add(btns);
-                        Button button = new Button(akg);
+                        Button button = new Button(Close);
                         button.text = "확인";
                         Button obj = button;
                         obj.AddToClassList("ap-btn");
                         obj.AddToClassList("ap-ok");
                         btns.Add(obj);
-                        Button button2 = new Button(ajz ?? (ajz = DispatchAgain));
+                        Button button2 = new Button(DispatchAgain);
                         button2.text = "다시 보내기";
                         Button obj2 = button2;
                         obj2.AddToClassList("ap-btn");
@@ -328,8 +398,8 @@ namespace TalleNo.App
 
             internal void DispatchAgain()
             {
-                akg();
-                ajy.OpenDispatch();
+                Close();
+                owner.OpenDispatch();
             }
         }
 
@@ -582,7 +652,7 @@ namespace TalleNo.App
         }
 
 
-        private sealed partial class eq
+        private sealed partial class ReelScroller
         {
             public VisualElement wrap;
 

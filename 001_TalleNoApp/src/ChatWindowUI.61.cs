@@ -94,7 +94,7 @@ namespace TalleNo.App
             public void Prism() { if (own >= pn) pop.owner.AscendFx(new[] { "prism", "prism", "prism" }, true, pop.craftAgain ??= pop.Craft); }
         }
 
-        private sealed partial class ForgeFx
+        private sealed partial class ForgeFxScope
         {
             public ChatWindowUI owner;
             public System.Random rnd;
@@ -418,7 +418,7 @@ namespace TalleNo.App
                     // replace it.
                     if (burst && k == 2 && shards != null) continue;
                     p.strokeColor = WithA(k == 2 && up ? new Color(1f, 0.86f, 0.47f) : new Color(1f, 0.78f, 0.55f), 1 - a); p.lineWidth = 3f * (1 - a) + 0.5f;
-                    var ring = EllipsePts(new Vector2(178, FACE), 20 + 110 * FOut(a), 6 + 26 * FOut(a));
+                    var ring = EllipsePts(new Vector2(178, FACE), 20 + 110 * FOut(a), 6 + 26 * FOut(a), 0f);
                     p.BeginPath(); p.MoveTo(ring[0]);
                     for (int i = 1; i < ring.Count; i++) p.LineTo(ring[i]); p.ClosePath(); p.Stroke();
                     for (int l = 4; l >= 1; l--)

@@ -8,24 +8,24 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class fi
+        private sealed partial class ForgeFxScope
         {
             internal void asa(float prev, float tt, float dt)
             {
                 // The opening burst fires once, on the frame t crosses TM.
                 if (prev < TM && tt >= TM)
                 {
-                    arf(178f, IY, EmblemCount, new Color[]
+                    Burst(178f, IY, EmblemCount, new Color[]
                     {
                         new Color(1f, 0.89f, 0.63f),
                         new Color(1f, 0.7f, 0.28f),
                         Color.white
                     }, ReelCellW, 220f, 500f, 0.5f, -1.5707964f, 6.28f);
-                    are(2f, 0.15f);
+                    Shake(2f, 0.15f);
                 }
                 if (built)
                 {
-                    float[] hits = aqw();
+                    float[] hits = Times();
                     // Three hits. The third, index 2, is the heavy one with a longer stop, a
                     // bigger shake and more sparks, and its colours depend on the outcome.
                     for (int hit = 0; hit < 3; hit++)
@@ -33,8 +33,8 @@ namespace TalleNo.App
                         if (prev < hits[hit] && tt >= hits[hit])
                         {
                             bool last = hit == 2;
-                            arb((!last) ? 0.06f : 0.09f);
-                            are((!last) ? 3.5f : 6f, (!last) ? 0.22f : 0.4f);
+                            Stop((!last) ? 0.06f : 0.09f);
+                            Shake((!last) ? 3.5f : 6f, (!last) ? 0.22f : 0.4f);
                             Color[] colors = last & up ? new Color[]
                             {
                                 new Color(1f, 0.96f, 0.82f),
@@ -53,15 +53,15 @@ namespace TalleNo.App
                                 new Color(1f, 0.54f, 0.16f),
                                 Color.white
                             });
-                            arf(178f, FACE - 4f, (!last) ? 38 : 70, colors, 180f, (!last) ? 460f : 620f, 900f, 0.6f, -1.5707964f, 3.2f);
-                            arh(178f, FACE - 4f, (!last) ? 5 : 10, new Color[]
+                            Burst(178f, FACE - 4f, (!last) ? 38 : 70, colors, 180f, (!last) ? 460f : 620f, 900f, 0.6f, -1.5707964f, 3.2f);
+                            Sparks(178f, FACE - 4f, (!last) ? 5 : 10, new Color[]
                             {
                                 (Color)new Color32(58, 42, 32, byte.MaxValue),
                                 (Color)new Color32(122, 74, 32, byte.MaxValue)
                             }, 80f, 220f);
                             if (last & up)
                             {
-                                ard(new Color(1f, 0.84f, 0.42f), 0.35f, 0.4f);
+                                Flash(new Color(1f, 0.84f, 0.42f), 0.35f, 0.4f);
                             }
                             if (last & down)
                             {
@@ -70,14 +70,14 @@ namespace TalleNo.App
                                 // don't all appear together.
                                 for (int puff = 0; puff < 10; puff++)
                                 {
-                                    puffs.Add(new Vector4(178f + aqv() * 40f, IY - TickWatchingSeconds, tt + aqu() * 0.3f, 0.36f));
+                                    puffs.Add(new Vector4(178f + fy() * 40f, IY - TickWatchingSeconds, tt + fx() * 0.3f, 0.36f));
                                 }
                             }
                             if (last & burst)
                             {
                                 for (int puff = 0; puff < EmblemCount; puff++)
                                 {
-                                    puffs.Add(new Vector4(178f + aqv() * ReelCellW, IY - TickWatchingSeconds, tt + aqu() * 0.4f, 0.16f));
+                                    puffs.Add(new Vector4(178f + fy() * ReelCellW, IY - TickWatchingSeconds, tt + fx() * 0.4f, 0.16f));
                                 }
                             }
                         }
@@ -94,7 +94,7 @@ namespace TalleNo.App
                             made.Add(cracked);
                         }
                         shards = ChatWindowUI.PrismShards(cracked ?? lumpT, 84, new Color(1f, 0.35f, 0.2f));
-                        float shape = arj();
+                        float shape = SimF();
                         float height = 50f - BagFxIcon * shape;
                         float width = ReelStep + 30f * shape;
                         float top = FACE - height / 2f + 2f;
@@ -106,19 +106,19 @@ namespace TalleNo.App
                             // box, so each piece spins about its own spot.
                             shard.el.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(new Length(shard.sx / 84f * width), new Length(shard.sy / 84f * height)));
                         }
-                        are(5f, 0.3f);
-                        arh(178f, IY, 26, new Color[]
+                        Shake(5f, 0.3f);
+                        Sparks(178f, IY, 26, new Color[]
                         {
                             (Color)new Color32(42, 26, 20, byte.MaxValue),
                             (Color)new Color32(74, 42, 28, byte.MaxValue),
                             (Color)new Color32(106, 58, 34, byte.MaxValue)
                         }, 150f, 380f);
                     }
-                    // The reveal flash and confetti happen at aqx(), and never on a burst.
-                    if (!burst && prev < aqx() && tt >= aqx())
+                    // The reveal flash and confetti happen at rampEnd(), and never on a burst.
+                    if (!burst && prev < rampEnd() && tt >= rampEnd())
                     {
-                        ard(new Color(1f, 0.98f, 0.92f), 0.85f, 0.4f);
-                        are(3f, 0.2f);
+                        Flash(new Color(1f, 0.98f, 0.92f), 0.85f, 0.4f);
+                        Shake(3f, 0.2f);
                         if (up)
                         {
                             Color32[] palette = new Color32[]
@@ -136,14 +136,14 @@ namespace TalleNo.App
                                 // palette.
                                 confs.Add(new ChatWindowUI.FxConf
                                 {
-                                    x = aqu() * 380f,
-                                    y = -20f - aqu() * 80f,
-                                    vx = aqv() * ReelCellW,
-                                    vy = 130f + aqu() * 160f,
-                                    r = aqu() * 6f,
-                                    w = aqv() * 12f,
+                                    x = fx() * 380f,
+                                    y = -20f - fx() * 80f,
+                                    vx = fy() * ReelCellW,
+                                    vy = 130f + fx() * 160f,
+                                    r = fx() * 6f,
+                                    w = fy() * 12f,
                                     c = palette[piece % 5],
-                                    at = tt + aqu() * 0.4f
+                                    at = tt + fx() * 0.4f
                                 });
                             }
                         }
@@ -190,7 +190,7 @@ namespace TalleNo.App
                 // The overlay has been detached, so the scene is closed instead of drawn.
                 if (over.panel == null)
                 {
-                    aro();
+                    End();
                     return;
                 }
                 float now = Time.realtimeSinceStartup;
@@ -207,9 +207,9 @@ namespace TalleNo.App
                     sent = true;
                     send?.Invoke();
                 }
-                if (aqt._forgeGot && !built)
+                if (owner._forgeGot && !built)
                 {
-                    arn();
+                    Build();
                 }
                 // The wait for the result starts 0.3 s before h2b. It adds only scene delta, so
                 // frozen frames don't count. After 6 s of it without a result the scene closes.
@@ -218,7 +218,7 @@ namespace TalleNo.App
                     wait += delta;
                     if (wait > 6f)
                     {
-                        aro();
+                        End();
                         return;
                     }
                 }
@@ -227,12 +227,12 @@ namespace TalleNo.App
                 if (skipReq && built)
                 {
                     skipReq = false;
-                    // Skipping jumps straight to aqz() and drops every live effect. Adding "skip"
+                    // Skipping jumps straight to revEnd() and drops every live effect. Adding "skip"
                     // to fired lets the stamps and rising rows below snap to full instead of
                     // animating.
-                    if (t < aqz())
+                    if (t < revEnd())
                     {
-                        t = aqz();
+                        t = revEnd();
                         parts.Clear();
                         puffs.Clear();
                         confs.Clear();
@@ -270,8 +270,8 @@ namespace TalleNo.App
                     float progress = (t - shake.Item2) / shake.Item3;
                     if (progress >= 0f && progress < 1f)
                     {
-                        shakeX += aqv() * 2f * shake.Item1 * (1f - progress);
-                        shakeY += aqv() * 2f * shake.Item1 * (1f - progress);
+                        shakeX += fy() * 2f * shake.Item1 * (1f - progress);
+                        shakeY += fy() * 2f * shake.Item1 * (1f - progress);
                     }
                 }
                 // Only the newest LupinKeep shakes are kept, with the oldest removed first.
@@ -280,8 +280,8 @@ namespace TalleNo.App
                     shakes.RemoveRange(0, shakes.Count - LupinKeep);
                 }
                 // zoomIn eases from 0 to 1 over 0.8 s starting at TM - 0.15. Once the result is
-                // built it eases back to 0 over 0.6 s starting 0.7 s before aqx().
-                float zoomIn = ChatWindowUI.FIO(ara(TM - 0.15f, 0.8f)) * (1f - (built ? ChatWindowUI.FIO(ara(aqx() - 0.7f, 0.6f)) : 0f));
+                // built it eases back to 0 over 0.6 s starting 0.7 s before rampEnd().
+                float zoomIn = ChatWindowUI.FIO(ARamp(TM - 0.15f, 0.8f)) * (1f - (built ? ChatWindowUI.FIO(ARamp(rampEnd() - 0.7f, 0.6f)) : 0f));
                 // The scale runs from 1 to 1.38. At full zoom and camX 178 the x offset is width/2
                 // - 245.64, which centres the anvil face.
                 float zoom = 1f + 0.38f * zoomIn;
@@ -289,14 +289,14 @@ namespace TalleNo.App
                 float camY = Mathf.Lerp(320f, FACE - 40f, zoomIn);
                 cam.style.translate = new StyleTranslate(new Translate(new Length(width / 2f - camX * zoom + shakeX), new Length(height / 2f - camY * zoom + shakeY)));
                 cam.style.scale = new StyleScale(new Scale(new Vector2(zoom, zoom)));
-                float[] hits = aqw();
-                float heat = ark();
+                float[] hits = Times();
+                float heat = Glow();
                 Color heatColor = ChatWindowUI.Ramp(ChatWindowUI.HeatRamp, heat);
                 float flicker = 0.85f + 0.15f * Mathf.Sin(t * 9f) * Mathf.Sin(t * 3.3f);
-                dim.style.opacity = 0.15f + 0.25f * ara(hits[0], 2f) + 0.5f * (1f - ara(0f, 0.35f));
+                dim.style.opacity = 0.15f + 0.25f * ARamp(hits[0], 2f) + 0.5f * (1f - ARamp(0f, 0.35f));
                 fireA.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, (0.3f + BagFxGap * Mathf.Sin(t * 2f)) * flicker);
                 fireB.style.unityBackgroundImageTintColor = new Color(1f, 0.47f, 0.16f, BagFxGap * flicker);
-                float anvilAlpha = ((built && !burst) ? (1f - 0.8f * ara(aqx() - 0.3f, 0.5f)) : 1f);
+                float anvilAlpha = ((built && !burst) ? (1f - 0.8f * ARamp(rampEnd() - 0.3f, 0.5f)) : 1f);
                 anvil.style.opacity = anvSh.style.opacity = anvilAlpha;
                 float recoil = 0f;
                 for (int hitIndex = 0; hitIndex < 3; hitIndex++)
@@ -309,15 +309,15 @@ namespace TalleNo.App
                     }
                 }
                 anvil.style.translate = new StyleTranslate(new Translate(new Length(0f), new Length(recoil * 2.5f)));
-                // The ingot is shown from TM - 0.15 until the reveal at aqx(). Once shards exist
+                // The ingot is shown from TM - 0.15 until the reveal at rampEnd(). Once shards exist
                 // it is hidden, because the shards replace it.
-                bool showIngot = t >= TM - 0.15f && (!built || !(t >= aqx())) && shards == null;
+                bool showIngot = t >= TM - 0.15f && (!built || !(t >= rampEnd())) && shards == null;
                 ChatWindowUI.FxPlace(faceGlow, 108f, FACE - 70f, 140f, 140f);
                 faceGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(heatColor, (t >= TM - 0.2f & showIngot) ? (0.45f * heat) : 0f);
                 for (int mat = 0; mat < N; mat++)
                 {
-                    Vector3 pos = arm(mat, t);
-                    float fade = ara(B0 + (float)mat * GAP - 0.35f, 0.3f);
+                    Vector3 pos = Mat(mat, t);
+                    float fade = ARamp(B0 + (float)mat * GAP - 0.35f, 0.3f);
                     // A material shrinks with the cube of its progress z. At z = 0 it is 52 px,
                     // and at z = 1 it is 20.8 px, when it disappears.
                     float size = 52f * (1f - 0.6f * pos.z * pos.z * pos.z);
@@ -347,8 +347,8 @@ namespace TalleNo.App
                 if (showIngot)
                 {
                     // FBack gives the ingot an overshoot pop over 0.35 s as it appears.
-                    float pop = ChatWindowUI.FBack(ara(TM - 0.15f, 0.35f));
-                    float shape = (built ? arj() : 0f);
+                    float pop = ChatWindowUI.FBack(ARamp(TM - 0.15f, 0.35f));
+                    float shape = (built ? SimF() : 0f);
                     float ingotW = (ReelStep + 30f * shape) * pop;
                     float ingotH = (50f - BagFxIcon * shape) * pop * (1f - 0.25f * recoil);
                     // After the last hit of a failing forge the ingot trembles by ±1.5 px.
@@ -359,7 +359,7 @@ namespace TalleNo.App
                     ingHot.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(heatColor, 0.3f + 0.25f * heat);
                     if (burst && t >= hits[2])
                     {
-                        ingot.style.unityBackgroundImageTintColor = Color.Lerp(Color.white, new Color(0.35f, 0.22f, 0.18f), ara(hits[2], 0.5f));
+                        ingot.style.unityBackgroundImageTintColor = Color.Lerp(Color.white, new Color(0.35f, 0.22f, 0.18f), ARamp(hits[2], 0.5f));
                     }
                     else
                     {
@@ -367,9 +367,9 @@ namespace TalleNo.App
                     }
                     // The rarity glow only builds after the third hit and never on a burst. A
                     // downgrade gets it at 0.25 strength instead of 0.7.
-                    float rarityGlow = ((built && !burst && t >= hits[2]) ? ara(hits[2], 0.4f) : 0f);
+                    float rarityGlow = ((built && !burst && t >= hits[2]) ? ARamp(hits[2], 0.4f) : 0f);
                     ingRar.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(rc, Color.white, 0.3f), ((down ? 0.25f : 0.7f) * rarityGlow) * (0.8f + 0.2f * Mathf.Sin(t * 12f)));
-                    float reveal = ((built && !burst && t >= aqx() - 0.5f) ? ara(aqx() - 0.5f, 0.5f) : 0f);
+                    float reveal = ((built && !burst && t >= rampEnd() - 0.5f) ? ARamp(rampEnd() - 0.5f, 0.5f) : 0f);
                     ChatWindowUI.FxPlace(ingGlow, 118f - 40f * reveal, ingotY - ReelCellW - 40f * reveal, 120f + 80f * reveal, 120f + 80f * reveal);
                     ingGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(heatColor, Color.white, reveal), Mathf.Min(1f, 0.35f * heat + 0.9f * reveal));
                 }
@@ -396,13 +396,13 @@ namespace TalleNo.App
                 float? hammerAngle;
                 // Once the result is revealed the hammer is gone. Before TM it is computed but
                 // still hidden.
-                if (built && t >= aqx())
+                if (built && t >= rampEnd())
                 {
                     hammerAngle = null;
                 }
                 else
                 {
-                    hammerAngle = arl();
+                    hammerAngle = MetalDeg();
                 }
                 hammer.style.display = (StyleEnum<DisplayStyle>)((hammerAngle != null && t >= TM) ? DisplayStyle.Flex : DisplayStyle.None);
                 for (int gi = 0; gi < 2; gi++)
@@ -427,23 +427,23 @@ namespace TalleNo.App
                         }
                     }
                 }
-                if (built && !burst && t >= aqx())
+                if (built && !burst && t >= rampEnd())
                 {
-                    float shown = t - aqx();
+                    float shown = t - rampEnd();
                     // The settle starts 0.2 s before the reveal, so the item is already moving off
                     // the anvil toward its resting spot when it appears.
-                    float settle = ChatWindowUI.FIO(ara(aqx() - 0.2f, 0.6f));
+                    float settle = ChatWindowUI.FIO(ARamp(rampEnd() - 0.2f, 0.6f));
                     float itemX = Mathf.Lerp(178f, 190f, settle);
                     float itemY = Mathf.Lerp(FACE - 20f, 300f, settle) + ((shown > 0.8f) ? (Mathf.Sin(t * 2.4f) * 3f) : 0f);
                     float itemSize = Mathf.Lerp(ReelCellW, 132f, settle);
                     revItem.style.display = (StyleEnum<DisplayStyle>)DisplayStyle.Flex;
                     ChatWindowUI.FxPlace(revItem, itemX - itemSize / 2f, itemY - itemSize / 2f, itemSize, itemSize);
-                    revWhite.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, 1f - ara(aqx(), 0.45f));
+                    revWhite.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, 1f - ARamp(rampEnd(), 0.45f));
                     ChatWindowUI.FxPlace(revGlow, TickWatchingSeconds, 120f, 360f, 360f);
-                    revGlow.style.opacity = ara(aqx(), 0.4f);
+                    revGlow.style.opacity = ARamp(rampEnd(), 0.4f);
                     revGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(rc, Color.white, 0.25f), up ? 0.6f : 0.42f);
                     ChatWindowUI.FxPlace(revAura, itemX - itemSize * 0.8f, itemY - itemSize * 0.8f, itemSize * 1.6f, itemSize * 1.6f);
-                    revAura.style.opacity = ara(aqx() + 0.1f, 0.4f);
+                    revAura.style.opacity = ARamp(rampEnd() + 0.1f, 0.4f);
                     revAura.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(rc, 0.55f);
                 }
                 float flashAlpha = 0f;
@@ -481,22 +481,22 @@ namespace TalleNo.App
                 string label = title ?? (recomb ? "재조합 중…" : "합성 중…");
                 // Before TM the caption shows the label. Through the third hit it shows the hit
                 // count. Until the reveal it shows an outcome line, and after that it is empty.
-                string caption = ((t < TM) ? label : ((!built || t < hits[2]) ? (label.TrimEnd('…') + "  두드린다  " + struck + " / 3") : ((built && t < aqx()) ? (up ? "…빛깔이 바뀐다!" : (burst ? "어… 금이 간다!" : (down ? "…어째 탁하다" : "모양이 잡혔다"))) : "")));
-                ari(caption);
+                string caption = ((t < TM) ? label : ((!built || t < hits[2]) ? (label.TrimEnd('…') + "  두드린다  " + struck + " / 3") : ((built && t < rampEnd()) ? (up ? "…빛깔이 바뀐다!" : (burst ? "어… 금이 간다!" : (down ? "…어째 탁하다" : "모양이 잡혔다"))) : "")));
+                Cap(caption);
                 cap.style.top = height - 64f;
                 cap.style.left = (width - 240f) / 2f;
                 cap.style.right = StyleKeyword.Auto;
                 // The fired set makes the card and button steps run once each, however many frames
                 // pass the mark.
-                if (built && t >= aqy() && !fired.Contains("card"))
+                if (built && t >= ztEnd() && !fired.Contains("card"))
                 {
                     fired.Add("card");
-                    arr();
+                    ShowResult();
                 }
-                if (built && t >= aqz() && !fired.Contains("btn"))
+                if (built && t >= revEnd() && !fired.Contains("btn"))
                 {
                     fired.Add("btn");
-                    aru();
+                    AddOk();
                 }
                 foreach (VisualElement child in ui.Children())
                 {
@@ -509,7 +509,7 @@ namespace TalleNo.App
                     float start = (float)child.userData;
                     if (child.ClassListContains("forge-stamp"))
                     {
-                        float stampT = ((!fired.Contains("skip")) ? ara(start + 0.1f, 0.4f) : 1f);
+                        float stampT = ((!fired.Contains("skip")) ? ARamp(start + 0.1f, 0.4f) : 1f);
                         child.style.opacity = Mathf.Clamp01(stampT / 0.7f);
                         // A stamp slams in from 2.4× to 0.95× during the first 70% of its time,
                         // then settles to 1×.
@@ -519,11 +519,11 @@ namespace TalleNo.App
                     }
                     // Button rows rise in 0.26 s and other rows in 0.4 s. After a skip everything
                     // is shown at once.
-                    float rise = (fired.Contains("skip") ? 1f : ara(start, child.ClassListContains("ap-btns") ? 0.26f : 0.4f));
+                    float rise = (fired.Contains("skip") ? 1f : ARamp(start, child.ClassListContains("ap-btns") ? 0.26f : 0.4f));
                     child.style.opacity = rise;
                     child.style.translate = new StyleTranslate(new Translate(new Length(0f), new Length(TickWatchingSeconds * (1f - ChatWindowUI.FOut(rise)))));
                 }
-                skipTip.style.opacity = ((built && t >= aqz()) ? 0f : 1f);
+                skipTip.style.opacity = ((built && t >= revEnd()) ? 0f : 1f);
                 backCv.MarkDirtyRepaint();
                 crackCv.MarkDirtyRepaint();
                 sparkCv.MarkDirtyRepaint();
@@ -532,7 +532,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class fn
+        private sealed partial class FuseFxScope
         {
             public System.Random rnd;
 
@@ -712,13 +712,13 @@ namespace TalleNo.App
 
             public ChatWindowUI.FxCanvas confCv;
 
-            internal float asd()
+            internal float Rand01()
             {
                 // A uniform value in [0, 1).
                 return (float)rnd.NextDouble();
             }
 
-            internal float ase()
+            internal float Ser()
             {
                 // A uniform value in [-0.5, 0.5).
                 return (float)rnd.NextDouble() - 0.5f;
@@ -731,7 +731,7 @@ namespace TalleNo.App
                 return TDropEnd + 0.6f + wait;
             }
 
-            internal float asg()
+            internal float TPour()
             {
                 return asf() + 0.5f;
             }
@@ -746,38 +746,38 @@ namespace TalleNo.App
                 return 2f;
             }
 
-            internal float asj()
+            internal float TPourEnd()
             {
-                return asg() + asi();
+                return TPour() + asi();
             }
 
-            internal float ask()
+            internal float TUpLip()
             {
                 // The colour change on an upgrade starts 55% of the way through the strike.
-                return asg() + asi() * 0.55f;
+                return TPour() + asi() * 0.55f;
             }
 
-            internal float asl()
+            internal float TBurstLip()
             {
                 // On a burst the cracking starts 60% of the way through the strike.
-                return asg() + asi() * 0.6f;
+                return TPour() + asi() * 0.6f;
             }
 
-            internal float asm()
+            internal float TBoom()
             {
-                return asj() + 0.15f;
+                return TPourEnd() + 0.15f;
             }
 
             internal float asn()
             {
-                return asm() + 0.9f;
+                return TBoom() + 0.9f;
             }
 
             /// <summary>
             /// This gives the offset of each mark after asn(). Index 1 is at 0 s, index 2 at 0.36 s
             /// and any other index at 0.7 s, so the order is not by index.
             /// </summary>
-            internal float aso(int i)
+            internal float TCrack(int i)
             {
                 float a = asn();
                 float b;
@@ -802,19 +802,19 @@ namespace TalleNo.App
                 return a + b;
             }
 
-            internal float asp()
+            internal float TBreak()
             {
                 return asn() + 1.05f;
             }
 
-            internal float asq()
+            internal float TRise()
             {
-                return asp() + BagFxGap;
+                return TBreak() + BagFxGap;
             }
 
             internal float asr()
             {
-                return asq() + 0.75f;
+                return TRise() + 0.75f;
             }
 
             internal float ass()
@@ -828,41 +828,41 @@ namespace TalleNo.App
                 return ass() + 0.3f;
             }
 
-            internal float asu(float tt)
+            internal float PourIn(float tt)
             {
                 if (tt < asf())
                 {
                     return 0f;
                 }
-                if (tt < asg())
+                if (tt < TPour())
                 {
                     // 1.012291 rad is 58°, so the lift ends exactly where the strike phase begins.
-                    return 1.012291f * ChatWindowUI.FIO(ChatWindowUI.FK(tt, asf(), asg() - asf()));
+                    return 1.012291f * ChatWindowUI.FIO(ChatWindowUI.FK(tt, asf(), TPour() - asf()));
                 }
-                if (tt < asj())
+                if (tt < TPourEnd())
                 {
                     // During the strike the angle goes from 58° to 78°.
-                    return (58f + 20f * ChatWindowUI.FK(tt, asg(), asi())) * ((float)Math.PI / 180f);
+                    return (58f + 20f * ChatWindowUI.FK(tt, TPour(), asi())) * ((float)Math.PI / 180f);
                 }
                 // 1.3613569 rad is 78°. The angle eases from there back to 0 over 0.6 s, with no
-                // jump at asj().
-                return 1.3613569f * (1f - ChatWindowUI.FIO(ChatWindowUI.FK(tt, asj(), 0.6f)));
+                // jump at TPourEnd().
+                return 1.3613569f * (1f - ChatWindowUI.FIO(ChatWindowUI.FK(tt, TPourEnd(), 0.6f)));
             }
 
-            internal float asv(float tt)
+            internal float RiseK(float tt)
             {
-                // The progress starts 0.15 s into the strike and still finishes at asj().
-                return ChatWindowUI.FIO(ChatWindowUI.FK(tt, asg() + 0.15f, asi() - 0.15f));
+                // The progress starts 0.15 s into the strike and still finishes at TPourEnd().
+                return ChatWindowUI.FIO(ChatWindowUI.FK(tt, TPour() + 0.15f, asi() - 0.15f));
             }
 
-            internal bool asw(float tt)
+            internal bool GlintOn(float tt)
             {
-                return up && tt >= ask();
+                return up && tt >= TUpLip();
             }
 
-            internal bool asx(float tt)
+            internal bool SteamOn(float tt)
             {
-                return burst && tt >= asl();
+                return burst && tt >= TBurstLip();
             }
         }
     }

@@ -8,7 +8,7 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class GachaFx
+        private sealed partial class FuseFxScope
         {
             internal float Glow(float tt)
             {
@@ -20,10 +20,10 @@ namespace TalleNo.App
 
             internal Color MetalColor(float tt, float k)
             {
-                if (asw(tt)) return Ramp(GoldRamp, k);
-                if (asx(tt))
+                if (GlintOn(tt)) return Ramp(GoldRamp, k);
+                if (SteamOn(tt))
                 {
-                    float cool = FK(tt, asl(), 0.5f);
+                    float cool = FK(tt, TBurstLip(), 0.5f);
                     // While cooling, the ramp position falls to half and flickers by up to 8% at
                     // 40 rad/s, which reads as the metal losing heat.
                     return Ramp(HeatRamp, k * Mathf.Lerp(1f, 0.5f, cool) * (0.92f + 0.08f * Mathf.Sin(tt * 40f)));
@@ -34,9 +34,9 @@ namespace TalleNo.App
             internal float PoolFill(float tt)
             {
                 // The pool fills in proportion to the ore that has landed until the pour starts,
-                // then drains as asv rises, and stays empty afterwards.
-                if (tt < asg()) return (float)landed / N;
-                if (tt < asj()) return 1f - asv(tt);
+                // then drains as RiseK rises, and stays empty afterwards.
+                if (tt < TPour()) return (float)landed / N;
+                if (tt < TPourEnd()) return 1f - RiseK(tt);
                 return 0f;
             }
 
@@ -46,20 +46,20 @@ namespace TalleNo.App
             /// Index 0 stays at zero so a crack's stage index cr.st can read this array directly;
             /// stages 1 to 3 open in 0.18, 0.18 and 0.22 s.
             /// </summary>
-            internal float[] Ps(float tt) { return new[] { 0f, FOut(FK(tt, aso(1), 0.18f)), FOut(FK(tt, aso(2), 0.18f)), FOut(FK(tt, aso(3), 0.22f)) }; }
+            internal float[] Ps(float tt) { return new[] { 0f, FOut(FK(tt, TCrack(1), 0.18f)), FOut(FK(tt, TCrack(2), 0.18f)), FOut(FK(tt, TCrack(3), 0.22f)) }; }
 
             /// <summary>
             /// Each of the three stages adds a steady 0.18 plus a flash of 0.90 that decays at rate
             /// 7 (about a third left after 0.14 s), and the glow then ramps up over the last 0.3 s
-            /// before asp().
+            /// before TBreak().
             /// </summary>
-            internal float CrackGlow(float tt) { float I = 0.30f; for (int i=1;i<=3;i++) if (tt >= aso(i)) I += 0.18f + 0.90f * Mathf.Exp(-(tt - aso(i)) * 7f); return I + 1.30f * FK(tt, asp() - 0.3f, 0.3f); }
+            internal float CrackGlow(float tt) { float I = 0.30f; for (int i=1;i<=3;i++) if (tt >= TCrack(i)) I += 0.18f + 0.90f * Mathf.Exp(-(tt - TCrack(i)) * 7f); return I + 1.30f * FK(tt, TBreak() - 0.3f, 0.3f); }
 
             /// <summary>
             /// Each stage adds a small scale kick that grows by stage (0.018, 0.026, 0.034) and
-            /// dies quickly, and a quadratic 2.5% swell builds over the 0.3 s before asp().
+            /// dies quickly, and a quadratic 2.5% swell builds over the 0.3 s before TBreak().
             /// </summary>
-            internal float RevealScale(float tt) { float k = 1f; for (int i=1;i<=3;i++) if (tt >= aso(i)) k += (0.018f + 0.008f * (i - 1)) * Mathf.Exp(-(tt - aso(i)) * 12f); return k + 0.025f * Mathf.Pow(FK(tt, asp()-0.3f, 0.3f), 2f); }
+            internal float RevealScale(float tt) { float k = 1f; for (int i=1;i<=3;i++) if (tt >= TCrack(i)) k += (0.018f + 0.008f * (i - 1)) * Mathf.Exp(-(tt - TCrack(i)) * 12f); return k + 0.025f * Mathf.Pow(FK(tt, TBreak()-0.3f, 0.3f), 2f); }
 
             internal void BuildCam()
             {
@@ -68,11 +68,11 @@ namespace TalleNo.App
                 CAM.Add(new float[] { TDrop, 1.20f, 150f, 285f });
                 CAM.Add(new float[] { TDropEnd, 1.26f, 142f, 270f });
                 CAM.Add(new float[] { asf() + 0.20f, 1.14f, 162f, 318f });
-                CAM.Add(new float[] { asg() + 0.35f, 1.20f, 192f, 392f });
-                CAM.Add(new float[] { asj(), 1.30f, 200f, 452f });
+                CAM.Add(new float[] { TPour() + 0.35f, 1.20f, 192f, 392f });
+                CAM.Add(new float[] { TPourEnd(), 1.30f, 200f, 452f });
                 CAM.Add(new float[] { asn() + 0.30f, 1.42f, 200f, 462f });
-                CAM.Add(new float[] { asp(), 1.34f, 200f, 458f });
-                CAM.Add(new float[] { asq() + 0.55f, 1.00f, 190f, 320f });
+                CAM.Add(new float[] { TBreak(), 1.34f, 200f, 458f });
+                CAM.Add(new float[] { TRise() + 0.55f, 1.00f, 190f, 320f });
                 CAM.Add(new float[] { 999f, 1.00f, 190f, 320f });
             }
 
@@ -102,11 +102,11 @@ namespace TalleNo.App
             {
                 for (int i = 0; i < n; i++)
                 {
-                    float ang = asd() * 6.283f;
-                    float sp = s0 + asd() * (s1 - s0);
+                    float ang = Rand01() * 6.283f;
+                    float sp = s0 + Rand01() * (s1 - s0);
                     // A quarter of the speed is taken off vy, so particles tend to rise, and the
                     // two colours alternate by index.
-                    parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(ang) * sp, vy = Mathf.Sin(ang) * sp - sp * 0.35f, g = g, life = life * (0.6f + asd() * 0.6f), sz = 1.6f + asd() * 2.2f, c = i % 2 == 0 ? c1 : c2 });
+                    parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(ang) * sp, vy = Mathf.Sin(ang) * sp - sp * 0.35f, g = g, life = life * (0.6f + Rand01() * 0.6f), sz = 1.6f + Rand01() * 2.2f, c = i % 2 == 0 ? c1 : c2 });
                 }
             }
 
@@ -370,9 +370,9 @@ namespace TalleNo.App
 
             internal void DrawChains(Painter2D p, float w, float h)
             {
-                // Chains, pour and mould are all drawn only until asp(), the reveal point.
-                if (t >= asp()) return;
-                float ang = asu(t) + wob * 0.06f;
+                // Chains, pour and mould are all drawn only until TBreak(), the reveal point.
+                if (t >= TBreak()) return;
+                float ang = PourIn(t) + wob * 0.06f;
                 Vector2 left = Wob(new Vector2(-58f, -26f), ang);
                 Vector2 right = Wob(new Vector2(52f, -26f), ang);
                 Vector2 hook = new Vector2(PV.x - 4f, PV.y - 122f);
@@ -409,8 +409,8 @@ namespace TalleNo.App
 
             internal void DrawPour(Painter2D p, float w, float h)
             {
-                if (t >= asp()) return;
-                float ang = asu(t) + wob * 0.06f;
+                if (t >= TBreak()) return;
+                float ang = PourIn(t) + wob * 0.06f;
                 float glow = Glow(t);
                 Color col = MetalColor(t, glow);
                 Vector2 mouth = new Vector2(CPX + OPEN.x, CPY + OPEN.y);
@@ -421,7 +421,7 @@ namespace TalleNo.App
                 {
                     // The pool surface slides from the open mouth to the lip as the crucible
                     // tilts, and it stays at the lip once the pour begins.
-                    float tilt = t < asf() ? 0f : t < asg() ? FIO(FK(t, asf(), asg() - asf())) : 1f;
+                    float tilt = t < asf() ? 0f : t < TPour() ? FIO(FK(t, asf(), TPour() - asf())) : 1f;
                     Vector2 c = new Vector2(CPX + Mathf.Lerp(OPEN.x, LIP.x - 14f, tilt), CPY + Mathf.Lerp(OPEN.y + 26f - 20f * Mathf.Min(1f, fill), LIP.y + 7f, tilt));
                     float rx = 26f + 28f * Mathf.Min(1f, fill * 1.4f);
                     float ry = rx * 0.27f;
@@ -453,15 +453,15 @@ namespace TalleNo.App
 
             internal void DrawMold(Painter2D p, float w, float h)
             {
-                if (t >= asp() || !built) return;
-                float cool = FK(t, asm(), 0.9f);
+                if (t >= TBreak() || !built) return;
+                float cool = FK(t, TBoom(), 0.9f);
                 Color crust = burst ? (Color)new Color32(29, 20, 17, 255) : (Color)new Color32(58, 63, 70, 255);
-                // The sprue shows from just after the pour until 0.5 s after asj(); it fades to
+                // The sprue shows from just after the pour until 0.5 s after TPourEnd(); it fades to
                 // 40% alpha while its colour blends into the crust.
-                if (t >= asg() + 0.1f && t < asj() + 0.5f)
+                if (t >= TPour() + 0.1f && t < TPourEnd() + 0.5f)
                 {
                     Color sprue = Color.Lerp(MetalColor(t, 0.95f), crust, cool);
-                    sprue.a = 1f - FK(t, asj(), 0.5f) * 0.6f;
+                    sprue.a = 1f - FK(t, TPourEnd(), 0.5f) * 0.6f;
                     p.fillColor = sprue;
                     p.BeginPath();
                     p.MoveTo(new Vector2(108f, 30f));

@@ -7,7 +7,7 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         // ====== 黒鍋崩壊演出 ======
-        private sealed partial class FxRun
+        private sealed partial class FuseFxScope
         {
             internal void DrawScorch(Painter2D p, float w, float h)
             {
@@ -23,7 +23,7 @@ namespace TalleNo.App
                 if (t >= TPour() && t <= TPourEnd() + 0.25f)
                 {
                     float rat = PourIn(t);
-                    var c = PourPt(LIP + new Vector2(6, 2), rat);
+                    var c = Wob(LIP + new Vector2(6, 2), rat);
                     var vv = c + new Vector2(12, BagFxIcon);
                     var mpt = SPRUE;
                     float ip = FOut(FK(t, TPour(), 0.16f));
@@ -34,7 +34,7 @@ namespace TalleNo.App
                     // The parameter is only drawn from ic to ip, so the stream grows from the lip
                     // toward the sprue, then empties from the lip end after TPourEnd.
                     for (int i = 0; i <= 24; i++) { float x = Mathf.Lerp(ic, ip, i / 24f); pts[i] = (1 - x) * (1 - x) * c + 2 * (1 - x) * x * vv + x * x * mpt; }
-                    var body = KanColor(t, 1f); var edge = KanColor(t, 0.85f);
+                    var body = MetalColor(t, 1f); var edge = MetalColor(t, 0.85f);
                     p.lineCap = LineCap.Round; p.lineJoin = LineJoin.Round;
                     // Two wide translucent strokes give the glow. The per-segment strokes that
                     // follow taper the width along the stream, and a thin bright core is drawn
@@ -193,39 +193,39 @@ namespace TalleNo.App
                 for (int i = 0; i < N; i++)
                 {
                     float td = TDrop + i * GAP + 0.42f;
-                    if (prev < td && tt >= td) { landed++; var src = PourPt(OPEN + new Vector2(0, 4), 0); Puff(src.x + Ser() * 20, src.y, lots > 1 ? 3 : 7, KanColor(tt, 1), KanColor(tt, .8f), ReelCellW, 200, 900, .6f); ripples.Add(new Vector2(Ser() * 24, tt)); wobV += (i % 2 == 1 ? 0.6f : -0.6f) * (lots > 1 ? 0.3f : 1); Tap(lots > 1 ? 0.6f : 1.6f, BagFxGap); }
+                    if (prev < td && tt >= td) { landed++; var src = Wob(OPEN + new Vector2(0, 4), 0); Burst(src.x + Ser() * 20, src.y, lots > 1 ? 3 : 7, MetalColor(tt, 1), MetalColor(tt, .8f), ReelCellW, 200, 900, .6f); ripples.Add(new Vector2(Ser() * 24, tt)); wobV += (i % 2 == 1 ? 0.6f : -0.6f) * (lots > 1 ? 0.3f : 1); Shake(lots > 1 ? 0.6f : 1.6f, BagFxGap); }
                 }
                 // Damped spring on the wobble: stiffness 90 pulls wob back to zero, damping 6
                 // drains wobV. Velocity is updated before position, a semi-implicit Euler step
                 // that stays stable at normal frame dt.
                 wobV += -wob * 90 * dt - wobV * 6 * dt; wob += wobV * dt;
-                float a = Intensity(tt);
+                float a = Glow(tt);
                 // Spawn chance per frame is dt * rate * intensity, so the expected spawn rate is
                 // independent of frame rate. Example: dt 0.016 and a 1 gives a 0.42 chance, about
                 // 26 bubbles per second.
                 if (tt < TPourEnd() && a > 0.5f && Rand01() < dt * 26 * a) bubbles.Add(new Vector3(Ser() * 70, 1.5f, tt));
-                if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24 * a) { var h2 = PourPt(OPEN, PourIn(tt)); parts.Add(new FxQ { x = h2.x + Ser() * ReelCellW, y = h2.y, vx = Ser() * 30, vy = -50 - Rand01() * ReelCellW, g = -20, life = 1.1f + Rand01(), sz = 1 + Rand01() * 1.6f, c = KanColor(tt, 0.9f) }); }
+                if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24 * a) { var h2 = Wob(OPEN, PourIn(tt)); parts.Add(new FxQ { x = h2.x + Ser() * ReelCellW, y = h2.y, vx = Ser() * 30, vy = -50 - Rand01() * ReelCellW, g = -20, life = 1.1f + Rand01(), sz = 1 + Rand01() * 1.6f, c = MetalColor(tt, 0.9f) }); }
                 if (Rand01() < dt * 5) parts.Add(new FxQ { x = -40 + Rand01() * 460, y = 560, vx = Ser() * TickWatchingSeconds, vy = -25 - Rand01() * 25, g = 0, life = 3 + Rand01() * 2, sz = 1 + Rand01(), c = new Color(1, 0.6f, 0.25f, 0.7f) });
                 if (built && tt > TPour() + 0.15f && tt < TPourEnd())
                 {
-                    if (Rand01() < dt * 40) Puff(SPRUE.x + Ser() * 8, SPRUE.y, 2, KanColor(tt, 1), KanColor(tt, .85f), 40, 150, 900, .5f);
+                    if (Rand01() < dt * 40) Burst(SPRUE.x + Ser() * 8, SPRUE.y, 2, MetalColor(tt, 1), MetalColor(tt, .85f), 40, 150, 900, .5f);
                     if (GlintOn(tt) && Rand01() < dt * 30) glints.Add(new Vector3(MC.x - 54 + Rand01() * 108, MC.y - 54 + 108 * (1 - RiseK(tt)) + Rand01() * 108 * RiseK(tt), tt));
                     if (SteamOn(tt) && Rand01() < dt * 14) steam.Add(new FxSteam { x = MC.x + Ser() * 80, y = MC.y - 40 + Rand01() * 50, vx = Ser() * BagFxIcon, vy = -30 - Rand01() * 30, r0 = 6 + Rand01() * 8, at = tt, life = 1.2f, dark = true });
                 }
-                if (up && prev < TUpLip() && tt >= TUpLip()) { RingFlash(0.26f); Confetti(new Color(1, .84f, .42f), 0.5f, 0.45f); Tap(5, 0.35f); Puff(SPRUE.x, SPRUE.y + 30, 30, new Color(1, .96f, .78f), new Color(1, .82f, .29f), 120, 320, 500, .9f); }
-                if (burst && prev < TBurstLip() && tt >= TBurstLip()) { RingFlash(0.16f); Tap(3, 0.3f); Puff(SPRUE.x, SPRUE.y + 20, 14, new Color(.48f, .1f, .04f), new Color(.16f, .1f, .08f), ReelCellW, 200, 700, 0.7f); }
+                if (up && prev < TUpLip() && tt >= TUpLip()) { Stop(0.26f); Flash(new Color(1, .84f, .42f), 0.5f, 0.45f); Shake(5, 0.35f); Burst(SPRUE.x, SPRUE.y + 30, 30, new Color(1, .96f, .78f), new Color(1, .82f, .29f), 120, 320, 500, .9f); }
+                if (burst && prev < TBurstLip() && tt >= TBurstLip()) { Stop(0.16f); Shake(3, 0.3f); Burst(SPRUE.x, SPRUE.y + 20, 14, new Color(.48f, .1f, .04f), new Color(.16f, .1f, .08f), ReelCellW, 200, 700, 0.7f); }
                 if (prev < TBoom() && tt >= TBoom())
                 {
                     for (int k = 0; k < 18; k++) steam.Add(new FxSteam { x = MC.x - 50 + Rand01() * 100, y = MC.y - 70 + Rand01() * 90, vx = Ser() * 20, vy = -30 - Rand01() * 40, r0 = 8 + Rand01() * 12, at = tt + Rand01() * 0.5f, life = 1.3f + Rand01() * 0.6f, dark = burst });
-                    Puff(MC.x, MC.y - 30, EmblemCount, burst ? new Color(0.54f, 0.16f, 0.06f) : new Color(1, 0.7f, 0.35f), burst ? new Color(0.23f, 0.13f, 0.1f) : new Color(1, 0.88f, 0.63f), 30, 110, 300, 0.5f);
+                    Burst(MC.x, MC.y - 30, EmblemCount, burst ? new Color(0.54f, 0.16f, 0.06f) : new Color(1, 0.7f, 0.35f), burst ? new Color(0.23f, 0.13f, 0.1f) : new Color(1, 0.88f, 0.63f), 30, 110, 300, 0.5f);
                 }
                 for (int st = 1; st <= 3; st++)
                 {
                     float ts = TCrack(st);
                     if (prev < ts && tt >= ts)
                     {
-                        RingFlash(0.055f + (st - 1) * 0.015f);
-                        Tap(1.5f + (st - 1) * 1.2f, 0.22f);
+                        Stop(0.055f + (st - 1) * 0.015f);
+                        Shake(1.5f + (st - 1) * 1.2f, 0.22f);
                         var hit = cracks.FindAll(c => c.st == st);
                         foreach (var c in hit)
                         {
@@ -264,32 +264,32 @@ namespace TalleNo.App
                 }
                 if (prev < TBreak() && tt >= TBreak())
                 {
-                    RingFlash(0.13f); Tap(7, 0.45f);
+                    Stop(0.13f); Shake(7, 0.45f);
                     if (burst)
                     {
-                        Confetti(new Color(0.47f, 0.08f, 0.04f), 0.45f, 0.5f);
-                        Puff(MC.x, MC.y, 30, new Color(0.88f, 0.22f, 0.22f), new Color(0.35f, 0.1f, 0.06f), 120, 380, 700, 0.9f);
+                        Flash(new Color(0.47f, 0.08f, 0.04f), 0.45f, 0.5f);
+                        Burst(MC.x, MC.y, 30, new Color(0.88f, 0.22f, 0.22f), new Color(0.35f, 0.1f, 0.06f), 120, 380, 700, 0.9f);
                         for (int k = 0; k < 22; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 180, y = MC.y + Ser() * 110, vx = Ser() * ReelCellW, vy = -20 - Rand01() * 50, r0 = 14 + Rand01() * BagFxIcon, at = tt + Rand01() * 0.2f, life = 1.8f + Rand01() * 0.8f, dark = true });
                     }
                     else
                     {
-                        Confetti(Color.white, 0.85f, 0.4f);
-                        Puff(MC.x, MC.y, LupinKeep, rc, Color.Lerp(rc, Color.white, 0.5f), 150, 460, 380, 0.9f);
+                        Flash(Color.white, 0.85f, 0.4f);
+                        Burst(MC.x, MC.y, LupinKeep, rc, Color.Lerp(rc, Color.white, 0.5f), 150, 460, 380, 0.9f);
                     }
                     // The break shatters the mould into heavy debris spread over a 250 x 171 area
                     // from MOLD. The burst case throws more, larger and darker fragments.
                     for (int k = 0; k < (burst ? 70 : LupinKeep); k++)
                         parts.Add(new FxQ { x = MOLD.x + Rand01() * 250, y = MOLD.y + Rand01() * 171, vx = Ser() * 400, vy = -Rand01() * 300, g = 1100, life = 0.9f, sz = 2 + Rand01() * (burst ? 5 : 3), c = burst ? (Rand01() < 0.5f ? (Color)new Color32(29, 20, 17, 255) : new Color32(58, 26, 18, 255)) : (Rand01() < 0.5f ? (Color)new Color32(176, 138, 90, 255) : new Color32(110, 84, 54, 255)), dull = true });
                 }
-                if (burst && prev < TBreak() + 0.32f && tt >= TBreak() + 0.32f) { Tap(4, 0.25f); Puff(MC.x, MC.y + 90, EmblemCount, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40, 140, 900, 0.6f); }
+                if (burst && prev < TBreak() + 0.32f && tt >= TBreak() + 0.32f) { Shake(4, 0.25f); Burst(MC.x, MC.y + 90, EmblemCount, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40, 140, 900, 0.6f); }
                 if (burst && prev < TBreak() + 0.8f && tt >= TBreak() + 0.8f)
                 {
-                    Puff(MC.x, MC.y + 40, 10, new Color(0.88f, 0.22f, 0.22f), new Color(1, 0.48f, 0.29f), 30, 90, 500, 0.5f);
+                    Burst(MC.x, MC.y + 40, 10, new Color(0.88f, 0.22f, 0.22f), new Color(1, 0.48f, 0.29f), 30, 90, 500, 0.5f);
                     for (int k = 0; k < 8; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 40, y = MC.y + 44, vx = Ser() * 20, vy = -30 - Rand01() * 30, r0 = TickWatchingSeconds + Rand01() * TickWatchingSeconds, at = tt, life = 1.6f, dark = true });
                 }
                 if (up && prev < TRise() + 0.5f && tt >= TRise() + 0.5f)
                 {
-                    Confetti(new Color(1, .84f, .42f), 0.35f, 0.5f);
+                    Flash(new Color(1, .84f, .42f), 0.35f, 0.5f);
                     var cc = new Color32[] { new Color32(255, 201, 60, 255), new Color32(224, 57, 57, 255), new Color32(79, 179, 232, 255), new Color32(47, 168, 79, 255), new Color32(155, 107, 224, 255) };
                     float cw = over.layout.width;
                     for (int i = 0; i < 80; i++) confs.Add(new FxConf { x = Rand01() * cw, y = -20 - Rand01() * ReelCellW, vx = Ser() * ReelCellW, vy = 120 + Rand01() * 160, r = Rand01() * 6, w = Ser() * 12, c = cc[i % 5], at = tt + Rand01() * 0.3f });

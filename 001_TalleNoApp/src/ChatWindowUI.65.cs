@@ -8,11 +8,11 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-    private sealed partial class fn
+    private sealed partial class FuseFxScope
     {
         internal void auf()
         {
-            if (over.panel == null) { ato(); return; }
+            if (over.panel == null) { Finish(); return; }
             float realt = Time.realtimeSinceStartup;
             // Clamp the real-time step to 0.05 s so a hitch or a paused editor doesn't jump the
             // timeline; e.g. a 0.3 s stall still advances only 0.05 × speed.
@@ -26,11 +26,11 @@ namespace TalleNo.App
             if (!sent && t >= 0.3f) { sent = true; send?.Invoke(); }
             // Wait counter for the fuse result: it only grows while the timeline sits at the point
             // where the result is needed, and after 6 s of accumulated waiting the sequence gives
-            // up through ato().
-            if (!asc._fuseGot && t + dt >= asf() - 0.05f) { wait += dt; if (wait > 6f) { ato(); return; } }
+            // up through Finish().
+            if (!asc._fuseGot && t + dt >= asf() - 0.05f) { wait += dt; if (wait > 6f) { Finish(); return; } }
             // The result-dependent part of the sequence is built once, on the first frame after
             // the fuse result arrives.
-            if (asc._fuseGot && !built) atn();
+            if (asc._fuseGot && !built) Build();
             if (skipReq && built) { skipReq = false;
                 // A skip is honoured only after the build; it jumps to the button time, counts
                 // every ore as landed and drops all live particles and effects so nothing from the
@@ -38,37 +38,37 @@ namespace TalleNo.App
                 if (t < ass()) { t = ass(); landed = N; parts.Clear(); steam.Clear(); beams.Clear(); glints.Clear(); bubbles.Clear(); ripples.Clear(); flashes.Clear(); shakes.Clear(); stopUntil = 0; dt = 0; } }
             float prev = t; t += dt;
             // At speed 40 or more the step is split into 8 sub-steps so time-triggered events
-            // inside a long step still fire in order; e.g. dt 0.4 runs aue eight times over 0.05
+            // inside a long step still fire in order; e.g. dt 0.4 runs Tick eight times over 0.05
             // each.
             if (speed >= 40f) { float sd = dt / 8f, pr = prev;
-                for (int i = 0; i < 8; i++) { aue(pr, pr + sd, sd); pr += sd; } }
-            else aue(prev, t, dt);
+                for (int i = 0; i < 8; i++) { Tick(pr, pr + sd, sd); pr += sd; } }
+            else Tick(prev, t, dt);
 
             var lay = over.layout; float W = lay.width, H = lay.height;
             // Layout isn't resolved yet on the first frames; placing anything with zero width
             // would put it at the origin.
             if (W <= 0) return;
-            var cv = atg(t);
+            var cv = Cam(t);
             float shx = 0f, shy = 0f;
             // Each shake is (strength, start, duration) and fades linearly to zero over its
             // duration; overlapping shakes add.
-            foreach (var sh in shakes) { float k = (t - sh.Item2) / sh.Item3; if (k >= 0 && k < 1) { shx += ase() * 2f * sh.Item1 * (1 - k); shy += ase() * 2f * sh.Item1 * (1 - k); } }
+            foreach (var sh in shakes) { float k = (t - sh.Item2) / sh.Item3; if (k >= 0 && k < 1) { shx += Ser() * 2f * sh.Item1 * (1 - k); shy += Ser() * 2f * sh.Item1 * (1 - k); } }
             // cv packs (zoom, focus x, focus y); translating by the half-size minus focus × zoom
             // keeps the focus point at the screen centre.
             cam.style.translate = new Translate(new Length(W / 2f - cv.y * cv.x + shx), new Length(H / 2f - cv.z * cv.x + shy));
             cam.style.scale = new Scale(new Vector2(cv.x, cv.x));
 
-            float coolSpd = asy(t);
+            float coolSpd = Glow(t);
             // Product of two sines gives an irregular flicker between 0.7 and 1.0.
             float flick = 0.85f + 0.15f * Mathf.Sin(t * 23f) * Mathf.Sin(t * 7.3f);
 
             // ── 조명 ──
-            float aLamp = 1 - FK(t, asj(), 0.8f);
-            Vector2 LA = atb(OPEN, asu(t)); FxPlace(lightA, LA.x - 260, LA.y - 260, 520, 520);
-            lightA.style.unityBackgroundImageTintColor = WithA(asz(t, coolSpd), 0.34f * coolSpd * flick * aLamp);
-            float bBoostL = (built && t >= asg() ? asv(t) : 0f) * (1 - FK(t, asm(), 0.9f));
+            float aLamp = 1 - FK(t, TPourEnd(), 0.8f);
+            Vector2 LA = Wob(OPEN, PourIn(t)); FxPlace(lightA, LA.x - 260, LA.y - 260, 520, 520);
+            lightA.style.unityBackgroundImageTintColor = WithA(MetalColor(t, coolSpd), 0.34f * coolSpd * flick * aLamp);
+            float bBoostL = (built && t >= TPour() ? RiseK(t) : 0f) * (1 - FK(t, TBoom(), 0.9f));
             FxPlace(lightB, MC.x - 200, MC.y - 200, 400, 400);
-            lightB.style.unityBackgroundImageTintColor = WithA(asz(t, 1f), 0.26f * bBoostL * flick);
+            lightB.style.unityBackgroundImageTintColor = WithA(MetalColor(t, 1f), 0.26f * bBoostL * flick);
 
             // ── 광석 낙하 ──
             for (int i = 0; i < N; i++)
@@ -82,7 +82,7 @@ namespace TalleNo.App
                 // every frame, so the path doesn't jitter.
                 var rndI = new System.Random(i * 31 + 7);
                 float x0 = 30f + (float)rndI.NextDouble() * 200f;
-                Vector2 T2 = atb(OPEN + new Vector2(0f, BagFxIcon), 0f);
+                Vector2 T2 = Wob(OPEN + new Vector2(0f, BagFxIcon), 0f);
                 float tx = T2.x + ((float)rndI.NextDouble() - 0.5f) * 30f;
                 // Lerped straight line lifted by a sine hump, giving an arc that peaks mid-fall by
                 // ReelCellW pixels.
@@ -92,32 +92,32 @@ namespace TalleNo.App
                 ores[i].style.rotate = new Rotate(new Angle(k * (4f + (float)rndI.NextDouble() * 4f) * Mathf.Rad2Deg));
             }
 
-            bool cruAlive = t < asp();
+            bool cruAlive = t < TBreak();
             cru.style.display = cruAlive ? DisplayStyle.Flex : DisplayStyle.None;
             if (cruAlive)
             {
-                cru.style.rotate = new Rotate(new Angle((asu(t) + wob * 0.06f) * Mathf.Rad2Deg));
+                cru.style.rotate = new Rotate(new Angle((PourIn(t) + wob * 0.06f) * Mathf.Rad2Deg));
                 cru.style.unityBackgroundImageTintColor = Color.Lerp(Color.white, new Color(1f, 0.8f, 0.66f), coolSpd * 0.55f);
             }
 
             // ── 거푸집 ──
-            bool moldAlive = t < asp();
+            bool moldAlive = t < TBreak();
             moldBox.style.display = moldAlive ? DisplayStyle.Flex : DisplayStyle.None;
             moldSh.style.display = moldBox.style.display;
             if (moldAlive)
             {
                 // Over the last 0.35 s before the break, the mold jitters with growing amplitude
                 // up to 2.2 px.
-                float hop = FK(t, asp() - 0.35f, 0.35f) * 2.2f;
-                moldBox.style.translate = new Translate(new Length(ase() * hop), new Length(ase() * hop));
-                float s = ate(t); moldBox.style.scale = new Scale(new Vector2(s, s));
+                float hop = FK(t, TBreak() - 0.35f, 0.35f) * 2.2f;
+                moldBox.style.translate = new Translate(new Length(Ser() * hop), new Length(Ser() * hop));
+                float s = RevealScale(t); moldBox.style.scale = new Scale(new Vector2(s, s));
                 if (built && !cavShown) cavShown = true;
                 // Cavity fades in at 3 opacity units per second once built, driven by timeline dt
                 // so fast-forward speeds it too.
                 cavDark.style.opacity = cavEdge.style.opacity = built ? Mathf.Min(1f, cavEdge.style.opacity.value + dt * 3f) : 0f;
 
-                float fill = built ? asv(t) : 0f;
-                float bFlash = FK(t, asm(), 0.9f);
+                float fill = built ? RiseK(t) : 0f;
+                float bFlash = FK(t, TBoom(), 0.9f);
                 Color solidCol = burst ? new Color32(0x1d, 0x14, 0x11, 255) : new Color32(0x3a, 0x3f, 0x46, 255);
                 // The 1.07 factor lets the fill reach full height slightly before the fill value
                 // does; e.g. fill 0.5 gives about 57.8 px of 108.
@@ -126,24 +126,24 @@ namespace TalleNo.App
                 // Inner art sits at hh − 108 so it stays anchored to the mold bottom while the
                 // clipping box grows upward.
                 FxPlace(fillSil, 0, hh - 108, 108, 108); FxPlace(fillDet, 0, hh - 108, 108, 108); FxPlace(speckCv, 0, hh - 108, 108, 108);
-                Color lavaT = asz(t, 0.9f);
+                Color lavaT = MetalColor(t, 0.9f);
                 // Squaring the flash makes the lava-to-solid colour change start slowly and finish
                 // quickly.
                 fillSil.style.unityBackgroundImageTintColor = Color.Lerp(lavaT, solidCol, bFlash * bFlash);
                 fillDet.style.opacity = (burst ? BagFxGap : 0.32f) * (1 - bFlash);
                 fillGlow.style.opacity = fill > 0f ? (1f - bFlash) * 0.9f : 0f;
                 fillGlow.style.unityBackgroundImageTintColor = WithA(lavaT, 0.6f);
-                coolArt.style.opacity = burst ? 0f : FK(t, asm() + 0.35999998f, 0.54f);
+                coolArt.style.opacity = burst ? 0f : FK(t, TBoom() + 0.35999998f, 0.54f);
 
-                float finHL = FK(t, asp() - 0.3f, 0.3f);
+                float finHL = FK(t, TBreak() - 0.3f, 0.3f);
                 finGlow.style.opacity = finHL * 0.8f; finGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(rc, Color.white, 0.5f), 0.8f);
             }
 
             // ── 파쇄 ──
-            dim.style.opacity = t >= asp() ? 0.62f * FOut(FK(t, asp(), 0.6f)) : 0f;
-            if (shards != null && t >= asp())
+            dim.style.opacity = t >= TBreak() ? 0.62f * FOut(FK(t, TBreak(), 0.6f)) : 0f;
+            if (shards != null && t >= TBreak())
             {
-                float st = t - asp();
+                float st = t - TBreak();
                 float sa = 1f - FK(st, 0.45f, 0.5f);
                 foreach (var s in shards)
                 {
@@ -156,26 +156,26 @@ namespace TalleNo.App
                 }
             }
 
-            if (t >= asp() && !burst)
+            if (t >= TBreak() && !burst)
             {
-                Vector2 itemPos = aud();
-                float rtk = FBack(FK(t, asq(), 0.65f));
+                Vector2 itemPos = BoxPos();
+                float rtk = FBack(FK(t, TRise(), 0.65f));
                 float rs = Mathf.Lerp(108f, 144f, rtk);
                 revItem.style.display = DisplayStyle.Flex;
                 FxPlace(revItem, itemPos.x - rs / 2f, itemPos.y - rs / 2f, rs, rs);
-                float pulse = FK(t, asp(), 0.4f) * (0.85f + 0.15f * Mathf.Sin(t * 6f));
+                float pulse = FK(t, TBreak(), 0.4f) * (0.85f + 0.15f * Mathf.Sin(t * 6f));
                 FxPlace(revGlow, itemPos.x - 170f, itemPos.y - 170f, 340f, 340f);
                 revGlow.style.opacity = pulse; revGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(rc, Color.white, 0.25f), 0.85f);
                 if (up)
                 {
-                    float beamV = FK(t, asq(), 0.5f) * (0.75f + 0.25f * Mathf.Sin(t * 5f));
+                    float beamV = FK(t, TRise(), 0.5f) * (0.75f + 0.25f * Mathf.Sin(t * 5f));
                     FxPlace(pillar, itemPos.x - 70, -260, 140, itemPos.y + 320);
                     pillar.style.opacity = beamV * 0.8f; pillar.style.unityBackgroundImageTintColor = WithA(Color.Lerp(rc, Color.white, 0.4f), 0.8f);
                 }
             }
-            if (t >= asp() && burst)
+            if (t >= TBreak() && burst)
             {
-                float il = t - asp();
+                float il = t - TBreak();
                 float drop = FK(il, 0f, 0.32f);
                 // Slag drops 44 px over 0.32 s with an ease-in, then does one 6 px bounce over
                 // 0.25 s.
@@ -199,14 +199,14 @@ namespace TalleNo.App
 
             // Progress counter scales landed ore count to the real total; e.g. 3 of 10 landed with
             // total 500 shows 150 / 500.
-            atm(t < TDrop ? "" : t < TDropEnd ? TalleNo.Core.Items.NameOf(oreId) + " 넣는 중 · " + Mathf.RoundToInt(oreTotal * (float)landed / N).ToString("N0") + " / " + oreTotal.ToString("N0") : t < asg() ? (!asc._fuseGot && wait > 0.3f ? "녹이는 중… 거의 다 됐어요" : "녹이는 중…") : t < asj() ? (asw(t) ? "…빛깔이 바뀐다!" : asx(t) ? "어… 쇳물이 식어 간다…" : "붓는 중…") : t < asn() ? (burst ? "굳는다… 뭔가 이상하다" : "식히는 중…") : t < asp() ? "…" : "");
+            Cap(t < TDrop ? "" : t < TDropEnd ? TalleNo.Core.Items.NameOf(oreId) + " 넣는 중 · " + Mathf.RoundToInt(oreTotal * (float)landed / N).ToString("N0") + " / " + oreTotal.ToString("N0") : t < TPour() ? (!asc._fuseGot && wait > 0.3f ? "녹이는 중… 거의 다 됐어요" : "녹이는 중…") : t < TPourEnd() ? (GlintOn(t) ? "…빛깔이 바뀐다!" : SteamOn(t) ? "어… 쇳물이 식어 간다…" : "붓는 중…") : t < asn() ? (burst ? "굳는다… 뭔가 이상하다" : "식히는 중…") : t < TBreak() ? "…" : "");
             cap.style.top = H - 64; cap.style.left = (W - 240f) / 2f; cap.style.right = StyleKeyword.Auto;
 
             // ── ③ 카드 등장 ──
-            if (t >= asr() && !fired.Contains("card")) { fired.Add("card"); atq(); }
+            if (t >= asr() && !fired.Contains("card")) { fired.Add("card"); ShowResult(); }
             // The fired set makes card and button creation run once even if the timeline is
             // re-entered after a skip.
-            if (t >= ass() && !fired.Contains("btn")) { fired.Add("btn"); atr(); }
+            if (t >= ass() && !fired.Contains("btn")) { fired.Add("btn"); ShowButtons(); }
             // 도장 평가가 튀는 모션
             foreach (var st in ui.Children())
             {
@@ -237,67 +237,27 @@ namespace TalleNo.App
 
     }
 
-    private sealed partial class fw
+    private sealed partial class GoldChestRun
     {
-        public bool hasFrames;
-
-        public int curFrame;
-        public VisualElement chest;
-        public Texture2D[] frames;
-        public string phase;
-        public float phaseT0;
-        public List<(float, float, float, float, float, float)> coins;
-        public float cx;
-        public System.Random rnd;
-        public float cy;
-        public Color gold;
-        public Color gold2;
-        public bool done;
-        public IVisualElementScheduledItem job;
-        public VisualElement over;
-        public ChatWindowUI auh;
-        public VisualElement btns;
-        public Button bDouble;
-        public int doubles;
-        public int doubleMax;
-        public Label cap;
-        public Label cap2;
-        public float now;
-        public float t0;
-        public float W;
-        public float H;
-        public Label amt;
-        public VisualElement row;
-        public bool sent;
-        public Action send;
-        public int target;
-        public float[] muls;
-        public long shown;
-        public List<int> seq;
-        public Label[] cells;
-        public long amount;
-        public int lit;
-        public bool flipWin;
-        public ChatWindowUI.FxCanvas cv;
-        internal void aui(int f)
+        internal void Frame(int f)
         {
             if (!hasFrames || f == curFrame) return;
             // The frame index is clamped to 0..5, so frames needs at least six entries.
             curFrame = f; chest.style.backgroundImage = new StyleBackground(frames[Mathf.Clamp(f, 0, 5)]);
         }
 
-        internal void auj(string p) { phase = p; phaseT0 = Time.realtimeSinceStartup; }
+        internal void SetPhase(string p) { phase = p; phaseT0 = Time.realtimeSinceStartup; }
 
-        internal float auk() { return Time.realtimeSinceStartup - phaseT0; }
+        internal float PhaseT() { return Time.realtimeSinceStartup - phaseT0; }
 
         /// <summary>
         /// Each coin tuple is (x, y, vx, vy, radius, spin phase); launch upward between 260 and 480
         /// px/s.
         /// </summary>
-        internal void aul(int n, float spread)
+        internal void Spill(int n, float spread)
         { for (int i = 0; i < n; i++) coins.Add((cx + ((float)rnd.NextDouble() - 0.5f) * 30f, cy - 20f, ((float)rnd.NextDouble() - 0.5f) * spread, -260f - (float)rnd.NextDouble() * 220f, 4f + (float)rnd.NextDouble() * 3f, (float)rnd.NextDouble() * 6f)); }
 
-        internal void aum(Painter2D p, float w, float h)
+        internal void Draw(Painter2D p, float w, float h)
         {
             // 금빛 후광 — 흔들기 중엔 숨긴다
             if (phase != "shake")
@@ -316,45 +276,45 @@ namespace TalleNo.App
             if (phase == "flip")
             {
                 // Flip coin rises 150 px and falls over 1.4 s while spinning at 26 rad/s.
-                float k = Mathf.Clamp01(auk() / 1.4f), arc = cy + 110f - Mathf.Sin(k * Mathf.PI) * 150f, fl = Mathf.Cos(auk() * 26f), wdt = Mathf.Max(0.08f, Mathf.Abs(fl)) * 26f;
+                float k = Mathf.Clamp01(PhaseT() / 1.4f), arc = cy + 110f - Mathf.Sin(k * Mathf.PI) * 150f, fl = Mathf.Cos(PhaseT() * 26f), wdt = Mathf.Max(0.08f, Mathf.Abs(fl)) * 26f;
                 p.fillColor = fl > 0 ? gold : new Color(0.69f, 0.54f, 0.13f); p.BeginPath();
                 for (int i = 0; i <= EmblemCount; i++) { float a = i * Mathf.PI * 2f / BagFxIcon; var P = new Vector2(cx + Mathf.Cos(a) * wdt, arc + Mathf.Sin(a) * 26f); if (i == 0) p.MoveTo(P); else p.LineTo(P); }
                 p.ClosePath(); p.Fill();
             }
         }
 
-        internal void aun()
+        internal void Close()
         {
             // done makes this idempotent; the summary below runs only once, and only when a take
             // result was stored.
-            if (done) return; done = true; job?.Pause(); over.RemoveFromHierarchy(); auh._gacha = null;
-            var g = auh._gcTake; auh._gcTake = null;
+            if (done) return; done = true; job?.Pause(); over.RemoveFromHierarchy(); owner._gacha = null;
+            var g = owner._gcTake; owner._gcTake = null;
             if (g != null)
             {
-                auh.Sys("골드 상자 — " + (g.minutes > 0 ? "" : "") + "기본 " + ChatWindowUI.yk(g.@base) + " × " + g.mul.ToString("0.#") + (g.doubles > 0 ? " · 더블 " + g.doubles + "번" : "") + " = +" + ChatWindowUI.yk(g.amount) + " 골드");
+                owner.Sys("골드 상자 — " + (g.minutes > 0 ? "" : "") + "기본 " + ChatWindowUI.Thousands(g.@base) + " × " + g.mul.ToString("0.#") + (g.doubles > 0 ? " · 더블 " + g.doubles + "번" : "") + " = +" + ChatWindowUI.Thousands(g.amount) + " 골드");
                 // Toast tier from the multiplier: 50+ → 3, 30+ → 2, 3+ → 1, otherwise 0.
-                auh.Toast("+" + ChatWindowUI.yk(g.amount) + " 골드", "골드 상자 ×" + g.mul.ToString("0.#") + (g.doubles > 0 ? " · 더블 " + g.doubles : ""), true, gold, "chest_gold", g.mul >= 50 ? 3 : g.mul >= 30 ? 2 : g.mul >= 3 ? 1 : 0, null, 0, false);
+                owner.Toast("+" + ChatWindowUI.Thousands(g.amount) + " 골드", "골드 상자 ×" + g.mul.ToString("0.#") + (g.doubles > 0 ? " · 더블 " + g.doubles : ""), true, gold, "chest_gold", g.mul >= 50 ? 3 : g.mul >= 30 ? 2 : g.mul >= 3 ? 1 : 0, null, 0, false);
             }
         }
 
-        internal void auo()
-        { auj("offer"); btns.style.display = DisplayStyle.Flex; bDouble.style.display = doubles < doubleMax ? DisplayStyle.Flex : DisplayStyle.None; bDouble.text = doubles == 0 ? "더블!  (50:50 · 지면 절반)" : "한 번 더 더블!"; }
+        internal void Offer()
+        { SetPhase("offer"); btns.style.display = DisplayStyle.Flex; bDouble.style.display = doubles < doubleMax ? DisplayStyle.Flex : DisplayStyle.None; bDouble.text = doubles == 0 ? "더블!  (50:50 · 지면 절반)" : "한 번 더 더블!"; }
 
-        internal void aup()
+        internal void OnDouble()
         {
             // Only valid from the offer phase and below the double limit, so a repeated press
             // during a flip does nothing.
             if (phase != "offer" || doubles >= doubleMax) return;
-            btns.style.display = DisplayStyle.None; auh._gcDouble = null; auj("flip");
+            btns.style.display = DisplayStyle.None; owner._gcDouble = null; SetPhase("flip");
             cap.text = "앞면이면 2배…"; ((VisualElement)cap).style.color = Color.white; cap2.text = "";
-            auh._chat.GoldChest("double");
+            owner._chat.GoldChest("double");
         }
 
-        internal void auq()
+        internal void OnTake()
         {
             if (phase != "offer") return; btns.style.display = DisplayStyle.None;
-            auj("take"); cap.text = "받았습니다"; ((VisualElement)cap).style.color = Color.white; cap2.text = "";
-            auh._chat.GoldChest("take");
+            SetPhase("take"); cap.text = "받았습니다"; ((VisualElement)cap).style.color = Color.white; cap2.text = "";
+            owner._chat.GoldChest("take");
         }
     }
     }

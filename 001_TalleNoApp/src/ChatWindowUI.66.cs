@@ -8,7 +8,7 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         /// <summary>골드 상자 연출 — 흔들기 → 터짐 → 기본 금액 → 배수 사다리 → 더블/받기.</summary>
-        private sealed partial class fw
+        private sealed partial class GoldChestRun
         {
             internal void Tick()
             {
@@ -16,12 +16,12 @@ namespace TalleNo.App
                 if (over.panel == null)
                 {
                     job.Pause();
-                    auh._gacha = null;
+                    owner._gacha = null;
                     // "shake", "burst", "take" and "done" are left out: before "count" no opening
                     // result has arrived yet, and from "take" on a take request has already gone
                     // out.
                     if (phase == "offer" || phase == "flip" || phase == "ladder" || phase == "count")
-                        auh._chat.GoldChest("take");
+                        owner._chat.GoldChest("take");
                     return;
                 }
 
@@ -77,14 +77,14 @@ namespace TalleNo.App
                     if (coin.Item2 > H / 2f + 20f) coins.RemoveAt(i);
                 }
 
-                if (phase != "shake" && phase != "burst") aui(5);
+                if (phase != "shake" && phase != "burst") Frame(5);
 
                 if (phase == "shake")
                 {
-                    float k = auk();
+                    float k = PhaseT();
                     chest.style.translate = new Translate(Mathf.Sin(k * ReelCellW) * (2f + k * TickWatchingSeconds), 0f);
                     chest.style.rotate = new Rotate(Mathf.Sin(k * 50f) * (2f + k * 6f));
-                    aui(k < 0.45f ? 0 : 1);
+                    Frame(k < 0.45f ? 0 : 1);
                     // The send callback fires once, 0.3 into the shake, so the server request
                     // overlaps the rest of the animation instead of waiting for it.
                     if (!sent && k > 0.3f)
@@ -96,29 +96,29 @@ namespace TalleNo.App
                     {
                         chest.style.translate = new Translate(0f, 0f);
                         chest.style.rotate = new Rotate(0f);
-                        aul(70, 520f);
-                        auj("burst");
+                        Spill(70, 520f);
+                        SetPhase("burst");
                     }
                 }
                 else if (phase == "burst")
                 {
-                    float k = auk();
+                    float k = PhaseT();
                     // The scale pops once over the first 0.25 of the burst (a sine from 0 up and
                     // back to 0), then stays at 1.
                     float pop = 1f + BagFxGap * Mathf.Sin(Mathf.Min(1f, k / 0.25f) * Mathf.PI);
                     chest.style.scale = new Scale(new Vector2(pop, pop));
-                    aui(k < 0.08f ? 2 : k < 0.18f ? 3 : 4);
-                    if (k < 0.5f && rnd.NextDouble() < 0.5) aul(3, 300f);
+                    Frame(k < 0.08f ? 2 : k < 0.18f ? 3 : 4);
+                    if (k < 0.5f && rnd.NextDouble() < 0.5) Spill(3, 300f);
                     cap.text = "골드 상자";
-                    cap2.text = auh._gcOpen == null ? "…" : "";
+                    cap2.text = owner._gcOpen == null ? "…" : "";
                     // The burst holds on "…" until the opening result arrives, and never advances
                     // earlier than 0.35 into the phase.
-                    if (k > 0.35f && auh._gcOpen != null)
+                    if (k > 0.35f && owner._gcOpen != null)
                     {
                         // The server's multiplier index is clamped so that a bad value cannot
                         // index past the ladder.
-                        target = Mathf.Clamp(auh._gcOpen.mulIdx, 0, muls.Length - 1);
-                        auj("count");
+                        target = Mathf.Clamp(owner._gcOpen.mulIdx, 0, muls.Length - 1);
+                        SetPhase("count");
                     }
                 }
                 else if (phase == "count")
@@ -126,14 +126,14 @@ namespace TalleNo.App
                     // The counter runs over 1.2 s. Until it finishes, up to +0.4 % random jitter
                     // is added so the digits flicker; at k = 1 it lands exactly on the base
                     // amount.
-                    float k = Mathf.Min(1f, auk() / 1.2f);
-                    shown = (long)Mathf.Round(auh._gcOpen.@base * yl(k) * (1f + (k < 1f ? (float)rnd.NextDouble() * 0.004f : 0f)));
-                    amt.text = yk(shown) + "<size=14><color=#FFFFFF> 골드</color></size>";
-                    cap.text = "기본 " + auh._gcOpen.minutes + "분치";
+                    float k = Mathf.Min(1f, PhaseT() / 1.2f);
+                    shown = (long)Mathf.Round(owner._gcOpen.@base * yl(k) * (1f + (k < 1f ? (float)rnd.NextDouble() * 0.004f : 0f)));
+                    amt.text = Thousands(shown) + "<size=14><color=#FFFFFF> 골드</color></size>";
+                    cap.text = "기본 " + owner._gcOpen.minutes + "분치";
                     cap2.text = "";
                     // The extra 0.2 s after the count ends leaves the final figure on screen
                     // before the ladder starts.
-                    if (auk() > 1.4f)
+                    if (PhaseT() > 1.4f)
                     {
                         // 두 바퀴 돈 뒤 목표 칸에서 멈춘다.
                         seq.Clear();
@@ -142,13 +142,13 @@ namespace TalleNo.App
                         // The sequence is two full laps followed by cells 0 through target. With 5
                         // multipliers and target 2 that is 10 + 3 = 13 steps, ending on cell 2.
                         for (int i = 0; i <= target; i++) seq.Add(i);
-                        auj("ladder");
+                        SetPhase("ladder");
                         cap.text = "배수는?";
                     }
                 }
                 else if (phase == "ladder")
                 {
-                    float k = auk();
+                    float k = PhaseT();
                     float elapsed = 0f;
                     int step = -1;
                     for (int i = 0; i < seq.Count; i++)
@@ -175,8 +175,8 @@ namespace TalleNo.App
                         }
                         // The displayed total switches to the server's amount rather than base ×
                         // multiplier, so any rounding on the server side wins.
-                        amount = auh._gcOpen.amount;
-                        amt.text = yk(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
+                        amount = owner._gcOpen.amount;
+                        amt.text = Thousands(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         float mul = muls[target];
                         bool jackpot = target == muls.Length - 1;
                         cap.text = jackpot ? "잭팟!!! ×" + mul.ToString("0.#")
@@ -186,8 +186,8 @@ namespace TalleNo.App
                         // A near-miss line appears only when the ladder stops one cell short of
                         // the top multiplier.
                         cap2.text = target == muls.Length - 2 ? "×" + muls[muls.Length - 1].ToString("0") + " 이 바로 옆이었는데…" : "";
-                        aul(mul >= TickWatchingSeconds ? 90 : 30, 600f);
-                        auo();
+                        Spill(mul >= TickWatchingSeconds ? 90 : 30, 600f);
+                        Offer();
                     }
                     else
                     {
@@ -199,7 +199,7 @@ namespace TalleNo.App
                             lit = cell;
                             for (int i = 0; i < cells.Length; i++)
                                 cells[i].EnableInClassList("gc-lit", i == cell);
-                            amt.text = yk((long)Mathf.Round(auh._gcOpen.@base * muls[cell])) + "<size=14><color=#FFFFFF> 골드</color></size>";
+                            amt.text = Thousands((long)Mathf.Round(owner._gcOpen.@base * muls[cell])) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         }
                     }
                 }
@@ -218,41 +218,41 @@ namespace TalleNo.App
                 {
                     // The flip always plays for at least 1.4 s, even if the double result arrived
                     // earlier.
-                    if (auk() >= 1.4f && auh._gcDouble != null)
+                    if (PhaseT() >= 1.4f && owner._gcDouble != null)
                     {
-                        flipWin = auh._gcDouble.win;
-                        amount = auh._gcDouble.amount;
+                        flipWin = owner._gcDouble.win;
+                        amount = owner._gcDouble.amount;
                         doubles++;
-                        amt.text = yk(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
+                        amt.text = Thousands(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
                         cap.text = flipWin ? "더블 성공! ×2" : "으악… 절반";
                         cap.style.color = flipWin ? gold : new Color(1f, 0.54f, 0.54f);
                         cap2.text = "";
-                        if (flipWin) aul(60, 600f);
-                        auo();
+                        if (flipWin) Spill(60, 600f);
+                        Offer();
                     }
-                    else if (auk() >= 6f)
+                    else if (PhaseT() >= 6f)
                     {
-                        auj("take");
-                        auh._chat.GoldChest("take");
+                        SetPhase("take");
+                        owner._chat.GoldChest("take");
                     }
                 }
                 else if (phase == "take")
                 {
-                    if (auh._gcTake != null)
+                    if (owner._gcTake != null)
                     {
-                        amount = auh._gcTake.amount;
-                        amt.text = yk(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
-                        auj("done");
-                        cap2.text = "골드 +" + yk(amount);
+                        amount = owner._gcTake.amount;
+                        amt.text = Thousands(amount) + "<size=14><color=#FFFFFF> 골드</color></size>";
+                        SetPhase("done");
+                        cap2.text = "골드 +" + Thousands(amount);
                     }
-                    else if (auk() > 6f)
+                    else if (PhaseT() > 6f)
                     {
-                        aun();
+                        Close();
                     }
                 }
-                else if (phase == "done" && auk() > 1f)
+                else if (phase == "done" && PhaseT() > 1f)
                 {
-                    aun();
+                    Close();
                 }
 
                 cv.MarkDirtyRepaint();
@@ -260,43 +260,15 @@ namespace TalleNo.App
         }
 
         /// <summary>레벨업 연출 — 바 채움, 불꽃, 띠 배너, 보상이 가방으로 날아감.</summary>
-        private sealed class LevelUpFx
+        private sealed partial class LevelUpRun
         {
-            public System.Random rnd;
-            public float t;
-            public Rect tr;
-            public float oldK;
-            public Color blue;
-            public List<FxQ> parts;
-            public VisualElement band;
-            public ChatWindowUI ui;
-            public VisualElement rew;
-            public Color gold;
-            public List<FxConf> confs;
-            public Vector2 rewFrom;
-            public Vector2 bagC;
-            public IVisualElementScheduledItem job;
-            public VisualElement root;
-            public VisualElement bar;
-            public VisualElement bagBtn;
-            public float last;
-            public float t0;
-            public bool big;
-            public int from;
-            public float newK;
-            public Color labCol;
-            public float END;
-            public List<VisualElement> chips;
-            public VisualElement rewCap;
-            public FxCanvas cv;
-
             internal float Rand() => (float)rnd.NextDouble();
 
             internal float RandSigned() => Rand() - 0.5f;
 
             internal float Progress(float start, float duration) => Mathf.Clamp01((t - start) / duration);
 
-            internal void Paint(Painter2D p, float w, float h)
+            internal void Draw(Painter2D p, float w, float h)
             {
                 // The bar head sweeps from the old fill to the full bar during the first 0.55 s
                 // and then snaps back to the left edge.
@@ -353,7 +325,7 @@ namespace TalleNo.App
 
                 if (band != null && band.style.display != DisplayStyle.None)
                 {
-                    Rect bandRect = ui.RootRect(band);
+                    Rect bandRect = owner.RootRect(band);
                     float alpha = band.resolvedStyle.opacity;
                     for (int i = 0; i < 6; i++)
                     {
@@ -422,12 +394,12 @@ namespace TalleNo.App
                 // GrowthRefresh can draw the real level state again.
                 job?.Pause();
                 root.RemoveFromHierarchy();
-                ui._noticeXp.style.scale = new Scale(Vector2.one);
-                ui._noticeXp.style.color = StyleKeyword.Null;
+                owner._noticeXp.style.scale = new Scale(Vector2.one);
+                owner._noticeXp.style.color = StyleKeyword.Null;
                 bar.style.backgroundColor = StyleKeyword.Null;
                 if (bagBtn != null) bagBtn.style.scale = new Scale(Vector2.one);
-                ui._lvHoldLabelUntil = ui._lvHoldBarUntil = 0f;
-                ui.GrowthRefresh();
+                owner._lvHoldLabelUntil = owner._lvHoldBarUntil = 0f;
+                owner.GrowthRefresh();
             }
 
             internal void Tick()
@@ -478,7 +450,7 @@ namespace TalleNo.App
                             new Color32(155, 107, 224, 255),
                             new Color32(232, 54, 125, 255),
                         };
-                        float width = ui._root.layout.width;
+                        float width = owner._root.layout.width;
                         for (int i = 0; i < 60; i++)
                         {
                             confs.Add(new FxConf
@@ -497,9 +469,9 @@ namespace TalleNo.App
 
                     // The level label is released now, but the bar stays held for another 0.45 s
                     // while it refills from empty.
-                    ui._lvHoldLabelUntil = 0f;
-                    ui.GrowthRefresh();
-                    ui._lvHoldBarUntil = clock + 0.45f;
+                    owner._lvHoldLabelUntil = 0f;
+                    owner.GrowthRefresh();
+                    owner._lvHoldBarUntil = clock + 0.45f;
                 }
 
                 // 보상이 가방에 닿은 순간
@@ -555,7 +527,7 @@ namespace TalleNo.App
                     float fill = Mathf.Lerp(oldK, 1f, FIO(Progress(0f, 0.55f)));
                     bar.style.width = Length.Percent(fill * 100f);
                     bar.style.backgroundColor = Color.Lerp(blue, Color.white, 0.45f * Progress(0.1f, 0.55f - 0.1f));
-                    ui._noticeXp.text = "<b>Lv." + from + "</b> · " + (fill * 100f).ToString("0") + "%";
+                    owner._noticeXp.text = "<b>Lv." + from + "</b> · " + (fill * 100f).ToString("0") + "%";
                 }
                 else if (t < 1f)
                 {
@@ -573,8 +545,8 @@ namespace TalleNo.App
                 {
                     float pop = Progress(0.55f, 0.45f);
                     float glow = 1f - Progress(1.4f, 1.2f);
-                    ui._noticeXp.style.scale = new Scale(Vector2.one * (1f + 0.3f * Mathf.Sin(pop * Mathf.PI)));
-                    ui._noticeXp.style.color = Color.Lerp(labCol, gold, glow);
+                    owner._noticeXp.style.scale = new Scale(Vector2.one * (1f + 0.3f * Mathf.Sin(pop * Mathf.PI)));
+                    owner._noticeXp.style.color = Color.Lerp(labCol, gold, glow);
                 }
 
                 if (band != null)
@@ -625,7 +597,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class gh
+        private sealed partial class ZoneFxRun
         {
             public VisualElement root;
             public float t;
@@ -644,7 +616,7 @@ namespace TalleNo.App
             public VisualElement ul;
             public Label desc;
             public bool popped;
-            public ChatWindowUI avk;
+            public ChatWindowUI owner;
 
             /// <summary>금색 가로줄 한 개.</summary>
             internal VisualElement MakeLine(float y)

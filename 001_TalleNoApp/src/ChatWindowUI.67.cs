@@ -7,46 +7,46 @@ using TalleNo.Net;
 
 namespace TalleNo.App {
 public partial class ChatWindowUI : MonoBehaviour {
-private sealed partial class gh {
+private sealed partial class ZoneFxRun {
     internal void Tick() {
         t = Time.realtimeSinceStartup - t0;
         // The banner removes itself after 3.6 s, or as soon as its root leaves the panel, so the
         // scheduled job never touches a detached tree.
         if (root.panel == null || t >= 3.6f) { job.Pause(); root.RemoveFromHierarchy(); return; }
-        float fade = FOut(avm(0f, 0.4f)) * (1f - Mathf.Pow(avm(2.8f, 0.45f), 3f));
-        float show = avm(0.35f, 0.5f) * (1f - avm(2.7f, 0.4f));
+        float fade = FOut(Progress(0f, 0.4f)) * (1f - Mathf.Pow(Progress(2.8f, 0.45f), 3f));
+        float show = Progress(0.35f, 0.5f) * (1f - Progress(2.7f, 0.4f));
         dark.style.opacity = 0.8f * fade;
         band.style.opacity = show;
         l1.style.opacity = l2.style.opacity = 0.8f * show;
-        art.style.left = -(aw - lr.width) * FIO(avm(0.3f, 3f));
-        float sw = avm(0.7f, 0.9f);
+        art.style.left = -(aw - lr.width) * FIO(Progress(0.3f, 3f));
+        float sw = Progress(0.7f, 0.9f);
         // The sweep starts 160 px off the left edge and travels the width plus 320 px, so it
         // enters and leaves fully offscreen.
         sweep.style.left = -160f + (lr.width + 320f) * FIO(sw);
         // The sweep's tint is visible only while it is mid-travel.
         sweep.style.unityBackgroundImageTintColor = new Color(1f, 0.86f, 0.55f, sw > 0f && sw < 1f ? 0.3f : 0f);
-        sub.style.opacity = show * avm(0.8f, 0.3f);
+        sub.style.opacity = show * Progress(0.8f, 0.3f);
         for (int i = 0; i < chars.Count; i++) {
-            float k = avm(1f + i * 0.08f, 0.3f);
+            float k = Progress(1f + i * 0.08f, 0.3f);
             chars[i].style.opacity = show * k;
             chars[i].style.translate = new Translate(0f, -14f * (1f - FOut(k)));
         }
-        float line = FOut(avm(1.4f, 0.5f));
+        float line = FOut(Progress(1.4f, 0.5f));
         ul.style.left = lr.width / 2f - 70f * line;
         ul.style.width = 140f * line;
         ul.style.opacity = show;
-        desc.style.opacity = show * avm(1.6f, 0.3f);
+        desc.style.opacity = show * Progress(1.6f, 0.3f);
         // The badge pop fires once, at 3 s, guarded by popped.
-        if (!popped && t >= 3f) { popped = true; avk.BadgePop(avk._hdrFloor, FloorTeal); }
+        if (!popped && t >= 3f) { popped = true; owner.BadgePop(owner._hdrFloor, FloorTeal); }
     }
 }
 
-private sealed partial class gi {
+private sealed partial class ApShow {
     public System.Random rnd;
     public float wait;
     public List<ApRow> rows;
     public int tier;
-    public List<FxP> parts;
+    public List<FxQ> parts;
     public float t;
     public VisualElement over;
     public bool done;
@@ -144,7 +144,7 @@ private sealed partial class gi {
             // second, the particle drifts about 0.15 of that distance at most before gravity
             // dominates.
             float spd = (d0 + Rand01() * (d1 - d0)) / 0.45f;
-            parts.Add(new FxP { x = x, y = y, vx = Mathf.Cos(ang) * spd, vy = Mathf.Sin(ang) * spd, life = 0.5f + Rand01() * 0.3f, at = t, g = 120f, c = i % 2 == 0 ? a : b, sz = 3f + Rand01() * 2.5f });
+            parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(ang) * spd, vy = Mathf.Sin(ang) * spd, life = 0.5f + Rand01() * 0.3f, at = t, g = 120f, c = i % 2 == 0 ? a : b, sz = 3f + Rand01() * 2.5f });
         }
     }
 
@@ -408,7 +408,7 @@ private sealed partial class gi {
         // The list is iterated backwards so RemoveAt does not skip entries. Particles not yet born
         // (v < 0) are kept but not drawn.
         for (int s = parts.Count - 1; s >= 0; s--) {
-            FxP fp = parts[s];
+            FxQ fp = parts[s];
             float v = (t - fp.at) / fp.life;
             if (v >= 1f || v < 0f) {
                 if (v >= 1f) parts.RemoveAt(s);
@@ -446,6 +446,30 @@ private sealed partial class gi {
             p.ClosePath();
             p.Fill(FillRule.NonZero);
         }
+    }
+}
+
+// 결과 버튼 — 같은 칸을 한 번 더 재설정
+private sealed class gj {
+    public ApShow awl;
+    public string id3;
+    public int a3, s3;
+    internal void awo() {
+        awl.Close();
+        ChatWindowUI o = awl.owner;
+        o.AppraiseFx(id3, 1, () => o.Act(() => o._chat.Reroll(a3, s3), o.OpenBag), true, a3, s3);
+    }
+}
+
+// 결과 버튼 — 다음 미감정 하나를 감정
+private sealed class gk {
+    public ApShow awr;
+    public string id2;
+    public int at2;
+    internal void awu() {
+        awr.Close();
+        ChatWindowUI o = awr.owner;
+        o.AppraiseFx(id2, 1, () => o.Act(() => o._chat.Appraise(at2), o.OpenBag), false, -1, -1);
     }
 }
 }

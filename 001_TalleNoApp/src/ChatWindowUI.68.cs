@@ -7,6 +7,17 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : UnityEngine.MonoBehaviour
     {
+        // The bag item popup the reroll and appraise buttons below belong to.
+        private sealed class BagPopScope
+        {
+            public ChatWindowUI owner;
+
+            internal void ClosePopup()
+            {
+                owner.ClosePop();
+            }
+        }
+
         private sealed class RerollScope
         {
             public string itemId;

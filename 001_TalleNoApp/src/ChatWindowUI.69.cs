@@ -9,14 +9,20 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class FX
+        // 결과 글씨 묶음의 세로 기준(oy) — 글씨마다 oy + y에 놓인다
+        private struct lh
+        {
+            public float oy;
+        }
+
+        private sealed partial class AscendFxScope
         {
             internal void ShowResultText()
             {
-                ij offset;
+                lh offset;
                 // Every element below is placed at offset.oy plus a fixed y, so the whole result
                 // block moves as one.
-                offset.oy = bbw();
+                offset.oy = TopOffset();
                 if (ok)
                 {
                     Label banner = this.AddLabel(this.tae ? "태초 승급!" : (this.craft ? "아티팩트 합성!" : "아티팩트 승급!"), "asc-banner", 96f, default(Color?), ref offset);
@@ -35,10 +41,10 @@ namespace TalleNo.App
                     this.ui.Add(tagRow);
                     Label tag = new Label(Rarities.Name(this.tae ? Rarity.태초 : Rarity.아티팩트));
                     tag.AddToClassList("asc-tag");
-                    this.bbd.RarityBg(tag, this.tae ? Rarity.태초 : Rarity.아티팩트);
+                    this.owner.RarityBg(tag, this.tae ? Rarity.태초 : Rarity.아티팩트);
                     tagRow.Add(tag);
                     this.AddLabel(Items.NameOf(this.reward), "fx-rname", 410f, new Color?(Color.Lerp(this.CYANL, Color.white, 0.55f)), ref offset);
-                    this.AddLabel(this.tae ? ("아티팩트 " + this.bbd._s.taechoNeed + "개 + 월장석 " + this.bbd._s.taechoOre + "개 → 태초 · 미감정") : (this.craft ? ("프리즘 원석 " + this.bbd._s.prismNeed + "개 → 아티팩트 · 미감정") : ("신화 " + this.bbd._s.ascendNeed + "개 → 아티팩트 · 미감정")), "fx-rsub", 440f, new Color?(new Color(0.75f, 0.84f, 0.9f)), ref offset);
+                    this.AddLabel(this.tae ? ("아티팩트 " + this.owner._s.taechoNeed + "개 + 월장석 " + this.owner._s.taechoOre + "개 → 태초 · 미감정") : (this.craft ? ("프리즘 원석 " + this.owner._s.prismNeed + "개 → 아티팩트 · 미감정") : ("신화 " + this.owner._s.ascendNeed + "개 → 아티팩트 · 미감정")), "fx-rsub", 440f, new Color?(new Color(0.75f, 0.84f, 0.9f)), ref offset);
                     Label hint = this.AddLabel("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 466f, default(Color?), ref offset);
                     // The hint is centred as a 250 px wide box inside the overlay's current layout
                     // width; right is set to Auto so left is not fought.
@@ -59,10 +65,10 @@ namespace TalleNo.App
                 this.AddLabel("승급 실패", "fx-rname", 410f, new Color?(Color.white), ref offset);
                 // The refund line falls back when _ascRes is null: at least one prism shard, or
                 // zero moonstone.
-                this.AddLabel(!this.tae ? ("신화 " + this.bbd._s.ascendNeed.ToString() + "개가 사라지고 프리즘 원석 ×" + Mathf.Max(1, this.bbd._ascRes?.prism ?? 1)) : ("아티팩트 " + this.bbd._s.taechoNeed + "개가 사라지고 월장석 " + (this.bbd._ascRes?.refund ?? 0) + "개를 돌려받았어요"), "fx-rsub", 440f, new Color?(new Color(0.79f, 0.83f, 0.87f)), ref offset);
+                this.AddLabel(!this.tae ? ("신화 " + this.owner._s.ascendNeed.ToString() + "개가 사라지고 프리즘 원석 ×" + Mathf.Max(1, this.owner._ascRes?.prism ?? 1)) : ("아티팩트 " + this.owner._s.taechoNeed + "개가 사라지고 월장석 " + (this.owner._ascRes?.refund ?? 0) + "개를 돌려받았어요"), "fx-rsub", 440f, new Color?(new Color(0.79f, 0.83f, 0.87f)), ref offset);
                 // When no next chance is reported, the shown value is the starting chance plus 10
                 // points, capped at 100%; 0.35 shows as 0.45.
-                float nextChance = (this.bbd._ascRes != null && this.bbd._ascRes.nextChance > 0f ? this.bbd._ascRes.nextChance : Mathf.Min(1f, this.chance0 + 0.1f));
+                float nextChance = (this.owner._ascRes != null && this.owner._ascRes.nextChance > 0f ? this.owner._ascRes.nextChance : Mathf.Min(1f, this.chance0 + 0.1f));
                 VisualElement pityRow = new VisualElement();
                 pityRow.AddToClassList("asc-pity");
                 pityRow.pickingMode = PickingMode.Ignore;
@@ -86,7 +92,7 @@ namespace TalleNo.App
             /// Adds a label with no hit testing at offset.oy + y; the colour is set only when one
             /// is given, otherwise the USS class decides it.
             /// </summary>
-            internal Label AddLabel(string txt, string cls, float y, [Optional] Color? col, ref ij offset)
+            internal Label AddLabel(string txt, string cls, float y, [Optional] Color? col, ref lh offset)
             {
                 Label label = new Label(txt);
                 label.AddToClassList(cls);
@@ -111,7 +117,7 @@ namespace TalleNo.App
                 buttons.AddToClassList("ap-btns");
                 buttons.style.position = Position.Absolute;
                 this.ui.Add(buttons);
-                Button okButton = new Button(new Action(this.bbu))
+                Button okButton = new Button(new Action(this.Finish))
                 {
                     text = "확인"
                 };
@@ -120,7 +126,7 @@ namespace TalleNo.App
                 buttons.Add(okButton);
                 if (this.craft)
                 {
-                    if (this.bbd.BagCount("prism") >= this.bbd._s.prismNeed)
+                    if (this.owner.BagCount("prism") >= this.owner._s.prismNeed)
                     {
                         Button craftButton = new Button(new Action(this.CraftAgain))
                         {
@@ -135,9 +141,9 @@ namespace TalleNo.App
                 {
                     int firstIndex = -1;
                     int count = 0;
-                    for (int i = 0; i < this.bbd._s.bag.Count; i++)
+                    for (int i = 0; i < this.owner._s.bag.Count; i++)
                     {
-                        ItemStack item = this.bbd._s.bag[i];
+                        ItemStack item = this.owner._s.bag[i];
                         ItemDef itemDef = (item == null ? null : Items.Get(item.id));
                         // Only unlocked equip items of 신화 rarity count, so locked items are never
                         // offered as material.
@@ -153,7 +159,7 @@ namespace TalleNo.App
                             firstIndex = i;
                         }
                     }
-                    if (count >= this.bbd._s.ascendNeed)
+                    if (count >= this.owner._s.ascendNeed)
                     {
                         // The index is copied into a local so the lambda captures this value and
                         // not a variable reused later.
@@ -161,8 +167,8 @@ namespace TalleNo.App
                         Button ascendButton = new Button(() =>
                         {
                             // The current effect is closed before the next ascend begins.
-                            this.bbu();
-                            this.bbd.ConfirmAscend(index);
+                            this.Finish();
+                            this.owner.ConfirmAscend(index);
                         })
                         {
                             text = (this.ok ? "한 번 더 승급" : "다시 승급")
@@ -176,9 +182,9 @@ namespace TalleNo.App
                 {
                     int firstIndex = -1;
                     int count = 0;
-                    for (int i = 0; i < this.bbd._s.bag.Count; i++)
+                    for (int i = 0; i < this.owner._s.bag.Count; i++)
                     {
-                        ItemStack item = this.bbd._s.bag[i];
+                        ItemStack item = this.owner._s.bag[i];
                         ItemDef itemDef = (item == null ? null : Items.Get(item.id));
                         if (itemDef != null && itemDef.Kind == ItemKind.Equip && Items.RarityOf(item.id) == Rarity.아티팩트 && !item.@lock)
                         {
@@ -191,13 +197,13 @@ namespace TalleNo.App
                         }
                     }
                     // 태초 needs enough unlocked 아티팩트 equips and also enough ore_moon in the bag.
-                    if (count >= this.bbd._s.taechoNeed && this.bbd.BagCount("ore_moon") >= this.bbd._s.taechoOre)
+                    if (count >= this.owner._s.taechoNeed && this.owner.BagCount("ore_moon") >= this.owner._s.taechoOre)
                     {
                         int index = firstIndex;
                         Button taechoButton = new Button(() =>
                         {
-                            this.bbu();
-                            this.bbd.ConfirmTaecho(index);
+                            this.Finish();
+                            this.owner.ConfirmTaecho(index);
                         })
                         {
                             text = (this.ok ? "한 번 더 승급" : "다시 승급")
@@ -215,21 +221,21 @@ namespace TalleNo.App
             /// </summary>
             internal void CraftAgain()
             {
-                this.bbu();
-                this.bbd.AscendFx(this.mats, true, this.send, false);
+                this.Finish();
+                this.owner.AscendFx(this.mats, true, this.send, false);
             }
 
             internal void PaintCharge(Painter2D p, float w, float h)
             {
-                float glow = bbk(this.t);
+                float glow = BeatGlow(this.t);
                 float sparkle = ChatWindowUI.wt(this.t);
-                float centerY = bbr(this.t);
-                // On failure the charge effect fades out over 0.3 starting at bbl(); on success,
+                float centerY = OreY(this.t);
+                // On failure the charge effect fades out over 0.3 starting at CaptionTime(); on success,
                 // or before the result is built, it stays at full strength.
-                float fade = (!this.built || this.ok ? 1f : 1f - ChatWindowUI.FK(this.t, bbl(), 0.3f));
-                // On success the charge effect ends at bbh(), where PaintRays and PaintParticles
+                float fade = (!this.built || this.ok ? 1f : 1f - ChatWindowUI.FK(this.t, CaptionTime(), 0.3f));
+                // On success the charge effect ends at RevealTime(), where PaintRays and PaintParticles
                 // take over the centre.
-                if (this.ok && this.built && this.t >= bbh())
+                if (this.ok && this.built && this.t >= RevealTime())
                 {
                     return;
                 }
@@ -244,7 +250,7 @@ namespace TalleNo.App
                         // Alpha rises linearly over the first 15% of the beam's life and then
                         // falls to zero; at beam 0.075 that is 0.925 × 0.5 ≈ 0.46.
                         float alpha = (1f - beam) * (beam < 0.15f ? beam / 0.15f : 1f);
-                        Vector2 from = new Vector2(this.peds[i].x, bbs(i, this.t));
+                        Vector2 from = new Vector2(this.peds[i].x, MatY(i, this.t));
                         Vector2 to = new Vector2(190f, centerY + 20f);
                         p.lineCap = LineCap.Round;
                         p.strokeColor = ChatWindowUI.WithA(this.matC, alpha * 0.22f);
@@ -313,9 +319,9 @@ namespace TalleNo.App
                         }
                     }
                 }
-                // Sparkles stop at bbg() once the result is built, so they do not overlap the beam
+                // Sparkles stop at ImpactTime() once the result is built, so they do not overlap the beam
                 // or the cracks.
-                if (sparkle > 0f && (!this.built || this.t < bbg()))
+                if (sparkle > 0f && (!this.built || this.t < ImpactTime()))
                 {
                     for (int l = 0; l < 24; l++)
                     {
@@ -336,9 +342,9 @@ namespace TalleNo.App
 
             internal void PaintCracks(Painter2D p, float w, float h)
             {
-                // Cracks draw only on a failed result after the build-up, and only from bbg() up
-                // to bbl(); before bbg() nothing has started to split.
-                if (!this.built || this.ok || this.t < bbg() || this.t >= bbl())
+                // Cracks draw only on a failed result after the build-up, and only from ImpactTime() up
+                // to CaptionTime(); before ImpactTime() nothing has started to split.
+                if (!this.built || this.ok || this.t < ImpactTime() || this.t >= CaptionTime())
                 {
                     return;
                 }
@@ -354,7 +360,7 @@ namespace TalleNo.App
                         // Each crack starts 0.08 later than the one before it and takes 0.4 to
                         // grow; progress counts whole segments, so 2.5 on a four-point crack means
                         // two full segments and half of the third.
-                        float progress = ChatWindowUI.FK(this.t, bbg() + (float)j * 0.08f, 0.4f) * (float)(crack.Length - 1);
+                        float progress = ChatWindowUI.FK(this.t, ImpactTime() + (float)j * 0.08f, 0.4f) * (float)(crack.Length - 1);
                         if (progress <= 0f)
                         {
                             continue;
@@ -382,15 +388,15 @@ namespace TalleNo.App
 
             internal void PaintBeam(Painter2D p, float w, float h)
             {
-                // The beam shows only on success, from bbg() until just past bbh(); the extra 0.1
+                // The beam shows only on success, from ImpactTime() until just past RevealTime(); the extra 0.1
                 // overlaps the start of the rays so nothing pops off at once.
-                if (!this.built || !this.ok || this.t < bbg() || this.t >= bbh() + 0.1f)
+                if (!this.built || !this.ok || this.t < ImpactTime() || this.t >= RevealTime() + 0.1f)
                 {
                     return;
                 }
-                float appear = ChatWindowUI.FK(this.t, bbg(), 0.18f);
-                float grow = ChatWindowUI.FK(this.t, bbg(), bbh() - bbg());
-                float top = bbr(this.t) + 26f;
+                float appear = ChatWindowUI.FK(this.t, ImpactTime(), 0.18f);
+                float grow = ChatWindowUI.FK(this.t, ImpactTime(), RevealTime() - ImpactTime());
+                float top = OreY(this.t) + 26f;
                 float bottom = 300f + ReelCellW * grow;
                 float topWidth = 8f;
                 float bottomWidth = 26f + ReelCellW * grow;
@@ -431,12 +437,12 @@ namespace TalleNo.App
 
             internal void PaintRays(Painter2D p, float w, float h)
             {
-                if (!this.built || this.t < bbh())
+                if (!this.built || this.t < RevealTime())
                 {
                     return;
                 }
                 Vector2 center = new Vector2(190f, 300f);
-                float elapsed = this.t - bbh();
+                float elapsed = this.t - RevealTime();
                 if (this.ok)
                 {
                     float appear = ChatWindowUI.FK(elapsed, 0.05f, 0.5f);
@@ -502,11 +508,11 @@ namespace TalleNo.App
                         p.Fill(FillRule.NonZero);
                     }
                 }
-                if (!this.built || this.t < bbh())
+                if (!this.built || this.t < RevealTime())
                 {
                     return;
                 }
-                float elapsed = this.t - bbh();
+                float elapsed = this.t - RevealTime();
                 Vector2 center = new Vector2(190f, 300f);
                 if (this.ok)
                 {

@@ -10,7 +10,7 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         // 승급 연출 상태 — 매 프레임 Tick 으로 진행.
-        private sealed partial class AscendFx
+        private sealed partial class AscendFxScope
         {
             // 이전 시각(prev) → 현재 시각(tt) 사이에 지나간 타이밍 이벤트를 발동하고 파티클을 갱신한다.
             internal void StepEvents(float prev, float tt, float dt)
@@ -18,37 +18,37 @@ namespace TalleNo.App
                 for (int i = 0; i < 3; i++)
                 {
                     float beat = beats[i];
-                    Vector2 pos = new Vector2(peds[i].x, bbs(i, tt));
+                    Vector2 pos = new Vector2(peds[i].x, MatY(i, tt));
                     // Events fire on the crossing of a threshold (prev < x <= tt), not on
                     // equality. Each one fires exactly once even when frames skip over the exact
                     // time. This only holds while t moves forward; a skip that jumps t ahead fires
                     // nothing in between.
                     if (prev < beat && tt >= beat)
-                        bbp(pos.x, pos.y, 12, matC, Color.white, 30f, 140f, ReelCellW, 0.5f);
+                        Burst(pos.x, pos.y, 12, matC, Color.white, 30f, 140f, ReelCellW, 0.5f);
                     // 0.25 s after each beat, the material's light arrives at the prism. This is
                     // the same offset the "gathered n / 3" caption counts against.
                     if (prev < beat + 0.25f && tt >= beat + 0.25f)
                     {
-                        bbp(190f, bbr(tt), 18, matC, Color.white, ReelCellW, 220f, 0f, 0.5f);
-                        bbo(2.5f, 0.18f);
-                        bbm(0.05f);
+                        Burst(190f, OreY(tt), 18, matC, Color.white, ReelCellW, 220f, 0f, 0.5f);
+                        Shake(2.5f, 0.18f);
+                        Freeze(0.05f);
                     }
                 }
 
-                // The success and failure branches wait for built. bbg() and bbh() are only
-                // meaningful once the result has arrived and bbt() has run.
-                if (built && ok && prev < bbg() && tt >= bbg())
+                // The success and failure branches wait for built. ImpactTime() and RevealTime() are only
+                // meaningful once the result has arrived and Build() has run.
+                if (built && ok && prev < ImpactTime() && tt >= ImpactTime())
                 {
-                    bbo(5f, 0.3f);
-                    bbp(190f, bbr(tt), 30, Color.Lerp(CYANL, Color.white, 0.4f), Color.white, 80f, 300f, 200f, 0.8f);
+                    Shake(5f, 0.3f);
+                    Burst(190f, OreY(tt), 30, Color.Lerp(CYANL, Color.white, 0.4f), Color.white, 80f, 300f, 200f, 0.8f);
                 }
 
-                if (built && ok && prev < bbh() && tt >= bbh())
+                if (built && ok && prev < RevealTime() && tt >= RevealTime())
                 {
-                    bbn(tae ? new Color(1f, 0.93f, 0.86f) : new Color(0.92f, 0.99f, 1f), 0.95f, 0.55f);
-                    bbm(0.08f);
-                    bbo(6f, 0.4f);
-                    bbp(190f, 300f, LupinKeep, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
+                    Flash(tae ? new Color(1f, 0.93f, 0.86f) : new Color(0.92f, 0.99f, 1f), 0.95f, 0.55f);
+                    Freeze(0.08f);
+                    Shake(6f, 0.4f);
+                    Burst(190f, 300f, LupinKeep, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
                     Color32[] palette =
                     {
                         new Color32(95, 216, 240, 255),
@@ -65,21 +65,21 @@ namespace TalleNo.App
                     {
                         confs.Add(new FxConf
                         {
-                            x = bbe() * width,
-                            y = -20f - bbe() * 90f,
-                            vx = bbf() * ReelCellW,
-                            vy = 120f + bbe() * 160f,
-                            r = bbe() * 6f,
-                            w = bbf() * 12f,
+                            x = Rand01() * width,
+                            y = -20f - Rand01() * 90f,
+                            vx = RandSigned() * ReelCellW,
+                            vy = 120f + Rand01() * 160f,
+                            r = Rand01() * 6f,
+                            w = RandSigned() * 12f,
                             c = palette[n % 5],
-                            at = tt + bbe() * 0.4f
+                            at = tt + Rand01() * 0.4f
                         });
                     }
                 }
 
                 if (built && !ok)
                 {
-                    float crackAt = bbg();
+                    float crackAt = ImpactTime();
                     float[] hits = { crackAt, crackAt + 0.2f, crackAt + 0.38f };
                     // Three cracks at crackAt, +0.2 s and +0.38 s, with shakes of strength 2, 3.5
                     // and 5 for n = 0, 1, 2.
@@ -87,29 +87,29 @@ namespace TalleNo.App
                     {
                         if (prev < hits[n] && tt >= hits[n])
                         {
-                            bbo(2f + n * 1.5f, 0.18f);
-                            bbp(190f, bbr(tt), 8, new Color(1f, 0.54f, 0.6f), Color.white, 40f, 140f, 300f, 0.4f);
+                            Shake(2f + n * 1.5f, 0.18f);
+                            Burst(190f, OreY(tt), 8, new Color(1f, 0.54f, 0.6f), Color.white, 40f, 140f, 300f, 0.4f);
                         }
                     }
 
-                    if (prev < bbl() && tt >= bbl())
+                    if (prev < CaptionTime() && tt >= CaptionTime())
                     {
-                        bbo(7f, 0.4f);
-                        bbm(0.08f);
-                        bbn(new Color(1f, 0.45f, 0.5f), 0.3f, 0.35f);
-                        bbp(190f, bbr(tt), 30, Color.white, new Color(0.78f, 0.72f, 1f), 80f, 300f, 500f, 0.8f);
+                        Shake(7f, 0.4f);
+                        Freeze(0.08f);
+                        Flash(new Color(1f, 0.45f, 0.5f), 0.3f, 0.35f);
+                        Burst(190f, OreY(tt), 30, Color.white, new Color(0.78f, 0.72f, 1f), 80f, 300f, 500f, 0.8f);
                         for (int n = 0; n < 26; n++)
                         {
                             parts.Add(new FxQ
                             {
-                                x = 190f + bbf() * ReelCellW,
-                                y = bbr(tt) + bbf() * ReelCellW,
-                                vx = bbf() * 300f,
-                                vy = -bbe() * 220f,
+                                x = 190f + RandSigned() * ReelCellW,
+                                y = OreY(tt) + RandSigned() * ReelCellW,
+                                vx = RandSigned() * 300f,
+                                vy = -Rand01() * 220f,
                                 g = 900f,
                                 life = 0.9f,
-                                sz = 1f + bbe() * 1.6f,
-                                c = Color.HSVToRGB(bbe(), 0.45f, 1f),
+                                sz = 1f + Rand01() * 1.6f,
+                                c = Color.HSVToRGB(Rand01(), 0.45f, 1f),
                                 dull = true
                             });
                         }
@@ -119,28 +119,28 @@ namespace TalleNo.App
                         foreach (FxShard piece in shards)
                         {
                             piece.el = FxEl(shardBox, piece.tex);
-                            FxPlace(piece.el, 132f, bbr(tt) - 58f, 116f, 116f);
+                            FxPlace(piece.el, 132f, OreY(tt) - 58f, 116f, 116f);
                             piece.el.style.transformOrigin = new TransformOrigin(piece.sx, piece.sy);
                         }
                     }
 
-                    // The dust burst lands 0.288 s after the bbh() moment. It only runs on the
-                    // failure branch, after the prism has shattered at bbl().
-                    float dustAt = bbh() + 0.28800002f;
+                    // The dust burst lands 0.288 s after the RevealTime() moment. It only runs on the
+                    // failure branch, after the prism has shattered at CaptionTime().
+                    float dustAt = RevealTime() + 0.28800002f;
                     if (prev < dustAt && tt >= dustAt)
                     {
-                        bbo(2f, 0.15f);
+                        Shake(2f, 0.15f);
                         for (int n = 0; n < 10; n++)
                         {
                             parts.Add(new FxQ
                             {
-                                x = 190f + bbf() * 30f,
+                                x = 190f + RandSigned() * 30f,
                                 y = 330f,
-                                vx = bbf() * ReelCellW,
-                                vy = -20f - bbe() * 40f,
+                                vx = RandSigned() * ReelCellW,
+                                vy = -20f - Rand01() * 40f,
                                 g = ReelCellW,
                                 life = 0.8f,
-                                sz = 1.2f + bbe(),
+                                sz = 1.2f + Rand01(),
                                 c = new Color(0.6f, 0.62f, 0.75f, 0.8f),
                                 dull = true
                             });
@@ -149,17 +149,17 @@ namespace TalleNo.App
                 }
 
                 // 배경에 떠오르는 잔광
-                if (bbe() < dt * 6f)
+                if (Rand01() < dt * 6f)
                 {
                     parts.Add(new FxQ
                     {
-                        x = -20f + bbe() * 420f,
+                        x = -20f + Rand01() * 420f,
                         y = 600f,
-                        vx = bbf() * TickWatchingSeconds,
-                        vy = -18f - bbe() * 20f,
+                        vx = RandSigned() * TickWatchingSeconds,
+                        vy = -18f - Rand01() * 20f,
                         g = 0f,
-                        life = 4f + bbe() * 2f,
-                        sz = 0.9f + bbe() * 0.9f,
+                        life = 4f + Rand01() * 2f,
+                        sz = 0.9f + Rand01() * 0.9f,
                         c = new Color(0.55f, 0.7f, 1f, 0.55f)
                     });
                 }
@@ -200,7 +200,7 @@ namespace TalleNo.App
             {
                 if (over.panel == null)
                 {
-                    bbu();
+                    Finish();
                     return;
                 }
 
@@ -221,30 +221,30 @@ namespace TalleNo.App
                     sent = true;
                     send?.Invoke();
                 }
-                // If the result hasn't arrived by just before bbg(), waiting time builds up. step
+                // If the result hasn't arrived by just before ImpactTime(), waiting time builds up. step
                 // still advances t here. After more than 6 s of waiting, the effect closes through
-                // bbu().
-                if (!bbd._ascGot && t + step >= bbg() - 0.05f)
+                // Finish().
+                if (!owner._ascGot && t + step >= ImpactTime() - 0.05f)
                 {
                     wait += step;
                     if (wait > 6f)
                     {
-                        bbu();
+                        Finish();
                         return;
                     }
                 }
-                if (bbd._ascGot && !built)
-                    bbt();
+                if (owner._ascGot && !built)
+                    Build();
                 // A skip request is ignored until the result is built. It then jumps straight to
-                // the button time bbj() and clears every transient effect, so nothing left over
-                // plays out later. step is zeroed so this frame doesn't move past bbj(). The
+                // the button time EndTime() and clears every transient effect, so nothing left over
+                // plays out later. step is zeroed so this frame doesn't move past EndTime(). The
                 // "skip" mark makes the UI children show at full opacity at once.
                 if (skipReq && built)
                 {
                     skipReq = false;
-                    if (t < bbj())
+                    if (t < EndTime())
                     {
-                        t = bbj();
+                        t = EndTime();
                         parts.Clear();
                         confs.Clear();
                         flashes.Clear();
@@ -275,33 +275,33 @@ namespace TalleNo.App
                     float p = (t - sh.Item2) / sh.Item3;
                     if (p >= 0f && p < 1f)
                     {
-                        shakeX += bbf() * 2f * sh.Item1 * (1f - p);
-                        shakeY += bbf() * 2f * sh.Item1 * (1f - p);
+                        shakeX += RandSigned() * 2f * sh.Item1 * (1f - p);
+                        shakeY += RandSigned() * 2f * sh.Item1 * (1f - p);
                     }
                 }
                 // The 380 x 640 scene (origin offset 190, 320) is centred in the overlay, then
                 // offset by the summed shakes. Each shake fades linearly over its duration.
                 cam.style.translate = new Translate(width / 2f - 190f + shakeX, height / 2f - 320f + shakeY);
 
-                float charge = bbk(t);
+                float charge = BeatGlow(t);
                 float wave = wt(t);
-                float coreY = bbr(t);
+                float coreY = OreY(t);
                 float fadeIn = FK(t, 0f, 0.4f);
-                bool cracking = built && !ok && t >= bbg();
-                bool broken = built && !ok && t >= bbl();
-                // The prism stays visible until the success reveal at bbh(), and on failure until
-                // it breaks at bbl().
-                bool showPrism = (!(built && ok) || !(t >= bbh())) && !broken;
+                bool cracking = built && !ok && t >= ImpactTime();
+                bool broken = built && !ok && t >= CaptionTime();
+                // The prism stays visible until the success reveal at RevealTime(), and on failure until
+                // it breaks at CaptionTime().
+                bool showPrism = (!(built && ok) || !(t >= RevealTime())) && !broken;
 
-                dim.style.opacity = 0.2f + 0.3f * wave + (built && t >= bbh() ? 0.15f * FK(t, bbh(), 0.5f) : 0f) + 0.5f * (1f - fadeIn);
-                float pedAlpha = built ? 1f - FK(t, bbh(), 0.35f) : 1f;
+                dim.style.opacity = 0.2f + 0.3f * wave + (built && t >= RevealTime() ? 0.15f * FK(t, RevealTime(), 0.5f) : 0f) + 0.5f * (1f - fadeIn);
+                float pedAlpha = built ? 1f - FK(t, RevealTime(), 0.35f) : 1f;
 
                 for (int i = 0; i < 3; i++)
                 {
                     float beat = beats[i];
                     float pre = FK(t, beat - 0.4f, 0.4f);
                     float absorb = FK(t, beat, 0.22f);
-                    float matY = bbs(i, t);
+                    float matY = MatY(i, t);
                     float glow = 0.35f + 0.65f * (1f - FK(t, beat + 0.1f, 0.5f));
                     pedEl[i].style.opacity = pedSh[i].style.opacity = pedAlpha;
                     pedGlow[i].style.unityBackgroundImageTintColor = WithA(PINK, 0.45f * glow * fadeIn * pedAlpha);
@@ -322,22 +322,22 @@ namespace TalleNo.App
                     }
                 }
 
-                float haloFade = broken ? 1f - FK(t, bbl(), 0.3f) : 1f;
+                float haloFade = broken ? 1f - FK(t, CaptionTime(), 0.3f) : 1f;
                 // The halo collapses to size zero once neither the prism nor the break is showing,
                 // and it fades out over 0.3 s after the break.
                 float haloSize = (70f + 80f * charge + 40f * wave) * 2f * (showPrism || broken ? 1f : 0f);
                 FxPlace(halo, 190f - haloSize / 2f, coreY - haloSize / 2f, haloSize, haloSize);
                 Color haloColor = cracking
-                    ? Color.Lerp(Color.Lerp(PINKL, Color.white, wave * 0.6f), new Color(1f, 0.47f, 0.5f), FK(t, bbg(), 0.3f))
+                    ? Color.Lerp(Color.Lerp(PINKL, Color.white, wave * 0.6f), new Color(1f, 0.47f, 0.5f), FK(t, ImpactTime(), 0.3f))
                     : Color.Lerp(matC, Color.white, wave * 0.6f);
                 halo.style.unityBackgroundImageTintColor = WithA(haloColor, Mathf.Min(1f, (0.3f + 0.5f * charge + 0.35f * wave) * haloFade));
 
                 prBox.style.display = showPrism ? DisplayStyle.Flex : DisplayStyle.None;
                 if (showPrism)
                 {
-                    float jitter = (wave * 2.2f + (cracking ? FK(t, bbg(), 0.6f) * 3f : 0f)) * Mathf.Sin(t * 70f);
+                    float jitter = (wave * 2.2f + (cracking ? FK(t, ImpactTime(), 0.6f) * 3f : 0f)) * Mathf.Sin(t * 70f);
                     float tilt = Mathf.Sin(t * 0.9f) * 3.4f + jitter * 0.23f;
-                    float settle = built && ok ? FK(t, bbg(), bbh() - bbg()) : 0f;
+                    float settle = built && ok ? FK(t, ImpactTime(), RevealTime() - ImpactTime()) : 0f;
                     prBox.style.translate = new Translate(jitter * 0.6f, coreY - 214f);
                     prBox.style.rotate = new Rotate(tilt);
                     prBox.style.opacity = fadeIn;
@@ -346,7 +346,7 @@ namespace TalleNo.App
                     if (cracking)
                     {
                         bool blink = Mathf.Sin(t * 38f) > 0f;
-                        prHot.style.unityBackgroundImageTintColor = new Color(1f, 0.36f, 0.42f, (blink ? 0.55f : 0.18f) * (0.4f + 0.6f * FK(t, bbg(), 0.6f)));
+                        prHot.style.unityBackgroundImageTintColor = new Color(1f, 0.36f, 0.42f, (blink ? 0.55f : 0.18f) * (0.4f + 0.6f * FK(t, ImpactTime(), 0.6f)));
                     }
                     else
                     {
@@ -356,7 +356,7 @@ namespace TalleNo.App
 
                 if (shards != null)
                 {
-                    float since = t - bbl();
+                    float since = t - CaptionTime();
                     // Shards fade between 0.5 s and 1 s after the break. The 380 * since² term
                     // gives them a falling arc.
                     float alpha = 1f - FK(since, 0.5f, 0.5f);
@@ -372,10 +372,10 @@ namespace TalleNo.App
                     }
                 }
 
-                if (built && ok && t >= bbg() && t < bbh() + 0.1f)
+                if (built && ok && t >= ImpactTime() && t < RevealTime() + 0.1f)
                 {
-                    float appear = FK(t, bbg(), 0.18f);
-                    float grow = FK(t, bbg(), bbh() - bbg());
+                    float appear = FK(t, ImpactTime(), 0.18f);
+                    float grow = FK(t, ImpactTime(), RevealTime() - ImpactTime());
                     float coneSize = (50f + 70f * grow) * 2f;
                     FxPlace(coneGlow, 190f - coneSize / 2f, 310f - coneSize / 2f, coneSize, coneSize);
                     coneGlow.style.opacity = 1f;
@@ -386,9 +386,9 @@ namespace TalleNo.App
                     coneGlow.style.opacity = 0f;
                 }
 
-                if (built && t >= bbh())
+                if (built && t >= RevealTime())
                 {
-                    float since = t - bbh();
+                    float since = t - RevealTime();
                     Vector2 center = new Vector2(190f, 300f);
                     if (ok)
                     {
@@ -453,12 +453,12 @@ namespace TalleNo.App
                 // Counts materials whose light has reached the prism (beat + 0.25 s), matching the
                 // event in StepEvents.
                 int gathered = (t >= beats[0] + 0.25f ? 1 : 0) + (t >= beats[1] + 0.25f ? 1 : 0) + (t >= beats[2] + 0.25f ? 1 : 0);
-                bbq(t < 0.5f
+                Caption(t < 0.5f
                     ? ""
                     : t < beats[2] + 0.3f
                         ? (tae ? "아티팩트의 빛을 월장석에 모은다  " : craft ? "프리즘 원석의 빛을 모은다  " : "신화의 빛을 프리즘에 모은다  ") + gathered.ToString() + " / 3"
-                        : !built || t < bbh()
-                            ? (!bbd._ascGot && wait > 0.3f ? "빛이 꺾인다… 거의 다 됐어요" : "빛이 꺾인다…")
+                        : !built || t < RevealTime()
+                            ? (!owner._ascGot && wait > 0.3f ? "빛이 꺾인다… 거의 다 됐어요" : "빛이 꺾인다…")
                             : "");
                 cap.style.top = height - 64f;
                 cap.style.left = (width - 240f) / 2f;
@@ -466,15 +466,15 @@ namespace TalleNo.App
 
                 // The card and button callbacks are guarded by fired, so each runs once even
                 // though Tick runs every frame.
-                if (built && t >= bbi() && !fired.Contains("card"))
+                if (built && t >= SettleTime() && !fired.Contains("card"))
                 {
                     fired.Add("card");
-                    bbx();
+                    ShowResultText();
                 }
-                if (built && t >= bbj() && !fired.Contains("btn"))
+                if (built && t >= EndTime() && !fired.Contains("btn"))
                 {
                     fired.Add("btn");
-                    bbz();
+                    AddButtons();
                 }
 
                 foreach (VisualElement child in ui.Children())
@@ -504,7 +504,7 @@ namespace TalleNo.App
                     }
                 }
 
-                skipTip.style.opacity = built && t >= bbj() ? 0f : 1f;
+                skipTip.style.opacity = built && t >= EndTime() ? 0f : 1f;
                 backCv.MarkDirtyRepaint();
                 crackCv.MarkDirtyRepaint();
                 coneCv.MarkDirtyRepaint();
@@ -517,26 +517,26 @@ namespace TalleNo.App
         private sealed class TaechoConfirm
         {
             public int at;
-            public AscendFx show;
+            public AscendFxScope show;
 
             internal void Run()
             {
                 // The effect is closed before the confirm request is sent.
-                show.bbu();
-                show.bbd.ConfirmTaecho(at);
+                show.Finish();
+                show.owner.ConfirmTaecho(at);
             }
         }
 
         private sealed class AscendConfirm
         {
             public int at;
-            public AscendFx show;
+            public AscendFxScope show;
 
             internal void Run()
             {
                 // The effect is closed before the confirm request is sent.
-                show.bbu();
-                show.bbd.ConfirmAscend(at);
+                show.Finish();
+                show.owner.ConfirmAscend(at);
             }
         }
 
@@ -562,11 +562,11 @@ namespace TalleNo.App
         }
 
         // 부화 연출 상태.
-        private sealed partial class HatchFx
+        private sealed partial class HatchStage
         {
             public VisualElement stage;
             public System.Random rnd;
-            public List<FxP> parts;
+            public List<FxQ> parts;
             public float now;
             public float TC2;
             public float wait;
@@ -648,14 +648,14 @@ namespace TalleNo.App
             {
                 // at records the emit time on the now clock, which is used to work out a
                 // particle's age later.
-                parts.Add(new FxP { x = x, y = y, vx = vx, vy = vy, life = life, at = now, c = c, sz = sz, g = g });
+                parts.Add(new FxQ { x = x, y = y, vx = vx, vy = vy, life = life, at = now, c = c, sz = sz, g = g });
             }
 
             internal float RevealAt()
             {
                 // The reveal is pushed back by any time spent waiting, and by an extra 0.25 s when
-                // beu() holds.
-                return TC2 + 0.5f + (beu() ? 0.25f : 0f) + wait;
+                // the pet is of high rarity.
+                return TC2 + 0.5f + (IsHighRarity() ? 0.25f : 0f) + wait;
             }
         }
     }

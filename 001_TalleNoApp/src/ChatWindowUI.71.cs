@@ -6,7 +6,7 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class jd
+        private sealed partial class HatchStage
         {
             /// <summary>
             /// Finish can be reached from several paths, so the done flag makes every call after
@@ -24,9 +24,9 @@ namespace TalleNo.App
                 // frame runs against a closed overlay.
                 job?.Pause();
                 over.RemoveFromHierarchy();
-                bei._gacha = null;
-                bei._hatchHold = null;
-                bei._hatchFail = null;
+                host._gacha = null;
+                host._hatchHold = null;
+                host._hatchFail = null;
                 // Every texture created for this effect is in made. Destroying them here frees
                 // them when the effect closes, because removing the elements alone does not.
                 foreach (Texture2D tex in made)
@@ -36,7 +36,7 @@ namespace TalleNo.App
                         Object.Destroy(tex);
                     }
                 }
-                bei.ReopenAfterFx();
+                host.ReopenAfterFx();
             }
 
             internal void OnResult(HatchResult r)
@@ -61,12 +61,12 @@ namespace TalleNo.App
             {
                 e.StopPropagation();
                 // A skip does nothing until a result exists to reveal, or once the timeline has
-                // already passed ben().
-                if (res == null || now >= ben())
+                // already passed RevealAt().
+                if (res == null || now >= RevealAt())
                 {
                     return;
                 }
-                float skipTo = ben() + 0.6f;
+                float skipTo = RevealAt() + 0.6f;
                 // t0 moves back by the same amount that now jumps forward, so the clock derived
                 // from t0 keeps running from skipTo and does not snap back on the next frame. For
                 // example, with now at 1.0 and skipTo at 3.6, t0 drops by 2.6.
@@ -131,12 +131,12 @@ namespace TalleNo.App
                 {
                     return 0f;
                 }
-                float fall = zj(t, TCrumble, 0.32f);
+                float fall = Ramp(t, TCrumble, 0.32f);
                 // After the 0.32 s fall ends, the rock sits at 44 and makes one 0.22 s bounce. The
                 // offset dips to 36 at the midpoint and returns to 44.
                 if (!(fall < 1f))
                 {
-                    return 44f - 8f * Mathf.Sin(zj(t, TCrumble + 0.32f, 0.22f) * 3.1415927f);
+                    return 44f - 8f * Mathf.Sin(Ramp(t, TCrumble + 0.32f, 0.22f) * 3.1415927f);
                 }
                 // The fall eases in quadratically. At fall 0.5 the offset is 44 * 0.25 = 11.
                 return 44f * fall * fall;
@@ -157,9 +157,9 @@ namespace TalleNo.App
                 // than a single circle.
                 for (int bite = 0; bite < 7; bite++)
                 {
-                    float px = (lx + bel() * rad) * scaleX;
-                    float py = (ly + bel() * rad * 0.8f) * scaleY;
-                    float r = rad * (0.35f + bek() * 0.4f) * scaleX;
+                    float px = (lx + RandCentered() * rad) * scaleX;
+                    float py = (ly + RandCentered() * rad * 0.8f) * scaleY;
+                    float r = rad * (0.35f + Rand01() * 0.4f) * scaleX;
                     // The bite's bounding box is clamped to the texture, so a hit near the edge
                     // never indexes outside rockPx.
                     int minX = Mathf.Max(0, (int)(px - r));
@@ -298,8 +298,8 @@ namespace TalleNo.App
                 }
                 if (t >= TGlow && !revealed)
                 {
-                    float fadeIn = zj(t, TGlow, 0.4f);
-                    float pulseSpeed = 6f + TickWatchingSeconds * zj(t, TGlow, ben() - TGlow);
+                    float fadeIn = Ramp(t, TGlow, 0.4f);
+                    float pulseSpeed = 6f + TickWatchingSeconds * Ramp(t, TGlow, RevealAt() - TGlow);
                     float pulse = 0.75f + 0.25f * Mathf.Sin(t * pulseSpeed);
                     float glowY = cy + CrumbleDrop(t) - 4f;
                     // Inner rings lean towards white, so the light looks hotter at its core.
@@ -337,7 +337,7 @@ namespace TalleNo.App
                 }
                 if (revealed)
                 {
-                    float since = t - ben();
+                    float since = t - RevealAt();
                     Color glow = GlowColor(t);
                     bool big = IsHighRarity();
                     if (big)
@@ -440,7 +440,7 @@ namespace TalleNo.App
                             p.strokeColor = col;
                             p.lineWidth = (big ? 5f : 3.5f) * (1f - prog) + 1f;
                             p.BeginPath();
-                            p.Arc(new Vector2(cx, cy), 30f + (big ? 260f : 150f) * zi(prog), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                            p.Arc(new Vector2(cx, cy), 30f + (big ? 260f : 150f) * Ease(prog), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                             p.Stroke();
                         }
                     }
@@ -460,7 +460,7 @@ namespace TalleNo.App
                     // to 7.
                     int rays = t >= TC2 ? 7 : 4;
                     Color baseCol = RarityColor();
-                    float grow = zj(t, TC1, 0.5f);
+                    float grow = Ramp(t, TC1, 0.5f);
                     for (int r = 0; r < rays; r++)
                     {
                         for (int layer = 0; layer < 3; layer++)
@@ -533,7 +533,7 @@ namespace TalleNo.App
                 }
                 if (revealed)
                 {
-                    float since = t - ben();
+                    float since = t - RevealAt();
                     GlowColor(t);
                     // High-rarity reveals get a longer and stronger white flash, 0.45 s at 0.95
                     // alpha, against 0.35 s at 0.8.
@@ -556,7 +556,7 @@ namespace TalleNo.App
                 // that follows a removed one.
                 for (int i = parts.Count - 1; i >= 0; i--)
                 {
-                    FxP fx = parts[i];
+                    FxQ fx = parts[i];
                     float age = now - fx.at;
                     if (age >= fx.life)
                     {

@@ -11,7 +11,7 @@ namespace TalleNo.App
     {
         // ===================== 합성 연출 — 세 마리가 알로 모여 새 펫이 터져 나옴 =====================
         // 시계: realtime (멈춤 판정은 realtimeSinceStartup 기준).
-        private sealed partial class FuseFx
+        private sealed partial class PetFuseFxScope
         {
             public System.Random rnd;
             public float wait;
@@ -22,9 +22,9 @@ namespace TalleNo.App
             public Vector2[] home;
             public float EY;
             public float stopUntil;
-            public List<(Color, float, float, float)> flashes;
+            public List<(Color col, float amp, float start, float dur)> flashes;
             public float t;
-            public List<(float, float, float)> shakes;
+            public List<(float amp, float start, float dur)> shakes;
             public List<FxQ> parts;
             public List<Vector4> puffs;
             public Label cap;

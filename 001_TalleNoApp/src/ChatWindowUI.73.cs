@@ -14,9 +14,7 @@ namespace TalleNo.App
     [RequireComponent(typeof(UIDocument))]
     public partial class ChatWindowUI : MonoBehaviour
     {
-        public Action _rfxHold;public Action _rfxAbort;public class FxQ{public float x,y,vx,vy;public Color c;public float sz,age,life,g;public bool dull;}
-        public class FxShard{public VisualElement el;public Texture2D tex;public float x,y,vx,vy,rot,vr,age,life;public int sx,sy;}
-        public class FxCanvas{public VisualElement el;public List<FxQ> q=new List<FxQ>();public List<FxShard> s=new List<FxShard>();}
+        public class FxQ{public float x,y,vx,vy;public Color c;public float sz,age,life,g;public bool dull;public float at;}
 
         private sealed class RankPick
         {
@@ -68,7 +66,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed class RefineFx
+        private sealed partial class RefineFxScope
         {
             public System.Random rnd;
             public float wait;
@@ -515,6 +513,17 @@ namespace TalleNo.App
                     p.BeginPath();
                     p.Arc(new Vector2(190f, 196f), TickWatchingSeconds + 70f * FOut(ring), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                     p.Stroke();
+                }
+            }
+
+            internal void DrawSockets(Painter2D p, float w, float h)
+            {
+                // 재련 시트의 별 칸과 같은 모양 — 다음에 새길 칸만 호박빛, 나머지는 희미하게. 새긴 별은 gems가 위에 덮는다.
+                for (int i = 0; i < sock.Length; i++)
+                {
+                    StarRow.StarPath(p, sock[i], 15f, 6.5f);
+                    p.fillColor = i == to - 1 ? new Color(1f, 0.72f, 0.2f, 0.22f) : new Color(1f, 1f, 1f, 0.07f);
+                    p.Fill();
                 }
             }
 

@@ -10,19 +10,19 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class lc
+        private sealed partial class RefineFxScope
         {
             /// <summary>
             /// Per-frame tick for the ore-smash and star-socket animation. It runs on real time, so
             /// the overlay keeps moving even when Unity's time scale is changed.
             /// </summary>
-            internal void bmy()
+            internal void Tick()
             {
                 // If the overlay has been detached from any panel, the animation closes itself
                 // instead of drawing into a dead tree.
                 if (this.over.panel == null)
                 {
-                    this.bmo();
+                    this.Close();
                     return;
                 }
                 float now = Time.realtimeSinceStartup;
@@ -44,25 +44,25 @@ namespace TalleNo.App
                         send();
                     }
                 }
-                // When the timeline reaches the reveal point (bmd minus 0.05s) without a result,
+                // When the timeline reaches the reveal point (RevealAt minus 0.05s) without a result,
                 // time spent here is counted in wait. If it passes 6s, the overlay closes without
                 // a result.
-                if (!this.bma._rfxGot && this.t + dt >= this.bmd() - 0.05f)
+                if (!this.owner._rfxGot && this.t + dt >= this.RevealAt() - 0.05f)
                 {
                     this.wait += dt;
                     if (this.wait > 6f)
                     {
-                        this.bmo();
+                        this.Close();
                         return;
                     }
                 }
                 // The result visuals are built on the first frame the result is present, and only
                 // once.
-                if (this.bma._rfxGot && !this.built)
+                if (this.owner._rfxGot && !this.built)
                 {
-                    this.bmn();
+                    this.Build();
                 }
-                // A skip is held until the result is built, because the jump target bmg depends on
+                // A skip is held until the result is built, because the jump target ButtonsAt depends on
                 // the outcome.
                 if (this.skipReq && this.built)
                 {
@@ -70,9 +70,9 @@ namespace TalleNo.App
                     // A skip only ever moves time forward. Particles, flashes, shakes and hit-stop
                     // are dropped so nothing from the skipped part plays out at the new time. The
                     // "skip" marker then suppresses shards and entry tweens.
-                    if (this.t < this.bmg())
+                    if (this.t < this.ButtonsAt())
                     {
-                        this.t = this.bmg();
+                        this.t = this.ButtonsAt();
                         this.parts.Clear();
                         this.flashes.Clear();
                         this.shakes.Clear();
@@ -88,11 +88,11 @@ namespace TalleNo.App
                         }
                     }
                 }
-                // bmx gets the previous and new times so it can fire events whose trigger time
+                // Step gets the previous and new times so it can fire events whose trigger time
                 // lies between them.
                 float tPrev = this.t;
                 this.t += dt;
-                this.bmx(tPrev, this.t, dt);
+                this.Step(tPrev, this.t, dt);
                 Rect layout = this.over.layout;
                 float width = layout.width;
                 float height = layout.height;
@@ -114,35 +114,35 @@ namespace TalleNo.App
                     float shakeT = (this.t - t0) / dur;
                     if (shakeT >= 0f && shakeT < 1f)
                     {
-                        x += this.bmc() * 2f * amp * (1f - shakeT);
-                        y += this.bmc() * 2f * amp * (1f - shakeT);
+                        x += this.RandSigned() * 2f * amp * (1f - shakeT);
+                        y += this.RandSigned() * 2f * amp * (1f - shakeT);
                     }
                 }
                 // The 380x640 stage is centred in the overlay, with the shake offset added.
                 this.cam.style.translate = new Translate(width / 2f - 190f + x, height / 2f - 320f + y, 0f);
                 float fadeIn = ChatWindowUI.FK(this.t, 0f, 0.5f);
-                // pulse ramps up over 0.2s at the socket fill (bme) and fades out over 1.6s
+                // pulse ramps up over 0.2s at the socket fill (ResultAt) and fades out over 1.6s
                 // starting 0.4s later. It is only non-zero on success.
-                float pulse = this.built && this.ok ? ChatWindowUI.FK(this.t, this.bme(), 0.2f) * (1f - ChatWindowUI.FK(this.t, this.bme() + 0.4f, 1.6f)) : 0f;
+                float pulse = this.built && this.ok ? ChatWindowUI.FK(this.t, this.ResultAt(), 0.2f) * (1f - ChatWindowUI.FK(this.t, this.ResultAt() + 0.4f, 1.6f)) : 0f;
                 this.dim.style.opacity = 0.45f * (1f - fadeIn) + BagFxGap;
                 this.skyGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(this.MOONB, 0.25f + 0.55f * pulse);
                 // Until a successful fill lands, the socket shows the pre-upgrade star count
                 // (from). After it lands, it shows to.
-                int filled = this.built && this.ok && this.t >= this.bme() ? this.to : this.from;
+                int filled = this.built && this.ok && this.t >= this.ResultAt() ? this.to : this.from;
                 for (int i = 0; i < 5; i++)
                 {
                     bool lit = i < filled;
                     this.gems[i].style.display = (lit ? DisplayStyle.Flex : DisplayStyle.None);
                     // The newly filled star pops in from 2.2x down to 1x over 0.35s.
-                    float pop = this.built && this.ok && i == this.to - 1 ? ChatWindowUI.FK(this.t, this.bme(), 0.35f) : 1f;
+                    float pop = this.built && this.ok && i == this.to - 1 ? ChatWindowUI.FK(this.t, this.ResultAt(), 0.35f) : 1f;
                     float gemScale = pop < 1f ? Mathf.Lerp(2.2f, 1f, ChatWindowUI.FOut(pop)) : 1f;
                     this.gems[i].style.scale = new Scale(new Vector2(gemScale, gemScale));
                     // The target socket charges from t=2.55 over 0.7s while the result is still
                     // pending. The charge stops once the fill time is reached.
-                    float charge = i == this.to - 1 && (!this.built || this.t < this.bme()) ? ChatWindowUI.FK(this.t, 2.5500002f, 0.7f) : 0f;
+                    float charge = i == this.to - 1 && (!this.built || this.t < this.ResultAt()) ? ChatWindowUI.FK(this.t, 2.5500002f, 0.7f) : 0f;
                     // On failure, the target socket strobes hard and fades out over 0.2s, starting
-                    // 0.2s after bmd.
-                    float blink = this.built && !this.ok && i == this.to - 1 && this.t >= this.bmd() ? ((Mathf.Sin(this.t * 70f) > 0f) ? 1f : 0.15f) * (1f - ChatWindowUI.FK(this.t, this.bmd() + 0.2f, 0.2f)) : 1f;
+                    // 0.2s after RevealAt.
+                    float blink = this.built && !this.ok && i == this.to - 1 && this.t >= this.RevealAt() ? ((Mathf.Sin(this.t * 70f) > 0f) ? 1f : 0.15f) * (1f - ChatWindowUI.FK(this.t, this.RevealAt() + 0.2f, 0.2f)) : 1f;
                     this.gemGlow[i].style.unityBackgroundImageTintColor = (lit ? ChatWindowUI.WithA(this.GOLD, 0.45f + 0.15f * Mathf.Sin(this.t * 4f + (float)i)) : ChatWindowUI.WithA(this.OC, (0.15f * Mathf.Max(0f, Mathf.Sin(this.t * 5f)) * (float)((i == this.to - 1) ? 1 : 0) + charge * 0.9f) * blink));
                     float glowSize = lit ? 44f : (30f + 80f * charge);
                     ChatWindowUI.FxPlace(this.gemGlow[i], this.sock[i].x - glowSize / 2f, this.sock[i].y - glowSize / 2f, glowSize, glowSize);
@@ -164,7 +164,7 @@ namespace TalleNo.App
                     // The ore rises from y=660 to y=196 (660 - 464) with ease-out. It jitters by
                     // up to ±2.5px after 0.95s, just before the smash.
                     float oreY = 660f - 464f * rise;
-                    float jitter = (this.t > 0.95f) ? (this.bmc() * 5f) : 0f;
+                    float jitter = (this.t > 0.95f) ? (this.RandSigned() * 5f) : 0f;
                     ChatWindowUI.FxPlace(this.oreEl, 164f + jitter, oreY - 26f, 52f, 52f);
                     this.oreEl.style.opacity = ChatWindowUI.FK(this.t, 0.15f, 0.2f);
                     float oreGlowSize = 110f;
@@ -214,21 +214,21 @@ namespace TalleNo.App
                 // The caption changes with the phase: blank before 0.4s, the ore name until the
                 // smash, then a charging line until the fill. If the result is more than 0.3s
                 // late, the charging line gets a waiting suffix.
-                this.bml((this.t < 0.4f) ? "" : ((this.t < 1.25f) ? (Items.NameOf(this.oreId) + "을(를) 부순다") : ((!this.built || this.t < this.bme()) ? ((this.bma._rfxGot || this.wait <= 0.3f) ? "별이 차오른다…" : "별이 차오른다… 거의 다 됐어요") : "")));
+                this.Caption((this.t < 0.4f) ? "" : ((this.t < 1.25f) ? (Items.NameOf(this.oreId) + "을(를) 부순다") : ((!this.built || this.t < this.ResultAt()) ? ((this.owner._rfxGot || this.wait <= 0.3f) ? "별이 차오른다…" : "별이 차오른다… 거의 다 됐어요") : "")));
                 this.cap.style.top = height - 64f;
                 this.cap.style.left = (width - 240f) / 2f;
                 this.cap.style.right = StyleKeyword.Auto;
                 // The result card and buttons are each built once. The fired set guards them
                 // against repeat frames and against the jump after a skip.
-                if (this.built && this.t >= this.bmf() && !this.fired.Contains("card"))
+                if (this.built && this.t >= this.TextAt() && !this.fired.Contains("card"))
                 {
                     this.fired.Add("card");
-                    this.bmr();
+                    this.ShowResultText();
                 }
-                if (this.built && this.t >= this.bmg() && !this.fired.Contains("btn"))
+                if (this.built && this.t >= this.ButtonsAt() && !this.fired.Contains("btn"))
                 {
                     this.fired.Add("btn");
-                    this.bmt();
+                    this.AddButtons();
                 }
                 // Children whose userData holds a float are entry-tweened from that start time.
                 // The button row uses a shorter 0.26s tween.
@@ -261,7 +261,7 @@ namespace TalleNo.App
                 }
                 // The skip hint is hidden once the buttons are up, because a tap then closes the
                 // overlay instead.
-                this.skipTip.style.opacity = ((this.built && this.t >= this.bmg()) ? 0f : 1f);
+                this.skipTip.style.opacity = ((this.built && this.t >= this.ButtonsAt()) ? 0f : 1f);
                 this.beamCv.MarkDirtyRepaint();
                 this.dustCv.MarkDirtyRepaint();
                 this.frontCv.MarkDirtyRepaint();

@@ -266,12 +266,12 @@ namespace TalleNo.App {
         /// gone.
         /// </summary>
         private sealed class li { public int at; public le boa; internal void bob() { boa.bnp(); boa.bmz.ConfirmTaecho(at); } }
-        private sealed partial class mh {
+        private sealed partial class TitleClaimFxState {
             public System.Random rnd;
             public bool done;
             public IVisualElementScheduledItem job;
             public VisualElement over;
-            public ChatWindowUI bph;
+            public ChatWindowUI owner;
             public float t;
             public bool big;
             public bool special;
@@ -295,26 +295,26 @@ namespace TalleNo.App {
             public Label tip;
             public FxCanvas raysCv;
             public FxCanvas frontCv;
-            internal float bpi() => (float)rnd.NextDouble();
-            internal float bpj() => bpi() - 0.5f;
+            internal float Rnd() => (float)rnd.NextDouble();
+            internal float RndSigned() => Rnd() - 0.5f;
             /// <summary>
             /// The done flag makes teardown idempotent, so repeated clicks or a second timer tick
             /// cannot remove the overlay twice or reopen it twice.
             /// </summary>
-            internal void bpk() {
+            internal void Close() {
                 if (done) return;
                 done = true;
                 job?.Pause();
                 over.RemoveFromHierarchy();
-                bph._gacha = null;
-                bph.ReopenAfterFx();
+                owner._gacha = null;
+                owner.ReopenAfterFx();
             }
             /// <summary>
             /// The event is stopped so the click does not reach the UI beneath. A click before 0.9
             /// s jumps ahead to 1.6 s instead of closing, so the first tap only skips the intro.
             /// </summary>
-            internal void bpl(ClickEvent e) { e.StopPropagation(); if (t < 0.9f) { t = 1.6f; return; } bpk(); }
-            internal void bpm(Painter2D p, float w, float h) {
+            internal void OnClick(ClickEvent e) { e.StopPropagation(); if (t < 0.9f) { t = 1.6f; return; } Close(); }
+            internal void DrawRays(Painter2D p, float w, float h) {
                 if (!big || t < 0.55f) return;
                 float k = FK(t, 0.55f, 0.5f);
                 for (int i = 0; i < EmblemCount; i++) {
@@ -333,7 +333,7 @@ namespace TalleNo.App {
                     p.Fill();
                 }
             }
-            internal void bpn(Painter2D p, float w, float h) {
+            internal void DrawFront(Painter2D p, float w, float h) {
                 // Particle coordinates are in 380×640 stage space and are shifted here so the
                 // stage is centred in the canvas, matching the cam offset.
                 float x0 = w / 2f - 190f, y0 = h / 2f - 320f;

@@ -200,9 +200,9 @@ namespace TalleNo.App {
             }
 
             internal Vector3 OrbPos(int i, float tt) {
-                // Every orb spins the same total angle on an ease over 0.45–2.75 s, with a small
-                // sine wobble on top.
-                float a = baseA[i] + SpinEase((tt - 0.45f) / 2.3f) * total + Mathf.Sin(tt * 2f) * 0.02f;
+                // Every orb spins the same total angle on an ease-in-out over 0.45–2.75 s, fastest
+                // mid-spin where the trails peak, with a small sine wobble on top.
+                float a = baseA[i] + FIO((tt - 0.45f) / 2.3f) * total + Mathf.Sin(tt * 2f) * 0.02f;
                 // Elliptical orbit 128 × 44 around (190, 288); z runs 0 to 1 from the back to the
                 // front and drives size and draw order.
                 return new Vector3(190f + Mathf.Cos(a) * 128f, 288f + Mathf.Sin(a) * 44f, (Mathf.Sin(a) + 1f) / 2f);

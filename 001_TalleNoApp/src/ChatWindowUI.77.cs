@@ -9,14 +9,14 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI : MonoBehaviour
     {
-        private sealed partial class mj
+        private sealed partial class BonusRouletteState
         {
             /// <summary>
             /// Per-frame tick of the gem-socketing bonus animation. Timeline on t (seconds): gems
             /// orbit until 2.75, the picked gem flies 3.05–3.45, lands at 3.45, the gain card fades
             /// in from 3.75, the stamp from 4.8, the confirm button at 5.05.
             /// </summary>
-            public void bqc()
+            public void BonusTick()
             {
                 // The overlay has left the panel, so the animation is over. Pause the scheduled
                 // job and run completion exactly once; done2 guards against a second callback if
@@ -29,7 +29,7 @@ namespace TalleNo.App
                         this.done2 = true;
                         // Clear the owner's slot only if it still points at this overlay, so a
                         // newer animation that replaced it is not dropped.
-                        if (this.bpp._gacha == this.over) this.bpp._gacha = null;
+                        if (this.host._gacha == this.over) this.host._gacha = null;
                         var onDone = this.done; if (onDone != null) onDone();
                     }
                     return;
@@ -47,8 +47,8 @@ namespace TalleNo.App
                 // it fires once even if a step skips past the exact value.
                 if (prevT < 2.75f && this.t >= 2.75f)
                 {
-                    var gemPos = bpv(this.pick, this.t);
-                    bpw(gemPos.x, gemPos.y, 14, this.oc, 40f, 160f, 200f, 0.5f);
+                    var gemPos = OrbPos(this.pick, this.t);
+                    Burst(gemPos.x, gemPos.y, 14, this.oc, 40f, 160f, 200f, 0.5f);
                     this.shakes.Add((1.5f, this.t, BagFxGap));
                 }
                 if (prevT < 3.45f && this.t >= 3.45f)
@@ -56,7 +56,7 @@ namespace TalleNo.App
                     this.shakes.Add((5f, this.t, 0.3f));
                     // Short hit-stop of 0.09 s real time at the moment the gem lands.
                     this.stopUntil = now + 0.09f;
-                    bpw(this.SX, this.SY, 46, this.oc, 90f, 340f, 260f, 0.8f);
+                    Burst(this.SX, this.SY, 46, this.oc, 90f, 340f, 260f, 0.8f);
                 }
                 // Iterate backwards so RemoveAt does not skip the next particle. Particles are
                 // structs, so the modified copy must be written back before the age check.
@@ -88,23 +88,23 @@ namespace TalleNo.App
                 }
                 // Centers a 380×640 scene in the overlay: the offsets are half of those sizes.
                 float camX = width / 2f - 190f, camY = height / 2f - 320f;
-                this.cam.style.translate = new StyleTranslate(new Translate(camX + bpt() * 2f * shake, camY + bpt() * 2f * shake));
+                this.cam.style.translate = new StyleTranslate(new Translate(camX + RndSigned() * 2f * shake, camY + RndSigned() * 2f * shake));
                 bool landed = this.t >= 3.45f;
                 float bob = Mathf.Sin(this.t * 1.8f) * 3f;
-                float fadeIn = bpu(0f, 0.35f);
+                float fadeIn = Prog(0f, 0.35f);
                 // Dim starts near 0.85 (0.35 + 0.5) and settles to 0.6 (0.35 + 0.25) as fadeIn
                 // completes and the second ramp finishes.
-                this.dim.style.opacity = 0.35f + 0.25f * bpu(0.2f, 0.6f) + 0.5f * (1f - fadeIn);
+                this.dim.style.opacity = 0.35f + 0.25f * Prog(0.2f, 0.6f) + 0.5f * (1f - fadeIn);
                 this.fire.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, 0.22f * (0.85f + 0.15f * Mathf.Sin(this.t * 9f) * Mathf.Sin(this.t * 3.3f)));
                 ChatWindowUI.FxPlace(this.halo, 40f, 112f, 300f, 300f);
                 this.halo.style.unityBackgroundImageTintColor = landed ? ChatWindowUI.WithA(this.oc, 0.5f * (0.85f + 0.15f * Mathf.Sin(this.t * 4f))) : new Color(0.55f, 0.63f, 0.78f, 0.18f);
-                // After landing, a single 8% swell: sin over 0..π as bpu(3.45, 0.35) goes 0→1, so
+                // After landing, a single 8% swell: sin over 0..π as Prog(3.45, 0.35) goes 0→1, so
                 // the scale returns to 1 at 3.8.
-                float pulse = landed ? 1f + 0.08f * Mathf.Sin(bpu(3.45f, 0.35f) * Mathf.PI) : 1f;
+                float pulse = landed ? 1f + 0.08f * Mathf.Sin(Prog(3.45f, 0.35f) * Mathf.PI) : 1f;
                 this.pickBox.style.translate = new StyleTranslate(new Translate(0f, bob));
                 this.pickBox.style.scale = new StyleScale(new Scale(Vector2.one * pulse));
                 this.pickBox.style.opacity = fadeIn;
-                this.pickHot.style.opacity = landed ? 0.45f * (1f - bpu(3.45f, 0.9f)) : 0f;
+                this.pickHot.style.opacity = landed ? 0.45f * (1f - Prog(3.45f, 0.9f)) : 0f;
                 this.pickHot.style.unityBackgroundImageTintColor = this.oc;
                 float sockY = this.SY + bob;
                 ChatWindowUI.FxPlace(this.sock, this.SX - 20f, sockY - 20f, 40f, 40f);
@@ -115,11 +115,11 @@ namespace TalleNo.App
                 ChatWindowUI.FxPlace(this.sockGem, this.SX - 13f, sockY - 13f, 26f, 26f);
                 for (int gi = 0; gi < 3; gi++)
                 {
-                    var pos = bpv(gi, this.t);
+                    var pos = OrbPos(gi, this.t);
                     bool picked = gi == this.pick;
                     // Once the pick is made, the unpicked gems fade out over 0.4 s from 2.8; the
                     // picked gem keeps alpha 1.
-                    float alpha = this.t >= 2.75f && !picked ? 1f - bpu(2.8f, 0.4f) : 1f;
+                    float alpha = this.t >= 2.75f && !picked ? 1f - Prog(2.8f, 0.4f) : 1f;
                     // The picked gem's own sprite is hidden from 3.05, when the separate fly
                     // element takes over.
                     bool hidden = picked && this.t >= 3.05f || alpha <= 0f;
@@ -133,9 +133,9 @@ namespace TalleNo.App
                         if (this.gemEl[gi].parent != layer) { layer.Add(this.gemGlow[gi]); layer.Add(this.gemEl[gi]); layer.Add(this.gemIc[gi]); }
                         // Size lerps 18→32 with depth, then each gem pops in with a stagger of
                         // 0.08 s per index (0.1, 0.18, 0.26).
-                        float size = Mathf.Lerp(18f, 32f, pos.z) * bpu(0.1f + gi * 0.08f, 0.3f) * 2f;
+                        float size = Mathf.Lerp(18f, 32f, pos.z) * Prog(0.1f + gi * 0.08f, 0.3f) * 2f;
                         // Unpicked gems fall with a cubic ease-in, up to 160 px over 0.5 s.
-                        float drop = this.t >= 2.75f && !picked ? 160f * Mathf.Pow(bpu(2.8f, 0.5f), 3f) : 0f;
+                        float drop = this.t >= 2.75f && !picked ? 160f * Mathf.Pow(Prog(2.8f, 0.5f), 3f) : 0f;
                         ChatWindowUI.FxPlace(this.gemEl[gi], pos.x - size / 2f, pos.y + drop - size / 2f, size, size);
                         this.gemEl[gi].style.opacity = alpha;
                         this.gemEl[gi].style.scale = new StyleScale(new Scale(Vector2.one * (picked && this.t >= 2.75f ? 1f + 0.08f * Mathf.Sin(this.t * 20f) : 1f)));
@@ -153,8 +153,8 @@ namespace TalleNo.App
                 {
                     // The flight starts from where the picked gem was at 3.05, so it leaves from
                     // its last shown position.
-                    var from = bpv(this.pick, 3.05f);
-                    float flyT = bpu(3.05f, 3.45f - 3.05f);
+                    var from = OrbPos(this.pick, 3.05f);
+                    float flyT = Prog(3.05f, 3.45f - 3.05f);
                     // Cubic ease-in: slow start, fast arrival. The sine term lifts the path into
                     // an arc that peaks mid-flight and is zero at both ends.
                     float ease = flyT * flyT * flyT;
@@ -167,7 +167,7 @@ namespace TalleNo.App
                     this.fly.style.rotate = new StyleRotate(new Rotate(flyT * 6f * Mathf.Rad2Deg));
                 }
                 else this.fly.style.display = DisplayStyle.None;
-                float flashT = bpu(3.45f, 0.45f);
+                float flashT = Prog(3.45f, 0.45f);
                 this.flash.style.backgroundColor = Color.Lerp(this.oc, Color.white, 0.7f);
                 this.flash.style.opacity = landed && flashT < 1f ? 0.38f * (1f - flashT) : 0f;
                 this.title.style.top = camY + 88f; this.sub.style.top = camY + 116f;
@@ -176,19 +176,19 @@ namespace TalleNo.App
                 this.cap.style.opacity = this.cap.text.Length > 0 ? 1f : 0f;
                 this.cap.style.top = height - 64f; this.cap.style.left = (width - 240f) / 2f; this.cap.style.right = StyleKeyword.Auto;
                 this.card.style.top = camY + 402f;
-                float cardA = bpu(3.75f, 0.25f);
+                float cardA = Prog(3.75f, 0.25f);
                 // The gain count-up runs 3.85–4.75 through the easing wu; the number pulse at 4.75
                 // starts exactly as the fill ends.
-                float fillT = ChatWindowUI.wu(bpu(3.85f, 0.9f));
+                float fillT = ChatWindowUI.wu(Prog(3.85f, 0.9f));
                 this.card.style.opacity = cardA;
-                this.num.text = "+" + bpr(Mathf.Lerp(this.lo, this.b.gain, fillT));
-                float numScale = 1f + 0.25f * Mathf.Sin(bpu(4.75f, 0.3f) * Mathf.PI);
+                this.num.text = "+" + PickText(Mathf.Lerp(this.lo, this.b.gain, fillT));
+                float numScale = 1f + 0.25f * Mathf.Sin(Prog(4.75f, 0.3f) * Mathf.PI);
                 this.num.style.scale = new StyleScale(new Scale(Vector2.one * numScale));
                 // The bar is kept at least 3% wide so it stays visible at zero; the marker uses
                 // the unclamped value.
                 this.fillEl.style.width = UnityEngine.UIElements.Length.Percent(Mathf.Max(3f, this.kv * fillT * 100f));
                 this.mark.style.left = UnityEngine.UIElements.Length.Percent(this.kv * fillT * 100f);
-                float stampT = bpu(4.8f, 0.35f);
+                float stampT = Prog(4.8f, 0.35f);
                 this.stamp.style.top = camY + 396f; this.stamp.style.left = width / 2f + 96f;
                 this.stamp.style.opacity = Mathf.Clamp01(stampT / 0.5f);
                 // Stamp slam: scale drops from 2.4 to 0.95 over the first 70% of its 0.35 s, then
@@ -204,7 +204,7 @@ namespace TalleNo.App
                     this.btns.AddToClassList("ap-btns");
                     this.btns.style.position = UnityEngine.UIElements.Position.Absolute;
                     this.ui.Add(this.btns);
-                    var ok = new UnityEngine.UIElements.Button(bpx)
+                    var ok = new UnityEngine.UIElements.Button(Finish)
                     { text = "확인" };
                     ok.AddToClassList("ap-btn"); ok.AddToClassList("ap-ok");
                     this.btns.Add(ok);
@@ -270,7 +270,7 @@ namespace TalleNo.App
             public void bsb()
             {
                 this.bsa.brz.Sys(this.bsa.boxName + " " + this.n + "개 — " + this.summary);
-                this.bsa.brz.Toast(TalleNo.Core.Items.NameOf(this.best), this.n + "개 중 가장 좋은 것 · " + TalleNo.Core.Rarities.Name(this.bestR) + "\n" + this.summary, true, TalleNo.Core.Rarities.Color(this.bestR), this.best, lines: this.lines);
+                this.bsa.brz.Toast(TalleNo.Core.Items.NameOf(this.best), this.n + "개 중 가장 좋은 것 · " + TalleNo.Core.Rarities.Name(this.bestR) + "\n" + this.summary, true, TalleNo.Core.Rarities.Color(this.bestR), this.best, list: this.lines);
             }
         }
         private sealed class ng
@@ -345,6 +345,8 @@ namespace TalleNo.App
             }
             public void bts() { this.btp.btl._chat.SetAvatar(this.k); }
         }
+        // The tab row that buc adds its tabs to, passed by ref from DrawProfile.
+        private struct og { public UnityEngine.UIElements.VisualElement tabs; }
         private sealed class od
         {
             public ChatWindowUI btx;

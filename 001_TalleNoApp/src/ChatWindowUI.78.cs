@@ -39,6 +39,62 @@ namespace TalleNo.App
         }
 
         // ── 던전 ──
+        // 던전 결과를 싸움으로 다시 보인다 — 서버가 준 타마다의 피해를 체력바에 옮기고, 끝나면
+        // DungeonFight.End가 결과와 보상을 적는다. 화면을 누르면 건너뛴다.
+        void PlayDungeon(DungeonResult r)
+        {
+            OpenSheet(r.name, null);
+            _reopen = null;
+            var f = new DungeonFight { ui = this, r = r, hp = r.hp, rnd = new System.Random() };
+            f.wrap = new VisualElement();
+            f.wrap.AddToClassList("dg-fight");
+            f.stage = new VisualElement();
+            f.stage.AddToClassList("dg-stage");
+            var bg = Resources.Load<Texture2D>("dungeon/" + r.id);
+            if (bg != null) { f.stage.style.backgroundImage = new StyleBackground(bg); f.stage.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Cover)); }
+            f.boss = new BossArt(r.id, 128f);
+            f.boss.AddToClassList("dg-fight-boss");
+            f.stage.Add(f.boss);
+            f.wrap.Add(f.stage);
+            var nm = new Label(r.boss);
+            nm.AddToClassList("dg-fight-name");
+            f.wrap.Add(nm);
+            var hpBar = new VisualElement();
+            hpBar.AddToClassList("dg-hp");
+            f.fill = new VisualElement();
+            f.fill.AddToClassList("dg-hp-fill");
+            f.fill.style.width = Length.Percent(100f);
+            hpBar.Add(f.fill);
+            f.hpl = new Label(r.hp.ToString("N0"));
+            f.hpl.AddToClassList("dg-hp-t");
+            hpBar.Add(f.hpl);
+            f.wrap.Add(hpBar);
+            // The time limit falls back to 60 s when the dungeon view has none.
+            f.limit = _s.dungeon != null && _s.dungeon.timeSec > 0 ? _s.dungeon.timeSec : 60;
+            f.tbar = new VisualElement();
+            f.tbar.AddToClassList("dg-tbar");
+            f.tfill = new VisualElement();
+            f.tfill.AddToClassList("dg-tbar-fill");
+            f.tbar.Add(f.tfill);
+            f.tl = new Label(f.limit + "초");
+            f.tl.AddToClassList("dg-tbar-t");
+            f.tbar.Add(f.tl);
+            f.wrap.Add(f.tbar);
+            _sheetBody.Add(f.wrap);
+            f.bob0 = f.tStart = Time.realtimeSinceStartup;
+            f.bobJob = f.boss.schedule.Execute(f.Bob).Every(16);
+            f.tjob = f.tbar.schedule.Execute(f.TickTimer).Every(33);
+            f.n = r.dmg == null ? 0 : r.dmg.Length;
+            FightTapSkip(f.wrap, f.Skip);
+            _dgSkip = f.Skip;
+            if (f.n == 0) { f.Skip(); return; }
+            // The hits are spread over the fight's own seconds (within the limit), at least 50 ms
+            // apart; the limit ends the fight if they have not.
+            int per = Mathf.Max(50, Mathf.Min(f.limit, Mathf.Max(1, r.seconds)) * 1000 / f.n);
+            f.job = f.wrap.schedule.Execute(f.Hit).Every(per);
+            f.wrap.schedule.Execute(f.TimeUp).ExecuteLater(f.limit * 1000L);
+        }
+
         private sealed class DungeonFight
         {
             public ChatWindowUI ui;
@@ -414,7 +470,7 @@ namespace TalleNo.App
         }
 
         // ── 거래소 등록 ──
-        private sealed class PostDialog
+        private sealed class PostDialogScope
         {
             public ChatWindowUI ui;
             public int qty;
@@ -562,6 +618,11 @@ namespace TalleNo.App
             public OreBoard board;
             public string id;
             public bool sellFirst;
+            // The ore-fuse list (OreFuseRows) reads a row as the held count, the whole lots it
+            // makes and its rarity.
+            public int have;
+            public int lots;
+            public Rarity rarity;
 
             internal void Buy()
             {

@@ -684,4 +684,21 @@ namespace TalleNo.App
                               && ArtifactCandidates().Count >= _s.taechoNeed
                               && BagCount("ore_moon") >= _s.taechoOre;
     }
+
+    static class PainterEllipse
+    {
+        // 타원 하나를 경로에 더한다 — 가운데 c, 가로·세로 반지름 r. 네 개의 3차 곡선(κ≈0.5523)으로
+        // 한 바퀴를 돌고 닫으며, 칠하기는 부른 쪽이 한다.
+        public static void Ellipse(this Painter2D p, Vector2 c, Vector2 r)
+        {
+            const float k = 0.5522848f;
+            float ox = r.x * k, oy = r.y * k;
+            p.MoveTo(new Vector2(c.x + r.x, c.y));
+            p.BezierCurveTo(new Vector2(c.x + r.x, c.y + oy), new Vector2(c.x + ox, c.y + r.y), new Vector2(c.x, c.y + r.y));
+            p.BezierCurveTo(new Vector2(c.x - ox, c.y + r.y), new Vector2(c.x - r.x, c.y + oy), new Vector2(c.x - r.x, c.y));
+            p.BezierCurveTo(new Vector2(c.x - r.x, c.y - oy), new Vector2(c.x - ox, c.y - r.y), new Vector2(c.x, c.y - r.y));
+            p.BezierCurveTo(new Vector2(c.x + ox, c.y - r.y), new Vector2(c.x + r.x, c.y - oy), new Vector2(c.x + r.x, c.y));
+            p.ClosePath();
+        }
+    }
 }

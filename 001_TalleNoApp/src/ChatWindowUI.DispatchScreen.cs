@@ -54,7 +54,7 @@ namespace TalleNo.App
             Texture2D soft = FxSoft();
             Texture2D cartWhite = FxWhite(cartTex);
             // An event adds 0.7 s before the land moment TL. END always falls 1.3 s after TL, so
-            // the total is 3.5 s with an event and 4.2 s without.
+            // the total is 4.2 s with an event and 3.5 s without.
             float TL = hasEv ? 2.9f : 2.2f;
             float END = TL + 1.3f;
             const float speed = 0.77f;
@@ -177,172 +177,20 @@ namespace TalleNo.App
             _gacha = over;
             _root.Add(over);
 
-            Action end = () => {
-                if (over.parent != null) over.parent.Remove(over);
-                _gacha = null;
-                OpenDispatch();
-            };
-            System.Random rnd = new System.Random();
-            List<FxQ> parts = new List<FxQ>();
-            List<Vector4> puffs = new List<Vector4>();
-            List<Vector4> rocks = new List<Vector4>();
-            List<(float amp, float rx, float dur)> shakes = new List<(float, float, float)>();
-            float t = 0, stopUntil = 0, lastReal = Time.realtimeSinceStartup;
-            bool done = false, skipped = false;
-            Button[] btns = null;
-            // A tap during the scene only sets `skipped`; the next tick jumps t to END. The click
-            // is always stopped so it never reaches the UI underneath.
-            over.RegisterCallback<ClickEvent>(e => { if (!done) skipped = true; e.StopPropagation(); });
-            cv.Draw = (p, w, h) =>
+            // The scene's state goes to DispatchReturnRun, whose Step, DrawFx, skip and buttons
+            // run the rest of the effect.
+            DispatchReturnRun run = new DispatchReturnRun
             {
-                float sc = over.resolvedStyle.height > 0 ? over.resolvedStyle.height / 640f : 1f;
-                void add(Vector2 a, Vector2 b2, Vector2 c, Color cl) { p.fillColor = cl; p.BeginPath(); p.MoveTo(a); p.LineTo(b2); p.LineTo(c); p.ClosePath(); p.Fill(); }
-                foreach (var q in parts) { float pr = q.t / q.life; var qc = q.c; qc.a = (byte)(q.a * (1 - pr)); add(ItemCarryFx.Pt(q.x, q.y), ItemCarryFx.Pt(q.x + Mathf.Max(q.vx * 0.011f, 0.5f), q.y - 0.5f), ItemCarryFx.Pt(q.x + Mathf.Max(q.vx * 0.011f, 0.5f), q.y + 0.5f), qc); }
-                foreach (var p2 in puffs) { float k = p2.z / 0.5f; var qc = new Color(14 / 255f, 13 / 255f, 11 / 255f, 0.85f * Mathf.Min(k * 5, 1)); add(ItemCarryFx.Pt(p2.x + p2.w * k / sc, p2.y + p2.w * 0.6f * k / sc), ItemCarryFx.Pt(p2.x, p2.y), ItemCarryFx.Pt(p2.x - p2.w * k / sc, p2.y + p2.w * 0.6f * k / sc), qc); }
-                foreach (var rk in rocks) add(ItemCarryFx.Pt(rk.x - rk.w / sc, rk.y + rk.w / sc), ItemCarryFx.Pt(rk.x, rk.y - rk.w / sc), ItemCarryFx.Pt(rk.x + rk.w / sc, rk.y + rk.w / sc), new Color32(28, 25, 22, 230));
+                owner = this, rnd = new System.Random(), parts = new List<FxQ>(), puffs = new List<Vector4>(),
+                rocks = new List<Vector4>(), shakes = new List<(float, float, float)>(), lastReal = Time.realtimeSinceStartup,
+                TL = TL, END = END, CH = CH, shine = shine, cave = cave, hasEv = hasEv, evId = evId, evC = evC,
+                over = over, cam = cam, dim = dim, cartBox = cartBox, cartSh = cartSh, cartTint = cartTint, evGlow = evGlow,
+                ui = ui, row = row, mat = mat, matFill = fill, tl = tl, sl = sl, stamp = stamp, evL = evL, cap = cap,
+                skipTip = skipTip, loot = loot, fly = fly, cells = cells, fxCv = cv
             };
-
-            IVisualElementScheduledItem job = null;
-            job = over.schedule.Execute(() => {
-                // Real time is used, clamped to 0–0.1 s per tick. After a stall the scene then
-                // advances at most 0.1 s instead of jumping ahead.
-                float realNow = Time.realtimeSinceStartup, realDt = Mathf.Clamp(realNow - lastReal, 0f, 0.1f);
-                lastReal = realNow;
-                float sc = over.resolvedStyle.height > 0 ? over.resolvedStyle.height / 640f : 1f;
-
-                if (!skipped && shine && parts.Count < 120 && t >= 0.55f)
-                    for (int i = 0; i < 2; i++) FxSpawn(parts, rnd.NextDouble() < 0.5 ? new Color32(255, 140, 210, 255) : evC);
-                if (!skipped && shine && (t - 0.55f) % 0.30f < 0.02f && parts.Count == 0) FxSpawn(parts, new Color32(255, 140, 210, 255));
-                // Walk backwards so RemoveAt does not shift entries that have not been visited
-                // yet.
-                for (int i = parts.Count - 1; i >= 0; i--)
-                {
-                    // FxQ is copied out, updated and written back, because tuple/struct list
-                    // entries are copies.
-                    FxQ q = parts[i]; q.t += 0.016f;
-                    q.x += q.vx * 0.016f; q.y += (float)rnd.Next(-10, 10) * 0.016f;
-                    if (q.t >= q.life) parts.RemoveAt(i); else parts[i] = q;
-                }
-                // The shake fires only when a tick lands within 0.02 s of END. The `done` branch
-                // clamps t to END on that same tick, so this can miss.
-                if (Math.Abs(t - END) < 0.02f) shakes.Add((9, 11, 0.2f));
-                float sx = 0, sy = 0;
-                for (int i = shakes.Count - 1; i >= 0; i--)
-                {
-                    var sh = shakes[i];
-                    if ((sh.rx -= 0.016f) <= 0) { shakes.RemoveAt(i); continue; }
-                    float k = sh.rx / sh.dur; float wav = Mathf.Sin((1f - k) * 50f);
-                    sx += wav * sh.amp * k; sy += wav * sh.amp * 0.55f * k;
-                    shakes[i] = sh;
-                }
-                cam.style.translate = new Translate(sx, sy);
-
-                // t freezes while it is below stopUntil. stopUntil is never raised from 0 here, so
-                // t always advances.
-                t = skipped ? END : t + (t < stopUntil ? 0 : realDt);
-
-                float gp = Mathf.Clamp01(t / 2.0f);
-                evGlow.style.opacity = (skipped ? 0.55f : 0.55f * Stg(gp, 0.05f, 0.35f, 1.2f, 0.5f)) * (shine ? 1 : 0);
-                float dx = (180 - (t - 1.0f) * 470) * sc, dy = (t - 1.0f) * 210 * sc;
-                cartSh.style.opacity = skipped ? 0.55f : 0.55f * Stg(gp, 0.06f, 0.55f, 1.1f, 1.6f);
-                cartBox.style.translate = new Translate(dx, dy);
-                bool dump = (t >= 0.95f && t < 2.0f) || (skipped && t >= TL - 0.001f);
-                float amtY = dump ? (skipped ? 14f : Stg(t, 0.95f, 0.3f, 2.0f, 14f)) : 0f;
-                // After TL the cart squashes to 84% height and tilts -2° over 0.25 s. Before TL,
-                // (t - TL) is negative, which pushes the scale above 1.
-                cartBox.style.scale = new Scale(new Vector2(1, skipped ? (dump ? 0.84f : 1f) : 1f - (1f - 0.84f) * Mathf.Min((t - TL) / 0.25f, 1f)));
-                cartBox.style.rotate = new Rotate(skipped ? (dump ? -2.0f : 0) : t < TL ? 0 : (0f - 2f) * Mathf.Min((t - TL) / 0.25f, 1f));
-                cartTint.style.opacity = skipped ? (dump ? 1 : 0) : (t >= 0.95f && t < TL + 0.1f ? 1 : 0);
-
-                float fs = 14f * sc * Stg(t, 1.8f, 0.35f, 2.05f, 1.0f, 3.5f, 1.07f);
-                tl.style.opacity = skipped ? 1 : Stg(t, 1.8f, 0.35f, 2.05f, 1f, 3.5f, 0);
-                tl.style.fontSize = new StyleLength(new Length(fs * 1.4f));
-                tl.style.translate = new Translate(0, skipped ? 0 : (2.05f - t) * 10 * sc);
-                sl.style.opacity = skipped ? 1 : Stg(t, 2.1f, 0.35f, 2.35f, 1f, 3.5f, 0);
-                sl.style.fontSize = new StyleLength(new Length(fs * 0.7f));
-                sl.style.translate = new Translate(0, skipped ? 0 : (2.35f - t) * 10 * sc);
-                if (stamp != null) {
-                    float s2 = 13f * sc;
-                    float inOp = skipped ? 1 : Stg(t, TL, 0.25f, TL + 0.3f, 1f, END, 0), inSc = skipped ? 1f : Stg(t, TL, 0.3f, TL + 0.3f, 2.2f, END, 1.3f);
-                    stamp.style.opacity = inOp;
-                    stamp.style.fontSize = new StyleLength(new Length(s2));
-                    stamp.style.scale = new Scale(new Vector2(inSc, inSc));
-                    evL.style.opacity = skipped ? 1 : Stg(t, TL + 0.3f, 0.3f, TL + 0.6f, 1f, END, 0);
-                    evL.style.fontSize = new StyleLength(new Length(11 * sc));
-                }
-
-                VisualElement el = cam.panel != null ? (VisualElement)cam.panel.visualTree : over;
-                for (int i = 0; i < cells.Count; i++)
-                {
-                    // Each chip pops in 0.0667 s after the previous one, then shrinks to zero over
-                    // the last 0.12 s before END. The `done` branch resets every chip to full
-                    // scale.
-                    float s1 = skipped ? 1 : Stg(t, TL + 0.0667f * i, 0.3f, TL + 0.0667f * i + 0.28f, 2.2f, 0.38f, 1f) * (t >= END - 0.12f ? Stg(t, END - 0.12f, 0.12f, END, 1, END, 0) : 1);
-                    cells[i].chip.style.scale = new Scale(new Vector2(s1, s1));
-                    float p = skipped ? 0 : Stg(t, TL, 0.6f, END, 0);
-                    if (p <= 0f) { fly[i].style.display = DisplayStyle.None; continue; }
-                    float k = Stg(p, 0.25f, 1f, 0.75f, 0.3f, 1f, 1f);
-                    float sp = 34 * Mathf.Lerp(0.3f, 1f, k * k);
-                    // Icons sit at x = 197 + 40·i (scaled) and follow the cart's vertical offset
-                    // dy. The dump offset amtY drops them into the cart.
-                    FxPlace(fly[i], (215 - 18 + 40 * i) * sc, dy + (352 - 22 - CH + 6 + amtY + 1 / 6f * 42) * sc,
-                        sp, sp, Quaternion.Slerp(FxDeg(0), FxDeg((i == 0 ? -14 : i == 1 ? -4 : i == 2 ? 6 : 15) * k), k));
-                    fly[i].style.display = DisplayStyle.Flex;
-                    fly[i].style.unityBackgroundImageTintColor = new Color(1, 1, 1, p);
-                }
-
-                // The 5301/60/speed threshold (about 114.7 s) sits far past END, so in practice
-                // only the TL→TL+0.35 s fade-in branch applies.
-                var mp = skipped ? 1f : t >= (5301f / 60) / speed ? Stg(t, 5301f / 60, 0.5f, 5301f / 60 + 1, 0) : t >= TL ? Stg(t, TL, 0, TL + 0.35f, 1) : 0;
-                mat.style.opacity = mp; fill.style.width = new StyleLength(Length.Percent(8 + (35 - 8) * mp));
-
-                float capA = Stg(t, TL, 0.35f, END, 1f, END + 0.5f, 0);
-                cap.style.opacity = capA; cap.style.fontSize = new StyleLength(new Length(12 * sc)); cap.style.translate = new Translate(0, -(1f - capA) * 5 * sc);
-                // cap can only be centred once layout has given it a width and height. Before that
-                // the previous position is kept.
-                if (capA > 0.01f) { float cw = cap.resolvedStyle.width, ch = cap.resolvedStyle.height;
-                    if (cw > 0) cap.style.left = new StyleLength((over.resolvedStyle.width - cw) / 2); if (ch > 0) cap.style.top = new StyleLength(over.resolvedStyle.height / 2 + 130 * sc); }
-
-                // At 5/14 of TL the page's "btn" buttons are hidden and then faded, and the
-                // caption text is picked. btns stays null if no such element exists, so this runs
-                // only until a lookup succeeds.
-                if (!skipped && t >= TL * 5f / 14f && btns == null)
-                {
-                    VisualElement btnEl = el != null ? el.Q<VisualElement>("btn") : null;
-                    if (btnEl != null) btns = btnEl.Query<Button>().ToList().ToArray();
-                    if (btns != null) foreach (Button b in btns) b.style.visibility = Visibility.Hidden;
-                    cap.text = Narration.Line();
-                }
-                if (btns != null) foreach (Button b in btns) b.style.opacity = 1 - Stg(t, TL * 5f / 14f, 0.2f, TL * 5f / 14f + 0.35f, 1);
-
-                // The counters tick 14 times per second. Cell io starts counting after 7 + io
-                // steps (0.5 s plus 1/14 s per cell) and is capped at its full amount.
-                int step = (int)Mathf.Floor(t * 14f);
-                for (int io = 0; io < cells.Count; io++)
-                {
-                    int kk = Mathf.Clamp(step - 7 - io, 0, cells[io].full);
-                    cells[io].lb.text = "×" + kk;
-                    cells[io].chip.EnableInClassList("dfx-cell-on", kk >= cells[io].full);
-                }
-
-                // A natural finish snaps to the final pose. When skipped, `done` is never set
-                // here, so only the t = END jump advances the state.
-                if (!skipped && t >= END && !done) { done = true; t = END; cartTint.style.opacity = 1; cartBox.style.scale = new Scale(new Vector2(1, 0.84f)); cartBox.style.rotate = new Rotate(-2); }
-                if (done)
-                {
-                    for (int i = 0; i < fly.Count; i++) fly[i].style.display = DisplayStyle.None;
-                    for (int i = 0; i < cells.Count; i++) cells[i].chip.style.scale = new Scale(Vector2.one);
-                    if (btns != null) foreach (Button b in btns) b.style.opacity = 1;
-                    tl.style.opacity = 1; tl.style.fontSize = new StyleLength(new Length(14f * sc * 1.4f)); tl.style.translate = new Translate(0, 0);
-                    sl.style.opacity = 1; sl.style.fontSize = new StyleLength(new Length(14f * sc * 0.7f)); sl.style.translate = new Translate(0, 0);
-                    if (stamp != null) { stamp.style.opacity = 1; stamp.style.fontSize = new StyleLength(new Length(13f * sc)); stamp.style.scale = new Scale(Vector2.one); evL.style.opacity = 1; evL.style.fontSize = new StyleLength(new Length(11 * sc)); }
-                    cap.style.opacity = 0; mat.style.opacity = 1; fill.style.width = new StyleLength(Length.Percent(100));
-                }
-                cv.MarkDirtyRepaint();
-                // The job is paused before end() removes the overlay, so no tick runs on detached
-                // elements.
-                if (done) { job.Pause(); end(); }
-            }).Every(16);
+            over.RegisterCallback<ClickEvent>(run.Skip);
+            cv.Draw = run.DrawFx;
+            run.job = over.schedule.Execute(run.Step).Every(16);
         }
 
         private static Icon IcoT(IconKind k, float size, Color32 c)

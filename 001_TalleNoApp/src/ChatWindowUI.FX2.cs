@@ -7,13 +7,13 @@ namespace TalleNo.App
 {
     public partial class ChatWindowUI
     {
-        private sealed partial class jf
+        private sealed partial class PetFuseFxScope
         {
-            internal void bgm()
+            internal void UpdPetFuse()
             {
                 // Without a panel the overlay is no longer attached, so it is torn down instead of
                 // animated.
-                if (over.panel == null) { bfy(); return; }
+                if (over.panel == null) { Close(); return; }
                 float now = Time.realtimeSinceStartup;
                 // Frame time is capped at 0.05 s, so a stall or a paused app advances the timeline
                 // by at most one short step rather than jumping ahead.
@@ -28,31 +28,31 @@ namespace TalleNo.App
                 if (res == null && t + tSpent >= 2.8f)
                 {
                     wait += tSpent;
-                    if (wait > 6f) { bfy(); return; }
+                    if (wait > 6f) { Close(); return; }
                 }
                 // The result-dependent timeline is built once, on the first frame a result is
                 // present.
-                if (res != null && !built) bfx();
+                if (res != null && !built) Build();
 
                 // A skip is honoured only after the result is built, since the end time comes from
-                // bfo(). An early request stays pending until then.
+                // DoneAt(). An early request stays pending until then.
                 if (skipReq && built)
                 {
                     skipReq = false;
-                    if (t < bfo())
+                    if (t < DoneAt())
                     {
                         // Jumping t forward would otherwise replay every particle, flash and shake
                         // in between, so they are cleared. Recording "skip" lets later code show
                         // the card and buttons fully at once.
-                        t = bfo(); parts.Clear(); puffs.Clear(); confs.Clear(); flashes.Clear(); shakes.Clear(); stopUntil = 0f; tSpent = 0f; fired.Add("skip");
-                        if (up) bgc();
+                        t = DoneAt(); parts.Clear(); puffs.Clear(); confs.Clear(); flashes.Clear(); shakes.Clear(); stopUntil = 0f; tSpent = 0f; fired.Add("skip");
+                        if (up) ShowStamp();
                     }
                 }
-                // The previous t is kept so bgl can handle whatever falls between the old and the
+                // The previous t is kept so Step can handle whatever falls between the old and the
                 // new time in this frame.
                 float cd = t;
                 t += tSpent;
-                bgl(cd, t, tSpent);
+                Step(cd, t, tSpent);
 
                 var rt = over.layout;
                 float w = rt.width, h = rt.height;
@@ -67,8 +67,8 @@ namespace TalleNo.App
                     // over add nothing.
                     float k = (t - sh.start) / sh.dur;
                     if (k < 0 || k >= 1) continue;
-                    sx += bfi() * 2f * sh.amp * (1f - k);
-                    sy += bfi() * 2f * sh.amp * (1f - k);
+                    sx += RandSigned() * 2f * sh.amp * (1f - k);
+                    sy += RandSigned() * 2f * sh.amp * (1f - k);
                 }
                 // Only the newest LupinKeep shakes are kept, so the list cannot grow without bound
                 // across a long hold.
@@ -77,8 +77,8 @@ namespace TalleNo.App
                 // of that stage.
                 cam.style.translate = new Translate(w / 2 - 190 + sx, h / 2 - 320 + sy);
 
-                Color tint = bfp(t);
-                bool noBg = built && t >= bfm();
+                Color tint = RarColorAt(t);
+                bool noBg = built && t >= BurstAt();
                 float ok = FK(t, 0f, 0.4f);
                 // At t = 0 this is BagFxGap + 0.5, since ok is 0. By 0.4 s the extra 0.5 has faded
                 // out, and from 1.8 s to 3.0 s another 0.3 fades in.
@@ -87,8 +87,8 @@ namespace TalleNo.App
                     float firePulse = 0.85f + 0.15f * Mathf.Sin(t * 9f) * Mathf.Sin(t * 3.3f);
                     fire.style.unityBackgroundImageTintColor = new Color(1f, 0.59f, 0.27f, 0.28f * firePulse);
                     // Without a result the nest stays fully visible. Once built, it fades out over
-                    // 0.4 s starting 0.15 s after bfm().
-                    float nestReveal = built ? 1f - FK(t, bfm() + 0.15f, 0.4f) : 1f;
+                    // 0.4 s starting 0.15 s after BurstAt().
+                    float nestReveal = built ? 1f - FK(t, BurstAt() + 0.15f, 0.4f) : 1f;
                     nest.style.opacity = nestSh.style.opacity = nestReveal;
                     // The glow ramps up from 0.9 s and jumps by 0.4 when the egg forms at 2.35 s.
                     // It is capped at 1.4.
@@ -110,19 +110,19 @@ namespace TalleNo.App
                         float pop = popK < 0.6f ? Mathf.Lerp(0.4f, 1.08f, FOut(popK / 0.6f)) : Mathf.Lerp(1.08f, 1f, FSmooth((popK - 0.6f) / 0.4f));
                         // Without a result the shaking only reaches 60% strength, so the egg keeps
                         // rocking while waiting but never looks ready to hatch.
-                        float thinkA = built ? FK(t, bfk() - 0.6f, 0.6f) : FK(t, 2.8f, 0.5f) * 0.6f;
+                        float thinkA = built ? FK(t, CrackAt() - 0.6f, 0.6f) : FK(t, 2.8f, 0.5f) * 0.6f;
                         // The wobble speeds up over the span up to the hatch time. With no result,
-                        // 3.8 stands in for bfm() so the ramp still has an end.
-                        float wob = t > 2.85f ? Mathf.Sin(t * (14f + BagFxIcon * FK(t, 2.85f, (built ? bfm() : 3.8f) - 2.35f))) * (3f + 5f * thinkA) : 0f;
+                        // 3.8 stands in for BurstAt() so the ramp still has an end.
+                        float wob = t > 2.85f ? Mathf.Sin(t * (14f + BagFxIcon * FK(t, 2.85f, (built ? BurstAt() : 3.8f) - 2.35f))) * (3f + 5f * thinkA) : 0f;
                         eggBox.style.scale = new Scale(new Vector2(pop, pop));
                         eggBox.style.rotate = new Rotate(Angle.Degrees(wob));
                         eggBox.style.opacity = FK(popK, 0f, 0.35f);
                         // The cracked texture is swapped in only once; the "crack" flag keeps it
                         // from being set again every frame.
-                        if (built && t >= bfk() && crackT != null && !fired.Contains("crack"))
+                        if (built && t >= CrackAt() && crackT != null && !fired.Contains("crack"))
                         { fired.Add("crack"); egg.style.backgroundImage = new StyleBackground(crackT); }
                         eggWhite.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, 1f - FK(t, 2.45f, 0.5f));
-                        eggTint.style.unityBackgroundImageTintColor = WithA(tint, 0.22f + 0.1f * Mathf.Sin(t * 6f) + (built && up && t >= bfj() ? 0.35f * (1f - FK(t, bfj(), 0.6f)) : 0f));
+                        eggTint.style.unityBackgroundImageTintColor = WithA(tint, 0.22f + 0.1f * Mathf.Sin(t * 6f) + (built && up && t >= UpgradeAt() ? 0.35f * (1f - FK(t, UpgradeAt(), 0.6f)) : 0f));
                         float glowR = 114.4f;
                         FxPlace(eggGlow, 190f - glowR, EY - 41.6f - glowR, glowR * 2f, glowR * 2f);
                         eggGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(tint, Color.white, 0.25f), (0.45f + 0.3f * FK(t, 2.35f, 1f)) * (0.8f + 0.2f * Mathf.Sin(t * 7f)));
@@ -132,8 +132,8 @@ namespace TalleNo.App
                     if (shards != null)
                     {
                         // decA is negative before the hatch. FK then keeps shA at 1 and the spread
-                        // small, so the shards only scatter after bfm().
-                        float decA = t - bfm();
+                        // small, so the shards only scatter after BurstAt().
+                        float decA = t - BurstAt();
                         float shA = 1f - FK(decA, 0.4f, 0.4f);
                         foreach (var shard in shards)
                         {
@@ -175,7 +175,7 @@ namespace TalleNo.App
                         }
                         else
                         {
-                            var unwind = bfq(bi, t);
+                            var unwind = PetArc(bi, t);
                             // When z reaches 1, the pet has merged into the nest, and all four of
                             // its layers are hidden.
                             if (unwind.z >= 1f)
@@ -209,7 +209,7 @@ namespace TalleNo.App
                     // 부화한 펫
                     if (noBg)
                     {
-                        float chT = t - bfm();
+                        float chT = t - BurstAt();
                         float chat = FK(chT, 0f, 0.5f);
                         float chX = 190f;
                         // The hatched pet rises from below the egg to y 312 over 0.5 s. The sine
@@ -252,21 +252,21 @@ namespace TalleNo.App
                     int arrived = (t >= beats[0] + 0.45f ? 1 : 0) + (t >= beats[1] + 0.45f ? 1 : 0) + (t >= beats[2] + 0.45f ? 1 : 0);
                     // The caption stays empty for the first 0.5 s and again after the hatch, when
                     // the card takes over the text.
-                    bfw(t < 0.5f ? "" :
+                    SetCaption(t < 0.5f ? "" :
                         t < beats[2] + 0.45f + 0.05f ? "셋이 둥지로 모인다  " + arrived + " / 3"
                         : t < 2.75f ? "새 알이 빚어진다…"
                         : !built ? (wait > 0.3f ? "곧 깨어난다… 거의 다 됐어요" : "곧 깨어난다…")
-                        : t < bfm() ? (up && t >= bfj() ? "…빛깔이 바뀌었다!" : "곧 깨어난다…") : "");
+                        : t < BurstAt() ? (up && t >= UpgradeAt() ? "…빛깔이 바뀌었다!" : "곧 깨어난다…") : "");
                     cap.style.top = new StyleLength(h - 64f);
                     cap.style.left = new StyleLength((w - 240f) / 2f);
                     cap.style.right = new StyleLength(StyleKeyword.Auto);
 
                     // The card and then the buttons are added once each, when their times are
                     // reached. The fired set guards against adding them again.
-                    if (built && t >= bfn() && !fired.Contains("card")) { fired.Add("card"); bge(); }
-                    if (built && t >= bfo() && !fired.Contains("btn")) { fired.Add("btn"); bgg(); }
+                    if (built && t >= RevealAt() && !fired.Contains("card")) { fired.Add("card"); ShowResultText(); }
+                    if (built && t >= DoneAt() && !fired.Contains("btn")) { fired.Add("btn"); ShowButtons(); }
 
-                    float u = bgd();
+                    float u = TopOffset();
                     foreach (var c2 in ui.Children())
                     {
                         // Only children that store their start time as a float in userData are
@@ -283,7 +283,7 @@ namespace TalleNo.App
                                 // and settles at 1.
                                 float sc = k < 0.7f ? Mathf.Lerp(2.4f, 0.95f, k / 0.7f) : Mathf.Lerp(0.95f, 1f, (k - 0.7f) / 0.3f);
                                 c2.style.scale = new Scale(new Vector2(sc, sc));
-                                c2.style.top = new StyleLength(u + Mathf.Lerp(150f, 70f, built ? FOut(FK(t, bfm(), 0.5f)) : 0f));
+                                c2.style.top = new StyleLength(u + Mathf.Lerp(150f, 70f, built ? FOut(FK(t, BurstAt(), 0.5f)) : 0f));
                             }
                             else
                             {
@@ -295,7 +295,7 @@ namespace TalleNo.App
                     }
                     // The skip tip is hidden once the buttons are due, since skipping has nothing
                     // left to do.
-                    skipTip.style.opacity = (built && t >= bfo()) ? 0f : 1f;
+                    skipTip.style.opacity = (built && t >= DoneAt()) ? 0f : 1f;
 
                     backCv.MarkDirtyRepaint();
                     raysCv.MarkDirtyRepaint();
@@ -309,41 +309,41 @@ namespace TalleNo.App
             public string[] sp3;
             public int gr;
             public string[] us;
-            public ChatWindowUI.jf bgn;
+            public ChatWindowUI.PetFuseFxScope bgn;
             public System.Action bgo;
             public System.Action bgp;
             public jh() { }
             internal void bgq()
             {
-                bgn.bfy();
-                bgn.bfg.PetFuseFx(sp3, gr,
+                bgn.Close();
+                bgn.owner.PetFuseFx(sp3, gr,
                     new System.Action(bgr));
             }
             internal void bgr()
             {
                 // The fuse request is passed lazily cached, so the same delegate is reused if this
                 // runs again.
-                bgn.bfg.Act(bgo ?? (bgo = new System.Action(bgs)), new System.Action(bgn.bfg.OpenPetSheet));
+                bgn.owner.Act(bgo ?? (bgo = new System.Action(bgs)), new System.Action(bgn.owner.OpenPetSheet));
             }
             internal void bgs()
             {
-                bgn.bfg._chat.PetFuse(us);
+                bgn.owner._chat.PetFuse(us);
             }
         }
         private sealed class ji
         {
             public string u;
-            public ChatWindowUI.jf bgt;
+            public ChatWindowUI.PetFuseFxScope bgt;
             public System.Action bgu;
             public ji() { }
             internal void bgv()
             {
-                bgt.bfy();
-                bgt.bfg.Act(bgu ?? (bgu = new System.Action(bgw)), new System.Action(bgt.bfg.OpenPetSheet));
+                bgt.Close();
+                bgt.owner.Act(bgu ?? (bgu = new System.Action(bgw)), new System.Action(bgt.owner.OpenPetSheet));
             }
             internal void bgw()
             {
-                bgt.bfg._chat.PetEquip(u);
+                bgt.owner._chat.PetEquip(u);
             }
         }
         private sealed class jk
@@ -581,6 +581,69 @@ namespace TalleNo.App
             }
             internal void bhz()
             { if (!skipped) { skipped = true; bhp(); } }
+        }
+        private sealed class jp
+        {
+            public ChatWindowUI.jn bic;
+            public int[] top;
+            public int[] bot;
+            public bool swapped;
+            public jp() { }
+            // 떼기: 위 절반을 옆으로 뺐다가 아래 절반 밑으로 되돌려 넣는다.
+            internal void bid(float k)
+            {
+                // At the midpoint, with the upper half furthest out, the lower half is moved to the
+                // top of the layer, so the upper half slides back in underneath it.
+                if (k >= 0.5f && !swapped)
+                {
+                    swapped = true;
+                    foreach (int i in bot) bic.layer.Add(bic.deck[i]);
+                }
+                float e = zk(k), o = Mathf.Sin(k * Mathf.PI);
+                for (int c = 0; c < bic.half; c++)
+                {
+                    // Each card eases from its stack level before the cut to its level after it.
+                    float nt = Mathf.Lerp(bic.half + c, c, e), nb = Mathf.Lerp(c, bic.half + c, e);
+                    bic.bho(top[c], bic.deckX + 80f * o + nt * 0.6f, bic.deckY - 20f * o - nt * 1.6f, 6f * o);
+                    bic.bho(bot[c], bic.deckX + nb * 0.6f, bic.deckY - nb * 1.6f);
+                }
+            }
+        }
+        private sealed class jq
+        {
+            public ChatWindowUI.jn bie;
+            public System.Collections.Generic.List<int> rest;
+            public float[] ry;
+            public jq() { }
+            // 남은 덱은 아래로 빠지며 사라진다 — ry는 빠지기 전 높이.
+            internal void bif(float k)
+            {
+                float e = zk(k);
+                float gone = bie.over.layout.height + 20f;
+                foreach (int i in rest)
+                {
+                    bie.bho(i, bie.px[i], Mathf.Lerp(ry[i], gone, e));
+                    bie.deck[i].style.opacity = new StyleFloat(1f - e);
+                }
+            }
+        }
+        private sealed class jr
+        {
+            public ChatWindowUI.jq bih;
+            public int ci;
+            public int jj;
+            public UnityEngine.Vector2 tgt;
+            public float x0;
+            public float y0;
+            public jr() { }
+            // 한 장이 호를 그리며 jj번째 자리(tgt)로 날아가 똑바로 선다.
+            internal void bii(float k)
+            {
+                var d = bih.bie;
+                float e = zk(k);
+                float tilt = (jj - (d.slots.Length - 1) / 2f) * 8f * (1f - e);
+                d.bho(ci, Mathf.Lerp(x0, tgt.x, e), Mathf.Lerp(y0, tgt.y, e) - 40f * Mathf.Sin(k * Mathf.PI), tilt);
+            }
         }
     }
 }

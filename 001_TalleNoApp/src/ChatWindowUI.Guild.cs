@@ -93,40 +93,25 @@ namespace TalleNo.App
             box.Add(HintRow($"이름 2~8자 · {cost:N0} 골드 (지금 {_s.gold:N0})"));
             TextField tf = new TextField { maxLength = 8 }; tf.AddToClassList("nick-field");
             box.Add(tf);
-            // 가입 방식
-            string mode = "open";
+            // 가입 방식 — the scope keeps the mode and emblem, checks the name (2 characters after
+            // trimming; maxLength caps it at 8) and the gold, closes the pop-up and then sends.
+            var gc = new GuildCreateScope { owner = this, tf = tf, cost = cost, mode = "open" };
             var tabs = new VisualElement(); tabs.AddToClassList("bag-tabs"); tabs.style.marginTop = 4;
-            Button mo = null, ma = null;
-            // Mark is called only after both buttons have been assigned, because it dereferences
-            // mo and ma.
-            void Mark(string m) { mo.EnableInClassList("bag-tab-on", m == "open"); ma.EnableInClassList("bag-tab-on", m == "apply"); mode = m; }
-            mo = new Button(() => Mark("open")); mo.text = "누구나 가입"; mo.AddToClassList("bag-tab"); tabs.Add(mo);
-            ma = new Button(() => Mark("apply")); ma.text = "가입 신청 받기"; ma.AddToClassList("bag-tab"); ma.style.marginLeft = 4; tabs.Add(ma);
-            box.Add(tabs); Mark("open");
-            string emb = EmblemId(UnityEngine.Random.Range(0, EmblemCount));
+            gc.mo = new Button(gc.SetOpen); gc.mo.text = "누구나 가입"; gc.mo.AddToClassList("bag-tab"); tabs.Add(gc.mo);
+            gc.ma = new Button(gc.SetApply); gc.ma.text = "가입 신청 받기"; gc.ma.AddToClassList("bag-tab"); gc.ma.style.marginLeft = 4; tabs.Add(gc.ma);
+            box.Add(tabs); gc.SetOpen();
+            gc.emb = EmblemId(UnityEngine.Random.Range(0, EmblemCount));
             box.Add(HintRow("문장"));
-            box.Add(EmblemPicker(emb, v => emb = v));
+            box.Add(EmblemPicker(gc.emb, gc.SetEmblem));
             var ok = new VisualElement(); ok.AddToClassList("confirm-btns");
-            void Create()
-            {
-                string name = tf.value.Trim();
-                // Only the length and the gold are checked here. maxLength caps the name at 8
-                // characters.
-                if (name.Length < 2) { Note("이름이 너무 짧습니다."); return; }
-                if (_s.gold < cost) { Note($"{cost:N0} 골드가 필요합니다."); return; }
-                // The pop-up closes before the request is sent, so a repeated Enter cannot submit
-                // the request twice.
-                ClosePop();
-                _chat.GCreate(name, emb, mode);
-            }
-            Button mk = PopButton("만들기", Create);
+            Button mk = PopButton("만들기", gc.Submit);
             ok.Add(mk);
             Button no = PopButton("취소", ClosePop); no.AddToClassList("confirm-no"); ok.Add(no);
             box.Add(ok);
-            tf.RegisterCallback<KeyDownEvent>(e => { if (e.keyCode == KeyCode.Return || (int)e.keyCode == 271) { e.StopPropagation(); Create(); } }, TrickleDown.TrickleDown);
+            tf.RegisterCallback<KeyDownEvent>(gc.OnKey, TrickleDown.TrickleDown);
             CenterOnRoot(box);
             // Focus is given after a short delay, once the pop-up is in the panel.
-            tf.schedule.Execute(() => tf.Focus()).ExecuteLater(60);
+            tf.schedule.Execute(gc.FocusName).ExecuteLater(60);
         }
 
         void GuildSettingsPop()
@@ -138,20 +123,18 @@ namespace TalleNo.App
             var tf = new TextField { maxLength = 80, value = _guild.notice ?? "" };
             tf.AddToClassList("nick-field");
             box.Add(tf);
-            // Any mode other than "apply" is treated as open.
-            string mode = _guild.mode == "apply" ? "apply" : "open";
+            var ge = new GuildEditScope { owner = this, tf = tf };
             var tabs = new VisualElement(); tabs.AddToClassList("bag-tabs"); tabs.style.marginTop = 4;
-            Button mo = null, ma = null;
-            void Mark(string m) { mo.EnableInClassList("bag-tab-on", m == "open"); ma.EnableInClassList("bag-tab-on", m == "apply"); mode = m; }
-            mo = new Button(() => Mark("open")); mo.text = "누구나 가입"; mo.AddToClassList("bag-tab"); tabs.Add(mo);
-            ma = new Button(() => Mark("apply")); ma.text = "가입 신청 받기"; ma.AddToClassList("bag-tab"); ma.style.marginLeft = 4; tabs.Add(ma);
-            box.Add(tabs); Mark(mode);
+            ge.mo = new Button(ge.SetOpen); ge.mo.text = "누구나 가입"; ge.mo.AddToClassList("bag-tab"); tabs.Add(ge.mo);
+            ge.ma = new Button(ge.SetApply); ge.ma.text = "가입 신청 받기"; ge.ma.AddToClassList("bag-tab"); ge.ma.style.marginLeft = 4; tabs.Add(ge.ma);
+            // Any mode other than "apply" is treated as open.
+            box.Add(tabs); ge.SetMode(_guild.mode == "apply" ? "apply" : "open");
             // An emblem with no texture is sent as an empty string rather than the unknown id.
-            string emb = EmblemTex(_guild.emblem) != null ? _guild.emblem : "";
+            ge.emb = EmblemTex(_guild.emblem) != null ? _guild.emblem : "";
             box.Add(HintRow("문장"));
-            box.Add(EmblemPicker(emb, v => emb = v));
+            box.Add(EmblemPicker(ge.emb, ge.SetEmblem));
             var ok = new VisualElement(); ok.AddToClassList("confirm-btns");
-            Button save = PopButton("저장", () => { ClosePop(); _chat.GSet(tf.value, mode, emb); });
+            Button save = PopButton("저장", ge.Submit);
             ok.Add(save);
             Button no = PopButton("취소", ClosePop); no.AddToClassList("confirm-no"); ok.Add(no);
             box.Add(ok);
@@ -203,7 +186,7 @@ namespace TalleNo.App
         static long NowMs() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
 
         /// <summary>알림을 기억에 담는다 — 기록 창이 열려 있으면 그 자리에 붙인다.</summary>
-        void AlertAdd(string text, bool mine)
+        void AlertAdd(string text, bool mine = true)
         {
             if (string.IsNullOrEmpty(text)) return;
             var e = new AlertEntry { at = NowMs(), text = text, mine = mine };

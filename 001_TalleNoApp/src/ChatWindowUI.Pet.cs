@@ -18,7 +18,7 @@ namespace TalleNo.App
             /// </summary>
             internal void Pump()
             {
-                if (over.panel == null) { Stop(); return; }
+                if (over.panel == null) { Finish(); return; }
                 // The real-time delta is capped at 0.05 s. A long stall can then shift `t0` during
                 // hit-stop by at most one capped step.
                 float tr = Time.realtimeSinceStartup; float dt = Mathf.Min(0.05f, tr - lastReal); lastReal = tr;
@@ -36,7 +36,7 @@ namespace TalleNo.App
                     wait += now - pvNow;
                     // After more than 6 s of waiting with no answer, the reveal is abandoned and
                     // the stage stops.
-                    if (wait > 6f) { Stop(); return; }
+                    if (wait > 6f) { Finish(); return; }
                 }
                 float lx, ly;
                 { var r = over.layout; lx = r.width; ly = r.height; }
@@ -70,7 +70,7 @@ namespace TalleNo.App
                 rockShadow.style.backgroundColor = new Color(0, 0, 0, Mathf.Lerp(0.45f, 0.38f, cr));
                 rockShadow.style.borderTopLeftRadius = rockShadow.style.borderTopRightRadius = rockShadow.style.borderBottomLeftRadius = rockShadow.style.borderBottomRightRadius = 11;
                 // 펫이 공개되면 그림자도 서서히 사라짐
-                rockShadow.style.opacity = 1f - Ramp(now, RevealT(), 0.3f);
+                rockShadow.style.opacity = 1f - Ramp(now, RevealAt(), 0.3f);
                 cap.style.top = ly - 64; cap.style.left = (lx - 240) / 2; cap.style.right = StyleKeyword.Auto;
 
                 // 곡괭이 — 타격 구간에만 보임
@@ -86,18 +86,18 @@ namespace TalleNo.App
                     if (pvNow < hit && now >= hit)
                     {
                         Vector2 p = new Vector2(cx, cy) + tgt[k];
-                        BurstR(p.x - rx0, p.y - ry0, bigP ? 44 : 32);
+                        CarveRock(p.x - rx0, p.y - ry0, bigP ? 44 : 32);
                         for (int i = 0; i < 12; i++)
                         {
-                            float an = Rnd() * 6.283f, sp = 80 + Rnd() * 220;
-                            chips.Add((p.x, p.y, Mathf.Cos(an) * sp, Mathf.Sin(an) * sp * 0.6f - 160f, now, 3 + Rnd() * 4f, RndC() * 14,
-                                (i % 5 == 0 ? new Color(0.23f, 0.56f, 0.91f) : new Color(0.54f + Rnd() * 0.1f, 0.51f + Rnd() * 0.08f, 0.48f + Rnd() * 0.06f))));
+                            float an = Rand01() * 6.283f, sp = 80 + Rand01() * 220;
+                            chips.Add((p.x, p.y, Mathf.Cos(an) * sp, Mathf.Sin(an) * sp * 0.6f - 160f, now, 3 + Rand01() * 4f, RandCentered() * 14,
+                                (i % 5 == 0 ? new Color(0.23f, 0.56f, 0.91f) : new Color(0.54f + Rand01() * 0.1f, 0.51f + Rand01() * 0.08f, 0.48f + Rand01() * 0.06f))));
                         }
-                        for (int i = 0; i < 7; i++) dust.Add((p.x + RndC() * 20, p.y, RndC() * ReelCellW, -15 - Rnd() * 30, now, 8 + Rnd() * 8));
+                        for (int i = 0; i < 7; i++) dust.Add((p.x + RandCentered() * 20, p.y, RandCentered() * ReelCellW, -15 - Rand01() * 30, now, 8 + Rand01() * 8));
                         // 불꽃 입자: 세 개 중 하나는 흰색
                         for (int i = 0; i < EmblemCount; i++)
-                            EmblemBurst(p.x, p.y, RndC() * 440, -(ReelCellW + Rnd() * 240), 0.35f + Rnd() * 0.3f,
-                                i % 3 == 0 ? Color.white : new Color(1f, 0.85f + Rnd() * 0.1f, 0.45f), 1.4f + Rnd() * 1.6f, 700f);
+                            Emit(p.x, p.y, RandCentered() * 440, -(ReelCellW + Rand01() * 240), 0.35f + Rand01() * 0.3f,
+                                i % 3 == 0 ? Color.white : new Color(1f, 0.85f + Rand01() * 0.1f, 0.45f), 1.4f + Rand01() * 1.6f, 700f);
                         shakes.Add((bigP ? 5 : 3f, now, 0.2f));
                         // `stopUntil` is set on the real clock (`tr`). The hit-stop therefore
                         // lasts 0.08 s or 0.05 s of wall time, even though it freezes `now`.
@@ -141,15 +141,15 @@ namespace TalleNo.App
                 {
                     // The flag is set before spawning, so the shatter runs only once.
                     rocksDown = true;
-                    RockShatter(rx0, ry0);
+                    ShatterRock(rx0, ry0);
                     for (int i = 0; i < 24; i++)
                     {
-                        float an = Rnd() * 6.283f, sp = 100 + Rnd() * 240;
-                        chips.Add((cx + RndC() * 150, cy + RndC() * 130,
-                            Mathf.Cos(an) * sp, Mathf.Sin(an) * sp * 0.6f - 150f, now, 4 + Rnd() * 5f, RndC() * 14,
-                            new Color(0.50f + Rnd() * BagFxGap, 0.47f + Rnd() * 0.10f, 0.44f + Rnd() * 0.08f)));
+                        float an = Rand01() * 6.283f, sp = 100 + Rand01() * 240;
+                        chips.Add((cx + RandCentered() * 150, cy + RandCentered() * 130,
+                            Mathf.Cos(an) * sp, Mathf.Sin(an) * sp * 0.6f - 150f, now, 4 + Rand01() * 5f, RandCentered() * 14,
+                            new Color(0.50f + Rand01() * BagFxGap, 0.47f + Rand01() * 0.10f, 0.44f + Rand01() * 0.08f)));
                     }
-                    for (int i = 0; i < 12; i++) dust.Add((cx + RndC() * 180, cy + 40 + RndC() * ReelCellW, RndC() * 80, -10 - Rnd() * 30, now, 14 + Rnd() * 12));
+                    for (int i = 0; i < 12; i++) dust.Add((cx + RandCentered() * 180, cy + 40 + RandCentered() * ReelCellW, RandCentered() * 80, -10 - Rand01() * 30, now, 14 + Rand01() * 12));
                     shakes.Add((5f, now, 0.35f));
                 }
                 // 쪼개짐 조각들 — 사방으로 퍼지며 떨어지고 서서히 사라진다
@@ -176,52 +176,52 @@ namespace TalleNo.App
                 // A small dust puff and shake land 0.32 s after the crumble.
                 if (pvNow < TCrumble + 0.32f && now >= TCrumble + 0.32f)
                 {
-                    for (int i = 0; i < 8; i++) dust.Add((cx + RndC() * 70, cy + 56 + 44, RndC() * 90, -8 - Rnd() * 14, now, 8 + Rnd() * 8));
+                    for (int i = 0; i < 8; i++) dust.Add((cx + RandCentered() * 70, cy + 56 + 44, RandCentered() * 90, -8 - Rand01() * 14, now, 8 + Rand01() * 8));
                     shakes.Add((2.5f, now, 0.15f));
                 }
                 // 첫 번째 울림: 알에 금이 감
                 if (pvNow < TC1 && now >= TC1)
                 {
                     if (crackT != null) egg.style.backgroundImage = new StyleBackground(crackT);
-                    for (int i = 0; i < 10; i++) EmblemBurst(cx + RndC() * 30, cy + 34, RndC() * 180, -(40 + Rnd() * 120), 0.6f, Color.Lerp(AccentCol(), Color.white, 0.5f), 2f, 300f);
+                    for (int i = 0; i < 10; i++) Emit(cx + RandCentered() * 30, cy + 34, RandCentered() * 180, -(40 + Rand01() * 120), 0.6f, Color.Lerp(RarityColor(), Color.white, 0.5f), 2f, 300f);
                     shakes.Add((2f, now, 0.15f));
                 }
                 if (pvNow < TC2 && now >= TC2)
                 {
-                    for (int i = 0; i < EmblemCount; i++) EmblemBurst(cx + RndC() * 30, cy + 34, RndC() * 240, -(50 + Rnd() * 160), 0.6f, Color.Lerp(AccentCol(), Color.white, 0.5f), 2.2f, 300f);
+                    for (int i = 0; i < EmblemCount; i++) Emit(cx + RandCentered() * 30, cy + 34, RandCentered() * 240, -(50 + Rand01() * 160), 0.6f, Color.Lerp(RarityColor(), Color.white, 0.5f), 2.2f, 300f);
                     shakes.Add((3f, now, 0.2f));
                 }
                 // 빛 입자가 사방에서 알 쪽으로 빨려 들어감
-                if (FxOn() && now >= TC1 && !revealed && Rnd() < 0.6f)
+                if (!host.Simple && now >= TC1 && !revealed && Rand01() < 0.6f)
                 {
-                    float an2 = Rnd() * 6.283f, start = 150 + Rnd() * 90, ltime = 0.42f + Rnd() * BagFxGap;
+                    float an2 = Rand01() * 6.283f, start = 150 + Rand01() * 90, ltime = 0.42f + Rand01() * BagFxGap;
                     float ox = cx + Mathf.Cos(an2) * start, oy = cy + Mathf.Sin(an2) * start;
-                    EmblemBurst(ox, oy, (cx - ox) / ltime, (cy - oy) / ltime, ltime, Color.Lerp(ShineColor(now), Color.white, 0.4f), 1.6f + Rnd() * 1.6f, 0f);
+                    Emit(ox, oy, (cx - ox) / ltime, (cy - oy) / ltime, ltime, Color.Lerp(GlowColor(now), Color.white, 0.4f), 1.6f + Rand01() * 1.6f, 0f);
                 }
 
                 if (!revealed)
                 {
                     // 빛이 새는 단계에서는 시간이 갈수록 알이 더 세게 떨리고 맥박치듯 커졌다 작아짐
-                    float ang = now > TGlow ? Mathf.Sin(now * 30f) * 3f * Ramp(now, TC1, RevealT() - TC1) : 0;
+                    float ang = now > TGlow ? Mathf.Sin(now * 30f) * 3f * Ramp(now, TC1, RevealAt() - TC1) : 0;
                     // The pulse frequency rises from 6 toward 6 + `TickWatchingSeconds` as the
                     // reveal nears.
-                    float sc = now > TGlow ? 1f + 0.03f * Mathf.Sin(now * (6f + TickWatchingSeconds * Ramp(now, TGlow, RevealT() - TGlow))) : 1;
-                    egg.style.left = cx - 59; egg.style.top = cy - 62 + HatchYOff(now);
+                    float sc = now > TGlow ? 1f + 0.03f * Mathf.Sin(now * (6f + TickWatchingSeconds * Ramp(now, TGlow, RevealAt() - TGlow))) : 1;
+                    egg.style.left = cx - 59; egg.style.top = cy - 62 + CrumbleDrop(now);
                     egg.style.rotate = new Rotate(ang);
                     // X uses 2 − sc while Y uses sc. This gives a squash-and-stretch, so the egg
                     // widens as it shortens.
                     egg.style.scale = new Scale(new Vector2(2f - sc, sc));
                     // 공개 직전 알이 액센트색으로 은은하게 물듦
-                    egg.style.unityBackgroundImageTintColor = now > TGlow ? Color.Lerp(Color.white, Color.Lerp(AccentCol(), Color.white, 0.55f), 0.35f * Ramp(now, TGlow, 0.6f)) : Color.white;
+                    egg.style.unityBackgroundImageTintColor = now > TGlow ? Color.Lerp(Color.white, Color.Lerp(RarityColor(), Color.white, 0.55f), 0.35f * Ramp(now, TGlow, 0.6f)) : Color.white;
                 }
 
                 cap.text = now < TCrumble ? "광석 바위 속에 뭔가 있다…  " + hits + " / 3"
                     : now < TGlow ? "알이다!"
-                    : now < RevealT() ? (res == null && wait > 0.3f ? "…" : "빛이 새어 나온다…")
+                    : now < RevealAt() ? (res == null && wait > 0.3f ? "…" : "빛이 새어 나온다…")
                     : "";
                 cap.style.opacity = cap.text.Length > 0 ? 1f : 0f;
 
-                if (now >= RevealT()) // 펫 공개
+                if (now >= RevealAt()) // 펫 공개
                 {
                     // The stage holds at the reveal point until an answer arrives. It keeps
                     // repainting so particles already in flight finish.
@@ -235,16 +235,16 @@ namespace TalleNo.App
                     {
                         revealed = true;
                         egg.style.display = DisplayStyle.None; // 알 대신 펫이 등장
-                        Color rc = AccentCol();
+                        Color rc = RarityColor();
                         var pp = res.pet;
-                        for (int i = 0; i < EmblemCount; i++) EmblemBurst(cx, cy + 40, RndC() * 340, -(80 + Rnd() * 220), 0.9f, new Color(0.86f, 0.88f, 0.93f), 2.5f + Rnd() * 2.5f, 900f);
+                        for (int i = 0; i < EmblemCount; i++) Emit(cx, cy + 40, RandCentered() * 340, -(80 + Rand01() * 220), 0.9f, new Color(0.86f, 0.88f, 0.93f), 2.5f + Rand01() * 2.5f, 900f);
                         bool hi = pp.r >= 5;
                         // Higher rarities scale the particle count by rarity. For example, with
                         // rarity 3 the lower branch gives 24 + 30 = 54 particles.
                         int cnt = hi ? MaxLogRows + pp.r * EmblemCount : 24 + pp.r * 10; // 높은 등급은 더 많이, 더 넓게 흩뿌림
                         for (int i = 0; i < cnt; i++)
-                            EmblemBurst(cx, cy, RndC() * (hi ? 900 : 460), RndC() * (hi ? 900 : 460) - 40, 0.55f + Rnd() * (hi ? .9f : .5f),
-                                i % 2 == 0 ? Color.white : Color.Lerp(rc, Color.white, 0.35f), 1.5f + Rnd() * (hi ? 3f : 2f), hi ? 120 : 240);
+                            Emit(cx, cy, RandCentered() * (hi ? 900 : 460), RandCentered() * (hi ? 900 : 460) - 40, 0.55f + Rand01() * (hi ? .9f : .5f),
+                                i % 2 == 0 ? Color.white : Color.Lerp(rc, Color.white, 0.35f), 1.5f + Rand01() * (hi ? 3f : 2f), hi ? 120 : 240);
                         if (hi) confettiUntil = now + 3.2f;
                         shakes.Add((hi ? 7f : 4f, now, 0.35f));
                         var ptxt = PetTexBig(pp.sp);
@@ -266,11 +266,11 @@ namespace TalleNo.App
                         nlr.style.color = pp.r == 6 ? new Color(BagFxGap, 0.14f, 0.18f) : Color.white; // 전설(금) 배지는 어두운 글씨
                         // Rarity 7 and above get the special badge background and name colour on
                         // top of the accent colour.
-                        if (pp.r >= 7) bei.RarityBg(nlr, Rarity.스페셜); namerow.Add(nlr);
-                        if (pp.r >= 7) bei.NameColor(nln, Rarity.스페셜);
+                        if (pp.r >= 7) host.RarityBg(nlr, Rarity.스페셜); namerow.Add(nlr);
+                        if (pp.r >= 7) host.NameColor(nln, Rarity.스페셜);
                         plate.Add(namerow);
                         var skl = new Label(PetEffRich(pp)); skl.AddToClassList("hatch-skill"); plate.Add(skl);
-                        var sub = new Label("Lv.1" + " · 먹이로 Lv." + (bei._s.pet != null ? bei._s.pet.lvMax : 10) + " 까지 · 최대 +" + PetPvMax(pp).ToString("0.#") + pp.unit + PetOffNote(pp)); sub.AddToClassList("hatch-sub");
+                        var sub = new Label("Lv.1" + " · 먹이로 Lv." + (host._s.pet != null ? host._s.pet.lvMax : 10) + " 까지 · 최대 +" + PetPvMax(pp).ToString("0.#") + pp.unit + PetOffNote(pp)); sub.AddToClassList("hatch-sub");
                         plate.Add(sub);
                         // 슈퍼/얼티밋: 펫 등장 위에 임팩트 배너
                         if (pp.r >= 5)
@@ -288,11 +288,11 @@ namespace TalleNo.App
                         // `res` changes later.
                         string puid = pp.u;
                         // The stage stops before the equip action runs. The pet sheet opens
-                        // through the `bei.Act` callback.
-                        var eqBtn = new Button(() => { Stop(); bei.Act(() => bei._chat.PetEquip(puid), () => bei.OpenPetSheet()); });
-                        eqBtn.text = (bei._s.pet != null && bei._s.pet.mode == "own") ? "대표로" : "데리고 다니기";
+                        // through the `host.Act` callback.
+                        var eqBtn = new Button(() => { Finish(); host.Act(() => host._chat.PetEquip(puid), () => host.OpenPetSheet()); });
+                        eqBtn.text = (host._s.pet != null && host._s.pet.mode == "own") ? "대표로" : "데리고 다니기";
                         eqBtn.AddToClassList("reel-skip"); eqBtn.style.marginTop = 0; eqBtn.style.marginRight = 6; btnRow.Add(eqBtn);
-                        var closeBtn = new Button(() => Stop());
+                        var closeBtn = new Button(() => Finish());
                         closeBtn.text = "닫기";
                         closeBtn.AddToClassList("reel-skip"); closeBtn.AddToClassList("reel-skip-close");
                         closeBtn.style.marginTop = 0; closeBtn.style.marginLeft = 6;
@@ -300,7 +300,7 @@ namespace TalleNo.App
                         btnRow.Add(closeBtn);
                     }
                     // 펫이 알에서 튀어나와 자리잡음
-                    float et = now - RevealT();
+                    float et = now - RevealAt();
                     // The pet rises 40 px into place over 0.32 s and fades in over the first 0.18
                     // s.
                     float aR = Mathf.Clamp01(et / 0.32f), aT = Ease(aR);
@@ -326,14 +326,14 @@ namespace TalleNo.App
                         // The banner starts at ×1.5 and settles to a ±6% pulse by et = 0.35 s.
                         float bs = 1 + 0.06f * Mathf.Sin(et * 4.4f) + (et < 0.35f ? 0.5f * (1 - et / 0.35f) : 0); // 등장 시 크게 튀었다가 줄어듦
                         banner.style.scale = new Scale(new Vector2(bs, bs));
-                        if (PetRar() >= 7) banner.style.color = ShineColor(now);
+                        if (PetRarity() >= 7) banner.style.color = GlowColor(now);
                     }
                     // 슈퍼/얼티밋 폭죽
-                    if (now < confettiUntil && Rnd() < 0.85f)
+                    if (now < confettiUntil && Rand01() < 0.85f)
                     {
-                        float x = Rnd() * lx;
-                        Color c = Rnd() < 0.5f ? Color.white : Color.Lerp(ShineColor(now), Color.white, 0.25f);
-                        EmblemBurst(x, -8, RndC() * 26, ReelCellW + Rnd() * 70, 1.9f + Rnd() * .8f, c, 1.4f + Rnd() * 2.2f, 26);
+                        float x = Rand01() * lx;
+                        Color c = Rand01() < 0.5f ? Color.white : Color.Lerp(GlowColor(now), Color.white, 0.25f);
+                        Emit(x, -8, RandCentered() * 26, ReelCellW + Rand01() * 70, 1.9f + Rand01() * .8f, c, 1.4f + Rand01() * 2.2f, 26);
                     }
                     // A short shake is added every frame. Its strength falls linearly to 0 over
                     // the 0.7 s window.
@@ -349,7 +349,7 @@ namespace TalleNo.App
                 if (shakes.Count > LupinKeep) shakes.RemoveRange(0, shakes.Count - LupinKeep);
                 // The jitter is random per frame and scaled by the current strongest shake. With
                 // sh = 0 the stage stays still.
-                stage.style.translate = new Translate(RndC() * 2 * sh, RndC() * 2 * sh);
+                stage.style.translate = new Translate(RandCentered() * 2 * sh, RandCentered() * 2 * sh);
                 cvBack.MarkDirtyRepaint(); cvTop.MarkDirtyRepaint();
             }
         }

@@ -226,13 +226,13 @@ namespace TalleNo.App {
                     Vector2 pos = Vector2.LerpUnclamped(new Vector2(start.x, start.y), home, cb);
                     float cs = Mathf.LerpUnclamped(0.2f, 1f, cb);
                     float ca = Mathf.Clamp01(fly * 2.5f);
-                    if (t >= HeroUpAt()) {
+                    if (t >= NameAt()) {
                         ca = Mathf.Min(ca, 0.85f);
                     }
                     // Chips that have a matching row fly into that row's key once the row appears.
                     // The rest fade out when the first row appears.
                     if (built && ci < rows.Count) {
-                        float go = ApK(t, RowAt(ci), 0.3f);
+                        float go = ApK(t, RowStart(ci), 0.3f);
                         if (go > 0f) {
                             Vector2 dst = CenterOf(rows[ci].k);
                             float ge = ApIO(go);
@@ -240,8 +240,8 @@ namespace TalleNo.App {
                             cs = 1f - 0.2f * ge;
                             ca = 0.85f * (1f - go);
                         }
-                    } else if (built && t >= RowAt(0)) {
-                        ca *= 1f - ApK(t, RowAt(0), 0.3f);
+                    } else if (built && t >= RowStart(0)) {
+                        ca *= 1f - ApK(t, RowStart(0), 0.3f);
                     } else if (!built && t >= reveal) {
                         ca = Mathf.Min(ca, 1f);
                     }
@@ -295,7 +295,7 @@ namespace TalleNo.App {
                         }
                         col.style.scale = new Scale(new Vector2(sx, sy));
                     }
-                    float lift = ApIO(ApK(t, HeroUpAt(), 0.44f));
+                    float lift = ApIO(ApK(t, NameAt(), 0.44f));
                     hero.style.transformOrigin = new TransformOrigin(CX, CY);
                     hero.style.translate = new Translate(0f, -88f * lift);
                     hero.style.scale = new Scale(Vector2.one * (1f - 0.28f * lift));
@@ -320,14 +320,14 @@ namespace TalleNo.App {
 
                     for (int ri = 0; ri < rows.Count; ri++) {
                         ApRow row = rows[ri];
-                        float rAt = RowAt(ri);
-                        float landAt = RowLandAt(ri);
+                        float rAt = RowStart(ri);
+                        float landAt = RowEnd(ri);
                         bool last = ri == rows.Count - 1;
                         float rk = ApK(t, rAt, 0.2f);
                         row.row.style.opacity = rk;
                         row.row.style.translate = new Translate(0f, 6f * (1f - rk));
                         row.k.style.opacity = ApK(t, rAt + 0.22f, 0.16f);
-                        float cnt = ApK(t, rAt + 0.18f, RowCountDur(ri));
+                        float cnt = ApK(t, rAt + 0.18f, RowDur(ri));
                         float ce = last && tier >= 2 ? ApOut4(cnt) : ApOut(cnt);
                         float step = row.o == PickOption.Power ? 1f : row.o == PickOption.Crit ? 0.1f : 0.01f;
                         // The counting value is rounded to the option's display step (1, 0.1 or
@@ -500,8 +500,8 @@ namespace TalleNo.App {
                     // card shake.
                     for (int j = 0; j < rows.Count; j++) {
                         if (rows[j].g == 4) {
-                            float lk = ApK(t, RowLandAt(j), 0.16f);
-                            if (t >= RowLandAt(j) && lk < 1f) {
+                            float lk = ApK(t, RowEnd(j), 0.16f);
+                            if (t >= RowEnd(j) && lk < 1f) {
                                 cardQuake = 2f * (1f - lk);
                             }
                         }

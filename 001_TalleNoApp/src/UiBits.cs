@@ -18,21 +18,4 @@ namespace TalleNo.App
     // 던전 머리의 능력치 칸들을 담는 줄
     public struct DgStatRow { public VisualElement row; }
 
-    // 파견 복귀 연출: 그림판(FxCanvas)이 장면(cam)과 같은 380×640 좌표계 안에 있으므로 장면의 점이 곧 그림판의 점이다
-    public static class ItemCarryFx
-    {
-        public static Vector2 Pt(float x, float y) => new Vector2(x, y);
-    }
-
-    // 파견 복귀 연출의 자막
-    public static class Narration
-    {
-        public static string Line() => "광차가 돌아온다…";
-    }
-
-    // 화면 시간 — 지난 프레임에서 이번 프레임까지 걸린 초. 아직 프레임이 돌지 않았으면 0
-    public static class MtTime
-    {
-        public static float UiPeriod => Time.unscaledDeltaTime;
-    }
 }

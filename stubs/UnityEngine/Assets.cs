@@ -94,6 +94,8 @@ namespace UnityEngine
 
         /// <summary>Uploads to the GPU in Unity; here the pixels are already where they are read.</summary>
         public void Apply() { _ = Pixels; }
+        /// <summary>No mipmaps are kept here, and the pixels stay readable: nothing reads them back after this.</summary>
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) => Apply();
 
         /// <summary>Decodes an 8-bit non-interlaced PNG, or returns null.</summary>
         internal static Texture2D FromPng(byte[] data)

@@ -443,7 +443,8 @@ namespace TalleNo.Net
     //   seconds   걸린 시간
     //   phaseFrom/phaseTo  페이즈 경계
     //   rank/joined/left/tickets/myShare  기여도 패널
-    //   dmg/crits 는 내 히트별 피해/치명타
+    //   dmg       내 히트마다 누가(who) 얼마(d) 치명타였나(crit)
+    [Serializable] public class RaidHit { public string who; public long d; public bool crit; }
     [Serializable] public class RaidResult
     {
         public bool ok;
@@ -471,7 +472,7 @@ namespace TalleNo.Net
         public int left;
         public int tickets;
         public float myShare;
-        public int[] dmg;
+        public RaidHit[] dmg;
         public bool[] crits;
     }
 
