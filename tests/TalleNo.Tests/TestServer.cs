@@ -18,6 +18,8 @@ static class TestServer
     public static string Url { get; private set; }
     static readonly BlockingCollection<Conn> Conns = new();
     static int _wanted;
+    /// <summary>Every request to /ws, answered or refused.</summary>
+    public static int Attempts;
 
     [ModuleInitializer]
     internal static void Start()
@@ -29,6 +31,7 @@ static class TestServer
         app.UseWebSockets();
         app.Map("/ws", async ctx =>
         {
+            Interlocked.Increment(ref Attempts);
             if (!ctx.WebSockets.IsWebSocketRequest || Interlocked.Decrement(ref _wanted) < 0)
             {
                 Interlocked.Increment(ref _wanted);

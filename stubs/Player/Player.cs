@@ -1,0 +1,119 @@
+// Stand-in for the Unity player and the game's scene. In Unity the engine loads the scene, builds the window
+// from its UXML view and runs ChatWindowUI; here this program does that host's part and no more: it makes the
+// GameObject with a UIDocument showing ChatWindow.uxml, adds ChatWindowUI and runs the frame loop until
+// Application.Quit. With no screen, it also stands in for the display, mouse and keyboard: it reads lines on
+// stdin: click <name or visible text> | type <name> <text> | key <name> <key> | dump [name] | wait <ms> | quit
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using TalleNo.App;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
+
+namespace TalleNo.Player
+{
+    public static class Player
+    {
+        /// <summary>The scene: the game window's GameObject, as the engine builds it at start.</summary>
+        public static UIDocument Boot()
+        {
+            var go = new GameObject("ChatWindow");
+            var doc = go.AddComponent<UIDocument>();
+            doc.panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
+            doc.visualTreeAsset = Resources.Load<VisualTreeAsset>("ChatWindow");
+            go.AddComponent<ChatWindowUI>();
+            return doc;
+        }
+
+        static int Main(string[] args)
+        {
+            Console.OutputEncoding = Encoding.UTF8;
+            var root = Boot().rootVisualElement;
+            var lines = new BlockingCollection<string>();
+            new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(l); }) { IsBackground = true }.Start();
+            var clock = Stopwatch.StartNew();
+            long resumeAt = 0;
+            PlayerHost.BeforeFrame = () =>
+            {
+                while (clock.ElapsedMilliseconds >= resumeAt && lines.TryTake(out var line))
+                {
+                    try { resumeAt = clock.ElapsedMilliseconds + Command(root, line.Trim()); }
+                    catch (Exception e) { Console.WriteLine("! " + e.Message); }
+                }
+            };
+            PlayerHost.Run();
+            return 0;
+        }
+
+        /// <summary>Carries out one input line; returns how long to wait before the next one, in ms.</summary>
+        public static int Command(VisualElement root, string line)
+        {
+            var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) return 0;
+            string arg = line.Length > parts[0].Length ? line.Substring(parts[0].Length + 1) : "";
+            switch (parts[0])
+            {
+                case "click":
+                    var target = Find(root, arg) ?? throw new ArgumentException("no element " + arg);
+                    target.SendEvent(PointerDownEvent.GetPooled());
+                    target.SendEvent(PointerUpEvent.GetPooled());
+                    target.SendEvent(ClickEvent.GetPooled());
+                    return 0;
+                case "type":
+                    var field = root.Q<TextField>(parts[1]) ?? throw new ArgumentException("no text field " + parts[1]);
+                    field.value = parts.Length > 2 ? parts[2] : "";
+                    return 0;
+                case "key":
+                    var el = root.Q(parts[1]) ?? throw new ArgumentException("no element " + parts[1]);
+                    var code = (KeyCode)Enum.Parse(typeof(KeyCode), parts[2], true);
+                    el.SendEvent(KeyDownEvent.GetPooled(code == KeyCode.Return ? '\n' : '\0', code, EventModifiers.None));
+                    return 0;
+                case "dump":
+                    var top = arg.Length > 0 ? root.Q(arg) ?? throw new ArgumentException("no element " + arg) : root;
+                    var sb = new StringBuilder();
+                    Dump(top, 0, sb);
+                    Console.Write(sb.ToString());
+                    Console.Out.Flush();
+                    return 0;
+                case "wait":
+                    return int.Parse(arg);
+                case "quit":
+                    Application.Quit();
+                    return 0;
+                default:
+                    throw new ArgumentException("unknown command " + parts[0]);
+            }
+        }
+
+        static bool Shown(VisualElement e)
+        {
+            for (; e != null; e = e.parent) if (e.resolvedStyle.display == DisplayStyle.None) return false;
+            return true;
+        }
+
+        // By name, else the shown element whose text is that text (a button before anything else)
+        static VisualElement Find(VisualElement root, string what)
+        {
+            var byName = root.Q(what);
+            if (byName != null) return byName;
+            var hits = root.Query<TextElement>().ToList().Where(t => t.text == what && Shown(t)).ToList();
+            return hits.FirstOrDefault(t => t is Button) ?? hits.FirstOrDefault();
+        }
+
+        static void Dump(VisualElement e, int depth, StringBuilder sb)
+        {
+            sb.Append(' ', depth * 2).Append(e.GetType().Name);
+            if (!string.IsNullOrEmpty(e.name)) sb.Append(" #").Append(e.name);
+            foreach (var c in e.GetClasses()) sb.Append(" .").Append(c);
+            if (e is TextField tf) sb.Append(" value=\"").Append(tf.value).Append('"');
+            else if (e is TextElement te && !string.IsNullOrEmpty(te.text)) sb.Append(" \"").Append(te.text.Replace("\n", "\\n")).Append('"');
+            if (e.resolvedStyle.display == DisplayStyle.None) sb.Append(" (hidden)");
+            sb.Append('\n');
+            foreach (var c in e.Children()) Dump(c, depth + 1, sb);
+        }
+    }
+}
