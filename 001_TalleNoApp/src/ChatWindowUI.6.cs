@@ -269,9 +269,9 @@ namespace TalleNo.App
                 if (job != null) job.Pause();
                 if (card.parent != null) card.RemoveFromHierarchy();
             }
-            // A click closes the card early and also shows the log, where the result line was just
-            // written. The timed close does not switch the view.
-            card.RegisterCallback<ClickEvent>(e => { e.StopPropagation(); Off(); SetView(false); },
+            // A click closes the card early and also opens the alert history, where Sys just wrote
+            // the result line. The timed close does not open it.
+            card.RegisterCallback<ClickEvent>(e => { e.StopPropagation(); Off(); OpenAlerts(); },
                 TrickleDown.NoTrickleDown);
 
             job = card.schedule.Execute(() =>
