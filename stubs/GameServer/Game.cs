@@ -5,7 +5,7 @@
 //   say {text[,show:{at}|{slot}]} → msg to everyone in the sender's channel
 //   channel {ch} → chmoved {ch,log,text}, then who to everyone
 //   logout {token} → the token is dropped and the connection closed
-//   ping → nothing; anything else → err {text}
+//   ping → nothing; the requests of each job are routed by the Game.<part>.cs files; anything else → err {text}
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,7 +41,7 @@ namespace TalleNo.GameServer
     public class Show { public string id; public int plus, n; public float[] opt, bon, roll; public bool graded; }
     public class Msg { public string t = "msg", i, uid, name, text; public long at; public int avatar; public Show show; }
 
-    public class Account
+    public partial class Account
     {
         public string Uid, User, PwHash, Name;
         public int Ch = 1, Avatar = 1;
@@ -51,9 +51,26 @@ namespace TalleNo.GameServer
         public float FullLeft;
         public List<Stack> Bag = new List<Stack>();
         public List<Worn> Equipped = new List<Worn>();
+        // What the player did (enhance, sell, mined, …): today's counts and the counts of all time.
+        public Dictionary<string, long> Today = new Dictionary<string, long>(), Ever = new Dictionary<string, long>();
     }
 
-    public class Game
+    // What a new account starts with (--start, else start.json beside the server).
+    public partial class StartDef
+    {
+        public long gold, prism;
+        public List<Stack> bag = new List<Stack>();
+        public List<Worn> equipped = new List<Worn>();
+    }
+
+    // The server's settings: --start <file>, --seed <n>, --admin <password>.
+    public class Settings
+    {
+        public string Dir, Start, Admin;
+        public int? Seed;
+    }
+
+    public partial class Game
     {
         public static readonly JsonSerializerOptions Json = new JsonSerializerOptions
         {
@@ -73,18 +90,50 @@ namespace TalleNo.GameServer
         readonly ItemDef[] _items;
         readonly Dictionary<string, ItemDef> _byId;
         readonly Func<List<string>> _chain;
+        readonly Settings _set;
+        readonly StartDef _start;
+        readonly Random _rng;
+        readonly Dictionary<string, Action<Session, JsonObject>> _routes = new Dictionary<string, Action<Session, JsonObject>>();
+        readonly System.Threading.Timer _beat;
         readonly Dictionary<string, Account> _byUser = new Dictionary<string, Account>();
         readonly Dictionary<string, Account> _tokens = new Dictionary<string, Account>();
         readonly List<Session> _on = new List<Session>();
         readonly List<Msg>[] _logs = Enumerable.Range(0, Channels + 1).Select(_ => new List<Msg>()).ToArray();
         long _msgSeq;
 
-        public Game(string itemsPath, Func<List<string>> chain)
+        public Game(Settings set, Func<List<string>> chain)
         {
-            _items = JsonSerializer.Deserialize<ItemDef[]>(File.ReadAllText(itemsPath), Json);
+            _set = set;
+            _items = Data<ItemDef[]>("items.json");
             _byId = _items.ToDictionary(d => d.id);
             _chain = chain;
+            _rng = set.Seed.HasValue ? new Random(set.Seed.Value) : new Random();
+            _start = JsonSerializer.Deserialize<StartDef>(File.ReadAllText(set.Start ?? Path.Combine(set.Dir, "start.json")), Json);
+            RoutesGear(); RoutesForge(); RoutesShop(); RoutesPeople(); RoutesAdventure(); RoutesGuild(); RoutesGrowth();
+            _beat = new System.Threading.Timer(_ => { lock (_gate) Beat(DateTime.UtcNow); }, null, 1000, 1000);
         }
+
+        // A data table beside the server.
+        T Data<T>(string file) => JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(_set.Dir, file)), Json);
+
+        // Each part adds its requests to _routes, its views to every prog, and its work to the ticks,
+        // the logins and the server's beat (once a second, for timers).
+        partial void RoutesGear(); partial void RoutesForge(); partial void RoutesShop(); partial void RoutesPeople();
+        partial void RoutesAdventure(); partial void RoutesGuild(); partial void RoutesGrowth();
+        partial void ViewsGear(Account a, Dictionary<string, object> p); partial void ViewsForge(Account a, Dictionary<string, object> p);
+        partial void ViewsShop(Account a, Dictionary<string, object> p); partial void ViewsPeople(Account a, Dictionary<string, object> p);
+        partial void ViewsAdventure(Account a, Dictionary<string, object> p); partial void ViewsGuild(Account a, Dictionary<string, object> p);
+        partial void ViewsGrowth(Account a, Dictionary<string, object> p);
+        partial void TickForge(Session s, int ticks, Dictionary<string, object> p); partial void TickAdventure(Session s, int ticks, Dictionary<string, object> p);
+        partial void TickGrowth(Session s, int ticks, Dictionary<string, object> p);
+        partial void MulForge(Account a, ref double mul); partial void MulAdventure(Account a, ref double mul);
+        partial void OptsAdventure(Account a, List<OptRow> rows);
+        partial void LoginShop(Session s, Dictionary<string, object> hi); partial void LoginPeople(Session s, Dictionary<string, object> hi);
+        partial void LoginAdventure(Session s, Dictionary<string, object> hi); partial void LoginGuild(Session s, Dictionary<string, object> hi);
+        partial void LoginGrowth(Session s, Dictionary<string, object> hi);
+        partial void BeatShop(DateTime now); partial void BeatAdventure(DateTime now); partial void BeatGuild(DateTime now);
+
+        void Beat(DateTime now) { BeatShop(now); BeatAdventure(now); BeatGuild(now); }
 
         public void Handle(Session s, string text)
         {
@@ -103,7 +152,10 @@ namespace TalleNo.GameServer
                     case "say": Say(s, n); break;
                     case "channel": Channel(s, n); break;
                     case "logout": Logout(s, n); break;
-                    default: s.Send(Err("이 서버에서는 아직 할 수 없는 일입니다. (" + t + ")")); break;
+                    default:
+                        if (_routes.TryGetValue(t, out var route)) route(s, n);
+                        else s.Send(Err("이 서버에서는 아직 할 수 없는 일입니다. (" + t + ")"));
+                        break;
                 }
             }
         }
@@ -111,8 +163,10 @@ namespace TalleNo.GameServer
         // A closed connection leaves the room; the others get the new counts.
         public void Leave(Session s)
         {
-            lock (_gate) if (_on.Remove(s)) Who();
+            lock (_gate) if (_on.Remove(s)) { Who(); LeftGuild(s.Acc); }
         }
+
+        partial void LeftGuild(Account a);
 
         void Login(Session s, JsonObject n)
         {
@@ -154,26 +208,33 @@ namespace TalleNo.GameServer
             s.Acc = a; s.Token = token;
             if (!_on.Contains(s)) _on.Add(s);
             var chain = _chain();
-            s.Send(new
+            var hi = new Dictionary<string, object>
             {
-                t = "hi", uid = a.Uid, name = a.Name, token, nickSet = true, fresh,
-                log = _logs[a.Ch], notesTop = "", version = chain.Last(), chain,
-            });
+                ["t"] = "hi", ["uid"] = a.Uid, ["name"] = a.Name, ["token"] = token, ["nickSet"] = true, ["fresh"] = fresh,
+                ["log"] = _logs[a.Ch], ["notesTop"] = "", ["version"] = chain.Last(), ["chain"] = chain,
+            };
+            LoginShop(s, hi); LoginPeople(s, hi); LoginAdventure(s, hi); LoginGrowth(s, hi);
+            s.Send(hi);
             s.Send(Prog(a));
             Who();
-            s.Send(new { t = "guild", me = new { role = "", cost = 500000, coolMs = 0, pending = new string[0] } });
+            LoginGuild(s, hi);
+            if (!hi.ContainsKey("guildSent"))
+                s.Send(new { t = "guild", me = new { role = "", cost = 500000, coolMs = 0, pending = new string[0] } });
         }
 
         Account NewAccount(string user, string pw)
         {
             var a = new Account { Uid = "u" + (_byUser.Count + 1), User = user, Name = user, Created = DateTime.Now };
             a.PwHash = Hash(a.Uid, pw);
-            var pick = _byId["eq_pick_basic"];
-            a.Equipped.Add(new Worn { slot = pick.slot, itemId = pick.id, graded = true, roll = (float[])pick.optMin.Clone(), opt = new float[3], bon = new float[3] });
-            a.Bag.Add(new Stack { id = "scroll", count = 3 });
+            // The start file's things, copied so that no two accounts share a stack.
+            var st = JsonSerializer.Deserialize<StartDef>(JsonSerializer.Serialize(_start, Json), Json);
+            a.Gold = st.gold; a.Prism = st.prism; a.Bag = st.bag; a.Equipped = st.equipped;
+            NewAccountParts(a, st);
             _byUser[user] = a;
             return a;
         }
+
+        partial void NewAccountParts(Account a, StartDef st);
 
         static string Hash(string uid, string pw) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(uid + "\n" + pw)));
 
@@ -186,6 +247,8 @@ namespace TalleNo.GameServer
             int ticks = (int)Math.Floor((now - a.TickAt).TotalSeconds / TickSeconds);
             a.TickAt = a.TickAt.AddSeconds(ticks * TickSeconds);
             var o = Opts(a);
+            double mul = 1;
+            MulForge(a, ref mul); MulAdventure(a, ref mul);
             int crits = 0;
             double got = 0;
             var drops = new Dictionary<string, int>();
@@ -193,11 +256,11 @@ namespace TalleNo.GameServer
             {
                 float eff = a.FullLeft > 0 ? EffFull : EffSpent;
                 a.FullLeft = Math.Max(0f, a.FullLeft - TickSeconds);
-                double g = o[0].total * eff;
-                if (Random.Shared.NextDouble() * 100 < o[1].total) { g *= CritMul; crits++; }
+                double g = o[0].total * eff * mul;
+                if (_rng.NextDouble() * 100 < o[1].total) { g *= CritMul; crits++; }
                 got += g;
                 foreach (var d in _items)
-                    if (d.drop > 0 && Random.Shared.NextDouble() < d.drop * (1 + o[2].total / 100f))
+                    if (d.drop > 0 && _rng.NextDouble() < d.drop * (1 + o[2].total / 100f))
                         drops[d.id] = drops.GetValueOrDefault(d.id) + 1;
             }
             // Fractions of gold are kept in GoldFrac and paid once they add up to a whole coin.
@@ -205,6 +268,7 @@ namespace TalleNo.GameServer
             long gold = (long)Math.Floor(sum);
             a.GoldFrac = sum - gold;
             a.Gold += gold; a.TotalMined += gold;
+            Did(a, "mined", gold);
             var lines = new List<string>();
             if (ticks > 0) lines.Add("곡괭이질 " + ticks + "번 — 골드 +" + gold.ToString("N0") + (crits > 0 ? " (치명타 " + crits + "번)" : ""));
             int dropAt = lines.Count;
@@ -218,6 +282,7 @@ namespace TalleNo.GameServer
             p["tickGold"] = gold; p["tickCrits"] = crits; p["lines"] = lines;
             p["drops"] = drops.Select(kv => new { id = kv.Key, count = kv.Value }).ToArray();
             p["dropAt"] = dropAt;
+            TickForge(s, ticks, p); TickAdventure(s, ticks, p); TickGrowth(s, ticks, p);
             s.Send(p);
         }
 
@@ -229,12 +294,44 @@ namespace TalleNo.GameServer
             else a.Bag.Add(new Stack { id = id, count = count });
         }
 
-        // The full-efficiency time comes back once per day (the server's local date).
+        // The full-efficiency time comes back once per day (the server's local date), and today's counts start over.
         void NewDay(Account a)
         {
             if (a.Day == DateTime.Now.Date) return;
             a.Day = DateTime.Now.Date;
             a.FullLeft = FullDay;
+            a.Today.Clear();
+        }
+
+        // Counts what the player did, for quests and titles.
+        void Did(Account a, string what, long n = 1)
+        {
+            a.Today[what] = a.Today.GetValueOrDefault(what) + n;
+            a.Ever[what] = a.Ever.GetValueOrDefault(what) + n;
+        }
+
+        // The answer to an act: the whole state with act and its result object.
+        void Answer(Session s, string act, object result, string key = null)
+        {
+            var p = Prog(s.Acc);
+            p["act"] = act;
+            p[key ?? act] = result;
+            s.Send(p);
+        }
+
+        // To every connection of the account (none when it is offline), or to everyone online.
+        void SendTo(Account a, object packet) { foreach (var o in _on.Where(o => o.Acc == a)) o.Send(packet); }
+        void Broadcast(object packet) { foreach (var o in _on) o.Send(packet); }
+        bool Online(Account a) => _on.Any(o => o.Acc == a);
+
+        // A shout card (sys with shout{id,kind,…}) to everyone; the fields are those the client's ShoutRow reads.
+        long _shoutSeq;
+        void Shout(Account a, string kind, Dictionary<string, object> shout)
+        {
+            shout["id"] = "s" + (++_shoutSeq);
+            shout["kind"] = kind;
+            if (a != null) { shout["from"] = a.Uid; shout["fromName"] = a.Name; }
+            Broadcast(new Dictionary<string, object> { ["t"] = "sys", ["shout"] = shout });
         }
 
         void Say(Session s, JsonObject n)
@@ -288,9 +385,11 @@ namespace TalleNo.GameServer
             string token = Str(n, "token");
             if (!string.IsNullOrEmpty(token) && _tokens.TryGetValue(token, out var a) && a == s.Acc) _tokens.Remove(token);
             _on.Remove(s);
+            var gone = s.Acc;
             s.Acc = null;
             s.Close();
             Who();
+            LeftGuild(gone);
         }
 
         // Everyone gets the names in their own channel and the count of every channel.
@@ -328,6 +427,7 @@ namespace TalleNo.GameServer
                 r.total = r.baseAmt + r.refAmt + r.added + r.bonus + r.gear;
                 rows.Add(r);
             }
+            OptsAdventure(a, rows);
             return rows;
         }
 
@@ -342,7 +442,7 @@ namespace TalleNo.GameServer
             // Odds of one enhance by the number of scrolls used (0..ScrollMax): lower as the plus climbs.
             float odds = Math.Max(0.05f, 0.95f - 0.05f * plus);
             var chanceBy = Enumerable.Range(0, ScrollMax + 1).Select(k => Math.Min(1f, odds + 0.1f * k)).ToArray();
-            return new Dictionary<string, object>
+            var p = new Dictionary<string, object>
             {
                 ["t"] = "prog", ["act"] = "",
                 ["gold"] = a.Gold, ["goldFrac"] = a.GoldFrac, ["prism"] = a.Prism,
@@ -357,6 +457,8 @@ namespace TalleNo.GameServer
                 ["totalMined"] = a.TotalMined, ["totalOre"] = a.TotalOre,
                 ["items"] = _items,
             };
+            ViewsGear(a, p); ViewsForge(a, p); ViewsShop(a, p); ViewsPeople(a, p); ViewsAdventure(a, p); ViewsGuild(a, p); ViewsGrowth(a, p);
+            return p;
         }
 
         static float At(float[] a, int i) => a != null && i < a.Length ? a[i] : 0f;

@@ -1,7 +1,9 @@
 // Stand-in for the game's server, which can't be had. It lets the client's code run against 127.0.0.1:
 // the WebSocket at /ws (one JSON object per text frame, see Game.cs) and the update files the launcher and
 // the client fetch: /state?lv=2, /patch/<v> and /download. Start it with --urls http://127.0.0.1:<port>;
-// --patches <dir> names a folder of <version>.zip patches (none by default). Everything lives in memory.
+// --patches <dir> names a folder of <version>.zip patches (none by default); --start <file> is what a new
+// account starts with (start.json beside it by default), --seed <n> makes the draws repeat, --admin <password>
+// is the operator password (none by default: no one is operator). Everything lives in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,7 +34,14 @@ namespace TalleNo.GameServer
             Console.Error.WriteLine("version chain: " + string.Join(" → ", Chain(patches)));
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             var app = builder.Build();
-            var game = new Game(Path.Combine(AppContext.BaseDirectory, "items.json"), () => Chain(patches));
+            var cfg = builder.Configuration;
+            var set = new Settings
+            {
+                Dir = AppContext.BaseDirectory, Admin = cfg["admin"],
+                Start = string.IsNullOrEmpty(cfg["start"]) ? null : Path.GetFullPath(cfg["start"]),
+                Seed = int.TryParse(cfg["seed"], out var seed) ? seed : (int?)null,
+            };
+            var game = new Game(set, () => Chain(patches));
 
             // Compact on purpose: the launcher looks for "version":" and "chain":[ without spaces.
             app.MapGet("/state", () => Results.Text(
