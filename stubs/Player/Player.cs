@@ -2,7 +2,8 @@
 // from its UXML view and runs ChatWindowUI; here this program does that host's part and no more: it makes the
 // GameObject with a UIDocument showing ChatWindow.uxml, adds ChatWindowUI and runs the frame loop until
 // Application.Quit. With no screen, it also stands in for the display, mouse and keyboard: it reads lines on
-// stdin: click <name or visible text> | type <name> <text> | key <name> <key> | dump [name] | wait <ms> | quit
+// stdin: click <name or visible text> | click .<class> [n] | type <name> <text> | key <name> <key> |
+// dump [name] | dump .<class> [n] | wait <ms> | quit
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -73,7 +74,7 @@ namespace TalleNo.Player
                     el.SendEvent(KeyDownEvent.GetPooled(code == KeyCode.Return ? '\n' : '\0', code, EventModifiers.None));
                     return 0;
                 case "dump":
-                    var top = arg.Length > 0 ? root.Q(arg) ?? throw new ArgumentException("no element " + arg) : root;
+                    var top = arg.Length == 0 ? root : (arg[0] == '.' ? ByClass(root, arg) : root.Q(arg)) ?? throw new ArgumentException("no element " + arg);
                     var sb = new StringBuilder();
                     Dump(top, 0, sb);
                     Console.Write(sb.ToString());
@@ -95,13 +96,22 @@ namespace TalleNo.Player
             return true;
         }
 
-        // By name, else the shown element whose text is that text (a button before anything else)
+        // ".<class> [n]": the n-th shown element with that class (0 first), else by name, else the shown element
+        // whose text is that text (a button before anything else), the one drawn on top: the last in tree order
         static VisualElement Find(VisualElement root, string what)
         {
+            if (what.StartsWith(".")) return ByClass(root, what);
             var byName = root.Q(what);
             if (byName != null) return byName;
             var hits = root.Query<TextElement>().ToList().Where(t => t.text == what && Shown(t)).ToList();
-            return hits.FirstOrDefault(t => t is Button) ?? hits.FirstOrDefault();
+            return hits.LastOrDefault(t => t is Button) ?? hits.LastOrDefault();
+        }
+
+        static VisualElement ByClass(VisualElement root, string what)
+        {
+            var parts = what.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            int n = parts.Length > 1 ? int.Parse(parts[1]) : 0;
+            return root.Query(className: parts[0]).ToList().Where(Shown).ElementAtOrDefault(n);
         }
 
         static void Dump(VisualElement e, int depth, StringBuilder sb)
