@@ -39,7 +39,7 @@ namespace TalleNo.GameServer
 
     // The client's ItemShow (an item shown off in chat) and Msg (a chat row).
     public class Show { public string id; public int plus, n; public float[] opt, bon, roll; public bool graded; }
-    public class Msg { public string t = "msg", i, uid, name, text; public long at; public int avatar; public Show show; }
+    public partial class Msg { public string t = "msg", i, uid, name, text; public long at; public int avatar; public Show show; }
 
     public partial class Account
     {
@@ -53,6 +53,7 @@ namespace TalleNo.GameServer
         public List<Worn> Equipped = new List<Worn>();
         // What the player did (enhance, sell, mined, …): today's counts and the counts of all time.
         public Dictionary<string, long> Today = new Dictionary<string, long>(), Ever = new Dictionary<string, long>();
+        public bool TutEnh;          // the next enhance is the tutorial's free one
     }
 
     // What a new account starts with (--start, else start.json beside the server).
@@ -324,15 +325,27 @@ namespace TalleNo.GameServer
         void Broadcast(object packet) { foreach (var o in _on) o.Send(packet); }
         bool Online(Account a) => _on.Any(o => o.Acc == a);
 
-        // A shout card (sys with shout{id,kind,…}) to everyone; the fields are those the client's ShoutRow reads.
+        // A shout card (sys with shout{id,kind,…}) to everyone; the other fields are those the client's ShoutRow
+        // (ChatWindowUI.38.cs) reads for that kind. Kept by id for cheers and peeks.
+        readonly Dictionary<string, ShoutRec> _shouts = new Dictionary<string, ShoutRec>();
+        public class ShoutRec { public Account By; public Dictionary<string, object> Card; public HashSet<string> Cheers = new HashSet<string>(); }
         long _shoutSeq;
-        void Shout(Account a, string kind, Dictionary<string, object> shout)
+        void Shout(Account by, string kind, Dictionary<string, object> shout)
         {
-            shout["id"] = "s" + (++_shoutSeq);
+            var id = "s" + (++_shoutSeq);
+            shout["id"] = id;
             shout["kind"] = kind;
-            if (a != null) { shout["from"] = a.Uid; shout["fromName"] = a.Name; }
+            _shouts[id] = new ShoutRec { By = by, Card = shout };
             Broadcast(new Dictionary<string, object> { ["t"] = "sys", ["shout"] = shout });
         }
+
+        // XP for what the player did (the level table is the growth part's).
+        partial void Xp(Account a, long n);
+        // What other parts add to a chat row, an online-list row and a profile.
+        partial void SayGrowth(Account a, Msg m); partial void SayAdventure(Account a, Msg m); partial void SayGuild(Account a, Msg m);
+        partial void WhoGrowth(Account a, Dictionary<string, object> row); partial void WhoAdventure(Account a, Dictionary<string, object> row);
+        partial void InspectGear(Account a, Dictionary<string, object> p); partial void InspectGrowth(Account a, Dictionary<string, object> p);
+        partial void InspectAdventure(Account a, Dictionary<string, object> p);
 
         void Say(Session s, JsonObject n)
         {
@@ -351,6 +364,7 @@ namespace TalleNo.GameServer
                 i = (++_msgSeq).ToString(), uid = a.Uid, name = a.Name, text = text,
                 at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), avatar = a.Avatar, show = show,
             };
+            SayGrowth(a, m); SayAdventure(a, m); SayGuild(a, m);
             var log = _logs[a.Ch];
             log.Add(m);
             if (log.Count > LogKeep) log.RemoveAt(0);
@@ -403,10 +417,17 @@ namespace TalleNo.GameServer
                 s.Send(new
                 {
                     t = "who", users = here.Select(x => x.Name).ToArray(),
-                    info = here.Select(x => new { name = x.Name, title = "", avatar = x.Avatar, tt = 0, sp = 0 }).ToArray(),
+                    info = here.Select(WhoRow).ToArray(),
                     channels = Channels, ch = s.Acc.Ch, counts,
                 });
             }
+        }
+
+        Dictionary<string, object> WhoRow(Account x)
+        {
+            var row = new Dictionary<string, object> { ["name"] = x.Name, ["title"] = "", ["avatar"] = x.Avatar, ["tt"] = 0, ["sp"] = 0 };
+            WhoGrowth(x, row); WhoAdventure(x, row);
+            return row;
         }
 
         // Gold/Crit/Farm from what is worn: the pickaxe's appraised (or fixed) value, its enhance and bonus
