@@ -219,8 +219,8 @@ namespace TalleNo.App {
         // Trimmed length is checked here. The field's maxLength alone does not stop names of 0–1
         // characters or ones padded with spaces.
         if (nm.Length < 2 || nm.Length > 12) { Toast("2~12자", "2~12자로 정해 주세요.", false); return; }
-        // The dialog reopens only when no toast is pending after the action.
-        Act(() => { _chat.Rename(nm); _chat.Peek("me", _chat.MyUid, null, -1, null, nm); }, () => { if (_toast == null) NicknameDialog(first); }); }
+        ClosePop();
+        Act(() => _chat.Rename(nm)); }
       var go = PopButton(first ? "정하기" : "변경 (" + cost.ToString("N0") + " 골드)", Submit);
       btns.Add(go);
       var no = PopButton(first ? "나중에" : "취소", ClosePop); no.AddToClassList("confirm-no");

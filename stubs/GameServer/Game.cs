@@ -64,11 +64,12 @@ namespace TalleNo.GameServer
         public List<Worn> equipped = new List<Worn>();
     }
 
-    // The server's settings: --start <file>, --seed <n>, --admin <password>.
+    // The server's settings: --start <file>, --seed <n>, --admin <password>, --away-speed <n> (time away counts n times).
     public class Settings
     {
         public string Dir, Start, Admin;
         public int? Seed;
+        public double AwaySpeed = 1;
     }
 
     public partial class Game
@@ -128,7 +129,7 @@ namespace TalleNo.GameServer
         partial void TickForge(Session s, int ticks, Dictionary<string, object> p); partial void TickAdventure(Session s, int ticks, Dictionary<string, object> p);
         partial void TickGrowth(Session s, int ticks, Dictionary<string, object> p);
         partial void MulForge(Account a, ref double mul); partial void MulAdventure(Account a, ref double mul);
-        partial void OptsAdventure(Account a, List<OptRow> rows);
+        partial void OptsAdventure(Account a, List<OptRow> rows); partial void OptsGrowth(Account a, List<OptRow> rows);
         partial void LoginShop(Session s, Dictionary<string, object> hi); partial void LoginPeople(Session s, Dictionary<string, object> hi);
         partial void LoginAdventure(Session s, Dictionary<string, object> hi); partial void LoginGuild(Session s, Dictionary<string, object> hi);
         partial void LoginGrowth(Session s, Dictionary<string, object> hi);
@@ -204,8 +205,8 @@ namespace TalleNo.GameServer
                 old.Close();
                 _on.Remove(old);
             }
-            // Mining counts only while someone is connected: a login after time away starts the tick clock now.
-            if (!_on.Any(o => o.Acc == a)) a.TickAt = DateTime.UtcNow;
+            // A login after time away pays that time at the away rate (growth part) and starts the tick clock now.
+            if (!_on.Any(o => o.Acc == a)) { AwayGrowth(a); a.TickAt = DateTime.UtcNow; }
             s.Acc = a; s.Token = token;
             if (!_on.Contains(s)) _on.Add(s);
             var chain = _chain();
@@ -236,6 +237,7 @@ namespace TalleNo.GameServer
         }
 
         partial void NewAccountParts(Account a, StartDef st);
+        partial void AwayGrowth(Account a);
 
         static string Hash(string uid, string pw) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(uid + "\n" + pw)));
 
@@ -314,6 +316,7 @@ namespace TalleNo.GameServer
         // The answer to an act: the whole state with act and its result object.
         void Answer(Session s, string act, object result, string key = null)
         {
+            ActGrowth(s.Acc, act);
             var p = Prog(s.Acc);
             p["act"] = act;
             p[key ?? act] = result;
@@ -339,8 +342,8 @@ namespace TalleNo.GameServer
             Broadcast(new Dictionary<string, object> { ["t"] = "sys", ["shout"] = shout });
         }
 
-        // XP for what the player did (the level table is the growth part's).
-        partial void Xp(Account a, long n);
+        // XP for what the player did (the level table is the growth part's); ActGrowth books it under the act answered.
+        partial void Xp(Account a, long n); partial void ActGrowth(Account a, string act);
         // What other parts add to a chat row, an online-list row and a profile.
         partial void SayGrowth(Account a, Msg m); partial void SayAdventure(Account a, Msg m); partial void SayGuild(Account a, Msg m);
         partial void WhoGrowth(Account a, Dictionary<string, object> row); partial void WhoAdventure(Account a, Dictionary<string, object> row);
@@ -448,7 +451,7 @@ namespace TalleNo.GameServer
                 r.total = r.baseAmt + r.refAmt + r.added + r.bonus + r.gear;
                 rows.Add(r);
             }
-            OptsAdventure(a, rows);
+            OptsAdventure(a, rows); OptsGrowth(a, rows);
             return rows;
         }
 

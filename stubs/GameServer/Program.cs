@@ -3,7 +3,8 @@
 // the client fetch: /state?lv=2, /patch/<v> and /download. Start it with --urls http://127.0.0.1:<port>;
 // --patches <dir> names a folder of <version>.zip patches (none by default); --start <file> is what a new
 // account starts with (start.json beside it by default), --seed <n> makes the draws repeat, --admin <password>
-// is the operator password (none by default: no one is operator). Everything lives in memory.
+// is the operator password (none by default: no one is operator), --away-speed <n> counts time away n times (1 by
+// default). Everything lives in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,6 +41,7 @@ namespace TalleNo.GameServer
                 Dir = AppContext.BaseDirectory, Admin = cfg["admin"],
                 Start = string.IsNullOrEmpty(cfg["start"]) ? null : Path.GetFullPath(cfg["start"]),
                 Seed = int.TryParse(cfg["seed"], out var seed) ? seed : (int?)null,
+                AwaySpeed = double.TryParse(cfg["away-speed"], out var speed) && speed > 0 ? speed : 1,
             };
             var game = new Game(set, () => Chain(patches));
 
