@@ -1,7 +1,7 @@
 // Stand-in for UI Toolkit's element tree (VisualElement, its hierarchy, class list, panel, layout
 // rects, focus, queries), written from the TalleNo client's callers. There is no layout engine:
-// `layout` comes from the element's own inline left/top/width/height, in pixels or in percent of
-// the parent's content size, else zero; a panel's root has the panel's size.
+// `layout` follows a few plain rules from the inline styles (see Width/Height/Position); a panel's
+// root has the panel's size.
 using System;
 using System.Collections.Generic;
 
@@ -309,21 +309,114 @@ namespace UnityEngine.UIElements
 
         internal float ParentWidth => hierarchyParent?.contentRect.width ?? 0f;
 
-        /// <summary>Position in the parent and size: from inline left/top/width/height, else zero.</summary>
+        // Plain layout rules, worked out when read (there is no layout engine): the panel's root is the screen.
+        // Width: the set width (px or % of the parent's content), else between left and right when absolutely
+        // placed with both, else the parent's content width less the margins. Height: the set height, else
+        // between top and bottom when absolutely placed with both, else what the children in the flow take
+        // (summed in a column, the tallest in a row; a text element with text: one line of its font size),
+        // plus padding and border. In the flow an element follows its earlier siblings (side by side in a
+        // row); an absolute one sits at left/top, or right/bottom where those are set.
+        bool measuring;
+
+        bool Hidden => inlineStyle != null && inlineStyle.display.Or(DisplayStyle.Flex) == DisplayStyle.None;
+        bool Absolute => inlineStyle != null && inlineStyle.position.Or(Position.Relative) == Position.Absolute;
+        bool InRow(VisualElement p) => p.inlineStyle != null && p.inlineStyle.flexDirection.Or(FlexDirection.Column) >= FlexDirection.Row;
+        float Edge(StyleLength l, float of) => l.Px(of) ?? 0f;
+        float Inset(bool start, bool vertical, float of)
+        {
+            var s = inlineStyle;
+            return s == null ? 0f : vertical
+                ? (start ? Edge(s.paddingTop, of) + s.borderTopWidth.Or(0f) : Edge(s.paddingBottom, of) + s.borderBottomWidth.Or(0f))
+                : (start ? Edge(s.paddingLeft, of) + s.borderLeftWidth.Or(0f) : Edge(s.paddingRight, of) + s.borderRightWidth.Or(0f));
+        }
+
+        float ContentWidth(float w) => w - Inset(true, false, w) - Inset(false, false, w);
+
+        float Width()
+        {
+            if (rootOfPanel && elementPanel != null) return Screen.width / elementPanel.Scale;
+            if (Hidden) return 0f;
+            var p = hierarchyParent;
+            float pw = p?.Width() ?? 0f, cw = p?.ContentWidth(pw) ?? 0f;
+            var s = inlineStyle;
+            if (s == null) return Math.Max(0f, cw);
+            float w = s.width.Px(cw)
+                ?? (Absolute && s.left.set && s.right.set ? pw - Edge(s.left, pw) - Edge(s.right, pw)
+                : cw - Edge(s.marginLeft, cw) - Edge(s.marginRight, cw));
+            return Math.Max(0f, Math.Min(w, s.maxWidth.Px(cw) ?? w));
+        }
+
+        // Percent paddings, margins and font sizes (the client sets none) count as zero in heights.
+        float Height()
+        {
+            if (rootOfPanel && elementPanel != null) return Screen.height / elementPanel.Scale;
+            if (Hidden || measuring) return 0f;
+            var p = hierarchyParent;
+            var s = inlineStyle;
+            float h;
+            if (s != null && s.height.set)
+                h = s.height.value.unit == LengthUnit.Percent ? (p == null ? 0f : p.Height() - p.Inset(true, true, 0f) - p.Inset(false, true, 0f)) * s.height.value.value / 100f : s.height.value.value;
+            else if (Absolute && s.top.set && s.bottom.set && p != null)
+            {
+                float ph = p.Height();
+                h = ph - Edge(s.top, ph) - Edge(s.bottom, ph);
+            }
+            else
+            {
+                measuring = true;
+                float sum = 0f;
+                bool row = InRow(this);
+                foreach (var c in children)
+                {
+                    if (c.Absolute || c.Hidden) continue;
+                    float ch = c.Height() + (c.inlineStyle == null ? 0f : Edge(c.inlineStyle.marginTop, 0f) + Edge(c.inlineStyle.marginBottom, 0f));
+                    sum = row ? Math.Max(sum, ch) : sum + ch;
+                }
+                measuring = false;
+                if (this is TextElement t && !string.IsNullOrEmpty(t.text)) sum = Math.Max(sum, (s?.fontSize.Px(0f) ?? 12f) * 1.2f);
+                h = sum + Inset(true, true, 0f) + Inset(false, true, 0f);
+            }
+            if (s != null) h = Math.Min(Math.Max(h, s.minHeight.Px(0f) ?? 0f), s.maxHeight.Px(0f) ?? h);
+            return Math.Max(0f, h);
+        }
+
+        Vector2 Place(float w, float h)
+        {
+            var p = hierarchyParent;
+            if (p == null || rootOfPanel) return default;
+            var s = inlineStyle;
+            float pw = p.Width();
+            float x = p.Inset(true, false, pw), y = p.Inset(true, true, pw);
+            if (Absolute)
+            {
+                if (s.left.set) x = Edge(s.left, pw);
+                else if (s.right.set) x = pw - Edge(s.right, pw) - w;
+                float ph = p.Height();
+                if (s.top.set) y = Edge(s.top, ph);
+                else if (s.bottom.set) y = ph - Edge(s.bottom, ph) - h;
+                return new Vector2(x + Edge(s.marginLeft, pw), y + Edge(s.marginTop, pw));
+            }
+            bool row = InRow(p);
+            foreach (var c in p.children)
+            {
+                if (c == this) break;
+                if (c.Absolute || c.Hidden) continue;
+                var cs = c.inlineStyle;
+                if (row) x += c.Width() + (cs == null ? 0f : Edge(cs.marginLeft, pw) + Edge(cs.marginRight, pw));
+                else y += c.Height() + (cs == null ? 0f : Edge(cs.marginTop, pw) + Edge(cs.marginBottom, pw));
+            }
+            if (s == null) return new Vector2(x, y);
+            return new Vector2(x + Edge(s.marginLeft, pw) + Edge(s.left, pw), y + Edge(s.marginTop, pw) + Edge(s.top, pw));
+        }
+
+        /// <summary>Position in the parent and size, by the rules above.</summary>
         public Rect layout
         {
             get
             {
-                if (rootOfPanel && elementPanel != null)
-                {
-                    float k = elementPanel.Scale;
-                    return new Rect(0f, 0f, Screen.width / k, Screen.height / k);
-                }
-                var pc = hierarchyParent?.contentRect ?? default;
-                var s = inlineStyle;
-                if (s == null) return default;
-                return new Rect(s.left.Px(pc.width) ?? 0f, s.top.Px(pc.height) ?? 0f,
-                    s.width.Px(pc.width) ?? 0f, s.height.Px(pc.height) ?? 0f);
+                float w = Width(), h = Height();
+                var at = Place(w, h);
+                return new Rect(at.x, at.y, w, h);
             }
         }
 
@@ -332,15 +425,8 @@ namespace UnityEngine.UIElements
         {
             get
             {
-                var r = layout;
-                var s = inlineStyle;
-                if (s == null) return new Rect(0f, 0f, r.width, r.height);
-                float pw = ParentWidth;
-                float l = (s.paddingLeft.Px(pw) ?? 0f) + s.borderLeftWidth.Or(0f);
-                float t = (s.paddingTop.Px(pw) ?? 0f) + s.borderTopWidth.Or(0f);
-                float w = r.width - l - (s.paddingRight.Px(pw) ?? 0f) - s.borderRightWidth.Or(0f);
-                float h = r.height - t - (s.paddingBottom.Px(pw) ?? 0f) - s.borderBottomWidth.Or(0f);
-                return new Rect(l, t, Math.Max(0f, w), Math.Max(0f, h));
+                float w = Width(), l = Inset(true, false, w), t = Inset(true, true, w);
+                return new Rect(l, t, Math.Max(0f, w - l - Inset(false, false, w)), Math.Max(0f, Height() - t - Inset(false, true, w)));
             }
         }
 
