@@ -30,9 +30,10 @@ namespace TalleNo.GameServer
         public float[] optMin, optMax;
     }
 
-    // A bag stack (the client's ItemStack) and a worn piece (EquipSlotEntry); opt/bon/roll by PickOption.
-    public class Stack { public string id; public int count, plus, star; public float[] opt, bon, roll; public bool graded, @lock; }
-    public class Worn { public int slot; public string itemId; public int plus, star; public float[] opt, bon, roll; public bool graded, @lock; }
+    // A bag stack (the client's ItemStack) and a worn piece (EquipSlotEntry); opt/bon/roll/cnt by PickOption.
+    public class Piece { public int plus, star, sf; public float[] opt, bon, roll; public int[] cnt; public bool graded, @lock; }
+    public class Stack : Piece { public string id; public int count; }
+    public class Worn : Piece { public int slot; public string itemId; }
 
     // The client's OptionInfo: one option's total and its parts.
     public class OptRow { public string name, unit; public float total, baseAmt, refAmt, added, bonus, gear; }
@@ -128,7 +129,7 @@ namespace TalleNo.GameServer
         partial void TickForge(Session s, int ticks, Dictionary<string, object> p); partial void TickAdventure(Session s, int ticks, Dictionary<string, object> p);
         partial void TickGrowth(Session s, int ticks, Dictionary<string, object> p);
         partial void MulForge(Account a, ref double mul); partial void MulAdventure(Account a, ref double mul);
-        partial void OptsAdventure(Account a, List<OptRow> rows);
+        partial void OptsGear(Account a, List<OptRow> rows); partial void OptsAdventure(Account a, List<OptRow> rows);
         partial void LoginShop(Session s, Dictionary<string, object> hi); partial void LoginPeople(Session s, Dictionary<string, object> hi);
         partial void LoginAdventure(Session s, Dictionary<string, object> hi); partial void LoginGuild(Session s, Dictionary<string, object> hi);
         partial void LoginGrowth(Session s, Dictionary<string, object> hi);
@@ -448,7 +449,7 @@ namespace TalleNo.GameServer
                 r.total = r.baseAmt + r.refAmt + r.added + r.bonus + r.gear;
                 rows.Add(r);
             }
-            OptsAdventure(a, rows);
+            OptsGear(a, rows); OptsAdventure(a, rows);
             return rows;
         }
 
