@@ -55,6 +55,20 @@ public class ChatClientTests
         Assert.Equal(Rarity.희귀, Items.RarityOf("ore_iron"));
         c.Stop();
     }
+
+    [Fact]
+    public void APasswordLoginAfterARefusedTokenSendsThePassword()
+    {
+        var c = new ChatClient();
+        c.LoginWithToken("stale");
+        using var s = TestServer.Accept();
+        Assert.Equal("{\"t\":\"login\",\"token\":\"stale\",\"ver\":\"2.0.306\"}", s.Next());
+        s.Send("{\"t\":\"loginfail\",\"field\":\"token\",\"text\":\"만료\"}");
+        WaitFor(c, "loginfail");
+        c.Login("miner", "secret1", "");
+        Assert.Equal("{\"t\":\"login\",\"user\":\"miner\",\"pw\":\"secret1\",\"join\":\"\",\"ver\":\"2.0.306\"}", s.Next());
+        c.Stop();
+    }
 }
 
 public class ItemTableRulesTests

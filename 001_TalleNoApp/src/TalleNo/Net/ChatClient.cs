@@ -278,7 +278,7 @@ static string ReadServer()
         }
         public void Login(string user, string pw, string join)
         {
-            _user = user; _pw = pw; _join = join; _wantLogin = true;
+            _user = user; _pw = pw; _join = join; _token = null; _wantLogin = true;
             // With no running loop, Start connects and Run sends LoginJson once connected; with a
             // live loop the login is queued behind any pending outgoing messages.
             if (_loop == null || _loop.IsCompleted) Start(); else Send(LoginJson());
@@ -287,7 +287,7 @@ static string ReadServer()
         public void LoginWithToken(string token)
         {
             // A non-null token wins over user/pw in LoginJson, so once set it is used on every
-            // reconnect until Logout clears it.
+            // reconnect until a password login or Logout clears it.
             _token = token; _wantLogin = true;
             if (_loop == null || _loop.IsCompleted) Start(); else Send(LoginJson());
         }
