@@ -24,6 +24,8 @@ namespace TalleNo.GameServer
         public GrowMile[] miles;
         public GrowAway away = new GrowAway();
         public long renameCost;
+        public Dictionary<string, string> xpSrc = new Dictionary<string, string>();   // a thing done → its row in the level sheet
+
     }
     public class GrowQuest { public string id, name, art, unit = "", did, reward; public long goal; public int rewardCount = 1; }
     public class GrowQuests { public GrowQuest[] list; public string allReward; public int allRewardCount = 1; }
@@ -37,7 +39,8 @@ namespace TalleNo.GameServer
     {
         public bool NickSet, TutGiven, FlushNow;
         public int Lv = 1, FloorN = 1;
-        public long XpHave, XpPend;                   // XP within the level; XP of another part not yet booked to an act
+        public long XpHave;                           // XP within the level
+        public string Done;                           // the last thing done (Did), which XP from another part is booked under
         public LvUpRec LvUp; public object FloorUp;   // sent once, with the next tick or growth answer
         public string Title = "";
         public HashSet<string> Titles = new HashSet<string>();
@@ -90,15 +93,17 @@ namespace TalleNo.GameServer
         float GoldPct(Account a) => (a.Lv - 1) * _levels.perLvGold;
         float Farm(Account a) => (a.Lv - 1) * _levels.perLvFarm;
 
-        partial void Xp(Account a, long n) => Gain(a, n, null);
+        partial void DidGrowth(Account a, string what) { if (!what.StartsWith("xp")) a.Done = what; }
 
-        // XP today by source (the act that paid it, or "mine"); a level crossed pays its milestones and is told once.
+        partial void Xp(Account a, long n) => Gain(a, n, a.Done == null ? "etc" : _levels.xpSrc.GetValueOrDefault(a.Done, a.Done));
+
+        // XP today by its source (a row of the level sheet); a level crossed pays its milestones and is told once.
         void Gain(Account a, long n, string src)
         {
             if (n <= 0) return;
             NewDay(a);
             Did(a, "xp", n);
-            if (src != null) Did(a, "xp." + src, n); else a.XpPend += n;
+            Did(a, "xp." + src, n);
             int from = a.Lv;
             var got = new List<object>();
             for (a.XpHave += n; a.XpHave >= Need(a.Lv);)
@@ -111,13 +116,6 @@ namespace TalleNo.GameServer
             a.LvUp ??= new LvUpRec { from = from };
             a.LvUp.to = a.Lv;
             a.LvUp.rewards.AddRange(got);
-        }
-
-        partial void ActGrowth(Account a, string act)
-        {
-            if (a == null || a.XpPend == 0) return;
-            Did(a, "xp." + act, a.XpPend);
-            a.XpPend = 0;
         }
 
         partial void OptsGrowth(Account a, List<OptRow> rows)
@@ -156,7 +154,6 @@ namespace TalleNo.GameServer
             GrowViews(a, p);
             p["renameCost"] = a.NickSet ? _levels.renameCost : 0;   // the first name is free
             p["effOff"] = _levels.away.eff;
-            p["tutEnh"] = a.TutEnh;
             if (a.Back != null)
             {
                 foreach (var kv in a.Back) p[kv.Key] = kv.Value;

@@ -30,9 +30,10 @@ namespace TalleNo.GameServer
         public float[] optMin, optMax;
     }
 
-    // A bag stack (the client's ItemStack) and a worn piece (EquipSlotEntry); opt/bon/roll by PickOption.
-    public class Stack { public string id; public int count, plus, star; public float[] opt, bon, roll; public bool graded, @lock; }
-    public class Worn { public int slot; public string itemId; public int plus, star; public float[] opt, bon, roll; public bool graded, @lock; }
+    // A bag stack (the client's ItemStack) and a worn piece (EquipSlotEntry); opt/bon/roll/cnt by PickOption.
+    public class Piece { public int plus, star, sf; public float[] opt, bon, roll; public int[] cnt; public bool graded, @lock; }
+    public class Stack : Piece { public string id; public int count; }
+    public class Worn : Piece { public int slot; public string itemId; }
 
     // The client's OptionInfo: one option's total and its parts.
     public class OptRow { public string name, unit; public float total, baseAmt, refAmt, added, bonus, gear; }
@@ -129,7 +130,7 @@ namespace TalleNo.GameServer
         partial void TickForge(Session s, int ticks, Dictionary<string, object> p); partial void TickAdventure(Session s, int ticks, Dictionary<string, object> p);
         partial void TickGrowth(Session s, int ticks, Dictionary<string, object> p);
         partial void MulForge(Account a, ref double mul); partial void MulAdventure(Account a, ref double mul);
-        partial void OptsAdventure(Account a, List<OptRow> rows); partial void OptsGrowth(Account a, List<OptRow> rows);
+        partial void OptsGear(Account a, List<OptRow> rows); partial void OptsAdventure(Account a, List<OptRow> rows); partial void OptsGrowth(Account a, List<OptRow> rows);
         partial void LoginShop(Session s, Dictionary<string, object> hi); partial void LoginPeople(Session s, Dictionary<string, object> hi);
         partial void LoginAdventure(Session s, Dictionary<string, object> hi); partial void LoginGuild(Session s, Dictionary<string, object> hi);
         partial void LoginGrowth(Session s, Dictionary<string, object> hi);
@@ -311,12 +312,12 @@ namespace TalleNo.GameServer
         {
             a.Today[what] = a.Today.GetValueOrDefault(what) + n;
             a.Ever[what] = a.Ever.GetValueOrDefault(what) + n;
+            DidGrowth(a, what);
         }
 
         // The answer to an act: the whole state with act and its result object.
         void Answer(Session s, string act, object result, string key = null)
         {
-            ActGrowth(s.Acc, act);
             var p = Prog(s.Acc);
             p["act"] = act;
             p[key ?? act] = result;
@@ -342,8 +343,8 @@ namespace TalleNo.GameServer
             Broadcast(new Dictionary<string, object> { ["t"] = "sys", ["shout"] = shout });
         }
 
-        // XP for what the player did (the level table is the growth part's); ActGrowth books it under the act answered.
-        partial void Xp(Account a, long n); partial void ActGrowth(Account a, string act);
+        // XP for what the player did (the level table is the growth part's; it books XP under the last thing done).
+        partial void Xp(Account a, long n); partial void DidGrowth(Account a, string what);
         // What other parts add to a chat row, an online-list row and a profile.
         partial void SayGrowth(Account a, Msg m); partial void SayAdventure(Account a, Msg m); partial void SayGuild(Account a, Msg m);
         partial void WhoGrowth(Account a, Dictionary<string, object> row); partial void WhoAdventure(Account a, Dictionary<string, object> row);
@@ -451,7 +452,7 @@ namespace TalleNo.GameServer
                 r.total = r.baseAmt + r.refAmt + r.added + r.bonus + r.gear;
                 rows.Add(r);
             }
-            OptsAdventure(a, rows); OptsGrowth(a, rows);
+            OptsGear(a, rows); OptsAdventure(a, rows); OptsGrowth(a, rows);
             return rows;
         }
 

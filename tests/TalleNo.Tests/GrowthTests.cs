@@ -145,8 +145,11 @@ public sealed class GrowthTests : IDisposable
         g.See(".tut-card", "채굴 현황");
         for (var i = 0; i < 20 && !g.Dump(".tut-card").Contains("직접 해 보기"); i++) g.Do("click 다음");
         g.See(".tut-card", "직접 해 보기 ① 강화");
-        g.Do("click btn-plus", "click .enh-slot");
+        g.Do("click btn-plus");
         g.See("sheet-body", "체험 · 무료");
+        g.Do("click .enh-go");
+        g.See(".tut-card", "[다음] 을 누르세요.");          // the free enhance answered
+        Assert.DoesNotContain("체험 · 무료", g.Dump("sheet-body"));
         g.Do("click btn-bag", "click .bag-cell2 1");      // after the 3 scrolls
         g.See(".item-pop", "보물상자");
     }
