@@ -171,7 +171,7 @@ public partial class ChatWindowUI : MonoBehaviour {
             // Membership is read again at click time rather than using the captured value, so a
             // change made elsewhere after the sheet opened is respected.
             bool was = _blocked.Contains(name);
-            if (was) _blocked.Remove(name);
+            if (was) { _blocked.Remove(name); _chat.Unblock(name); }
             else { _blocked.Add(name); _chat.Report(name, "차단"); }
             // The whole block list is saved after every toggle, as a copied array.
             TalleNo.Unity.Platform.BlocksSave(new List<string>(_blocked).ToArray());

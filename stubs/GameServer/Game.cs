@@ -2,7 +2,7 @@
 // Requests (client → server, one JSON object with "t") and answers:
 //   login {user,pw,join,ver} | {token,ver} → hi, then prog, who (to everyone), guild; or loginfail {field,text}
 //   tick → prog with tickGold/tickCrits/lines/drops for the whole ticks since the last one
-//   say {text[,show:{at}|{slot}]} → msg to everyone in the sender's channel
+//   say {text[,show:{at}|{slot}]} → msg to everyone in the sender's channel who hasn't blocked the sender
 //   channel {ch} → chmoved {ch,log,text}, then who to everyone
 //   logout {token} → the token is dropped and the connection closed
 //   ping → nothing; the requests of each job are routed by the Game.<part>.cs files; anything else → err {text}
@@ -196,6 +196,7 @@ namespace TalleNo.GameServer
                 token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
                 _tokens[token] = a;
             }
+            if (Kicked(s, a)) return;
             // One connection per account: an older one is told it was replaced and closed.
             foreach (var old in _on.Where(o => o.Acc == a && o != s).ToList())
             {
@@ -350,6 +351,7 @@ namespace TalleNo.GameServer
         void Say(Session s, JsonObject n)
         {
             var a = s.Acc;
+            if (Muted(s)) return;
             string text = (Str(n, "text") ?? "").Trim();
             Show show = null;
             if (n["show"] is JsonObject sh)
@@ -368,7 +370,7 @@ namespace TalleNo.GameServer
             var log = _logs[a.Ch];
             log.Add(m);
             if (log.Count > LogKeep) log.RemoveAt(0);
-            foreach (var o in _on.Where(o => o.Acc.Ch == a.Ch)) o.Send(m);
+            foreach (var o in _on.Where(o => o.Acc.Ch == a.Ch && !o.Acc.Blocks.Contains(a))) o.Send(m);
         }
 
         // show {at} is a bag index, show {slot} an EquipSlot; the card is read from the sender's own state.
@@ -390,7 +392,7 @@ namespace TalleNo.GameServer
             int ch = Int(n, "ch", 0);
             if (ch < 1 || ch > Channels) { s.Send(Err("없는 채널입니다.")); return; }
             s.Acc.Ch = ch;
-            s.Send(new { t = "chmoved", ch, log = _logs[ch], text = ch + "번 채널로 옮겼습니다." });
+            s.Send(new { t = "chmoved", ch, log = LogFor(s.Acc, ch), text = ch + "번 채널로 옮겼습니다." });
             Who();
         }
 

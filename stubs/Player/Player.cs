@@ -2,7 +2,7 @@
 // from its UXML view and runs ChatWindowUI; here this program does that host's part and no more: it makes the
 // GameObject with a UIDocument showing ChatWindow.uxml, adds ChatWindowUI and runs the frame loop until
 // Application.Quit. With no screen, it also stands in for the display, mouse and keyboard: it reads lines on
-// stdin: click <name or visible text> | click .<class> [n] | type <name> <text> | key <name> <key> |
+// stdin: click <name or visible text> | click .<class> [n] | type <name or .class> <text> | key <name> <key> |
 // dump [name] | dump .<class> [n] | wait <ms> | quit
 using System;
 using System.Collections.Concurrent;
@@ -65,7 +65,7 @@ namespace TalleNo.Player
                     target.SendEvent(ClickEvent.GetPooled());
                     return 0;
                 case "type":
-                    var field = root.Q<TextField>(parts[1]) ?? throw new ArgumentException("no text field " + parts[1]);
+                    var field = (parts[1][0] == '.' ? ByClass(root, parts[1]) as TextField : root.Q<TextField>(parts[1])) ?? throw new ArgumentException("no text field " + parts[1]);
                     field.value = parts.Length > 2 ? parts[2] : "";
                     return 0;
                 case "key":
