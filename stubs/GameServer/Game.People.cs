@@ -138,7 +138,7 @@ namespace TalleNo.GameServer
             string id = Str(n, "id") ?? "";
             if (!_shouts.TryGetValue(id, out var sh)) { s.Send(Err("지난 소식이라 축하할 수 없습니다.")); return; }
             if (!sh.Cheers.Add(s.Acc.Uid)) return;
-            sh.By.CheerGot++;
+            if (sh.By != null) sh.By.CheerGot++;          // a raid's spawn card is nobody's
             Did(s.Acc, "cheer");
             Broadcast(new { t = "cheer", id, n = sh.Cheers.Count });
         }
