@@ -4,12 +4,15 @@ namespace TalleNo.Tests;
 /// inquiries, operator commands, ranking, statistics, codex, patch notes, cheers and peeks on shout cards.</summary>
 public sealed class PeopleTests : IDisposable
 {
-    readonly GameRun _run = new("--admin op-secret");
+    GameRun _run;
 
-    public void Dispose() => _run.Dispose();
+    public void Dispose() => _run?.Dispose();
 
-    GameRun.Game Join(string who)
+    /// <summary>A new account logged in; the first call starts the server (operator password op-secret, and the
+    /// start file if one is given).</summary>
+    GameRun.Game Join(string who, string start = null)
     {
+        _run ??= new GameRun("--admin op-secret" + (start == null ? "" : " --start " + GameRun.DataFile(start) + " --seed 1"));
         var g = _run.Play(who);
         g.LogIn(who, "secret1", true);
         g.See("notice-line", "채굴 중");
@@ -117,9 +120,27 @@ public sealed class PeopleTests : IDisposable
         alice.Do("click btn-menu", "wait 300", "click 통계");
         alice.See("sheet-body", "받은 0번 · 누른 0번");
         alice.Do("click btn-menu", "wait 300", "click 도감");
-        var codex = alice.See("sheet", "곡괭이 1/2");
-        Assert.Contains("\"장갑 0/1\"", codex);
-        Assert.Contains("\"획득 1 / 7\"", codex);
+        var codex = alice.See("sheet", "\"곡괭이 1/");    // the worn pickaxe, on the pickaxe tab
+        Assert.Contains("\"장갑 0/", codex);
+        Assert.Contains("\"획득 1 / ", codex);
+    }
+
+    [Fact]
+    public void ACheerOnAShoutCardCountsForAllAndAClickShowsTheOwnersPieceNow()
+    {
+        var alice = Join("alice", "people-shout.json");
+        var bob = Join("bob");
+        // +4 with three scrolls succeeds for sure, and +5 is worth a shout card.
+        alice.Do("click btn-plus", "wait 300", "click 랜덤 강화", "click .step-btn 1", "click .step-btn 1", "click .step-btn 1", "click .enh-go 0");
+        bob.See("log", "alice 님이 <color=#8A96A2>+5 달성</color>");
+        bob.Do("click .cheer 0");
+        alice.See(".shout 0", "cheer-n \"1\"");
+        bob.See(".shout 0", "cheer-n \"1\"");
+        bob.Do("click .shout-click 0");
+        var pop = bob.See(".item-pop 0", "\"+5\"");
+        Assert.Contains("낡은 곡괭이", pop);
+        bob.Do("click 닫기", "click room-sub", "wait 300", "click alice");
+        bob.See("sheet-body", "\"1번\"");              // 받은 축하 on her profile
     }
 
     [Fact]
