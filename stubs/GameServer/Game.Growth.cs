@@ -286,7 +286,7 @@ namespace TalleNo.GameServer
             a.Back["awayDrops"] = drops.Select(kv => new { id = kv.Key, count = kv.Value }).ToArray();
         }
 
-        // ---------- chat rows, the online list, profiles ----------
+        // ---------- chat rows, the online list, profiles, the ranking ----------
 
         GrowTitle Worn(Account a) => _titles.FirstOrDefault(t => t.id == a.Title);
 
@@ -300,6 +300,8 @@ namespace TalleNo.GameServer
             if (p.TryGetValue("stats", out var st) && st is Dictionary<string, object> d)
             { d["lv"] = a.Lv; d["xp"] = a.XpHave; d["need"] = Need(a.Lv); d["titles"] = a.Titles.Count; }
         }
+
+        partial void RankGrowth(Account a, string by, ref long v) { if (by == "lv") v = a.Lv; else if (by == "floor") v = a.FloorN; }
 
         // ---------- quests ----------
 

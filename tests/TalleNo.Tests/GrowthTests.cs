@@ -89,7 +89,7 @@ public sealed class GrowthTests : IDisposable
     }
 
     [Fact]
-    public void ATitleEarnedIsClaimedWornAndShownInTheOnlineList()
+    public void ATitleEarnedIsClaimedWornAndShownInChatTheOnlineListAndProfiles()
     {
         var g = Player("titled");
         g.Do("click btn-quest", "click 출석", "click .q-claim");
@@ -105,6 +105,14 @@ public sealed class GrowthTests : IDisposable
         g.See("sheet-body", "출석 1번 · 달고 있음");
         g.Do("click room-sub");
         g.See("sheet-body", "개근 광부");
+        var viewer = Player("viewer");
+        g.Do("type input 안녕하세요", "key input Return");
+        var line = viewer.See("log", "안녕하세요");        // the chat row: the title and the level (19 + 50 XP from attending)
+        Assert.Contains("개근 광부", line);
+        Assert.Contains(".av-lv \"2\"", line);
+        viewer.Do("click room-sub", "click titled");
+        var profile = viewer.See("sheet-body", "Lv.2");
+        Assert.Contains("개근 광부", profile);
     }
 
     [Fact]
