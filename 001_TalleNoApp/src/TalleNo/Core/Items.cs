@@ -20,8 +20,8 @@ namespace TalleNo.Core
         태초 = 8,
     }
 
-    // 아이템 종류 — 서버 표의 kind 문자열("equip", "ore", …)을 읽은 것
-    public enum ItemKind { None, Ore, Chest, Scroll, Ticket, Equip, Costume, Material, Egg, Pet }
+    // 아이템 종류 — 서버 표의 kind 문자열("equip", "ore", …)을 읽은 것. 재료(Material)는 광석의 다른 이름이다.
+    public enum ItemKind { None, Ore, Chest, Scroll, Ticket, Equip, Costume, Egg, Pet, Material = Ore }
 
     // 장비 칸 — 0(None)은 "칸 없음", 강화·파괴 결과에서는 곡괭이 본체
     public enum EquipSlot { None, Pickaxe, Glove, Helmet, Belt, Necklace, Boots, Pet, Costume }
