@@ -20,7 +20,7 @@ using System.Text.Json.Serialization;
 namespace TalleNo.GameServer
 {
     // A row of the item table (items.json), sent to the client as prog.items[]; opt arrays are by PickOption.
-    public class ItemDef
+    public partial class ItemDef
     {
         public string id, name, kind;
         public int rarity, slot;
