@@ -29,10 +29,10 @@ namespace TalleNo.GameServer
         public List<string> Mailed = new List<string>();
     }
 
-    // shop.json: fees, the ore market's timer and swing, buyback and exchange limits, XP per trade.
+    // shop.json: fees, the ore market's timer, swing and the move that makes a card, buyback and exchange limits, XP per trade.
     public class ShopDef
     {
-        public float fee, buyMul, swing, minMult, maxMult, mkFee;
+        public float fee, buyMul, swing, minMult, maxMult, shoutMult, mkFee;
         public int stepSec, histKeep, buybackKeep, buybackHours, mkMinutes, mkMax, mkKeep, xp;
     }
 
@@ -95,17 +95,23 @@ namespace TalleNo.GameServer
             if (now >= _mktNext)
             {
                 _mktNext = now.AddSeconds(_shop.stepSec);
+                var moved = new List<MktRow>();
                 foreach (var r in _ores)
                 {
+                    float was = r.mult, up = _shop.shoutMult;
                     r.mult = Math.Clamp(r.mult * (1f + (float)(_mktRng.NextDouble() * 2 - 1) * _shop.swing), _shop.minMult, _shop.maxMult);
                     r.prev = r.price;
                     r.price = OreUnit(_byId[r.id], 1f);
                     r.hist.Add(r.price);
                     if (r.hist.Count > _shop.histKeep) r.hist.RemoveAt(0);
+                    if ((was < up && r.mult >= up) || (was > 1 / up && r.mult <= 1 / up)) moved.Add(r);
                 }
                 var m = MarketView();
                 m["t"] = "market";
                 Broadcast(m);
+                // An ore that crosses shoutMult times its base price (or its inverse) gets a 급등/급락 card.
+                foreach (var r in moved)
+                    Shout(null, "market", new Dictionary<string, object> { ["item"] = r.id, ["up"] = r.mult > 1, ["mult"] = r.mult, ["price"] = r.price });
             }
             var gone = _lots.Where(l => l.until <= ShopMs(now)).ToList();
             foreach (var l in gone)
@@ -113,7 +119,7 @@ namespace TalleNo.GameServer
                 _lots.Remove(l);
                 ShopGive(l.by, l.lot);
                 string nm = _byId[l.lot.id].name + (l.lot.count > 1 ? " ×" + l.lot.count : "");
-                l.by.Mailed.Add("거래소에서 안 팔린 " + nm + ShopEul(nm) + " 돌려받았습니다.");
+                l.by.Mailed.Add("거래소에서 안 팔린 " + ShopJosa(nm, "을", "를") + " 돌려받았습니다.");
                 if (Online(l.by)) SendTo(l.by, Prog(l.by));
             }
             if (gone.Count > 0) Broadcast(new { t = "mk-changed" });
@@ -153,10 +159,11 @@ namespace TalleNo.GameServer
             else Add(a, lot.id, lot.count);
         }
 
-        static string ShopEul(string w)
+        // The word with its particle: a after a closing consonant, b after a vowel (을/를, 이/가).
+        static string ShopJosa(string w, string a, string b)
         {
             char c = w.Length > 0 ? w[w.Length - 1] : 'a';
-            return c >= 0xAC00 && c <= 0xD7A3 ? ((c - 0xAC00) % 28 != 0 ? "을" : "를") : "을(를)";
+            return w + (c >= 0xAC00 && c <= 0xD7A3 ? ((c - 0xAC00) % 28 != 0 ? a : b) : a + "(" + b + ")");
         }
 
         void ShopBuy(Session s, JsonObject n)
@@ -169,7 +176,7 @@ namespace TalleNo.GameServer
             if (d.swapN > 0)
             {
                 long need = (long)d.swapN * count;
-                if (ShopFree(a, d.swapId) < need) { s.Send(Err(_byId[d.swapId].name + ShopEul(_byId[d.swapId].name) + " " + need + "개 내야 합니다. 모자랍니다.")); return; }
+                if (ShopFree(a, d.swapId) < need) { s.Send(Err(ShopJosa(_byId[d.swapId].name, "이", "가") + " 모자랍니다. (" + need.ToString("N0") + "개 필요)")); return; }
                 ShopTake(a, d.swapId, need);
                 Add(a, id, count);
                 Did(a, "buy", count);
@@ -235,14 +242,14 @@ namespace TalleNo.GameServer
                 string id = Str(n, "id");
                 int k = Int(n, "count", 1), at = Int(n, "at", -1);
                 if (id == null || !_byId.TryGetValue(id, out var d)) { s.Send(Err("없는 물건입니다.")); return; }
-                if (!Sellable(d)) { s.Send(Err(d.name + ShopEul(d.name) + " 팔 수 없습니다.")); return; }
+                if (!Sellable(d)) { s.Send(Err(ShopJosa(d.name, "은", "는") + " 팔 수 없습니다.")); return; }
                 var st = at >= 0 && at < a.Bag.Count && a.Bag[at].id == id ? a.Bag[at] : null;
                 if (at >= 0 && st == null) { s.Send(Err("가방에서 그 물건을 찾지 못했습니다.")); return; }
                 if (st != null && st.@lock) { s.Send(Err("잠근 물건은 팔 수 없습니다. 잠금을 풀어 주세요.")); return; }
                 if (d.kind == "equip")
                 {
                     st ??= a.Bag.FirstOrDefault(b => b.id == id && !b.@lock);
-                    if (st == null) { s.Send(Err("잠그지 않은 " + d.name + ShopEul(d.name) + " 찾지 못했습니다.")); return; }
+                    if (st == null) { s.Send(Err("잠그지 않은 " + ShopJosa(d.name, "을", "를") + " 찾지 못했습니다.")); return; }
                     Piece(st);
                 }
                 else
@@ -292,7 +299,7 @@ namespace TalleNo.GameServer
             var d = _byId[st.id];
             // What the client's post grid offers: equipment (not the basic pickaxe), ores, scrolls, tickets and chests.
             if (!new[] { "equip", "ore", "scroll", "ticket", "chest" }.Contains(d.kind) || (d.kind == "equip" && d.noSell))
-            { s.Send(Err(d.name + ShopEul(d.name) + " 거래소에 올릴 수 없습니다.")); return; }
+            { s.Send(Err(ShopJosa(d.name, "은", "는") + " 거래소에 올릴 수 없습니다.")); return; }
             if (st.@lock) { s.Send(Err("잠근 물건은 올릴 수 없습니다. 잠금을 풀어 주세요.")); return; }
             if (price < 1 || price > 1000000000) { s.Send(Err("값은 1 골드에서 10억 골드까지입니다.")); return; }
             if (_lots.Count(l => l.by == a) >= _shop.mkMax) { s.Send(Err("한 번에 " + _shop.mkMax + "건까지 올릴 수 있습니다.")); return; }
@@ -352,7 +359,7 @@ namespace TalleNo.GameServer
             else
             {
                 string nm = _byId[id].name + (count > 1 ? " ×" + count : "");
-                seller.Mailed.Add(a.Name + " 님이 거래소에서 " + nm + ShopEul(nm) + " " + l.price.ToString("N0") + " 골드에 사 갔습니다. (수수료 뗀 " + gain.ToString("N0") + " 골드)");
+                seller.Mailed.Add(a.Name + " 님이 거래소에서 " + ShopJosa(nm, "을", "를") + " " + l.price.ToString("N0") + " 골드에 사 갔습니다. (수수료 뗀 " + gain.ToString("N0") + " 골드)");
             }
             Broadcast(new { t = "mk-changed" });
         }
