@@ -66,6 +66,7 @@ namespace TalleNo.GameServer
     }
     public class DispJob { public string id, place, pet; public int min; public float petPct; public DateTime at, due; }
     public class CartLot { public string id; public int n; }
+    public class StartJob { public string place; public int min, leftSec; }     // a start file's job: due in leftSec
 
     public partial class Account
     {
@@ -83,6 +84,7 @@ namespace TalleNo.GameServer
     {
         public List<PetRec> pets = new List<PetRec>();
         public List<CartLot> cart = new List<CartLot>();
+        public List<StartJob> jobs = new List<StartJob>();
     }
 
     public partial class Msg { public string pet; public int pr; }
@@ -115,7 +117,10 @@ namespace TalleNo.GameServer
         partial void NewAccountParts(Account a, StartDef st)
         {
             foreach (var x in st.pets) { x.u = "p" + (++a.PetSeq); a.Pets.Add(x); }
-            foreach (var c in st.cart) CartAdd(a, c.id, c.n, DateTime.UtcNow);
+            var now = DateTime.UtcNow;
+            foreach (var c in st.cart) CartAdd(a, c.id, c.n, now);
+            foreach (var j in st.jobs)
+                a.Jobs.Add(new DispJob { id = "j" + (++a.JobSeq), place = j.place, pet = "", min = j.min, due = now.AddSeconds(j.leftSec), at = now.AddSeconds(j.leftSec - j.min * 60) });
         }
 
         partial void ViewsAdventure(Account a, Dictionary<string, object> p)
