@@ -128,7 +128,7 @@ namespace TalleNo.GameServer
             p["dungeon"] = DungeonView(a);
             p["pet"] = new
             {
-                on = a.PetOn, Pt.max, Pt.lvMax, eggs = Count(a, "pet_egg"), list = a.Pets.Select(x => PetRow(a, x)).ToArray(),
+                on = a.PetOn, Pt.max, Pt.lvMax, eggs = CountOf(a, "pet_egg"), list = a.Pets.Select(x => PetRow(a, x)).ToArray(),
                 Pt.species, rarityW = Pt.eggs["pet_egg"], Pt.fuseUp, Pt.mode,
             };
             p["dispatch"] = DispView(a, DateTime.UtcNow);
@@ -143,8 +143,11 @@ namespace TalleNo.GameServer
             if (x != null) { m.pet = x.sp; m.pr = x.r; }
         }
 
+        // The pets (the worn one first) and the best record in each dungeon.
         partial void InspectAdventure(Account a, Dictionary<string, object> p)
         {
+            if (p.GetValueOrDefault("stats") is Dictionary<string, object> st)
+                st["dg"] = Dg.list.Concat(Dg.week.list).Where(d => a.DgBest.ContainsKey(d.id)).Select(d => new { d.id, d.name, best = a.DgBest[d.id] }).ToArray();
             p["pets"] = a.Pets.OrderByDescending(x => x.u == a.PetOn).ThenByDescending(x => x.r).Select(x =>
             {
                 var sp = Sp(x.sp);
@@ -166,17 +169,6 @@ namespace TalleNo.GameServer
 
         static long Ms(DateTime t) => t == default ? 0 : new DateTimeOffset(t, TimeSpan.Zero).ToUnixTimeMilliseconds();
         int Used(Account a, string what) { NewDay(a); return (int)a.Today.GetValueOrDefault(what); }
-        static int Count(Account a, string id) => a.Bag.Where(b => b.id == id).Sum(b => b.count);
-
-        static void BagTake(Account a, string id, int n)
-        {
-            foreach (var b in a.Bag.Where(b => b.id == id).ToList())
-            {
-                int k = Math.Min(n, b.count);
-                b.count -= k; n -= k;
-                if (b.count == 0) a.Bag.Remove(b);
-            }
-        }
 
         // An index drawn by the weights.
         int Draw(float[] w)
@@ -232,7 +224,7 @@ namespace TalleNo.GameServer
             }).ToArray();
             return new
             {
-                left = Dg.perDay - Used(a, "dgFree"), Dg.perDay, Dg.timeSec, tickets = Count(a, Dg.ticket), atk, crit, critMul = CritMul,
+                left = Dg.perDay - Used(a, "dgFree"), Dg.perDay, Dg.timeSec, tickets = CountOf(a, Dg.ticket), atk, crit, critMul = CritMul,
                 list = Dg.list.Select(d => Row(d, d.hp)).ToArray(),
                 raidLeft = Rd.perDay - Used(a, "raidFree"), raidPerDay = Rd.perDay,
                 week = new { left = Dg.week.perDay - Used(a, "dgWeek"), Dg.week.perDay, dow, days, list = Dg.week.list.Select(d => Row(d, WeekHp(atk))).ToArray() },
@@ -256,7 +248,7 @@ namespace TalleNo.GameServer
                 d = w;
             }
             else if (Used(a, "dgFree") < Dg.perDay) Did(a, "dgFree");
-            else if (Count(a, Dg.ticket) > 0) { BagTake(a, Dg.ticket, 1); ticket = true; }
+            else if (CountOf(a, Dg.ticket) > 0) { Take(a, Dg.ticket, 1); ticket = true; }
             else { s.Send(Err("오늘 입장 횟수를 다 썼습니다. 내일 다시 오세요.")); return; }
 
             var (atk, crit) = Fighter(a);
@@ -286,7 +278,7 @@ namespace TalleNo.GameServer
             {
                 ok = true, d.id, d.name, d.boss, hp, win, ticket, ratio, seconds = hits.Count,
                 dmg = hits.Select(h => h.d).ToArray(), crits = hits.Select(h => h.crit).ToArray(), gold,
-                left = Dg.perDay - Used(a, "dgFree"), tickets = Count(a, Dg.ticket), reward,
+                left = Dg.perDay - Used(a, "dgFree"), tickets = CountOf(a, Dg.ticket), reward,
                 wday = w != null, wdayLeft = Dg.week.perDay - Used(a, "dgWeek"),
             });
         }
@@ -351,7 +343,7 @@ namespace TalleNo.GameServer
             if (!r.alive) { s.Send(Err("지금은 용이 잠들어 있습니다.")); return; }
             bool ticket = false;
             if (Used(a, "raidFree") < Rd.perDay) Did(a, "raidFree");
-            else if (Count(a, Dg.ticket) > 0) { BagTake(a, Dg.ticket, 1); ticket = true; }
+            else if (CountOf(a, Dg.ticket) > 0) { Take(a, Dg.ticket, 1); ticket = true; }
             else { s.Send(Err("오늘 레이드 도전을 다 썼습니다. 내일 다시 오세요.")); return; }
             var (atk, crit) = Fighter(a);
             long before = r.hp;
@@ -390,7 +382,7 @@ namespace TalleNo.GameServer
                 ok = true, ticket, killed, id = "raid", name = Rd.name, boss = Rd.boss, hpMax = Rd.hpMax, hpBefore = before, hpAfter = r.hp,
                 total = r.dmg.Values.Sum(), gold, myDmg = mine, seconds = hits.Count, phaseFrom, phaseTo = Phase(r.hp),
                 rank = ranked.FindIndex(kv => kv.Key == a) + 1, joined = r.dmg.Count, left = Rd.perDay - Used(a, "raidFree"),
-                tickets = Count(a, Dg.ticket), myShare = (float)r.dmg[a] / Math.Max(1, r.dmg.Values.Sum()),
+                tickets = CountOf(a, Dg.ticket), myShare = (float)r.dmg[a] / Math.Max(1, r.dmg.Values.Sum()),
                 dmg = hits.Select(h => new { who = a.Name, h.d, h.crit }).ToArray(), crits = hits.Select(h => h.crit).ToArray(),
             };
             if (mailed != null) p["mailed"] = mailed;
@@ -441,9 +433,9 @@ namespace TalleNo.GameServer
         {
             var a = s.Acc;
             string egg = Str(n, "id") ?? "pet_egg";
-            if (!Pt.eggs.TryGetValue(egg, out var w) || Count(a, egg) <= 0) { s.Send(Err("부화할 알이 없습니다.")); return; }
+            if (!Pt.eggs.TryGetValue(egg, out var w) || CountOf(a, egg) <= 0) { s.Send(Err("부화할 알이 없습니다.")); return; }
             if (a.Pets.Count >= Pt.max) { s.Send(Err("사육장이 가득 찼습니다.")); return; }
-            BagTake(a, egg, 1);
+            Take(a, egg, 1);
             var x = NewPet(a, Draw(w));
             bool first = !a.Ever.ContainsKey("hatch");
             Did(a, "hatch");
@@ -472,10 +464,10 @@ namespace TalleNo.GameServer
             if (x.lv >= Pt.lvMax) { s.Send(Err("최대 레벨입니다.")); return; }
             var ores = (n["ores"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(o => (id: Str(o, "id"), k: Int(o, "n", 0)))
                 .GroupBy(o => o.id).Select(g => (id: g.Key, k: g.Sum(o => o.k))).ToList();
-            if (ores.Count == 0 || ores.Any(o => o.id == null || !_byId.TryGetValue(o.id, out var d) || d.kind != "ore" || o.k <= 0 || Count(a, o.id) < o.k))
+            if (ores.Count == 0 || ores.Any(o => o.id == null || !_byId.TryGetValue(o.id, out var d) || d.kind != "ore" || o.k <= 0 || CountOf(a, o.id) < o.k))
             { s.Send(Err("먹일 광석이 모자랍니다.")); return; }
             long value = 0;
-            foreach (var (id, k) in ores) { BagTake(a, id, k); value += k * _byId[id].price; }
+            foreach (var (id, k) in ores) { Take(a, id, k); value += k * _byId[id].price; }
             int from = x.lv;
             x.xp += value;
             while (x.lv < Pt.lvMax && x.xp >= Need(x)) { x.xp -= Need(x); x.lv++; }

@@ -2,7 +2,7 @@
 // Requests (client → server, one JSON object with "t") and answers:
 //   login {user,pw,join,ver} | {token,ver} → hi, then prog, who (to everyone), guild; or loginfail {field,text}
 //   tick → prog with tickGold/tickCrits/lines/drops for the whole ticks since the last one
-//   say {text[,show:{at}|{slot}]} → msg to everyone in the sender's channel
+//   say {text[,show:{at}|{slot}]} → msg to everyone in the sender's channel who hasn't blocked the sender
 //   channel {ch} → chmoved {ch,log,text}, then who to everyone
 //   logout {token} → the token is dropped and the connection closed
 //   ping → nothing; the requests of each job are routed by the Game.<part>.cs files; anything else → err {text}
@@ -30,9 +30,10 @@ namespace TalleNo.GameServer
         public float[] optMin, optMax;
     }
 
-    // A bag stack (the client's ItemStack) and a worn piece (EquipSlotEntry); opt/bon/roll by PickOption.
-    public class Stack { public string id; public int count, plus, star; public float[] opt, bon, roll; public bool graded, @lock; }
-    public class Worn { public int slot; public string itemId; public int plus, star; public float[] opt, bon, roll; public bool graded, @lock; }
+    // A bag stack (the client's ItemStack) and a worn piece (EquipSlotEntry); opt/bon/roll/cnt by PickOption.
+    public class Piece { public int plus, star, sf; public float[] opt, bon, roll; public int[] cnt; public bool graded, @lock; }
+    public class Stack : Piece { public string id; public int count; }
+    public class Worn : Piece { public int slot; public string itemId; }
 
     // The client's OptionInfo: one option's total and its parts.
     public class OptRow { public string name, unit; public float total, baseAmt, refAmt, added, bonus, gear; }
@@ -128,7 +129,7 @@ namespace TalleNo.GameServer
         partial void TickForge(Session s, int ticks, Dictionary<string, object> p); partial void TickAdventure(Session s, int ticks, Dictionary<string, object> p);
         partial void TickGrowth(Session s, int ticks, Dictionary<string, object> p);
         partial void MulForge(Account a, ref double mul); partial void MulAdventure(Account a, ref double mul);
-        partial void OptsAdventure(Account a, List<OptRow> rows);
+        partial void OptsGear(Account a, List<OptRow> rows); partial void OptsAdventure(Account a, List<OptRow> rows);
         partial void LoginShop(Session s, Dictionary<string, object> hi); partial void LoginPeople(Session s, Dictionary<string, object> hi);
         partial void LoginAdventure(Session s, Dictionary<string, object> hi); partial void LoginGuild(Session s, Dictionary<string, object> hi);
         partial void LoginGrowth(Session s, Dictionary<string, object> hi);
@@ -196,6 +197,7 @@ namespace TalleNo.GameServer
                 token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
                 _tokens[token] = a;
             }
+            if (Kicked(s, a)) return;
             // One connection per account: an older one is told it was replaced and closed.
             foreach (var old in _on.Where(o => o.Acc == a && o != s).ToList())
             {
@@ -350,6 +352,7 @@ namespace TalleNo.GameServer
         void Say(Session s, JsonObject n)
         {
             var a = s.Acc;
+            if (Muted(s)) return;
             string text = (Str(n, "text") ?? "").Trim();
             Show show = null;
             if (n["show"] is JsonObject sh)
@@ -368,7 +371,7 @@ namespace TalleNo.GameServer
             var log = _logs[a.Ch];
             log.Add(m);
             if (log.Count > LogKeep) log.RemoveAt(0);
-            foreach (var o in _on.Where(o => o.Acc.Ch == a.Ch)) o.Send(m);
+            foreach (var o in _on.Where(o => o.Acc.Ch == a.Ch && !o.Acc.Blocks.Contains(a))) o.Send(m);
         }
 
         // show {at} is a bag index, show {slot} an EquipSlot; the card is read from the sender's own state.
@@ -390,7 +393,7 @@ namespace TalleNo.GameServer
             int ch = Int(n, "ch", 0);
             if (ch < 1 || ch > Channels) { s.Send(Err("없는 채널입니다.")); return; }
             s.Acc.Ch = ch;
-            s.Send(new { t = "chmoved", ch, log = _logs[ch], text = ch + "번 채널로 옮겼습니다." });
+            s.Send(new { t = "chmoved", ch, log = LogFor(s.Acc, ch), text = ch + "번 채널로 옮겼습니다." });
             Who();
         }
 
@@ -448,7 +451,7 @@ namespace TalleNo.GameServer
                 r.total = r.baseAmt + r.refAmt + r.added + r.bonus + r.gear;
                 rows.Add(r);
             }
-            OptsAdventure(a, rows);
+            OptsGear(a, rows); OptsAdventure(a, rows);
             return rows;
         }
 
