@@ -9,8 +9,9 @@
 //   disp {place,min,pet} → dispatchSent; a job that is due comes back on a tick (dispatchDone), its haul in the cart
 //   cart → cartGot; cartblock → robBlocked; carts → prog (every prog holds the others' carts; act empty, so the
 //     carts tab, which asks for them when it opens, is not opened again)
-//   rob {name} → robStarted, the owner gets its cart with the rob on it; when the rob time is up the robber gets
-//     robTook with what it took and the owner a line; a block gives the robber robTook with nothing
+//   rob {name} → robStarted, and the owner a prog (act robbed, which redraws its open sheet) with the rob on its
+//     cart; when the rob time is up the robber gets robTook with what it took and the owner a line and a prog; a
+//     block gives the robber robTook with nothing and its try back
 // The mining tick puts one ore a tick into the cart. The tables: dungeons.json, raid.json, pets.json, dispatch.json.
 using System;
 using System.Collections.Generic;
@@ -98,7 +99,15 @@ namespace TalleNo.GameServer
         DispTable Dt => _dt ??= Data<DispTable>("dispatch.json");
 
         // The world raid: the first beat spawns a boss; hit damage by account for the boss now (or the last one).
-        class RaidNow { public int n; public bool alive; public long hp; public string last; public DateTime spawnAt, until, nextAt, killedAt; public Dictionary<Account, long> dmg = new Dictionary<Account, long>(); }
+        class RaidNow
+        {
+            public int n;
+            public bool alive;
+            public long hp;
+            public string last;
+            public DateTime spawnAt, until, nextAt, killedAt;
+            public Dictionary<Account, long> dmg = new Dictionary<Account, long>();
+        }
         readonly RaidNow _raidNow = new RaidNow();
 
         static readonly string[] PetOpts = { "gold", "crit", "farm" };
