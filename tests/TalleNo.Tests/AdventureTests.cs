@@ -11,11 +11,14 @@ public sealed class AdventureTests : IDisposable
 
     public void Dispose() => _run.Dispose();
 
-    GameRun.Game Player(string who)
+    GameRun.Game Player(string who) => Join(_run, who);
+
+    /// <summary>A copy of the game with a new account logged in, once its tour (which closes any sheet) has started.</summary>
+    internal static GameRun.Game Join(GameRun run, string who)
     {
-        var g = _run.Play(who);
+        var g = run.Play(who);
         g.LogIn(who, "secret1", true);
-        g.See(".tut", "tut-step");                          // a new account's tour starts (and closes any sheet) first
+        g.See(".tut", "tut-step");
         return g;
     }
 
@@ -91,11 +94,20 @@ public sealed class CartTests : IDisposable
 
     GameRun.Game Player(string who)
     {
-        var g = _run.Play(who);
-        g.LogIn(who, "secret1", true);
-        g.See(".tut", "tut-step");                          // a new account's tour starts (and closes any sheet) first
+        var g = AdventureTests.Join(_run, who);
         g.Do("click btn-disp");
         return g;
+    }
+
+    // Bob starts robbing alice's cart; both see it.
+    (GameRun.Game alice, GameRun.Game bob) Rob()
+    {
+        var alice = Player("alice");
+        var bob = Player("bob");
+        bob.Do("click 광차 털기", "wait 500", "click 털기");
+        bob.See("sheet-body", "내가 터는 중");
+        alice.See(".disp-cart", "누가 광차를 뒤지고 있습니다");
+        return (alice, bob);
     }
 
     [Fact]
@@ -110,11 +122,7 @@ public sealed class CartTests : IDisposable
     [Fact]
     public void ARobIsBlockedByTheOwner()
     {
-        var alice = Player("alice");
-        var bob = Player("bob");
-        bob.Do("click 광차 털기", "wait 500", "click 털기");
-        bob.See("sheet-body", "내가 터는 중");
-        alice.See(".disp-cart", "누가 광차를 뒤지고 있습니다");
+        var (alice, bob) = Rob();
         alice.Do("click 막기");
         alice.See(".notify-box", "bob 님을 쫓아냈습니다.");
         bob.See(".rob-card", "alice 님이 광차를 지켰어요");
@@ -123,11 +131,7 @@ public sealed class CartTests : IDisposable
     [Fact]
     public void ARobTakesWhenTheTimeRunsOut()
     {
-        var alice = Player("alice");
-        var bob = Player("bob");
-        bob.Do("click 광차 털기", "wait 500", "click 털기");
-        bob.See("sheet-body", "내가 터는 중");
-        alice.See(".disp-cart", "누가 광차를 뒤지고 있습니다");
+        var (alice, bob) = Rob();
         Thread.Sleep(10000);                                 // the rob time (dispatch.json robSec)
         bob.See(".rob-card", "털었다!");
         alice.See("log", "bob 님이 광차에서");
@@ -144,9 +148,7 @@ public sealed class DispatchTests : IDisposable
     [Fact]
     public void ADispatchIsSentAndOneComesBackWithItsHaul()
     {
-        var p = _run.Play("alice");
-        p.LogIn("alice", "secret1", true);
-        p.See(".tut", "tut-step");
+        var p = AdventureTests.Join(_run, "alice");
         p.Do("click btn-disp", "wait 300", "click .disp-empty", "wait 300", "click 얕은 갱도", "wait 300", "click .disp-send");
         p.See("sheet-body", "얕은 갱도  1분");
         Thread.Sleep(15000);                                 // the next tick (every 30 s while the window is hidden)
