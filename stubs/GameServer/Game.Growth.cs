@@ -4,7 +4,7 @@
 //   tclaim {id} → prog/titleClaim {ok,id,name,tier,reward} (+ a title shout); title {id|""} → prog/titleSet {ok,title,name}
 //   avatar {n} → prog/avatarSet {ok,avatar}; rename {name} → prog/renamed {ok,name,cost,free}; tutorial → prog with tutEnh
 // Every prog carries the views level, floor, quest, attend and titles; a tick's prog (or a growth answer) carries
-// lvUp/floorUp once; the first prog after a login away carries away*, tooLong and mailed.
+// lvUp/floorUp once; the first prog after a login away carries away* or tooLong (the shop part adds mailed).
 // Tables beside the server: levels.json (XP per level, level bonuses and milestones, XP per thing, the away rules,
 // the rename price), quests.json, attend.json, titles.json, floors.json.
 using System;
@@ -157,17 +157,11 @@ namespace TalleNo.GameServer
             if (a.Back != null)
             {
                 foreach (var kv in a.Back) p[kv.Key] = kv.Value;
-                var mailed = new List<string>();
-                MailedShop(a, mailed);
-                if (mailed.Count > 0) p["mailed"] = mailed;
                 a.Back = null;
                 Flush(a, p);
             }
             if (a.FlushNow) Flush(a, p);
         }
-
-        // What was mailed to the account while it was away (the shop part's exchange sales), as lines.
-        partial void MailedShop(Account a, List<string> lines);
 
         void GrowViews(Account a, Dictionary<string, object> p)
         {
@@ -288,15 +282,15 @@ namespace TalleNo.GameServer
 
         // ---------- chat rows, the online list, profiles, the ranking ----------
 
-        GrowTitle Worn(Account a) => _titles.FirstOrDefault(t => t.id == a.Title);
+        GrowTitle WornTitle(Account a) => _titles.FirstOrDefault(t => t.id == a.Title);
 
-        partial void SayGrowth(Account a, Msg m) { m.title = Worn(a)?.name; m.tt = Worn(a)?.tier ?? 0; m.lv = a.Lv; }
+        partial void SayGrowth(Account a, Msg m) { m.title = WornTitle(a)?.name; m.tt = WornTitle(a)?.tier ?? 0; m.lv = a.Lv; }
 
-        partial void WhoGrowth(Account a, Dictionary<string, object> row) { row["title"] = Worn(a)?.name ?? ""; row["tt"] = Worn(a)?.tier ?? 0; }
+        partial void WhoGrowth(Account a, Dictionary<string, object> row) { row["title"] = WornTitle(a)?.name ?? ""; row["tt"] = WornTitle(a)?.tier ?? 0; }
 
         partial void InspectGrowth(Account a, Dictionary<string, object> p)
         {
-            p["title"] = Worn(a)?.name ?? ""; p["tt"] = Worn(a)?.tier ?? 0;
+            p["title"] = WornTitle(a)?.name ?? ""; p["tt"] = WornTitle(a)?.tier ?? 0;
             if (p.TryGetValue("stats", out var st) && st is Dictionary<string, object> d)
             { d["lv"] = a.Lv; d["xp"] = a.XpHave; d["need"] = Need(a.Lv); d["titles"] = a.Titles.Count; }
         }
@@ -423,11 +417,12 @@ namespace TalleNo.GameServer
             Who();
         }
 
-        // The tutorial's first start gives its free enhance and the chest its second step opens; a replay only shows the state.
+        // The tutorial's first start gives its free enhance (the chest its second step opens is in the start file); a
+        // replay only shows the state.
         void Tutorial(Session s, JsonObject n)
         {
             var a = s.Acc;
-            if (!a.TutGiven) { a.TutGiven = true; a.TutEnh = true; Add(a, "chest", 1); }
+            if (!a.TutGiven) { a.TutGiven = true; a.TutEnh = true; }
             s.Send(Prog(a));
         }
     }

@@ -146,7 +146,7 @@ public sealed class GrowthTests : IDisposable
     }
 
     [Fact]
-    public void ANewAccountsTutorialGivesAFreeEnhanceAndAChest()
+    public void ANewAccountsTutorialGivesOneFreeEnhance()
     {
         var g = _run.Play("newbie");
         g.LogIn("newbie", "secret1", true);
@@ -158,8 +158,11 @@ public sealed class GrowthTests : IDisposable
         g.Do("click .enh-go");
         g.See(".tut-card", "[다음] 을 누르세요.");          // the free enhance answered
         Assert.DoesNotContain("체험 · 무료", g.Dump("sheet-body"));
-        g.Do("click btn-bag", "click .bag-cell2 1");      // after the 3 scrolls
-        g.See(".item-pop", "보물상자");
+        g.Do("click btn-menu", "click 튜토리얼 다시 보기");  // a replay: the free enhance was the first start's
+        g.See(".tut-card", "닫기");
+        g.Do("click btn-plus");
+        g.See("sheet-body", "랜덤 강화");
+        Assert.DoesNotContain("체험 · 무료", g.Dump("sheet-body"));
     }
 
     [Fact]
