@@ -93,7 +93,8 @@ namespace TalleNo.GameServer
 
         partial void InspectGear(Account a, Dictionary<string, object> p)
         {
-            if (p.GetValueOrDefault("stats") is Dictionary<string, object> st) st["bestPlus"] = Math.Max(a.BestPlus, Convert.ToInt32(st.GetValueOrDefault("bestPlus") ?? 0));
+            // The best plus ever reached, even on a piece since broken or reset.
+            if (p.GetValueOrDefault("stats") is Dictionary<string, object> st && st.GetValueOrDefault("bestPlus") is int b) st["bestPlus"] = Math.Max(a.BestPlus, b);
         }
 
         // ── enhance ──
