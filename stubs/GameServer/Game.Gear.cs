@@ -420,12 +420,13 @@ namespace TalleNo.GameServer
 
         // ── chests ──
 
-        // A rarity drawn by weight, brought down to the nearest rarity the candidates have.
+        // A rarity drawn by weight, moved to the nearest rarity (the lower on a tie) the candidates have; one of those.
         string ByRarity(float[] weights, Func<ItemDef, bool> kind)
         {
             int r = Weighted(weights);
-            for (; r > 0; r--) if (_items.Any(d => kind(d) && d.rarity == r)) break;
-            var pool = _items.Where(d => kind(d) && d.rarity == r).ToList();
+            var pool = _items.Where(kind).ToList();
+            int near = pool.Select(d => d.rarity).OrderBy(x => Math.Abs(x - r)).ThenBy(x => x).First();
+            pool = pool.Where(d => d.rarity == near).ToList();
             return pool[Rng.Next(pool.Count)].id;
         }
 

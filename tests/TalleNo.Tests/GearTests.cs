@@ -120,10 +120,10 @@ public sealed class GearChestTests : GearRuns
         g.See(".gacha 0", "reel-cap-hit");                  // the reel has landed on the reward
         g.Do("wait 600", "click .gacha 0");              // a click in the first 0.35 s after landing is swallowed
         g.See(".toast 0", "· 보물상자");
-        g.Do("click .toast 0", "click btn-bag", "click .bag-cell2 1", "click 전부 열기 (2)");
+        g.Do("click .toast 0", "click btn-bag", "click .bag-cell2 1", "click 전부 열기 (20)");
         g.See(".gacha 0", "reel-cap-hit");
         g.Do("wait 600", "click .gacha 0");
-        g.See(".toast 0", "보물상자 ×2");
+        g.See(".toast 0", "보물상자 ×20");     // twenty draws reach every row and rarity of the table
     }
 
     [Fact]
