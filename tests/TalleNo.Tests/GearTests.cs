@@ -93,6 +93,10 @@ public sealed class GearBagTests : GearRuns
         g.See(".bag-cell2 1", "cell-lock");
         g.Do("click .bag-cell2 1");
         g.See(".item-pop 0", "\"해제\"");
+        // The fuse panel won't take a locked piece: it stays dimmed and unpicked.
+        g.Do("click btn-bag", "click 조합", "click 장비 합성", "click .bag-cell 1");
+        g.See(".fuse-picks 0", "같은 등급 0/3");
+        g.See(".bag-cell 1", "cell-dim");
     }
 
     [Fact]
