@@ -116,6 +116,13 @@ public sealed class GameRun : IDisposable
             Do("type login-user " + user, "type login-pw " + pw, "click login-go");
         }
 
+        /// <summary>Makes a new account and waits until its tutorial has begun (it closes whatever sheet is open).</summary>
+        public void Join(string user, string pw)
+        {
+            LogIn(user, pw, true);
+            See(".tut-step", "1 / ");
+        }
+
         public void Quit() { Do("quit"); _p.WaitForExit(10000); }
     }
 }

@@ -30,8 +30,7 @@ public sealed class GameServerTests : IDisposable
     public void LoggingOutThroughTheMenuAndItsConfirmShowsTheLoginForm()
     {
         var dave = Play("dave");
-        dave.LogIn("dave", "secret4", true);
-        dave.See("notice-line", "채굴 중");
+        dave.Join("dave", "secret4");
         dave.Do("click btn-menu", "click 로그아웃", "wait 300", "click 로그아웃");   // the menu's, then the confirm pop's
         var login = dave.See("login", "로그아웃했습니다.");
         Assert.DoesNotContain("(hidden)", login.Split('\n').First(l => l.Contains("#login")));

@@ -14,8 +14,7 @@ public sealed class PeopleTests : IDisposable
     {
         _run ??= new GameRun("--admin op-secret" + (start == null ? "" : " --start " + GameRun.DataFile(start) + " --seed 1"));
         var g = _run.Play(who);
-        g.LogIn(who, "secret1", true);
-        g.See("notice-line", "채굴 중");
+        g.Join(who, "secret1");
         return g;
     }
 
