@@ -2,8 +2,8 @@
 // from its UXML view and runs ChatWindowUI; here this program does that host's part and no more: it makes the
 // GameObject with a UIDocument showing ChatWindow.uxml, adds ChatWindowUI and runs the frame loop until
 // Application.Quit. With no screen, it also stands in for the display, mouse and keyboard: it reads lines on
-// stdin: click <name or visible text> | click .<class> [n] | type <name> <text> | key <name> <key> |
-// dump [name] | dump .<class> [n] | wait <ms> | quit
+// stdin: click <name or visible text> | click .<class> [n] | type <name> <text> | type .<class> [n] <text> |
+// key <name> <key> | dump [name] | dump .<class> [n] | wait <ms> | quit
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -65,8 +65,12 @@ namespace TalleNo.Player
                     target.SendEvent(ClickEvent.GetPooled());
                     return 0;
                 case "type":
-                    var field = root.Q<TextField>(parts[1]) ?? throw new ArgumentException("no text field " + parts[1]);
-                    field.value = parts.Length > 2 ? parts[2] : "";
+                    // "type .<class> [n] <text>": the n-th shown text field with that class (fields with no name)
+                    var w = arg.Split(' ', 3);
+                    int sel = parts[1][0] == '.' && w.Length > 1 && int.TryParse(w[1], out _) ? 2 : 1;
+                    var field = (parts[1][0] == '.' ? ByClass(root, string.Join(' ', w.Take(sel))) as TextField : root.Q<TextField>(parts[1]))
+                        ?? throw new ArgumentException("no text field " + parts[1]);
+                    field.value = string.Join(' ', w.Skip(sel));
                     return 0;
                 case "key":
                     var el = root.Q(parts[1]) ?? throw new ArgumentException("no element " + parts[1]);
