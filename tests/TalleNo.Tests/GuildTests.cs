@@ -137,6 +137,27 @@ public sealed class GuildTests : IDisposable
         bob.See("log", "\"또 왔네\"");
     }
 
+    [Fact]
+    public void BothMembersHitTheGuildRaidAndAStageFalls()
+    {
+        var (alice, bob) = Two();
+        foreach (var g in new[] { alice, bob })
+        {
+            if (g == bob) g.Do("click btn-menu", "click .sw");   // 연출 줄이기 on for the second
+            g.Do("click btn-dungeon", "click 레이드", "click 길드 레이드");
+            g.See("sheet", "[광부단] ");
+            g.Do("click 도전 · 1분");
+            g.See("sheet-body", "dg-fight");
+            g.Do("click .dg-fight");                          // a tap skips to the end
+            g.See("sheet-body", "단계 돌파!\"");
+        }
+        bob.Do("click 길드 레이드로");
+        var raid = bob.See("sheet", "오늘 2 / 3");
+        Assert.Contains("\"alice\"", raid);                     // both in the guild's damage
+        Assert.Contains("\"bob\"", raid);
+        Assert.Contains("Label .gr-rk .gr-rk-1 \"1\"", raid);
+    }
+
     // ---- the rules, through the server's socket ----
 
     sealed class Sock : IDisposable
