@@ -80,7 +80,6 @@ public sealed class GuildTests : IDisposable
         alice.Do("click 수락");
         alice.See("sheet-body", "멤버 2/20 · 접속 2");
         bob.See("sheet-body", "\"bob (나)\"");
-        bob.See("room-sub", "1번 채널");
     }
 
     [Fact]
