@@ -272,7 +272,9 @@ namespace UnityEngine.UIElements
             else
             {
                 foreach (var item in items) if (item.isActive) item.Schedule();
-                if (generateVisualContent != null) Loop.dirty.Add(this);
+                // painted on the next repaint, with the generateVisualContent it has by then (the client
+                // adds some after attaching), as a panel paints what it newly shows
+                Loop.dirty.Add(this);
                 if (HasCallbacks(typeof(GeometryChangedEvent))) Loop.geometryWatchers.Add(this);
                 if (HasCallbacks(typeof(AttachToPanelEvent)))
                     using (var e = AttachToPanelEvent.GetPooled()) { e.target = this; Dispatch(e); }
