@@ -281,6 +281,8 @@ namespace TalleNo.App
         int NotifyMin { get { return PlayerPrefs.GetInt(PrefNotifyMin, 0); } }
 
         void OnEnable() {
+            // 옛 제품의 설정을 먼저 옮긴다 — 아래에서 설정을 읽기 전에
+            PrefsMigrate.Run();
             var doc = GetComponent<UIDocument>();
             _root = doc.rootVisualElement;
             Theme.Load();

@@ -10,7 +10,8 @@
      40-pixel taskbar. DrawText prints what is drawn to stderr as "[<class>] line | line".
    - The stand-in's own exports, not user32, through which the player and tests act as the desktop's user:
      standin_click_toast() clicks the shown card, standin_set_foreground(on) brings the main window to the
-     front (restoring it, as the taskbar button does) or puts another program in front. */
+     front (restoring it, as the taskbar button does) or puts another program in front, standin_print_window()
+     prints the main window's state to stderr as "[window] …". */
 #include <stdio.h>
 #include <stdint.h>
 #include <string.h>
@@ -332,6 +333,19 @@ int standin_click_toast(void)
             return 1;
         }
     return 0;
+}
+
+/* Prints the game window as the desktop shows it, e.g. "[window] 380x640 at 770,220, shown, on top, in front,
+   a notice up" (minimised or hidden in place of shown; behind when another program is in front). */
+void standin_print_window(void)
+{
+    const struct win *w = &wins[0];
+    int notice = 0;
+    for (int i = 1; i < MAXWIN; i++) notice |= wins[i].alive && wins[i].visible && wins[i].proc;
+    fprintf(stderr, "[window] %dx%d at %d,%d, %s%s, %s%s\n", w->rc.right - w->rc.left, w->rc.bottom - w->rc.top, w->rc.left, w->rc.top,
+            !w->visible ? "hidden" : w->iconic ? "minimised" : "shown", w->ex & WS_EX_TOPMOST ? ", on top" : "",
+            foreground == hwnd_of(0) ? "in front" : "behind", notice ? ", a notice up" : "");
+    fflush(stderr);
 }
 
 /* on: the user brings the game to the front (taskbar button: restored, shown, active); 0: another program. */
