@@ -4,7 +4,8 @@
 // Application.Quit. With no screen, it also stands in for the display, mouse and keyboard: it reads lines on
 // stdin: click <name or visible text> | click .<class> [n] | type <name or .class> <text> | key <name or .class> <key> |
 // dump [name] | dump .<class> [n] | wait <ms> | quit; and, for the desktop around the window (the user32 stand-in):
-// window (prints its state) | window back | window front | window notice (clicks the desktop notice).
+// window (prints its state) | window back | window front | window notice (clicks the desktop notice) |
+// window size <w> <h> (drags the window's edge to that size).
 // Names, classes and texts are looked for in every panel (the game window's, and others the game opens, such
 // as lupin mode's), the panel drawn on top first.
 using System;
@@ -94,7 +95,10 @@ namespace TalleNo.Player
                     if (arg == "back" || arg == "front") standin_set_foreground(arg == "front" ? 1 : 0);
                     else if (arg == "notice") { if (standin_click_toast() == 0) throw new ArgumentException("no notice on the desktop"); }
                     else if (arg.Length == 0) standin_print_window();
-                    else throw new ArgumentException("window: back, front or notice");
+                    // the window and what Unity reports of it (Screen) take the size together
+                    else if (parts[1] == "size" && parts.Length > 2 && parts[2].Split(' ') is var wh)
+                        Screen.SetResolution(int.Parse(wh[0]), int.Parse(wh[1]), FullScreenMode.Windowed);
+                    else throw new ArgumentException("window: back, front, notice or size <w> <h>");
                     return 0;
                 case "quit":
                     Application.Quit();
