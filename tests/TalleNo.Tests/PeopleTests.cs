@@ -20,6 +20,21 @@ public sealed class PeopleTests : IDisposable
 
     static void Say(GameRun.Game g, string text) => g.Do("type input " + text, "key input Return");
 
+    /// <summary>The index of the shout card holding the text, and of its cheer button and its click among the
+    /// cards' cheers and clicks.</summary>
+    static (int card, int cheer, int click) Card(GameRun.Game g, string text)
+    {
+        int cheers = 0, clicks = 0;
+        for (var i = 0; i < 20; i++)
+        {
+            var d = g.Dump(".shout " + i);
+            if (d.Contains(text)) return (i, cheers, clicks);
+            cheers += System.Text.RegularExpressions.Regex.Matches(d, @"\.cheer(\s|$)", System.Text.RegularExpressions.RegexOptions.Multiline).Count;
+            clicks += System.Text.RegularExpressions.Regex.Matches(d, @"\.shout-click(\s|$)", System.Text.RegularExpressions.RegexOptions.Multiline).Count;
+        }
+        throw new Exception("no shout card with " + text);
+    }
+
     [Fact]
     public void ABraggedWornPieceShowsItsCardToTheOthers()
     {
@@ -132,10 +147,11 @@ public sealed class PeopleTests : IDisposable
         // +4 with three scrolls succeeds for sure, and +5 is worth a shout card.
         alice.Do("click btn-plus", "wait 300", "click 랜덤 강화", "click .step-btn 1", "click .step-btn 1", "click .step-btn 1", "click .enh-go 0");
         bob.See("log", "alice 님이 <color=#8A96A2>+5 달성</color>");
-        bob.Do("click .cheer 0");
-        alice.See(".shout 0", "cheer-n \"1\"");
-        bob.See(".shout 0", "cheer-n \"1\"");
-        bob.Do("click .shout-click 0");
+        var (card, cheer, click) = Card(bob, "+5 달성");     // other cards (a raid's spawn) may come first
+        bob.Do("click .cheer " + cheer);
+        alice.See(".shout " + Card(alice, "+5 달성").card, "cheer-n \"1\"");
+        bob.See(".shout " + card, "cheer-n \"1\"");
+        bob.Do("click .shout-click " + click);
         var pop = bob.See(".item-pop 0", "\"+5\"");
         Assert.Contains("낡은 곡괭이", pop);
         bob.Do("click 닫기", "click room-sub", "wait 300", "click alice");
