@@ -2,7 +2,8 @@
 // the tutorial, the miner's level and the mine's floor, and mining while away.
 //   quest {which:id|"all"} → prog/questDone {ok,which,name,reward,count}; attend → prog/attendDone {ok,streak,cell,rewards,extras}
 //   tclaim {id} → prog/titleClaim {ok,id,name,tier,reward} (+ a title shout); title {id|""} → prog/titleSet {ok,title,name}
-//   avatar {n} → prog/avatarSet {ok,avatar}; rename {name} → prog/renamed {ok,name,cost,free}; tutorial → prog with tutEnh
+//   avatar {n} → prog/avatarSet {ok,avatar}; rename {name} → prog/renamed {ok,name,cost,free}; tutorial → prog with tutEnh;
+//   the first chest opened after the tutorial's free enhance → prog/chest with nearMiss (one piece of coal)
 // Every prog carries the views level, floor, quest, attend and titles; a tick's prog (or a growth answer) carries
 // lvUp/floorUp once; the first prog after a login away carries away* or tooLong (the shop part adds mailed).
 // Tables beside the server: levels.json (XP per level, level bonuses and milestones, XP per thing, the away rules,
@@ -37,7 +38,7 @@ namespace TalleNo.GameServer
 
     public partial class Account
     {
-        public bool NickSet, TutGiven, FlushNow;
+        public bool NickSet, TutGiven, TutChest, FlushNow;
         public int Lv = 1, FloorN = 1;
         public long XpHave;                           // XP within the level
         public string Done;                           // the last thing done (Did), which XP from another part is booked under
@@ -77,10 +78,11 @@ namespace TalleNo.GameServer
             _routes["avatar"] = AvatarSet;
             _routes["rename"] = Rename;
             _routes["tutorial"] = Tutorial;
+            if (_routes.TryGetValue("chest", out var chest)) _routes["chest"] = (s, n) => TutorialChest(s, n, chest);
         }
 
         // A growth answer carries the level and floor news of the XP it paid.
-        void Reply(Session s, string act, object result) { s.Acc.FlushNow = true; Answer(s, act, result); }
+        void GrowReply(Session s, string act, object result) { s.Acc.FlushNow = true; Answer(s, act, result); }
 
         void Pay(Account a, string id, int n)
         {
@@ -324,7 +326,7 @@ namespace TalleNo.GameServer
             Pay(a, reward, count);
             if (which != "all") Did(a, "quest");
             Gain(a, (long)_levels.xpQuest, "questDone");
-            Reply(s, "questDone", new { ok = true, which, name, reward, count });
+            GrowReply(s, "questDone", new { ok = true, which, name, reward, count });
         }
 
         // ---------- attendance: one cell a day, a missed day skips nothing but the streak ----------
@@ -357,7 +359,7 @@ namespace TalleNo.GameServer
             if (cell == T.cells && a.AttDays == today.Day) Give(T.perfectBonus, "perfect");
             Did(a, "attend");
             Gain(a, (long)_levels.xpAttend, "attendDone");
-            Reply(s, "attendDone", new { ok = true, streak = a.Streak, cell, rewards, extras });
+            GrowReply(s, "attendDone", new { ok = true, streak = a.Streak, cell, rewards, extras });
         }
 
         // ---------- titles ----------
@@ -372,7 +374,7 @@ namespace TalleNo.GameServer
             a.Titles.Add(t.id);
             foreach (var r in t.reward) Pay(a, r.id, r.n);
             Did(a, "title");
-            Reply(s, "titleClaim", new { ok = true, t.id, t.name, t.tier, t.reward });
+            GrowReply(s, "titleClaim", new { ok = true, t.id, t.name, t.tier, t.reward });
             Shout(a, "title", new Dictionary<string, object> { ["name"] = a.Name, ["title"] = t.name, ["tier"] = t.tier });
         }
 
@@ -383,7 +385,7 @@ namespace TalleNo.GameServer
             var t = _titles.FirstOrDefault(x => x.id == id);
             if (id.Length > 0 && (t == null || !a.Titles.Contains(id))) { s.Send(Err("받은 칭호만 달 수 있습니다.")); return; }
             a.Title = id;
-            Reply(s, "titleSet", new { ok = true, title = id, name = t?.name ?? "" });
+            GrowReply(s, "titleSet", new { ok = true, title = id, name = t?.name ?? "" });
             Who();
         }
 
@@ -395,7 +397,7 @@ namespace TalleNo.GameServer
             if (k >= 30 && k <= 33) { s.Send(Err("후원자 전용 프로필이에요.")); return; }
             if (k < 1 || k > 9) { s.Send(Err("고를 수 없는 프로필 사진입니다.")); return; }
             s.Acc.Avatar = k;
-            Reply(s, "avatarSet", new { ok = true, avatar = k });
+            GrowReply(s, "avatarSet", new { ok = true, avatar = k });
             Who();
         }
 
@@ -413,7 +415,7 @@ namespace TalleNo.GameServer
             a.Name = name;
             a.NickSet = true;
             Did(a, "rename");
-            Reply(s, "renamed", new { ok = true, name, cost, free = cost == 0 });
+            GrowReply(s, "renamed", new { ok = true, name, cost, free = cost == 0 });
             Who();
         }
 
@@ -422,8 +424,24 @@ namespace TalleNo.GameServer
         void Tutorial(Session s, JsonObject n)
         {
             var a = s.Acc;
-            if (!a.TutGiven) { a.TutGiven = true; a.TutEnh = true; }
+            if (!a.TutGiven) { a.TutGiven = true; a.TutEnh = true; a.TutChest = true; }
             s.Send(Prog(a));
+        }
+
+        // The tutorial's chest: the first one opened after its free enhance is its near miss, one piece of coal (the
+        // tour goes on when nearMiss comes); any other chest is the gear part's.
+        void TutorialChest(Session s, JsonObject n, Action<Session, JsonObject> chest)
+        {
+            var a = s.Acc;
+            if (!a.TutChest || a.TutEnh || (Str(n, "id") ?? "chest") != "chest" || Int(n, "count", 1) != 1 || CountOf(a, "chest") < 1) { chest(s, n); return; }
+            a.TutChest = false;
+            Take(a, "chest", 1);
+            Add(a, "ore_coal", 1);
+            Did(a, "chest"); Xp(a, 2);
+            a.FlushNow = true;
+            var p = Prog(a);
+            p["act"] = "chest"; p["chest"] = new { ok = true, reward = "ore_coal", count = 1, chest = "chest" }; p["nearMiss"] = true;
+            s.Send(p);
         }
     }
 }

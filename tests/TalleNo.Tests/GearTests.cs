@@ -28,7 +28,7 @@ public sealed class GearTests : GearRuns
         // Seed 1 draws 0.249 (glove: success at 100%), 0.111 (its gain), then 0.467 for the pickaxe at +18 (5%: fails)
         // and 0.772 (no break at 30%).
         var g = Start("gear-enhance.json");
-        g.Do("click btn-plus", "click .enh-slot 1", "click 랜덤 강화", "click .step-btn 1");
+        g.Do("click btn-plus", "click .enh-slot 1", "click .enh-mode 1", "click .step-btn 1");
         g.See(".enh-legend 0", "성공 100% (스크롤 1)");
         g.Do("click .enh-go 0");
         g.See(".enh-hero-plus 0", "+1");
@@ -44,7 +44,7 @@ public sealed class GearTests : GearRuns
     {
         // Seed 1 draws 0.249 (the +18 pickaxe fails at 5%), then 0.111: it breaks at 30%, and the guard takes it.
         var g = Start("gear-enhance.json");
-        g.Do("click btn-plus", "click 랜덤 강화", "click .sw 0");
+        g.Do("click btn-plus", "click .enh-mode 1", "click .sw 0");
         g.See(".enh-guard 0", "sw-on");
         g.Do("click .enh-go 0");
         g.See(".enh-stamp-box 0", "파괴 방지권이 막았습니다 · 남은 0장");
@@ -59,7 +59,7 @@ public sealed class GearTests : GearRuns
         var g = Start("gear-poor.json");
         g.Do("click btn-menu", "click .sw 0");
         g.See(".menu-row 0", "sw-on");
-        g.Do("click btn-plus", "click 랜덤 강화", "click .enh-go 0", "click .enh-go 0", "click .enh-go 0");
+        g.Do("click btn-plus", "click .enh-mode 1", "click .enh-go 0", "click .enh-go 0", "click .enh-go 0");
         g.See("log", "골드가 부족합니다.");
     }
 }

@@ -7,7 +7,7 @@ namespace TalleNo.Tests;
 /// <summary>
 /// Growth through the game against the server stand-in: quests, attendance, titles, the avatar, the nickname,
 /// the tutorial, the level and floor, and mining while away. growth-start.json gives a pickaxe that mines 300 gold
-/// a tick (200 at 150 %), 19 XP (Lv.2 needs 20) and 195 gold mined before (floor 2 needs 200).
+/// a tick (200 at 150 %), 19 XP (Lv.2 needs 20) and 195 gold mined before (floor 2 needs 200), and the tutorial's chest.
 /// </summary>
 public sealed class GrowthTests : IDisposable
 {
@@ -146,7 +146,7 @@ public sealed class GrowthTests : IDisposable
     }
 
     [Fact]
-    public void ANewAccountsTutorialGivesOneFreeEnhance()
+    public void ANewAccountsTutorialGivesOneFreeEnhanceAndANearMissThenAsksForAName()
     {
         var g = _run.Play("newbie");
         g.LogIn("newbie", "secret1", true);
@@ -156,9 +156,15 @@ public sealed class GrowthTests : IDisposable
         g.Do("click btn-plus");
         g.See("sheet-body", "체험 · 무료");
         g.Do("click .enh-go");
-        g.See(".tut-card", "[다음] 을 누르세요.");          // the free enhance answered
-        Assert.DoesNotContain("체험 · 무료", g.Dump("sheet-body"));
-        g.Do("click btn-menu", "click 튜토리얼 다시 보기");  // a replay: the free enhance was the first start's
+        for (var i = 0; i < 20 && !g.Dump(".tut-card").Contains("[다음] 을 누르세요."); i++)   // the free enhance answered
+            g.Do("click .toast");                          // its result card, when it shows one
+        g.Do("click 다음", "click btn-bag", "click .bag-cell2 1", "click 열기");   // the start file's chest, after the scrolls
+        g.See(".gacha", "석탄");                           // the tutorial's chest: a near miss
+        g.Do("click .gacha", "wait 500", "click .gacha");
+        g.See(".tut-card", "아깝다…");
+        g.Do("click 시작하기");
+        g.See(".item-pop", "닉네임을 정해 주세요");
+        g.Do("click 나중에", "click btn-menu", "click 튜토리얼 다시 보기");   // a replay: the free enhance was the first start's
         g.See(".tut-card", "닫기");
         g.Do("click btn-plus");
         g.See("sheet-body", "랜덤 강화");

@@ -145,7 +145,7 @@ public sealed class PeopleTests : IDisposable
         var alice = Join("alice", "people-shout.json");
         var bob = Join("bob");
         // +4 with three scrolls succeeds for sure, and +5 is worth a shout card.
-        alice.Do("click btn-plus", "wait 300", "click 랜덤 강화", "click .step-btn 1", "click .step-btn 1", "click .step-btn 1", "click .enh-go 0");
+        alice.Do("click btn-plus", "wait 300", "click .enh-mode 1", "click .step-btn 1", "click .step-btn 1", "click .step-btn 1", "click .enh-go 0");
         bob.See("log", "alice 님이 <color=#8A96A2>+5 달성</color>");
         var (card, cheer, click) = Card(bob, "+5 달성");     // other cards (a raid's spawn) may come first
         bob.Do("click .cheer " + cheer);
