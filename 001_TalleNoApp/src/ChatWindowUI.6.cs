@@ -24,16 +24,17 @@ namespace TalleNo.App
             // 묶음은 희귀도가 아니라 장비 종류대로다.
             var buckets = new List<(string name, List<ItemDef> lst)>();
             {
-                // Only the pickaxe, helmet, glove, belt, necklace and boots slots (EquipSlot numbers) get a
-                // tab, in this order, so 헬멧 comes before 장갑 and 펫 and 코스튬 never appear. A slot
-                // with no equip items gets no tab.
-                int[] order = { 1, 3, 2, 4, 5, 6 };
+                // 슬롯 번호 순서의 이름.
+                string[] names = { "곡괭이", "장갑", "헬멧", "벨트", "목걸이", "펫", "코스튬", "신발" };
+                // Only slots 0, 2, 1, 3, 4 and 7 get a tab, in this order, so 헬멧 comes before 장갑
+                // and 펫 and 코스튬 never appear. A slot with no equip items gets no tab.
+                int[] order = { 0, 2, 1, 3, 4, 7 };
                 foreach (var s in order)
                 {
                     var lst = new List<ItemDef>();
                     foreach (var it in Items.All)
                         if (it.Kind == ItemKind.Equip && it.slot == s) lst.Add(it);
-                    if (lst.Count > 0) buckets.Add((SlotName((EquipSlot)s), lst));
+                    if (lst.Count > 0) buckets.Add((names[s], lst));
                 }
             }
 

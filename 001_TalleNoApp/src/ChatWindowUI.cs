@@ -415,7 +415,7 @@ namespace TalleNo.App
         string _sheetKey;
         bool _clearWanted;
         bool _sendWanted;
-        EquipSlot _enhSlot = EquipSlot.Pickaxe;
+        EquipSlot _enhSlot;
         static readonly EquipSlot[] EnhSlots;
         string _holdKey;
         System.Action _holdAct;

@@ -70,7 +70,7 @@ namespace TalleNo.GameServer
             p["gainFixed"] = G.gainFixed; p["gainMin"] = G.gainMin; p["gainMax"] = G.gainMax; p["weights"] = G.weights;
             p["breakFrom"] = G.breakFrom; p["breakBy"] = G.breakBy; p["shoutFrom"] = G.shoutFrom;
             p["gearEnhanceMax"] = G.gearEnhanceMax; p["tutEnh"] = a.TutEnh;
-            p["gearEnh"] = a.Equipped.Where(w => w.slot > 1).Select(GearRow).ToArray();
+            p["gearEnh"] = a.Equipped.Where(w => w.slot > 0).Select(GearRow).ToArray();
             p["rerollShift"] = G.rerollShift;
             p["refineMax"] = G.refineMax; p["refineMul"] = G.refineMul; p["refineOreId"] = G.refineOreId; p["refineOreN"] = G.refineOreN;
             p["refineChance"] = G.refineChance; p["refinePity"] = G.refinePity; p["refineGold"] = G.refineGold;
@@ -86,7 +86,7 @@ namespace TalleNo.GameServer
                 for (int o = 0; o < 3; o++)
                 {
                     float v = (w.graded ? At(w.roll, o) : At(_byId[w.itemId].optMin, o)) * w.star * G.refineMul;
-                    if (w.slot == 1) rows[o].refAmt += v; else rows[o].gear += v;
+                    if (w.slot == 0) rows[o].refAmt += v; else rows[o].gear += v;
                     rows[o].total += v;
                 }
         }
@@ -126,7 +126,7 @@ namespace TalleNo.GameServer
         // The cost and the odds by scrolls the client was sent for this piece (the pickaxe's are in every prog).
         (long plain, long dopa, float[] by) Odds(Account a, Worn w)
         {
-            var p = w.slot == 1 ? Prog(a) : GearRow(w);
+            var p = w.slot == 0 ? Prog(a) : GearRow(w);
             return ((long)p["costPlain"], (long)p["cost"], (float[])p["chanceBy"]);
         }
 
@@ -152,16 +152,15 @@ namespace TalleNo.GameServer
         static float[] Grow(float[] a) { if (a != null && a.Length >= 3) return a; var c = new float[3]; a?.CopyTo(c, 0); return c; }
 
         // A plain pickaxe as a new account wears it: appraised at its fixed values.
-        Worn BasicPick() => new Worn { slot = 1, itemId = "eq_pick_basic", graded = true, roll = (float[])_byId["eq_pick_basic"].optMin.Clone(), opt = new float[3], bon = new float[3] };
+        Worn BasicPick() => new Worn { slot = 0, itemId = "eq_pick_basic", graded = true, roll = (float[])_byId["eq_pick_basic"].optMin.Clone(), opt = new float[3], bon = new float[3] };
 
         void Enhance(Session s, JsonObject n)
         {
             var a = s.Acc;
-            int slot = Int(n, "slot", 1);
-            if (slot == 0) slot = 1;
+            int slot = Int(n, "slot", 0);
             var w = a.Equipped.FirstOrDefault(e => e.slot == slot);
             if (w == null) { s.Send(Err("그 칸에 낀 장비가 없습니다.")); return; }
-            if (slot != 1 && G.gearEnhanceMax > 0 && w.plus >= G.gearEnhanceMax) { s.Send(Err("이 부위는 +" + G.gearEnhanceMax + " 까지입니다.")); return; }
+            if (slot != 0 && G.gearEnhanceMax > 0 && w.plus >= G.gearEnhanceMax) { s.Send(Err("이 부위는 +" + G.gearEnhanceMax + " 까지입니다.")); return; }
             string mode = Str(n, "mode") == "plain" ? "plain" : "dopa";
             int times = Math.Clamp(Int(n, "times", 1), 1, 10);
             int want = Math.Clamp(Int(n, "scrolls", 0), 0, ScrollMax);
@@ -191,12 +190,12 @@ namespace TalleNo.GameServer
                 string id = w.itemId;
                 var r = new Dictionary<string, object>
                 {
-                    ["attempted"] = true, ["mode"] = mode, ["slot"] = slot == 1 ? 0 : slot, ["scrolls"] = use, ["usedScroll"] = use > 0,
+                    ["attempted"] = true, ["mode"] = mode, ["slot"] = slot == 0 ? -1 : slot, ["scrolls"] = use, ["usedScroll"] = use > 0,
                     ["cost"] = cost, ["chance"] = chance,
                 };
                 if (Rng.NextDouble() < chance)
                 {
-                    int o = slot == 1 ? Weighted(G.weights) : GearOpt(w);
+                    int o = slot == 0 ? Weighted(G.weights) : GearOpt(w);
                     float min = G.gainMin[o], max = G.gainMax[o];
                     float gain = mode == "plain" ? G.gainFixed[o] : (float)Math.Round(min + Rng.NextDouble() * (max - min), 2);
                     w.opt[o] += gain; w.cnt[o]++; w.plus++;
@@ -208,7 +207,7 @@ namespace TalleNo.GameServer
                     if (w.plus >= G.shoutFrom)
                         Shout(a, "enhance", new Dictionary<string, object>
                         {
-                            ["name"] = a.Name, ["ok"] = true, ["mode"] = mode, ["plus"] = w.plus, ["slot"] = slot == 1 ? 0 : slot, ["item"] = id,
+                            ["name"] = a.Name, ["ok"] = true, ["mode"] = mode, ["plus"] = w.plus, ["slot"] = slot, ["item"] = id,
                             ["optName"] = OptNames[o], ["unit"] = OptUnits[o], ["gain"] = gain,
                             ["t"] = mode == "plain" || max <= min ? -1f : (gain - min) / (max - min),
                         });
@@ -231,10 +230,10 @@ namespace TalleNo.GameServer
                             broken = true;
                             r["broken"] = true; r["brokenId"] = id; r["brokenPlus"] = w.plus;
                             a.Equipped.Remove(w);
-                            if (slot == 1) a.Equipped.Add(BasicPick());
+                            if (slot == 0) a.Equipped.Add(BasicPick());
                             Shout(a, "enhance", new Dictionary<string, object>
                             {
-                                ["name"] = a.Name, ["broken"] = true, ["mode"] = mode, ["plus"] = w.plus, ["slot"] = slot == 1 ? 0 : slot, ["item"] = id,
+                                ["name"] = a.Name, ["broken"] = true, ["mode"] = mode, ["plus"] = w.plus, ["slot"] = slot, ["item"] = id,
                             });
                         }
                     }

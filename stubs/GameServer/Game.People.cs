@@ -117,7 +117,7 @@ namespace TalleNo.GameServer
             var stats = new Dictionary<string, object>
             {
                 ["gold"] = o[0].total, ["crit"] = o[1].total, ["farm"] = o[2].total,
-                ["plus"] = a.Equipped.FirstOrDefault(w => w.slot == 1)?.plus ?? 0,
+                ["plus"] = a.Equipped.FirstOrDefault(w => w.slot == 0)?.plus ?? 0,
                 ["bestPlus"] = a.Equipped.Select(w => w.plus).Concat(a.Bag.Select(b => b.plus)).DefaultIfEmpty(0).Max(),
                 ["mined"] = a.TotalMined, ["days"] = (DateTime.Now.Date - a.Created.Date).Days + 1,
                 ["titles"] = 0, ["cheerGot"] = a.CheerGot,
@@ -256,7 +256,7 @@ namespace TalleNo.GameServer
             switch (by)
             {
                 case "gear": return a.Equipped.Sum(w => _byId[w.itemId].price);
-                case "plus": return a.Equipped.FirstOrDefault(w => w.slot == 1)?.plus ?? 0;
+                case "plus": return a.Equipped.FirstOrDefault(w => w.slot == 0)?.plus ?? 0;
                 case "mined": return a.TotalMined;
                 case "artifact": return held.Where(h => _byId[h.id].rarity == 6).Sum(h => h.n);
             }

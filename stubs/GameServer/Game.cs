@@ -448,7 +448,7 @@ namespace TalleNo.GameServer
                 {
                     var d = _byId[w.itemId];
                     float baseAmt = w.graded ? At(w.roll, o) : At(d.optMin, o), added = At(w.opt, o), bonus = At(w.bon, o);
-                    if (w.slot == 1) { r.baseAmt += baseAmt; r.added += added; r.bonus += bonus; }
+                    if (w.slot == 0) { r.baseAmt += baseAmt; r.added += added; r.bonus += bonus; }
                     else r.gear += baseAmt + added + bonus;
                 }
                 r.total = r.baseAmt + r.refAmt + r.added + r.bonus + r.gear;
@@ -463,7 +463,7 @@ namespace TalleNo.GameServer
         {
             NewDay(a);
             var o = Opts(a);
-            int plus = a.Equipped.FirstOrDefault(w => w.slot == 1)?.plus ?? 0;
+            int plus = a.Equipped.FirstOrDefault(w => w.slot == 0)?.plus ?? 0;
             float eff = a.FullLeft > 0 ? EffFull : EffSpent;
             long costPlain = (long)Math.Round(100 * Math.Pow(CostGrowth, plus));
             // Odds of one enhance by the number of scrolls used (0..ScrollMax): lower as the plus climbs.

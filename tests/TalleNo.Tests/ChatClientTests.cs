@@ -30,7 +30,7 @@ public class ChatClientTests
 
         s.Send("{\"t\":\"hi\",\"uid\":\"u7\",\"name\":\"광부\",\"token\":\"tk\",\"version\":\"2.0.306\",\"log\":[{\"uid\":\"u1\",\"name\":\"a\",\"text\":\"hey\"}]}");
         s.Send("{\"t\":\"prog\",\"gold\":1234,\"bag\":[{\"id\":\"ore_iron\",\"count\":5,\"opt\":[1.5,2]}],"
-             + "\"equipped\":[{\"slot\":1,\"itemId\":\"eq_pick_1\",\"plus\":3}],"
+             + "\"equipped\":[{\"slot\":0,\"itemId\":\"eq_pick_1\",\"plus\":3}],"
              + "\"items\":[{\"id\":\"ore_iron\",\"name\":\"철광석\",\"kind\":\"ore\",\"rarity\":2}],"
              + "\"enhance\":{\"attempted\":true,\"ok\":true,\"plus\":4}}");
 
@@ -77,7 +77,7 @@ public class ItemTableRulesTests
     public void UnknownIdsRangesAndOptionTexts()
     {
         Items.SetTable(new[] {
-            new ItemDef { id = "eq_pick_2", name = "강철 곡괭이", kind = "Equip", rarity = 4, slot = 1, optMin = new[] { 10f, 1f, 0f }, optMax = new[] { 20f, 1f, 0f } },
+            new ItemDef { id = "eq_pick_2", name = "강철 곡괭이", kind = "Equip", rarity = 4, slot = 0, optMin = new[] { 10f, 1f, 0f }, optMax = new[] { 20f, 1f, 0f } },
             new ItemDef { id = "scroll", name = "강화석", kind = "scroll", optMin = new[] { 3f }, optMax = new[] { 3f } },
         });
         Assert.True(Items.Ready);

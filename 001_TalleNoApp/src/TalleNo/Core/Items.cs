@@ -23,8 +23,8 @@ namespace TalleNo.Core
     // 아이템 종류 — 서버 표의 kind 문자열("equip", "ore", …)을 읽은 것. 재료(Material)는 광석의 다른 이름이다.
     public enum ItemKind { None, Ore, Chest, Scroll, Ticket, Equip, Costume, Egg, Pet, Material = Ore }
 
-    // 장비 칸 — 0(None)은 "칸 없음", 강화·파괴 결과에서는 곡괭이 본체
-    public enum EquipSlot { None, Pickaxe, Glove, Helmet, Belt, Necklace, Boots, Pet, Costume }
+    // 장비 칸 — 번호는 도감의 "슬롯 번호 순서의 이름"대로(곡괭이 0 … 신발 7). None(-1)은 "칸 없음", 강화·파괴 결과에서는 곡괭이 본체
+    public enum EquipSlot { None = -1, Pickaxe, Glove, Helmet, Belt, Necklace, Pet, Costume, Boots }
 
     // 아이템 표 한 줄 — prog 패킷의 items[] 원소
     [Serializable] public class ItemDef
