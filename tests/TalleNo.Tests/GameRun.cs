@@ -101,13 +101,22 @@ public sealed class GameRun : IDisposable
             return null;
         }
 
-        /// <summary>The element's dump now (after the commands sent so far have run).</summary>
+        /// <summary>The element's dump now (after the commands sent so far have run): the output once it has come
+        /// and stopped growing, so that a slow dump isn't read as the next one's.</summary>
         public string Dump(string element)
         {
             lock (_out) _out.Clear();
-            Do("dump " + element, "wait 0");
-            Thread.Sleep(400);
-            lock (_out) return _out.ToString();
+            Do("dump " + element);
+            string last = null;
+            for (var i = 0; i < 100; i++)
+            {
+                Thread.Sleep(100);
+                string now;
+                lock (_out) now = _out.ToString();
+                if (now.Length > 0 && now == last) return now;
+                last = now;
+            }
+            return last;
         }
 
         public void LogIn(string user, string pw, bool join)
