@@ -1,7 +1,3 @@
-using System.Net.WebSockets;
-using System.Text;
-using System.Text.Json;
-
 namespace TalleNo.Tests;
 
 /// <summary>Dungeons, the world raid and pets, through the game against the server stand-in, effects on.</summary>
@@ -167,75 +163,49 @@ public sealed class AdventureRuleTests
     {
         using var run = new GameRun("--start " + GameRun.DataFile("adventure-start.json") + " --seed 1");
         using var a = new Raw(run.Url, "alice");
-        var us = a.First.GetProperty("pet").GetProperty("list").EnumerateArray().Select(x => x.GetProperty("u").GetString()).ToArray();
-        Assert.Null(a.Ask("{\"t\":\"hatch\",\"id\":\"pet_egg\"}", "hatched"));
-        Assert.Equal("부화할 알이 없습니다.", a.Ask("{\"t\":\"hatch\",\"id\":\"pet_egg\"}", "hatched"));
-        Assert.Null(a.Ask("{\"t\":\"petequip\",\"u\":\"" + us[0] + "\"}", "petEquipped"));
-        Assert.Equal("데리고 다니거나 파견 나간 펫은 합칠 수 없습니다.", a.Ask("{\"t\":\"petfuse\",\"us\":[\"" + string.Join("\",\"", us[..3]) + "\"]}", "petFused"));
-        Assert.Equal("먹일 광석이 모자랍니다.", a.Ask(Feed(us[1], 21), "petFed"));
-        Assert.Null(a.Ask(Feed(us[1], 7), "petFed"));            // 7 × 15 = 105 of the 100 a first level needs
-        var fed = a.Last.GetProperty("petFed");
-        Assert.Equal(2, fed.GetProperty("lvTo").GetInt32());
-        Assert.Equal(5, fed.GetProperty("pet").GetProperty("xp").GetInt32());
+        var us = a.Last["pet"]["list"].AsArray().Select(x => (string)x["u"]).ToArray();
+        Assert.Null(Act(a, "{\"t\":\"hatch\",\"id\":\"pet_egg\"}", "hatched"));
+        Assert.Equal("부화할 알이 없습니다.", Act(a, "{\"t\":\"hatch\",\"id\":\"pet_egg\"}", "hatched"));
+        Assert.Null(Act(a, "{\"t\":\"petequip\",\"u\":\"" + us[0] + "\"}", "petEquipped"));
+        Assert.Equal("데리고 다니거나 파견 나간 펫은 합칠 수 없습니다.", Act(a, "{\"t\":\"petfuse\",\"us\":[\"" + string.Join("\",\"", us[..3]) + "\"]}", "petFused"));
+        Assert.Equal("먹일 광석이 모자랍니다.", Act(a, Feed(us[1], 21), "petFed"));
+        Assert.Null(Act(a, Feed(us[1], 7), "petFed"));            // 7 × 15 = 105 of the 100 a first level needs
+        var fed = a.Last["petFed"];
+        Assert.Equal(2, (int)fed["lvTo"]);
+        Assert.Equal(5, (int)fed["pet"]["xp"]);
 
-        Assert.Equal("데리고 다니는 펫은 보낼 수 없습니다.", a.Ask(Send(us[0]), "dispatchSent"));
-        Assert.Null(a.Ask(Send(us[1]), "dispatchSent"));
-        Assert.Equal("파견 나간 펫입니다.", a.Ask("{\"t\":\"petfree\",\"u\":\"" + us[1] + "\"}", "petFreed"));
-        Assert.Null(a.Ask(Send(""), "dispatchSent"));
-        Assert.Equal("빈 파견 칸이 없습니다.", a.Ask(Send(""), "dispatchSent"));
+        Assert.Equal("데리고 다니는 펫은 보낼 수 없습니다.", Act(a, Send(us[0]), "dispatchSent"));
+        Assert.Null(Act(a, Send(us[1]), "dispatchSent"));
+        Assert.Equal("파견 나간 펫입니다.", Act(a, "{\"t\":\"petfree\",\"u\":\"" + us[1] + "\"}", "petFreed"));
+        Assert.Null(Act(a, Send(""), "dispatchSent"));
+        Assert.Equal("빈 파견 칸이 없습니다.", Act(a, Send(""), "dispatchSent"));
 
         using var b = new Raw(run.Url, "bob");
-        Assert.Equal("털 수 없는 광차입니다.", b.Ask("{\"t\":\"rob\",\"name\":\"bob\"}", "rob"));
-        Assert.Null(b.Ask("{\"t\":\"rob\",\"name\":\"alice\"}", "rob"));
-        Assert.Equal("이미 다른 광차를 뒤지고 있습니다.", b.Ask("{\"t\":\"rob\",\"name\":\"alice\"}", "rob"));
-        Assert.Equal("지금 광차를 뒤지는 사람이 없습니다.", b.Ask("{\"t\":\"cartblock\"}", "cartblock"));
-        Assert.Null(a.Ask("{\"t\":\"cartblock\"}", "cartblock"));
-        Assert.Null(a.Ask("{\"t\":\"cart\"}", "cart"));
-        Assert.Equal("광차가 비었습니다.", a.Ask("{\"t\":\"cart\"}", "cart"));
+        Assert.Equal("털 수 없는 광차입니다.", Act(b, "{\"t\":\"rob\",\"name\":\"bob\"}", "rob"));
+        Assert.Null(Act(b, "{\"t\":\"rob\",\"name\":\"alice\"}", "rob"));
+        Assert.Equal("이미 다른 광차를 뒤지고 있습니다.", Act(b, "{\"t\":\"rob\",\"name\":\"alice\"}", "rob"));
+        Assert.Equal("지금 광차를 뒤지는 사람이 없습니다.", Act(b, "{\"t\":\"cartblock\"}", "cartblock"));
+        Assert.Null(Act(a, "{\"t\":\"cartblock\"}", "cartblock"));
+        Assert.Null(Act(a, "{\"t\":\"cart\"}", "cart"));
+        Assert.Equal("광차가 비었습니다.", Act(a, "{\"t\":\"cart\"}", "cart"));
 
-        var hit = b.Ask("{\"t\":\"raid\"}", "raidDone");
+        var hit = Act(b, "{\"t\":\"raid\"}", "raidDone");
         for (int i = 0; i < 50 && hit == "지금은 용이 잠들어 있습니다."; i++)     // the server's first beat spawns the boss
         {
             Thread.Sleep(100);
-            hit = b.Ask("{\"t\":\"raid\"}", "raidDone");
+            hit = Act(b, "{\"t\":\"raid\"}", "raidDone");
         }
         Assert.Null(hit);
-        Assert.Equal("오늘 레이드 도전을 다 썼습니다. 내일 다시 오세요.", b.Ask("{\"t\":\"raid\"}", "raidDone"));
+        Assert.Equal("오늘 레이드 도전을 다 썼습니다. 내일 다시 오세요.", Act(b, "{\"t\":\"raid\"}", "raidDone"));
+    }
+
+    // Sends the request; returns the refusal's text, or null once the prog with that act comes (kept as Last).
+    static string Act(Raw r, string json, string act)
+    {
+        var p = r.Answer(json, "prog", act);
+        return (string)p["t"] == "err" ? (string)p["text"] : null;
     }
 
     static string Feed(string u, int n) => "{\"t\":\"petfeed\",\"u\":\"" + u + "\",\"ores\":[{\"id\":\"ore_iron\",\"n\":" + n + "}]}";
     static string Send(string pet) => "{\"t\":\"disp\",\"place\":\"dp_shallow\",\"min\":1,\"pet\":\"" + pet + "\"}";
-
-    // A new account's connection: First is its first state; Ask sends a request and returns the refusal's text, or
-    // null once the prog with that act comes (kept as Last).
-    sealed class Raw : IDisposable
-    {
-        readonly ClientWebSocket _ws = new();
-        public JsonElement First, Last;
-
-        public Raw(string url, string user)
-        {
-            _ws.ConnectAsync(new Uri(url.Replace("http", "ws") + "/ws"), default).Wait();
-            Ask("{\"t\":\"login\",\"user\":\"" + user + "\",\"pw\":\"secret1\",\"join\":\"1\",\"ver\":\"2.0.306\"}", "");
-            First = Last;
-        }
-
-        public void Dispose() => _ws.Dispose();
-
-        public string Ask(string json, string act)
-        {
-            _ws.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, default).Wait();
-            var buf = new byte[1 << 16];
-            while (true)
-            {
-                var ms = new MemoryStream();
-                WebSocketReceiveResult r;
-                do { r = _ws.ReceiveAsync(buf, default).Result; ms.Write(buf, 0, r.Count); } while (!r.EndOfMessage);
-                var p = JsonDocument.Parse(ms.ToArray()).RootElement;
-                var t = p.GetProperty("t").GetString();
-                if (t == "err") return p.GetProperty("text").GetString();
-                if (t == "prog" && p.GetProperty("act").GetString() == act) { Last = p; return null; }
-            }
-        }
-    }
 }

@@ -1,7 +1,3 @@
-using System.Net.WebSockets;
-using System.Text;
-using System.Text.Json.Nodes;
-
 namespace TalleNo.Tests;
 
 /// <summary>The forge and the furnace through the game against the server stand-in (forge-start.json: three 고급 gloves,
@@ -114,11 +110,11 @@ public sealed class ForgeTests : IDisposable
     [Fact]
     public void LockedPiecesAreRefusedAndKept()
     {
-        using var c = new Raw(_run.Url);
-        Assert.Contains("잠긴 장비", c.Ask("{\"t\":\"fuseEquip\",\"ats\":[3,4,5]}")["text"].ToString());   // belt, belt, locked necklace
-        Assert.Contains("잠긴 장비", c.Ask("{\"t\":\"recomb\",\"ats\":[5,0]}")["text"].ToString());
-        Assert.Contains("같은 등급", c.Ask("{\"t\":\"fuseEquip\",\"ats\":[0,1,6]}")["text"].ToString());   // two 고급 and a 신화
-        var p = c.Ask("{\"t\":\"fuseEquipAll\"}");                                                            // the two belts make no lot
+        using var c = new Raw(_run.Url, "raw");
+        Assert.Contains("잠긴 장비", c.Answer("{\"t\":\"fuseEquip\",\"ats\":[3,4,5]}")["text"].ToString());   // belt, belt, locked necklace
+        Assert.Contains("잠긴 장비", c.Answer("{\"t\":\"recomb\",\"ats\":[5,0]}")["text"].ToString());
+        Assert.Contains("같은 등급", c.Answer("{\"t\":\"fuseEquip\",\"ats\":[0,1,6]}")["text"].ToString());   // two 고급 and a 신화
+        var p = c.Answer("{\"t\":\"fuseEquipAll\"}");                                                            // the two belts make no lot
         Assert.Equal(new[] { "eq_glove_1", "eq_glove_1", "eq_glove_1" }, p["fuseEquipAllDone"]["results"][0]["used"].AsArray().Select(x => x.ToString()));
         Assert.Single(p["fuseEquipAllDone"]["results"].AsArray());
         Assert.Contains(p["bag"].AsArray(), b => b["id"].ToString() == "eq_neck_1" && (bool)b["lock"]);
@@ -127,44 +123,15 @@ public sealed class ForgeTests : IDisposable
     [Fact]
     public void TooFewOresOrAFullFurnaceAreRefusedAndNothingIsTaken()
     {
-        using var c = new Raw(_run.Url);
-        Assert.Contains("석탄이 모자랍니다. (35개 필요 · 지금 30개)", c.Ask("{\"t\":\"fuse\",\"id\":\"ore_coal\",\"times\":7}")["text"].ToString());
-        Assert.Contains("철광석이 모자랍니다", c.Ask("{\"t\":\"chestcraft\",\"id\":\"chest\",\"n\":4}")["text"].ToString());
-        Assert.Contains("철광석이 모자랍니다", c.Ask("{\"t\":\"fuel\",\"id\":\"ore_iron\",\"lots\":4}")["text"].ToString());
-        Assert.Contains("화로가 가득", c.Ask("{\"t\":\"fuel\",\"id\":\"ore_iron\",\"lots\":3}")["text"].ToString());   // 1.5 hours of 1
-        var p = c.Ask("{\"t\":\"fuse\",\"id\":\"ore_coal\",\"times\":6}");
+        using var c = new Raw(_run.Url, "raw");
+        Assert.Contains("석탄이 모자랍니다. (35개 필요 · 지금 30개)", c.Answer("{\"t\":\"fuse\",\"id\":\"ore_coal\",\"times\":7}")["text"].ToString());
+        Assert.Contains("철광석이 모자랍니다", c.Answer("{\"t\":\"chestcraft\",\"id\":\"chest\",\"n\":4}")["text"].ToString());
+        Assert.Contains("철광석이 모자랍니다", c.Answer("{\"t\":\"fuel\",\"id\":\"ore_iron\",\"lots\":4}")["text"].ToString());
+        Assert.Contains("화로가 가득", c.Answer("{\"t\":\"fuel\",\"id\":\"ore_iron\",\"lots\":3}")["text"].ToString());   // 1.5 hours of 1
+        var p = c.Answer("{\"t\":\"fuse\",\"id\":\"ore_coal\",\"times\":6}");
         Assert.Equal(30, (int)p["fuse"]["used"]);
         Assert.Equal(6, (int)p["fuseN"]);
         Assert.DoesNotContain(p["bag"].AsArray(), b => b["id"].ToString() == "ore_coal");
         Assert.Equal(15, (int)p["bag"].AsArray().First(b => b["id"].ToString() == "ore_iron")["count"]);
-    }
-
-    /// <summary>A plain connection to the server as a new account, for requests the game's screens never send.</summary>
-    sealed class Raw : IDisposable
-    {
-        readonly ClientWebSocket _ws = new();
-
-        public Raw(string url)
-        {
-            _ws.ConnectAsync(new Uri(url.Replace("http", "ws") + "/ws"), default).Wait();
-            Ask("{\"t\":\"login\",\"user\":\"raw\",\"pw\":\"secret1\",\"join\":\"1\"}");
-        }
-
-        /// <summary>Sends the request and returns the next err or prog.</summary>
-        public JsonNode Ask(string request)
-        {
-            _ws.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text, true, default).Wait();
-            var buf = new byte[1 << 20];
-            while (true)
-            {
-                var ms = new MemoryStream();
-                WebSocketReceiveResult r;
-                do { r = _ws.ReceiveAsync(buf, new CancellationTokenSource(10000).Token).Result; ms.Write(buf, 0, r.Count); } while (!r.EndOfMessage);
-                var n = JsonNode.Parse(ms.ToArray());
-                if (n["t"].ToString() is "err" or "prog") return n;
-            }
-        }
-
-        public void Dispose() => _ws.Dispose();
     }
 }

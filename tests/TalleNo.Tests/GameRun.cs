@@ -1,8 +1,10 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.WebSockets;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace TalleNo.Tests;
 
@@ -133,5 +135,53 @@ public sealed class GameRun : IDisposable
         }
 
         public void Quit() { Do("quit"); _p.WaitForExit(10000); }
+    }
+}
+
+/// <summary>A plain connection to the server stand-in, for the requests and refusals the game's screens never send.</summary>
+public class Raw : IDisposable
+{
+    readonly ClientWebSocket _ws = new();
+
+    /// <summary>The last packet Next returned.</summary>
+    public JsonObject Last;
+
+    public Raw(string url) => _ws.ConnectAsync(new Uri(url.Replace("http", "ws") + "/ws"), default).Wait();
+
+    /// <summary>Connected as a new account of that name, its first state in Last.</summary>
+    public Raw(string url, string user) : this(url) => Ask("{\"t\":\"login\",\"user\":\"" + user + "\",\"pw\":\"secret1\",\"join\":\"1\",\"ver\":\"2.0.306\"}", "prog");
+
+    public void Dispose() => _ws.Dispose();
+
+    public void Send(string json) => _ws.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, default).Wait();
+
+    /// <summary>The next packet that want picks, within 10 s.</summary>
+    public JsonObject Next(Func<JsonObject, bool> want)
+    {
+        var buf = new byte[1 << 16];
+        using var cts = new CancellationTokenSource(10000);
+        while (true)
+        {
+            var ms = new MemoryStream();
+            WebSocketReceiveResult r;
+            do { r = _ws.ReceiveAsync(buf, cts.Token).Result; ms.Write(buf, 0, r.Count); } while (!r.EndOfMessage);
+            var p = JsonNode.Parse(ms.ToArray()).AsObject();
+            if (want(p)) return Last = p;
+        }
+    }
+
+    /// <summary>Sends the request and returns the next refusal (err), or the next packet of type t (a prog: with that act,
+    /// when one is given).</summary>
+    public JsonObject Answer(string json, string t = "prog", string act = null)
+    {
+        Send(json);
+        return Next(p => (string)p["t"] == "err" || (string)p["t"] == t && (act == null || (string)p["act"] == act));
+    }
+
+    /// <summary>Sends the request; returns the refusal's text, or want when a packet of that kind comes.</summary>
+    public string Ask(string json, string want)
+    {
+        var p = Answer(json, want);
+        return (string)p["t"] == "err" ? (string)p["text"] : want;
     }
 }

@@ -1,7 +1,3 @@
-using System.Net.WebSockets;
-using System.Text;
-using System.Text.Json;
-
 namespace TalleNo.Tests;
 
 /// <summary>
@@ -35,31 +31,6 @@ public sealed class GrowthTests : IDisposable
     {
         for (var i = 0; i < 40 && !g.Dump(element).Contains(text); i++) Thread.Sleep(600);
         g.See(element, text);
-    }
-
-    // A connection to the server that sends requests and reads the answers.
-    sealed class Raw : IDisposable
-    {
-        readonly ClientWebSocket _ws = new();
-        public Raw(string url) => _ws.ConnectAsync(new Uri(url.Replace("http", "ws") + "/ws"), default).Wait();
-        public void Dispose() => _ws.Dispose();
-
-        /// <summary>Sends the request; returns the text of the refusal, or want when a packet of that kind comes.</summary>
-        public string Ask(string json, string want)
-        {
-            _ws.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, default).Wait();
-            var buf = new byte[1 << 16];
-            while (true)
-            {
-                var ms = new MemoryStream();
-                WebSocketReceiveResult r;
-                do { r = _ws.ReceiveAsync(buf, default).Result; ms.Write(buf, 0, r.Count); } while (!r.EndOfMessage);
-                var p = JsonDocument.Parse(ms.ToArray()).RootElement;
-                var t = p.GetProperty("t").GetString();
-                if (t == "err") return p.GetProperty("text").GetString();
-                if (t == want) return t;
-            }
-        }
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json.Nodes;
 
 namespace TalleNo.Tests;
@@ -159,38 +157,20 @@ public sealed class GuildTests : IDisposable
 
     // ---- the rules, through the server's socket ----
 
-    sealed class Sock : IDisposable
+    sealed class Sock(string url, string user) : Raw(url, user)
     {
-        readonly ClientWebSocket _ws = new();
-        public Sock(string url, string user)
-        {
-            _ws.ConnectAsync(new Uri(url.Replace("http", "ws") + "/ws"), CancellationToken.None).Wait();
-            Send(new JsonObject { ["t"] = "login", ["user"] = user, ["pw"] = "secret-" + user, ["join"] = "1", ["ver"] = "2.0.306" });
-            Next("prog");
-        }
-        public void Dispose() => _ws.Dispose();
-        public void Send(JsonObject o) => _ws.SendAsync(Encoding.UTF8.GetBytes(o.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
         public void Ask(string t, params (string k, string v)[] kv)
         {
             var o = new JsonObject { ["t"] = t };
             foreach (var (k, v) in kv) o[k] = v;
-            Send(o);
+            Send(o.ToJsonString());
         }
         // The next packet of that type (an err in its place fails, unless an err is what is wanted).
         public JsonObject Next(string t)
         {
-            var buf = new byte[1 << 20];
-            using var cts = new CancellationTokenSource(10000);
-            while (true)
-            {
-                int n = 0;
-                WebSocketReceiveResult r;
-                do { r = _ws.ReceiveAsync(new ArraySegment<byte>(buf, n, buf.Length - n), cts.Token).Result; n += r.Count; } while (!r.EndOfMessage);
-                var o = JsonNode.Parse(Encoding.UTF8.GetString(buf, 0, n)).AsObject();
-                string got = (string)o["t"];
-                if (got == t) return o;
-                Assert.False(got == "err", "err: " + o["text"]);
-            }
+            var o = Next(p => (string)p["t"] == t || (string)p["t"] == "err");
+            Assert.False((string)o["t"] != t, "err: " + o["text"]);
+            return o;
         }
         public string Err(string t, params (string k, string v)[] kv) { Ask(t, kv); return (string)Next("err")["text"]; }
     }
