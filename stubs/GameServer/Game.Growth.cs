@@ -247,33 +247,9 @@ namespace TalleNo.GameServer
             double secs = (DateTime.UtcNow - a.TickAt).TotalSeconds * _set.AwaySpeed;
             a.Back = new Dictionary<string, object>();
             if (secs > rule.maxHours * 3600.0) { a.Back["tooLong"] = true; return; }
-            int ticks = (int)(secs / TickSeconds), crits = 0;
+            int ticks = (int)(secs / TickSeconds);
             NewDay(a);
-            var o = Opts(a);
-            double mul = 1, got = 0;
-            MulForge(a, ref mul); MulAdventure(a, ref mul);
-            var drops = new Dictionary<string, int>();
-            for (int i = 0; i < ticks; i++)
-            {
-                double g = o[0].total * rule.eff * mul;
-                if (_rng.NextDouble() * 100 < o[1].total) { g *= CritMul; crits++; }
-                got += g;
-                foreach (var d in _items)
-                    if (d.drop > 0 && _rng.NextDouble() < d.drop * (1 + o[2].total / 100f))
-                        drops[d.id] = drops.GetValueOrDefault(d.id) + 1;
-            }
-            double sum = a.GoldFrac + got;
-            long gold = (long)Math.Floor(sum);
-            a.GoldFrac = sum - gold;
-            a.Gold += gold; a.TotalMined += gold;
-            Did(a, "mined", gold);
-            var lines = new List<string> { "곡괭이질 " + ticks + "번 — 골드 +" + gold.ToString("N0") + (crits > 0 ? " (치명타 " + crits + "번)" : "") };
-            foreach (var kv in drops)
-            {
-                Add(a, kv.Key, kv.Value);
-                if (_byId[kv.Key].kind == "ore") a.TotalOre += kv.Value;
-                lines.Add(_byId[kv.Key].name + " ×" + kv.Value);
-            }
+            var (gold, crits, lines, drops) = Mine(a, ticks, rule.eff);
             Gain(a, (long)Math.Round(ticks * _levels.xpAway), "mine");
             FloorCheck(a);
             if (secs < rule.min) return;

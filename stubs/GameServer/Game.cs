@@ -251,6 +251,20 @@ namespace TalleNo.GameServer
             var now = DateTime.UtcNow;
             int ticks = (int)Math.Floor((now - a.TickAt).TotalSeconds / TickSeconds);
             a.TickAt = a.TickAt.AddSeconds(ticks * TickSeconds);
+            var (gold, crits, lines, drops) = Mine(a, ticks);
+            var p = Prog(a);
+            p["tickGold"] = gold; p["tickCrits"] = crits; p["lines"] = lines;
+            p["drops"] = drops.Select(kv => new { id = kv.Key, count = kv.Value }).ToArray();
+            p["dropAt"] = ticks > 0 ? 1 : 0;
+            TickForge(s, ticks, p); TickAdventure(s, ticks, p); TickGrowth(s, ticks, p);
+            s.Send(p);
+        }
+
+        // Mines that many ticks, each at eff, or when none is given at the day's full efficiency while it lasts and
+        // then the spent one: the gold (fractions kept in GoldFrac until they make a whole coin), the crits and the
+        // drops go to the account; the lines say what came (the pickaxe's line first when there were ticks).
+        (long gold, int crits, List<string> lines, Dictionary<string, int> drops) Mine(Account a, int ticks, float? eff = null)
+        {
             var o = Opts(a);
             double mul = 1;
             MulForge(a, ref mul); MulAdventure(a, ref mul);
@@ -259,16 +273,15 @@ namespace TalleNo.GameServer
             var drops = new Dictionary<string, int>();
             for (int i = 0; i < ticks; i++)
             {
-                float eff = a.FullLeft > 0 ? EffFull : EffSpent;
-                a.FullLeft = Math.Max(0f, a.FullLeft - TickSeconds);
-                double g = o[0].total * eff * mul;
+                float e = eff ?? (a.FullLeft > 0 ? EffFull : EffSpent);
+                if (eff == null) a.FullLeft = Math.Max(0f, a.FullLeft - TickSeconds);
+                double g = o[0].total * e * mul;
                 if (_rng.NextDouble() * 100 < o[1].total) { g *= CritMul; crits++; }
                 got += g;
                 foreach (var d in _items)
                     if (d.drop > 0 && _rng.NextDouble() < d.drop * (1 + o[2].total / 100f))
                         drops[d.id] = drops.GetValueOrDefault(d.id) + 1;
             }
-            // Fractions of gold are kept in GoldFrac and paid once they add up to a whole coin.
             double sum = a.GoldFrac + got;
             long gold = (long)Math.Floor(sum);
             a.GoldFrac = sum - gold;
@@ -276,19 +289,13 @@ namespace TalleNo.GameServer
             Did(a, "mined", gold);
             var lines = new List<string>();
             if (ticks > 0) lines.Add("곡괭이질 " + ticks + "번 — 골드 +" + gold.ToString("N0") + (crits > 0 ? " (치명타 " + crits + "번)" : ""));
-            int dropAt = lines.Count;
             foreach (var kv in drops)
             {
                 Add(a, kv.Key, kv.Value);
                 if (_byId[kv.Key].kind == "ore") a.TotalOre += kv.Value;
                 lines.Add(_byId[kv.Key].name + " ×" + kv.Value);
             }
-            var p = Prog(a);
-            p["tickGold"] = gold; p["tickCrits"] = crits; p["lines"] = lines;
-            p["drops"] = drops.Select(kv => new { id = kv.Key, count = kv.Value }).ToArray();
-            p["dropAt"] = dropAt;
-            TickForge(s, ticks, p); TickAdventure(s, ticks, p); TickGrowth(s, ticks, p);
-            s.Send(p);
+            return (gold, crits, lines, drops);
         }
 
         // Stackable things (everything but equipment) join an existing stack.
