@@ -108,26 +108,25 @@ namespace TalleNo.GameServer
             return o;
         }
 
-        // Cost and odds of enhancing a piece other than the pickaxe: the pickaxe's rule at that piece's plus, cheaper.
+        // Cost and odds of enhancing a piece other than the pickaxe.
         Dictionary<string, object> GearRow(Worn w)
         {
-            long costPlain = (long)Math.Round(100 * Math.Pow(CostGrowth, w.plus) * G.gearCostMul);
-            float odds = Math.Max(0.05f, 0.95f - 0.05f * w.plus);
-            var by = Enumerable.Range(0, ScrollMax + 1).Select(k => Math.Min(1f, odds + 0.1f * k)).ToArray();
+            var (costPlain, cost, by) = Odds(w);
             int o = GearOpt(w);
             return new Dictionary<string, object>
             {
                 ["slot"] = w.slot, ["item"] = w.itemId, ["plus"] = w.plus, ["opt"] = o, ["added"] = At(w.opt, o),
-                ["costPlain"] = costPlain, ["cost"] = costPlain * 3 / 2, ["chance"] = by[0], ["chanceBy"] = by,
+                ["costPlain"] = costPlain, ["cost"] = cost, ["chance"] = by[0], ["chanceBy"] = by,
                 ["gainFixed"] = G.gainFixed[o], ["gainMin"] = G.gainMin[o], ["gainMax"] = G.gainMax[o],
             };
         }
 
-        // The cost and the odds by scrolls the client was sent for this piece (the pickaxe's are in every prog).
-        (long plain, long dopa, float[] by) Odds(Account a, Worn w)
+        // The cost and the odds by scrolls the client was sent for this piece (the pickaxe's are in every prog, the
+        // others' in their gearEnh rows at the pickaxe's rule, cheaper).
+        (long plain, long dopa, float[] by) Odds(Worn w)
         {
-            var p = w.slot == 0 ? Prog(a) : GearRow(w);
-            return ((long)p["costPlain"], (long)p["cost"], (float[])p["chanceBy"]);
+            long plain = (long)Math.Round(EnhCost(w.plus) * (w.slot == 0 ? 1 : G.gearCostMul));
+            return (plain, plain * 3 / 2, ChanceBy(w.plus));
         }
 
         int CountOf(Account a, string id) => a.Bag.Where(b => b.id == id).Sum(b => b.count);
@@ -167,7 +166,7 @@ namespace TalleNo.GameServer
             bool guard = n["guard"] is JsonValue gv && gv.TryGetValue(out bool g) && g;
             // The first enhance after the tutorial is free.
             bool free = a.TutEnh && times == 1;
-            var first = Odds(a, w);
+            var first = Odds(w);
             long need = mode == "plain" ? first.plain : first.dopa;
             if (!free && a.Gold < need) { s.Send(Err("골드가 부족합니다. (" + need.ToString("N0") + " 골드 필요)")); return; }
             a.TutEnh = false;
@@ -179,7 +178,7 @@ namespace TalleNo.GameServer
             bool broken = false;
             for (int i = 0; i < times && !broken; i++)
             {
-                var od = Odds(a, w);
+                var od = Odds(w);
                 long cost = free ? 0 : mode == "plain" ? od.plain : od.dopa;
                 if (a.Gold < cost) { stopped = "골드가 모자라 " + i + "번에서 멈췄습니다."; break; }
                 int use = Math.Min(want, CountOf(a, "scroll"));
@@ -266,15 +265,6 @@ namespace TalleNo.GameServer
 
         // ── the bag ──
 
-        void Reply(Session s, string act, object result, Dictionary<string, object> more = null)
-        {
-            var p = Prog(s.Acc);
-            p["act"] = act;
-            p[act] = result;
-            if (more != null) foreach (var kv in more) p[kv.Key] = kv.Value;
-            s.Send(p);
-        }
-
         static string IdOf(Piece p) => p is Stack b ? b.id : ((Worn)p).itemId;
 
         // The piece a request names: a bag index (at) or a worn slot; null (and the refusal sent) if there is none.
@@ -340,7 +330,7 @@ namespace TalleNo.GameServer
             if (old != null) { a.Equipped.Remove(old); a.Bag.Insert(at, Moved(old, new Stack { id = old.itemId, count = 1 })); }
             a.Equipped.Add(Moved(b, new Worn { slot = slot, itemId = b.id }));
             Did(a, "equip");
-            Reply(s, "equip", new { ok = true, id = b.id, swapped = old != null, slot });
+            Answer(s, "equip", new { ok = true, id = b.id, swapped = old != null, slot });
         }
 
         void Unequip(Session s, JsonObject n)
@@ -350,7 +340,7 @@ namespace TalleNo.GameServer
             if (w == null) { s.Send(Err("그 칸에 낀 장비가 없습니다.")); return; }
             a.Equipped.Remove(w);
             a.Bag.Add(Moved(w, new Stack { id = w.itemId, count = 1 }));
-            Reply(s, "unequip", new { ok = true, id = w.itemId });
+            Answer(s, "unequip", new { ok = true, id = w.itemId });
         }
 
         void Lock(Session s, JsonObject n)
@@ -358,7 +348,7 @@ namespace TalleNo.GameServer
             var p = PieceAt(s, n);
             if (p == null) return;
             p.@lock = n["on"] is JsonValue v && v.TryGetValue(out bool on) && on;
-            Reply(s, "lock", new { ok = true, id = IdOf(p), @lock = p.@lock });
+            Answer(s, "lock", new { ok = true, id = IdOf(p), @lock = p.@lock });
         }
 
         void Appraise(Session s, JsonObject n)
@@ -376,7 +366,7 @@ namespace TalleNo.GameServer
                 Did(a, "appraise"); Xp(a, 3);
                 return new { ok = true, id = x.id, roll = x.roll, top, tier = Tier(top) };
             }).ToList();
-            Reply(s, "appraise", res[0], all ? new Dictionary<string, object> { ["appraiseAll"] = res } : null);
+            Answer(s, "appraise", res[0], more: all ? new Dictionary<string, object> { ["appraiseAll"] = res } : null);
         }
 
         void Reroll(Session s, JsonObject n)
@@ -389,7 +379,7 @@ namespace TalleNo.GameServer
             var before = p.graded ? p.roll : (float[])_byId[id].optMin.Clone();
             p.roll = Roll(id, G.rerollShift, out float top);
             p.graded = true;
-            Reply(s, "reroll", new { ok = true, id, before, roll = p.roll, p.plus, top, tier = Tier(top) });
+            Answer(s, "reroll", new { ok = true, id, before, roll = p.roll, p.plus, top, tier = Tier(top) });
         }
 
         void EnhReset(Session s, JsonObject n)
@@ -401,7 +391,7 @@ namespace TalleNo.GameServer
             int plusBefore = p.plus;
             var optBefore = p.opt; var bonBefore = p.bon;
             p.plus = 0; p.opt = new float[3]; p.bon = new float[3]; p.cnt = new int[3];
-            Reply(s, "enhreset", new { ok = true, id = IdOf(p), plusBefore, optBefore, bonBefore });
+            Answer(s, "enhreset", new { ok = true, id = IdOf(p), plusBefore, optBefore, bonBefore });
         }
 
         void OptReset(Session s, JsonObject n)
@@ -414,7 +404,7 @@ namespace TalleNo.GameServer
             float value = p.opt[o];
             int count = p.cnt[o], plusBefore = p.plus;
             p.opt[o] = 0; p.cnt[o] = 0; p.plus = Math.Max(0, p.plus - count);
-            Reply(s, "optreset", new { ok = true, id = IdOf(p), opt = o, optName = OptNames[o], unit = OptUnits[o], value, count, plusBefore, p.plus });
+            Answer(s, "optreset", new { ok = true, id = IdOf(p), opt = o, optName = OptNames[o], unit = OptUnits[o], value, count, plusBefore, p.plus });
         }
 
         // ── chests ──
@@ -454,7 +444,7 @@ namespace TalleNo.GameServer
             string id = Str(n, "id") ?? "chest";
             int count = Int(n, "count", 1);
             if (!_byId.TryGetValue(id, out var d) || d.kind != "chest") { s.Send(Err("열 수 없는 상자입니다.")); return; }
-            if (id == "chest_pick" && a.Pick3 != null) { Reply(s, "pick3Open", new { ok = true, resumed = true, cands = a.Pick3, chest = id }); return; }
+            if (id == "chest_pick" && a.Pick3 != null) { Answer(s, "pick3Open", new { ok = true, resumed = true, cands = a.Pick3, chest = id }); return; }
             if (id == "chest_gold" && a.GoldBox != null) { s.Send(Err("먼저 열어 둔 골드 상자를 받으세요.")); return; }
             if (count < 1 || CountOf(a, id) < count) { s.Send(Err(d.name + Josa(d.name, "이", "가") + " 모자랍니다.")); return; }
             if (id == "chest_pick")
@@ -462,7 +452,7 @@ namespace TalleNo.GameServer
                 Take(a, id, 1);
                 a.Pick3 = Enumerable.Range(0, 3).Select(_ => ByRarity(G.chestInfo.pickRarity, IsGear)).ToArray();
                 Did(a, "chest"); Xp(a, 2);
-                Reply(s, "pick3Open", new { ok = true, cands = a.Pick3, chest = id });
+                Answer(s, "pick3Open", new { ok = true, cands = a.Pick3, chest = id });
                 return;
             }
             if (id == "chest_gold")
@@ -477,7 +467,7 @@ namespace TalleNo.GameServer
                 run.amount = (long)Math.Round(run.@base * run.mul);
                 a.GoldBox = run;
                 Did(a, "chest"); Xp(a, 2);
-                Reply(s, "goldChest", GoldView("open", run, g));
+                Answer(s, "goldChest", GoldView("open", run, g));
                 return;
             }
             Take(a, id, count);
@@ -499,7 +489,7 @@ namespace TalleNo.GameServer
                 ["chestAll"] = got.Select(x => x.id).ToArray(), ["chestAllN"] = got.Select(x => x.n).ToArray(),
                 ["chestAllJ"] = got.Select(x => x.jack).ToArray(), ["chestAllK"] = got.Select(_ => 1).ToArray(), ["chestOpened"] = count,
             } : null;
-            Reply(s, "chest", new { ok = true, reward = best.id, count = best.n, chest = id, mimic = false, jackpot = got.Max(x => x.jack) }, more);
+            Answer(s, "chest", new { ok = true, reward = best.id, count = best.n, chest = id, mimic = false, jackpot = got.Max(x => x.jack) }, more: more);
         }
 
         static string Josa(string word, string withFinal, string without)
@@ -519,7 +509,7 @@ namespace TalleNo.GameServer
             a.Bag.Add(new Stack { id = cands[i], count = 1 });
             if (_byId[cands[i]].rarity >= 3)
                 Shout(a, "chest", new Dictionary<string, object> { ["name"] = a.Name, ["item"] = cands[i], ["rarity"] = _byId[cands[i]].rarity, ["fromName"] = _byId["chest_pick"].name });
-            Reply(s, "pick3Done", new { ok = true, reward = cands[i], i, cands });
+            Answer(s, "pick3Done", new { ok = true, reward = cands[i], i, cands });
         }
 
         object GoldView(string act, GoldRun r, GoldChestDef g, bool win = false) => new
@@ -541,7 +531,7 @@ namespace TalleNo.GameServer
                 bool win = Rng.NextDouble() < 0.5;
                 r.amount = win ? r.amount * 2 : r.amount / 2;
                 r.doubles++;
-                Reply(s, "goldChest", GoldView("double", r, g, win));
+                Answer(s, "goldChest", GoldView("double", r, g, win));
             }
             else if (act == "take")
             {
@@ -549,7 +539,7 @@ namespace TalleNo.GameServer
                 a.Gold += r.amount;
                 if (r.mul >= 10)
                     Shout(a, "goldchest", new Dictionary<string, object> { ["name"] = a.Name, ["mult"] = r.mul, ["price"] = r.amount, ["count"] = r.doubles });
-                Reply(s, "goldChest", GoldView("take", r, g));
+                Answer(s, "goldChest", GoldView("take", r, g));
             }
             else s.Send(Err("더블 또는 받기만 할 수 있습니다."));
         }
@@ -578,7 +568,7 @@ namespace TalleNo.GameServer
             if (ok) { p.star++; p.sf = 0; } else p.sf++;
             Did(a, "refine"); Xp(a, 10);
             float next = p.star < G.refineMax ? Math.Min(1f, G.refineChance[p.star] + p.sf * G.refinePity) : 0f;
-            Reply(s, "refineRes", new { ok = true, id, from, star = p.star, success = ok, ore, oreN, gold, chance, nextChance = next, slot = p is Worn w ? w.slot : -1 });
+            Answer(s, "refineRes", new { ok = true, id, from, star = p.star, success = ok, ore, oreN, gold, chance, nextChance = next, slot = p is Worn w ? w.slot : -1 });
         }
     }
 }

@@ -323,12 +323,13 @@ namespace TalleNo.GameServer
             DidGrowth(a, what);
         }
 
-        // The answer to an act: the whole state with act and its result object.
-        void Answer(Session s, string act, object result, string key = null)
+        // The answer to an act: the whole state with act and its result object (and any more fields).
+        void Answer(Session s, string act, object result, string key = null, Dictionary<string, object> more = null)
         {
             var p = Prog(s.Acc);
             p["act"] = act;
             p[key ?? act] = result;
+            if (more != null) foreach (var kv in more) p[kv.Key] = kv.Value;
             s.Send(p);
         }
 
@@ -465,6 +466,15 @@ namespace TalleNo.GameServer
             return rows;
         }
 
+        // The plain cost of one enhance at that plus, and its odds by the number of scrolls used (0..ScrollMax):
+        // lower as the plus climbs.
+        static double EnhCost(int plus) => 100 * Math.Pow(CostGrowth, plus);
+        static float[] ChanceBy(int plus)
+        {
+            float odds = Math.Max(0.05f, 0.95f - 0.05f * plus);
+            return Enumerable.Range(0, ScrollMax + 1).Select(k => Math.Min(1f, odds + 0.1f * k)).ToArray();
+        }
+
         // The whole state as the client's GameState reads it; every prog replaces the client's copy.
         Dictionary<string, object> Prog(Account a)
         {
@@ -472,10 +482,8 @@ namespace TalleNo.GameServer
             var o = Opts(a);
             int plus = a.Equipped.FirstOrDefault(w => w.slot == 0)?.plus ?? 0;
             float eff = a.FullLeft > 0 ? EffFull : EffSpent;
-            long costPlain = (long)Math.Round(100 * Math.Pow(CostGrowth, plus));
-            // Odds of one enhance by the number of scrolls used (0..ScrollMax): lower as the plus climbs.
-            float odds = Math.Max(0.05f, 0.95f - 0.05f * plus);
-            var chanceBy = Enumerable.Range(0, ScrollMax + 1).Select(k => Math.Min(1f, odds + 0.1f * k)).ToArray();
+            long costPlain = (long)Math.Round(EnhCost(plus));
+            var chanceBy = ChanceBy(plus);
             var p = new Dictionary<string, object>
             {
                 ["t"] = "prog", ["act"] = "",
