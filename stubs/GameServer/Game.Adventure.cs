@@ -384,18 +384,14 @@ namespace TalleNo.GameServer
                 }
             }
             var ranked = RaidRanks();
-            var p = Prog(a);
-            p["act"] = "raidDone";
-            p["raidDone"] = new
+            Answer(s, "raidDone", new
             {
                 ok = true, ticket, killed, id = "raid", name = Rd.name, boss = Rd.boss, hpMax = Rd.hpMax, hpBefore = before, hpAfter = r.hp,
                 total = r.dmg.Values.Sum(), gold, myDmg = mine, seconds = hits.Count, phaseFrom, phaseTo = Phase(r.hp),
                 rank = ranked.FindIndex(kv => kv.Key == a) + 1, joined = r.dmg.Count, left = Rd.perDay - Used(a, "raidFree"),
                 tickets = CountOf(a, Dg.ticket), myShare = (float)r.dmg[a] / Math.Max(1, r.dmg.Values.Sum()),
                 dmg = hits.Select(h => new { who = a.Name, h.d, h.crit }).ToArray(), crits = hits.Select(h => h.crit).ToArray(),
-            };
-            if (mailed != null) p["mailed"] = mailed;
-            s.Send(p);
+            }, more: mailed == null ? null : new Dictionary<string, object> { ["mailed"] = mailed });
             if (killed)
                 Shout(a, "raid", new Dictionary<string, object> { ["ev"] = "kill", ["boss"] = Rd.boss, ["top"] = RaidTop(), ["last"] = a.Name, ["joined"] = r.dmg.Count });
             else if (Phase(r.hp) > phaseFrom)

@@ -222,17 +222,15 @@ namespace TalleNo.GameServer
             }
             Did(a, "fuse", lots.Count); Xp(a, Forge.xp * lots.Count);
             var best = lots.Where(l => !l.burst).OrderByDescending(l => _byId[l.reward].rarity).FirstOrDefault() ?? lots[0];
-            var p = Prog(a);
-            p["act"] = "fuse";
-            p["fuse"] = new { ok = true, id, used = per * lots.Count, best.tier, best.burst, best.reward };
+            var more = new Dictionary<string, object>();
             if (times > 1)
             {
-                p["fuseAgg"] = lots.GroupBy(l => (l.reward ?? "", l.tier, l.burst))
+                more["fuseAgg"] = lots.GroupBy(l => (l.reward ?? "", l.tier, l.burst))
                     .Select(g => new { reward = g.Key.Item1, g.Key.tier, g.Key.burst, n = g.Count() }).ToArray();
-                p["fuseN"] = lots.Count;
-                if (lots.Count < times) p["batchFull"] = Forge.bagMax;
+                more["fuseN"] = lots.Count;
+                if (lots.Count < times) more["batchFull"] = Forge.bagMax;
             }
-            s.Send(p);
+            Answer(s, "fuse", new { ok = true, id, used = per * lots.Count, best.tier, best.burst, best.reward }, more: more);
         }
 
         // 승급: ascendNeed unlocked 신화 (the chosen one first, then in bag order) → an artifact, or a prism and a

@@ -240,19 +240,15 @@ namespace TalleNo.GameServer
                 }
                 all.Add(r);
             }
-            var p = Prog(a);
-            p["act"] = "enhance";
-            p["enhance"] = all.Last();
-            if (times > 1)
+            Answer(s, "enhance", all.Last(), more: times <= 1 ? null : new Dictionary<string, object>
             {
-                p["batch"] = new
+                ["batch"] = new
                 {
                     times, tried = all.Count, wins, fails = all.Count - wins, spent, plusFrom, plusTo = broken ? 0 : w.plus,
                     stopped = stopped ?? (broken ? "터져서 멈췄습니다." : null), broken,
-                };
-                p["enhanceAll"] = all;
-            }
-            s.Send(p);
+                },
+                ["enhanceAll"] = all,
+            });
         }
 
         // An index drawn by weight.

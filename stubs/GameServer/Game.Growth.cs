@@ -415,9 +415,7 @@ namespace TalleNo.GameServer
             Add(a, "ore_coal", 1);
             Did(a, "chest"); Xp(a, 2);
             a.FlushNow = true;
-            var p = Prog(a);
-            p["act"] = "chest"; p["chest"] = new { ok = true, reward = "ore_coal", count = 1, chest = "chest" }; p["nearMiss"] = true;
-            s.Send(p);
+            Answer(s, "chest", new { ok = true, reward = "ore_coal", count = 1, chest = "chest" }, more: new Dictionary<string, object> { ["nearMiss"] = true });
         }
     }
 }
