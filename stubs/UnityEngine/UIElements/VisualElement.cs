@@ -393,9 +393,9 @@ namespace UnityEngine.UIElements
             {
                 if (s.left.set) x = Edge(s.left, pw);
                 else if (s.right.set) x = pw - Edge(s.right, pw) - w;
-                float ph = p.Height();
-                if (s.top.set) y = Edge(s.top, ph);
-                else if (s.bottom.set) y = ph - Edge(s.bottom, ph) - h;
+                // the parent's height (its whole subtree) only where a percent top or a bottom needs it
+                if (s.top.set) y = Edge(s.top, s.top.value.unit == LengthUnit.Percent ? p.Height() : 0f);
+                else if (s.bottom.set) { float ph = p.Height(); y = ph - Edge(s.bottom, ph) - h; }
                 return new Vector2(x + Edge(s.marginLeft, pw), y + Edge(s.marginTop, pw));
             }
             bool row = InRow(p);
