@@ -12,7 +12,7 @@
 //   rob {name} → robStarted, and the owner a prog (act robbed, which redraws its open sheet) with the rob on its
 //     cart; when the rob time is up the robber gets robTook with what it took and the owner a line and a prog; a
 //     block gives the robber robTook with nothing and its try back
-// The mining tick puts one ore a tick into the cart. The tables: dungeons.json, raid.json, pets.json, dispatch.json.
+// Only returning jobs (and a --start file) fill the cart. The tables: dungeons.json, raid.json, pets.json, dispatch.json.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -542,14 +542,11 @@ namespace TalleNo.GameServer
             robGraceMin = Math.Max(1, (Dt.robSec + 59) / 60),
         };
 
-        // Each mining tick puts one ore (drawn by the ores' drop odds) in the cart; jobs that are due come back
-        // with their haul, which goes into the cart too.
+        // Jobs that are due come back on a tick with their haul, which goes into the cart.
         partial void TickAdventure(Session s, int ticks, Dictionary<string, object> p)
         {
             var a = s.Acc;
             var now = DateTime.UtcNow;
-            var ores = _items.Where(d => d.kind == "ore" && d.drop > 0).ToArray();
-            for (int i = 0; i < ticks; i++) CartAdd(a, ores[Draw(ores.Select(d => d.drop).ToArray())].id, 1, now);
             var due = a.Jobs.Where(j => now >= j.due).ToList();
             if (due.Count > 0) p["dispatchDone"] = due.Select(j => Return(a, j, now)).ToArray();
             ViewsAdventure(a, p);

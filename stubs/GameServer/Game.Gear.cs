@@ -294,22 +294,38 @@ namespace TalleNo.GameServer
             return d.optMin != null && d.optMax != null && d.optMin.Zip(d.optMax).Any(m => m.Second > m.First);
         }
 
-        // The place of a value in its range, 0..1, and the client's grade of it (five steps).
+        // The place of a value in its range, 0..1, and the client's grade (0..3) of the mean place, by its own fallback's steps.
         static float Pos(float v, float min, float max) => max > min ? Math.Clamp((v - min) / (max - min), 0f, 1f) : 0f;
-        static int Tier(float t) => Math.Min(4, (int)(t * 5));
+        static int Tier(float place) => place >= .9f ? 3 : place >= .7f ? 2 : place >= .45f ? 1 : 0;
 
-        // Rolls every option within the item's range (moved up by shift); top is the best place among them.
-        float[] Roll(string id, float[] shift, out float top)
+        // The share of rolls at least this good, in percent ("상위 X%", 0.1 at least as the client shows it): the chance that
+        // k uniform places sum to k·place or more, which is the sum's Irwin–Hall distribution at k − k·place.
+        static float TopPct(float place, int k)
+        {
+            double x = k * (1 - place), f = 0, c = 1, fact = 1;
+            for (int j = 0; j < x && j <= k; j++) { f += c * Math.Pow(x - j, k); c *= -(double)(k - j) / (j + 1); }
+            for (int i = 2; i <= k; i++) fact *= i;
+            return (float)Math.Max(0.1, 100 * f / fact);
+        }
+
+        // Rolls every option that has a range within it (moved up by shift); the others keep their fixed value. top and
+        // tier are those of the mean place among the rolled options.
+        float[] Roll(string id, float[] shift, out float top, out int tier)
         {
             var d = _byId[id];
             var roll = new float[3];
-            top = 0f;
+            float sum = 0f;
+            int k = 0;
             for (int o = 0; o < 3; o++)
             {
-                float min = At(d.optMin, o) + At(shift, o), max = At(d.optMax, o) + At(shift, o);
-                roll[o] = max > min ? (float)Math.Round(min + Rng.NextDouble() * (max - min), 2) : min;
-                if (max > min) top = Math.Max(top, Pos(roll[o], min, max));
+                float min = At(d.optMin, o), max = At(d.optMax, o);
+                roll[o] = min;
+                if (max <= min) continue;
+                min += At(shift, o); max += At(shift, o);
+                roll[o] = (float)Math.Round(min + Rng.NextDouble() * (max - min), 2);
+                sum += Pos(roll[o], min, max); k++;
             }
+            top = TopPct(sum / k, k); tier = Tier(sum / k);
             return roll;
         }
 
@@ -357,10 +373,10 @@ namespace TalleNo.GameServer
             if (list.Count == 0) { s.Send(Err("감정할 장비가 없습니다.")); return; }
             var res = list.Select(x =>
             {
-                x.roll = Roll(x.id, null, out float top);
+                x.roll = Roll(x.id, null, out float top, out int tier);
                 x.graded = true;
                 Did(a, "appraise"); Xp(a, 3);
-                return new { ok = true, id = x.id, roll = x.roll, top, tier = Tier(top) };
+                return new { ok = true, id = x.id, roll = x.roll, top, tier };
             }).ToList();
             Answer(s, "appraise", res[0], more: all ? new Dictionary<string, object> { ["appraiseAll"] = res } : null);
         }
@@ -373,9 +389,9 @@ namespace TalleNo.GameServer
             if (!CanAppraise(id)) { s.Send(Err("옵션을 다시 굴릴 수 없는 장비입니다.")); return; }
             if (!Ticket(s, "tk_reroll")) return;
             var before = p.graded ? p.roll : (float[])_byId[id].optMin.Clone();
-            p.roll = Roll(id, G.rerollShift, out float top);
+            p.roll = Roll(id, G.rerollShift, out float top, out int tier);
             p.graded = true;
-            Answer(s, "reroll", new { ok = true, id, before, roll = p.roll, p.plus, top, tier = Tier(top) });
+            Answer(s, "reroll", new { ok = true, id, before, roll = p.roll, p.plus, top, tier });
         }
 
         void EnhReset(Session s, JsonObject n)

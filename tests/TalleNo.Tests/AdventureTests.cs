@@ -113,6 +113,9 @@ public sealed class CartTests : IDisposable
         p.See(".disp-cart", "석탄");
         p.Do("click .disp-collect");
         p.See(".notify-box", "광차를 걷었습니다");
+        Thread.Sleep(11000);                                 // a mining tick (every 10 s) puts nothing in the cart
+        p.Do("click btn-disp");
+        p.See(".disp-cart", "광차에 0개");
     }
 
     [Fact]

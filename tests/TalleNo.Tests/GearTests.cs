@@ -86,6 +86,8 @@ public sealed class GearBagTests : GearRuns
         var g = Start("gear-bag.json");
         g.Do("click btn-bag", "click .bag-cell2 1", "click 감정");
         g.See(".ap-n2 0", "고급 · 감정 완료");
+        // Seed 1 draws 0.249: farm 2.75 of 2–5, a quarter up its range, so the bottom quarter of rolls.
+        Assert.Contains("\"아쉬워요\"", g.See(".ap-vrow 0", "\"하위 25%\""));
         g.See(".ap-btns 0", "확인");
         g.Do("click 확인", "click btn-bag", "click .bag-cell2 1");
         g.See(".item-pop 0", "기본 옵션\"");                // appraised: no longer 미감정
@@ -102,14 +104,18 @@ public sealed class GearBagTests : GearRuns
     [Fact]
     public void TheTicketsRerollAndResetAPiece()
     {
-        var g = Start("gear-bag.json");
+        // Seed 10 draws 0.950: the glove's crit (1–3 %, moved up 0.3) comes to 3.2 %, in the top 5 % of rolls.
+        var g = Start("gear-bag.json", 10);
         g.Do("click btn-bag", "click .bag-cell2 0", "click 재설정 1", "click 재설정");
         g.See(".ap-n2 0", "옵션 재설정 완료");
+        Assert.Contains("\"완벽 감정!\"", g.See(".ap-vrow 0", "\"상위 5%\""));
         g.See(".ap-btns 0", "확인");
         g.Do("click 확인", "click btn-bag", "click .doll2-slot 0", "click 강화 초기화 1", "click 초기화");
         g.See(".toast 0", "+3 강화가 초기화됐습니다");
         g.Do("click .toast 0", "click btn-bag", "click .bag-cell2 2", "click 선택 초기화 1", "click .confirm-row-link 0");
         g.See(".toast 0", "+2 → +0");
+        g.Do("click btn-menu", "click 알림 기록");
+        g.See("sheet-body", "\"가죽 장갑 옵션 재설정 — 크리 2% → 3.2% ▲\"");   // the glove's gold and farm stay 0
     }
 }
 
