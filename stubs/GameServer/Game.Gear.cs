@@ -295,7 +295,7 @@ namespace TalleNo.GameServer
         }
 
         // The place of a value in its range, 0..1, and the client's grade (0..3) of the mean place, by its own fallback's steps.
-        static float Pos(float v, float min, float max) => max > min ? Math.Clamp((v - min) / (max - min), 0f, 1f) : 0f;
+        static float Pos(float v, float min, float max) => Math.Clamp((v - min) / (max - min), 0f, 1f);
         static int Tier(float place) => place >= .9f ? 3 : place >= .7f ? 2 : place >= .45f ? 1 : 0;
 
         // The share of rolls at least this good, in percent ("상위 X%", 0.1 at least as the client shows it): the chance that
