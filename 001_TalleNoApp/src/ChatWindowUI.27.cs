@@ -354,6 +354,7 @@ namespace TalleNo.App
                 ended = true;
                 job?.Pause();
                 tjob?.Pause();
+                bobJob?.Pause();
                 _dgSkip = null;
                 hp = r.hpAfter;
                 Show();
