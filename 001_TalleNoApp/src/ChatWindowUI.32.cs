@@ -84,7 +84,7 @@ void FxKick(VisualElement tg,Label lb) {var baseC=new Color(0.4f,0.06f,0.08f);tg
     FxPlace(cam, 0, 0, 380, 640);
     var raysCv = new FxCanvas(); cam.Add(raysCv);
     var glow = FxEl(cam, soft); glow.style.opacity = 0;
-    var plBox = FxEl(cam, null); FxPlace(plBox, 40, 290 - PH / 2, 300, PH);
+    var plBox = FxEl(cam, null); FxPlace(plBox, 40, 290 - PH / 2, 300, PH); plBox.style.opacity = 0;
     // The origin sits at the bottom centre of the plaque, so the pop-in scale grows upward from
     // its bottom edge.
     plBox.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(new Length(150, LengthUnit.Pixel), new Length(PH, LengthUnit.Pixel)));
