@@ -299,7 +299,7 @@ namespace TalleNo.App
         string DropText(Drop d)
         {
             string n = Items.NameOf(d.id);
-            string hex = ColorUtility.ToHtmlStringRGB(Rarities.Color(Items.RarityOf(d.id)));
+            string hex = LogHex(Items.RarityOf(d.id));
             string name = "<color=#" + hex + ">" + n + "</color>";
             // A chest drop gets a plain sentence without the rarity color; the colored name built
             // above is used only for other items.
