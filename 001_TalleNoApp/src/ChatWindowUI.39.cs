@@ -191,7 +191,7 @@ namespace TalleNo.App {
             foreach (var c in cands) if (c != null && System.IO.File.Exists(c)) { launcher = c; break; }
             if (launcher == null) {
                 OnlyMe($"런처를 찾지 못했습니다 ({data}). 게임을 껐다 켜주세요.");
-                FreezeText("런처를 찾지 못했습니다", data + "\n게임 폴더의 'TALLENO.exe' 를 직접 실행하면 업데이트됩니다.");
+                FreezeText("런처를 찾지 못했습니다", data + "\n게임 폴더의 'TALLENO.exe' 를 직접 실행하면 업데이트됩니다.", quit: true);
                 yield break;
             }
             // 런처의 .new가 올라와 있으면 먼저 자리바꿈합니다.
@@ -211,7 +211,7 @@ namespace TalleNo.App {
                     WorkingDirectory = System.IO.Path.GetDirectoryName(launcher), UseShellExecute = false });
             } catch (System.Exception ex) {
                 OnlyMe("런처를 실행하지 못했습니다: " + ex.Message);
-                FreezeText("런처를 실행하지 못했습니다", ex.Message + "\n게임 폴더의 'TALLENO.exe' 를 직접 실행하면 업데이트됩니다.");
+                FreezeText("런처를 실행하지 못했습니다", ex.Message + "\n게임 폴더의 'TALLENO.exe' 를 직접 실행하면 업데이트됩니다.", quit: true);
                 yield break;
             }
             yield return null;          // 한 프레임 뒤에 게임을 닫습니다

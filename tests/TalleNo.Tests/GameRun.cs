@@ -135,6 +135,9 @@ public sealed class GameRun : IDisposable
         }
 
         public void Quit() { Do("quit"); _p.WaitForExit(10000); }
+
+        /// <summary>Whether the game has ended within ms.</summary>
+        public bool Exits(int ms) => _p.WaitForExit(ms);
     }
 }
 

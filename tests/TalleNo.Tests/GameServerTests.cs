@@ -50,3 +50,28 @@ public sealed class GameServerTests : IDisposable
         again.See("login", "TextField #login-user");
     }
 }
+
+/// <summary>The game's own update, from the sheet that a newer server version opens: it fetches the patch and looks
+/// for the launcher beside the game.</summary>
+public sealed class UpdateTests : IDisposable
+{
+    readonly string _patches = Directory.CreateTempSubdirectory("talleno-patches-").FullName;
+    readonly GameRun _run;
+
+    public UpdateTests() => _run = new("--patches " + _patches);
+
+    public void Dispose() { _run.Dispose(); Directory.Delete(_patches, true); }
+
+    [Fact]
+    public void WithNoLauncherBesideTheGameTheUpdateSaysSoAndTheGameCanBeClosed()
+    {
+        File.WriteAllText(Path.Combine(_patches, "2.0.307.zip"), "patch");   // the server now names 2.0.307
+        var g = _run.Play("ann");
+        g.LogIn("ann", "secret1", true);
+        g.See("sheet-title", "업데이트가 감지되었습니다");
+        g.Do("click 업데이트");
+        g.See(".freeze", "런처를 찾지 못했습니다");
+        g.Do("click 게임 종료");
+        Assert.True(g.Exits(10000));
+    }
+}
