@@ -359,7 +359,7 @@ namespace TalleNo.App
                 _sheetBody.Add(modes);
                 // The bar and the send use the same scroll count, so the odds shown match what is
                 // sent.
-                int useScroll = _armScrolls;
+                int useScroll = Mathf.Min(_armScrolls, Mathf.Min(_s.scrollMax, _s.scrolls));
                 float ch = isPick ? _s.ChanceWith(useScroll) : g.ChanceWith(useScroll);
                 // Per-gear break settings win only when set (breakFrom > 0, a non-empty breakBy);
                 // otherwise the pickaxe-wide values apply.
