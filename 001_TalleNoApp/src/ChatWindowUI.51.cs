@@ -465,7 +465,7 @@ namespace TalleNo.App
             {
                 Rect r = anchor.worldBound;
                 Rect s = pop.worldBound;
-                if (s.width <= 0f || s.height <= 0f) onPlaced?.Invoke(r);
+                if (s.width > 0f && s.height > 0f) onPlaced?.Invoke(r);
             });
         }
 
