@@ -240,6 +240,7 @@ namespace TalleNo.App
             // landing point before it is scaled down.
             rays.style.left = lx - 900f; rays.style.top = ly - 900f;
             rays.style.scale = new Scale(new Vector2(0.16f, 0.16f));
+            frame.Insert(frame.IndexOf(strip), rays);
             var flash = new VisualElement(); flash.AddToClassList("reel-flash"); flash.style.backgroundColor = col; flash.pickingMode = PickingMode.Ignore;
             // The flash is inserted before the strip so it lights the area behind the cells.
             frame.Insert(frame.IndexOf(strip), flash);
