@@ -166,7 +166,7 @@ namespace TalleNo.App
             slot.Add(top);
             // The total is clamped to at least 1 so the division on the next line never divides by
             // zero when j.min is zero.
-            float total = Mathf.Max(1f, j.min * ReelCellW);
+            float total = Mathf.Max(1f, j.min * 60f);
             var bar = Bar(1f - Mathf.Clamp01(j.leftSec / total), false); slot.Add(bar);
             var fill = bar.Q(null, "disp-bar-fill");
             if (fill != null) Cd(fill, j.leftSec, 2, total);
