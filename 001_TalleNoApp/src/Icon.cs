@@ -13,7 +13,7 @@ namespace TalleNo.App
         private float _weight = 1.5f;
 
         /// <summary>PNG for this icon from Resources/icons, named after the kind in lowercase; null when there is none.</summary>
-        private readonly Texture2D _png;
+        private Texture2D _png;
         private static readonly Dictionary<IconKind,Texture2D> _pngs = new Dictionary<IconKind,Texture2D>();
         /// <summary>
         /// Results are cached per kind in one static map shared by every Icon, and a missing PNG is
@@ -33,9 +33,25 @@ namespace TalleNo.App
 
         /// <summary>
         /// Only the vector drawing reads _kind. The PNG and whether Draw is hooked up are both
-        /// decided once, in the constructor, from the kind passed there.
+        /// decided from the kind, in the constructor and again whenever Kind is set.
         /// </summary>
-        public IconKind Kind   { get => _kind;   set { _kind   = value; MarkDirtyRepaint(); } }
+        public IconKind Kind   { get => _kind;   set { _kind   = value; ApplyPng(); MarkDirtyRepaint(); } }
+
+        private void ApplyPng()
+        {
+            _png = PngOf(_kind);
+            generateVisualContent -= Draw;
+            if (_png != null)
+            {
+                style.backgroundImage = new StyleBackground(_png);
+                style.backgroundSize = new BackgroundSize(BackgroundSizeType.Contain);
+            }
+            else
+            {
+                style.backgroundImage = StyleKeyword.Null;
+                generateVisualContent += Draw;
+            }
+        }
         /// <summary>
         /// The tint reaches the PNG only through the background tint style. Vector icons pick up
         /// the new colour from _color when Draw runs after the repaint.
