@@ -193,6 +193,7 @@ public string raw;            // 원본 JSON
         bool _wantLogin;
         readonly ConcurrentQueue<Packet> _in = new ConcurrentQueue<Packet>();
         readonly ConcurrentQueue<string> _out = new ConcurrentQueue<string>();
+        readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         // 서버 주소는 server.txt, 없으면 라이브
         // 1줄: URL / 2줄: 검수 토큰(테스트일 때만)
@@ -566,7 +567,7 @@ try { _ws?.Dispose(); } catch { }
                 if ((DateTime.UtcNow - _lastPing).TotalSeconds >= 25)
                 {
                     _lastPing = DateTime.UtcNow;
-                    // Ping may be sent at the same time as a Pump send; a failed ping only ends
+                    // Ping waits for any Pump send in progress; a failed ping only ends
                     // the heartbeat loop.
                     try { await SendRaw("{\"t\":\"ping\"}", tok); } catch { break; }
                 }
@@ -587,7 +588,9 @@ try { _ws?.Dispose(); } catch { }
         private async Task SendRaw(string json, CancellationToken tok)
         {
             var bytes = Encoding.UTF8.GetBytes(json);
-            await _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, tok);
+            await _sendLock.WaitAsync(tok);
+            try { await _ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, tok); }
+            finally { _sendLock.Release(); }
         }
 
         /// <summary>
