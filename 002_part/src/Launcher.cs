@@ -217,6 +217,7 @@ static class Launcher
                 if (zip == null) { Note("업데이트가 필요하지만 이 설치본이 너무 오래되어 자동으로 받을 수 없습니다.\n새 설치본 내려받는 곳을 열어드리겠습니다.\n\n지금 버전 " + current + " · 최신 " + latest); OpenDownloadPage(); return; }
                 try { Apply(gameDir, zip); }
                 catch (DeltaMismatch) { Note("게임 파일이 예상과 달라 업데이트를 적용하지 못했습니다.\n새 설치본 내려받는 곳을 열어드리겠습니다. 풀어서 덮어쓰면 됩니다 (로그인·설정은 그대로입니다).\n\n지금 버전 " + ReadVersion(gameDir) + " · 받으려던 버전 " + v); OpenDownloadPage(); return; }
+                catch (Exception e) { Fail("업데이트를 적용하지 못했습니다.\n게임을 닫고 다시 실행해주세요.\n\n" + e.Message); Environment.Exit(1); }
                 WriteVersion(gameDir, v);
             }
         }

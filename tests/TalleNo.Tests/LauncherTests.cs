@@ -137,6 +137,21 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void AFileThatCannotBeWrittenStopsTheUpdateWithAMessageAndStartsNoGame()
+    {
+        var (_, port) = Serve(new() { ["1.1"] = Zip(("TalleNo_Data/data.bin", V11)) }, "1.1");
+        InstallAt("1.0", port);
+        File.Delete(Path.Combine(Game, "TalleNo_Data", "data.bin"));
+        Directory.CreateDirectory(Path.Combine(Game, "TalleNo_Data", "data.bin"));   // the copy onto it fails
+
+        var (code, err) = Run();
+        Assert.Equal(1, code);
+        Assert.Contains("업데이트를 적용하지 못했습니다", err);
+        Assert.Equal("1.0", File.ReadAllText(Path.Combine(Game, "version.txt")));
+        Assert.False(File.Exists(Ran));
+    }
+
+    [Fact]
     public void RemovedTxtDeletesListedFilesAndEmptiedFoldersButNeverProtectedOnes()
     {
         FakeGame(Game);
