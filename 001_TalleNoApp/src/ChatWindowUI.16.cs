@@ -302,7 +302,7 @@ namespace TalleNo.App
             string tip = "";
             if (items != null) foreach (var it in items)
                 {
-                    var art = new ItemArt(it.id, BagFxIcon);
+                    var art = new ItemArt(it.id, 16f);
                     art.pickingMode = PickingMode.Ignore;
                     pill.Add(art);
                     if (it.n > 1) { var n = new Label("×" + it.n); n.AddToClassList("gr-pill-n"); pill.Add(n); }

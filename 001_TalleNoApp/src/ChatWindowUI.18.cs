@@ -79,13 +79,13 @@ namespace TalleNo.App
                 m.pickingMode = PickingMode.Ignore;
                 over.Add(m);
                 smoke[i] = m;
-                m0[i] = new Vector2((float)(rnd.NextDouble() - 0.5) * ReelCellW, (float)(rnd.NextDouble() - 0.5) * 30f);
+                m0[i] = new Vector2((float)(rnd.NextDouble() - 0.5) * 60f, (float)(rnd.NextDouble() - 0.5) * 30f);
                 mv[i] = (float)(rnd.NextDouble() - 0.5) * 40f;
                 msz[i] = 14f + (float)rnd.NextDouble() * 18f;
                 md[i] = (float)rnd.NextDouble() * 0.4f; // 연기가 피어나기 시작하는 지연
             }
 
-            var c = new Vector2(w / 2f, h * 0.36f + ReelCellW); // 폴백(아직 레이아웃 전일 때)
+            var c = new Vector2(w / 2f, h * 0.36f + 60f); // 폴백(아직 레이아웃 전일 때)
             bool placed = false;
             float t0 = Time.realtimeSinceStartup;
             _wowJob = over.schedule.Execute(() =>
@@ -109,7 +109,7 @@ namespace TalleNo.App
                 // 흔들림 — 0.5초 동안 점점 약해지고, 그 뒤엔 제자리로
                 if (k < 0.5f)
                 {
-                    float amp = (0.5f - k) / 0.5f * TickWatchingSeconds;
+                    float amp = (0.5f - k) / 0.5f * 10f;
                     // Offset on each axis is random in [-amp, amp] and is redrawn every tick; amp
                     // shrinks linearly to 0 at 0.5 s.
                     _root.style.translate = new Translate((float)(rnd.NextDouble() - 0.5) * 2 * amp, (float)(rnd.NextDouble() - 0.5) * 2 * amp);
@@ -149,7 +149,7 @@ namespace TalleNo.App
                     // Subtracting r keeps the circle centred on its point while it grows.
                     smoke[i].style.left = c.x + m0[i].x + mv[i] * t - r;
                     // top decreases over time, so smoke rises.
-                    smoke[i].style.top = c.y + m0[i].y - ReelCellW * t - r;
+                    smoke[i].style.top = c.y + m0[i].y - 60f * t - r;
                     // Opacity runs from 0.45 to 0 at t = 1.5 s after the puff's delay.
                     smoke[i].style.opacity = Mathf.Max(0f, 0.45f - t * 0.3f);
                 }

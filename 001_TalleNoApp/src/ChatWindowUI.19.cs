@@ -95,7 +95,7 @@ public partial class ChatWindowUI : MonoBehaviour {
             silImg = new VisualElement();
             silImg.style.position = Position.Absolute; silImg.style.left = 2f;
             silImg.style.backgroundImage = new StyleBackground(sil);
-            silImg.style.unityBackgroundImageTintColor = new StyleColor(new Color(BagFxGap, 0.09f, 0.09f));
+            silImg.style.unityBackgroundImageTintColor = new StyleColor(new Color(0.12f, 0.09f, 0.09f));
             silImg.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain));
             silImg.pickingMode = PickingMode.Ignore; burnt.Add(silImg);
         }
@@ -119,7 +119,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         var sparks = new VisualElement[kN]; var kd = new float[kN]; var kang = new float[kN]; var ksp = new float[kN];
         for (int i = 0; i < kN; i++) {
             var s = new VisualElement(); s.AddToClassList("wow-sparkline");
-            float len = TickWatchingSeconds + (float)rnd.NextDouble() * 12f; s.style.width = len; s.style.opacity = 0f; s.pickingMode = PickingMode.Ignore; over.Add(s);
+            float len = 10f + (float)rnd.NextDouble() * 12f; s.style.width = len; s.style.opacity = 0f; s.pickingMode = PickingMode.Ignore; over.Add(s);
             sparks[i] = s;
             kd[i] = 0.1f + (float)rnd.NextDouble() * 1.2f;
             kang[i] = -90f + ((float)rnd.NextDouble() - 0.5f) * 90f;
@@ -153,7 +153,7 @@ public partial class ChatWindowUI : MonoBehaviour {
             rest[i] = e;
         }
 
-        var c = new Vector2(w / 2f, h * 0.36f + ReelCellW);
+        var c = new Vector2(w / 2f, h * 0.36f + 60f);
         float artTop = 0f, artBot = 0f, artW = 56f;
         bool placed = false;
         float t0 = Time.realtimeSinceStartup, burnDur = 1.4f;
@@ -237,8 +237,8 @@ public partial class ChatWindowUI : MonoBehaviour {
                 float sw = msz[i] * 0.6f + t * 14f;
                 smoke[i].style.width = sw * 2f; smoke[i].style.height = sw * 2f;
                 smoke[i].style.borderTopLeftRadius = smoke[i].style.borderTopRightRadius = smoke[i].style.borderBottomLeftRadius = smoke[i].style.borderBottomRightRadius = sw;
-                smoke[i].style.left = c.x + m0[i] + mv[i] * t + Mathf.Sin(t * 1.5f + mph[i]) * TickWatchingSeconds - sw;
-                smoke[i].style.top = burnY - 26f - t * ReelCellW - sw;
+                smoke[i].style.left = c.x + m0[i] + mv[i] * t + Mathf.Sin(t * 1.5f + mph[i]) * 10f - sw;
+                smoke[i].style.top = burnY - 26f - t * 60f - sw;
                 smoke[i].style.opacity = a;
             }
             if (e > burnDur) {

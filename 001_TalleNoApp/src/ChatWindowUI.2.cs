@@ -265,7 +265,7 @@ namespace TalleNo.App
 
             // Pedestal height keeps the texture's aspect at 76 px width; a 128x96 texture gives 57
             // px.
-            float pH = ped != null ? 76f * ped.height / ped.width : ReelStep;
+            float pH = ped != null ? 76f * ped.height / ped.width : 66f;
             // Pedestal centres; the middle one sits 30 px lower.
             var PEDS = new[] { new Vector2(74, 486), new Vector2(190, 516), new Vector2(306, 486) };
             float[] BEATS = { 0.90f, 1.45f, 2.00f };

@@ -156,8 +156,8 @@ namespace TalleNo.App {
                 card.Insert(0, sky);
                 // Seeding from the card's hash gives each card its own star layout.
                 var st = new System.Random(card.GetHashCode());
-                var stx = new float[LupinKeep]; var sty = new float[LupinKeep]; var stp = new float[LupinKeep];
-                for (int i = 0; i < LupinKeep; i++) { stx[i] = (float)st.NextDouble(); sty[i] = (float)st.NextDouble(); stp[i] = (float)st.NextDouble() * 6; }
+                var stx = new float[40]; var sty = new float[40]; var stp = new float[40];
+                for (int i = 0; i < 40; i++) { stx[i] = (float)st.NextDouble(); sty[i] = (float)st.NextDouble(); stp[i] = (float)st.NextDouble() * 6; }
                 // `skyT` is only advanced by the loop. With Simple set, the sky is painted once at
                 // its creation time and stays still.
                 float skyT = Time.realtimeSinceStartup;
@@ -176,7 +176,7 @@ namespace TalleNo.App {
                         p.LineTo(new Vector2(W + 6, H)); p.LineTo(new Vector2(0, H)); p.ClosePath(); p.Fill();
                     }
                     // 성단 — 반짝임
-                    for (int i = 0; i < LupinKeep; i++) {
+                    for (int i = 0; i < 40; i++) {
                         float tw = 0.3f + 0.7f * Mathf.Abs(Mathf.Sin(now * 2f + stp[i]));
                         p.fillColor = new Color(1f, 1f, 1f, 0.85f * tw);
                         FxRect(p, stx[i] * W, sty[i] * H, 1.5f, 1.5f);

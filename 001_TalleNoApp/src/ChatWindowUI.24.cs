@@ -132,7 +132,7 @@ namespace TalleNo.App
                 // 2.72, glow at 3.07, and the two reveal cues at 3.57 and 4.02. Changing the swing
                 // timing shifts all of them together.
                 fx.TCrumble = fx.hitAt[2] + 0.34f; fx.TGlow = fx.TCrumble + 0.35f; fx.TC1 = fx.TGlow + 0.5f; fx.TC2 = fx.TC1 + 0.45f;
-                fx.tgt = new[] { new Vector2(-38f, -14f), new Vector2(38f, TickWatchingSeconds), new Vector2(-6f, 26f) }; // 3연격 목표
+                fx.tgt = new[] { new Vector2(-38f, -14f), new Vector2(38f, 10f), new Vector2(-6f, 26f) }; // 3연격 목표
                 fx.job = null;
                 // The server result is only stored. The animation keeps running on its own clock
                 // and reads res when it reaches the reveal.
@@ -147,7 +147,7 @@ namespace TalleNo.App
                 // that arrives early then lands in a clean res and isn't wiped by the resets above.
                 send?.Invoke();
                 fx.BW = 236f; fx.BH = 231f;
-                fx.CarveRock(fx.BW / 2f + TickWatchingSeconds, fx.BH / 2f - 28f, 22f);
+                fx.CarveRock(fx.BW / 2f + 10f, fx.BH / 2f - 28f, 22f);
                 fx.cvBack.Draw = fx.DrawBack; fx.cvTop.Draw = fx.DrawFront;
                 // The 16 ms repeat drives the whole sequence at about 60 updates per second. It is
                 // tied to fx.over's scheduler, so it stops when that element leaves the panel.
@@ -251,7 +251,7 @@ namespace TalleNo.App
             fx.dim.style.backgroundColor = new StyleColor(new Color(0.016f, 0.02f, 0.047f, 1f));
             fx.fire = FxEl(fx.cam, soft); FxPlace(fx.fire, -132, 302, 300, 300);
             fx.nestGlow = FxEl(fx.cam, soft);
-            fx.nestSh = FxEl(fx.cam, soft); FxPlace(fx.nestSh, 105, 432 + nestH * 0.36f - TickWatchingSeconds, 170, 20);
+            fx.nestSh = FxEl(fx.cam, soft); FxPlace(fx.nestSh, 105, 432 + nestH * 0.36f - 10f, 170, 20);
             fx.nestSh.style.unityBackgroundImageTintColor = new StyleColor(new Color(0, 0, 0, 0.7f));
             fx.nest = FxEl(fx.cam, nest); FxPlace(fx.nest, 105, 432 - nestH / 2, 170, nestH);
             fx.pool = FxEl(fx.cam, soft); FxPlace(fx.pool, 130, 358, 120, 120);

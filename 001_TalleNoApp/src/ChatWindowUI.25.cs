@@ -204,7 +204,7 @@ namespace TalleNo.App
             art.style.borderLeftColor = art.style.borderRightColor
                 = art.style.borderBottomColor = art.style.borderTopColor = c;
             art.pickingMode = PickingMode.Ignore;
-            art.Add(new ItemArt(id, Mathf.Min(l[2], l[3]) - TickWatchingSeconds));
+            art.Add(new ItemArt(id, Mathf.Min(l[2], l[3]) - 10f));
             card.Add(art);
 
             // The text band is split 54/46 between name and rarity. Example: l[5] = 30 gives nameH
@@ -376,7 +376,7 @@ namespace TalleNo.App
 
             // The particle count rises with tier and doubles for a big burst. Example: tier 3
             // gives 22, or 44 when big.
-            int n = (tier <= 0 ? 6 : tier == 1 ? 10 : tier == 2 ? EmblemCount : tier == 3 ? 22 : tier == 4 ? 30 : LupinKeep) * (big ? 2 : 1);
+            int n = (tier <= 0 ? 6 : tier == 1 ? 10 : tier == 2 ? 16 : tier == 3 ? 22 : tier == 4 ? 30 : 40) * (big ? 2 : 1);
             System.Random rng = new System.Random();
             VisualElement[] parts = new VisualElement[n];
             float[] ang = new float[n];

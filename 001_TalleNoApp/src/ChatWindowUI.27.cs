@@ -221,7 +221,7 @@ namespace TalleNo.App
                     if (g.items != null)
                         foreach (var it in g.items)
                         {
-                            row.Add(new ItemArt(RewardArt(it.id), BagFxIcon));
+                            row.Add(new ItemArt(RewardArt(it.id), 16f));
                             var rn = new Label(RaidRewardName(it.id) + (it.n > 1 ? " ×" + it.n : ""));
                             rn.AddToClassList("raid-rw-n");
                             rn.style.color = RewardColor(it.id);
@@ -510,7 +510,7 @@ namespace TalleNo.App
                 if (!show) return;
                 var row0 = new VisualElement();
                 row0.AddToClassList("raid-row");
-                row0.Add(new BossArt("raid", BagFxIcon));
+                row0.Add(new BossArt("raid", 16f));
                 var t = new Label(_raid.boss);
                 t.AddToClassList("raid-row-t");
                 row0.Add(t);

@@ -117,7 +117,7 @@ namespace TalleNo.App
             {
                 string text = list[j];
                 // Icons are staggered by 0.12 s so they do not overlap.
-                float num = (float)j * 0.12f;
+                float num = (float)j * BagFxGap;
                 // A single icon gets a little jitter. Several icons fan out 14 px apart around the
                 // centre. Example: with three icons, sides are −14, 0 and 14, each ±3.
                 float num2 = ((list.Count == 1) ? UnityEngine.Random.Range(-6f, 6f) : (((float)j - (float)(list.Count - 1) * 0.5f) * 14f + UnityEngine.Random.Range(-3f, 3f)));
@@ -144,7 +144,7 @@ namespace TalleNo.App
             {
                 // The move lasts 0.8 s of real time, so it keeps running while timeScale is 0.
                 // While num is below 0 the delay has not passed yet, and the icon stays invisible.
-                float num = (Time.realtimeSinceStartup - t0) / 0.8f;
+                float num = (Time.realtimeSinceStartup - t0) / BagFxDur;
                 if (!(num < 0f))
                 {
                     // Ends at the finish, or as soon as the bag button leaves its panel. The job

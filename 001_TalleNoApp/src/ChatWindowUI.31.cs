@@ -120,9 +120,9 @@ namespace TalleNo.App
             };
             // The fixed seed gives the same grass pattern on every run.
             var rnd = new System.Random(7);
-            var px = new Color32[EmblemCount * EmblemCount];
+            var px = new Color32[16 * 16];
             for (int i = 0; i < px.Length; i++) px[i] = pal[rnd.Next(pal.Length)];
-            _grass = new Texture2D(EmblemCount, EmblemCount, TextureFormat.RGBA32, false);
+            _grass = new Texture2D(16, 16, TextureFormat.RGBA32, false);
             // Point filtering keeps each texel a hard-edged block when it is scaled up. Repeat
             // wrapping lets the background tile it.
             _grass.filterMode = FilterMode.Point;
@@ -142,7 +142,7 @@ namespace TalleNo.App
             tg.style.borderBottomRightRadius = 0;
             tg.style.backgroundImage = new StyleBackground(GrassTex());
             tg.style.backgroundRepeat = new BackgroundRepeat(Repeat.Repeat, Repeat.Repeat);
-            tg.style.backgroundSize = new BackgroundSize(new Length(BagFxIcon, LengthUnit.Pixel), new Length(BagFxIcon, LengthUnit.Pixel));
+            tg.style.backgroundSize = new BackgroundSize(new Length(16f, LengthUnit.Pixel), new Length(16f, LengthUnit.Pixel));
             // This flat colour shows until the texture covers the element.
             tg.style.backgroundColor = new Color(0.36f, 0.6f, 0.19f);
             lb.style.color = Color.white;
@@ -228,7 +228,7 @@ namespace TalleNo.App
                 // The background flash and the label colour change are driven by the same phase as
                 // the bolt. While the flash is above half strength the label turns dark to stay
                 // readable.
-                float flash = ph < BagFxGap ? 1f - ph / BagFxGap : 0f;
+                float flash = ph < 0.12f ? 1f - ph / 0.12f : 0f;
                 // The rumble lasts 0.4 s and tints the base colour halfway at most. The flash is
                 // then blended over it.
                 float rumble = ph < 0.4f ? (1f - ph / 0.4f) * 0.5f : 0f;
@@ -281,7 +281,7 @@ namespace TalleNo.App
                 if (ph < 0.35f)
                 {
                     float e = ph / 0.35f;
-                    float x = -8f + e * (W + BagFxIcon);
+                    float x = -8f + e * (W + 16f);
                     // The modulo applies to slot × 7 before 4 is added. This steps the meteor
                     // height through 4–12 px from one period to the next.
                     float y = 4f + ((int)(t / period)) * 7 % 9;
@@ -369,7 +369,7 @@ namespace TalleNo.App
                     float u = (k / (float)streaks + t * 0.25f % 1f) % 1f;
                     float r = 2f + u * 48f;
                     float a = 0.15f + 0.6f * (1f - u);
-                    var col = Color.HSVToRGB((230f + u * ReelCellW) / 360f, 0.8f, 0.55f + 0.2f * (1f - u));
+                    var col = Color.HSVToRGB((230f + u * 60f) / 360f, 0.8f, 0.55f + 0.2f * (1f - u));
                     col.a = a;
                     p.strokeColor = col;
                     p.lineWidth = 0.8f + u * 1.4f;
@@ -391,7 +391,7 @@ namespace TalleNo.App
                 // middle, where all three overlap.
                 for (int i = 3; i >= 1; i--)
                 {
-                    p.fillColor = new Color(0.63f, 0.47f, 1f, BagFxGap);
+                    p.fillColor = new Color(0.63f, 0.47f, 1f, 0.12f);
                     p.BeginPath();
                     p.Arc(new Vector2(cx, cy), i * 3.3f, Angle.Degrees(0f), Angle.Degrees(360f));
                     p.Fill();
@@ -449,7 +449,7 @@ namespace TalleNo.App
                     {
                         last = t;
                         float sx = (float)rnd.NextDouble() * W, sy = H - 2f;
-                        FxSpark(tg, sx, sy, ((float)rnd.NextDouble() - 0.5f) * 6f, -12f - (float)rnd.NextDouble() * TickWatchingSeconds, 1.1f, new Color(1f, 0.6f, 0.24f), 2f, true);
+                        FxSpark(tg, sx, sy, ((float)rnd.NextDouble() - 0.5f) * 6f, -12f - (float)rnd.NextDouble() * 10f, 1.1f, new Color(1f, 0.6f, 0.24f), 2f, true);
                     }
                 }
                 cv.MarkDirtyRepaint();
@@ -474,7 +474,7 @@ namespace TalleNo.App
                     p.lineWidth = pass == 0 ? 2.2f : 1.1f;
                     p.lineCap = LineCap.Round;
                     p.BeginPath();
-                    for (int i = 0; i <= LupinKeep; i++)
+                    for (int i = 0; i <= 40; i++)
                     {
                         float ang = spin + (i / 40f) * 6.2832f;
                         var v = new Vector2(cx + Mathf.Cos(ang) * r1, cy + Mathf.Sin(ang) * r2);

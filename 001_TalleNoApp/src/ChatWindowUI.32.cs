@@ -9,12 +9,12 @@ void FxAbyss(VisualElement tg,Label lb) {tg.style.backgroundColor=new Color(0.03
         // above the top.
         for(int i=0;i<5;i++){float wy=((i*(H/5f))+t*5)%(H+4)-2;float a=0.1f+0.06f*Mathf.Sin(t+i);
             p.strokeColor=new Color(0.45f,0.6f,0.95f,a);p.lineWidth=1;p.BeginPath();p.MoveTo(new Vector2(0,wy));p.LineTo(new Vector2(W*0.3f,wy+1.5f));p.LineTo(new Vector2(W*0.7f,wy-1));p.LineTo(new Vector2(W,wy+1));p.Stroke();}
-        for(int i=0;i<14;i++){float py=H-((t*sp[i]+ph[i]*TickWatchingSeconds)%(H+6))+3;float px=x0[i]*W+Mathf.Sin(t*1.5f+ph[i])*2;p.fillColor=new Color(0.85f,0.95f,1f,0.35f+0.45f*Mathf.Abs(Mathf.Sin(t*2+ph[i])));FxRect(p,px,py,1.2f,1.2f);}};
+        for(int i=0;i<14;i++){float py=H-((t*sp[i]+ph[i]*10f)%(H+6))+3;float px=x0[i]*W+Mathf.Sin(t*1.5f+ph[i])*2;p.fillColor=new Color(0.85f,0.95f,1f,0.35f+0.45f*Mathf.Abs(Mathf.Sin(t*2+ph[i])));FxRect(p,px,py,1.2f,1.2f);}};
     FxLoop(tg,(t)=>{now=t;lb.style.opacity=0.7f+0.3f*Mathf.Sin(t*1.2f);cv.MarkDirtyRepaint();},33);}
 void FxSonic(VisualElement tg,Label lb) {tg.style.backgroundColor=new Color(0.05f,0.2f,0.6f);lb.style.color=Color.white;
     var cv=FxBack(tg);float now=0;float[] y0=new float[12],p0=new float[12],len=new float[12];var r=new System.Random(3);for(int i=0;i<12;i++){y0[i]=(float)r.NextDouble();p0[i]=(float)r.NextDouble();len[i]=6+(float)r.NextDouble()*14;}
     cv.Draw=(p,W,H)=>{float t=now;
-        for(int i=0;i<12;i++){float sp=90+len[i]*6;float x=((p0[i]*W+t*sp)%(W+len[i]+TickWatchingSeconds))-len[i]-5;float y=1+y0[i]*(H-2);
+        for(int i=0;i<12;i++){float sp=90+len[i]*6;float x=((p0[i]*W+t*sp)%(W+len[i]+10f))-len[i]-5;float y=1+y0[i]*(H-2);
             FxLine(p,new Vector2(x,y),new Vector2(x+len[i],y),new Color(1,1,1,0.15f+0.35f*(len[i]/20f)),1);}
         float ph=(t%2.2f)/2.2f;float mx=-6+ph*(W+12);float my=H*0.5f+Mathf.Sin(ph*12.5f)*2;
         p.strokeColor=new Color(1f,0.85f,0.25f,0.95f);p.lineWidth=1.5f;p.BeginPath();p.Arc(new Vector2(mx,my),3.2f,Angle.Degrees(0),Angle.Degrees(360),ArcDirection.Clockwise);p.Stroke();
@@ -26,9 +26,9 @@ void FxSea(VisualElement tg,Label lb) {tg.style.backgroundColor=new Color(0.08f,
         for(int L=0;L<2;L++){float baseY=H*(L==0?0.62f:0.8f);float amp=L==0?1.6f:1.1f;float fr=L==0?18:12;float ph=L==0?0.35f:0.5f;
             p.strokeColor=new Color(1,1,1,L==0?0.55f:0.35f);p.lineWidth=1.2f;p.lineCap=LineCap.Round;p.BeginPath();
             for(float x=0;x<=W;x+=2){var pt=new Vector2(x,baseY+Mathf.Sin(x*ph-t*fr*0.2f)*amp);if(x==0)p.MoveTo(pt);else p.LineTo(pt);}p.Stroke();}
-        p.fillColor=new Color(0.85f,BagFxGap,BagFxGap,0.9f);FxRect(p,0,H-2.5f,W,2.5f);
+        p.fillColor=new Color(0.85f,0.12f,0.12f,0.9f);FxRect(p,0,H-2.5f,W,2.5f);
         float pulse=0.7f+0.3f*Mathf.Sin(t*3);
-        for(int i=3;i>=1;i--){p.fillColor=new Color(1,0.9f,0.4f,BagFxGap*pulse);p.BeginPath();p.Arc(new Vector2(W-8,4),2+i*2.2f,Angle.Degrees(0),Angle.Degrees(360),ArcDirection.Clockwise);p.Fill();}
+        for(int i=3;i>=1;i--){p.fillColor=new Color(1,0.9f,0.4f,0.12f*pulse);p.BeginPath();p.Arc(new Vector2(W-8,4),2+i*2.2f,Angle.Degrees(0),Angle.Degrees(360),ArcDirection.Clockwise);p.Fill();}
         p.fillColor=new Color(1,0.95f,0.6f,0.95f);p.BeginPath();p.Arc(new Vector2(W-8,4),2.2f,Angle.Degrees(0),Angle.Degrees(360),ArcDirection.Clockwise);p.Fill();};
     FxLoop(tg,(t)=>{now=t;cv.MarkDirtyRepaint();},33);}
 void FxCoffee(VisualElement tg,Label lb) {tg.style.backgroundColor=new Color(0.27f,0.16f,0.1f);lb.style.color=new Color(1f,0.93f,0.8f);
@@ -58,7 +58,7 @@ void FxKick(VisualElement tg,Label lb) {var baseC=new Color(0.4f,0.06f,0.08f);tg
         int bolts=cyc<0.25f?3:1;for(int b=0;b<bolts;b++){float bx=(float)rnd.NextDouble()*W;float by=H-1;
             Color c=new Color(1f,0.92f,0.3f,cyc<0.25f?0.95f:0.5f);p.strokeColor=c;p.lineWidth=1.2f;p.lineCap=LineCap.Round;p.BeginPath();p.MoveTo(new Vector2(bx,by));
             for(int s=0;s<4;s++){bx+=((float)rnd.NextDouble()-0.5f)*8;by-=2+(float)rnd.NextDouble()*3;p.LineTo(new Vector2(bx,by));}p.Stroke();}
-        float fl=cyc<0.25f?(1-cyc/0.25f):0f;p.fillColor=new Color(1f,0.85f,0.3f,BagFxGap+0.25f*fl);FxRect(p,0,H-4,W,4);
+        float fl=cyc<0.25f?(1-cyc/0.25f):0f;p.fillColor=new Color(1f,0.85f,0.3f,0.12f+0.25f*fl);FxRect(p,0,H-4,W,4);
     };
     // This uses the same 0.25 s kick window as the drawing, so the background flush lines up with
     // the bolts.

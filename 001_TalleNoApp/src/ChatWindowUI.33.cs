@@ -234,7 +234,7 @@ namespace TalleNo.App
             // absent, otherwise at the bottom, to stay clear of what the player must press.
             if (s.free) y = homeless || hole.center.y > H * 0.45f ? 78f : H - cardH - 12f;
             if (homeless) y = H / 2f - cardH / 2f;
-            card.style.left = BagFxIcon; card.style.width = W - 2 * BagFxIcon;
+            card.style.left = 16f; card.style.width = W - 2 * 16f;
             // Never closer than 8 to the top, even when placing it above a hole near the top edge.
             card.style.top = Mathf.Max(8f, y);
         }

@@ -216,7 +216,7 @@ namespace TalleNo.App
             _sinceTick += dt;
             // Server ticks slow to one every 30 s while the window is hidden. _sinceTick still
             // resets when logged out, so no tick builds up for later.
-            if (_sinceTick >= (WindowShell.IsHidden ? 30f : TickWatchingSeconds))
+            if (_sinceTick >= (WindowShell.IsHidden ? TickHiddenSeconds : TickWatchingSeconds))
             {
                 _sinceTick = 0f;
                 if (_loggedIn) _chat.Tick();
@@ -463,7 +463,7 @@ namespace TalleNo.App
             if (ShortNote(text)) Notify(text); // 문단·긴 설명은 로그에만
         }
 
-        static bool ShortNote(string t) => !string.IsNullOrEmpty(t) && t.IndexOf('\n') < 0 && t.Length <= LupinKeep;
+        static bool ShortNote(string t) => !string.IsNullOrEmpty(t) && t.IndexOf('\n') < 0 && t.Length <= 40;
 
         /// <summary>
         /// 채굴 로그 기록

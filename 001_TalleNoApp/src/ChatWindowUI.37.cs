@@ -594,7 +594,7 @@ namespace TalleNo.App
                     if (g == null || !g.ok) break;
                     if (GoldChestFxTake(g)) break;
                     if (g.act == "take") Toast("+" + g.amount.ToString("N0") + " 골드", "골드 상자 ×" + g.mul.ToString("0.#"),
-                                               true, new Color(1f, 0.85f, 0.29f), "chest_gold", g.mul >= TickWatchingSeconds ? 2 : 0);
+                                               true, new Color(1f, 0.85f, 0.29f), "chest_gold", g.mul >= 10f ? 2 : 0);
                     break;
                 }
                 case "renamed": {

@@ -101,9 +101,9 @@ namespace TalleNo.App
                     heart.style.backgroundImage = new StyleBackground(hs);
                     heart.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain));
                 }
-                // The heart badge never drops below TickWatchingSeconds in size. Otherwise it is
+                // The heart badge never drops below 10 in size. Otherwise it is
                 // 36% of the avatar, so a 40 px avatar gets a 14.4 px badge.
-                float k = Mathf.Max(TickWatchingSeconds, size * 0.36f);
+                float k = Mathf.Max(10f, size * 0.36f);
                 heart.style.position = Position.Absolute;
                 heart.style.width = k; heart.style.height = k;
                 // A negative right and bottom offset pushes the badge 18% of its own size past the
@@ -264,7 +264,7 @@ namespace TalleNo.App
             var rnd = new System.Random();
             // The minimum sizes keep the burst centres usable while the card hasn't been laid out
             // yet and reports zero width.
-            float cw = Mathf.Max(ReelCellW, card.layout.width);
+            float cw = Mathf.Max(60f, card.layout.width);
             float ch = Mathf.Max(30f, card.layout.height);
             Color[][] pals = {
                 new[]{ new Color(1,.85f,.2f), new Color(1,.95f,.6f), Color.white },
@@ -337,7 +337,7 @@ namespace TalleNo.App
                 // dt is capped at 50 ms so a stalled frame can't throw particles far off course.
                 float dt = Mathf.Min(0.05f, tn - last); last = tn;
                 float p = (tn - t0) / 1.1f;
-                float fp = Mathf.Clamp01((tn - t0) / BagFxGap);
+                float fp = Mathf.Clamp01((tn - t0) / 0.12f);
                 flash.style.opacity = 1f - fp;
                 flash.style.scale = new Scale(new Vector2(1f + fp * 1.2f, 1f + fp * 1.2f));
                 for (int k = 0; k < n; k++)

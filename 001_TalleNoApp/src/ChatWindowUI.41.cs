@@ -202,7 +202,7 @@ namespace TalleNo.App {
         burn.SetEnabled(ok); row.Add(burn);
         card.Add(row);
       }
-      var x = PopButton("닫기", ClosePop); x.AddToClassList("item-btn-2"); x.style.marginTop = TickWatchingSeconds; card.Add(x);
+      var x = PopButton("닫기", ClosePop); x.AddToClassList("item-btn-2"); x.style.marginTop = 10f; card.Add(x);
       CenterOnRoot(card);
     }
     void NicknameDialog(bool first) {

@@ -309,7 +309,7 @@ namespace TalleNo.App
             top.Add(titleLabel);
             var rewardBox = new VisualElement();
             rewardBox.AddToClassList("quest-reward");
-            rewardBox.Add(new ItemArt(reward, BagFxIcon));
+            rewardBox.Add(new ItemArt(reward, 16f));
             var rewardName = new Label(Items.NameOf(reward) + (rewardCount > 1 ? " ×" + rewardCount : ""));
             rewardName.AddToClassList("quest-reward-name");
             NameColor(rewardName, Items.RarityOf(reward));

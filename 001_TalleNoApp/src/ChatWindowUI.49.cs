@@ -284,15 +284,14 @@ namespace TalleNo.App
         static Texture2D FadeUpTex()
         {
             if (_fadeUpTex != null) return _fadeUpTex;
-            var t = new Texture2D(1, EmblemCount, TextureFormat.RGBA32, false);
+            var t = new Texture2D(1, 16, TextureFormat.RGBA32, false);
             t.wrapMode = TextureWrapMode.Clamp; t.filterMode = FilterMode.Bilinear;
             // The field is assigned before filling pixels; any later call returns this same
             // texture.
             _fadeUpTex = t;
-            var px = new Color[EmblemCount];
-            // Squared falloff from y=0 upward; y is divided by 15, so alpha reaches 0 at the top
-            // only if EmblemCount is 16.
-            for (int y = 0; y < EmblemCount; y++) { float v = y / 15f; px[y] = new Color(1f, 1f, 1f, (1f - v) * (1f - v)); } // 제곱 감쇠
+            var px = new Color[16];
+            // Squared falloff from y=0 upward; y is divided by 15, so alpha reaches 0 at the top row.
+            for (int y = 0; y < 16; y++) { float v = y / 15f; px[y] = new Color(1f, 1f, 1f, (1f - v) * (1f - v)); } // 제곱 감쇠
             _fadeUpTex.SetPixels(px); _fadeUpTex.Apply();
             return _fadeUpTex;
         }

@@ -161,9 +161,9 @@ namespace TalleNo.App
                         var sl = ReelLocal(_reelStage);
                         var fl = ReelLocal(_reelFrame);
                         // The spill origin is the chest mouth. It sits above the stage floor by
-                        // the icon size plus a lid height that depends on the chest art. The same
+                        // 16 px plus a lid height that depends on the chest art. The same
                         // formula is used for the spark burst in ReelOpenChest.
-                        Vector2 o = new Vector2(sl.x + 170f, sl.y + 190f - BagFxIcon - (isHero ? 96f : 70f));
+                        Vector2 o = new Vector2(sl.x + 170f, sl.y + 190f - 16f - (isHero ? 96f : 70f));
                         foreach (var m in _reelSpill)
                         {
                             int i = (int)m.userData;
@@ -188,10 +188,10 @@ namespace TalleNo.App
             // 大奖物品弹出（揭晓后）
             if (_reelRevealAt > 0f && _reelBigItem != null)
             {
-                // The big item waits BagFxGap after the reveal, then flies from the landing cell
+                // The big item waits 0.12 after the reveal, then flies from the landing cell
                 // to the stage centre over 0.55 s. The overshooting ease makes its size swell past
                 // 112 px before settling.
-                var rT = Mathf.Clamp01((t - _reelRevealAt - BagFxGap) / 0.55f);
+                var rT = Mathf.Clamp01((t - _reelRevealAt - 0.12f) / 0.55f);
                 var p = FBack(rT);
                 var src = (Vector2)_reelBigItem.userData;
                 var sl = ReelLocal(_reelStage);
@@ -250,18 +250,18 @@ namespace TalleNo.App
             if (_reelStage != null && _reelStage.worldBound.width > 0f)
             {
                 var sl = ReelLocal(_reelStage);
-                var ox = sl.x + 170f; var oy = sl.y + 190f - BagFxIcon - (isHero ? 96f : 70f);
+                var ox = sl.x + 170f; var oy = sl.y + 190f - 16f - (isHero ? 96f : 70f);
                 // An unseeded Random gives a different burst each opening.
                 var rng = new System.Random();
                 for (var i = 0; i < 26; i++)
                 {
-                    // Sparks go upward within about ±69° (±1.2 rad) of vertical, spread across one
-                    // cell width.
+                    // Sparks go upward within about ±69° (±1.2 rad) of vertical, spread across
+                    // 60 px.
                     var a = -Mathf.PI / 2f + ((float)rng.NextDouble() - 0.5f) * 2.4f;
                     var sp = 80f + (float)rng.NextDouble() * 220f;
                     _reelParts.Add(new FxQ
                     {
-                        x = ox + ((float)rng.NextDouble() - 0.5f) * ReelCellW, y = oy,
+                        x = ox + ((float)rng.NextDouble() - 0.5f) * 60f, y = oy,
                         vx = Mathf.Cos(a) * sp, vy = Mathf.Sin(a) * sp, g = 520f,
                         life = 0.5f + (float)rng.NextDouble() * 0.4f,
                         sz = 1.4f + (float)rng.NextDouble() * 1.6f,
@@ -297,8 +297,8 @@ namespace TalleNo.App
             _reelBigItem.userData = new Vector2(lb.center.x, lb.center.y);
             // 散射 + 爆发着色
             var rng = new System.Random();
-            // Myth gets 50 burst particles and Legend 30. Lower rarities use EmblemCount.
-            var n = rar >= Rarity.Myth ? 50 : rar >= Rarity.Legend ? 30 : EmblemCount;
+            // Myth gets 50 burst particles and Legend 30. Lower rarities use 16.
+            var n = rar >= Rarity.Myth ? 50 : rar >= Rarity.Legend ? 30 : 16;
             for (var i = 0; i < n; i++)
             {
                 var a = (float)rng.NextDouble() * 6.283f;
@@ -355,7 +355,7 @@ namespace TalleNo.App
                 // Rays fade in from 0.2 s to 0.6 s after the reveal. Full strength is reached only
                 // for Myth, 75% for Legend and 45% otherwise.
                 var fr = Mathf.Clamp01((eL - 0.2f) / 0.4f) * (m ? 1f : b ? 0.75f : 0.45f);
-                int rn = m ? 24 : EmblemCount;
+                int rn = m ? 24 : 16;
                 var rot = t * (m ? 0.45f : 0.3f);
                 // Each ray is drawn three times at lengths 100, 170 and 240 px with low alpha. The
                 // overlaps make the rays brighter near the centre.

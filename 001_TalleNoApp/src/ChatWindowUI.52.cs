@@ -108,7 +108,7 @@ namespace TalleNo.App
             if (_reelBig != null && _reelBig != big) { _reelBig.style.scale = new Scale(Vector2.one); _reelBig = null; _reelBigAt = -1; }
             if (big != null) { float sc = 1f + 0.16f * so; big.style.scale = new Scale(new Vector2(sc, sc)); _reelBig = big; _reelBigAt = inCell; }
             // 닿는 칸이 바뀐 순간 표식이 튕기고 띠가 밝게 빛난다 — 달라지는 순간
-            float fx = Mathf.Max(0f, 1f - (now - _reelTickAt) / BagFxGap);
+            float fx = Mathf.Max(0f, 1f - (now - _reelTickAt) / 0.12f);
             var ptrCol = Color.Lerp(new Color(1f, 0.85f, 0.3f), Color.white, fx);
             _reelPtrTop.Tint = ptrCol; _reelPtrBot.Tint = ptrCol;
             _reelPtrTop.style.translate = new Translate(0, -fx * 3); _reelPtrBot.style.translate = new Translate(0, fx * 3);
@@ -268,8 +268,8 @@ namespace TalleNo.App
                 flash.style.opacity = rare ? Mathf.Max(0f, (0.5f - t) * 0.8f) : 0f;
                 float o = Mathf.Min(1f, t / 0.3f);
                 _reelRar.style.opacity = o;
-                _reelRar.style.translate = new Translate(0, (1f - o) * BagFxIcon);
-                _reelCap.style.translate = new Translate(0, (1f - o) * BagFxIcon);
+                _reelRar.style.translate = new Translate(0, (1f - o) * 16f);
+                _reelCap.style.translate = new Translate(0, (1f - o) * 16f);
             }).Every(16);
             ReelReveal(landing, reward, col, rar);
         }

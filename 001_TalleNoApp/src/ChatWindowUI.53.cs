@@ -202,7 +202,7 @@ namespace TalleNo.App
                     row.pickingMode = PickingMode.Ignore;
                     if (!string.IsNullOrEmpty(line.id))
                     {
-                        var lart = new ItemArt(line.id, BagFxIcon);
+                        var lart = new ItemArt(line.id, 16f);
                         lart.AddToClassList("toast-line-art");
                         lart.pickingMode = PickingMode.Ignore;
                         row.Add(lart);
@@ -311,9 +311,9 @@ namespace TalleNo.App
         {
             // RULES §15.1: 10·20·30강 강화 좋다. 레벨의 보상(40·50…)은 10의 배수라 별개로 강하다
             if (plusTo >= 30 && plusFrom < 30) return 4;       // 30강 합격
-            // Crossing a new tens digit at or above LupinKeep counts as a level reward. For
-            // example, going from 39 to 40 gives 4 when LupinKeep ≤ 40.
-            if (plusTo >= LupinKeep && plusTo / 10 > plusFrom / 10) return 4;  // 레벨 보상
+            // Crossing a new tens digit at or above 40 counts as a level reward. For
+            // example, going from 39 to 40 gives 4.
+            if (plusTo >= 40 && plusTo / 10 > plusFrom / 10) return 4;  // 레벨 보상
             if (plusTo >= 20 && plusFrom < 20) return 3;       // 20강 합격
             if (plusTo >= 10 && plusFrom < 10) return 2;       // 10강 합격
             return 1;

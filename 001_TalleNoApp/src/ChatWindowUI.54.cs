@@ -22,7 +22,7 @@ namespace TalleNo.App
             rays.style.left = c.x - 900;
             rays.style.top = c.y - 900;
             rays.style.rotate = new Rotate(new Angle(e * WowSpin[level]));
-            if (level >= 4) rays.Tint = Color.HSVToRGB(e * BagFxGap % 1f, .7f, 1f);
+            if (level >= 4) rays.Tint = Color.HSVToRGB(e * 0.12f % 1f, .7f, 1f);
             if (rays2 != null)
             {
                 rays2.style.left = c.x - 900;
@@ -33,7 +33,7 @@ namespace TalleNo.App
             glow.style.left = c.x - 170;
             glow.style.top = c.y - 170;
             glow.style.scale = new Scale(new Vector2(pulse, pulse));
-            float rw = Mathf.Max(640f, _root.layout.height) + ReelCellW;
+            float rw = Mathf.Max(640f, _root.layout.height) + 60f;
             for (int i = 0; i < stars.Length; i++)
             {
                 float r = Mathf.Max(0f, Mathf.Sin(e * starSp[i] + starPh[i]));
@@ -44,7 +44,7 @@ namespace TalleNo.App
             }
             for (int i = 0; i < dust.Length; i++)
             {
-                float yy = dustY[i] - e * dustV[i] * TickWatchingSeconds;
+                float yy = dustY[i] - e * dustV[i] * 10f;
                 yy %= rw;
                 if (yy < 0) yy += rw;
                 dust[i].style.left = dustX[i] + Mathf.Sin(e * 1.3f + dustPh[i]) * 8f;

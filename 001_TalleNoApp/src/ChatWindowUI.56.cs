@@ -43,7 +43,7 @@ namespace TalleNo.App
             };
             GoldRamp = new (float, Color)[]
             {
-                (0f, new Color32(154, 100, (byte)EmblemCount, 255)),
+                (0f, new Color32(154, 100, (byte)16, 255)),
                 (0.45f, new Color32(255, 201, 58, 255)),
                 (0.8f, new Color32(255, 240, 160, 255)),
                 (1f, new Color32(255, 243, 184, 255)),
@@ -76,7 +76,7 @@ namespace TalleNo.App
             FrontLayout = new float[][]
             {
                 new float[] { 25.5f, 25.5f, 61f, 57f, 94f, 30.5f },
-                new float[] { 26f, 26f, ReelCellW, 55.5f, 94.5f, 30f },
+                new float[] { 26f, 26f, 60f, 55.5f, 94.5f, 30f },
                 new float[] { 26.5f, 26f, 59.5f, 56f, 94f, 30.5f },
                 new float[] { 26.5f, 25f, 58.5f, 54.5f, 92.5f, 33f },
                 new float[] { 27.5f, 25.5f, 57f, 53.5f, 94.5f, 26f },
@@ -123,16 +123,16 @@ namespace TalleNo.App
             // All the Wow arrays hold five entries read by the same index. Index 0 is all zeros,
             // which turns the effect off.
             WowVeil = new float[] { 0f, 0.2f, 0.3f, 0.4f, 0.5f };
-            WowRayN = new int[] { 0, EmblemCount, 20, 24, 28 };
+            WowRayN = new int[] { 0, 16, 20, 24, 28 };
             WowRayA = new float[] { 0f, 0.3f, 0.38f, 0.45f, 0.55f };
             WowRay2A = new float[] { 0f, 0f, 0.22f, 0.3f, 0.38f };
             WowGlowA = new float[] { 0f, 0.3f, 0.4f, 0.55f, 0.7f };
-            WowStars = new int[] { 0, 15, 25, LupinKeep, 60 };
+            WowStars = new int[] { 0, 15, 25, 40, 60 };
             WowDust = new int[] { 0, 10, 18, 30, 45 };
             WowParts = new int[] { 0, 30, 50, 70, 100 };
             WowRings = new int[] { 0, 2, 3, 3, 4 };
             WowFlash = new float[] { 0f, 0f, 0.35f, 0.55f, 0.7f };
-            WowSpin = new float[] { 0f, BagFxIcon, 20f, 24f, 30f };
+            WowSpin = new float[] { 0f, 16f, 20f, 24f, 30f };
         }
 
         internal static float wt(float tt) => FK(tt, 2.3f, 1.15f);

@@ -118,10 +118,10 @@ namespace TalleNo.App
                 const int BANDS = 10;
                 for (int i = 0; i < BANDS; i++)
                 {
-                    // t is the band's position, scaled by TickWatchingSeconds. Alpha rises with t
+                    // t is the band's position, scaled by 10. Alpha rises with t
                     // squared, so the inner bands stay nearly clear and the glow gathers toward
                     // the edges.
-                    float t = i / ChatWindowUI.TickWatchingSeconds;
+                    float t = i / 10f;
                     float r0 = 100f + (maxR - 100f) * t;
                     float r1 = 100f + (maxR - 100f) * (t + 1f / BANDS);
                     p.fillColor = new Color(_c.r, _c.g, _c.b, _a * t * t);
@@ -313,8 +313,8 @@ namespace TalleNo.App
                 foreach ((Vector2[] pts, float spawn) in _webs)
                 {
                     // Webs wait until the growing crack front, at grow times 480, passes their
-                    // ring radius, then fade in over the next ReelCellW units of that front.
-                    float t = Mathf.Clamp01((grow * 480f - spawn) / ChatWindowUI.ReelCellW);
+                    // ring radius, then fade in over the next 60 units of that front.
+                    float t = Mathf.Clamp01((grow * 480f - spawn) / 60f);
                     Tapered(p, C, pts, 1.4f, .8f, t, new Color(.06f, .06f, .08f, .8f));
                 }
                 foreach (Vector2[] pts in _mains)
@@ -418,7 +418,7 @@ namespace TalleNo.App
                     _x[i] = 22f + i * 8f + (float)rnd.NextDouble() * 4f;
                     _ph[i] = (float)rnd.NextDouble() * 6.28f;
                     _sp[i] = 6f + (float)rnd.NextDouble() * 5f;
-                    _h[i] = 18f + (float)rnd.NextDouble() * ChatWindowUI.BagFxIcon;
+                    _h[i] = 18f + (float)rnd.NextDouble() * 16f;
                     _w[i] = 7f + (float)rnd.NextDouble() * 5f;
                 }
                 this.generateVisualContent += Draw;
@@ -515,7 +515,7 @@ namespace TalleNo.App
                     float r = 0;
                     while (r < 110f)
                     {
-                        float seg = 12 + (float)rnd.NextDouble() * ChatWindowUI.BagFxIcon;
+                        float seg = 12 + (float)rnd.NextDouble() * 16f;
                         ang += ((float)rnd.NextDouble() - .5f) * .7f;
                         r += seg;
                         main.Add(new Vector2(52 + Mathf.Cos(ang) * r, 75 + Mathf.Sin(ang) * r));

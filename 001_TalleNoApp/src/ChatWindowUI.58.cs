@@ -19,7 +19,7 @@ namespace TalleNo.App
                 Rect r = contentRect;
                 // Skips drawing while the element is too small to lay out the padding and plot
                 // area.
-                if (r.width < TickWatchingSeconds || r.height < TickWatchingSeconds) return;
+                if (r.width < 10f || r.height < 10f) return;
                 var p = ctx.painter2D;
                 p.lineCap = LineCap.Round;
                 p.lineJoin = LineJoin.Round;
@@ -95,8 +95,8 @@ namespace TalleNo.App
                     p.Fill(FillRule.NonZero);
                 }
                 // Red shading marks prices above the base, where y is less than baseY.
-                Area(new Color(0.88f, 0.22f, 0.22f, BagFxGap), true);
-                Area(new Color(0.18f, 0.5f, 0.98f, BagFxGap), false);
+                Area(new Color(0.88f, 0.22f, 0.22f, 0.12f), true);
+                Area(new Color(0.18f, 0.5f, 0.98f, 0.12f), false);
 
                 // Price line.
                 p.strokeColor = _tint;
@@ -146,7 +146,7 @@ namespace TalleNo.App
                 pickingMode = PickingMode.Ignore;
                 _sv.style.marginLeft = 20f;
                 _sv.style.marginRight = 20f;
-                _sv.style.marginTop = BagFxIcon;
+                _sv.style.marginTop = 16f;
                 _sv.style.marginBottom = 26f;
                 var inner = _sv.contentContainer;
                 inner.style.paddingLeft = 14f;
@@ -183,8 +183,8 @@ namespace TalleNo.App
             public Pointer(bool down)
             {
                 _down = down;
-                style.width = BagFxIcon;
-                style.height = TickWatchingSeconds;
+                style.width = 16f;
+                style.height = 10f;
                 generateVisualContent += Draw;
             }
 
@@ -195,10 +195,10 @@ namespace TalleNo.App
                 p.BeginPath();
                 // The base edge lies at the bottom for a downward pointer and at the top for an
                 // upward one. The tip sits at x 8, at the opposite edge.
-                float baseY = _down ? TickWatchingSeconds : 0f;
-                float tipY = _down ? 0f : TickWatchingSeconds;
+                float baseY = _down ? 10f : 0f;
+                float tipY = _down ? 0f : 10f;
                 p.MoveTo(new Vector2(0f, baseY));
-                p.LineTo(new Vector2(BagFxIcon, baseY));
+                p.LineTo(new Vector2(16f, baseY));
                 p.LineTo(new Vector2(8f, tipY));
                 p.ClosePath();
                 p.Fill(FillRule.NonZero);

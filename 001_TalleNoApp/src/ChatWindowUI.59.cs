@@ -171,11 +171,11 @@ namespace TalleNo.App
                     t += num;
                     if (t > 0.3f && t < 1.7f && Rnd() < 0.5f)
                     {
-                        Puff(ChatWindowUI.xk(t) - 90f, 324f, 1, TickWatchingSeconds, 8f);
+                        Puff(ChatWindowUI.xk(t) - 90f, 324f, 1, 10f, 8f);
                     }
                     if (t > 1.2f && t < 1.7f && Rnd() < 0.8f)
                     {
-                        Burst(ChatWindowUI.xk(t) - 50f, 322f, 3, new Color(1f, 0.82f, 0.48f), Color.white, ReelCellW, 220f, 700f, 0.4f, 3.4415927f, 0.8f);
+                        Burst(ChatWindowUI.xk(t) - 50f, 322f, 3, new Color(1f, 0.82f, 0.48f), Color.white, 60f, 220f, 700f, 0.4f, 3.4415927f, 0.8f);
                     }
                     // Each one-shot beat fires on the single frame where t crosses its threshold,
                     // comparing the previous t (arg) with the new one. A frozen frame cannot fire
@@ -220,12 +220,12 @@ namespace TalleNo.App
                         {
                             shakes.Add((evId == "jack" ? 5f : 3f, t, 0.3f));
                             stopUntil = realtimeSinceStartup + 0.08f;
-                            Burst(190f, 220f, (evId == "jack") ? 70 : LupinKeep, evC, Color.white, 100f, 360f, 300f, 0.9f, -99f, 1.5f);
+                            Burst(190f, 220f, (evId == "jack") ? 70 : 40, evC, Color.white, 100f, 360f, 300f, 0.9f, -99f, 1.5f);
                         }
                     }
                     if (arg < TL && t >= TL)
                     {
-                        Burst(190f, 230f, 20, Color.white, new Color(1f, 0.89f, 0.63f), ReelCellW, 200f, 400f, 0.6f, -99f, 1.5f);
+                        Burst(190f, 230f, 20, Color.white, new Color(1f, 0.89f, 0.63f), 60f, 200f, 400f, 0.6f, -99f, 1.5f);
                     }
                     // The loop walks backwards so RemoveAt never skips the entry that shifts into
                     // the freed index. The updated entry is written back before the expiry check.
@@ -288,7 +288,7 @@ namespace TalleNo.App
                     // 2 px wheel bounce, only while the cart is rolling in. The shadow below keeps
                     // its fixed height.
                     float y = ((t > 0.3f && t < 1.7f) ? (Mathf.Abs(Mathf.Sin(t * 26f)) * 2f) : 0f);
-                    float z = ((t > 1.58f && t < 2f) ? (Mathf.Sin(Mathf.Clamp01((t - 1.7f + BagFxGap) / 0.42f) * MathF.PI) * 3f) : 0f);
+                    float z = ((t > 1.58f && t < 2f) ? (Mathf.Sin(Mathf.Clamp01((t - 1.7f + 0.12f) / 0.42f) * MathF.PI) * 3f) : 0f);
                     ChatWindowUI.FxPlace(cartBox, x - 100f, 334f - y - CH, 200f, CH);
                     cartBox.style.rotate = new Rotate(z);
                     ChatWindowUI.FxPlace(cartSh, x - 88f, 325f, 176f, 14f);
@@ -307,13 +307,13 @@ namespace TalleNo.App
                         evGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(evC, 0.55f * num10 * (0.8f + 0.2f * Mathf.Sin(t * 5f)));
                     }
                     float num11 = Prog(1.8000001f, 0.3f);
-                    tl.style.top = num9 + 76f + TickWatchingSeconds * (1f - ChatWindowUI.FOut(num11));
+                    tl.style.top = num9 + 76f + 10f * (1f - ChatWindowUI.FOut(num11));
                     sl.style.top = num9 + 106f;
                     tl.style.opacity = (sl.style.opacity = num11);
                     if (stamp != null)
                     {
                         float num12 = Prog(2.05f, 0.35f);
-                        stamp.style.left = width / 2f + ReelCellW;
+                        stamp.style.left = width / 2f + 60f;
                         stamp.style.top = num9 + 132f;
                         stamp.style.opacity = Mathf.Clamp01(num12 / 0.5f);
                         // Slam-in: the stamp scales from 2.4 down to 0.95 over the first 70% of
@@ -327,15 +327,15 @@ namespace TalleNo.App
                     }
                     row.style.top = num9 + 410f;
                     int count = loot.Count;
-                    // Left edge of a row of 84 px tiles with TickWatchingSeconds gaps, centred on
+                    // Left edge of a row of 84 px tiles with 10 gaps, centred on
                     // the overlay.
-                    float num14 = width / 2f - ((float)(count * 84) + (float)(count - 1) * TickWatchingSeconds) / 2f;
+                    float num14 = width / 2f - ((float)(count * 84) + (float)(count - 1) * 10f) / 2f;
                     for (int k = 0; k < count; k++)
                     {
-                        // The fly-in runs for 0.45 s and ends exactly at TL + k*BagFxGap. That is
+                        // The fly-in runs for 0.45 s and ends exactly at TL + k*0.12. That is
                         // when the same cell's scale-in begins, so each icon lands as its tile
                         // pops.
-                        float num15 = Prog(TL - 0.45f + (float)k * BagFxGap, 0.45f);
+                        float num15 = Prog(TL - 0.45f + (float)k * 0.12f, 0.45f);
                         bool flag = num15 > 0f && num15 < 1f;
                         fly[k].style.display = ((!flag) ? DisplayStyle.None : DisplayStyle.Flex);
                         if (flag)
@@ -354,13 +354,13 @@ namespace TalleNo.App
                             // Rotate.
                             fly[k].style.rotate = new Rotate(num15 * 6f * 57.29578f);
                         }
-                        float num17 = Prog(TL + (float)k * BagFxGap, 0.35f);
+                        float num17 = Prog(TL + (float)k * 0.12f, 0.35f);
                         // Clamped at zero so an easing value below zero can never give a negative
                         // scale.
                         cells[k].Item1.style.scale = new Scale(Vector2.one * Mathf.Max(0f, ChatWindowUI.FBack(num17)));
                         // The count ticks up from 0 to the final amount, starting 0.1 s after its
                         // tile pops. N0 adds group separators.
-                        cells[k].Item2.text = "×" + Mathf.RoundToInt(cells[k].Item3 * ChatWindowUI.FOut(Prog(TL + (float)k * BagFxGap + 0.1f, 0.7f))).ToString("N0");
+                        cells[k].Item2.text = "×" + Mathf.RoundToInt(cells[k].Item3 * ChatWindowUI.FOut(Prog(TL + (float)k * 0.12f + 0.1f, 0.7f))).ToString("N0");
                     }
                     float num18 = Prog(TL + 0.5f, 0.3f);
                     mat.style.top = num9 + 512f;

@@ -58,9 +58,9 @@ namespace TalleNo.App
                 }
                 dragging = false;
                 // A fling starts only if the last move came within 0.08 s of the release and the
-                // speed is at least ReelCellW per second. A slow drag, or one that paused before
+                // speed is at least 60 per second. A slow drag, or one that paused before
                 // release, just stops where it is.
-                if (Time.realtimeSinceStartup - lastT > 0.08f || Mathf.Abs(vel) < ReelCellW)
+                if (Time.realtimeSinceStartup - lastT > 0.08f || Mathf.Abs(vel) < 60f)
                 {
                     return;
                 }
@@ -290,12 +290,12 @@ namespace TalleNo.App
                 float shake = 0f;
                 float warn = 0f;
                 // Each stroke moves through phases: rise (ease-out cubic), a hold (last stroke
-                // only), a 0.07 s swing down to -40°, then a return to 0 over BagFxGap (ease-out
+                // only), a 0.07 s swing down to -40°, then a return to 0 over 0.12 (ease-out
                 // quad). The first stroke rises from 20°, the others from 0°.
                 for (int m = 0; m < n; m++)
                 {
                     bool last = m == n - 1;
-                    float up = last ? ReelCellW : 42f;
+                    float up = last ? 60f : 42f;
                     float rest = m == 0 ? 20f : 0f;
                     float upDur = last ? 0.42f : 0.2f;
                     if (t >= upAt[m] && t < upAt[m] + upDur)
@@ -308,7 +308,7 @@ namespace TalleNo.App
                         // During the hold, s grows from 0 toward 1 over Hold seconds and scales
                         // the card's shake. When risky is set, it also scales the red warning.
                         float s = (t - upAt[m] - 0.42f) / Hold;
-                        angle = up + Mathf.Sin(t * ReelCellW) * 2f;
+                        angle = up + Mathf.Sin(t * 60f) * 2f;
                         shake = 1.5f * s;
                         if (risky)
                         {
@@ -319,12 +319,12 @@ namespace TalleNo.App
                     {
                         angle = Mathf.Lerp(up, -40f, (t - swAt[m]) / 0.07f);
                     }
-                    else if (t >= hitAt[m] && t < hitAt[m] + BagFxGap)
+                    else if (t >= hitAt[m] && t < hitAt[m] + 0.12f)
                     {
-                        float r = (t - hitAt[m]) / BagFxGap;
+                        float r = (t - hitAt[m]) / 0.12f;
                         angle = Mathf.Lerp(-40f, 0f, 1f - (1f - r) * (1f - r));
                     }
-                    else if (t >= hitAt[m] + BagFxGap && m < n - 1 && t < upAt[m + 1])
+                    else if (t >= hitAt[m] + 0.12f && m < n - 1 && t < upAt[m + 1])
                     {
                         angle = 0f;
                     }
@@ -336,19 +336,19 @@ namespace TalleNo.App
                         hits++;
                         Color c1 = risky ? new Color(1f, 0.7f, 0.35f) : new Color(1f, 0.91f, 0.66f);
                         Color c2 = risky ? new Color(1f, 0.42f, 0.23f) : new Color(1f, 0.79f, 0.24f);
-                        int count = last ? EmblemCount : 9;
+                        int count = last ? 16 : 9;
                         for (int y = 0; y < count; y++)
                         {
                             // Each spark gets a random direction over a full circle and an extra
-                            // upward bias of ReelCellW. Every third spark is white, and the rest
+                            // upward bias of 60. Every third spark is white, and the rest
                             // alternate between the two tints.
                             float dir = (float)rnd.NextDouble() * 6.283f;
-                            float spd = ReelCellW + (float)rnd.NextDouble() * (last ? 180f : 120f);
+                            float spd = 60f + (float)rnd.NextDouble() * (last ? 180f : 120f);
                             sparks.Add((
                                 cx,
                                 cy - 6f,
                                 Mathf.Cos(dir) * spd,
-                                Mathf.Sin(dir) * spd - ReelCellW,
+                                Mathf.Sin(dir) * spd - 60f,
                                 t,
                                 0.35f + (float)rnd.NextDouble() * 0.3f,
                                 y % 3 == 0 ? Color.white : y % 2 == 0 ? c1 : c2
@@ -410,7 +410,7 @@ namespace TalleNo.App
                     : Color.white;
                 flash.style.opacity = flashA > 0f
                     ? flashA
-                    : warn * (BagFxGap + 0.1f * Mathf.Sin(t * 30f));
+                    : warn * (0.12f + 0.1f * Mathf.Sin(t * 30f));
                 cv.MarkDirtyRepaint();
                 // The strike ends once total seconds have passed since t0.
                 if (t >= total)
@@ -491,7 +491,7 @@ namespace TalleNo.App
                 }
                 if (fx.kind == 1 || fx.kind == 4)
                 {
-                    int rays = fx.jackpot ? EmblemCount : 12;
+                    int rays = fx.jackpot ? 16 : 12;
                     float spin = t * 70f;
                     for (int i = 0; i < rays; i++)
                     {
@@ -515,7 +515,7 @@ namespace TalleNo.App
                     float a;
                     if (fx.kind == 2)
                     {
-                        q = c + new Vector2(pdir[i].x * 18f * t, -40f * t - TickWatchingSeconds * i % 20f);
+                        q = c + new Vector2(pdir[i].x * 18f * t, -40f * t - 10f * i % 20f);
                         a = 0.35f * Mathf.Clamp01(1f - t / 1.3f);
                         pen.fillColor = new Color(0.6f, 0.64f, 0.7f, a);
                         pen.BeginPath();
@@ -599,7 +599,7 @@ namespace TalleNo.App
                 // The stamp pops in from 1.9× down to 0.92× in 0.14 s, then settles to 1×.
                 float pop = t < 0.14f
                     ? Mathf.Lerp(1.9f, 0.92f, t / 0.14f)
-                    : t < 0.26f ? Mathf.Lerp(0.92f, 1f, (t - 0.14f) / BagFxGap) : 1f;
+                    : t < 0.26f ? Mathf.Lerp(0.92f, 1f, (t - 0.14f) / 0.12f) : 1f;
                 stamp.style.scale = new Scale(Vector2.one * pop);
                 // The box fades in over the first 0.05 s and fades out over the last 0.45 s of
                 // dur.

@@ -399,8 +399,8 @@ namespace TalleNo.App
                     float a = ARamp(B0, TM - B0);
                     for (int r = 4; r >= 1; r--)
                     {
-                        p.fillColor = new Color(1f, 0.78f, 0.47f, BagFxGap);
-                        p.BeginPath(); p.Arc(new Vector2(178, IY), (14 + BagFxIcon * a) * r / 2, 0f, 360f, ArcDirection.Clockwise); p.Fill();
+                        p.fillColor = new Color(1f, 0.78f, 0.47f, 0.12f);
+                        p.BeginPath(); p.Arc(new Vector2(178, IY), (14 + 16f * a) * r / 2, 0f, 360f, ArcDirection.Clockwise); p.Fill();
                     }
                 }
             }
@@ -432,7 +432,7 @@ namespace TalleNo.App
                 if (burst && t >= ht[2] && shards == null)
                 {
                     float df = ARamp(ht[2] + 0.05f, 0.4f), sk = SimF();
-                    float iw = 50 - BagFxIcon * sk, y = FACE - iw / 2 + 2;
+                    float iw = 50 - 16f * sk, y = FACE - iw / 2 + 2;
                     p.strokeColor = new Color(1f, 0.35f, 0.24f, 0.9f * ARamp(ht[2] + 0.05f, 0.2f)); p.lineWidth = 1.6f;
                     p.lineJoin = LineJoin.Round;
                     p.BeginPath();
@@ -470,8 +470,8 @@ namespace TalleNo.App
                 for (int i = 0; i < 22; i++)
                 {
                     // Embers loop on a fixed cycle with staggered phases and need no state.
-                    float u = (t * BagFxGap + i * 0.137f) % 1;
-                    float x = (i * 97) % 380 + Mathf.Sin(t + i) * TickWatchingSeconds, y = 640 - u * 560;
+                    float u = (t * 0.12f + i * 0.137f) % 1;
+                    float x = (i * 97) % 380 + Mathf.Sin(t + i) * 10f, y = 640 - u * 560;
                     p.fillColor = new Color(1f, (140 + (i * 37) % 80) / 255f, 0.24f, 0.7f * Mathf.Sin(u * Mathf.PI));
                     FxRect(p, x, y, 2, 2);
                 }
@@ -485,7 +485,7 @@ namespace TalleNo.App
                 var Rays = new Vector2(190, 300);
                 var radIn = FK(ht, 0.05f, 0.5f) * (up ? 1 : 0.65f);
                 // More, brighter and faster rays are used for a rank-up.
-                int rays = up ? 24 : EmblemCount;
+                int rays = up ? 24 : 16;
                 float rot = t * (up ? 0.45f : 0.28f);
                 for (int i = 0; i < rays; i++)
                 {

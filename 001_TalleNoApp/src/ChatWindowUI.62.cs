@@ -15,12 +15,12 @@ namespace TalleNo.App
                 // The opening burst fires once, on the frame t crosses TM.
                 if (prev < TM && tt >= TM)
                 {
-                    Burst(178f, IY, EmblemCount, new Color[]
+                    Burst(178f, IY, 16, new Color[]
                     {
                         new Color(1f, 0.89f, 0.63f),
                         new Color(1f, 0.7f, 0.28f),
                         Color.white
-                    }, ReelCellW, 220f, 500f, 0.5f, -1.5707964f, 6.28f);
+                    }, 60f, 220f, 500f, 0.5f, -1.5707964f, 6.28f);
                     Shake(2f, 0.15f);
                 }
                 if (built)
@@ -66,18 +66,18 @@ namespace TalleNo.App
                             if (last & down)
                             {
                                 // A downgrade leaves 10 slow dull puffs and a burst leaves
-                                // EmblemCount fast ones. The start times are jittered so they
+                                // 16 fast ones. The start times are jittered so they
                                 // don't all appear together.
                                 for (int puff = 0; puff < 10; puff++)
                                 {
-                                    puffs.Add(new Vector4(178f + fy() * 40f, IY - TickWatchingSeconds, tt + fx() * 0.3f, 0.36f));
+                                    puffs.Add(new Vector4(178f + fy() * 40f, IY - 10f, tt + fx() * 0.3f, 0.36f));
                                 }
                             }
                             if (last & burst)
                             {
-                                for (int puff = 0; puff < EmblemCount; puff++)
+                                for (int puff = 0; puff < 16; puff++)
                                 {
-                                    puffs.Add(new Vector4(178f + fy() * ReelCellW, IY - TickWatchingSeconds, tt + fx() * 0.4f, 0.16f));
+                                    puffs.Add(new Vector4(178f + fy() * 60f, IY - 10f, tt + fx() * 0.4f, 0.16f));
                                 }
                             }
                         }
@@ -95,8 +95,8 @@ namespace TalleNo.App
                         }
                         shards = ChatWindowUI.PrismShards(cracked ?? lumpT, 84, new Color(1f, 0.35f, 0.2f));
                         float shape = SimF();
-                        float height = 50f - BagFxIcon * shape;
-                        float width = ReelStep + 30f * shape;
+                        float height = 50f - 16f * shape;
+                        float width = 66f + 30f * shape;
                         float top = FACE - height / 2f + 2f;
                         foreach (ChatWindowUI.FxShard shard in shards)
                         {
@@ -138,7 +138,7 @@ namespace TalleNo.App
                                 {
                                     x = fx() * 380f,
                                     y = -20f - fx() * 80f,
-                                    vx = fy() * ReelCellW,
+                                    vx = fy() * 60f,
                                     vy = 130f + fx() * 160f,
                                     r = fx() * 6f,
                                     w = fy() * 12f,
@@ -178,10 +178,10 @@ namespace TalleNo.App
                         confs[index] = conf;
                     }
                 }
-                // Only the newest LupinKeep puffs are kept.
-                if (puffs.Count > LupinKeep)
+                // Only the newest 40 puffs are kept.
+                if (puffs.Count > 40)
                 {
-                    puffs.RemoveRange(0, puffs.Count - LupinKeep);
+                    puffs.RemoveRange(0, puffs.Count - 40);
                 }
             }
 
@@ -274,10 +274,10 @@ namespace TalleNo.App
                         shakeY += fy() * 2f * shake.Item1 * (1f - progress);
                     }
                 }
-                // Only the newest LupinKeep shakes are kept, with the oldest removed first.
-                if (shakes.Count > LupinKeep)
+                // Only the newest 40 shakes are kept, with the oldest removed first.
+                if (shakes.Count > 40)
                 {
-                    shakes.RemoveRange(0, shakes.Count - LupinKeep);
+                    shakes.RemoveRange(0, shakes.Count - 40);
                 }
                 // zoomIn eases from 0 to 1 over 0.8 s starting at TM - 0.15. Once the result is
                 // built it eases back to 0 over 0.6 s starting 0.7 s before rampEnd().
@@ -294,8 +294,8 @@ namespace TalleNo.App
                 Color heatColor = ChatWindowUI.Ramp(ChatWindowUI.HeatRamp, heat);
                 float flicker = 0.85f + 0.15f * Mathf.Sin(t * 9f) * Mathf.Sin(t * 3.3f);
                 dim.style.opacity = 0.15f + 0.25f * ARamp(hits[0], 2f) + 0.5f * (1f - ARamp(0f, 0.35f));
-                fireA.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, (0.3f + BagFxGap * Mathf.Sin(t * 2f)) * flicker);
-                fireB.style.unityBackgroundImageTintColor = new Color(1f, 0.47f, 0.16f, BagFxGap * flicker);
+                fireA.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, (0.3f + 0.12f * Mathf.Sin(t * 2f)) * flicker);
+                fireB.style.unityBackgroundImageTintColor = new Color(1f, 0.47f, 0.16f, 0.12f * flicker);
                 float anvilAlpha = ((built && !burst) ? (1f - 0.8f * ARamp(rampEnd() - 0.3f, 0.5f)) : 1f);
                 anvil.style.opacity = anvSh.style.opacity = anvilAlpha;
                 float recoil = 0f;
@@ -305,7 +305,7 @@ namespace TalleNo.App
                     {
                         // The recoil is the strongest exponential decay across past hits. It is 1
                         // at the moment of a hit and squashes the ingot and nudges the anvil.
-                        recoil = Mathf.Max(recoil, Mathf.Exp(-(t - hits[hitIndex]) * BagFxIcon));
+                        recoil = Mathf.Max(recoil, Mathf.Exp(-(t - hits[hitIndex]) * 16f));
                     }
                 }
                 anvil.style.translate = new StyleTranslate(new Translate(new Length(0f), new Length(recoil * 2.5f)));
@@ -349,10 +349,10 @@ namespace TalleNo.App
                     // FBack gives the ingot an overshoot pop over 0.35 s as it appears.
                     float pop = ChatWindowUI.FBack(ARamp(TM - 0.15f, 0.35f));
                     float shape = (built ? SimF() : 0f);
-                    float ingotW = (ReelStep + 30f * shape) * pop;
-                    float ingotH = (50f - BagFxIcon * shape) * pop * (1f - 0.25f * recoil);
+                    float ingotW = (66f + 30f * shape) * pop;
+                    float ingotH = (50f - 16f * shape) * pop * (1f - 0.25f * recoil);
                     // After the last hit of a failing forge the ingot trembles by ±1.5 px.
-                    float jitter = (burst && t > hits[2]) ? (Mathf.Sin(t * ReelCellW) * 1.5f) : 0f;
+                    float jitter = (burst && t > hits[2]) ? (Mathf.Sin(t * 60f) * 1.5f) : 0f;
                     float ingotY = FACE - ingotH / 2f + 2f;
                     float drawW = ingotW * (1f + 0.2f * recoil);
                     ChatWindowUI.FxPlace(ingot, 178f + jitter - drawW / 2f, ingotY - ingotH / 2f, drawW, ingotH);
@@ -370,7 +370,7 @@ namespace TalleNo.App
                     float rarityGlow = ((built && !burst && t >= hits[2]) ? ARamp(hits[2], 0.4f) : 0f);
                     ingRar.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(rc, Color.white, 0.3f), ((down ? 0.25f : 0.7f) * rarityGlow) * (0.8f + 0.2f * Mathf.Sin(t * 12f)));
                     float reveal = ((built && !burst && t >= rampEnd() - 0.5f) ? ARamp(rampEnd() - 0.5f, 0.5f) : 0f);
-                    ChatWindowUI.FxPlace(ingGlow, 118f - 40f * reveal, ingotY - ReelCellW - 40f * reveal, 120f + 80f * reveal, 120f + 80f * reveal);
+                    ChatWindowUI.FxPlace(ingGlow, 118f - 40f * reveal, ingotY - 60f - 40f * reveal, 120f + 80f * reveal, 120f + 80f * reveal);
                     ingGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(heatColor, Color.white, reveal), Mathf.Min(1f, 0.35f * heat + 0.9f * reveal));
                 }
                 if (shards != null)
@@ -421,7 +421,7 @@ namespace TalleNo.App
                             for (int gj = 0; gj < 2; gj++)
                             {
                                 ghost[gj].style.display = (StyleEnum<DisplayStyle>)DisplayStyle.Flex;
-                                ghost[gj].style.rotate = new StyleRotate(new Rotate(new Angle(hammerAngle.Value - ((gj == 0) ? TickWatchingSeconds : 5f))));
+                                ghost[gj].style.rotate = new StyleRotate(new Rotate(new Angle(hammerAngle.Value - ((gj == 0) ? 10f : 5f))));
                                 ghost[gj].style.opacity = ((gj == 0) ? 0.25f : 0.45f);
                             }
                         }
@@ -435,11 +435,11 @@ namespace TalleNo.App
                     float settle = ChatWindowUI.FIO(ARamp(rampEnd() - 0.2f, 0.6f));
                     float itemX = Mathf.Lerp(178f, 190f, settle);
                     float itemY = Mathf.Lerp(FACE - 20f, 300f, settle) + ((shown > 0.8f) ? (Mathf.Sin(t * 2.4f) * 3f) : 0f);
-                    float itemSize = Mathf.Lerp(ReelCellW, 132f, settle);
+                    float itemSize = Mathf.Lerp(60f, 132f, settle);
                     revItem.style.display = (StyleEnum<DisplayStyle>)DisplayStyle.Flex;
                     ChatWindowUI.FxPlace(revItem, itemX - itemSize / 2f, itemY - itemSize / 2f, itemSize, itemSize);
                     revWhite.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, 1f - ARamp(rampEnd(), 0.45f));
-                    ChatWindowUI.FxPlace(revGlow, TickWatchingSeconds, 120f, 360f, 360f);
+                    ChatWindowUI.FxPlace(revGlow, 10f, 120f, 360f, 360f);
                     revGlow.style.opacity = ARamp(rampEnd(), 0.4f);
                     revGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(Color.Lerp(rc, Color.white, 0.25f), up ? 0.6f : 0.42f);
                     ChatWindowUI.FxPlace(revAura, itemX - itemSize * 0.8f, itemY - itemSize * 0.8f, itemSize * 1.6f, itemSize * 1.6f);
@@ -521,7 +521,7 @@ namespace TalleNo.App
                     // is shown at once.
                     float rise = (fired.Contains("skip") ? 1f : ARamp(start, child.ClassListContains("ap-btns") ? 0.26f : 0.4f));
                     child.style.opacity = rise;
-                    child.style.translate = new StyleTranslate(new Translate(new Length(0f), new Length(TickWatchingSeconds * (1f - ChatWindowUI.FOut(rise)))));
+                    child.style.translate = new StyleTranslate(new Translate(new Length(0f), new Length(10f * (1f - ChatWindowUI.FOut(rise)))));
                 }
                 skipTip.style.opacity = ((built && t >= revEnd()) ? 0f : 1f);
                 backCv.MarkDirtyRepaint();
@@ -809,7 +809,7 @@ namespace TalleNo.App
 
             internal float TRise()
             {
-                return TBreak() + BagFxGap;
+                return TBreak() + 0.12f;
             }
 
             internal float asr()

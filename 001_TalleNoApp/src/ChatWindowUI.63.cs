@@ -13,8 +13,8 @@ namespace TalleNo.App
             internal float Glow(float tt)
             {
                 // Before the drop finishes, the glow tracks how much ore has landed; with landed =
-                // N it reaches BagFxGap + 0.72.
-                if (tt < TDropEnd) return BagFxGap + 0.72f * landed / N;
+                // N it reaches 0.12 + 0.72.
+                if (tt < TDropEnd) return 0.12f + 0.72f * landed / N;
                 return 0.84f + 0.16f * FK(tt, TDropEnd, 0.5f);
             }
 
@@ -437,9 +437,9 @@ namespace TalleNo.App
                         p.strokeColor = WithA(MetalColor(t, 1f), (1f - k) * 0.9f);
                         p.lineWidth = 1.2f;
                         p.BeginPath();
-                        // A bubble's x is scaled by rx / ReelCellW so bubbles spread with the
+                        // A bubble's x is scaled by rx / 60 so bubbles spread with the
                         // current pool width, and each one grows and fades over 0.5 s.
-                        p.Arc(c + new Vector2(b.x * rx / ReelCellW, b.y), 1.5f + 3f * k, 0f, 360f);
+                        p.Arc(c + new Vector2(b.x * rx / 60f, b.y), 1.5f + 3f * k, 0f, 360f);
                         p.Stroke();
                     }
                     foreach (Vector2 r in ripples)

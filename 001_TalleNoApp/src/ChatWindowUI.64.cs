@@ -15,7 +15,7 @@ namespace TalleNo.App
                 // A fixed seed gives the same scorch marks every frame, so they stay put and only
                 // flicker in brightness.
                 var r2 = new System.Random(9); float e = FK(t, TBoom(), 0.9f);
-                for (int i = 0; i < 60; i++) { float x = (float)r2.NextDouble() * 108, y = (float)r2.NextDouble() * 108; p.fillColor = new Color(1, 0.27f, BagFxGap, 0.55f * (1 - e * 0.6f) * (0.6f + 0.4f * Mathf.Sin(t * 9 + i))); FxRect(p, x, y, 2 + (float)r2.NextDouble() * 5, 1.5f); }
+                for (int i = 0; i < 60; i++) { float x = (float)r2.NextDouble() * 108, y = (float)r2.NextDouble() * 108; p.fillColor = new Color(1, 0.27f, 0.12f, 0.55f * (1 - e * 0.6f) * (0.6f + 0.4f * Mathf.Sin(t * 9 + i))); FxRect(p, x, y, 2 + (float)r2.NextDouble() * 5, 1.5f); }
             }
 
             internal void DrawMain(Painter2D p, float w, float h)
@@ -24,7 +24,7 @@ namespace TalleNo.App
                 {
                     float rat = PourIn(t);
                     var c = Wob(LIP + new Vector2(6, 2), rat);
-                    var vv = c + new Vector2(12, BagFxIcon);
+                    var vv = c + new Vector2(12, 16f);
                     var mpt = SPRUE;
                     float ip = FOut(FK(t, TPour(), 0.16f));
                     float ic = FK(t, TPourEnd(), 0.22f); ic *= ic;
@@ -41,7 +41,7 @@ namespace TalleNo.App
                     // last on top.
                     p.strokeColor = WithA(edge, 0.18f); p.lineWidth = 26 * wd; p.BeginPath(); for (int i = 0; i <= 24; i++) if (i == 0) p.MoveTo(pts[i]); else p.LineTo(pts[i]); p.Stroke();
                     p.strokeColor = WithA(edge, 0.3f); p.lineWidth = 15 * wd; p.BeginPath(); for (int i = 0; i <= 24; i++) if (i == 0) p.MoveTo(pts[i]); else p.LineTo(pts[i]); p.Stroke();
-                    for (int i = 1; i < pts.Length; i++) { p.strokeColor = Color.Lerp(edge, body, 0.3f); p.lineWidth = Mathf.Lerp(TickWatchingSeconds, 6.5f, i / 24f) * wd; p.BeginPath(); p.MoveTo(pts[i - 1]); p.LineTo(pts[i]); p.Stroke(); }
+                    for (int i = 1; i < pts.Length; i++) { p.strokeColor = Color.Lerp(edge, body, 0.3f); p.lineWidth = Mathf.Lerp(10f, 6.5f, i / 24f) * wd; p.BeginPath(); p.MoveTo(pts[i - 1]); p.LineTo(pts[i]); p.Stroke(); }
                     p.strokeColor = WithA(body, 0.85f); p.lineWidth = 3.4f * wd; p.BeginPath(); for (int i = 0; i <= 24; i++) if (i == 0) p.MoveTo(pts[i]); else p.LineTo(pts[i]); p.Stroke();
                     p.strokeColor = new Color(1, 1, 1, 0.45f); p.lineWidth = 1.6f * wd;
                     for (int i = 0; i < 4; i++)
@@ -53,7 +53,7 @@ namespace TalleNo.App
                         int kk = Mathf.Min(24, k + 2);
                         p.BeginPath(); p.MoveTo(pts[k]); p.LineTo(pts[kk]); p.Stroke();
                     }
-                    for (int k = 4; k >= 1; k--) { p.fillColor = WithA(body, BagFxGap); p.BeginPath(); p.Arc(mpt, TickWatchingSeconds * k, 0, 360); p.Fill(); }
+                    for (int k = 4; k >= 1; k--) { p.fillColor = WithA(body, 0.12f); p.BeginPath(); p.Arc(mpt, 10f * k, 0, 360); p.Fill(); }
                 }
                 foreach (var b in beams)
                 {
@@ -84,7 +84,7 @@ namespace TalleNo.App
                     else
                     {
                         p.fillColor = WithA(q.c, life); p.BeginPath(); p.Arc(new Vector2(q.x, q.y), q.sz * (0.5f + life * 0.5f), 0, 360); p.Fill();
-                        p.fillColor = WithA(q.c, life * BagFxGap); p.BeginPath(); p.Arc(new Vector2(q.x, q.y), q.sz * 2, 0, 360); p.Fill();
+                        p.fillColor = WithA(q.c, life * 0.12f); p.BeginPath(); p.Arc(new Vector2(q.x, q.y), q.sz * 2, 0, 360); p.Fill();
                     }
                 }
                 foreach (var g in glints)
@@ -97,7 +97,7 @@ namespace TalleNo.App
                     float k = (t - s.at) / s.life; if (k < 0 || k > 1) continue;
                     float rad = s.r0 + k * 34;
                     float age = t - s.at;
-                    var col = s.dark ? new Color(BagFxGap, 0.09f, 0.085f) : new Color(0.92f, 0.93f, 0.95f);
+                    var col = s.dark ? new Color(0.12f, 0.09f, 0.085f) : new Color(0.92f, 0.93f, 0.95f);
                     for (int j = 6; j >= 1; j--)
                     {
                         p.fillColor = WithA(col, (s.dark ? 0.09f : 0.05f) * (1 - k));
@@ -118,9 +118,8 @@ namespace TalleNo.App
                         if (f < 1)
                         {
                             p.strokeColor = new Color(0.88f, 0.22f, 0.22f, 1 - f); p.lineWidth = 3;
-                            // Each dash spans 14 of every 22.5 degrees. This fills the circle only
-                            // if EmblemCount is 16.
-                            for (int i = 0; i < EmblemCount; i++) { float a0 = i * 22.5f; p.BeginPath(); p.Arc(MC, 20 + 200 * FOut(f), a0, a0 + 14); p.Stroke(); }
+                            // Each dash spans 14 of every 22.5 degrees, 16 dashes around the circle.
+                            for (int i = 0; i < 16; i++) { float a0 = i * 22.5f; p.BeginPath(); p.Arc(MC, 20 + 200 * FOut(f), a0, a0 + 14); p.Stroke(); }
                         }
                     }
                     return;
@@ -193,7 +192,7 @@ namespace TalleNo.App
                 for (int i = 0; i < N; i++)
                 {
                     float td = TDrop + i * GAP + 0.42f;
-                    if (prev < td && tt >= td) { landed++; var src = Wob(OPEN + new Vector2(0, 4), 0); Burst(src.x + Ser() * 20, src.y, lots > 1 ? 3 : 7, MetalColor(tt, 1), MetalColor(tt, .8f), ReelCellW, 200, 900, .6f); ripples.Add(new Vector2(Ser() * 24, tt)); wobV += (i % 2 == 1 ? 0.6f : -0.6f) * (lots > 1 ? 0.3f : 1); Shake(lots > 1 ? 0.6f : 1.6f, BagFxGap); }
+                    if (prev < td && tt >= td) { landed++; var src = Wob(OPEN + new Vector2(0, 4), 0); Burst(src.x + Ser() * 20, src.y, lots > 1 ? 3 : 7, MetalColor(tt, 1), MetalColor(tt, .8f), 60f, 200, 900, .6f); ripples.Add(new Vector2(Ser() * 24, tt)); wobV += (i % 2 == 1 ? 0.6f : -0.6f) * (lots > 1 ? 0.3f : 1); Shake(lots > 1 ? 0.6f : 1.6f, 0.12f); }
                 }
                 // Damped spring on the wobble: stiffness 90 pulls wob back to zero, damping 6
                 // drains wobV. Velocity is updated before position, a semi-implicit Euler step
@@ -204,20 +203,20 @@ namespace TalleNo.App
                 // independent of frame rate. Example: dt 0.016 and a 1 gives a 0.42 chance, about
                 // 26 bubbles per second.
                 if (tt < TPourEnd() && a > 0.5f && Rand01() < dt * 26 * a) bubbles.Add(new Vector3(Ser() * 70, 1.5f, tt));
-                if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24 * a) { var h2 = Wob(OPEN, PourIn(tt)); parts.Add(new FxQ { x = h2.x + Ser() * ReelCellW, y = h2.y, vx = Ser() * 30, vy = -50 - Rand01() * ReelCellW, g = -20, life = 1.1f + Rand01(), sz = 1 + Rand01() * 1.6f, c = MetalColor(tt, 0.9f) }); }
-                if (Rand01() < dt * 5) parts.Add(new FxQ { x = -40 + Rand01() * 460, y = 560, vx = Ser() * TickWatchingSeconds, vy = -25 - Rand01() * 25, g = 0, life = 3 + Rand01() * 2, sz = 1 + Rand01(), c = new Color(1, 0.6f, 0.25f, 0.7f) });
+                if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24 * a) { var h2 = Wob(OPEN, PourIn(tt)); parts.Add(new FxQ { x = h2.x + Ser() * 60f, y = h2.y, vx = Ser() * 30, vy = -50 - Rand01() * 60f, g = -20, life = 1.1f + Rand01(), sz = 1 + Rand01() * 1.6f, c = MetalColor(tt, 0.9f) }); }
+                if (Rand01() < dt * 5) parts.Add(new FxQ { x = -40 + Rand01() * 460, y = 560, vx = Ser() * 10f, vy = -25 - Rand01() * 25, g = 0, life = 3 + Rand01() * 2, sz = 1 + Rand01(), c = new Color(1, 0.6f, 0.25f, 0.7f) });
                 if (built && tt > TPour() + 0.15f && tt < TPourEnd())
                 {
                     if (Rand01() < dt * 40) Burst(SPRUE.x + Ser() * 8, SPRUE.y, 2, MetalColor(tt, 1), MetalColor(tt, .85f), 40, 150, 900, .5f);
                     if (GlintOn(tt) && Rand01() < dt * 30) glints.Add(new Vector3(MC.x - 54 + Rand01() * 108, MC.y - 54 + 108 * (1 - RiseK(tt)) + Rand01() * 108 * RiseK(tt), tt));
-                    if (SteamOn(tt) && Rand01() < dt * 14) steam.Add(new FxSteam { x = MC.x + Ser() * 80, y = MC.y - 40 + Rand01() * 50, vx = Ser() * BagFxIcon, vy = -30 - Rand01() * 30, r0 = 6 + Rand01() * 8, at = tt, life = 1.2f, dark = true });
+                    if (SteamOn(tt) && Rand01() < dt * 14) steam.Add(new FxSteam { x = MC.x + Ser() * 80, y = MC.y - 40 + Rand01() * 50, vx = Ser() * 16f, vy = -30 - Rand01() * 30, r0 = 6 + Rand01() * 8, at = tt, life = 1.2f, dark = true });
                 }
                 if (up && prev < TUpLip() && tt >= TUpLip()) { Stop(0.26f); Flash(new Color(1, .84f, .42f), 0.5f, 0.45f); Shake(5, 0.35f); Burst(SPRUE.x, SPRUE.y + 30, 30, new Color(1, .96f, .78f), new Color(1, .82f, .29f), 120, 320, 500, .9f); }
-                if (burst && prev < TBurstLip() && tt >= TBurstLip()) { Stop(0.16f); Shake(3, 0.3f); Burst(SPRUE.x, SPRUE.y + 20, 14, new Color(.48f, .1f, .04f), new Color(.16f, .1f, .08f), ReelCellW, 200, 700, 0.7f); }
+                if (burst && prev < TBurstLip() && tt >= TBurstLip()) { Stop(0.16f); Shake(3, 0.3f); Burst(SPRUE.x, SPRUE.y + 20, 14, new Color(.48f, .1f, .04f), new Color(.16f, .1f, .08f), 60f, 200, 700, 0.7f); }
                 if (prev < TBoom() && tt >= TBoom())
                 {
                     for (int k = 0; k < 18; k++) steam.Add(new FxSteam { x = MC.x - 50 + Rand01() * 100, y = MC.y - 70 + Rand01() * 90, vx = Ser() * 20, vy = -30 - Rand01() * 40, r0 = 8 + Rand01() * 12, at = tt + Rand01() * 0.5f, life = 1.3f + Rand01() * 0.6f, dark = burst });
-                    Burst(MC.x, MC.y - 30, EmblemCount, burst ? new Color(0.54f, 0.16f, 0.06f) : new Color(1, 0.7f, 0.35f), burst ? new Color(0.23f, 0.13f, 0.1f) : new Color(1, 0.88f, 0.63f), 30, 110, 300, 0.5f);
+                    Burst(MC.x, MC.y - 30, 16, burst ? new Color(0.54f, 0.16f, 0.06f) : new Color(1, 0.7f, 0.35f), burst ? new Color(0.23f, 0.13f, 0.1f) : new Color(1, 0.88f, 0.63f), 30, 110, 300, 0.5f);
                 }
                 for (int st = 1; st <= 3; st++)
                 {
@@ -269,30 +268,30 @@ namespace TalleNo.App
                     {
                         Flash(new Color(0.47f, 0.08f, 0.04f), 0.45f, 0.5f);
                         Burst(MC.x, MC.y, 30, new Color(0.88f, 0.22f, 0.22f), new Color(0.35f, 0.1f, 0.06f), 120, 380, 700, 0.9f);
-                        for (int k = 0; k < 22; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 180, y = MC.y + Ser() * 110, vx = Ser() * ReelCellW, vy = -20 - Rand01() * 50, r0 = 14 + Rand01() * BagFxIcon, at = tt + Rand01() * 0.2f, life = 1.8f + Rand01() * 0.8f, dark = true });
+                        for (int k = 0; k < 22; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 180, y = MC.y + Ser() * 110, vx = Ser() * 60f, vy = -20 - Rand01() * 50, r0 = 14 + Rand01() * 16f, at = tt + Rand01() * 0.2f, life = 1.8f + Rand01() * 0.8f, dark = true });
                     }
                     else
                     {
                         Flash(Color.white, 0.85f, 0.4f);
-                        Burst(MC.x, MC.y, LupinKeep, rc, Color.Lerp(rc, Color.white, 0.5f), 150, 460, 380, 0.9f);
+                        Burst(MC.x, MC.y, 40, rc, Color.Lerp(rc, Color.white, 0.5f), 150, 460, 380, 0.9f);
                     }
                     // The break shatters the mould into heavy debris spread over a 250 x 171 area
                     // from MOLD. The burst case throws more, larger and darker fragments.
-                    for (int k = 0; k < (burst ? 70 : LupinKeep); k++)
+                    for (int k = 0; k < (burst ? 70 : 40); k++)
                         parts.Add(new FxQ { x = MOLD.x + Rand01() * 250, y = MOLD.y + Rand01() * 171, vx = Ser() * 400, vy = -Rand01() * 300, g = 1100, life = 0.9f, sz = 2 + Rand01() * (burst ? 5 : 3), c = burst ? (Rand01() < 0.5f ? (Color)new Color32(29, 20, 17, 255) : new Color32(58, 26, 18, 255)) : (Rand01() < 0.5f ? (Color)new Color32(176, 138, 90, 255) : new Color32(110, 84, 54, 255)), dull = true });
                 }
-                if (burst && prev < TBreak() + 0.32f && tt >= TBreak() + 0.32f) { Shake(4, 0.25f); Burst(MC.x, MC.y + 90, EmblemCount, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40, 140, 900, 0.6f); }
+                if (burst && prev < TBreak() + 0.32f && tt >= TBreak() + 0.32f) { Shake(4, 0.25f); Burst(MC.x, MC.y + 90, 16, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40, 140, 900, 0.6f); }
                 if (burst && prev < TBreak() + 0.8f && tt >= TBreak() + 0.8f)
                 {
                     Burst(MC.x, MC.y + 40, 10, new Color(0.88f, 0.22f, 0.22f), new Color(1, 0.48f, 0.29f), 30, 90, 500, 0.5f);
-                    for (int k = 0; k < 8; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 40, y = MC.y + 44, vx = Ser() * 20, vy = -30 - Rand01() * 30, r0 = TickWatchingSeconds + Rand01() * TickWatchingSeconds, at = tt, life = 1.6f, dark = true });
+                    for (int k = 0; k < 8; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 40, y = MC.y + 44, vx = Ser() * 20, vy = -30 - Rand01() * 30, r0 = 10f + Rand01() * 10f, at = tt, life = 1.6f, dark = true });
                 }
                 if (up && prev < TRise() + 0.5f && tt >= TRise() + 0.5f)
                 {
                     Flash(new Color(1, .84f, .42f), 0.35f, 0.5f);
                     var cc = new Color32[] { new Color32(255, 201, 60, 255), new Color32(224, 57, 57, 255), new Color32(79, 179, 232, 255), new Color32(47, 168, 79, 255), new Color32(155, 107, 224, 255) };
                     float cw = over.layout.width;
-                    for (int i = 0; i < 80; i++) confs.Add(new FxConf { x = Rand01() * cw, y = -20 - Rand01() * ReelCellW, vx = Ser() * ReelCellW, vy = 120 + Rand01() * 160, r = Rand01() * 6, w = Ser() * 12, c = cc[i % 5], at = tt + Rand01() * 0.3f });
+                    for (int i = 0; i < 80; i++) confs.Add(new FxConf { x = Rand01() * cw, y = -20 - Rand01() * 60f, vx = Ser() * 60f, vy = 120 + Rand01() * 160, r = Rand01() * 6, w = Ser() * 12, c = cc[i % 5], at = tt + Rand01() * 0.3f });
                 }
                 // The loop walks backward so RemoveAt does not shift particles that have not been
                 // visited yet.
@@ -315,7 +314,7 @@ namespace TalleNo.App
                 if (steam.Count > 80) steam.RemoveRange(0, steam.Count - 80);
                 if (glints.Count > 60) glints.RemoveRange(0, glints.Count - 60);
                 if (beams.Count > 60) beams.RemoveRange(0, beams.Count - 60);
-                if (bubbles.Count > LupinKeep) bubbles.RemoveRange(0, bubbles.Count - LupinKeep);
+                if (bubbles.Count > 40) bubbles.RemoveRange(0, bubbles.Count - 40);
             }
         }
     }

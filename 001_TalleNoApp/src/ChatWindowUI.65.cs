@@ -82,11 +82,11 @@ namespace TalleNo.App
                 // every frame, so the path doesn't jitter.
                 var rndI = new System.Random(i * 31 + 7);
                 float x0 = 30f + (float)rndI.NextDouble() * 200f;
-                Vector2 T2 = Wob(OPEN + new Vector2(0f, BagFxIcon), 0f);
+                Vector2 T2 = Wob(OPEN + new Vector2(0f, 16f), 0f);
                 float tx = T2.x + ((float)rndI.NextDouble() - 0.5f) * 30f;
                 // Lerped straight line lifted by a sine hump, giving an arc that peaks mid-fall by
-                // ReelCellW pixels.
-                float x = Mathf.Lerp(x0, tx, k), y = Mathf.Lerp(-40f, T2.y, k) - Mathf.Sin(k * Mathf.PI) * ReelCellW;
+                // 60 pixels.
+                float x = Mathf.Lerp(x0, tx, k), y = Mathf.Lerp(-40f, T2.y, k) - Mathf.Sin(k * Mathf.PI) * 60f;
                 ores[i].style.display = DisplayStyle.Flex;
                 FxPlace(ores[i], x - 13, y - 13, 26, 26);
                 ores[i].style.rotate = new Rotate(new Angle(k * (4f + (float)rndI.NextDouble() * 4f) * Mathf.Rad2Deg));
@@ -130,7 +130,7 @@ namespace TalleNo.App
                 // Squaring the flash makes the lava-to-solid colour change start slowly and finish
                 // quickly.
                 fillSil.style.unityBackgroundImageTintColor = Color.Lerp(lavaT, solidCol, bFlash * bFlash);
-                fillDet.style.opacity = (burst ? BagFxGap : 0.32f) * (1 - bFlash);
+                fillDet.style.opacity = (burst ? 0.12f : 0.32f) * (1 - bFlash);
                 fillGlow.style.opacity = fill > 0f ? (1f - bFlash) * 0.9f : 0f;
                 fillGlow.style.unityBackgroundImageTintColor = WithA(lavaT, 0.6f);
                 coolArt.style.opacity = burst ? 0f : FK(t, TBoom() + 0.35999998f, 0.54f);
@@ -180,7 +180,7 @@ namespace TalleNo.App
                 // Slag drops 44 px over 0.32 s with an ease-in, then does one 6 px bounce over
                 // 0.25 s.
                 float dropY = MC.y + 44f * drop * drop - (il > 0.32f ? 6f * Mathf.Sin(FK(il, 0.32f, 0.25f) * Mathf.PI) : 0f);
-                float expand = FOut(FK(il, 0.8f, 0.5f)) * BagFxIcon;
+                float expand = FOut(FK(il, 0.8f, 0.5f)) * 16f;
                 slagL.style.display = slagR.style.display = DisplayStyle.Flex;
                 FxPlace(slagL, MC.x - 54 - expand, dropY - 54, 54, 108); FxPlace(slagLi, 0, 0, 108, 108);
                 FxPlace(slagR, MC.x + expand, dropY - 54, 54, 108); FxPlace(slagRi, -54, 0, 108, 108);
@@ -191,9 +191,9 @@ namespace TalleNo.App
 
             float bFlOpacity = 0f; Color bFlCol = Color.white;
             foreach (var fl in flashes) { float k = (t - fl.Item3) / fl.Item4; if (k < 0 || k > 1) continue;
-                // Flash envelope: linear rise over the first BagFxGap of its span, then linear
+                // Flash envelope: linear rise over the first 0.12 of its span, then linear
                 // decay; only the brightest flash active this frame is shown.
-                float a = fl.Item2 * (k < BagFxGap ? k / BagFxGap : (1 - (k - BagFxGap) / 0.88f));
+                float a = fl.Item2 * (k < 0.12f ? k / 0.12f : (1 - (k - 0.12f) / 0.88f));
                 if (a > bFlOpacity) { bFlOpacity = a; bFlCol = fl.Item1; } }
             flash.style.backgroundColor = bFlCol; flash.style.opacity = bFlOpacity;
 
@@ -228,7 +228,7 @@ namespace TalleNo.App
                         mi.style.opacity = Mathf.Clamp01(k / 0.6f); mi.style.scale = new Scale(Vector2.one * (k < 0.6f ? Mathf.Lerp(0.3f, 1.15f, k / 0.6f) : Mathf.Lerp(1.15f, 1f, (k - 0.6f) / 0.4f)));
                     }
                 if (st.ClassListContains("ap-btns") && st.userData is float bat)
-                { float k = FK(t, bat, 0.26f); st.style.opacity = k; st.style.translate = new Translate(new Length(0), new Length(TickWatchingSeconds * (1f - k))); }
+                { float k = FK(t, bat, 0.26f); st.style.opacity = k; st.style.translate = new Translate(new Length(0), new Length(10f * (1f - k))); }
             }
             skipTip.style.opacity = t >= ass() ? 0f : 1f;
 
@@ -262,7 +262,7 @@ namespace TalleNo.App
             // 금빛 후광 — 흔들기 중엔 숨긴다
             if (phase != "shake")
                 for (int i = 4; i >= 1; i--)
-                { var c = gold; c.a = 0.08f; p.fillColor = c; p.BeginPath(); p.Arc(new Vector2(cx, cy - TickWatchingSeconds), 18f * i, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Fill(); }
+                { var c = gold; c.a = 0.08f; p.fillColor = c; p.BeginPath(); p.Arc(new Vector2(cx, cy - 10f), 18f * i, (Angle)0f, (Angle)360f, ArcDirection.Clockwise); p.Fill(); }
             foreach (var cn in coins)
             {
                 // Horizontal width follows cos of the spin phase, floored at 15% so an edge-on
@@ -278,7 +278,7 @@ namespace TalleNo.App
                 // Flip coin rises 150 px and falls over 1.4 s while spinning at 26 rad/s.
                 float k = Mathf.Clamp01(PhaseT() / 1.4f), arc = cy + 110f - Mathf.Sin(k * Mathf.PI) * 150f, fl = Mathf.Cos(PhaseT() * 26f), wdt = Mathf.Max(0.08f, Mathf.Abs(fl)) * 26f;
                 p.fillColor = fl > 0 ? gold : new Color(0.69f, 0.54f, 0.13f); p.BeginPath();
-                for (int i = 0; i <= EmblemCount; i++) { float a = i * Mathf.PI * 2f / BagFxIcon; var P = new Vector2(cx + Mathf.Cos(a) * wdt, arc + Mathf.Sin(a) * 26f); if (i == 0) p.MoveTo(P); else p.LineTo(P); }
+                for (int i = 0; i <= 16; i++) { float a = i * Mathf.PI * 2f / 16f; var P = new Vector2(cx + Mathf.Cos(a) * wdt, arc + Mathf.Sin(a) * 26f); if (i == 0) p.MoveTo(P); else p.LineTo(P); }
                 p.ClosePath(); p.Fill();
             }
         }

@@ -42,7 +42,7 @@ namespace TalleNo.App
                 float half = hasFrames ? 56f : 36f;
                 chest.style.left = cx - half;
                 chest.style.top = cy - half;
-                amt.style.top = cy + ReelCellW;
+                amt.style.top = cy + 60f;
                 row.style.top = cy + 112f;
                 cap.style.top = cy + 176f;
                 cap2.style.top = cy + 198f;
@@ -82,7 +82,7 @@ namespace TalleNo.App
                 if (phase == "shake")
                 {
                     float k = PhaseT();
-                    chest.style.translate = new Translate(Mathf.Sin(k * ReelCellW) * (2f + k * TickWatchingSeconds), 0f);
+                    chest.style.translate = new Translate(Mathf.Sin(k * 60f) * (2f + k * 10f), 0f);
                     chest.style.rotate = new Rotate(Mathf.Sin(k * 50f) * (2f + k * 6f));
                     Frame(k < 0.45f ? 0 : 1);
                     // The send callback fires once, 0.3 into the shake, so the server request
@@ -105,7 +105,7 @@ namespace TalleNo.App
                     float k = PhaseT();
                     // The scale pops once over the first 0.25 of the burst (a sine from 0 up and
                     // back to 0), then stays at 1.
-                    float pop = 1f + BagFxGap * Mathf.Sin(Mathf.Min(1f, k / 0.25f) * Mathf.PI);
+                    float pop = 1f + 0.12f * Mathf.Sin(Mathf.Min(1f, k / 0.25f) * Mathf.PI);
                     chest.style.scale = new Scale(new Vector2(pop, pop));
                     Frame(k < 0.08f ? 2 : k < 0.18f ? 3 : 4);
                     if (k < 0.5f && rnd.NextDouble() < 0.5) Spill(3, 300f);
@@ -180,13 +180,13 @@ namespace TalleNo.App
                         float mul = muls[target];
                         bool jackpot = target == muls.Length - 1;
                         cap.text = jackpot ? "잭팟!!! ×" + mul.ToString("0.#")
-                            : mul >= TickWatchingSeconds ? "대박! ×" + mul.ToString("0.#")
+                            : mul >= 10f ? "대박! ×" + mul.ToString("0.#")
                             : "×" + mul.ToString("0.#");
-                        cap.style.color = mul >= TickWatchingSeconds ? gold : Color.white;
+                        cap.style.color = mul >= 10f ? gold : Color.white;
                         // A near-miss line appears only when the ladder stops one cell short of
                         // the top multiplier.
                         cap2.text = target == muls.Length - 2 ? "×" + muls[muls.Length - 1].ToString("0") + " 이 바로 옆이었는데…" : "";
-                        Spill(mul >= TickWatchingSeconds ? 90 : 30, 600f);
+                        Spill(mul >= 10f ? 90 : 30, 600f);
                         Offer();
                     }
                     else
@@ -281,7 +281,7 @@ namespace TalleNo.App
                     // the centre ends up brightest.
                     for (int ring = 4; ring >= 1; ring--)
                     {
-                        p.fillColor = new Color(blue.r, blue.g, blue.b, BagFxGap * glow);
+                        p.fillColor = new Color(blue.r, blue.g, blue.b, 0.12f * glow);
                         p.BeginPath();
                         p.Arc(new Vector2(headX, tr.center.y), 5f * ring, 0f, 360f);
                         p.Fill();
@@ -305,7 +305,7 @@ namespace TalleNo.App
                 {
                     float k = Progress(0.55f, 0.35f);
                     p.fillColor = new Color(0.75f, 0.85f, 1f, 0.9f * (1f - k));
-                    FxRect(p, tr.x, tr.center.y - 2f - 5f * k, tr.width, 4f + TickWatchingSeconds * k);
+                    FxRect(p, tr.x, tr.center.y - 2f - 5f * k, tr.width, 4f + 10f * k);
                 }
 
                 foreach (FxQ q in parts)
@@ -349,7 +349,7 @@ namespace TalleNo.App
                         Vector2 trail = RewardPos(t - i * 0.03f);
                         for (int ring = 3; ring >= 1; ring--)
                         {
-                            p.fillColor = WithA(gold, BagFxGap * (1f - i / 8f));
+                            p.fillColor = WithA(gold, 0.12f * (1f - i / 8f));
                             p.BeginPath();
                             p.Arc(trail, 6f * ring, 0f, 360f);
                             p.Fill();
@@ -457,7 +457,7 @@ namespace TalleNo.App
                             {
                                 x = Rand() * width,
                                 y = -20f - Rand() * 80f,
-                                vx = RandSigned() * ReelCellW,
+                                vx = RandSigned() * 60f,
                                 vy = 120f + Rand() * 160f,
                                 r = Rand() * 6f,
                                 w = RandSigned() * 12f,
@@ -477,7 +477,7 @@ namespace TalleNo.App
                 // 보상이 가방에 닿은 순간
                 if (rew != null && prev < 2.55f && t >= 2.55f)
                 {
-                    for (int i = 0; i < EmblemCount; i++)
+                    for (int i = 0; i < 16; i++)
                     {
                         float angle = Rand() * 6.283f;
                         float speed = 40f + Rand() * 110f;
@@ -555,8 +555,8 @@ namespace TalleNo.App
                     // The band leaves during the last 0.45 s before END, on a cubic ease, so the
                     // exit starts slowly.
                     float leave = Mathf.Pow(Progress(END - 0.45f, 0.4f), 3f);
-                    float alpha = Progress(0.6f, BagFxGap) * (1f - leave);
-                    band.style.top = Mathf.Lerp(-52f, TickWatchingSeconds, slide) - 30f * leave;
+                    float alpha = Progress(0.6f, 0.12f) * (1f - leave);
+                    band.style.top = Mathf.Lerp(-52f, 10f, slide) - 30f * leave;
                     band.style.opacity = alpha;
                     if (band.userData is VisualElement shine)
                     {
@@ -565,7 +565,7 @@ namespace TalleNo.App
                         shine.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, k > 0f && k < 1f ? 0.35f : 0f);
                     }
                     for (int i = 0; i < chips.Count; i++)
-                        chips[i].style.scale = new Scale(Vector2.one * Mathf.Max(0f, yp(Progress(0.9f + i * BagFxGap, 0.3f))));
+                        chips[i].style.scale = new Scale(Vector2.one * Mathf.Max(0f, yp(Progress(0.9f + i * 0.12f, 0.3f))));
                 }
 
                 if (rew != null)

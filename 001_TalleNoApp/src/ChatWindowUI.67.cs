@@ -342,7 +342,7 @@ private sealed partial class ApShow {
                 for (int k = 0; k < 3; k++) {
                     float ang = spin + i * 6.283f / n;
                     float half = 0.045f;
-                    float len = 70f + 65f * k + TickWatchingSeconds * (i * 53 % 5);
+                    float len = 70f + 65f * k + 10f * (i * 53 % 5);
                     p.fillColor = new Color(1f, 0.84f, 0.43f, 0.11f * rays);
                     p.BeginPath();
                     p.MoveTo(new Vector2(CX, CY));

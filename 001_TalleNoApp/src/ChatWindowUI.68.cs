@@ -222,7 +222,7 @@ namespace TalleNo.App
                 float punch = UnityEngine.Mathf.Clamp01(1f - (UnityEngine.Time.realtimeSinceStartup - owner._dgPunchAt) / 0.15f) * owner._dgPunch;
                 // The sine bob stretches height a little more than width, 3% against 2%, so the
                 // boss appears to breathe rather than grow evenly.
-                boss.style.scale = new Scale(new UnityEngine.Vector2(1f + 0.02f * UnityEngine.Mathf.Sin(t * 2.2f) + BagFxGap * punch, 1f + 0.03f * UnityEngine.Mathf.Sin(t * 2.2f) + BagFxGap * punch));
+                boss.style.scale = new Scale(new UnityEngine.Vector2(1f + 0.02f * UnityEngine.Mathf.Sin(t * 2.2f) + 0.12f * punch, 1f + 0.03f * UnityEngine.Mathf.Sin(t * 2.2f) + 0.12f * punch));
                 fade = UnityEngine.Mathf.MoveTowards(fade, 1f, 0.03f);
                 boss.style.opacity = fade;
             }
@@ -301,7 +301,7 @@ namespace TalleNo.App
                     float k = UnityEngine.Time.realtimeSinceStartup - s0;
                     // The scale drops from 1.9 to 0.95 over the first 0.18 s, then eases up to 1
                     // by 0.3 s, which gives a slam and a small rebound.
-                    float sc = k < 0.18f ? UnityEngine.Mathf.Lerp(1.9f, 0.95f, k / 0.18f) : k < 0.3f ? UnityEngine.Mathf.Lerp(0.95f, 1f, (k - 0.18f) / BagFxGap) : 1f;
+                    float sc = k < 0.18f ? UnityEngine.Mathf.Lerp(1.9f, 0.95f, k / 0.18f) : k < 0.3f ? UnityEngine.Mathf.Lerp(0.95f, 1f, (k - 0.18f) / 0.12f) : 1f;
                     stamp.style.scale = new Scale(new UnityEngine.Vector2(sc, sc));
                     stamp.style.rotate = new Rotate(new Angle(-8f));
                     // The stamp stays fully visible until 1.1 s, fades out over 0.4 s, and is
@@ -401,7 +401,7 @@ namespace TalleNo.App
                 dp.pop.AddToClassList("dg-dmg");
                 if (crit) dp.pop.AddToClassList("dg-dmg-crit");
                 dp.pop.pickingMode = PickingMode.Ignore;
-                float x = ReelCellW + (float)rnd.NextDouble() * 140f;
+                float x = 60f + (float)rnd.NextDouble() * 140f;
                 dp.y = 40f + (float)rnd.NextDouble() * 40f;
                 dp.pop.style.left = x;
                 dp.pop.style.top = dp.y;
@@ -687,7 +687,7 @@ namespace TalleNo.App
 
             internal float MatY(int i, float tt)
             {
-                return peds[i].y - 62f - BagFxIcon * ChatWindowUI.FOut(ChatWindowUI.FK(tt, beats[i] - 0.4f, 0.4f)) + UnityEngine.Mathf.Sin(tt * 2.4f + i * 2f) * 3f;
+                return peds[i].y - 62f - 16f * ChatWindowUI.FOut(ChatWindowUI.FK(tt, beats[i] - 0.4f, 0.4f)) + UnityEngine.Mathf.Sin(tt * 2.4f + i * 2f) * 3f;
             }
 
             internal void Build()

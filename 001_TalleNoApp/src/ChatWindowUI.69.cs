@@ -60,7 +60,7 @@ namespace TalleNo.App
                 this.ui.Add(failRow);
                 Label failTag = new Label("실패");
                 failTag.AddToClassList("asc-tag");
-                failTag.style.backgroundColor = (Color)new Color32(91, 107, (byte)MaxLogRows, byte.MaxValue);
+                failTag.style.backgroundColor = (Color)new Color32(91, 107, (byte)120, byte.MaxValue);
                 failRow.Add(failTag);
                 this.AddLabel("승급 실패", "fx-rname", 410f, new Color?(Color.white), ref offset);
                 // The refund line falls back when _ascRes is null: at least one prism shard, or
@@ -254,7 +254,7 @@ namespace TalleNo.App
                         Vector2 to = new Vector2(190f, centerY + 20f);
                         p.lineCap = LineCap.Round;
                         p.strokeColor = ChatWindowUI.WithA(this.matC, alpha * 0.22f);
-                        p.lineWidth = BagFxIcon;
+                        p.lineWidth = 16f;
                         p.BeginPath();
                         p.MoveTo(from);
                         p.LineTo(to);
@@ -277,7 +277,7 @@ namespace TalleNo.App
                             // The cube eases the orb in, so it creeps away from the pedestal and
                             // speeds up near the centre.
                             float eased = travel * travel * travel;
-                            Vector2 orb = Vector2.Lerp(from, new Vector2(190f, centerY + TickWatchingSeconds), eased);
+                            Vector2 orb = Vector2.Lerp(from, new Vector2(190f, centerY + 10f), eased);
                             // The rings go from largest to smallest, so each smaller and whiter
                             // ring lands on top; they stack into a soft glow around the white core
                             // drawn after.
@@ -297,14 +297,13 @@ namespace TalleNo.App
                 }
                 if (glow > 0.1f && fade > 0f)
                 {
-                    float reach = 90f + 90f * glow + ReelCellW * sparkle;
+                    float reach = 90f + 90f * glow + 60f * sparkle;
                     float spokeAlpha = (0.2f * glow + 0.2f * sparkle) * fade;
-                    for (int k = 0; k < EmblemCount; k++)
+                    for (int k = 0; k < 16; k++)
                     {
-                        // The spoke angles divide the circle by BagFxIcon while the loop counts to
-                        // EmblemCount, so the spacing holds only while the two agree.
-                        float angle = this.rot + k * 6.283f / BagFxIcon;
-                        Color spokeColor = Color.HSVToRGB((k / BagFxIcon + this.t * 0.25f) % 1f, 0.6f, 1f);
+                        // The spoke angles divide the circle into 16, one per spoke.
+                        float angle = this.rot + k * 6.283f / 16f;
+                        Color spokeColor = Color.HSVToRGB((k / 16f + this.t * 0.25f) % 1f, 0.6f, 1f);
                         for (int n = 0; n < 3; n++)
                         {
                             float length = reach * (0.45f + 0.275f * (float)n);
@@ -397,16 +396,16 @@ namespace TalleNo.App
                 float appear = ChatWindowUI.FK(this.t, ImpactTime(), 0.18f);
                 float grow = ChatWindowUI.FK(this.t, ImpactTime(), RevealTime() - ImpactTime());
                 float top = OreY(this.t) + 26f;
-                float bottom = 300f + ReelCellW * grow;
+                float bottom = 300f + 60f * grow;
                 float topWidth = 8f;
-                float bottomWidth = 26f + ReelCellW * grow;
+                float bottomWidth = 26f + 60f * grow;
                 for (int i = 0; i < 5; i++)
                 {
                     float spread = 1f + (float)i * 0.55f;
-                    for (int j = 0; j < EmblemCount; j++)
+                    for (int j = 0; j < 16; j++)
                     {
-                        float from = j / BagFxIcon;
-                        float to = (j + 1) / BagFxIcon;
+                        float from = j / 16f;
+                        float to = (j + 1) / 16f;
                         // The bands run 30 px past bottom, so the faded base extends below the
                         // point the beam widens to.
                         float fromY = Mathf.Lerp(top, bottom + 30f, from);

@@ -24,12 +24,12 @@ namespace TalleNo.App
                     // time. This only holds while t moves forward; a skip that jumps t ahead fires
                     // nothing in between.
                     if (prev < beat && tt >= beat)
-                        Burst(pos.x, pos.y, 12, matC, Color.white, 30f, 140f, ReelCellW, 0.5f);
+                        Burst(pos.x, pos.y, 12, matC, Color.white, 30f, 140f, 60f, 0.5f);
                     // 0.25 s after each beat, the material's light arrives at the prism. This is
                     // the same offset the "gathered n / 3" caption counts against.
                     if (prev < beat + 0.25f && tt >= beat + 0.25f)
                     {
-                        Burst(190f, OreY(tt), 18, matC, Color.white, ReelCellW, 220f, 0f, 0.5f);
+                        Burst(190f, OreY(tt), 18, matC, Color.white, 60f, 220f, 0f, 0.5f);
                         Shake(2.5f, 0.18f);
                         Freeze(0.05f);
                     }
@@ -48,7 +48,7 @@ namespace TalleNo.App
                     Flash(tae ? new Color(1f, 0.93f, 0.86f) : new Color(0.92f, 0.99f, 1f), 0.95f, 0.55f);
                     Freeze(0.08f);
                     Shake(6f, 0.4f);
-                    Burst(190f, 300f, LupinKeep, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
+                    Burst(190f, 300f, 40, CYANL, Color.Lerp(CYANL, Color.white, 0.6f), 150f, 440f, 380f, 0.9f);
                     Color32[] palette =
                     {
                         new Color32(95, 216, 240, 255),
@@ -67,7 +67,7 @@ namespace TalleNo.App
                         {
                             x = Rand01() * width,
                             y = -20f - Rand01() * 90f,
-                            vx = RandSigned() * ReelCellW,
+                            vx = RandSigned() * 60f,
                             vy = 120f + Rand01() * 160f,
                             r = Rand01() * 6f,
                             w = RandSigned() * 12f,
@@ -102,8 +102,8 @@ namespace TalleNo.App
                         {
                             parts.Add(new FxQ
                             {
-                                x = 190f + RandSigned() * ReelCellW,
-                                y = OreY(tt) + RandSigned() * ReelCellW,
+                                x = 190f + RandSigned() * 60f,
+                                y = OreY(tt) + RandSigned() * 60f,
                                 vx = RandSigned() * 300f,
                                 vy = -Rand01() * 220f,
                                 g = 900f,
@@ -136,9 +136,9 @@ namespace TalleNo.App
                             {
                                 x = 190f + RandSigned() * 30f,
                                 y = 330f,
-                                vx = RandSigned() * ReelCellW,
+                                vx = RandSigned() * 60f,
                                 vy = -20f - Rand01() * 40f,
-                                g = ReelCellW,
+                                g = 60f,
                                 life = 0.8f,
                                 sz = 1.2f + Rand01(),
                                 c = new Color(0.6f, 0.62f, 0.75f, 0.8f),
@@ -155,7 +155,7 @@ namespace TalleNo.App
                     {
                         x = -20f + Rand01() * 420f,
                         y = 600f,
-                        vx = RandSigned() * TickWatchingSeconds,
+                        vx = RandSigned() * 10f,
                         vy = -18f - Rand01() * 20f,
                         g = 0f,
                         life = 4f + Rand01() * 2f,
@@ -342,7 +342,7 @@ namespace TalleNo.App
                     prBox.style.rotate = new Rotate(tilt);
                     prBox.style.opacity = fadeIn;
                     prDark.style.unityBackgroundImageTintColor = new Color(0.05f, 0.063f, 0.14f, 0.72f * (1f - charge));
-                    float pulse = 0.6f + 0.4f * Mathf.Sin(t * (TickWatchingSeconds + 20f * wave));
+                    float pulse = 0.6f + 0.4f * Mathf.Sin(t * (10f + 20f * wave));
                     if (cracking)
                     {
                         bool blink = Mathf.Sin(t * 38f) > 0f;
@@ -422,7 +422,7 @@ namespace TalleNo.App
                         oreEl.style.display = oreSh.style.display = DisplayStyle.Flex;
                         FxPlace(oreEl, center.x - 32f, oreY - 32f, 64f, 64f);
                         float shadowW = 44f * (0.5f + 0.5f * drop);
-                        FxPlace(oreSh, center.x - shadowW / 2f, center.y + 29f, shadowW, TickWatchingSeconds);
+                        FxPlace(oreSh, center.x - shadowW / 2f, center.y + 29f, shadowW, 10f);
                         oreSh.style.opacity = drop;
                         FxPlace(revGlow, center.x - 70f, center.y - 70f, 140f, 140f);
                         revGlow.style.opacity = FK(since, 0.5f, 0.6f) * (0.8f + 0.2f * Mathf.Sin(t * 3f));
@@ -500,7 +500,7 @@ namespace TalleNo.App
                         if (fired.Contains("skip"))
                             k = 1f;
                         child.style.opacity = k;
-                        child.style.translate = new Translate(0f, TickWatchingSeconds * (1f - FOut(k)));
+                        child.style.translate = new Translate(0f, 10f * (1f - FOut(k)));
                     }
                 }
 

@@ -284,7 +284,7 @@ namespace TalleNo.App
                 float t = now;
                 float cx = W / 2f;
                 float cy = H * 0.6f;
-                float floorY = cy + ReelStep;
+                float floorY = cy + 66f;
                 bool high = IsHighRarity();
                 float flicker = 0.85f + 0.15f * Mathf.Sin(t * 9f) * Mathf.Sin(t * 3.3f);
                 // Rings are drawn from largest to smallest with low alpha. The overlaps stack up,
@@ -293,13 +293,13 @@ namespace TalleNo.App
                 {
                     p.fillColor = new Color(1f, 0.72f, 0.4f, 0.025f * flicker);
                     p.BeginPath();
-                    p.Arc(new Vector2(W * 0.2f, H * 0.18f), ReelCellW * ring, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                    p.Arc(new Vector2(W * 0.2f, H * 0.18f), 60f * ring, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                     p.Fill(FillRule.NonZero);
                 }
                 if (t >= TGlow && !revealed)
                 {
                     float fadeIn = Ramp(t, TGlow, 0.4f);
-                    float pulseSpeed = 6f + TickWatchingSeconds * Ramp(t, TGlow, RevealAt() - TGlow);
+                    float pulseSpeed = 6f + 10f * Ramp(t, TGlow, RevealAt() - TGlow);
                     float pulse = 0.75f + 0.25f * Mathf.Sin(t * pulseSpeed);
                     float glowY = cy + CrumbleDrop(t) - 4f;
                     // Inner rings lean towards white, so the light looks hotter at its core.
@@ -316,12 +316,12 @@ namespace TalleNo.App
                 if (revealed && high)
                 {
                     Color beam = GlowColor(t);
-                    for (int i = 0; i < EmblemCount; i++)
+                    for (int i = 0; i < 16; i++)
                     {
-                        float y0 = floorY * i / BagFxIcon;
-                        float y1 = floorY * (i + 1) / BagFxIcon;
-                        float w0 = Mathf.Lerp(34f, 92f, i / BagFxIcon) * 2.1f;
-                        float w1 = Mathf.Lerp(34f, 92f, (i + 1) / BagFxIcon) * 2.1f;
+                        float y0 = floorY * i / 16f;
+                        float y1 = floorY * (i + 1) / 16f;
+                        float w0 = Mathf.Lerp(34f, 92f, i / 16f) * 2.1f;
+                        float w1 = Mathf.Lerp(34f, 92f, (i + 1) / 16f) * 2.1f;
                         // Beam slices fade by up to 82% along the column, with the fade measured
                         // against slice 15.
                         float fade = 1f - 0.82f * Mathf.Pow(i / 15f, 1.4f);
@@ -380,7 +380,7 @@ namespace TalleNo.App
                         p.Fill(FillRule.NonZero);
                     }
                     int rayCount = big ? 18 : 14;
-                    float rot = since * (big ? 24f : BagFxIcon);
+                    float rot = since * (big ? 24f : 16f);
                     for (int k = 0; k < rayCount; k++)
                     {
                         for (int band = 0; band < 3; band++)
@@ -418,11 +418,11 @@ namespace TalleNo.App
                         {
                             float offset = k * 0.37f;
                             float rise = (since * 0.7f + offset) % 1f;
-                            float colX = cx - 150f + k * 42f + Mathf.Sin(k * 2.1f) * TickWatchingSeconds;
+                            float colX = cx - 150f + k * 42f + Mathf.Sin(k * 2.1f) * 10f;
                             Color col = Color.Lerp(glow, Color.white, 0.3f);
                             col.a = 0.1f * (1f - rise);
                             p.fillColor = col;
-                            FxRect(p, colX - 5f, floorY - 8f - 150f * rise, TickWatchingSeconds, 150f * rise);
+                            FxRect(p, colX - 5f, floorY - 8f - 150f * rise, 10f, 150f * rise);
                         }
                     }
                     // Lower-rarity pets get 1 + min(2, rarity / 2) waves. Rarity 0 or 1 gives 1, 2
@@ -453,7 +453,7 @@ namespace TalleNo.App
                 float t = now;
                 float cx = W / 2f;
                 float cy = H * 0.6f;
-                float floorY = cy + ReelStep;
+                float floorY = cy + 66f;
                 if (t >= TC1 && !revealed)
                 {
                     // A second stage of crack light starts at TC2 and widens the fan from 4 rays
@@ -466,7 +466,7 @@ namespace TalleNo.App
                         for (int layer = 0; layer < 3; layer++)
                         {
                             float ang = -1.5707964f + (r - (rays - 1) / 2f) * 0.36f + Mathf.Sin(t * 3f + r) * 0.05f;
-                            float len = (90f + ReelCellW * grow) * (0.4f + 0.3f * layer);
+                            float len = (90f + 60f * grow) * (0.4f + 0.3f * layer);
                             float half = 0.05f - 0.01f * layer;
                             Color col = Color.Lerp(baseCol, Color.white, 0.65f - layer * 0.2f);
                             col.a = 0.22f + 0.06f * Mathf.Sin(t * 20f + r);

@@ -149,7 +149,7 @@ namespace TalleNo.App
                 Vector2 h = home[i];
                 return new Vector3(
                     Mathf.Lerp(h.x, 190f, e),
-                    Mathf.Lerp(h.y - TickWatchingSeconds, EY - TickWatchingSeconds, e) - Mathf.Sin(k * Mathf.PI) * 120f,
+                    Mathf.Lerp(h.y - 10f, EY - 10f, e) - Mathf.Sin(k * Mathf.PI) * 120f,
                     k);
             }
 
@@ -531,7 +531,7 @@ namespace TalleNo.App
                 // The brightness of the rays eases in after the burst and is capped at 0.75 when
                 // there is no upgrade.
                 float a = FK(since, 0.05f, 0.5f) * (up ? 1f : 0.75f);
-                int n = up ? 24 : EmblemCount;
+                int n = up ? 24 : 16;
                 float rot = t * (up ? 0.45f : 0.3f);
                 for (int i = 0; i < n; i++)
                 {
@@ -683,14 +683,14 @@ namespace TalleNo.App
                     // uses for the flight.
                     if (prev < beat + 0.45f && tt >= beat + 0.45f)
                     {
-                        Burst(190f, EY, EmblemCount, rc0, new Color(1f, 0.91f, 0.66f), ReelCellW, 220f, 300f, 0.55f);
+                        Burst(190f, EY, 16, rc0, new Color(1f, 0.91f, 0.66f), 60f, 220f, 300f, 0.55f);
                         AddShake(2.5f, 0.16f);
                         HitStop(0.05f);
                     }
                 }
                 if (prev < 2.35f && tt >= 2.35f)
                 {
-                    Burst(190f, EY - 30f, 24, rc0, Color.white, ReelCellW, 200f, 100f, 0.6f);
+                    Burst(190f, EY - 30f, 24, rc0, Color.white, 60f, 200f, 100f, 0.6f);
                     AddShake(3f, 0.2f);
                 }
                 // Every built-gated event stays silent until the fuse result has arrived and Build
@@ -699,7 +699,7 @@ namespace TalleNo.App
                 {
                     Burst(190f, EY - 20f, 36, rc1, new Color(1f, 0.91f, 0.66f), 100f, 300f, 200f, 0.8f);
                     AddShake(5f, 0.3f);
-                    HitStop(BagFxGap);
+                    HitStop(0.12f);
                     AddFlash(Color.Lerp(rc1, Color.white, 0.6f), 0.3f, 0.4f);
                     ShowStamp();
                 }
@@ -749,7 +749,7 @@ namespace TalleNo.App
                             {
                                 x = Rand01() * width,
                                 y = -20f - Rand01() * 80f,
-                                vx = RandSigned() * ReelCellW,
+                                vx = RandSigned() * 60f,
                                 vy = 130f + Rand01() * 160f,
                                 r = Rand01() * 6f,
                                 w = RandSigned() * 12f,
@@ -764,7 +764,7 @@ namespace TalleNo.App
                 if (built && prev < BurstAt() + 0.5f && tt >= BurstAt() + 0.5f)
                 {
                     Puff(190f, 312f, 6, 40f);
-                    AddShake(2f, BagFxGap);
+                    AddShake(2f, 0.12f);
                 }
                 // The loop runs backwards so that RemoveAt does not shift any entry that has not
                 // been visited yet.

@@ -415,7 +415,7 @@ namespace TalleNo.App
                     float fade = built && !ok ? FK(t, RevealAt(), 0.3f) : 0f;
                     for (int i = 0; i < 60; i++)
                     {
-                        if (FK(t, 2.4f + i / ReelCellW * 0.4f, 0.5f) >= 1f)
+                        if (FK(t, 2.4f + i / 60f * 0.4f, 0.5f) >= 1f)
                         {
                             continue;
                         }
@@ -435,9 +435,9 @@ namespace TalleNo.App
                     for (int i = 0; i < 8; i++)
                     {
                         float ang = t * 3f + i * 6.283f / 8f;
-                        float r0 = TickWatchingSeconds;
+                        float r0 = 10f;
                         float r1 = 18f + 22f * gather;
-                        float spread = BagFxGap;
+                        float spread = 0.12f;
                         p.fillColor = WithA(OC2, 0.55f * gather);
                         p.BeginPath();
                         p.MoveTo(tgt + new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * r0);
@@ -459,7 +459,7 @@ namespace TalleNo.App
                         FxRect(p, tgt.x - 1.5f, tgt.y - 44f * glow - 12f, 3f, (44f * glow + 12f) * 2f);
                         for (int i = 0; i < 2; i++)
                         {
-                            float q = FK(since, i * BagFxGap, 0.8f);
+                            float q = FK(since, i * 0.12f, 0.8f);
                             // A ring is drawn only while its own progress is strictly between 0
                             // and 1.
                             if (q <= 0f || q >= 1f)
@@ -498,7 +498,7 @@ namespace TalleNo.App
                         p.LineTo(end);
                         p.Stroke();
                         p.strokeColor = WithA(GOLDL, 0.3f * (1f - streak));
-                        p.lineWidth = TickWatchingSeconds;
+                        p.lineWidth = 10f;
                         p.BeginPath();
                         p.MoveTo(tgt);
                         p.LineTo(end);
@@ -511,7 +511,7 @@ namespace TalleNo.App
                     p.strokeColor = WithA(OC, 1f - ring);
                     p.lineWidth = 3f * (1f - ring) + 0.5f;
                     p.BeginPath();
-                    p.Arc(new Vector2(190f, 196f), TickWatchingSeconds + 70f * FOut(ring), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                    p.Arc(new Vector2(190f, 196f), 10f + 70f * FOut(ring), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                     p.Stroke();
                 }
             }
@@ -580,7 +580,7 @@ namespace TalleNo.App
                 {
                     HitStop(0.08f);
                     Shake(5f, 0.3f);
-                    Burst(190f, 196f, LupinKeep, OC, OC2, ReelCellW, 230f, 0f, 0.55f, false);
+                    Burst(190f, 196f, 40, OC, OC2, 60f, 230f, 0f, 0.55f, false);
                     // Shards are created only at this beat. Close destroys their textures.
                     shards = PrismShards(oreT, 52, OC);
                     foreach (FxShard s in shards)
@@ -597,7 +597,7 @@ namespace TalleNo.App
                     Shake(9f, 0.45f);
                     Flash(new Color(1f, 0.95f, 0.85f), 0.42f, 0.4f);
                     Burst(tgt.x, tgt.y, 50, GOLDL, Color.white, 100f, 320f, 120f, 0.8f, false);
-                    Burst(tgt.x, tgt.y, 20, OC, GOLD, ReelCellW, 180f, 0f, 0.6f, false);
+                    Burst(tgt.x, tgt.y, 20, OC, GOLD, 60f, 180f, 0f, 0.6f, false);
                     for (int i = 0; i < 26; i++)
                     {
                         float ang = Rand() * 6.283f;
@@ -624,7 +624,7 @@ namespace TalleNo.App
                             x = tgt.x + RandSigned() * 40f,
                             y = tgt.y - 20f + RandSigned() * 40f,
                             vx = RandSigned() * 24f,
-                            vy = TickWatchingSeconds + Rand() * 30f,
+                            vy = 10f + Rand() * 30f,
                             g = 40f,
                             life = 1.4f + Rand(),
                             sz = 1f + Rand(),
@@ -639,7 +639,7 @@ namespace TalleNo.App
                 {
                     parts.Add(new FxQ
                     {
-                        x = ReelCellW + Rand() * 260f,
+                        x = 60f + Rand() * 260f,
                         y = 580f,
                         vx = RandSigned() * 8f,
                         vy = -16f - Rand() * 20f,

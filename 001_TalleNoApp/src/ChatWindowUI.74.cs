@@ -124,7 +124,7 @@ namespace TalleNo.App
                 // pulse ramps up over 0.2s at the socket fill (ResultAt) and fades out over 1.6s
                 // starting 0.4s later. It is only non-zero on success.
                 float pulse = this.built && this.ok ? ChatWindowUI.FK(this.t, this.ResultAt(), 0.2f) * (1f - ChatWindowUI.FK(this.t, this.ResultAt() + 0.4f, 1.6f)) : 0f;
-                this.dim.style.opacity = 0.45f * (1f - fadeIn) + BagFxGap;
+                this.dim.style.opacity = 0.45f * (1f - fadeIn) + 0.12f;
                 this.skyGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(this.MOONB, 0.25f + 0.55f * pulse);
                 // Until a successful fill lands, the socket shows the pre-upgrade star count
                 // (from). After it lands, it shows to.
@@ -182,7 +182,7 @@ namespace TalleNo.App
                         shard.el.style.display = ((shardAlpha <= 0f) ? DisplayStyle.None : DisplayStyle.Flex);
                         if (shardAlpha > 0f)
                         {
-                            float spread = TickWatchingSeconds + 70f * ChatWindowUI.FOut(ChatWindowUI.FK(shardT, 0f, 0.5f));
+                            float spread = 10f + 70f * ChatWindowUI.FOut(ChatWindowUI.FK(shardT, 0f, 0.5f));
                             shard.el.style.opacity = shardAlpha;
                             shard.el.style.translate = new Translate(shard.vx * spread, shard.vy * spread, 0f);
                             // The spin rate w is scaled by 2 and converted from radians to degrees
@@ -255,7 +255,7 @@ namespace TalleNo.App
                                 appear = 1f;
                             }
                             child.style.opacity = appear;
-                            child.style.translate = new Translate(0f, TickWatchingSeconds * (1f - ChatWindowUI.FOut(appear)), 0f);
+                            child.style.translate = new Translate(0f, 10f * (1f - ChatWindowUI.FOut(appear)), 0f);
                         }
                     }
                 }
@@ -503,7 +503,7 @@ namespace TalleNo.App
             internal Vector2 bnn(int i, float tt)
             {
                 Vector2 ped = this.peds[i];
-                return new Vector2(ped.x, ped.y - 22f * ChatWindowUI.FOut(ChatWindowUI.FK(tt, 0.1f + (float)i * BagFxGap, 0.6f)) + Mathf.Sin(tt * 2.2f + (float)i * 2f) * 3f);
+                return new Vector2(ped.x, ped.y - 22f * ChatWindowUI.FOut(ChatWindowUI.FK(tt, 0.1f + (float)i * 0.12f, 0.6f)) + Mathf.Sin(tt * 2.2f + (float)i * 2f) * 3f);
             }
             /// <summary>
             /// Any null result, burst, or missing reward is treated as failure. If the reward has
@@ -781,9 +781,9 @@ namespace TalleNo.App
                             p.lineWidth = ((j == 0) ? 14f : ((j == 1) ? 5f : 1.8f));
                             p.lineCap = LineCap.Round;
                             p.BeginPath();
-                            for (int k = 0; k <= EmblemCount; k++)
+                            for (int k = 0; k <= 16; k++)
                             {
-                                float s = Mathf.Lerp(tail, head, (float)k / BagFxIcon);
+                                float s = Mathf.Lerp(tail, head, (float)k / 16f);
                                 Vector2 pt = (1f - s) * (1f - s) * from + 2f * (1f - s) * s * ctrl + s * s * to;
                                 if (k == 0)
                                 {

@@ -16,7 +16,7 @@ namespace TalleNo.App {
                     // wider; the inner gold pass is 60% of its length and 0.7/1.6 of its width.
                     for (int i = 0; i < 11; i++) for (int dual = 0; dual < 2; dual++) {
                         float a = i * 6.283f / 11f + t * 0.7f + Mathf.Sin(i * 3.1f) * 0.3f;
-                        float len = (ReelCellW + 170f * k) * (0.7f + 0.3f * Mathf.Sin(i * 1.7f)) * (dual == 0 ? 1f : 0.6f);
+                        float len = (60f + 170f * k) * (0.7f + 0.3f * Mathf.Sin(i * 1.7f)) * (dual == 0 ? 1f : 0.6f);
                         float sp = (0.03f + 0.03f * k) * (dual == 0 ? 1.6f : 0.7f);
                         p.fillColor = WithA(dual == 0 ? LAVA : GOLD, (dual == 0 ? 0.28f : 0.6f) * FK(t, bnc(), 0.15f));
                         p.BeginPath();
@@ -43,7 +43,7 @@ namespace TalleNo.App {
                     float kk = FK(u, 0.1f, 0.6f);
                     for (int i = 0; i < 20; i++) {
                         float a = t * 0.25f + i * 6.283f / 20f; float len = 150f + 40f * (i % 3); float sp = 0.035f;
-                        p.fillColor = WithA(i % 3 == 0 ? GOLD : LAVA, BagFxGap * kk);
+                        p.fillColor = WithA(i % 3 == 0 ? GOLD : LAVA, 0.12f * kk);
                         p.BeginPath();
                         p.MoveTo(new Vector2(190f, 262f));
                         p.LineTo(new Vector2(190f + Mathf.Cos(a - sp) * len, 262f + Mathf.Sin(a - sp) * len));
@@ -74,20 +74,20 @@ namespace TalleNo.App {
             /// time stands still.
             /// </summary>
             internal void bny(float prev, float tt, float dt) {
-                for (int i = 0; i < 3; i++) { float b = beats[i] + 0.5f; if (prev < b && tt >= b) { bnj(190f, 262f, EmblemCount, CYAN, Color.white, 40f, 170f, 0, 0.5f, false); bni(2.0f, 0.15f); } }
+                for (int i = 0; i < 3; i++) { float b = beats[i] + 0.5f; if (prev < b && tt >= b) { bnj(190f, 262f, 16, CYAN, Color.white, 40f, 170f, 0, 0.5f, false); bni(2.0f, 0.15f); } }
                 // Later pulses shake harder: the shake strength grows by 3 per second after the
                 // first pulse, so a pulse 0.5 s later shakes at 2.5 + 1.5 = 4.
                 foreach (float b in pulses) { if (prev < b && tt >= b) { bni(2.5f + (b - pulses[0]) * 3f, 0.25f); bng(0.04f); bnh(new Color(1f, 0.3f, 0.1f), 0.14f, 0.35f); bnj(190f, 262f, 10, LAVAL, GOLD, 40f, 140f, 0, 0.45f, false); } }
                 if (built && ok && prev < bnd() && tt >= bnd()) {
                     bng(0.16f); bni(12f, 0.55f); bnh(new Color(1f, 0.86f, 0.66f), 0.6f, 0.45f);
                     bnj(190f, 262f, 90, GOLD, LAVAL, 160f, 560f, 260f, 1.1f, false);
-                    bnj(190f, 262f, LupinKeep, Color.white, LAVA, 80f, 300f, ReelCellW, 0.8f, false);
+                    bnj(190f, 262f, 40, Color.white, LAVA, 80f, 300f, 60f, 0.8f, false);
                     shards = PrismShards(coreB, 150, LAVAL);
                     foreach (var s in shards) { s.el = FxEl(shardBox, s.tex); FxPlace(s.el, 115f, 187f, 150f, 150f); s.el.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(s.sx, s.sy)); }
                 }
                 if (built && !ok && prev < bnc() + 0.5f && tt >= bnc() + 0.5f) {
                     bni(6f, 0.4f); bng(0.06f);
-                    for (int i = 0; i < 50; i++) parts.Add(new FxQ { x = 190f + bnb() * 110f, y = 262f + bnb() * 110f, vx = bnb() * ReelCellW, vy = 20f + bna() * ReelCellW, g = 80f, life = 1.6f + bna(), sz = 1.2f + bna() * 1.4f, c = Color.Lerp(new Color(0.3f, 0.26f, 0.25f), new Color(0.55f, 0.5f, 0.48f), bna()), dull = true });
+                    for (int i = 0; i < 50; i++) parts.Add(new FxQ { x = 190f + bnb() * 110f, y = 262f + bnb() * 110f, vx = bnb() * 60f, vy = 20f + bna() * 60f, g = 80f, life = 1.6f + bna(), sz = 1.2f + bna() * 1.4f, c = Color.Lerp(new Color(0.3f, 0.26f, 0.25f), new Color(0.55f, 0.5f, 0.48f), bna()), dull = true });
                     shards = PrismShards(coreA, 150, new Color(0.35f, 0.3f, 0.3f));
                     foreach (var s in shards) { s.el = FxEl(shardBox, s.tex); FxPlace(s.el, 115f, 187f, 150f, 150f); s.el.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(s.sx, s.sy)); s.el.style.unityBackgroundImageTintColor = new Color(0.45f, 0.4f, 0.4f, 1f); }
                 }
@@ -95,7 +95,7 @@ namespace TalleNo.App {
                 // about 30 per second once a success has been revealed. The test assumes dt stays
                 // small (dt is at most 0.05, so the chance is at most 1.5), so at most one ember
                 // spawns per frame.
-                if (bna() < dt * (built && ok && tt >= bnd() ? 30f : 7f)) parts.Add(new FxQ { x = 20f + bna() * 340f, y = 560f, vx = bnb() * 14f, vy = -40f - bna() * ReelCellW, g = 0f, life = 3f + bna() * 2f, sz = 0.9f + bna() * 1.1f, c = bna() < 0.5f ? LAVA : GOLD });
+                if (bna() < dt * (built && ok && tt >= bnd() ? 30f : 7f)) parts.Add(new FxQ { x = 20f + bna() * 340f, y = 560f, vx = bnb() * 14f, vy = -40f - bna() * 60f, g = 0f, life = 3f + bna() * 2f, sz = 0.9f + bna() * 1.1f, c = bna() < 0.5f ? LAVA : GOLD });
                 // The loop walks backwards so RemoveAt does not skip the next element. FxQ is
                 // written back into the list after it is changed, which implies it is a value
                 // type.
@@ -168,7 +168,7 @@ namespace TalleNo.App {
                     coreBox.style.translate = new StyleTranslate(new Translate(bnb() * jit, Mathf.Sin(t * 1.6f) * 3f));
                     coreBox.style.opacity = FK(t, 1.8f, 0.2f);
                     coreBEl.style.opacity = Mathf.Clamp01(plsU * 0.85f + 0.35f * cDim + (built && ok ? FK(t, bnc(), 0.3f) : 0f)) * (1f - crshU);
-                    coreDark.style.unityBackgroundImageTintColor = new Color(0.14f, BagFxGap, BagFxGap, 0.85f * crshU);
+                    coreDark.style.unityBackgroundImageTintColor = new Color(0.14f, 0.12f, 0.12f, 0.85f * crshU);
                 }
                 float glowSize = 285f * (coreShown ? 1f + 0.25f * cDim : 0f);
                 FxPlace(coreGlow, 190f - glowSize / 2f, 262f - glowSize / 2f, glowSize, glowSize);
@@ -215,7 +215,7 @@ namespace TalleNo.App {
                     } else {
                         float rp = FK(u, 0f, 0.8f), oy = Mathf.Lerp(152f, 302f, FBounce(rp));
                         oreEl.style.display = DisplayStyle.Flex;
-                        FxPlace(oreEl, 160f, oy - 30f, ReelCellW, ReelCellW);
+                        FxPlace(oreEl, 160f, oy - 30f, 60f, 60f);
                         FxPlace(revGlow, 120f, 232f, 140f, 140f);
                         revGlow.style.opacity = FK(u, 0.5f, 0.6f);
                         revGlow.style.unityBackgroundImageTintColor = new Color(0.78f, 0.82f, 1f, 0.35f);
@@ -254,7 +254,7 @@ namespace TalleNo.App {
                         // its slam-in, from 2.2× down to 0.95× and then 1×.
                         if (fired.Contains("skip")) v = 1;
                         c.style.opacity = v;
-                        c.style.translate = new StyleTranslate(new Translate(0f, TickWatchingSeconds * (1f - FOut(v))));
+                        c.style.translate = new StyleTranslate(new Translate(0f, 10f * (1f - FOut(v))));
                     }
                 }
                 skipTip.style.opacity = built && t >= bnf() ? 0f : 1f;
@@ -317,13 +317,13 @@ namespace TalleNo.App {
             internal void DrawRays(Painter2D p, float w, float h) {
                 if (!big || t < 0.55f) return;
                 float k = FK(t, 0.55f, 0.5f);
-                for (int i = 0; i < EmblemCount; i++) {
-                    float a = t * 0.35f + i * 6.283f / BagFxIcon;
+                for (int i = 0; i < 16; i++) {
+                    float a = t * 0.35f + i * 6.283f / 16f;
                     float len = 260f;
                     float sp = 0.042f;
                     // Special titles get rainbow rays whose hue shifts over time; others get a
                     // fixed gold.
-                    Color rayColor = special ? Color.HSVToRGB((i / BagFxIcon + t * 0.15f) % 1f, 0.75f, 1f) : new Color(1f, 0.84f, 0.35f);
+                    Color rayColor = special ? Color.HSVToRGB((i / 16f + t * 0.15f) % 1f, 0.75f, 1f) : new Color(1f, 0.84f, 0.35f);
                     p.fillColor = WithA(rayColor, 0.13f * k);
                     p.BeginPath();
                     p.MoveTo(new Vector2(190f, 290f));

@@ -36,7 +36,7 @@ namespace TalleNo.App {
                     // gravity pulls them back.
                     for (int k = 0; k < 26; k++) parts.Add(new FxQ {
                         x = 190 + RndSigned() * 300f * .9f, y = 290 + PH / 2f - 4f,
-                        vx = RndSigned() * 160f, vy = -20f - Rnd() * ReelCellW, g = 160f,
+                        vx = RndSigned() * 160f, vy = -20f - Rnd() * 60f, g = 160f,
                         life = .6f + Rnd() * .4f, sz = 1.5f + Rnd() * 2f, c = new Color(.78f, .74f, .7f, .8f)
                     });
                     if (big) {
@@ -95,8 +95,8 @@ namespace TalleNo.App {
                 if (t >= 0.55f) {
                     float u = t - 0.55f;
                     // After landing, a damped bounce: |sin| recoil that shrinks by e^-7u.
-                    ease = -Mathf.Abs(Mathf.Sin(u * 9f)) * BagFxIcon * Mathf.Exp(-u * 7f);
-                    szy = 1f - BagFxGap * Mathf.Exp(-u * 14f) * Mathf.Cos(u * 30f);
+                    ease = -Mathf.Abs(Mathf.Sin(u * 9f)) * 16f * Mathf.Exp(-u * 7f);
+                    szy = 1f - 0.12f * Mathf.Exp(-u * 14f) * Mathf.Cos(u * 30f);
                 }
                 plBox.style.translate = new Translate(0f, ease);
                 // Width is 2 - szy, so the squash and stretch keeps the platform's area roughly
@@ -279,7 +279,7 @@ namespace TalleNo.App {
                         p.strokeColor = WithA(Color.Lerp(oc, Color.white, 0.4f), 1f - f);
                         p.lineWidth = 3f * (1f - f) + 1f;
                         p.BeginPath();
-                        p.Arc(new Vector2(SX, cy), BagFxIcon + 200f * FOut(f), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                        p.Arc(new Vector2(SX, cy), 16f + 200f * FOut(f), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                         p.Stroke();
                     }
                     // Rays fade in over 0.3 s, then dim to 40% from 4.85 s on.
@@ -288,7 +288,7 @@ namespace TalleNo.App {
                         for (int k = 0; k < 3; k++) {
                             float ang = t * 0.4f + i * 0.449f;
                             float len = 50f + 35f * k;
-                            p.fillColor = WithA(oc, BagFxGap * ra);
+                            p.fillColor = WithA(oc, 0.12f * ra);
                             p.BeginPath();
                             p.MoveTo(new Vector2(SX, cy));
                             p.LineTo(new Vector2(SX + Mathf.Cos(ang - 0.05f) * len, cy + Mathf.Sin(ang - 0.05f) * len));
@@ -316,7 +316,7 @@ namespace TalleNo.App {
                         float ph = (t * 0.9f + i * 0.31f) % 1.5f;
                         if (ph > 1f) continue;
                         float ang = i * 2.4f;
-                        float dist = 70f + i * 17 % LupinKeep;
+                        float dist = 70f + i * 17 % 40;
                         FxStar(p, 190f + Mathf.Cos(ang) * dist, 262f + Mathf.Sin(ang) * dist * 0.8f,
                             5f * Mathf.Sin(ph * Mathf.PI), ph * 2f, new Color(1f, 0.97f, 0.88f, Mathf.Sin(ph * Mathf.PI)));
                     }

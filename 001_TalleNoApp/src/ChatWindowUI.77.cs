@@ -49,7 +49,7 @@ namespace TalleNo.App
                 {
                     var gemPos = OrbPos(this.pick, this.t);
                     Burst(gemPos.x, gemPos.y, 14, this.oc, 40f, 160f, 200f, 0.5f);
-                    this.shakes.Add((1.5f, this.t, BagFxGap));
+                    this.shakes.Add((1.5f, this.t, 0.12f));
                 }
                 if (prevT < 3.45f && this.t >= 3.45f)
                 {
@@ -145,7 +145,7 @@ namespace TalleNo.App
                         // The label icon shows only for gems near the front (z above 0.6, ramping
                         // to full at z 1) and is gone from 3.15 onward.
                         float iconA = pos.z > 0.6f && this.t < 3.15f ? (pos.z - 0.6f) / 0.4f * alpha : 0f;
-                        ChatWindowUI.FxPlace(this.gemIc[gi], pos.x - 8f, pos.y + drop + size / 2f + 4f, ChatWindowUI.BagFxIcon, ChatWindowUI.BagFxIcon);
+                        ChatWindowUI.FxPlace(this.gemIc[gi], pos.x - 8f, pos.y + drop + size / 2f + 4f, 16f, 16f);
                         this.gemIc[gi].style.opacity = iconA;
                     }
                 }
@@ -159,7 +159,7 @@ namespace TalleNo.App
                     // an arc that peaks mid-flight and is zero at both ends.
                     float ease = flyT * flyT * flyT;
                     float flyX = Mathf.Lerp(from.x, this.SX, ease);
-                    float flyY = Mathf.Lerp(from.y, sockY, ease) - Mathf.Sin(flyT * Mathf.PI) * ChatWindowUI.ReelCellW;
+                    float flyY = Mathf.Lerp(from.y, sockY, ease) - Mathf.Sin(flyT * Mathf.PI) * 60f;
                     // Shrinks from 64 to 26 px so it arrives at the socket gem's size.
                     float flySize = Mathf.Lerp(64f, 26f, ease);
                     this.fly.style.display = DisplayStyle.Flex;
@@ -243,8 +243,8 @@ namespace TalleNo.App
                 // origin because it is laid out in the row.
                 this.deco.style.left = bubBox.x - rowBox.x - 8f;
                 this.deco.style.top = bubBox.y - rowBox.y - 8f;
-                this.deco.style.width = bubBox.width + BagFxIcon;
-                this.deco.style.height = bubBox.height + BagFxIcon;
+                this.deco.style.width = bubBox.width + 16f;
+                this.deco.style.height = bubBox.height + 16f;
                 this.deco.style.display = DisplayStyle.Flex;
                 this.deco.MarkDirtyRepaint();
             }
@@ -311,7 +311,7 @@ namespace TalleNo.App
                 if (locked)
                 {
                     face.style.opacity = 0.45f;
-                    var lk = new Icon(IconKind.Lock, ChatWindowUI.BagFxIcon) { Tint = new Color32(0x33, 0x41, 0x4d, 0xff) };
+                    var lk = new Icon(IconKind.Lock, 16f) { Tint = new Color32(0x33, 0x41, 0x4d, 0xff) };
                     lk.style.position = UnityEngine.UIElements.Position.Absolute;
                     lk.style.top = 14f;
                     cell.Add(lk);

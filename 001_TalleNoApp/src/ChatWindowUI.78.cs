@@ -128,8 +128,8 @@ namespace TalleNo.App
                 // Punch decays linearly to zero over 0.15 s after the last _dgPunchAt, scaled by
                 // _dgPunch.
                 float punch = Mathf.Clamp01(1f - (Time.realtimeSinceStartup - ui._dgPunchAt) / 0.15f) * ui._dgPunch;
-                boss.style.scale = new Scale(new Vector2(1f + 0.02f * Mathf.Sin(t * 2.2f) + BagFxGap * punch,
-                                                         1f + 0.03f * Mathf.Sin(t * 2.2f) + BagFxGap * punch));
+                boss.style.scale = new Scale(new Vector2(1f + 0.02f * Mathf.Sin(t * 2.2f) + 0.12f * punch,
+                                                         1f + 0.03f * Mathf.Sin(t * 2.2f) + 0.12f * punch));
             }
 
             internal void TickTimer()
@@ -289,7 +289,7 @@ namespace TalleNo.App
                 pop.AddToClassList("dg-dmg");
                 if (crit) pop.AddToClassList("dg-dmg-crit");
                 pop.pickingMode = PickingMode.Ignore;
-                float x = ReelCellW + (float)rnd.NextDouble() * 140f;
+                float x = 60f + (float)rnd.NextDouble() * 140f;
                 float y = 40f + (float)rnd.NextDouble() * 40f;
                 pop.style.left = x;
                 pop.style.top = y;
@@ -547,7 +547,7 @@ namespace TalleNo.App
                 pop.style.left = (r.width - pop.layout.width) / 2;
                 // Top is held at least 8 px from the edge when the popup is taller than the root.
                 pop.style.top = Mathf.Max(8, (r.height - pop.layout.height) / 2);
-                pop.style.maxHeight = r.height - BagFxIcon;
+                pop.style.maxHeight = r.height - 16f;
 
                 pop.style.visibility = Visibility.Visible;
             }

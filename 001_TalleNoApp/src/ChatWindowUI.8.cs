@@ -465,7 +465,7 @@ namespace TalleNo.App {
                     icon.style.borderBottomColor = color;
                     icon.style.borderLeftColor = color;
                     icon.style.borderRightColor = color;
-                    icon.Add(new ItemArt(RewardArt(reward.id), BagFxIcon));
+                    icon.Add(new ItemArt(RewardArt(reward.id), 16f));
                     if (reward.n > 1) {
                         var count = new Label("×" + reward.n);
                         count.AddToClassList("dg-gauge-n");

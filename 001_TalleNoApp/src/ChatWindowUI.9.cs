@@ -258,12 +258,12 @@ namespace TalleNo.App
             {
                 bool last = i == n - 1;
                 // The timeline is built in seconds from t0. Every swing lifts for 0.2 s (the last
-                // one for 0.42 s plus hold), swings for 0.07 s and then waits BagFxGap (plus 0.06
+                // one for 0.42 s plus hold), swings for 0.07 s and then waits 0.12 (plus 0.06
                 // s when it is not the last swing).
                 upAt[i] = t; t += last ? 0.42f : 0.2f;   // 들어올림
                 if (last) t += hold;                      // 마지막 칸에서만 쥔 채 멈춤
                 swAt[i] = t; t += 0.07f;                  // 휘두름
-                hitAt[i] = t; t += BagFxGap + (last ? 0f : 0.06f); // 부딪힘까지
+                hitAt[i] = t; t += 0.12f + (last ? 0f : 0.06f); // 부딪힘까지
             }
             // The overlay stays up for 0.16 s after the last hit, then sends.
             float total = hitAt[n - 1] + 0.16f;
@@ -515,7 +515,7 @@ namespace TalleNo.App
         {
             var row = new VisualElement();
             row.AddToClassList("enh-guard");
-            var g = new ItemArt("tk_guard", BagFxIcon);
+            var g = new ItemArt("tk_guard", 16f);
             g.style.marginRight = 5;
             row.Add(g);
             var t = new Label("파괴 방지권 " + have + "장");

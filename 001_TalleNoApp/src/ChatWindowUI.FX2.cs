@@ -70,9 +70,9 @@ namespace TalleNo.App
                     sx += RandSigned() * 2f * sh.amp * (1f - k);
                     sy += RandSigned() * 2f * sh.amp * (1f - k);
                 }
-                // Only the newest LupinKeep shakes are kept, so the list cannot grow without bound
+                // Only the newest 40 shakes are kept, so the list cannot grow without bound
                 // across a long hold.
-                if (shakes.Count > LupinKeep) shakes.RemoveRange(0, shakes.Count - LupinKeep);
+                if (shakes.Count > 40) shakes.RemoveRange(0, shakes.Count - 40);
                 // This centres a 380 by 640 stage in the overlay; the 190 and 320 offsets are half
                 // of that stage.
                 cam.style.translate = new Translate(w / 2 - 190 + sx, h / 2 - 320 + sy);
@@ -80,9 +80,9 @@ namespace TalleNo.App
                 Color tint = RarColorAt(t);
                 bool noBg = built && t >= BurstAt();
                 float ok = FK(t, 0f, 0.4f);
-                // At t = 0 this is BagFxGap + 0.5, since ok is 0. By 0.4 s the extra 0.5 has faded
+                // At t = 0 this is 0.12 + 0.5, since ok is 0. By 0.4 s the extra 0.5 has faded
                 // out, and from 1.8 s to 3.0 s another 0.3 fades in.
-                dim.style.opacity = BagFxGap + 0.3f * FK(t, 1.8f, 1.2f) + 0.5f * (1f - ok);
+                dim.style.opacity = 0.12f + 0.3f * FK(t, 1.8f, 1.2f) + 0.5f * (1f - ok);
                 {
                     float firePulse = 0.85f + 0.15f * Mathf.Sin(t * 9f) * Mathf.Sin(t * 3.3f);
                     fire.style.unityBackgroundImageTintColor = new Color(1f, 0.59f, 0.27f, 0.28f * firePulse);
@@ -93,7 +93,7 @@ namespace TalleNo.App
                     // The glow ramps up from 0.9 s and jumps by 0.4 when the egg forms at 2.35 s.
                     // It is capped at 1.4.
                     float glw = Mathf.Min(1.4f, FK(t, 0.9f, 1.2f) + (t >= 2.35f ? 0.4f : 0f));
-                    float rad = 110f + ReelCellW * FK(t, 2.35f, 0.5f);
+                    float rad = 110f + 60f * FK(t, 2.35f, 0.5f);
                     FxPlace(nestGlow, 190f - rad, 422f - rad, rad * 2f, rad * 2f);
                     nestGlow.style.unityBackgroundImageTintColor = WithA(Color.Lerp(tint, new Color(1f, 0.9f, 0.75f), 0.3f), 0.28f * glw * (0.85f + 0.15f * Mathf.Sin(t * 5f)) * nestReveal);
                     pool.style.unityBackgroundImageTintColor = WithA(Color.Lerp(tint, Color.white, 0.4f), (0.45f * FK(t, beats[0] + 0.45f, 0.3f) + 0.3f * FK(t, 1.95f, 0.4f)) * nestReveal);
@@ -113,7 +113,7 @@ namespace TalleNo.App
                         float thinkA = built ? FK(t, CrackAt() - 0.6f, 0.6f) : FK(t, 2.8f, 0.5f) * 0.6f;
                         // The wobble speeds up over the span up to the hatch time. With no result,
                         // 3.8 stands in for BurstAt() so the ramp still has an end.
-                        float wob = t > 2.85f ? Mathf.Sin(t * (14f + BagFxIcon * FK(t, 2.85f, (built ? BurstAt() : 3.8f) - 2.35f))) * (3f + 5f * thinkA) : 0f;
+                        float wob = t > 2.85f ? Mathf.Sin(t * (14f + 16f * FK(t, 2.85f, (built ? BurstAt() : 3.8f) - 2.35f))) * (3f + 5f * thinkA) : 0f;
                         eggBox.style.scale = new Scale(new Vector2(pop, pop));
                         eggBox.style.rotate = new Rotate(Angle.Degrees(wob));
                         eggBox.style.opacity = FK(popK, 0f, 0.35f);
@@ -213,8 +213,8 @@ namespace TalleNo.App
                         float chat = FK(chT, 0f, 0.5f);
                         float chX = 190f;
                         // The hatched pet rises from below the egg to y 312 over 0.5 s. The sine
-                        // adds an arc that peaks ReelCellW higher at the midpoint.
-                        float chY = Mathf.Lerp(EY + 30f, 312f, FOut(chat)) - Mathf.Sin(chat * Mathf.PI) * ReelCellW;
+                        // adds an arc that peaks 60 higher at the midpoint.
+                        float chY = Mathf.Lerp(EY + 30f, 312f, FOut(chat)) - Mathf.Sin(chat * Mathf.PI) * 60f;
                         float chFlip = FK(chT, 0.5f, 0.25f);
                         // Between 0.5 s and 0.75 s after the hatch, one squash down to 82% plays.
                         // Outside that window the scale is 1.
@@ -289,7 +289,7 @@ namespace TalleNo.App
                             {
                                 float k = fired.Contains("skip") ? 1f : FK(t, at, c2.ClassListContains("ap-btns") ? 0.26f : 0.4f);
                                 c2.style.opacity = k;
-                                c2.style.translate = new Translate(0f, TickWatchingSeconds * (1f - FOut(k)));
+                                c2.style.translate = new Translate(0f, 10f * (1f - FOut(k)));
                             }
                         }
                     }
@@ -393,7 +393,7 @@ namespace TalleNo.App
                 if (flipsStarted || bgx._pick3 != over) return;
                 flipsStarted = true;
                 bgx._pick3Intro = false; bgx._pick3IntroSkip = null;
-                bgx._pick3Hint.style.marginTop = new StyleLength(TickWatchingSeconds);
+                bgx._pick3Hint.style.marginTop = new StyleLength(10f);
                 bgx._pick3Hint.text = "";
                 for (int j2 = 0; j2 < cands.Length; j2++)
                     bgx._pick3Cards[j2].style.opacity = new StyleFloat(1f);

@@ -211,7 +211,7 @@ namespace TalleNo.App
             int cut = 0;
             while (cut < _alerts.Count && _alerts[cut].at < min) cut++;
             // After the age cut, if more than AlertMax remain, the oldest extras are dropped too.
-            // With 1200 fresh entries and an AlertMax of 1000, cut becomes 200.
+            // With 1200 fresh entries and an AlertMax of 800, cut becomes 400.
             if (_alerts.Count - cut > AlertMax) cut = _alerts.Count - AlertMax;
             if (cut > 0) _alerts.RemoveRange(0, cut);
         }

@@ -93,10 +93,10 @@ namespace TalleNo.App
                             chips.Add((p.x, p.y, Mathf.Cos(an) * sp, Mathf.Sin(an) * sp * 0.6f - 160f, now, 3 + Rand01() * 4f, RandCentered() * 14,
                                 (i % 5 == 0 ? new Color(0.23f, 0.56f, 0.91f) : new Color(0.54f + Rand01() * 0.1f, 0.51f + Rand01() * 0.08f, 0.48f + Rand01() * 0.06f))));
                         }
-                        for (int i = 0; i < 7; i++) dust.Add((p.x + RandCentered() * 20, p.y, RandCentered() * ReelCellW, -15 - Rand01() * 30, now, 8 + Rand01() * 8));
+                        for (int i = 0; i < 7; i++) dust.Add((p.x + RandCentered() * 20, p.y, RandCentered() * 60f, -15 - Rand01() * 30, now, 8 + Rand01() * 8));
                         // 불꽃 입자: 세 개 중 하나는 흰색
-                        for (int i = 0; i < EmblemCount; i++)
-                            Emit(p.x, p.y, RandCentered() * 440, -(ReelCellW + Rand01() * 240), 0.35f + Rand01() * 0.3f,
+                        for (int i = 0; i < 16; i++)
+                            Emit(p.x, p.y, RandCentered() * 440, -(60f + Rand01() * 240), 0.35f + Rand01() * 0.3f,
                                 i % 3 == 0 ? Color.white : new Color(1f, 0.85f + Rand01() * 0.1f, 0.45f), 1.4f + Rand01() * 1.6f, 700f);
                         shakes.Add((bigP ? 5 : 3f, now, 0.2f));
                         // `stopUntil` is set on the real clock (`tr`). The hit-stop therefore
@@ -108,14 +108,14 @@ namespace TalleNo.App
                     if (now >= t1 && now <= t2 && !rocksDown)
                     {
                         Vector2 p = new Vector2(cx, cy) + tgt[k] + new Vector2(50, 32);
-                        float rest = bigP ? 80f : ReelCellW;
+                        float rest = bigP ? 80f : 60f;
                         float ang;
                         if (now < hit - 0.08f)
                         {
                             // The wind-up reaches its rest angle at 1/1.4 ≈ 71% of the lift time.
                             // The big third hit also wobbles ±2° in the last 30%.
                             float t = Ramp(now, t1, upFor[k]);
-                            ang = Mathf.Lerp(TickWatchingSeconds, rest, Ease(Mathf.Min(1f, t * 1.4f))) + (bigP && t > 0.7f ? Mathf.Sin(now * ReelCellW) * 2 : 0);
+                            ang = Mathf.Lerp(10f, rest, Ease(Mathf.Min(1f, t * 1.4f))) + (bigP && t > 0.7f ? Mathf.Sin(now * 60f) * 2 : 0);
                         }
                         else if (now < hit)
                         {
@@ -126,7 +126,7 @@ namespace TalleNo.App
                             ang = Mathf.Lerp(0, 18, Ease((now - hit) / 0.22f));      // 되튐
                         }
                         pick.style.display = DisplayStyle.Flex;
-                        pick.style.left = p.x - ReelCellW; pick.style.top = p.y - 62; pick.style.rotate = new Rotate(ang);
+                        pick.style.left = p.x - 60f; pick.style.top = p.y - 62; pick.style.rotate = new Rotate(ang);
                         // The pickaxe fades linearly over 0.08 s from hit + 0.14. It reaches 0
                         // exactly at `t2` (hit + 0.22).
                         pick.style.opacity = now > hit + 0.14f ? 1f - (now - hit - 0.14f) / 0.08f : 1f;
@@ -147,9 +147,9 @@ namespace TalleNo.App
                         float an = Rand01() * 6.283f, sp = 100 + Rand01() * 240;
                         chips.Add((cx + RandCentered() * 150, cy + RandCentered() * 130,
                             Mathf.Cos(an) * sp, Mathf.Sin(an) * sp * 0.6f - 150f, now, 4 + Rand01() * 5f, RandCentered() * 14,
-                            new Color(0.50f + Rand01() * BagFxGap, 0.47f + Rand01() * 0.10f, 0.44f + Rand01() * 0.08f)));
+                            new Color(0.50f + Rand01() * 0.12f, 0.47f + Rand01() * 0.10f, 0.44f + Rand01() * 0.08f)));
                     }
-                    for (int i = 0; i < 12; i++) dust.Add((cx + RandCentered() * 180, cy + 40 + RandCentered() * ReelCellW, RandCentered() * 80, -10 - Rand01() * 30, now, 14 + Rand01() * 12));
+                    for (int i = 0; i < 12; i++) dust.Add((cx + RandCentered() * 180, cy + 40 + RandCentered() * 60f, RandCentered() * 80, -10 - Rand01() * 30, now, 14 + Rand01() * 12));
                     shakes.Add((5f, now, 0.35f));
                 }
                 // 쪼개짐 조각들 — 사방으로 퍼지며 떨어지고 서서히 사라진다
@@ -188,13 +188,13 @@ namespace TalleNo.App
                 }
                 if (pvNow < TC2 && now >= TC2)
                 {
-                    for (int i = 0; i < EmblemCount; i++) Emit(cx + RandCentered() * 30, cy + 34, RandCentered() * 240, -(50 + Rand01() * 160), 0.6f, Color.Lerp(RarityColor(), Color.white, 0.5f), 2.2f, 300f);
+                    for (int i = 0; i < 16; i++) Emit(cx + RandCentered() * 30, cy + 34, RandCentered() * 240, -(50 + Rand01() * 160), 0.6f, Color.Lerp(RarityColor(), Color.white, 0.5f), 2.2f, 300f);
                     shakes.Add((3f, now, 0.2f));
                 }
                 // 빛 입자가 사방에서 알 쪽으로 빨려 들어감
                 if (!host.Simple && now >= TC1 && !revealed && Rand01() < 0.6f)
                 {
-                    float an2 = Rand01() * 6.283f, start = 150 + Rand01() * 90, ltime = 0.42f + Rand01() * BagFxGap;
+                    float an2 = Rand01() * 6.283f, start = 150 + Rand01() * 90, ltime = 0.42f + Rand01() * 0.12f;
                     float ox = cx + Mathf.Cos(an2) * start, oy = cy + Mathf.Sin(an2) * start;
                     Emit(ox, oy, (cx - ox) / ltime, (cy - oy) / ltime, ltime, Color.Lerp(GlowColor(now), Color.white, 0.4f), 1.6f + Rand01() * 1.6f, 0f);
                 }
@@ -203,9 +203,9 @@ namespace TalleNo.App
                 {
                     // 빛이 새는 단계에서는 시간이 갈수록 알이 더 세게 떨리고 맥박치듯 커졌다 작아짐
                     float ang = now > TGlow ? Mathf.Sin(now * 30f) * 3f * Ramp(now, TC1, RevealAt() - TC1) : 0;
-                    // The pulse frequency rises from 6 toward 6 + `TickWatchingSeconds` as the
+                    // The pulse frequency rises from 6 toward 16 as the
                     // reveal nears.
-                    float sc = now > TGlow ? 1f + 0.03f * Mathf.Sin(now * (6f + TickWatchingSeconds * Ramp(now, TGlow, RevealAt() - TGlow))) : 1;
+                    float sc = now > TGlow ? 1f + 0.03f * Mathf.Sin(now * (6f + 10f * Ramp(now, TGlow, RevealAt() - TGlow))) : 1;
                     egg.style.left = cx - 59; egg.style.top = cy - 62 + CrumbleDrop(now);
                     egg.style.rotate = new Rotate(ang);
                     // X uses 2 − sc while Y uses sc. This gives a squash-and-stretch, so the egg
@@ -237,11 +237,11 @@ namespace TalleNo.App
                         egg.style.display = DisplayStyle.None; // 알 대신 펫이 등장
                         Color rc = RarityColor();
                         var pp = res.pet;
-                        for (int i = 0; i < EmblemCount; i++) Emit(cx, cy + 40, RandCentered() * 340, -(80 + Rand01() * 220), 0.9f, new Color(0.86f, 0.88f, 0.93f), 2.5f + Rand01() * 2.5f, 900f);
+                        for (int i = 0; i < 16; i++) Emit(cx, cy + 40, RandCentered() * 340, -(80 + Rand01() * 220), 0.9f, new Color(0.86f, 0.88f, 0.93f), 2.5f + Rand01() * 2.5f, 900f);
                         bool hi = pp.r >= 5;
                         // Higher rarities scale the particle count by rarity. For example, with
                         // rarity 3 the lower branch gives 24 + 30 = 54 particles.
-                        int cnt = hi ? MaxLogRows + pp.r * EmblemCount : 24 + pp.r * 10; // 높은 등급은 더 많이, 더 넓게 흩뿌림
+                        int cnt = hi ? 120 + pp.r * 16 : 24 + pp.r * 10; // 높은 등급은 더 많이, 더 넓게 흩뿌림
                         for (int i = 0; i < cnt; i++)
                             Emit(cx, cy, RandCentered() * (hi ? 900 : 460), RandCentered() * (hi ? 900 : 460) - 40, 0.55f + Rand01() * (hi ? .9f : .5f),
                                 i % 2 == 0 ? Color.white : Color.Lerp(rc, Color.white, 0.35f), 1.5f + Rand01() * (hi ? 3f : 2f), hi ? 120 : 240);
@@ -263,7 +263,7 @@ namespace TalleNo.App
                         // index past `PetRarNames`.
                         var nlr = new Label(PetRarNames[Mathf.Clamp(pp.r, 0, 7)]); nlr.AddToClassList("forge-tag");
                         nlr.style.backgroundColor = rc;
-                        nlr.style.color = pp.r == 6 ? new Color(BagFxGap, 0.14f, 0.18f) : Color.white; // 전설(금) 배지는 어두운 글씨
+                        nlr.style.color = pp.r == 6 ? new Color(0.12f, 0.14f, 0.18f) : Color.white; // 전설(금) 배지는 어두운 글씨
                         // Rarity 7 and above get the special badge background and name colour on
                         // top of the accent colour.
                         if (pp.r >= 7) host.RarityBg(nlr, Rarity.스페셜); namerow.Add(nlr);
@@ -333,11 +333,11 @@ namespace TalleNo.App
                     {
                         float x = Rand01() * lx;
                         Color c = Rand01() < 0.5f ? Color.white : Color.Lerp(GlowColor(now), Color.white, 0.25f);
-                        Emit(x, -8, RandCentered() * 26, ReelCellW + Rand01() * 70, 1.9f + Rand01() * .8f, c, 1.4f + Rand01() * 2.2f, 26);
+                        Emit(x, -8, RandCentered() * 26, 60f + Rand01() * 70, 1.9f + Rand01() * .8f, c, 1.4f + Rand01() * 2.2f, 26);
                     }
                     // A short shake is added every frame. Its strength falls linearly to 0 over
                     // the 0.7 s window.
-                    if (now < shakeUntil) shakes.Add((TickWatchingSeconds * (shakeUntil - now) / .7f, now, 0.05f));
+                    if (now < shakeUntil) shakes.Add((10f * (shakeUntil - now) / .7f, now, 0.05f));
                 }
 
                 // 겹친 흔들림은 평균내지 않고 그중 가장 센 것을 씀
@@ -346,7 +346,7 @@ namespace TalleNo.App
                 // yet started (st < 0) or finished (st ≥ 1) count as 0.
                 foreach (var s in shakes) { float st = (now - s.Item2) / s.Item3; if (st >= 0 && st < 1) sh = sh > s.Item1 * (1 - st) ? sh : s.Item1 * (1 - st); }
                 // 리스트가 무한히 커지지 않도록 오래된 흔들림을 버림
-                if (shakes.Count > LupinKeep) shakes.RemoveRange(0, shakes.Count - LupinKeep);
+                if (shakes.Count > 40) shakes.RemoveRange(0, shakes.Count - 40);
                 // The jitter is random per frame and scaled by the current strongest shake. With
                 // sh = 0 the stage stays still.
                 stage.style.translate = new Translate(RandCentered() * 2 * sh, RandCentered() * 2 * sh);

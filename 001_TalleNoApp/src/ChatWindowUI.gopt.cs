@@ -132,7 +132,7 @@ namespace TalleNo.App {
                 q.style.rotate = new Rotate(6f * Mathf.Sin(t * 6f));
 
                 float sweep = ApK(t, 0.42f, 1.5f);
-                float prog = Mathf.Clamp01((sweep - BagFxGap) / 0.88f);
+                float prog = Mathf.Clamp01((sweep - 0.12f) / 0.88f);
                 float pa = Mathf.Clamp01((t - 0.2f) / 0.25f) * (1f - ApK(t, reveal, 0.16f));
                 pt.style.top = CY + 146f;
                 pt.style.opacity = pa;
@@ -171,7 +171,7 @@ namespace TalleNo.App {
                         lp = new Vector2(CX, CY);
                         float zk = ApOut(ApK(t, 1.92f, 0.22f));
                         zoom = 1.45f + 0.45f * zk;
-                        ls = 1f + BagFxGap * zk;
+                        ls = 1f + 0.12f * zk;
                         float shake = ApK(t, 1.92f + 0.22f, 0.24f);
                         if (shake > 0f && shake < 1f) {
                             float amp = (1f - shake) * 2.5f;
@@ -255,14 +255,14 @@ namespace TalleNo.App {
                 if (t >= reveal) {
                     if (!sparked) {
                         sparked = true;
-                        Burst(CX, CY, 18, new Color(1f, 0.91f, 0.66f), Color.white, ReelCellW, 130f);
+                        Burst(CX, CY, 18, new Color(1f, 0.91f, 0.66f), Color.white, 60f, 130f);
                     }
                     float fk = ApK(t, reveal, 0.38f);
                     flash.style.backgroundColor = Color.white;
                     flash.style.opacity = 0.55f * (fk < 0.15f ? fk / 0.15f : 1f - (fk - 0.15f) / 0.85f);
                     float open = ApK(t, reveal, 0.3f);
                     if (open < 1f) {
-                        float rad = 56f + ReelStep * ApOut(open);
+                        float rad = 56f + 66f * ApOut(open);
                         rmask.style.display = DisplayStyle.Flex;
                         rmask.style.left = CX - rad;
                         rmask.style.top = CY - rad;
@@ -393,7 +393,7 @@ namespace TalleNo.App {
                                 if (row.g == 4) {
                                     Burst(bp.x, bp.y, 8, gc, new Color(1f, 0.91f, 0.66f), 20f, 50f);
                                 } else if (row.g == 3) {
-                                    Burst(bp.x, bp.y, 4, gc, new Color(1f, 0.91f, 0.66f), BagFxIcon, 36f);
+                                    Burst(bp.x, bp.y, 4, gc, new Color(1f, 0.91f, 0.66f), 16f, 36f);
                                 }
                             }
                         } else {
@@ -443,7 +443,7 @@ namespace TalleNo.App {
                         } else if (tier == 2) {
                             Burst(vc.x, vc.y, 10, new Color(0.94f, 0.55f, 0f), new Color(1f, 0.91f, 0.66f), 24f, 70f);
                         } else if (tier == 1) {
-                            Burst(vc.x, vc.y, 5, new Color(0.18f, 0.66f, 0.31f), Color.white, BagFxIcon, 40f);
+                            Burst(vc.x, vc.y, 5, new Color(0.18f, 0.66f, 0.31f), Color.white, 16f, 40f);
                         }
                     }
                     if (tier >= 2) {
@@ -472,7 +472,7 @@ namespace TalleNo.App {
                     float btnK = ApK(t, ButtonsAt(), 0.26f);
                     btns.style.display = btnK > 0f ? DisplayStyle.Flex : DisplayStyle.None;
                     btns.style.opacity = btnK;
-                    btns.style.translate = new Translate(0f, TickWatchingSeconds * (1f - btnK));
+                    btns.style.translate = new Translate(0f, 10f * (1f - btnK));
                     // Buttons take clicks only once fully faded in, so a tap during the fade
                     // cannot hit them.
                     btns.pickingMode = btnK >= 1f ? PickingMode.Position : PickingMode.Ignore;
