@@ -156,7 +156,7 @@ namespace TalleNo.App
             {
                 if (_forgeHold != null) return;                   // 연출이 도는 동안엔 한 번에 하나씩
                 // 합성 연출(AscendFx craft)을 띄우고 _chat.Craft를 보낸다
-                new PrismPop { pop = new AscendPop { owner = this }, own = own, pn = pn }.Prism();
+                new PrismPop { pop = new AscendPop { owner = this }, own = own, need = pn }.Prism();
             });
             cbtn.SetEnabled(own >= pn); btns2.Add(cbtn);
             c.Add(btns2);
@@ -315,7 +315,7 @@ namespace TalleNo.App
             // A tap asks for a skip, honoured once the result is built (an early tap waits for the
             // reply, or the 6 s give-up); after the reveal a tap closes the effect.
             over.RegisterCallback<ClickEvent>(fx.OnClick);
-            fx.job = over.schedule.Execute(fx.asb).Every(16);
+            fx.job = over.schedule.Execute(fx.Tick).Every(16);
         }
     }
 }

@@ -344,7 +344,7 @@ namespace TalleNo.App {
             IVisualElementScheduledItem job = null;
 
             // 나머지(틱·그리기·결과·버튼)는 FuseFxScope가 이 상태를 받아 돌린다
-            var fx = new FuseFxScope { asc = this, oreId = oreId, lots = lots, send = send, moldT = moldT,
+            var fx = new FuseFxScope { owner = this, oreId = oreId, lots = lots, send = send, moldT = moldT,
                 CPX = CPX, CPY = CPY, PV = PV, LIP = LIP, SPRUE = SPRUE, MOLD = MOLD, MC = MC, OPEN = OPEN, N = N, GAP = GAP, oreTotal = oreTotal,
                 over = over, cam = cam, lightA = lightA, lightB = lightB, moldSh = moldSh, moldBox = moldBox, cavEdge = cavEdge, cavDark = cavDark,
                 moldCv = moldCv, fillBox = fillBox, fillSil = fillSil, fillDet = fillDet, speckCv = speckCv, fillGlow = fillGlow, coolArt = coolArt,
@@ -360,7 +360,7 @@ namespace TalleNo.App {
             streamCv.Draw = fx.DrawMain; raysCv.Draw = fx.DrawHalo; sparkCv.Draw = fx.DrawStars; confCv.Draw = fx.DrawConfetti;
             // Before the result is up a tap only asks to skip; after it, a tap closes the overlay.
             over.RegisterCallback<ClickEvent>(fx.OnClick, TrickleDown.NoTrickleDown); // SKIP 평가는 프레임 시작에서(클릭·프레임 엇갈림 방지)
-            fx.job = job = over.schedule.Execute(fx.auf).Every(16);
+            fx.job = job = over.schedule.Execute(fx.Step).Every(16);
         }
 
         /// <summary>

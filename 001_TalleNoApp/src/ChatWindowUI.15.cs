@@ -115,8 +115,8 @@ namespace TalleNo.App
             // 효과 설명
             var desc = GLabel(f.desc, "zfx-desc", root);
             desc.style.position = Position.Absolute; desc.style.left = 0; desc.style.right = 0; desc.style.top = by0 + band + 12;
-            run.dark = dark; run.band = cb; run.l1 = l1; run.l2 = l2; run.art = art; run.aw = galW; run.lr = rc;
-            run.sweep = sw; run.sub = sub; run.chars = chars; run.ul = ul; run.desc = desc;
+            run.dark = dark; run.band = cb; run.l1 = l1; run.l2 = l2; run.art = art; run.artW = galW; run.logRect = rc;
+            run.sweep = sw; run.sub = sub; run.chars = chars; run.underline = ul; run.desc = desc;
             run.job = root.schedule.Execute(run.Tick).Every(16);
         }
 

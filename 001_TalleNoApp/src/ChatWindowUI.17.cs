@@ -260,7 +260,7 @@ namespace TalleNo.App
             var by = new Dictionary<string, long>(); var cnt = new Dictionary<string, int>();
             var top = new List<KeyValuePair<string, long>>();
             // Each kind's total, count and large objects go into these three.
-            var mem = new hg { top = top, by = by, cnt = cnt };
+            var mem = new MemTotals { top = top, by = by, cnt = cnt };
             Bucket<Texture>("텍스처", ref mem); Bucket<Mesh>("메시", ref mem); Bucket<Font>("폰트", ref mem);
             Bucket<Material>("머티리얼", ref mem); Bucket<AudioClip>("소리", ref mem); Bucket<ScriptableObject>("설정 개체", ref mem);
             var ts = new VisualElement(); ts.AddToClassList("inv2-sec");

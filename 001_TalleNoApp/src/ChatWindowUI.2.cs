@@ -214,7 +214,7 @@ namespace TalleNo.App
             {
                 owner = this, send = send, itemId = itemId, reroll = reroll, rrAt = rrAt, rrSlot = rrSlot,
                 over = over, backCv = backCv, hero = hero, heroCv = heroCv, ibox = ibox, outl = outl, sil = sil0,
-                col = col, q = q, pt = pt, pb = pb, pbi = pbi, chips = chips, NC = NC, lens = lens, handle = handle,
+                col = col, q = q, progText = pt, progBar = pb, progFill = pbi, chips = chips, NC = NC, lens = lens, handle = handle,
                 limg = limg, rmask = rmask, rimg = rimg, n1 = n1, n2 = n2, rows = rows, topCv = topCv, flash = flash,
                 skipTip = skipTip, btns = btns, parts = parts, confs = confs, glints = glints, rnd = rnd, t = t,
                 speed = speed, wait = wait, lastReal = lastReal, glT = glT, sent = sent, done = done, built = built,

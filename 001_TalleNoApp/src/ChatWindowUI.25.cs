@@ -45,13 +45,13 @@ namespace TalleNo.App
             over.AddToClassList("p3");
             over.AddToClassList("p3-clear");
             VisualElement row = new VisualElement();
-            // The screen's state and handlers live in jk: the overlay, the row, the candidates and
+            // The screen's state and handlers live in Pick3Scope: the overlay, the row, the candidates and
             // whether the flips have started.
-            var pk = new jk { bgx = this, over = over, row = row, cands = cands };
+            var pk = new Pick3Scope { owner = this, over = over, row = row, cands = cands };
             // Clicks are stopped at the overlay so they never reach the chat UI underneath; once
             // a pick is done a click closes the screen, during the intro it skips the deal.
-            over.RegisterCallback<ClickEvent>(pk.bgy);
-            over.RegisterCallback<PointerDownEvent>(pk.bgz);
+            over.RegisterCallback<ClickEvent>(pk.OnClick);
+            over.RegisterCallback<PointerDownEvent>(pk.OnPointerDown);
             // 터치 눌림이 p3로 흐르지 않게 함
             over.RegisterCallback<PointerDownEvent>(ev => ev.StopPropagation(), TrickleDown.TrickleDown);
 
@@ -71,7 +71,7 @@ namespace TalleNo.App
                 // instead of sharing the loop variable.
                 int at = c;
                 VisualElement card = Pick3BackCard();
-                card.RegisterCallback<ClickEvent>(new jl { card = card, at = at, bhd = pk }.bhe);
+                card.RegisterCallback<ClickEvent>(new Pick3CardClick { card = card, at = at, parent = pk }.OnClick);
                 // Cards start invisible so the intro can reveal them.
                 card.style.opacity = 0f;              // intro reveals
                 row.Add(card);
@@ -80,7 +80,7 @@ namespace TalleNo.App
 
             // The selected index is read when the button is clicked, not when it is built. The
             // button starts hidden (display None).
-            _pick3Ok = new Button(pk.bha);
+            _pick3Ok = new Button(pk.SendPick);
             _pick3Ok.text = "이걸로!";
             _pick3Ok.AddToClassList("p3-ok");
             _pick3Ok.style.display = DisplayStyle.None;
@@ -96,7 +96,7 @@ namespace TalleNo.App
             // `||`. In simple mode, or when resuming, the deck intro is skipped and flipping
             // starts at once.
             if (Simple | resumed) {
-                pk.bhb();
+                pk.StartFlips();
                 return;
             }
 
@@ -107,7 +107,7 @@ namespace TalleNo.App
             // Layout width is 0 before the first layout pass. The `started` flag lets the deal
             // start only once, even though geometry-change events keep firing; when it ends the
             // flips begin.
-            row.RegisterCallback<GeometryChangedEvent>(pk.bhc);
+            row.RegisterCallback<GeometryChangedEvent>(pk.OnRowGeometry);
         }
 
         /// <summary>
@@ -168,12 +168,12 @@ namespace TalleNo.App
             }
             bool[] moved = new bool[12];
 
-            // jn runs the deal: the deck rises, splits, riffles, is cut and deals one card to each
+            // Pick3DealRun runs the deal: the deck rises, splits, riffles, is cut and deals one card to each
             // slot; a skip ends it at once and calls done.
-            var dk = new jn { px = px, py = py, deck = deck, bhh = this, over = over, layer = layer, done = done, jobs = jobs,
+            var dk = new Pick3DealRun { px = px, py = py, deck = deck, owner = this, over = over, layer = layer, done = done, jobs = jobs,
                               deckX = deckX, deckY = deckY, half = half, order = order, moved = moved, slots = slots };
-            _pick3IntroSkip = dk.bhq;
-            dk.bhr(0.45f, 0f, dk.bhs, dk.bht);
+            _pick3IntroSkip = dk.Skip;
+            dk.Tween(0.45f, 0f, dk.RiseStep, dk.StartSplit);
         }
         
         

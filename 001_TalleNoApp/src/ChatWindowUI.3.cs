@@ -12,49 +12,49 @@ namespace TalleNo.App
     {
         private void TaechoResultUI(TalleNo.Net.AscendResult r)
         {
-            string str = ((r.used == null) ? "" : string.Join(", ", Array.ConvertAll(r.used, new Converter<string, string>(Items.NameOf))));
+            string usedNames = ((r.used == null) ? "" : string.Join(", ", Array.ConvertAll(r.used, new Converter<string, string>(Items.NameOf))));
             // A burst or a missing reward both count as failure. The used items are gone either
             // way, and only the moon-stone refund differs.
             if (r.burst || string.IsNullOrEmpty(r.reward))
             {
-                string str2 = ((r.refund > 0) ? (" 월장석 " + r.refund + "개를 돌려받았습니다.") : "");
-                Sys("태초 승급 실패 — " + str + Josa.Ee(str) + " 사라졌습니다." + str2);
+                string refundNote = ((r.refund > 0) ? (" 월장석 " + r.refund + "개를 돌려받았습니다.") : "");
+                Sys("태초 승급 실패 — " + usedNames + Josa.Ee(usedNames) + " 사라졌습니다." + refundNote);
                 if (!_ascQuiet)
                 {
                     // The toast icon is the refund ore if there is a refund, otherwise the first
                     // lost item, or none when the list is empty.
-                    Toast("승급 실패…", str + "\n사라졌습니다" + ((r.refund > 0) ? ("\n월장석 " + r.refund + "개 돌려받음") : ""), false, (Color?)null, (r.refund > 0) ? "ore_moon" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
+                    Toast("승급 실패…", usedNames + "\n사라졌습니다" + ((r.refund > 0) ? ("\n월장석 " + r.refund + "개 돌려받음") : ""), false, (Color?)null, (r.refund > 0) ? "ore_moon" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
                 }
                 return;
             }
-            string str3 = Items.NameOf(r.reward);
-            Sys("태초 승급 성공 — " + str + " → " + str3 + "\n미감정 상태입니다. 가방에서 감정하세요.");
+            string rewardName = Items.NameOf(r.reward);
+            Sys("태초 승급 성공 — " + usedNames + " → " + rewardName + "\n미감정 상태입니다. 가방에서 감정하세요.");
             if (!_ascQuiet)
             {
                 // The count is 0 when used is null.
-                Toast("태초!  " + str3, "아티팩트 " + (r.used?.Length ?? 0) + "개 + 월장석 → 태초 · 미감정", true, (Color?)Rarities.Color(Rarity.태초), r.reward);
+                Toast("태초!  " + rewardName, "아티팩트 " + (r.used?.Length ?? 0) + "개 + 월장석 → 태초 · 미감정", true, (Color?)Rarities.Color(Rarity.태초), r.reward);
             }
         }
         private void AscendResultUI(TalleNo.Net.AscendResult r)
         {
-            string str = ((r.used == null) ? "" : string.Join(", ", Array.ConvertAll(r.used, new Converter<string, string>(Items.NameOf))));
+            string usedNames = ((r.used == null) ? "" : string.Join(", ", Array.ConvertAll(r.used, new Converter<string, string>(Items.NameOf))));
             if (r.burst || string.IsNullOrEmpty(r.reward))
             {
-                string str2 = ((r.prism > 0) ? (" 대신 프리즘 원석 " + r.prism + "개를 받았습니다.") : "");
-                Sys("아티팩트 승급 실패 — " + str + Josa.Ee(str) + " 사라졌습니다." + str2);
+                string prismNote = ((r.prism > 0) ? (" 대신 프리즘 원석 " + r.prism + "개를 받았습니다.") : "");
+                Sys("아티팩트 승급 실패 — " + usedNames + Josa.Ee(usedNames) + " 사라졌습니다." + prismNote);
                 if (!_ascQuiet)
                 {
                     // Same failure rule as the primordial path, but the consolation here is prism
                     // ore.
-                    Toast("승급 실패…", str + "\n사라졌습니다" + ((r.prism > 0) ? ("\n대신 프리즘 원석 " + r.prism + "개") : ""), false, (Color?)null, (r.prism > 0) ? "prism" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
+                    Toast("승급 실패…", usedNames + "\n사라졌습니다" + ((r.prism > 0) ? ("\n대신 프리즘 원석 " + r.prism + "개") : ""), false, (Color?)null, (r.prism > 0) ? "prism" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
                 }
                 return;
             }
-            string str3 = Items.NameOf(r.reward);
-            Sys("아티팩트 승급 성공 — " + str + " → " + str3 + "\n미감정 상태입니다. 가방에서 감정하세요.");
+            string rewardName = Items.NameOf(r.reward);
+            Sys("아티팩트 승급 성공 — " + usedNames + " → " + rewardName + "\n미감정 상태입니다. 가방에서 감정하세요.");
             if (!_ascQuiet)
             {
-                Toast("승급 성공!  " + str3, "신화 " + (r.used?.Length ?? 0) + "개 → 아티팩트 · 미감정", true, (Color?)Rarities.Color(Rarity.아티팩트), r.reward);
+                Toast("승급 성공!  " + rewardName, "신화 " + (r.used?.Length ?? 0) + "개 → 아티팩트 · 미감정", true, (Color?)Rarities.Color(Rarity.아티팩트), r.reward);
             }
         }
         private static float FBounce(float k)
@@ -81,7 +81,7 @@ namespace TalleNo.App
         }
         private void BagDropFx(TalleNo.Net.Drop[] drops)
         {
-            List<string> list;
+            List<string> ids;
             // Skipped when the window is hidden, when the sheet is open, or when the bag button
             // has no usable layout yet. A NaN or zero width means the button has not been laid
             // out, so there is no target to fly to.
@@ -93,35 +93,35 @@ namespace TalleNo.App
             {
                 return;
             }
-            VisualElement visualElement2 = _root.Q<VisualElement>("btn-bag");
-            if (visualElement2 == null || visualElement2.resolvedStyle.display == DisplayStyle.None || (float.IsNaN(visualElement2.worldBound.width) || visualElement2.worldBound.width <= 0f))
+            VisualElement bagBtn = _root.Q<VisualElement>("btn-bag");
+            if (bagBtn == null || bagBtn.resolvedStyle.display == DisplayStyle.None || (float.IsNaN(bagBtn.worldBound.width) || bagBtn.worldBound.width <= 0f))
             {
                 return;
             }
-            list = new List<string>();
+            ids = new List<string>();
             foreach (Drop drop in drops)
             {
                 // Drops are de-duplicated by id, and only items with art fly.
-                if (drop != null && !string.IsNullOrEmpty(drop.id) && !list.Contains(drop.id) && ItemArt.Tex(drop.id) != null)
+                if (drop != null && !string.IsNullOrEmpty(drop.id) && !ids.Contains(drop.id) && ItemArt.Tex(drop.id) != null)
                 {
-                    list.Add(drop.id);
+                    ids.Add(drop.id);
                 }
             }
             // The highest rarity comes first, so the cap of three keeps the rarest drops.
-            list.Sort((string a, string b) => Items.RarityOf(b).CompareTo(Items.RarityOf(a)));
-            if (list.Count > 3)
+            ids.Sort((string a, string b) => Items.RarityOf(b).CompareTo(Items.RarityOf(a)));
+            if (ids.Count > 3)
             {
-                list.RemoveRange(3, list.Count - 3);
+                ids.RemoveRange(3, ids.Count - 3);
             }
-            for (int j = 0; j < list.Count; j++)
+            for (int j = 0; j < ids.Count; j++)
             {
-                string text = list[j];
+                string id = ids[j];
                 // Icons are staggered by 0.12 s so they do not overlap.
-                float num = (float)j * BagFxGap;
+                float delay = (float)j * BagFxGap;
                 // A single icon gets a little jitter. Several icons fan out 14 px apart around the
                 // centre. Example: with three icons, sides are −14, 0 and 14, each ±3.
-                float num2 = ((list.Count == 1) ? UnityEngine.Random.Range(-6f, 6f) : (((float)j - (float)(list.Count - 1) * 0.5f) * 14f + UnityEngine.Random.Range(-3f, 3f)));
-                BagFlyOne(visualElement2, text, num, num2);
+                float side = ((ids.Count == 1) ? UnityEngine.Random.Range(-6f, 6f) : (((float)j - (float)(ids.Count - 1) * 0.5f) * 14f + UnityEngine.Random.Range(-3f, 3f)));
+                BagFlyOne(bagBtn, id, delay, side);
             }
         }
         private void BagFlyOne(VisualElement bag, string id, float delay, float side)
@@ -144,39 +144,39 @@ namespace TalleNo.App
             {
                 // The move lasts 0.8 s of real time, so it keeps running while timeScale is 0.
                 // While num is below 0 the delay has not passed yet, and the icon stays invisible.
-                float num = (Time.realtimeSinceStartup - t0) / BagFxDur;
-                if (!(num < 0f))
+                float prog = (Time.realtimeSinceStartup - t0) / BagFxDur;
+                if (!(prog < 0f))
                 {
                     // Ends at the finish, or as soon as the bag button leaves its panel. The job
                     // pauses itself through the captured handle, and the icon is then removed.
-                    if (num >= 1f || bag.panel == null)
+                    if (prog >= 1f || bag.panel == null)
                     {
                         job?.Pause();
                         icon.RemoveFromHierarchy();
                         return;
                     }
-                    UnityEngine.Rect worldBound = bag.worldBound;
+                    UnityEngine.Rect bagRect = bag.worldBound;
                     // Aims at 36% down from the top of the bag's box. This is read each frame, so
                     // the path follows the bag if it moves.
-                    Vector2 vector = VisualElementExtensions.WorldToLocal(_root, new Vector2(worldBound.center.x, worldBound.yMin + worldBound.height * 0.36f));
+                    Vector2 target = VisualElementExtensions.WorldToLocal(_root, new Vector2(bagRect.center.x, bagRect.yMin + bagRect.height * 0.36f));
                     float dx;
                     float dy;
                     float s;
                     float alpha;
                     // Three phases: rise with ease-out until 0.42, a short hover to 0.52, then an
                     // ease-in drop into the bag that fades over its last 20%.
-                    if (num < 0.42f)
+                    if (prog < 0.42f)
                     {
-                        float ka = num / 0.42f;
+                        float ka = prog / 0.42f;
                         float ka2 = 1f - (1f - ka) * (1f - ka);
                         dx = side * ka2;
                         dy = -34f * ka2;
                         s = Mathf.Lerp(0.5f, 1.15f, Mathf.Min(1f, ka * 1.6f));
                         alpha = Mathf.Min(1f, ka * 4f);
                     }
-                    else if (num < 0.52f)
+                    else if (prog < 0.52f)
                     {
-                        float kb = (num - 0.42f) / 0.1f;
+                        float kb = (prog - 0.42f) / 0.1f;
                         dx = side;
                         dy = -34f + 1.5f * kb;
                         s = Mathf.Lerp(1.15f, 1f, kb);
@@ -184,7 +184,7 @@ namespace TalleNo.App
                     }
                     else
                     {
-                        float kc = (num - 0.52f) / 0.48f;
+                        float kc = (prog - 0.52f) / 0.48f;
                         float kc2 = kc * kc;
                         dx = side * (1f - kc2);
                         dy = Mathf.Lerp(-32.5f, 2f, kc2);
@@ -198,8 +198,8 @@ namespace TalleNo.App
                         }
                     }
                     // The 8 px shift centres the icon on its path point.
-                    icon.style.left = vector.x + dx - 8f;
-                    icon.style.top = vector.y + dy - 8f;
+                    icon.style.left = target.x + dx - 8f;
+                    icon.style.top = target.y + dy - 8f;
                     icon.style.scale = new Scale(new Vector3(s, s, 1f));
                     icon.style.opacity = alpha;
                 }
@@ -216,8 +216,8 @@ namespace TalleNo.App
             }
             _bagBumpJob = bag.schedule.Execute(() =>
             {
-                float num = (Time.realtimeSinceStartup - _bagBumpAt) / 0.28f;
-                if (num >= 1f)
+                float prog = (Time.realtimeSinceStartup - _bagBumpAt) / 0.28f;
+                if (prog >= 1f)
                 {
                     // Clearing to Null hands the scale back to the stylesheet.
                     bag.style.scale = StyleKeyword.Null;
@@ -228,8 +228,8 @@ namespace TalleNo.App
                 {
                     // Squash curve: up to about 12% taller, with the peak damped as t grows. Width
                     // gets 70% of the stretch.
-                    float num2 = 1f + 0.12f * Mathf.Sin(num * (float)Math.PI) * (1f - num * 0.5f);
-                    bag.style.scale = new Scale(new Vector3(1f + (num2 - 1f) * 0.7f, num2, 1f));
+                    float stretch = 1f + 0.12f * Mathf.Sin(prog * (float)Math.PI) * (1f - prog * 0.5f);
+                    bag.style.scale = new Scale(new Vector3(1f + (stretch - 1f) * 0.7f, stretch, 1f));
                 }
             }).Every(16L);
         }
@@ -288,21 +288,21 @@ namespace TalleNo.App
             // the top tier.
             float k = ((hi > lo) ? Mathf.Clamp01((b.gain - lo) / (hi - lo)) : 1f);
             UnityEngine.Color c = BonusCol[pick];
-            UnityEngine.Color c2 = BonusDark[pick];
-            VisualElement visualElement = new VisualElement();
-            visualElement.AddToClassList("gacha");
-            visualElement.AddToClassList("bonusfx");
-            visualElement.style.backgroundColor = new UnityEngine.Color(0.03f, 0.03f, 0.05f, 1f);
-            visualElement.style.overflow = Overflow.Hidden;
-            _roulette = visualElement;
-            VisualElement pocket = FxEl(visualElement, null);
+            UnityEngine.Color darkColor = BonusDark[pick];
+            VisualElement over = new VisualElement();
+            over.AddToClassList("gacha");
+            over.AddToClassList("bonusfx");
+            over.style.backgroundColor = new UnityEngine.Color(0.03f, 0.03f, 0.05f, 1f);
+            over.style.overflow = Overflow.Hidden;
+            _roulette = over;
+            VisualElement pocket = FxEl(over, null);
             pocket.style.transformOrigin = new TransformOrigin(0f, 0f);
             FxPlace(pocket, 0f, 0f, 380f, 640f);
-            VisualElement element = FxEl(pocket, raw);
-            FxPlace(element, -20f, -30f, 420f, 630f);
-            VisualElement element2 = FxEl(pocket, null);
-            FxPlace(element2, -300f, 598f, 980f, 400f);
-            element2.style.backgroundColor = new UnityEngine.Color(0.055f, 0.06f, 0.08f, 1f);
+            VisualElement bgArt = FxEl(pocket, raw);
+            FxPlace(bgArt, -20f, -30f, 420f, 630f);
+            VisualElement floorEl = FxEl(pocket, null);
+            FxPlace(floorEl, -300f, 598f, 980f, 400f);
+            floorEl.style.backgroundColor = new UnityEngine.Color(0.055f, 0.06f, 0.08f, 1f);
             VisualElement glow = FxEl(pocket, glowTex);
             FxPlace(glow, -270f, 300f, 520f, 520f);
             VisualElement dim = FxEl(pocket, null);
@@ -354,18 +354,18 @@ namespace TalleNo.App
             fly.style.transformOrigin = new TransformOrigin(Length.Percent(50f), Length.Percent(50f));
             FxCanvas fxCv = new FxCanvas();
             pocket.Add(fxCv);
-            VisualElement vg = FxEl(visualElement, FxVignette());
+            VisualElement vg = FxEl(over, FxVignette());
             vg.style.left = 0f;
             vg.style.top = 0f;
             vg.style.right = 0f;
             vg.style.bottom = 0f;
-            VisualElement flash = FxEl(visualElement, null);
+            VisualElement flash = FxEl(over, null);
             flash.style.left = 0f;
             flash.style.top = 0f;
             flash.style.right = 0f;
             flash.style.bottom = 0f;
             flash.style.opacity = 0f;
-            VisualElement ui = FxEl(visualElement, null);
+            VisualElement ui = FxEl(over, null);
             ui.style.left = 0f;
             ui.style.top = 0f;
             ui.style.right = 0f;
@@ -381,99 +381,99 @@ namespace TalleNo.App
             Label cap = new Label("");
             cap.AddToClassList("fx-cap");
             cap.pickingMode = PickingMode.Ignore;
-            visualElement.Add(cap);
+            over.Add(cap);
             cap.style.opacity = 0f;
             Label skipTip = new Label("화면을 누르면 바로 결과");
             skipTip.AddToClassList("ap-skip");
             skipTip.pickingMode = PickingMode.Ignore;
-            visualElement.Add(skipTip);
-            VisualElement visualElement2 = FxEl(ui, null);
-            visualElement2.style.left = 0f;
-            visualElement2.style.right = 0f;
-            visualElement2.style.height = 140f;
-            visualElement2.style.opacity = 0f;
-            VisualElement element3 = new VisualElement
+            over.Add(skipTip);
+            VisualElement card = FxEl(ui, null);
+            card.style.left = 0f;
+            card.style.right = 0f;
+            card.style.height = 140f;
+            card.style.opacity = 0f;
+            VisualElement pillRow = new VisualElement
             {
                 pickingMode = PickingMode.Ignore
             };
-            element3.style.flexDirection = FlexDirection.Row;
-            element3.style.justifyContent = Justify.Center;
-            visualElement2.Add(element3);
-            VisualElement element4 = new VisualElement();
-            element4.AddToClassList("bfx-pill");
-            element4.pickingMode = PickingMode.Ignore;
-            element4.style.backgroundColor = WithA(c2, 0.92f);
-            StyleColor topColor = new StyleColor(c);
-            StyleColor rightColor = (element4.style.borderLeftColor = (element4.style.borderRightColor = (element4.style.borderBottomColor = (element4.style.borderTopColor = topColor))));
-            element3.Add(element4);
-            VisualElement element5 = new VisualElement();
-            element5.pickingMode = PickingMode.Ignore;
-            element5.style.width = 16f;
-            element5.style.height = 16f;
-            element5.style.marginRight = 5f;
-            Texture2D texture2D = Resources.Load<Texture2D>(BonusIcon[pick]);
-            if (texture2D != null)
+            pillRow.style.flexDirection = FlexDirection.Row;
+            pillRow.style.justifyContent = Justify.Center;
+            card.Add(pillRow);
+            VisualElement pill = new VisualElement();
+            pill.AddToClassList("bfx-pill");
+            pill.pickingMode = PickingMode.Ignore;
+            pill.style.backgroundColor = WithA(darkColor, 0.92f);
+            StyleColor pillEdge = new StyleColor(c);
+            StyleColor pillEdgeSet = (pill.style.borderLeftColor = (pill.style.borderRightColor = (pill.style.borderBottomColor = (pill.style.borderTopColor = pillEdge))));
+            pillRow.Add(pill);
+            VisualElement pillIcon = new VisualElement();
+            pillIcon.pickingMode = PickingMode.Ignore;
+            pillIcon.style.width = 16f;
+            pillIcon.style.height = 16f;
+            pillIcon.style.marginRight = 5f;
+            Texture2D iconTex = Resources.Load<Texture2D>(BonusIcon[pick]);
+            if (iconTex != null)
             {
-                element5.style.backgroundImage = new StyleBackground(texture2D);
-                element5.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(Length.Percent(100f), Length.Percent(100f)));
+                pillIcon.style.backgroundImage = new StyleBackground(iconTex);
+                pillIcon.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(Length.Percent(100f), Length.Percent(100f)));
             }
-            element4.Add(element5);
-            Label label = new Label(b.optName);
-            label.AddToClassList("bfx-pill-t");
-            label.pickingMode = PickingMode.Ignore;
-            element4.Add(label);
-            Label num = new Label("");
-            num.AddToClassList("bfx-num");
-            num.pickingMode = PickingMode.Ignore;
-            num.style.textShadow = new TextShadow
+            pill.Add(pillIcon);
+            Label pillText = new Label(b.optName);
+            pillText.AddToClassList("bfx-pill-t");
+            pillText.pickingMode = PickingMode.Ignore;
+            pill.Add(pillText);
+            Label numLabel = new Label("");
+            numLabel.AddToClassList("bfx-num");
+            numLabel.pickingMode = PickingMode.Ignore;
+            numLabel.style.textShadow = new TextShadow
             {
                 color = WithA(c, 0.9f),
                 blurRadius = 14f
             };
-            visualElement2.Add(num);
-            VisualElement visualElement3 = new VisualElement();
-            visualElement3.AddToClassList("bfx-bar");
-            visualElement3.pickingMode = PickingMode.Ignore;
-            visualElement2.Add(visualElement3);
+            card.Add(numLabel);
+            VisualElement bar = new VisualElement();
+            bar.AddToClassList("bfx-bar");
+            bar.pickingMode = PickingMode.Ignore;
+            card.Add(bar);
             VisualElement fillEl = new VisualElement();
             fillEl.AddToClassList("bfx-bar-fill");
             fillEl.pickingMode = PickingMode.Ignore;
             fillEl.style.backgroundColor = c;
-            visualElement3.Add(fillEl);
+            bar.Add(fillEl);
             VisualElement mark = new VisualElement();
             mark.AddToClassList("bfx-mark");
             mark.pickingMode = PickingMode.Ignore;
-            visualElement3.Add(mark);
-            VisualElement element6 = new VisualElement
+            bar.Add(mark);
+            VisualElement rangeRow = new VisualElement
             {
                 pickingMode = PickingMode.Ignore
             };
-            element6.AddToClassList("bfx-rng");
-            visualElement2.Add(element6);
-            Label label2 = new Label(Pct(lo));
-            label2.AddToClassList("bfx-rng-t");
-            element6.Add(label2);
-            Label label3 = new Label("+" + b.plus + " 보너스 범위");
-            label3.AddToClassList("bfx-rng-t");
-            element6.Add(label3);
-            Label label4 = new Label(Pct(hi));
-            label4.AddToClassList("bfx-rng-t");
-            element6.Add(label4);
+            rangeRow.AddToClassList("bfx-rng");
+            card.Add(rangeRow);
+            Label loLabel = new Label(Pct(lo));
+            loLabel.AddToClassList("bfx-rng-t");
+            rangeRow.Add(loLabel);
+            Label rangeLabel = new Label("+" + b.plus + " 보너스 범위");
+            rangeLabel.AddToClassList("bfx-rng-t");
+            rangeRow.Add(rangeLabel);
+            Label hiLabel = new Label(Pct(hi));
+            hiLabel.AddToClassList("bfx-rng-t");
+            rangeRow.Add(hiLabel);
             // Tiers for the result stamp by k: 0.8 and above, 0.45 and above, 0.2 and above, else
             // the lowest. The colour tiers on the next line use the same cut-offs.
-            string text = ((k >= 0.8f) ? "대박!" : ((k >= 0.45f) ? "좋아요" : ((k >= 0.2f) ? "무난" : "아쉬움")));
-            UnityEngine.Color color = ((k >= 0.8f) ? new Color32(byte.MaxValue, 201, 60, byte.MaxValue) : ((k >= 0.45f) ? new Color32(120, 200, byte.MaxValue, byte.MaxValue) : ((k >= 0.2f) ? new Color32(190, 200, 212, byte.MaxValue) : new Color32(150, 158, 170, byte.MaxValue))));
-            Label stamp = new Label(text);
+            string verdict = ((k >= 0.8f) ? "대박!" : ((k >= 0.45f) ? "좋아요" : ((k >= 0.2f) ? "무난" : "아쉬움")));
+            UnityEngine.Color verdictColor = ((k >= 0.8f) ? new Color32(byte.MaxValue, 201, 60, byte.MaxValue) : ((k >= 0.45f) ? new Color32(120, 200, byte.MaxValue, byte.MaxValue) : ((k >= 0.2f) ? new Color32(190, 200, 212, byte.MaxValue) : new Color32(150, 158, 170, byte.MaxValue))));
+            Label stamp = new Label(verdict);
             stamp.AddToClassList("bfx-stamp");
             stamp.pickingMode = PickingMode.Ignore;
-            stamp.style.color = color;
-            StyleColor rightColor2 = new StyleColor(color);
-            StyleColor rightColor3 = (stamp.style.borderLeftColor = (stamp.style.borderRightColor = (stamp.style.borderBottomColor = (stamp.style.borderTopColor = rightColor2))));
+            stamp.style.color = verdictColor;
+            StyleColor stampEdge = new StyleColor(verdictColor);
+            StyleColor stampEdgeSet = (stamp.style.borderLeftColor = (stamp.style.borderRightColor = (stamp.style.borderBottomColor = (stamp.style.borderTopColor = stampEdge))));
             stamp.style.opacity = 0f;
             ui.Add(stamp);
             // _gacha is set here; while it is set, later calls take the early-return branch above.
-            _gacha = visualElement;
-            _root.Add(visualElement);
+            _gacha = over;
+            _root.Add(over);
             System.Random rnd = new System.Random();
             List<FxQ> parts = new List<FxQ>();
             List<(float, float, float)> shakes = new List<(float, float, float)>();
@@ -491,21 +491,21 @@ namespace TalleNo.App
             BonusRouletteState st = new BonusRouletteState
             {
                 host = this, b = b, done = done, pick = pick, rnd = rnd, baseA = baseA, total = total,
-                parts = parts, shakes = shakes, lastReal = lastReal, SX = SX, SY = SY, oc = c, lo = lo, kv = k,
-                over = visualElement, cam = pocket, dim = dim, fire = glow, halo = halo, pickBox = pickBox, pickHot = pickHot,
+                parts = parts, shakes = shakes, lastReal = lastReal, SX = SX, SY = SY, optColor = c, lo = lo, gainK = k,
+                over = over, cam = pocket, dim = dim, fire = glow, halo = halo, pickBox = pickBox, pickHot = pickHot,
                 sock = sock, sockGlow = sockGlow, sockGem = sockGem, gemEl = gmEl, gemGlow = gemGlow, gemIc = gmIc,
                 frontGems = frontGems, backGems = backGems, fly = fly, flash = flash, title = title, sub = sub, cap = cap,
-                card = visualElement2, num = num, fillEl = fillEl, mark = mark, stamp = stamp, ui = ui, skipTip = skipTip,
+                card = card, num = numLabel, fillEl = fillEl, mark = mark, stamp = stamp, ui = ui, skipTip = skipTip,
                 trailCv = trailCv, fxCv = fxCv
             };
             // A click jumps to the result and, once it shows, closes; a right click closes the
             // result.
-            visualElement.RegisterCallback<ClickEvent>(st.Skip);
-            visualElement.RegisterCallback<PointerDownEvent>(st.SkipRight);
+            over.RegisterCallback<ClickEvent>(st.Skip);
+            over.RegisterCallback<PointerDownEvent>(st.SkipRight);
             trailCv.Draw = st.DrawTrails;
             fxCv.Draw = st.DrawFront;
             // Ticks every 16 ms on real time.
-            st.job = visualElement.schedule.Execute(st.BonusTick).Every(16L);
+            st.job = over.schedule.Execute(st.BonusTick).Every(16L);
         }
         private static UnityEngine.Color Hex(uint rgb, float a = 1f)
         {

@@ -309,7 +309,7 @@ namespace TalleNo.App
             float now = 0f;
             cv.Draw = (p, W, H) =>
             {
-                var F = new lp { W = W };
+                var F = new EcgWave { W = W };
                 // The crest crosses the full width once every 1.6 s.
                 float F2 = now % 1.6f / 1.6f;
                 F.mid = H / 2f;
@@ -327,16 +327,16 @@ namespace TalleNo.App
                     p.lineWidth = 1.1f;
                     p.lineJoin = LineJoin.Round;
                     p.BeginPath();
-                    p.MoveTo(new Vector2(sx, zu(sx, ref F)));
-                    for (float x = sx + 1; x <= ex; x += 1) p.LineTo(new Vector2(x, zu(x, ref F)));
+                    p.MoveTo(new Vector2(sx, EcgY(sx, ref F)));
+                    for (float x = sx + 1; x <= ex; x += 1) p.LineTo(new Vector2(x, EcgY(x, ref F)));
                     // The final `LineTo` lands exactly on `ex`, since the 1 px steps may stop
                     // short of it.
-                    p.LineTo(new Vector2(ex, zu(ex, ref F)));
+                    p.LineTo(new Vector2(ex, EcgY(ex, ref F)));
                     p.Stroke();
                 }
                 p.fillColor = new Color(0.9f, 1f, 0.93f);
                 p.BeginPath();
-                p.Arc(new Vector2(crest, zu(crest, ref F)), 1.3f, Angle.Degrees(0f), Angle.Degrees(360f));
+                p.Arc(new Vector2(crest, EcgY(crest, ref F)), 1.3f, Angle.Degrees(0f), Angle.Degrees(360f));
                 p.Fill();
             };
             FxLoop(tg, t =>

@@ -279,29 +279,29 @@ namespace TalleNo.App {
         // 프로필 사진 고르기
         void OpenAvatarPop() {
             var pop = NewPop(); pop.AddToClassList("confirm"); pop.style.width = 312f;
-            // Cells and section titles are built by nx: a cell picks that avatar, a locked one
+            // Cells and section titles are built by AvatarPickScope: a cell picks that avatar, a locked one
             // only says it is for sponsors.
-            var picks = new nx { btl = this, pop = pop };
+            var picks = new AvatarPickScope { ui = this, pop = pop };
             var pt = new UIElements.Label("프로필 사진"); pt.AddToClassList("item-name"); pop.Add(pt);
             bool sp = SponsorNow;
             var grid = new UIElements.VisualElement();
             grid.AddToClassList("avatar-grid");
-            for (int i = 1; i < 10; i++) grid.Add(picks.btm(i, false));
+            for (int i = 1; i < 10; i++) grid.Add(picks.AvatarCell(i, false));
             pop.Add(grid);
             // 스페셜 — 보유 중인 것만 보입니다
             var gotSp = new List<int>();
             if (_s.avatarOwned != null) foreach (int si in AvatarFx.Special) if (Array.IndexOf(_s.avatarOwned, si) >= 0) gotSp.Add(si);
             if (gotSp.Count > 0) {
-                picks.bto("스페셜");
+                picks.AddSection("스페셜");
                 var spg = new UIElements.VisualElement();
                 spg.AddToClassList("avatar-grid"); spg.AddToClassList("avatar-grid-4");
-                foreach (int v in gotSp) spg.Add(picks.btm(v, false));
+                foreach (int v in gotSp) spg.Add(picks.AvatarCell(v, false));
                 pop.Add(spg);
             }
-            picks.bto("후원자 전용");
+            picks.AddSection("후원자 전용");
             var spgr = new UIElements.VisualElement();
             spgr.AddToClassList("avatar-grid"); spgr.AddToClassList("avatar-grid-4");
-            foreach (int v in AvatarFx.Sponsor) spgr.Add(picks.btm(v, !sp));
+            foreach (int v in AvatarFx.Sponsor) spgr.Add(picks.AvatarCell(v, !sp));
             pop.Add(spgr);
             var noSp = new UIElements.Label(sp ? "후원자 전용 프로필 · " + MsgTime(_s.sponsorUntil).ToString("M/d") + " 까지" : "후원자 전용 프로필이에요");
             noSp.AddToClassList("avatar-sp-note"); pop.Add(noSp);

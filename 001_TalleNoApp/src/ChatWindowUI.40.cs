@@ -13,10 +13,10 @@ public partial class ChatWindowUI : MonoBehaviour {
         _profileName = name;
         // Stored so the sheet can be rebuilt with the same arguments, e.g. after a tab switch
         // changes _profPetTab.
-        // od holds the name and the worn gear for the doll columns, the pet tabs and the record
+        // ProfileScope holds the name and the worn gear for the doll columns, the pet tabs and the record
         // lines below.
-        var pf = new od { btx = this, name = name, worn = worn };
-        _reopen = pf.bty;
+        var pf = new ProfileScope { ui = this, name = name, worn = worn };
+        _reopen = pf.Redraw;
         var st = _profileStats;
         // The online tag shows when _profileOnline is 1 or the name is in _onlineNames (green
         // "online"), or when it is 2 (plain "offline"); any other value with no match shows no tag
@@ -34,7 +34,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         top.AddToClassList("inv2-top");
         var doll = new VisualElement();
         doll.AddToClassList("doll2");
-        doll.Add(pf.bua(new[] { EquipSlot.Pickaxe, EquipSlot.Necklace, EquipSlot.Glove }));
+        doll.Add(pf.SlotColumn(new[] { EquipSlot.Pickaxe, EquipSlot.Necklace, EquipSlot.Glove }));
         var hero = new VisualElement();
         hero.AddToClassList("doll2-hero");
         if (st != null && st.lv > 0) {
@@ -69,7 +69,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         nm.AddToClassList("doll2-name");
         hero.Add(nm);
         doll.Add(hero);
-        doll.Add(pf.bua(new[] { EquipSlot.Helmet, EquipSlot.Belt, EquipSlot.Boots }));
+        doll.Add(pf.SlotColumn(new[] { EquipSlot.Helmet, EquipSlot.Belt, EquipSlot.Boots }));
         top.Add(doll);
         var stats = new VisualElement();
         stats.AddToClassList("inv2-stats");
@@ -121,9 +121,9 @@ public partial class ChatWindowUI : MonoBehaviour {
             tabs.AddToClassList("bag-tabs");
             tabs.AddToClassList("pet-tabs");
             tabs.style.marginTop = 4;
-            var tabRow = new og { tabs = tabs };
-            pf.buc(0, "펫 " + pp.Count, ref tabRow);
-            pf.buc(1, "보유 효과 " + actv, ref tabRow);
+            var tabRow = new PetTabRow { tabs = tabs };
+            pf.AddPetTab(0, "펫 " + pp.Count, ref tabRow);
+            pf.AddPetTab(1, "보유 효과 " + actv, ref tabRow);
             _sheetBody.Add(tabs);
             if (_profPetTab == 1) {
                 _sheetBody.Add(PetStrip(pp, null, "보유 효과"));
@@ -149,18 +149,18 @@ public partial class ChatWindowUI : MonoBehaviour {
         _sheetBody.Add(rec);
         // A null stats object means the profile is still loading; the record lines are replaced by
         // a single loading line.
-        if (st == null) pf.bud("불러오는 중…", "", true);
+        if (st == null) pf.AddStatRow("불러오는 중…", "", true);
         else {
-            pf.bud("총 채굴", Compact(st.mined) + " 골드");
+            pf.AddStatRow("총 채굴", Compact(st.mined) + " 골드");
             // Shows the larger of the current and best plus, so a record never reads below the
             // pickaxe now worn.
-            pf.bud("곡괭이 최고", "+" + Mathf.Max(st.plus, st.bestPlus));
+            pf.AddStatRow("곡괭이 최고", "+" + Mathf.Max(st.plus, st.bestPlus));
             var dps = new List<string>();
             if (st.dg != null) foreach (var d in st.dg)
                 if (d.best > 0f) dps.Add(d.name + " " + Mathf.RoundToInt(d.best * 100f) + "%");
-            pf.bud("던전 최고", dps.Count > 0 ? string.Join(" · ", dps) : "기록 없음");
-            pf.bud("칭호", st.titles > 0 ? st.titles + "개 달성" : "없음");
-            pf.bud("받은 축하", st.cheerGot > 0 ? st.cheerGot.ToString("N0") + "번" : "아직 없음", true);
+            pf.AddStatRow("던전 최고", dps.Count > 0 ? string.Join(" · ", dps) : "기록 없음");
+            pf.AddStatRow("칭호", st.titles > 0 ? st.titles + "개 달성" : "없음");
+            pf.AddStatRow("받은 축하", st.cheerGot > 0 ? st.cheerGot.ToString("N0") + "번" : "아직 없음", true);
         }
         var blocked = _blocked.Contains(name);
         var row = new VisualElement();
@@ -183,7 +183,7 @@ public partial class ChatWindowUI : MonoBehaviour {
         block.AddToClassList("confirm-ok");
         block.AddToClassList("item-btn-2");
         block.AddToClassList("prof-block");
-        var report = PopButton("신고하기", pf.bue);
+        var report = PopButton("신고하기", pf.ReportUser);
         report.AddToClassList("item-btn-2");
         row.Add(block);
         row.Add(report);

@@ -155,10 +155,10 @@ namespace TalleNo.App {
       var title = new Label("거래 기록"); title.AddToClassList("item-name"); card.Add(title);
       var sv = new ScrollView(ScrollViewMode.Vertical); sv.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
       sv.style.maxHeight = 360;
-      // oq lists each section: the item, when and with whom, the price (a sale shows the net
+      // TradeHistoryScope lists each section: the item, when and with whom, the price (a sale shows the net
       // gain), and a click opens the item as it was at trade time.
-      var hist = new oq { sv = sv, buv = this };
-      hist.buw("내 거래", msg.mine, true); hist.buw("최근 거래 (전체)", msg.all, false);
+      var hist = new TradeHistoryScope { sv = sv, ui = this };
+      hist.AddSection("내 거래", msg.mine, true); hist.AddSection("최근 거래 (전체)", msg.all, false);
       card.Add(sv);
       var x = PopButton("닫기", ClosePop); x.AddToClassList("confirm-no");
       var row = new VisualElement(); row.AddToClassList("confirm-btns"); row.Add(x); card.Add(row);

@@ -40,7 +40,7 @@ namespace TalleNo.App
             pop.AddToClassList("confirm");
             pop.style.width = 340;
             // 한 줄 — 제목과 칸들, 칸마다 확률(아는 경우).
-            var rows = new rg { pop = pop };
+            var rows = new ChestPopBody { pop = pop };
             void Row(string title, IList<string> ids, IList<float> pcts, float special) => ChestRow(title, ids, pcts, special, ref rows);
             var t = new Label(Items.NameOf(chestId) + " 구성품");
             t.AddToClassList("item-name");

@@ -237,7 +237,7 @@ namespace TalleNo.App
                     Sys(top ? "항상 위에 둡니다." : "항상 위를 해제했습니다.");
                     OpenGameSettings();
                 })));
-            var rSize = MenuRow("창 크기 되돌리기", "380 × 640", null, abg("적용", () =>
+            var rSize = MenuRow("창 크기 되돌리기", "380 × 640", null, MenuRowButton("적용", () =>
             {
                 string msg = WindowShell.ResetSize();
                 Sys(msg);
@@ -254,7 +254,7 @@ namespace TalleNo.App
             rSize.style.borderBottomWidth = 0;
             _sheetBody.Add(rSize);
             _sheetBody.Add(Sec("게임"));
-            var rQuit = MenuRow("게임 종료", "꺼져 있는 동안은 미접속(30%)으로 캡니다", null, abg("종료", QuitForReal, true));
+            var rQuit = MenuRow("게임 종료", "꺼져 있는 동안은 미접속(30%)으로 캡니다", null, MenuRowButton("종료", QuitForReal, true));
             rQuit.style.borderBottomWidth = 0;
             _sheetBody.Add(rQuit);
         }

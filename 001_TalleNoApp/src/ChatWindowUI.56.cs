@@ -135,16 +135,16 @@ namespace TalleNo.App
             WowSpin = new float[] { 0f, 16f, 20f, 24f, 30f };
         }
 
-        internal static float wt(float tt) => FK(tt, 2.3f, 1.15f);
+        internal static float AscendWave(float tt) => FK(tt, 2.3f, 1.15f);
 
-        internal static float wu(float k)
+        internal static float EaseOut5(float k)
         {
             k = Mathf.Clamp01(k);
             // Quintic ease-out with k clamped to 0..1. At k=0.5 it is already about 0.97.
             return 1f - Mathf.Pow(1f - k, 5f);
         }
 
-        internal static float xk(float tt)
+        internal static float CartX(float tt)
         {
             // tt from 0.3 to 1.7 maps u from 0 to 1, so the value eases out from -160 to 190.
             // Before 0.3 it holds at -160. After 1.7 a half-sine bump of at most 6 settles back
@@ -183,7 +183,7 @@ namespace TalleNo.App
             a.row.Add(cell);
         }
 
-        private static void yi(Vector2 A, Vector2 B, ref fs a)
+        private static void DrawChain(Vector2 A, Vector2 B, ref PathPaint a)
         {
             float len = (B - A).magnitude;
             // Marks are spaced about 9 units apart, with at least one interval. A length of 90
@@ -231,7 +231,7 @@ namespace TalleNo.App
             }
         }
 
-        private static void yj(ref fs a, ref ft b)
+        private static void TracePath(ref PathPaint a, ref PathPts b)
         {
             a.p.BeginPath();
             // This only builds the path and never strokes or fills it, so the caller must do that.
@@ -246,11 +246,11 @@ namespace TalleNo.App
         /// <summary>
         /// Cubic ease-out with clamped input; 0.5 gives 0.875.
         /// </summary>
-        internal static float yl(float k) => 1f - Mathf.Pow(1f - Mathf.Clamp01(k), 3f);
+        internal static float EaseOut3(float k) => 1f - Mathf.Pow(1f - Mathf.Clamp01(k), 3f);
 
-        internal static float yp(float k) => FBack(k);
+        internal static float EaseBack(float k) => FBack(k);
 
-        private static void Bucket<T>(string label, ref hg a) where T : UnityEngine.Object
+        private static void Bucket<T>(string label, ref MemTotals a) where T : UnityEngine.Object
         {
             long sum = 0;
             int cnt = 0;
@@ -279,21 +279,21 @@ namespace TalleNo.App
         internal static float Ramp(float t, float a, float d) => Mathf.Clamp01((t - a) / d);
 
         /// <summary>
-        /// Unlike yl and Ease, k is not clamped here, so inputs outside 0..1 overshoot the 0..1
+        /// Unlike EaseOut3 and Ease, k is not clamped here, so inputs outside 0..1 overshoot the 0..1
         /// range.
         /// </summary>
-        internal static float zk(float k) => 1f - Mathf.Pow(1f - k, 3f);
+        internal static float EaseOut3Raw(float k) => 1f - Mathf.Pow(1f - k, 3f);
 
         // Closure state of the local functions above and below: the painter (and the points) a
         // path is drawn with, the memory probe's totals, the ECG line's width and midline, and the
         // chest contents popup.
-        private struct fs { public Painter2D p; }
-        private struct ft { public Vector2[] pts; }
-        private struct hg { public List<KeyValuePair<string, long>> top; public Dictionary<string, long> by; public Dictionary<string, int> cnt; }
-        private struct lp { public float W; public float mid; }
-        private struct rg { public VisualElement pop; }
+        private struct PathPaint { public Painter2D p; }
+        private struct PathPts { public Vector2[] pts; }
+        private struct MemTotals { public List<KeyValuePair<string, long>> top; public Dictionary<string, long> by; public Dictionary<string, int> cnt; }
+        private struct EcgWave { public float W; public float mid; }
+        private struct ChestPopBody { public VisualElement pop; }
 
-        private static float zu(float x, ref lp a)
+        private static float EcgY(float x, ref EcgWave a)
         {
             float q = x / a.W;
             // The bump only covers q between 0.38 and 0.56 of the width W; outside that range the
@@ -311,7 +311,7 @@ namespace TalleNo.App
         internal static string PctTxt(float p)
             => p >= 0.1f ? (p * 100f).ToString("0.#") + "%" : p >= 0.0001f ? (p * 100f).ToString("0.##") + "%" : "<0.01%";
 
-        private void ChestRow(string title, IList<string> ids, IList<float> pcts, [Optional, DefaultParameterValue(0f)] float special, ref rg a)
+        private void ChestRow(string title, IList<string> ids, IList<float> pcts, [Optional, DefaultParameterValue(0f)] float special, ref ChestPopBody a)
         {
             var tL = new Label(title);
             tL.AddToClassList("opt-title");
@@ -377,7 +377,7 @@ namespace TalleNo.App
             // 12+20 = 32.
             return score + it.plus * 10f;
         }
-        internal static VisualElement abg(string t, Action a, bool red = false)
+        internal static VisualElement MenuRowButton(string t, Action a, bool red = false)
         {
             var b = new Button(() => a()) { text = t };
             b.AddToClassList("bag-tab");

@@ -14,12 +14,12 @@ namespace TalleNo.App
             public int g;
             public string unit;
             public float from;
-            public float bt;
+            public float fromT;
             public VisualElement row;
             public VisualElement bar;
             public VisualElement mk;
             public VisualElement shine;
-            public VisualElement bd;
+            public VisualElement badge;
             public Label k;
             public Label val;
             public VisualElement[] segs;

@@ -160,32 +160,32 @@ namespace TalleNo.App
                 }
                 else
                 {
-                    float realtimeSinceStartup = Time.realtimeSinceStartup;
+                    float now = Time.realtimeSinceStartup;
                     // Frame time comes from the real clock and is capped at 0.05 s, so a hitch
                     // advances the animation by at most one short step. Until stopUntil the step
                     // is zero, which freezes the scene. lastReal still moves during the freeze, so
                     // the held time is never made up afterwards.
-                    float num = ((realtimeSinceStartup < stopUntil) ? 0f : Mathf.Min(0.05f, realtimeSinceStartup - lastReal));
-                    lastReal = realtimeSinceStartup;
-                    float arg = t;
-                    t += num;
+                    float dt = ((now < stopUntil) ? 0f : Mathf.Min(0.05f, now - lastReal));
+                    lastReal = now;
+                    float prevT = t;
+                    t += dt;
                     if (t > 0.3f && t < 1.7f && Rnd() < 0.5f)
                     {
-                        Puff(ChatWindowUI.xk(t) - 90f, 324f, 1, 10f, 8f);
+                        Puff(ChatWindowUI.CartX(t) - 90f, 324f, 1, 10f, 8f);
                     }
                     if (t > 1.2f && t < 1.7f && Rnd() < 0.8f)
                     {
-                        Burst(ChatWindowUI.xk(t) - 50f, 322f, 3, new Color(1f, 0.82f, 0.48f), Color.white, 60f, 220f, 700f, 0.4f, 3.4415927f, 0.8f);
+                        Burst(ChatWindowUI.CartX(t) - 50f, 322f, 3, new Color(1f, 0.82f, 0.48f), Color.white, 60f, 220f, 700f, 0.4f, 3.4415927f, 0.8f);
                     }
                     // Each one-shot beat fires on the single frame where t crosses its threshold,
                     // comparing the previous t (arg) with the new one. A frozen frame cannot fire
                     // a beat twice.
-                    if (arg < 1.7f && t >= 1.7f)
+                    if (prevT < 1.7f && t >= 1.7f)
                     {
                         shakes.Add((3f, t, 0.2f));
                         Puff(190f, 326f, 8, 150f, 14f);
                     }
-                    if (hasEv && arg < 2.05f && t >= 2.05f)
+                    if (hasEv && prevT < 2.05f && t >= 2.05f)
                     {
                         if (cave)
                         {
@@ -199,14 +199,14 @@ namespace TalleNo.App
                             }
                             for (int j = 0; j < 26; j++)
                             {
-                                float num2 = -(float)Math.PI / 2f + RndSigned() * 2.4f;
-                                float num3 = 80f + Rnd() * 180f;
+                                float ang = -(float)Math.PI / 2f + RndSigned() * 2.4f;
+                                float speed = 80f + Rnd() * 180f;
                                 parts.Add(new FxQ
                                 {
                                     x = 190f + RndSigned() * 120f,
                                     y = 180f,
-                                    vx = Mathf.Cos(num2) * num3,
-                                    vy = Mathf.Sin(num2) * num3,
+                                    vx = Mathf.Cos(ang) * speed,
+                                    vy = Mathf.Sin(ang) * speed,
                                     g = 1100f,
                                     life = 1.1f,
                                     sz = 2f + Rnd() * 3f,
@@ -219,37 +219,37 @@ namespace TalleNo.App
                         else
                         {
                             shakes.Add((evId == "jack" ? 5f : 3f, t, 0.3f));
-                            stopUntil = realtimeSinceStartup + 0.08f;
+                            stopUntil = now + 0.08f;
                             Burst(190f, 220f, (evId == "jack") ? 70 : 40, evC, Color.white, 100f, 360f, 300f, 0.9f, -99f, 1.5f);
                         }
                     }
-                    if (arg < TL && t >= TL)
+                    if (prevT < TL && t >= TL)
                     {
                         Burst(190f, 230f, 20, Color.white, new Color(1f, 0.89f, 0.63f), 60f, 200f, 400f, 0.6f, -99f, 1.5f);
                     }
                     // The loop walks backwards so RemoveAt never skips the entry that shifts into
                     // the freed index. The updated entry is written back before the expiry check.
-                    for (int num4 = parts.Count - 1; num4 >= 0; num4--)
+                    for (int partIdx = parts.Count - 1; partIdx >= 0; partIdx--)
                     {
-                        FxQ value = parts[num4];
-                        value.age += num;
-                        value.vy += value.g * num;
-                        value.x += value.vx * num;
-                        value.y += value.vy * num;
+                        FxQ part = parts[partIdx];
+                        part.age += dt;
+                        part.vy += part.g * dt;
+                        part.x += part.vx * dt;
+                        part.y += part.vy * dt;
                         // Frame-rate-independent drag: 40% of the horizontal speed survives each
                         // second.
-                        value.vx *= Mathf.Pow(0.4f, num);
+                        part.vx *= Mathf.Pow(0.4f, dt);
                         // Debris is clamped to the y = 330 floor and rebounds upward with 30% of
                         // its speed.
-                        if (value.dull && value.y > 330f)
+                        if (part.dull && part.y > 330f)
                         {
-                            value.y = 330f;
-                            value.vy *= -0.3f;
+                            part.y = 330f;
+                            part.vy *= -0.3f;
                         }
-                        parts[num4] = value;
-                        if (value.age >= value.life)
+                        parts[partIdx] = part;
+                        if (part.age >= part.life)
                         {
-                            parts.RemoveAt(num4);
+                            parts.RemoveAt(partIdx);
                         }
                     }
                     // Only the newest 60 puffs are kept; older ones are removed from the front of
@@ -267,30 +267,30 @@ namespace TalleNo.App
                     {
                         return;
                     }
-                    float num5 = 0f;
+                    float shakeAmp = 0f;
                     // The shake amplitude is the strongest active entry, each decaying linearly
                     // from its amplitude to zero over its duration.
-                    foreach ((float item, var num6, var b) in shakes)
+                    foreach ((float amp, var at, var dur) in shakes)
                     {
-                        float num7 = (t - num6) / b;
-                        if (num7 >= 0f && num7 < 1f)
+                        float shakeK = (t - at) / dur;
+                        if (shakeK >= 0f && shakeK < 1f)
                         {
-                            num5 = Mathf.Max(num5, item * (1f - num7));
+                            shakeAmp = Mathf.Max(shakeAmp, amp * (1f - shakeK));
                         }
                     }
                     // Offsets that centre the 380 by 640 scene, whose origin is the point (190,
                     // 320), in the overlay.
-                    float num8 = width / 2f - 190f;
-                    float num9 = height / 2f - 320f;
-                    cam.style.translate = new Translate(num8 + RndSigned() * 2f * num5, num9 + RndSigned() * 2f * num5);
+                    float offX = width / 2f - 190f;
+                    float offY = height / 2f - 320f;
+                    cam.style.translate = new Translate(offX + RndSigned() * 2f * shakeAmp, offY + RndSigned() * 2f * shakeAmp);
                     dim.style.opacity = 0.25f + 0.15f * Prog(1.7f, 0.8f);
-                    float x = ChatWindowUI.xk(t);
+                    float x = ChatWindowUI.CartX(t);
                     // 2 px wheel bounce, only while the cart is rolling in. The shadow below keeps
                     // its fixed height.
-                    float y = ((t > 0.3f && t < 1.7f) ? (Mathf.Abs(Mathf.Sin(t * 26f)) * 2f) : 0f);
-                    float z = ((t > 1.58f && t < 2f) ? (Mathf.Sin(Mathf.Clamp01((t - 1.7f + 0.12f) / 0.42f) * MathF.PI) * 3f) : 0f);
-                    ChatWindowUI.FxPlace(cartBox, x - 100f, 334f - y - CH, 200f, CH);
-                    cartBox.style.rotate = new Rotate(z);
+                    float bounce = ((t > 0.3f && t < 1.7f) ? (Mathf.Abs(Mathf.Sin(t * 26f)) * 2f) : 0f);
+                    float tilt = ((t > 1.58f && t < 2f) ? (Mathf.Sin(Mathf.Clamp01((t - 1.7f + 0.12f) / 0.42f) * MathF.PI) * 3f) : 0f);
+                    ChatWindowUI.FxPlace(cartBox, x - 100f, 334f - bounce - CH, 200f, CH);
+                    cartBox.style.rotate = new Rotate(tilt);
                     ChatWindowUI.FxPlace(cartSh, x - 88f, 325f, 176f, 14f);
                     if (cave && t > 2.05f)
                     {
@@ -299,72 +299,72 @@ namespace TalleNo.App
                     }
                     else if (shine && t > 2.05f)
                     {
-                        float num10 = Prog(2.05f, 0.3f);
-                        cartTint.style.opacity = 0.3f * num10 * (0.6f + 0.4f * Mathf.Sin(t * 8f));
+                        float glowK = Prog(2.05f, 0.3f);
+                        cartTint.style.opacity = 0.3f * glowK * (0.6f + 0.4f * Mathf.Sin(t * 8f));
                         cartTint.style.unityBackgroundImageTintColor = evC;
                         ChatWindowUI.FxPlace(evGlow, 40f, 90f, 300f, 300f);
                         evGlow.style.opacity = 1f;
-                        evGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(evC, 0.55f * num10 * (0.8f + 0.2f * Mathf.Sin(t * 5f)));
+                        evGlow.style.unityBackgroundImageTintColor = ChatWindowUI.WithA(evC, 0.55f * glowK * (0.8f + 0.2f * Mathf.Sin(t * 5f)));
                     }
-                    float num11 = Prog(1.8000001f, 0.3f);
-                    tl.style.top = num9 + 76f + 10f * (1f - ChatWindowUI.FOut(num11));
-                    sl.style.top = num9 + 106f;
-                    tl.style.opacity = (sl.style.opacity = num11);
+                    float titleK = Prog(1.8000001f, 0.3f);
+                    tl.style.top = offY + 76f + 10f * (1f - ChatWindowUI.FOut(titleK));
+                    sl.style.top = offY + 106f;
+                    tl.style.opacity = (sl.style.opacity = titleK);
                     if (stamp != null)
                     {
-                        float num12 = Prog(2.05f, 0.35f);
+                        float stampK = Prog(2.05f, 0.35f);
                         stamp.style.left = width / 2f + 60f;
-                        stamp.style.top = num9 + 132f;
-                        stamp.style.opacity = Mathf.Clamp01(num12 / 0.5f);
+                        stamp.style.top = offY + 132f;
+                        stamp.style.opacity = Mathf.Clamp01(stampK / 0.5f);
                         // Slam-in: the stamp scales from 2.4 down to 0.95 over the first 70% of
                         // its progress, then settles to 1. It is fully opaque by the halfway
                         // point.
-                        float num13 = ((num12 < 0.7f) ? Mathf.Lerp(2.4f, 0.95f, num12 / 0.7f) : Mathf.Lerp(0.95f, 1f, (num12 - 0.7f) / 0.3f));
-                        stamp.style.scale = new Scale(Vector2.one * num13);
+                        float stampScale = ((stampK < 0.7f) ? Mathf.Lerp(2.4f, 0.95f, stampK / 0.7f) : Mathf.Lerp(0.95f, 1f, (stampK - 0.7f) / 0.3f));
+                        stamp.style.scale = new Scale(Vector2.one * stampScale);
                         stamp.style.rotate = new Rotate(-8f);
-                        evL.style.top = num9 + 330f + 48f;
+                        evL.style.top = offY + 330f + 48f;
                         evL.style.opacity = Prog(2.35f, 0.3f);
                     }
-                    row.style.top = num9 + 410f;
+                    row.style.top = offY + 410f;
                     int count = loot.Count;
                     // Left edge of a row of 84 px tiles with 10 gaps, centred on
                     // the overlay.
-                    float num14 = width / 2f - ((float)(count * 84) + (float)(count - 1) * 10f) / 2f;
+                    float rowLeft = width / 2f - ((float)(count * 84) + (float)(count - 1) * 10f) / 2f;
                     for (int k = 0; k < count; k++)
                     {
                         // The fly-in runs for 0.45 s and ends exactly at TL + k*0.12. That is
                         // when the same cell's scale-in begins, so each icon lands as its tile
                         // pops.
-                        float num15 = Prog(TL - 0.45f + (float)k * 0.12f, 0.45f);
-                        bool flag = num15 > 0f && num15 < 1f;
-                        fly[k].style.display = ((!flag) ? DisplayStyle.None : DisplayStyle.Flex);
-                        if (flag)
+                        float flyK = Prog(TL - 0.45f + (float)k * 0.12f, 0.45f);
+                        bool flying = flyK > 0f && flyK < 1f;
+                        fly[k].style.display = ((!flying) ? DisplayStyle.None : DisplayStyle.Flex);
+                        if (flying)
                         {
                             // The tile centre is its left edge plus k*94 plus half the 84 px tile
-                            // width. Subtracting num8 converts the overlay position into the
+                            // width. Subtracting offX converts the overlay position into the
                             // shifted cam coordinates the flyer is drawn in.
-                            float num16 = num14 + (float)k * 94f + 42f - num8;
+                            float tileX = rowLeft + (float)k * 94f + 42f - offX;
                             // Flyers start fanned 30 px apart around the cart centre (160, 190,
                             // 220 for the first three). They travel to y 436 along an arc that
                             // bows 90 px upward at the midpoint.
-                            float cax = Mathf.Lerp(190f + ((float)k - 1f) * 30f, num16, num15);
-                            float cay = Mathf.Lerp(220f, 436f, num15) - Mathf.Sin(num15 * MathF.PI) * 90f;
+                            float cax = Mathf.Lerp(190f + ((float)k - 1f) * 30f, tileX, flyK);
+                            float cay = Mathf.Lerp(220f, 436f, flyK) - Mathf.Sin(flyK * MathF.PI) * 90f;
                             ChatWindowUI.FxPlace(fly[k], cax - 17f, cay - 17f, 34f, 34f);
                             // 6 radians of spin in total; 57.29578 converts radians to degrees for
                             // Rotate.
-                            fly[k].style.rotate = new Rotate(num15 * 6f * 57.29578f);
+                            fly[k].style.rotate = new Rotate(flyK * 6f * 57.29578f);
                         }
-                        float num17 = Prog(TL + (float)k * 0.12f, 0.35f);
+                        float popK = Prog(TL + (float)k * 0.12f, 0.35f);
                         // Clamped at zero so an easing value below zero can never give a negative
                         // scale.
-                        cells[k].Item1.style.scale = new Scale(Vector2.one * Mathf.Max(0f, ChatWindowUI.FBack(num17)));
+                        cells[k].Item1.style.scale = new Scale(Vector2.one * Mathf.Max(0f, ChatWindowUI.FBack(popK)));
                         // The count ticks up from 0 to the final amount, starting 0.1 s after its
                         // tile pops. N0 adds group separators.
                         cells[k].Item2.text = "×" + Mathf.RoundToInt(cells[k].Item3 * ChatWindowUI.FOut(Prog(TL + (float)k * 0.12f + 0.1f, 0.7f))).ToString("N0");
                     }
-                    float num18 = Prog(TL + 0.5f, 0.3f);
-                    mat.style.top = num9 + 512f;
-                    mat.style.opacity = num18;
+                    float matK = Prog(TL + 0.5f, 0.3f);
+                    mat.style.top = offY + 512f;
+                    mat.style.opacity = matK;
                     matFill.style.width = Length.Percent(80f * ChatWindowUI.FOut(Prog(TL + 0.7f, 0.6f)));
                     cap.text = ((t < 1.7f) ? "광차가 돌아온다…" : ((t < TL) ? (cave ? "돌이 무너진다!" : (hasEv ? "…뭔가 다르다!" : "")) : ""));
                     cap.style.opacity = ((cap.text.Length > 0) ? 1 : 0);
@@ -378,18 +378,18 @@ namespace TalleNo.App
                         btns.AddToClassList("ap-btns");
                         btns.style.position = Position.Absolute;
                         ui.Add(btns);
-                        Button button = new Button(Close);
-                        button.text = "확인";
-                        Button obj = button;
-                        obj.AddToClassList("ap-btn");
-                        obj.AddToClassList("ap-ok");
-                        btns.Add(obj);
-                        Button button2 = new Button(DispatchAgain);
-                        button2.text = "다시 보내기";
-                        Button obj2 = button2;
-                        obj2.AddToClassList("ap-btn");
-                        obj2.AddToClassList("ap-more");
-                        btns.Add(obj2);
+                        Button ok = new Button(Close);
+                        ok.text = "확인";
+                        Button okBtn = ok;
+                        okBtn.AddToClassList("ap-btn");
+                        okBtn.AddToClassList("ap-ok");
+                        btns.Add(okBtn);
+                        Button again = new Button(DispatchAgain);
+                        again.text = "다시 보내기";
+                        Button againBtn = again;
+                        againBtn.AddToClassList("ap-btn");
+                        againBtn.AddToClassList("ap-more");
+                        btns.Add(againBtn);
                     }
                     skipTip.style.opacity = ((t >= END) ? 0 : 1);
                     fxCv.MarkDirtyRepaint();
@@ -455,41 +455,41 @@ namespace TalleNo.App
                 // The mark position in strip coordinates. Cells with zero width have not been laid
                 // out yet and are skipped. If no cell qualifies, verified stays false, so the next
                 // Step tries again.
-                float arg = end + owner.ReelMarkOffset();
-                int num = -1;
-                int num2 = -1;
-                float num3 = float.MaxValue;
+                float markX = end + owner.ReelMarkOffset();
+                int hit = -1;
+                int nearest = -1;
+                float nearestGap = float.MaxValue;
                 for (int i = 0; i < strip.childCount; i++)
                 {
                     Rect layout = strip[i].layout;
                     if (!(layout.width <= 0f))
                     {
-                        if (arg >= layout.x && arg < layout.x + layout.width)
+                        if (markX >= layout.x && markX < layout.x + layout.width)
                         {
-                            num = i;
+                            hit = i;
                             break;
                         }
-                        float num4 = ((arg < layout.x) ? (layout.x - arg) : (arg - (layout.x + layout.width)));
-                        if (num4 < num3)
+                        float gap = ((markX < layout.x) ? (layout.x - markX) : (markX - (layout.x + layout.width)));
+                        if (gap < nearestGap)
                         {
-                            num3 = num4;
-                            num2 = i;
+                            nearestGap = gap;
+                            nearest = i;
                         }
                     }
                 }
                 // If the mark falls in a gap between cells and the nearest cell is under 40 px
                 // away, end is shifted so the mark sits 4 px inside that cell's near edge. The run
                 // then treats that cell as the hit.
-                if (num < 0 && num2 >= 0 && num3 < 40f)
+                if (hit < 0 && nearest >= 0 && nearestGap < 40f)
                 {
-                    Rect layout2 = strip[num2].layout;
-                    float num5 = ((arg < layout2.x) ? (layout2.x + 4f) : (layout2.x + layout2.width - 4f));
-                    end += num5 - arg;
-                    num = num2;
+                    Rect nearRect = strip[nearest].layout;
+                    float snapX = ((markX < nearRect.x) ? (nearRect.x + 4f) : (nearRect.x + nearRect.width - 4f));
+                    end += snapX - markX;
+                    hit = nearest;
                 }
                 // No usable cell was found, so verified stays false and the check runs again on a
                 // later Step.
-                if (num < 0)
+                if (hit < 0)
                 {
                     return;
                 }
@@ -499,42 +499,42 @@ namespace TalleNo.App
                 // counts as verified. The old target cell becomes a filler "scroll" cell, and the
                 // strip is padded so at least six cells follow the landing index. ghost gets the
                 // same edits at the same indices, so the two strips stay aligned cell for cell.
-                if (num != target && Mathf.Abs(num - target) <= 2)
+                if (hit != target && Mathf.Abs(hit - target) <= 2)
                 {
                     strip.RemoveAt(target);
                     strip.Insert(target, owner.ReelCell("scroll", 1));
                     ghost.RemoveAt(target);
                     ghost.Insert(target, owner.ReelCell("scroll", 1));
                     landing = owner.ReelCell(reward, count);
-                    while (strip.childCount <= num + 6)
+                    while (strip.childCount <= hit + 6)
                     {
                         strip.Add(owner.ReelCell("scroll", 1));
                         ghost.Add(owner.ReelCell("scroll", 1));
                     }
-                    strip.RemoveAt(num);
-                    strip.Insert(num, landing);
-                    ghost.RemoveAt(num);
-                    ghost.Insert(num, owner.ReelCell(reward, count));
-                    target = num;
+                    strip.RemoveAt(hit);
+                    strip.Insert(hit, landing);
+                    ghost.RemoveAt(hit);
+                    ghost.Insert(hit, owner.ReelCell(reward, count));
+                    target = hit;
                 }
             }
 
             internal void Step()
             {
-                float realtimeSinceStartup = Time.realtimeSinceStartup;
-                if (!verified && realtimeSinceStartup - tLand > 0.3f)
+                float now = Time.realtimeSinceStartup;
+                if (!verified && now - tLand > 0.3f)
                 {
                     VerifyLanding();
                 }
                 if (!decel)
                 {
-                    x += ReelSpeed * (realtimeSinceStartup - last);
-                    last = realtimeSinceStartup;
+                    x += ReelSpeed * (now - last);
+                    last = now;
                     if (end - x <= decelDist)
                     {
                         decel = true;
                         start = x;
-                        t0 = realtimeSinceStartup;
+                        t0 = now;
                     }
                     owner.ReelPlace(x, ReelSpeed, true);
                     // When skipping, the run falls through into the deceleration branch on this
@@ -544,31 +544,31 @@ namespace TalleNo.App
                         return;
                     }
                 }
-                float num = Mathf.Clamp01((realtimeSinceStartup - t0) / dur);
-                if (owner._reelSkip && num < 1f)
+                float prog = Mathf.Clamp01((now - t0) / dur);
+                if (owner._reelSkip && prog < 1f)
                 {
-                    num = 1f;
+                    prog = 1f;
                 }
-                float num2 = 1f - num;
+                float remain = 1f - prog;
                 // Quintic ease-out. At p = 0.5 the reel has covered 1 - 0.5^5 = 96.9% of the
                 // remaining distance.
-                float num3 = 1f - num2 * num2 * num2 * num2 * num2;
-                x = start + (end - start) * num3;
+                float eased = 1f - remain * remain * remain * remain * remain;
+                x = start + (end - start) * eased;
                 // The derivative of that curve. At p = 0 the speed is 5 × distance / dur, and it
                 // reaches zero at p = 1.
-                float velocity = Mathf.Abs(end - start) * 5f * num2 * num2 * num2 * num2 / dur;
+                float velocity = Mathf.Abs(end - start) * 5f * remain * remain * remain * remain / dur;
                 owner.ReelPlace(x, velocity, true);
                 Color color = ((owner._reelUnder >= 0 && owner._reelUnder < strip.childCount) ? ChatWindowUI.ReelCellColor(strip[owner._reelUnder]) : col);
                 // Only cells tagged with rare or higher rarity colours make the glow ramp to 0.9
                 // over 1.5 s; other cells ramp only to 0.25.
-                bool flag = owner._reelUnder >= 0 && owner._reelUnder < strip.childCount && strip[owner._reelUnder].userData is Color color2 && (color2 == Rarities.Color(Rarity.희귀) || color2 == Rarities.Color(Rarity.에픽) || color2 == Rarities.Color(Rarity.전설) || color2 == Rarities.Color(Rarity.신화) || color2 == Rarities.Color(Rarity.아티팩트));
-                float num4 = Mathf.Min(1f, (realtimeSinceStartup - t0) / 1.5f) * (flag ? 0.9f : 0.25f);
-                owner._reelGlow.style.opacity = num4 * 0.7f;
-                IStyle style = owner._reelFrame.style;
-                IStyle style2 = owner._reelFrame.style;
-                owner._reelFrame.style.borderLeftColor = (owner._reelFrame.style.borderRightColor = new Color(color.r, color.g, color.b, 0.25f + num4 * 0.75f));
-                style2.borderTopColor = (style.borderBottomColor = owner._reelFrame.style.borderRightColor);
-                if (!(num >= 1f))
+                bool rare = owner._reelUnder >= 0 && owner._reelUnder < strip.childCount && strip[owner._reelUnder].userData is Color cellColor && (cellColor == Rarities.Color(Rarity.희귀) || cellColor == Rarities.Color(Rarity.에픽) || cellColor == Rarities.Color(Rarity.전설) || cellColor == Rarities.Color(Rarity.신화) || cellColor == Rarities.Color(Rarity.아티팩트));
+                float glow = Mathf.Min(1f, (now - t0) / 1.5f) * (rare ? 0.9f : 0.25f);
+                owner._reelGlow.style.opacity = glow * 0.7f;
+                IStyle bottomSide = owner._reelFrame.style;
+                IStyle topSide = owner._reelFrame.style;
+                owner._reelFrame.style.borderLeftColor = (owner._reelFrame.style.borderRightColor = new Color(color.r, color.g, color.b, 0.25f + glow * 0.75f));
+                topSide.borderTopColor = (bottomSide.borderBottomColor = owner._reelFrame.style.borderRightColor);
+                if (!(prog >= 1f))
                 {
                     return;
                 }
@@ -579,21 +579,21 @@ namespace TalleNo.App
                 owner._reelJob.Pause();
                 VerifyLanding();
                 Rect layout = landing.layout;
-                float arg = owner.ReelMarkOffset();
+                float markOff = owner.ReelMarkOffset();
                 // Keeps the final mark at least 4 px inside the landing cell. Cells 8 px wide or
                 // narrower are left alone, because their inner range would be empty.
                 if (layout.width > 8f)
                 {
-                    float num5 = end + arg;
-                    float num6 = layout.x + 4f;
-                    float num7 = layout.x + layout.width - 4f;
-                    if (num5 < num6)
+                    float markX = end + markOff;
+                    float minX = layout.x + 4f;
+                    float maxX = layout.x + layout.width - 4f;
+                    if (markX < minX)
                     {
-                        end += num6 - num5;
+                        end += minX - markX;
                     }
-                    else if (num5 > num7)
+                    else if (markX > maxX)
                     {
-                        end -= num5 - num7;
+                        end -= markX - maxX;
                     }
                 }
                 owner.ReelPlace(end, 0f, true);
@@ -662,9 +662,9 @@ namespace TalleNo.App
 
             public float off;
 
-            public VisualElement fl;
+            public VisualElement fadeLeft;
 
-            public VisualElement fr;
+            public VisualElement fadeRight;
 
             public VisualElement track;
 
@@ -698,31 +698,31 @@ namespace TalleNo.App
 
             internal VisualElement MakeFade(bool right)
             {
-                VisualElement visualElement = new VisualElement();
-                visualElement.AddToClassList("dg-fade");
+                VisualElement fade = new VisualElement();
+                fade.AddToClassList("dg-fade");
                 // Fades ignore picking so taps pass through them to the tiles. They are added to
                 // wrap, so they do not scroll with row.
-                visualElement.pickingMode = PickingMode.Ignore;
+                fade.pickingMode = PickingMode.Ignore;
                 if (right)
                 {
-                    visualElement.style.right = 0f;
+                    fade.style.right = 0f;
                 }
                 else
                 {
-                    visualElement.style.left = 0f;
+                    fade.style.left = 0f;
                 }
                 for (int i = 0; i < 6; i++)
                 {
-                    VisualElement visualElement2 = new VisualElement();
-                    visualElement2.pickingMode = PickingMode.Ignore;
-                    visualElement2.style.flexGrow = 1f;
+                    VisualElement band = new VisualElement();
+                    band.pickingMode = PickingMode.Ignore;
+                    band.style.flexGrow = 1f;
                     // Six bands stepping alpha by 0.184 up to 0.92 at the outer edge.
-                    float num = (float)(right ? i : (5 - i)) / 5f;
-                    visualElement2.style.backgroundColor = new Color(1f, 1f, 1f, num * 0.92f);
-                    visualElement.Add(visualElement2);
+                    float edgeK = (float)(right ? i : (5 - i)) / 5f;
+                    band.style.backgroundColor = new Color(1f, 1f, 1f, edgeK * 0.92f);
+                    fade.Add(band);
                 }
-                wrap.Add(visualElement);
-                return visualElement;
+                wrap.Add(fade);
+                return fade;
             }
 
             internal float MaxOffset()
@@ -732,26 +732,26 @@ namespace TalleNo.App
 
             internal void ScrollTo(float v)
             {
-                float num = MaxOffset();
-                off = Mathf.Clamp(v, 0f, num);
+                float maxOff = MaxOffset();
+                off = Mathf.Clamp(v, 0f, maxOff);
                 row.style.translate = new Translate(0f - off, 0f);
                 // Each fade shows only while there is more than 1 px of content hidden on its
                 // side.
-                fl.style.display = ((!(off > 1f)) ? DisplayStyle.None : DisplayStyle.Flex);
-                fr.style.display = ((!(off < num - 1f)) ? DisplayStyle.None : DisplayStyle.Flex);
-                float width = view.layout.width;
-                float width2 = row.layout.width;
-                bool flag = num > 1f && width2 > 0f;
-                track.style.visibility = ((!flag) ? Visibility.Hidden : Visibility.Visible);
-                if (flag)
+                fadeLeft.style.display = ((!(off > 1f)) ? DisplayStyle.None : DisplayStyle.Flex);
+                fadeRight.style.display = ((!(off < maxOff - 1f)) ? DisplayStyle.None : DisplayStyle.Flex);
+                float viewW = view.layout.width;
+                float rowW = row.layout.width;
+                bool scrollable = maxOff > 1f && rowW > 0f;
+                track.style.visibility = ((!scrollable) ? Visibility.Hidden : Visibility.Visible);
+                if (scrollable)
                 {
-                    float width3 = track.layout.width;
+                    float trackW = track.layout.width;
                     // The thumb width is proportional to the visible fraction, with a minimum of
                     // 24 px. With view 300, row 900 and track 300, the thumb is 100 px wide. At
                     // off 300 of max 600, its left edge is at 100.
-                    float num2 = Mathf.Max(24f, width3 * width / width2);
-                    thumb.style.width = num2;
-                    thumb.style.left = (width3 - num2) * (off / num);
+                    float thumbW = Mathf.Max(24f, trackW * viewW / rowW);
+                    thumb.style.width = thumbW;
+                    thumb.style.left = (trackW - thumbW) * (off / maxOff);
                 }
                 // The offset is stored per key, so a rebuilt strip restores the same position.
                 owner._dgScroll[key] = off;
@@ -772,8 +772,8 @@ namespace TalleNo.App
                             ScrollTo(owner._dgScroll[key]);
                             return;
                         }
-                        Button button = tiles[Mathf.Clamp(selIdx, 0, tiles.Count - 1)];
-                        ScrollTo(button.layout.xMax - view.layout.width + 24f);
+                        Button selTile = tiles[Mathf.Clamp(selIdx, 0, tiles.Count - 1)];
+                        ScrollTo(selTile.layout.xMax - view.layout.width + 24f);
                     }
                     else
                     {
@@ -812,23 +812,23 @@ namespace TalleNo.App
                 // are ignored.
                 if (!(downX < 0f) && e.pointerId == pid)
                 {
-                    float num = e.position.x - downX;
+                    float dx = e.position.x - downX;
                     // Movement of up to 6 px is not treated as a drag, so a tap still reaches the
                     // tile button under it.
-                    if (!dragging && Mathf.Abs(num) > 6f)
+                    if (!dragging && Mathf.Abs(dx) > 6f)
                     {
                         dragging = true;
                     }
                     if (dragging)
                     {
-                        ScrollTo(startOff - num);
-                        float realtimeSinceStartup = Time.realtimeSinceStartup;
+                        ScrollTo(startOff - dx);
+                        float now = Time.realtimeSinceStartup;
                         // The 1 ms floor avoids division by zero. The velocity blends half of the
                         // new px/s sample into the old value.
-                        float num2 = Mathf.Max(0.001f, realtimeSinceStartup - lastT);
-                        vel = Mathf.Lerp(vel, (e.position.x - lastX) / num2, 0.5f);
+                        float dt = Mathf.Max(0.001f, now - lastT);
+                        vel = Mathf.Lerp(vel, (e.position.x - lastX) / dt, 0.5f);
                         lastX = e.position.x;
-                        lastT = realtimeSinceStartup;
+                        lastT = now;
                         e.StopPropagation();
                     }
                 }

@@ -205,7 +205,7 @@ namespace TalleNo.App
             public List<(float x, float y, float vx, float vy, float born, float life, Color color)> sparks;
             public bool done;
             public IVisualElementScheduledItem job;
-            public VisualElement ov;
+            public VisualElement over;
             public VisualElement flash;
             public VisualElement big;
             public VisualElement hero;
@@ -261,7 +261,7 @@ namespace TalleNo.App
                 }
                 done = true;
                 job?.Pause();
-                ov.RemoveFromHierarchy();
+                over.RemoveFromHierarchy();
                 flash.RemoveFromHierarchy();
                 big.style.scale = new Scale(Vector2.one);
                 big.style.translate = new Translate(0f, 0f);

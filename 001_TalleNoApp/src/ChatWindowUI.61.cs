@@ -86,12 +86,12 @@ namespace TalleNo.App
         private sealed class PrismPop
         {
             public ChatWindowUI.AscendPop pop;
-            public int own, pn;
+            public int own, need;
             /// <summary>
             /// Runs only if enough prisms are owned. The shared craftAgain delegate is cached on
             /// the ascend popup.
             /// </summary>
-            public void Prism() { if (own >= pn) pop.owner.AscendFx(new[] { "prism", "prism", "prism" }, true, pop.craftAgain ??= pop.Craft); }
+            public void Prism() { if (own >= need) pop.owner.AscendFx(new[] { "prism", "prism", "prism" }, true, pop.craftAgain ??= pop.Craft); }
         }
 
         private sealed partial class ForgeFxScope
@@ -137,8 +137,8 @@ namespace TalleNo.App
             public Vector2[] from;
             public int N;
             public float IY;
-            public float fx() => (float)rnd.NextDouble();
-            public float fy() => fx() - 0.5f;
+            public float Rand01() => (float)rnd.NextDouble();
+            public float RandSigned() => Rand01() - 0.5f;
             public void Stop(float s) => stopUntil = Time.realtimeSinceStartup + s;
             public void Flash(Color c, float a, float d) => flashes.Add((c, a, t, d));
             public void Shake(float a, float d) => shakes.Add((a, t, d));
@@ -146,18 +146,18 @@ namespace TalleNo.App
             {
                 for (int i = 0; i < n; i++)
                 {
-                    float d = dir + fy() * spread, s = s0 + fx() * (s1 - s0);
+                    float d = dir + RandSigned() * spread, s = s0 + Rand01() * (s1 - s0);
                     parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(d) * s, vy = Mathf.Sin(d) * s,
-                        g = g, life = life * (0.6f + fx() * 0.6f), sz = 1.2f + fx() * 1.8f, c = cols[i % cols.Length] });
+                        g = g, life = life * (0.6f + Rand01() * 0.6f), sz = 1.2f + Rand01() * 1.8f, c = cols[i % cols.Length] });
                 }
             }
             public void Sparks(float x, float y, int n, Color[] cols, float s0, float s1)
             {
                 for (int i = 0; i < n; i++)
                 {
-                    float d = -Mathf.PI / 2 + fy() * 2.6f, s = s0 + fx() * (s1 - s0);
+                    float d = -Mathf.PI / 2 + RandSigned() * 2.6f, s = s0 + Rand01() * (s1 - s0);
                     parts.Add(new FxQ { x = x, y = y, vx = Mathf.Cos(d) * s, vy = Mathf.Sin(d) * s,
-                        g = 1100, life = 0.9f, sz = 2 + fx() * 3, c = cols[i % cols.Length], dull = true });
+                        g = 1100, life = 0.9f, sz = 2 + Rand01() * 3, c = cols[i % cols.Length], dull = true });
                 }
             }
             public void Cap(string s)

@@ -10,7 +10,7 @@ namespace TalleNo.App
     {
         private sealed partial class ForgeFxScope
         {
-            internal void asa(float prev, float tt, float dt)
+            internal void StepEvents(float prev, float tt, float dt)
             {
                 // The opening burst fires once, on the frame t crosses TM.
                 if (prev < TM && tt >= TM)
@@ -70,14 +70,14 @@ namespace TalleNo.App
                                 // don't all appear together.
                                 for (int puff = 0; puff < 10; puff++)
                                 {
-                                    puffs.Add(new Vector4(178f + fy() * 40f, IY - 10f, tt + fx() * 0.3f, 0.36f));
+                                    puffs.Add(new Vector4(178f + RandSigned() * 40f, IY - 10f, tt + Rand01() * 0.3f, 0.36f));
                                 }
                             }
                             if (last & burst)
                             {
                                 for (int puff = 0; puff < 16; puff++)
                                 {
-                                    puffs.Add(new Vector4(178f + fy() * 60f, IY - 10f, tt + fx() * 0.4f, 0.16f));
+                                    puffs.Add(new Vector4(178f + RandSigned() * 60f, IY - 10f, tt + Rand01() * 0.4f, 0.16f));
                                 }
                             }
                         }
@@ -136,14 +136,14 @@ namespace TalleNo.App
                                 // palette.
                                 confs.Add(new ChatWindowUI.FxConf
                                 {
-                                    x = fx() * 380f,
-                                    y = -20f - fx() * 80f,
-                                    vx = fy() * 60f,
-                                    vy = 130f + fx() * 160f,
-                                    r = fx() * 6f,
-                                    w = fy() * 12f,
+                                    x = Rand01() * 380f,
+                                    y = -20f - Rand01() * 80f,
+                                    vx = RandSigned() * 60f,
+                                    vy = 130f + Rand01() * 160f,
+                                    r = Rand01() * 6f,
+                                    w = RandSigned() * 12f,
                                     c = palette[piece % 5],
-                                    at = tt + fx() * 0.4f
+                                    at = tt + Rand01() * 0.4f
                                 });
                             }
                         }
@@ -185,7 +185,7 @@ namespace TalleNo.App
                 }
             }
 
-            internal void asb()
+            internal void Tick()
             {
                 // The overlay has been detached, so the scene is closed instead of drawn.
                 if (over.panel == null)
@@ -239,7 +239,7 @@ namespace TalleNo.App
                         flashes.Clear();
                         shakes.Clear();
                         stopUntil = 0f;
-                        // The delta is zeroed so asa gets prev == t after the jump. Events between
+                        // The delta is zeroed so StepEvents gets prev == t after the jump. Events between
                         // the old and new time are not replayed, which is why the "skip" flag is
                         // needed.
                         delta = 0f;
@@ -247,11 +247,11 @@ namespace TalleNo.App
                         shardBox.Clear();
                     }
                 }
-                // The pre-advance time goes to asa. Its events fire only when prev < mark <= t,
+                // The pre-advance time goes to StepEvents. Its events fire only when prev < mark <= t,
                 // which makes each fire exactly once even on a large step.
                 float prevT = t;
                 t += delta;
-                asa(prevT, t, delta);
+                StepEvents(prevT, t, delta);
                 Rect rect = over.layout;
                 float width = rect.width;
                 float height = rect.height;
@@ -270,8 +270,8 @@ namespace TalleNo.App
                     float progress = (t - shake.Item2) / shake.Item3;
                     if (progress >= 0f && progress < 1f)
                     {
-                        shakeX += fy() * 2f * shake.Item1 * (1f - progress);
-                        shakeY += fy() * 2f * shake.Item1 * (1f - progress);
+                        shakeX += RandSigned() * 2f * shake.Item1 * (1f - progress);
+                        shakeY += RandSigned() * 2f * shake.Item1 * (1f - progress);
                     }
                 }
                 // Only the newest 40 shakes are kept, with the oldest removed first.
@@ -542,7 +542,7 @@ namespace TalleNo.App
 
             public bool up;
 
-            public ChatWindowUI asc;
+            public ChatWindowUI owner;
 
             public bool burst;
 
@@ -718,13 +718,13 @@ namespace TalleNo.App
                 return (float)rnd.NextDouble();
             }
 
-            internal float Ser()
+            internal float RandSigned()
             {
                 // A uniform value in [-0.5, 0.5).
                 return (float)rnd.NextDouble() - 0.5f;
             }
 
-            internal float asf()
+            internal float TTilt()
             {
                 // Every later mark is chained from this one, so wait delays the whole timeline
                 // equally.
@@ -733,10 +733,10 @@ namespace TalleNo.App
 
             internal float TPour()
             {
-                return asf() + 0.5f;
+                return TTilt() + 0.5f;
             }
 
-            internal float asi()
+            internal float PourDur()
             {
                 if (!up)
                 {
@@ -748,19 +748,19 @@ namespace TalleNo.App
 
             internal float TPourEnd()
             {
-                return TPour() + asi();
+                return TPour() + PourDur();
             }
 
             internal float TUpLip()
             {
                 // The colour change on an upgrade starts 55% of the way through the strike.
-                return TPour() + asi() * 0.55f;
+                return TPour() + PourDur() * 0.55f;
             }
 
             internal float TBurstLip()
             {
                 // On a burst the cracking starts 60% of the way through the strike.
-                return TPour() + asi() * 0.6f;
+                return TPour() + PourDur() * 0.6f;
             }
 
             internal float TBoom()
@@ -768,18 +768,18 @@ namespace TalleNo.App
                 return TPourEnd() + 0.15f;
             }
 
-            internal float asn()
+            internal float TCoolEnd()
             {
                 return TBoom() + 0.9f;
             }
 
             /// <summary>
-            /// This gives the offset of each mark after asn(). Index 1 is at 0 s, index 2 at 0.36 s
+            /// This gives the offset of each mark after TCoolEnd(). Index 1 is at 0 s, index 2 at 0.36 s
             /// and any other index at 0.7 s, so the order is not by index.
             /// </summary>
             internal float TCrack(int i)
             {
-                float a = asn();
+                float a = TCoolEnd();
                 float b;
                 switch (i)
                 {
@@ -804,7 +804,7 @@ namespace TalleNo.App
 
             internal float TBreak()
             {
-                return asn() + 1.05f;
+                return TCoolEnd() + 1.05f;
             }
 
             internal float TRise()
@@ -812,37 +812,37 @@ namespace TalleNo.App
                 return TBreak() + 0.12f;
             }
 
-            internal float asr()
+            internal float TCard()
             {
                 return TRise() + 0.75f;
             }
 
-            internal float ass()
+            internal float TButtons()
             {
                 // Fused groups get 1.4 s here instead of 0.7 s.
-                return asr() + ((asc._fuseGroups != null) ? 1.4f : 0.7f);
+                return TCard() + ((owner._fuseGroups != null) ? 1.4f : 0.7f);
             }
 
-            internal float ast()
+            internal float TDone()
             {
-                return ass() + 0.3f;
+                return TButtons() + 0.3f;
             }
 
             internal float PourIn(float tt)
             {
-                if (tt < asf())
+                if (tt < TTilt())
                 {
                     return 0f;
                 }
                 if (tt < TPour())
                 {
                     // 1.012291 rad is 58°, so the lift ends exactly where the strike phase begins.
-                    return 1.012291f * ChatWindowUI.FIO(ChatWindowUI.FK(tt, asf(), TPour() - asf()));
+                    return 1.012291f * ChatWindowUI.FIO(ChatWindowUI.FK(tt, TTilt(), TPour() - TTilt()));
                 }
                 if (tt < TPourEnd())
                 {
                     // During the strike the angle goes from 58° to 78°.
-                    return (58f + 20f * ChatWindowUI.FK(tt, TPour(), asi())) * ((float)Math.PI / 180f);
+                    return (58f + 20f * ChatWindowUI.FK(tt, TPour(), PourDur())) * ((float)Math.PI / 180f);
                 }
                 // 1.3613569 rad is 78°. The angle eases from there back to 0 over 0.6 s, with no
                 // jump at TPourEnd().
@@ -852,7 +852,7 @@ namespace TalleNo.App
             internal float RiseK(float tt)
             {
                 // The progress starts 0.15 s into the strike and still finishes at TPourEnd().
-                return ChatWindowUI.FIO(ChatWindowUI.FK(tt, TPour() + 0.15f, asi() - 0.15f));
+                return ChatWindowUI.FIO(ChatWindowUI.FK(tt, TPour() + 0.15f, PourDur() - 0.15f));
             }
 
             internal bool GlintOn(float tt)

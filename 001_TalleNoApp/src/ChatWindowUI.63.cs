@@ -67,10 +67,10 @@ namespace TalleNo.App
                 CAM.Add(new float[] { 0f, 1.00f, 190f, 330f });
                 CAM.Add(new float[] { TDrop, 1.20f, 150f, 285f });
                 CAM.Add(new float[] { TDropEnd, 1.26f, 142f, 270f });
-                CAM.Add(new float[] { asf() + 0.20f, 1.14f, 162f, 318f });
+                CAM.Add(new float[] { TTilt() + 0.20f, 1.14f, 162f, 318f });
                 CAM.Add(new float[] { TPour() + 0.35f, 1.20f, 192f, 392f });
                 CAM.Add(new float[] { TPourEnd(), 1.30f, 200f, 452f });
-                CAM.Add(new float[] { asn() + 0.30f, 1.42f, 200f, 462f });
+                CAM.Add(new float[] { TCoolEnd() + 0.30f, 1.42f, 200f, 462f });
                 CAM.Add(new float[] { TBreak(), 1.34f, 200f, 458f });
                 CAM.Add(new float[] { TRise() + 0.55f, 1.00f, 190f, 320f });
                 CAM.Add(new float[] { 999f, 1.00f, 190f, 320f });
@@ -120,9 +120,9 @@ namespace TalleNo.App
             {
                 built = true;
                 // A failed burst never counts as an upgrade, even when a tier was reported.
-                up = asc._fuseTier >= 1 && !asc._fuseBurst;
-                burst = asc._fuseBurst;
-                shapeId = asc._fuseReward;
+                up = owner._fuseTier >= 1 && !owner._fuseBurst;
+                burst = owner._fuseBurst;
+                shapeId = owner._fuseReward;
                 // A burst has no real reward, so a random item of the ore's rarity gives the mould
                 // its shape. Items without art and the _hi/_lo variants are left out, and a fixed
                 // pick is used when nothing qualifies.
@@ -179,7 +179,7 @@ namespace TalleNo.App
                 done = true;
                 job?.Pause();
                 over.RemoveFromHierarchy();
-                asc._gacha = null;
+                owner._gacha = null;
                 if (shards != null)
                 {
                     foreach (FxShard sh in shards)
@@ -187,12 +187,12 @@ namespace TalleNo.App
                 }
                 // The held callback is taken and cleared before it is invoked, so it runs at most
                 // once. Quiet mode is reset in finally even if the callback throws.
-                System.Action hold = asc._fuseHold;
-                asc._fuseHold = null;
-                asc._fuseQuiet = true;
+                System.Action hold = owner._fuseHold;
+                owner._fuseHold = null;
+                owner._fuseQuiet = true;
                 try { hold?.Invoke(); }
-                finally { asc._fuseQuiet = false; }
-                asc.ReopenAfterFx();
+                finally { owner._fuseQuiet = false; }
+                owner.ReopenAfterFx();
             }
 
             internal void OnClick(ClickEvent e)
@@ -200,7 +200,7 @@ namespace TalleNo.App
                 e.StopPropagation();
                 // Once the result is up, a click closes the overlay. Before that it only asks to
                 // skip ahead.
-                if (t >= ast()) { Finish(); return; }
+                if (t >= TDone()) { Finish(); return; }
                 skipReq = true;
             }
 
@@ -228,8 +228,8 @@ namespace TalleNo.App
                 nameLabel.style.color = nameCol;
                 nameLabel.style.top = mid - 2f;
                 ui.Add(nameLabel);
-                string tierText = asc._fuseTier >= 2 ? "두 등급 위!!" : asc._fuseTier == 1 ? "한 등급 위!" : asc._fuseTier < 0 ? "한 등급 아래…" : "";
-                var info = new Label(Rarities.Name(rarity) + " · " + (asc._fuseGroups != null ? "여러 묶음 중 가장 좋은 것" : (tierText != "" ? tierText + " · " : "") + "미감정"));
+                string tierText = owner._fuseTier >= 2 ? "두 등급 위!!" : owner._fuseTier == 1 ? "한 등급 위!" : owner._fuseTier < 0 ? "한 등급 아래…" : "";
+                var info = new Label(Rarities.Name(rarity) + " · " + (owner._fuseGroups != null ? "여러 묶음 중 가장 좋은 것" : (tierText != "" ? tierText + " · " : "") + "미감정"));
                 info.AddToClassList("fx-rsub");
                 info.style.top = mid + 26f;
                 ui.Add(info);
@@ -240,18 +240,18 @@ namespace TalleNo.App
                     stamp.AddToClassList("fx-stamp");
                     stamp.pickingMode = PickingMode.Ignore;
                     stamp.style.top = mid - 262f;
-                    var stampTitle = new Label(asc._fuseTier >= 2 ? "대박! 두 등급 위" : "등급 상승!");
+                    var stampTitle = new Label(owner._fuseTier >= 2 ? "대박! 두 등급 위" : "등급 상승!");
                     stampTitle.AddToClassList("fx-stamp-t");
                     stamp.Add(stampTitle);
                     // The previous rarity is worked back by subtracting the tier and clamping at
                     // zero. For example, rarity 3 with tier 2 shows 1 → 3.
-                    var stampSub = new Label(Rarities.Name((Rarity)Mathf.Max(0, (int)rarity - asc._fuseTier)) + " → " + Rarities.Name(rarity));
+                    var stampSub = new Label(Rarities.Name((Rarity)Mathf.Max(0, (int)rarity - owner._fuseTier)) + " → " + Rarities.Name(rarity));
                     stampSub.AddToClassList("fx-stamp-s");
                     stamp.Add(stampSub);
                     ui.Add(stamp);
                     stamp.userData = t;
                 }
-                if (asc._fuseGroups != null)
+                if (owner._fuseGroups != null)
                 {
                     var batch = new VisualElement();
                     batch.AddToClassList("fx-batch");
@@ -261,7 +261,7 @@ namespace TalleNo.App
                     int total = 0;
                     int burstCount = 0;
                     var byRarity = new SortedDictionary<int, int>();
-                    foreach (FuseAgg g in asc._fuseGroups)
+                    foreach (FuseAgg g in owner._fuseGroups)
                     {
                         total += g.n;
                         if (g.burst) burstCount += g.n;
@@ -296,7 +296,7 @@ namespace TalleNo.App
                     var grid = new VisualElement();
                     grid.AddToClassList("fx-grid");
                     batch.Add(grid);
-                    var sorted = new List<FuseAgg>(asc._fuseGroups);
+                    var sorted = new List<FuseAgg>(owner._fuseGroups);
                     sorted.Sort((a, b) =>
                     {
                         // Groups that did not burst come first and are sorted by reward rarity
@@ -349,8 +349,8 @@ namespace TalleNo.App
                 row.Add(ok);
                 // The fuse-again button appears only if the bag still holds enough ore for the
                 // same number of lots. A fuseCount of zero is treated as 1.
-                int need = lots * Mathf.Max(1, asc._s.fuseCount);
-                if (asc.BagCount(oreId) >= need)
+                int need = lots * Mathf.Max(1, owner._s.fuseCount);
+                if (owner.BagCount(oreId) >= need)
                 {
                     var more = new Button(Again) { text = burst ? "다시 조합" : "한 번 더 조합" };
                     more.AddToClassList("ap-btn");
@@ -365,7 +365,7 @@ namespace TalleNo.App
                 // The overlay is closed before a new fuse starts, so the new effect begins without
                 // this one open.
                 Finish();
-                asc.FuseFx(oreId, lots, send);
+                owner.FuseFx(oreId, lots, send);
             }
 
             internal void DrawChains(Painter2D p, float w, float h)
@@ -421,7 +421,7 @@ namespace TalleNo.App
                 {
                     // The pool surface slides from the open mouth to the lip as the crucible
                     // tilts, and it stays at the lip once the pour begins.
-                    float tilt = t < asf() ? 0f : t < TPour() ? FIO(FK(t, asf(), TPour() - asf())) : 1f;
+                    float tilt = t < TTilt() ? 0f : t < TPour() ? FIO(FK(t, TTilt(), TPour() - TTilt())) : 1f;
                     Vector2 c = new Vector2(CPX + Mathf.Lerp(OPEN.x, LIP.x - 14f, tilt), CPY + Mathf.Lerp(OPEN.y + 26f - 20f * Mathf.Min(1f, fill), LIP.y + 7f, tilt));
                     float rx = 26f + 28f * Mathf.Min(1f, fill * 1.4f);
                     float ry = rx * 0.27f;
@@ -473,7 +473,7 @@ namespace TalleNo.App
                     p.ClosePath();
                     p.Fill();
                 }
-                if (t >= asn())
+                if (t >= TCoolEnd())
                 {
                     float[] pr = Ps(t);
                     float glow = CrackGlow(t);

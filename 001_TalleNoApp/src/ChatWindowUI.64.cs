@@ -192,7 +192,7 @@ namespace TalleNo.App
                 for (int i = 0; i < N; i++)
                 {
                     float td = TDrop + i * GAP + 0.42f;
-                    if (prev < td && tt >= td) { landed++; var src = Wob(OPEN + new Vector2(0, 4), 0); Burst(src.x + Ser() * 20, src.y, lots > 1 ? 3 : 7, MetalColor(tt, 1), MetalColor(tt, .8f), 60f, 200, 900, .6f); ripples.Add(new Vector2(Ser() * 24, tt)); wobV += (i % 2 == 1 ? 0.6f : -0.6f) * (lots > 1 ? 0.3f : 1); Shake(lots > 1 ? 0.6f : 1.6f, 0.12f); }
+                    if (prev < td && tt >= td) { landed++; var src = Wob(OPEN + new Vector2(0, 4), 0); Burst(src.x + RandSigned() * 20, src.y, lots > 1 ? 3 : 7, MetalColor(tt, 1), MetalColor(tt, .8f), 60f, 200, 900, .6f); ripples.Add(new Vector2(RandSigned() * 24, tt)); wobV += (i % 2 == 1 ? 0.6f : -0.6f) * (lots > 1 ? 0.3f : 1); Shake(lots > 1 ? 0.6f : 1.6f, 0.12f); }
                 }
                 // Damped spring on the wobble: stiffness 90 pulls wob back to zero, damping 6
                 // drains wobV. Velocity is updated before position, a semi-implicit Euler step
@@ -202,20 +202,20 @@ namespace TalleNo.App
                 // Spawn chance per frame is dt * rate * intensity, so the expected spawn rate is
                 // independent of frame rate. Example: dt 0.016 and a 1 gives a 0.42 chance, about
                 // 26 bubbles per second.
-                if (tt < TPourEnd() && a > 0.5f && Rand01() < dt * 26 * a) bubbles.Add(new Vector3(Ser() * 70, 1.5f, tt));
-                if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24 * a) { var h2 = Wob(OPEN, PourIn(tt)); parts.Add(new FxQ { x = h2.x + Ser() * 60f, y = h2.y, vx = Ser() * 30, vy = -50 - Rand01() * 60f, g = -20, life = 1.1f + Rand01(), sz = 1 + Rand01() * 1.6f, c = MetalColor(tt, 0.9f) }); }
-                if (Rand01() < dt * 5) parts.Add(new FxQ { x = -40 + Rand01() * 460, y = 560, vx = Ser() * 10f, vy = -25 - Rand01() * 25, g = 0, life = 3 + Rand01() * 2, sz = 1 + Rand01(), c = new Color(1, 0.6f, 0.25f, 0.7f) });
+                if (tt < TPourEnd() && a > 0.5f && Rand01() < dt * 26 * a) bubbles.Add(new Vector3(RandSigned() * 70, 1.5f, tt));
+                if (tt < TPourEnd() + 0.3f && Rand01() < dt * 24 * a) { var h2 = Wob(OPEN, PourIn(tt)); parts.Add(new FxQ { x = h2.x + RandSigned() * 60f, y = h2.y, vx = RandSigned() * 30, vy = -50 - Rand01() * 60f, g = -20, life = 1.1f + Rand01(), sz = 1 + Rand01() * 1.6f, c = MetalColor(tt, 0.9f) }); }
+                if (Rand01() < dt * 5) parts.Add(new FxQ { x = -40 + Rand01() * 460, y = 560, vx = RandSigned() * 10f, vy = -25 - Rand01() * 25, g = 0, life = 3 + Rand01() * 2, sz = 1 + Rand01(), c = new Color(1, 0.6f, 0.25f, 0.7f) });
                 if (built && tt > TPour() + 0.15f && tt < TPourEnd())
                 {
-                    if (Rand01() < dt * 40) Burst(SPRUE.x + Ser() * 8, SPRUE.y, 2, MetalColor(tt, 1), MetalColor(tt, .85f), 40, 150, 900, .5f);
+                    if (Rand01() < dt * 40) Burst(SPRUE.x + RandSigned() * 8, SPRUE.y, 2, MetalColor(tt, 1), MetalColor(tt, .85f), 40, 150, 900, .5f);
                     if (GlintOn(tt) && Rand01() < dt * 30) glints.Add(new Vector3(MC.x - 54 + Rand01() * 108, MC.y - 54 + 108 * (1 - RiseK(tt)) + Rand01() * 108 * RiseK(tt), tt));
-                    if (SteamOn(tt) && Rand01() < dt * 14) steam.Add(new FxSteam { x = MC.x + Ser() * 80, y = MC.y - 40 + Rand01() * 50, vx = Ser() * 16f, vy = -30 - Rand01() * 30, r0 = 6 + Rand01() * 8, at = tt, life = 1.2f, dark = true });
+                    if (SteamOn(tt) && Rand01() < dt * 14) steam.Add(new FxSteam { x = MC.x + RandSigned() * 80, y = MC.y - 40 + Rand01() * 50, vx = RandSigned() * 16f, vy = -30 - Rand01() * 30, r0 = 6 + Rand01() * 8, at = tt, life = 1.2f, dark = true });
                 }
                 if (up && prev < TUpLip() && tt >= TUpLip()) { Stop(0.26f); Flash(new Color(1, .84f, .42f), 0.5f, 0.45f); Shake(5, 0.35f); Burst(SPRUE.x, SPRUE.y + 30, 30, new Color(1, .96f, .78f), new Color(1, .82f, .29f), 120, 320, 500, .9f); }
                 if (burst && prev < TBurstLip() && tt >= TBurstLip()) { Stop(0.16f); Shake(3, 0.3f); Burst(SPRUE.x, SPRUE.y + 20, 14, new Color(.48f, .1f, .04f), new Color(.16f, .1f, .08f), 60f, 200, 700, 0.7f); }
                 if (prev < TBoom() && tt >= TBoom())
                 {
-                    for (int k = 0; k < 18; k++) steam.Add(new FxSteam { x = MC.x - 50 + Rand01() * 100, y = MC.y - 70 + Rand01() * 90, vx = Ser() * 20, vy = -30 - Rand01() * 40, r0 = 8 + Rand01() * 12, at = tt + Rand01() * 0.5f, life = 1.3f + Rand01() * 0.6f, dark = burst });
+                    for (int k = 0; k < 18; k++) steam.Add(new FxSteam { x = MC.x - 50 + Rand01() * 100, y = MC.y - 70 + Rand01() * 90, vx = RandSigned() * 20, vy = -30 - Rand01() * 40, r0 = 8 + Rand01() * 12, at = tt + Rand01() * 0.5f, life = 1.3f + Rand01() * 0.6f, dark = burst });
                     Burst(MC.x, MC.y - 30, 16, burst ? new Color(0.54f, 0.16f, 0.06f) : new Color(1, 0.7f, 0.35f), burst ? new Color(0.23f, 0.13f, 0.1f) : new Color(1, 0.88f, 0.63f), 30, 110, 300, 0.5f);
                 }
                 for (int st = 1; st <= 3; st++)
@@ -231,7 +231,7 @@ namespace TalleNo.App
                             // Grit particles use g = 900, a downward pull in this y-down space,
                             // and dull = true so DrawMain draws them as squares instead of glowing
                             // dots.
-                            if (Rand01() < 0.45f) for (int q = 0; q < 3; q++) parts.Add(new FxQ { x = MOLD.x + c.x2, y = MOLD.y + c.y2, vx = Ser() * 160, vy = -40 - Rand01() * 120, g = 900, life = 0.6f, sz = 1.5f + Rand01() * 2.5f, c = Rand01() < 0.5f ? (Color)new Color32(216, 184, 138, 255) : new Color32(138, 106, 68, 255), dull = true });
+                            if (Rand01() < 0.45f) for (int q = 0; q < 3; q++) parts.Add(new FxQ { x = MOLD.x + c.x2, y = MOLD.y + c.y2, vx = RandSigned() * 160, vy = -40 - Rand01() * 120, g = 900, life = 0.6f, sz = 1.5f + Rand01() * 2.5f, c = Rand01() < 0.5f ? (Color)new Color32(216, 184, 138, 255) : new Color32(138, 106, 68, 255), dull = true });
                         }
                         // Only some of the cracks active at this stage emit a ray: 3 at stage 1, 5
                         // at stage 2, 7 at stage 3. A ray may be picked more than once. The
@@ -268,7 +268,7 @@ namespace TalleNo.App
                     {
                         Flash(new Color(0.47f, 0.08f, 0.04f), 0.45f, 0.5f);
                         Burst(MC.x, MC.y, 30, new Color(0.88f, 0.22f, 0.22f), new Color(0.35f, 0.1f, 0.06f), 120, 380, 700, 0.9f);
-                        for (int k = 0; k < 22; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 180, y = MC.y + Ser() * 110, vx = Ser() * 60f, vy = -20 - Rand01() * 50, r0 = 14 + Rand01() * 16f, at = tt + Rand01() * 0.2f, life = 1.8f + Rand01() * 0.8f, dark = true });
+                        for (int k = 0; k < 22; k++) steam.Add(new FxSteam { x = MC.x + RandSigned() * 180, y = MC.y + RandSigned() * 110, vx = RandSigned() * 60f, vy = -20 - Rand01() * 50, r0 = 14 + Rand01() * 16f, at = tt + Rand01() * 0.2f, life = 1.8f + Rand01() * 0.8f, dark = true });
                     }
                     else
                     {
@@ -278,20 +278,20 @@ namespace TalleNo.App
                     // The break shatters the mould into heavy debris spread over a 250 x 171 area
                     // from MOLD. The burst case throws more, larger and darker fragments.
                     for (int k = 0; k < (burst ? 70 : 40); k++)
-                        parts.Add(new FxQ { x = MOLD.x + Rand01() * 250, y = MOLD.y + Rand01() * 171, vx = Ser() * 400, vy = -Rand01() * 300, g = 1100, life = 0.9f, sz = 2 + Rand01() * (burst ? 5 : 3), c = burst ? (Rand01() < 0.5f ? (Color)new Color32(29, 20, 17, 255) : new Color32(58, 26, 18, 255)) : (Rand01() < 0.5f ? (Color)new Color32(176, 138, 90, 255) : new Color32(110, 84, 54, 255)), dull = true });
+                        parts.Add(new FxQ { x = MOLD.x + Rand01() * 250, y = MOLD.y + Rand01() * 171, vx = RandSigned() * 400, vy = -Rand01() * 300, g = 1100, life = 0.9f, sz = 2 + Rand01() * (burst ? 5 : 3), c = burst ? (Rand01() < 0.5f ? (Color)new Color32(29, 20, 17, 255) : new Color32(58, 26, 18, 255)) : (Rand01() < 0.5f ? (Color)new Color32(176, 138, 90, 255) : new Color32(110, 84, 54, 255)), dull = true });
                 }
                 if (burst && prev < TBreak() + 0.32f && tt >= TBreak() + 0.32f) { Shake(4, 0.25f); Burst(MC.x, MC.y + 90, 16, new Color(0.16f, 0.1f, 0.08f), new Color(0.35f, 0.16f, 0.09f), 40, 140, 900, 0.6f); }
                 if (burst && prev < TBreak() + 0.8f && tt >= TBreak() + 0.8f)
                 {
                     Burst(MC.x, MC.y + 40, 10, new Color(0.88f, 0.22f, 0.22f), new Color(1, 0.48f, 0.29f), 30, 90, 500, 0.5f);
-                    for (int k = 0; k < 8; k++) steam.Add(new FxSteam { x = MC.x + Ser() * 40, y = MC.y + 44, vx = Ser() * 20, vy = -30 - Rand01() * 30, r0 = 10f + Rand01() * 10f, at = tt, life = 1.6f, dark = true });
+                    for (int k = 0; k < 8; k++) steam.Add(new FxSteam { x = MC.x + RandSigned() * 40, y = MC.y + 44, vx = RandSigned() * 20, vy = -30 - Rand01() * 30, r0 = 10f + Rand01() * 10f, at = tt, life = 1.6f, dark = true });
                 }
                 if (up && prev < TRise() + 0.5f && tt >= TRise() + 0.5f)
                 {
                     Flash(new Color(1, .84f, .42f), 0.35f, 0.5f);
                     var cc = new Color32[] { new Color32(255, 201, 60, 255), new Color32(224, 57, 57, 255), new Color32(79, 179, 232, 255), new Color32(47, 168, 79, 255), new Color32(155, 107, 224, 255) };
                     float cw = over.layout.width;
-                    for (int i = 0; i < 80; i++) confs.Add(new FxConf { x = Rand01() * cw, y = -20 - Rand01() * 60f, vx = Ser() * 60f, vy = 120 + Rand01() * 160, r = Rand01() * 6, w = Ser() * 12, c = cc[i % 5], at = tt + Rand01() * 0.3f });
+                    for (int i = 0; i < 80; i++) confs.Add(new FxConf { x = Rand01() * cw, y = -20 - Rand01() * 60f, vx = RandSigned() * 60f, vy = 120 + Rand01() * 160, r = Rand01() * 6, w = RandSigned() * 12, c = cc[i % 5], at = tt + Rand01() * 0.3f });
                 }
                 // The loop walks backward so RemoveAt does not shift particles that have not been
                 // visited yet.

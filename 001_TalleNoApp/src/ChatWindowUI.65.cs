@@ -10,7 +10,7 @@ namespace TalleNo.App
     {
     private sealed partial class FuseFxScope
     {
-        internal void auf()
+        internal void Step()
         {
             if (over.panel == null) { Finish(); return; }
             float realt = Time.realtimeSinceStartup;
@@ -27,15 +27,15 @@ namespace TalleNo.App
             // Wait counter for the fuse result: it only grows while the timeline sits at the point
             // where the result is needed, and after 6 s of accumulated waiting the sequence gives
             // up through Finish().
-            if (!asc._fuseGot && t + dt >= asf() - 0.05f) { wait += dt; if (wait > 6f) { Finish(); return; } }
+            if (!owner._fuseGot && t + dt >= TTilt() - 0.05f) { wait += dt; if (wait > 6f) { Finish(); return; } }
             // The result-dependent part of the sequence is built once, on the first frame after
             // the fuse result arrives.
-            if (asc._fuseGot && !built) Build();
+            if (owner._fuseGot && !built) Build();
             if (skipReq && built) { skipReq = false;
                 // A skip is honoured only after the build; it jumps to the button time, counts
                 // every ore as landed and drops all live particles and effects so nothing from the
                 // skipped span lingers.
-                if (t < ass()) { t = ass(); landed = N; parts.Clear(); steam.Clear(); beams.Clear(); glints.Clear(); bubbles.Clear(); ripples.Clear(); flashes.Clear(); shakes.Clear(); stopUntil = 0; dt = 0; } }
+                if (t < TButtons()) { t = TButtons(); landed = N; parts.Clear(); steam.Clear(); beams.Clear(); glints.Clear(); bubbles.Clear(); ripples.Clear(); flashes.Clear(); shakes.Clear(); stopUntil = 0; dt = 0; } }
             float prev = t; t += dt;
             // At speed 40 or more the step is split into 8 sub-steps so time-triggered events
             // inside a long step still fire in order; e.g. dt 0.4 runs Tick eight times over 0.05
@@ -52,7 +52,7 @@ namespace TalleNo.App
             float shx = 0f, shy = 0f;
             // Each shake is (strength, start, duration) and fades linearly to zero over its
             // duration; overlapping shakes add.
-            foreach (var sh in shakes) { float k = (t - sh.Item2) / sh.Item3; if (k >= 0 && k < 1) { shx += Ser() * 2f * sh.Item1 * (1 - k); shy += Ser() * 2f * sh.Item1 * (1 - k); } }
+            foreach (var sh in shakes) { float k = (t - sh.Item2) / sh.Item3; if (k >= 0 && k < 1) { shx += RandSigned() * 2f * sh.Item1 * (1 - k); shy += RandSigned() * 2f * sh.Item1 * (1 - k); } }
             // cv packs (zoom, focus x, focus y); translating by the half-size minus focus × zoom
             // keeps the focus point at the screen centre.
             cam.style.translate = new Translate(new Length(W / 2f - cv.y * cv.x + shx), new Length(H / 2f - cv.z * cv.x + shy));
@@ -109,7 +109,7 @@ namespace TalleNo.App
                 // Over the last 0.35 s before the break, the mold jitters with growing amplitude
                 // up to 2.2 px.
                 float hop = FK(t, TBreak() - 0.35f, 0.35f) * 2.2f;
-                moldBox.style.translate = new Translate(new Length(Ser() * hop), new Length(Ser() * hop));
+                moldBox.style.translate = new Translate(new Length(RandSigned() * hop), new Length(RandSigned() * hop));
                 float s = RevealScale(t); moldBox.style.scale = new Scale(new Vector2(s, s));
                 if (built && !cavShown) cavShown = true;
                 // Cavity fades in at 3 opacity units per second once built, driven by timeline dt
@@ -199,14 +199,14 @@ namespace TalleNo.App
 
             // Progress counter scales landed ore count to the real total; e.g. 3 of 10 landed with
             // total 500 shows 150 / 500.
-            Cap(t < TDrop ? "" : t < TDropEnd ? TalleNo.Core.Items.NameOf(oreId) + " 넣는 중 · " + Mathf.RoundToInt(oreTotal * (float)landed / N).ToString("N0") + " / " + oreTotal.ToString("N0") : t < TPour() ? (!asc._fuseGot && wait > 0.3f ? "녹이는 중… 거의 다 됐어요" : "녹이는 중…") : t < TPourEnd() ? (GlintOn(t) ? "…빛깔이 바뀐다!" : SteamOn(t) ? "어… 쇳물이 식어 간다…" : "붓는 중…") : t < asn() ? (burst ? "굳는다… 뭔가 이상하다" : "식히는 중…") : t < TBreak() ? "…" : "");
+            Cap(t < TDrop ? "" : t < TDropEnd ? TalleNo.Core.Items.NameOf(oreId) + " 넣는 중 · " + Mathf.RoundToInt(oreTotal * (float)landed / N).ToString("N0") + " / " + oreTotal.ToString("N0") : t < TPour() ? (!owner._fuseGot && wait > 0.3f ? "녹이는 중… 거의 다 됐어요" : "녹이는 중…") : t < TPourEnd() ? (GlintOn(t) ? "…빛깔이 바뀐다!" : SteamOn(t) ? "어… 쇳물이 식어 간다…" : "붓는 중…") : t < TCoolEnd() ? (burst ? "굳는다… 뭔가 이상하다" : "식히는 중…") : t < TBreak() ? "…" : "");
             cap.style.top = H - 64; cap.style.left = (W - 240f) / 2f; cap.style.right = StyleKeyword.Auto;
 
             // ── ③ 카드 등장 ──
-            if (t >= asr() && !fired.Contains("card")) { fired.Add("card"); ShowResult(); }
+            if (t >= TCard() && !fired.Contains("card")) { fired.Add("card"); ShowResult(); }
             // The fired set makes card and button creation run once even if the timeline is
             // re-entered after a skip.
-            if (t >= ass() && !fired.Contains("btn")) { fired.Add("btn"); ShowButtons(); }
+            if (t >= TButtons() && !fired.Contains("btn")) { fired.Add("btn"); ShowButtons(); }
             // 도장 평가가 튀는 모션
             foreach (var st in ui.Children())
             {
@@ -224,13 +224,13 @@ namespace TalleNo.App
                     {
                         // userData must hold an int index here; each item starts 0.04 s after the
                         // previous one.
-                        int mii = (int)mi.userData; float k = FK(t, asr() + 0.15f + mii * 0.04f, 0.28f);
+                        int mii = (int)mi.userData; float k = FK(t, TCard() + 0.15f + mii * 0.04f, 0.28f);
                         mi.style.opacity = Mathf.Clamp01(k / 0.6f); mi.style.scale = new Scale(Vector2.one * (k < 0.6f ? Mathf.Lerp(0.3f, 1.15f, k / 0.6f) : Mathf.Lerp(1.15f, 1f, (k - 0.6f) / 0.4f)));
                     }
                 if (st.ClassListContains("ap-btns") && st.userData is float bat)
                 { float k = FK(t, bat, 0.26f); st.style.opacity = k; st.style.translate = new Translate(new Length(0), new Length(10f * (1f - k))); }
             }
-            skipTip.style.opacity = t >= ass() ? 0f : 1f;
+            skipTip.style.opacity = t >= TButtons() ? 0f : 1f;
 
             hangCv.MarkDirtyRepaint(); cruCv.MarkDirtyRepaint(); moldCv.MarkDirtyRepaint(); speckCv.MarkDirtyRepaint(); streamCv.MarkDirtyRepaint(); raysCv.MarkDirtyRepaint(); sparkCv.MarkDirtyRepaint(); confCv.MarkDirtyRepaint();
         }

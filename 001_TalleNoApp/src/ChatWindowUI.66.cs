@@ -127,7 +127,7 @@ namespace TalleNo.App
                     // is added so the digits flicker; at k = 1 it lands exactly on the base
                     // amount.
                     float k = Mathf.Min(1f, PhaseT() / 1.2f);
-                    shown = (long)Mathf.Round(owner._gcOpen.@base * yl(k) * (1f + (k < 1f ? (float)rnd.NextDouble() * 0.004f : 0f)));
+                    shown = (long)Mathf.Round(owner._gcOpen.@base * EaseOut3(k) * (1f + (k < 1f ? (float)rnd.NextDouble() * 0.004f : 0f)));
                     amt.text = Thousands(shown) + "<size=14><color=#FFFFFF> 골드</color></size>";
                     cap.text = "기본 " + owner._gcOpen.minutes + "분치";
                     cap2.text = "";
@@ -272,7 +272,7 @@ namespace TalleNo.App
             {
                 // The bar head sweeps from the old fill to the full bar during the first 0.55 s
                 // and then snaps back to the left edge.
-                float headX = tr.x + tr.width * (t < 0.55f ? Mathf.Lerp(oldK, 1f, FIO(Progress(0f, 0.55f))) : 0f);
+                float headX = trackRect.x + trackRect.width * (t < 0.55f ? Mathf.Lerp(oldK, 1f, FIO(Progress(0f, 0.55f))) : 0f);
 
                 if (t < 0.55f + 0.1f)
                 {
@@ -283,7 +283,7 @@ namespace TalleNo.App
                     {
                         p.fillColor = new Color(blue.r, blue.g, blue.b, 0.12f * glow);
                         p.BeginPath();
-                        p.Arc(new Vector2(headX, tr.center.y), 5f * ring, 0f, 360f);
+                        p.Arc(new Vector2(headX, trackRect.center.y), 5f * ring, 0f, 360f);
                         p.Fill();
                     }
                 }
@@ -293,11 +293,11 @@ namespace TalleNo.App
                     // A highlight band crosses the filled part of the bar about 2.2 times per
                     // second.
                     float sweep = t * 2.2f % 1f;
-                    float sweepX = tr.x + (headX - tr.x) * sweep;
+                    float sweepX = trackRect.x + (headX - trackRect.x) * sweep;
                     for (int i = 0; i < 6; i++)
                     {
                         p.fillColor = new Color(1f, 1f, 1f, 0.16f * (i + 1) / 6f);
-                        FxRect(p, sweepX - 30f + i * 5f, tr.y - 1f, 5f, tr.height + 2f);
+                        FxRect(p, sweepX - 30f + i * 5f, trackRect.y - 1f, 5f, trackRect.height + 2f);
                     }
                 }
 
@@ -305,7 +305,7 @@ namespace TalleNo.App
                 {
                     float k = Progress(0.55f, 0.35f);
                     p.fillColor = new Color(0.75f, 0.85f, 1f, 0.9f * (1f - k));
-                    FxRect(p, tr.x, tr.center.y - 2f - 5f * k, tr.width, 4f + 10f * k);
+                    FxRect(p, trackRect.x, trackRect.center.y - 2f - 5f * k, trackRect.width, 4f + 10f * k);
                 }
 
                 foreach (FxQ q in parts)
@@ -423,13 +423,13 @@ namespace TalleNo.App
                 {
                     for (int i = 0; i < 26; i++)
                     {
-                        float sparkX = tr.x + Rand() * tr.width;
+                        float sparkX = trackRect.x + Rand() * trackRect.width;
                         float angle = Rand() * 6.283f;
                         float speed = 40f + Rand() * 120f;
                         parts.Add(new FxQ
                         {
                             x = sparkX,
-                            y = tr.center.y,
+                            y = trackRect.center.y,
                             vx = Mathf.Cos(angle) * speed,
                             vy = Mathf.Sin(angle) * speed - speed * 0.3f,
                             g = 260f,
@@ -551,7 +551,7 @@ namespace TalleNo.App
 
                 if (band != null)
                 {
-                    float slide = yp(Progress(0.6f, 0.38f));
+                    float slide = EaseBack(Progress(0.6f, 0.38f));
                     // The band leaves during the last 0.45 s before END, on a cubic ease, so the
                     // exit starts slowly.
                     float leave = Mathf.Pow(Progress(END - 0.45f, 0.4f), 3f);
@@ -565,7 +565,7 @@ namespace TalleNo.App
                         shine.style.unityBackgroundImageTintColor = new Color(1f, 1f, 1f, k > 0f && k < 1f ? 0.35f : 0f);
                     }
                     for (int i = 0; i < chips.Count; i++)
-                        chips[i].style.scale = new Scale(Vector2.one * Mathf.Max(0f, yp(Progress(0.9f + i * 0.12f, 0.3f))));
+                        chips[i].style.scale = new Scale(Vector2.one * Mathf.Max(0f, EaseBack(Progress(0.9f + i * 0.12f, 0.3f))));
                 }
 
                 if (rew != null)
@@ -573,7 +573,7 @@ namespace TalleNo.App
                     float appear = Progress(1.05f, 0.35f);
                     float fly = Progress(2.05f, 0.5f);
                     Vector2 pos = fly > 0f ? RewardPos(t) : rewFrom;
-                    float size = Mathf.Max(0f, yp(appear)) * Mathf.Lerp(1f, 0.35f, FIO(fly));
+                    float size = Mathf.Max(0f, EaseBack(appear)) * Mathf.Lerp(1f, 0.35f, FIO(fly));
                     // The reward is hidden once the flight ends, because it is then inside the
                     // bag.
                     rew.style.display = fly < 1f ? DisplayStyle.Flex : DisplayStyle.None;
@@ -608,12 +608,12 @@ namespace TalleNo.App
             public VisualElement l1;
             public VisualElement l2;
             public VisualElement art;
-            public float aw;
-            public Rect lr;
+            public float artW;
+            public Rect logRect;
             public VisualElement sweep;
             public Label sub;
             public List<Label> chars;
-            public VisualElement ul;
+            public VisualElement underline;
             public Label desc;
             public bool popped;
             public ChatWindowUI owner;

@@ -18,11 +18,11 @@ private sealed partial class ZoneFxRun {
         dark.style.opacity = 0.8f * fade;
         band.style.opacity = show;
         l1.style.opacity = l2.style.opacity = 0.8f * show;
-        art.style.left = -(aw - lr.width) * FIO(Progress(0.3f, 3f));
+        art.style.left = -(artW - logRect.width) * FIO(Progress(0.3f, 3f));
         float sw = Progress(0.7f, 0.9f);
         // The sweep starts 160 px off the left edge and travels the width plus 320 px, so it
         // enters and leaves fully offscreen.
-        sweep.style.left = -160f + (lr.width + 320f) * FIO(sw);
+        sweep.style.left = -160f + (logRect.width + 320f) * FIO(sw);
         // The sweep's tint is visible only while it is mid-travel.
         sweep.style.unityBackgroundImageTintColor = new Color(1f, 0.86f, 0.55f, sw > 0f && sw < 1f ? 0.3f : 0f);
         sub.style.opacity = show * Progress(0.8f, 0.3f);
@@ -32,9 +32,9 @@ private sealed partial class ZoneFxRun {
             chars[i].style.translate = new Translate(0f, -14f * (1f - FOut(k)));
         }
         float line = FOut(Progress(1.4f, 0.5f));
-        ul.style.left = lr.width / 2f - 70f * line;
-        ul.style.width = 140f * line;
-        ul.style.opacity = show;
+        underline.style.left = logRect.width / 2f - 70f * line;
+        underline.style.width = 140f * line;
+        underline.style.opacity = show;
         desc.style.opacity = show * Progress(1.6f, 0.3f);
         // The badge pop fires once, at 3 s, guarded by popped.
         if (!popped && t >= 3f) { popped = true; owner.BadgePop(owner._hdrFloor, FloorTeal); }
@@ -65,8 +65,8 @@ private sealed partial class ApShow {
     public VisualElement card;
     public float top;
     public VisualElement vrow;
-    public Label vw;
-    public Label vp;
+    public Label verdictWord;
+    public Label verdictPct;
     public Label hint;
     public VisualElement shim;
     public VisualElement btns;
@@ -91,9 +91,9 @@ private sealed partial class ApShow {
     public Action send;
     public VisualElement ibox;
     public Label q;
-    public Label pt;
-    public VisualElement pb;
-    public VisualElement pbi;
+    public Label progText;
+    public VisualElement progBar;
+    public VisualElement progFill;
     public VisualElement lens;
     public float glT;
     public VisualElement limg;
@@ -236,10 +236,10 @@ private sealed partial class ApShow {
             // The position on the bar is clamped to 0..1. For example, v = 7 in 5..10 gives t =
             // 0.4.
             float t = Mathf.Clamp01((v - lo) / (hi - lo));
-            var row = new ApRow { o = o, lo = lo, hi = hi, v = v, t = t, g = GradeOf(t), unit = info.unit, from = lo, bt = 0f };
+            var row = new ApRow { o = o, lo = lo, hi = hi, v = v, t = t, g = GradeOf(t), unit = info.unit, from = lo, fromT = 0f };
             // When there is a previous roll, the value label and marker animate from the old value
             // instead of from lo.
-            if (owner._apBefore != null) { row.from = RolledOf(owner._apBefore, o); row.bt = Mathf.Clamp01((row.from - lo) / (hi - lo)); }
+            if (owner._apBefore != null) { row.from = RolledOf(owner._apBefore, o); row.fromT = Mathf.Clamp01((row.from - lo) / (hi - lo)); }
             row.row = new VisualElement(); row.row.AddToClassList("ap-row"); row.row.pickingMode = PickingMode.Ignore;
             row.row.style.opacity = 0; card.Add(row.row);
             row.k = ApLabel(row.row, info.name, "ap-k"); row.k.style.opacity = 0;
@@ -260,17 +260,17 @@ private sealed partial class ApShow {
             row.segs[0].style.borderTopLeftRadius = row.segs[0].style.borderBottomLeftRadius = 4;
             row.segs[4].style.borderTopRightRadius = row.segs[4].style.borderBottomRightRadius = 4;
             // 원래 값 (재설정일 때만). 밑에 있어서 지나면 드러난다
-            if (owner._apBefore != null) { var om = ApBox(row.bar, "ap-mk"); om.AddToClassList("ap-mk-old"); om.style.left = Length.Percent(row.bt * 100f); }
+            if (owner._apBefore != null) { var om = ApBox(row.bar, "ap-mk"); om.AddToClassList("ap-mk-old"); om.style.left = Length.Percent(row.fromT * 100f); }
             row.mk = ApBox(row.bar, "ap-mk");
             var range = new VisualElement(); range.AddToClassList("ap-lh"); range.pickingMode = PickingMode.Ignore; row.bar.Add(range);
             ApLabel(range, PickOptions.Text(o, lo, info.unit), "ap-lht");
             ApLabel(range, PickOptions.Text(o, hi, info.unit), "ap-lht");
 
-            row.bd = new VisualElement(); row.bd.AddToClassList("ap-bd"); row.bd.pickingMode = PickingMode.Ignore;
-            row.bd.style.backgroundColor = GradeColors[row.g];
-            row.row.Add(row.bd);
-            row.shine = ApBox(row.bd, "ap-shine");
-            ApLabel(row.bd, GradeNames[row.g], "ap-bdt");
+            row.badge = new VisualElement(); row.badge.AddToClassList("ap-bd"); row.badge.pickingMode = PickingMode.Ignore;
+            row.badge.style.backgroundColor = GradeColors[row.g];
+            row.row.Add(row.badge);
+            row.shine = ApBox(row.badge, "ap-shine");
+            ApLabel(row.badge, GradeNames[row.g], "ap-bdt");
 
             rows.Add(row); sum += t;
         }
@@ -284,10 +284,10 @@ private sealed partial class ApShow {
         vrow = new VisualElement(); vrow.AddToClassList("ap-vrow"); vrow.pickingMode = PickingMode.Ignore;
         vrow.style.opacity = 0; card.Add(vrow);
         ApLabel(vrow, "종합 평가", "ap-vk");
-        vw = ApLabel(vrow, ApWords[tier], "ap-vw"); vw.style.color = ApWordCols[tier];
+        verdictWord = ApLabel(vrow, ApWords[tier], "ap-vw"); verdictWord.style.color = ApWordCols[tier];
         // Tier 1 and above shows the top percentage. Lower tiers show the bottom share, 100 - top,
         // floored at 0.1 so it never reads as 0%.
-        vp = ApLabel(vrow, top > 0 ? (tier >= 1 ? "상위 " + ApPct(top) + "%" : "하위 " + ApPct(Mathf.Max(.1f, 100f - top)) + "%") : "", "ap-vp"); vp.style.opacity = 0; if (top <= 0) vp.style.display = DisplayStyle.None;
+        verdictPct = ApLabel(vrow, top > 0 ? (tier >= 1 ? "상위 " + ApPct(top) + "%" : "하위 " + ApPct(Mathf.Max(.1f, 100f - top)) + "%") : "", "ap-vp"); verdictPct.style.opacity = 0; if (top <= 0) verdictPct.style.display = DisplayStyle.None;
 
         if (tier == 0 && !reroll) { hint = ApLabel(card, "옵션 재설정권으로 다시 굴릴 수 있어요", "ap-hint"); hint.style.opacity = 0; }
 
@@ -300,12 +300,12 @@ private sealed partial class ApShow {
         string mid = null; int nextAt = (owner._apAll != null && owner._apAll.Length > 1) || reroll ? -1 : NextUnappraised(out mid);
         int rrN = reroll ? owner._s.CountItem("tk_reroll") : 0;
         if (reroll && rrN > 0) {
-            var rr = new gj { awl = this, id3 = shownId, a3 = rrAt, s3 = rrSlot };
-            var more = new Button(rr.awo); more.text = "한 번 더 재설정  <size=11>재설정권 " + rrN + "</size>"; more.AddToClassList("ap-btn"); more.AddToClassList("ap-more"); btns.Add(more);
+            var rr = new RerollAgain { show = this, itemId = shownId, at = rrAt, slot = rrSlot };
+            var more = new Button(rr.Run); more.text = "한 번 더 재설정  <size=11>재설정권 " + rrN + "</size>"; more.AddToClassList("ap-btn"); more.AddToClassList("ap-more"); btns.Add(more);
         }
         if (nextAt >= 0) { int cnt = 0; foreach (var it in owner._s.bag) if (it != null && !it.graded && Items.CanAppraise(it.id)) cnt++;
-            var next = new gk { awr = this, at2 = nextAt, id2 = mid };
-            var more = new Button(next.awu);
+            var next = new AppraiseNext { show = this, at = nextAt, itemId = mid };
+            var more = new Button(next.Run);
             more.text = "하나 더 감정  <size=11>미감정 " + cnt + "</size>"; more.AddToClassList("ap-btn"); more.AddToClassList("ap-more"); btns.Add(more);
         }
 
@@ -450,26 +450,26 @@ private sealed partial class ApShow {
 }
 
 // 결과 버튼 — 같은 칸을 한 번 더 재설정
-private sealed class gj {
-    public ApShow awl;
-    public string id3;
-    public int a3, s3;
-    internal void awo() {
-        awl.Close();
-        ChatWindowUI o = awl.owner;
-        o.AppraiseFx(id3, 1, () => o.Act(() => o._chat.Reroll(a3, s3), o.OpenBag), true, a3, s3);
+private sealed class RerollAgain {
+    public ApShow show;
+    public string itemId;
+    public int at, slot;
+    internal void Run() {
+        show.Close();
+        ChatWindowUI o = show.owner;
+        o.AppraiseFx(itemId, 1, () => o.Act(() => o._chat.Reroll(at, slot), o.OpenBag), true, at, slot);
     }
 }
 
 // 결과 버튼 — 다음 미감정 하나를 감정
-private sealed class gk {
-    public ApShow awr;
-    public string id2;
-    public int at2;
-    internal void awu() {
-        awr.Close();
-        ChatWindowUI o = awr.owner;
-        o.AppraiseFx(id2, 1, () => o.Act(() => o._chat.Appraise(at2), o.OpenBag), false, -1, -1);
+private sealed class AppraiseNext {
+    public ApShow show;
+    public string itemId;
+    public int at;
+    internal void Run() {
+        show.Close();
+        ChatWindowUI o = show.owner;
+        o.AppraiseFx(itemId, 1, () => o.Act(() => o._chat.Appraise(at), o.OpenBag), false, -1, -1);
     }
 }
 }

@@ -72,8 +72,8 @@ namespace TalleNo.App
         private sealed class GuildCreateScope
         {
             public string mode;
-            public Button mo;
-            public Button ma;
+            public Button openBtn;
+            public Button applyBtn;
             public string emb;
             public TextField tf;
             public ChatWindowUI owner;
@@ -82,8 +82,8 @@ namespace TalleNo.App
             internal void SetMode(string v)
             {
                 mode = v;
-                mo.EnableInClassList("bag-tab-on", v == "open");
-                ma.EnableInClassList("bag-tab-on", v == "apply");
+                openBtn.EnableInClassList("bag-tab-on", v == "open");
+                applyBtn.EnableInClassList("bag-tab-on", v == "apply");
             }
 
             internal void SetOpen()
@@ -142,8 +142,8 @@ namespace TalleNo.App
         private sealed class GuildEditScope
         {
             public string mode;
-            public Button mo;
-            public Button ma;
+            public Button openBtn;
+            public Button applyBtn;
             public string emb;
             public ChatWindowUI owner;
             public TextField tf;
@@ -151,8 +151,8 @@ namespace TalleNo.App
             internal void SetMode(string v)
             {
                 mode = v;
-                mo.EnableInClassList("bag-tab-on", v == "open");
-                ma.EnableInClassList("bag-tab-on", v == "apply");
+                openBtn.EnableInClassList("bag-tab-on", v == "open");
+                applyBtn.EnableInClassList("bag-tab-on", v == "apply");
             }
 
             internal void SetOpen()
@@ -407,10 +407,10 @@ namespace TalleNo.App
                 dp.pop.style.top = dp.y;
                 wrap.Add(dp.pop);
                 dp.t0 = UnityEngine.Time.realtimeSinceStartup;
-                // pj is set to null before scheduling because Tick reads it to pause itself. The
+                // job is set to null before scheduling because Tick reads it to pause itself. The
                 // job is only scheduled after the pop and its position are set.
-                dp.pj = null;
-                dp.pj = dp.pop.schedule.Execute(dp.Tick).Every(16);
+                dp.job = null;
+                dp.job = dp.pop.schedule.Execute(dp.Tick).Every(16);
                 // Crits shake the boss twice as far horizontally. The offset is cleared 120 ms
                 // later by ResetBossOffset.
                 boss.style.translate = new Translate((float)(rnd.NextDouble() * 10d - 5d) * (crit ? 2f : 1f), (float)(rnd.NextDouble() * 6d - 3d));
@@ -430,7 +430,7 @@ namespace TalleNo.App
             public float t0;
             public Label pop;
             public float y;
-            public IVisualElementScheduledItem pj;
+            public IVisualElementScheduledItem job;
 
             internal void Tick()
             {
@@ -441,7 +441,7 @@ namespace TalleNo.App
                 pop.style.opacity = 1f - UnityEngine.Mathf.Clamp01((k - 0.4f) / 0.6f);
                 if (k >= 1f)
                 {
-                    pj.Pause();
+                    job.Pause();
                     pop.RemoveFromHierarchy();
                 }
             }

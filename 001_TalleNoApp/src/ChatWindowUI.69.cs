@@ -10,7 +10,7 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         // 결과 글씨 묶음의 세로 기준(oy) — 글씨마다 oy + y에 놓인다
-        private struct lh
+        private struct ResultTextOrigin
         {
             public float oy;
         }
@@ -19,7 +19,7 @@ namespace TalleNo.App
         {
             internal void ShowResultText()
             {
-                lh offset;
+                ResultTextOrigin offset;
                 // Every element below is placed at offset.oy plus a fixed y, so the whole result
                 // block moves as one.
                 offset.oy = TopOffset();
@@ -92,7 +92,7 @@ namespace TalleNo.App
             /// Adds a label with no hit testing at offset.oy + y; the colour is set only when one
             /// is given, otherwise the USS class decides it.
             /// </summary>
-            internal Label AddLabel(string txt, string cls, float y, [Optional] Color? col, ref lh offset)
+            internal Label AddLabel(string txt, string cls, float y, [Optional] Color? col, ref ResultTextOrigin offset)
             {
                 Label label = new Label(txt);
                 label.AddToClassList(cls);
@@ -228,7 +228,7 @@ namespace TalleNo.App
             internal void PaintCharge(Painter2D p, float w, float h)
             {
                 float glow = BeatGlow(this.t);
-                float sparkle = ChatWindowUI.wt(this.t);
+                float sparkle = ChatWindowUI.AscendWave(this.t);
                 float centerY = OreY(this.t);
                 // On failure the charge effect fades out over 0.3 starting at CaptionTime(); on success,
                 // or before the result is built, it stays at full strength.

@@ -258,8 +258,8 @@ namespace TalleNo.App
                 float prev = t;
                 t += step;
                 StepEvents(prev, t, step);
-                // Rotation speed ranges from 0.4 to 2.6 per second, depending on wt(t).
-                rot += step * (0.4f + 2.2f * wt(t));
+                // Rotation speed ranges from 0.4 to 2.6 per second, depending on AscendWave(t).
+                rot += step * (0.4f + 2.2f * AscendWave(t));
 
                 Rect box = over.layout;
                 float width = box.width;
@@ -284,7 +284,7 @@ namespace TalleNo.App
                 cam.style.translate = new Translate(width / 2f - 190f + shakeX, height / 2f - 320f + shakeY);
 
                 float charge = BeatGlow(t);
-                float wave = wt(t);
+                float wave = AscendWave(t);
                 float coreY = OreY(t);
                 float fadeIn = FK(t, 0f, 0.4f);
                 bool cracking = built && !ok && t >= ImpactTime();

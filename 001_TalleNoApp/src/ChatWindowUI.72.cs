@@ -421,15 +421,15 @@ namespace TalleNo.App
                 }
                 if (grp.HasValue)
                 {
-                    var again = new jh();
-                    again.bgn = this;
+                    var again = new PetFuseRetry();
+                    again.show = this;
                     PetGroup g = grp.Value;
                     // GetRange(0, 3) needs at least three entries in both lists. Fewer would throw
                     // an exception.
                     again.us = g.us.GetRange(0, 3).ToArray();
                     again.sp3 = g.sps.GetRange(0, 3).ToArray();
-                    again.gr = g.r;
-                    var more = new Button(again.bgq) { text = "한 번 더 합성" };
+                    again.rarity = g.r;
+                    var more = new Button(again.Run) { text = "한 번 더 합성" };
                     more.AddToClassList("ap-btn");
                     more.AddToClassList("ap-more");
                     row.Add(more);

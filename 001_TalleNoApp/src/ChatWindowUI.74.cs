@@ -268,7 +268,7 @@ namespace TalleNo.App
             }
         }
 
-        private sealed partial class le
+        private sealed partial class TaechoFxScope
         {
             public System.Random rnd;
 
@@ -294,7 +294,7 @@ namespace TalleNo.App
 
             public Vector2[] peds;
 
-            public ChatWindowUI bmz;
+            public ChatWindowUI owner;
 
             public string reward;
 
@@ -378,19 +378,19 @@ namespace TalleNo.App
             /// <summary>
             /// Uniform random value in [0,1). It is drawn from this instance's rnd.
             /// </summary>
-            internal float bna()
+            internal float Rand01()
             {
                 return (float)this.rnd.NextDouble();
             }
-            internal float bnb()
+            internal float RandSigned()
             {
-                return this.bna() - 0.5f;
+                return this.Rand01() - 0.5f;
             }
             /// <summary>
             /// Fusion reveal time. It is a base of 3.75s, pushed back by however long the result
             /// was waited for.
             /// </summary>
-            internal float bnc()
+            internal float ImpactTime()
             {
                 return 3.75f + this.wait;
             }
@@ -398,31 +398,31 @@ namespace TalleNo.App
             /// The later times follow from the reveal. On success they are +0.55s, then +0.55s,
             /// then +0.45s. For example, with no wait: 4.3, 4.85 and 5.3. Failure uses longer gaps.
             /// </summary>
-            internal float bnd()
+            internal float RevealTime()
             {
-                return (this.ok ? 0.55f : 0.9f) + this.bnc();
+                return (this.ok ? 0.55f : 0.9f) + this.ImpactTime();
             }
-            internal float bne()
+            internal float SettleTime()
             {
-                return this.bnd() + (this.ok ? 0.55f : 0.6f);
+                return this.RevealTime() + (this.ok ? 0.55f : 0.6f);
             }
-            internal float bnf()
+            internal float EndTime()
             {
-                return this.bne() + 0.45f;
+                return this.SettleTime() + 0.45f;
             }
             /// <summary>
             /// Hit-stop is measured against real time, so it ends on schedule even though t is
             /// frozen.
             /// </summary>
-            internal void bng(float s)
+            internal void HitStop(float s)
             {
                 this.stopUntil = Time.realtimeSinceStartup + s;
             }
-            internal void bnh(Color c, float a, float d)
+            internal void Flash(Color c, float a, float d)
             {
                 this.flashes.Add((c, a, this.t, d));
             }
-            internal void bni(float a, float d)
+            internal void Shake(float a, float d)
             {
                 this.shakes.Add((a, this.t, d));
             }
@@ -431,12 +431,12 @@ namespace TalleNo.App
             /// upward bias of 30% of its speed. Lifetime varies from 0.6x to 1.2x of life. Colours
             /// alternate between c1 and c2.
             /// </summary>
-            internal void bnj(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life, bool dull = false)
+            internal void Burst(float x, float y, int n, Color c1, Color c2, float s0, float s1, float g, float life, bool dull = false)
             {
                 for (int i = 0; i < n; i++)
                 {
-                    float angle = this.bna() * 6.283f;
-                    float speed = s0 + this.bna() * (s1 - s0);
+                    float angle = this.Rand01() * 6.283f;
+                    float speed = s0 + this.Rand01() * (s1 - s0);
                     this.parts.Add(new ChatWindowUI.FxQ
                     {
                         x = x,
@@ -444,8 +444,8 @@ namespace TalleNo.App
                         vx = Mathf.Cos(angle) * speed,
                         vy = Mathf.Sin(angle) * speed - speed * 0.3f,
                         g = g,
-                        life = life * (0.6f + this.bna() * 0.6f),
-                        sz = 1.5f + this.bna() * 2f,
+                        life = life * (0.6f + this.Rand01() * 0.6f),
+                        sz = 1.5f + this.Rand01() * 2f,
                         c = ((i % 2 == 0) ? c1 : c2),
                         dull = dull
                     });
@@ -454,7 +454,7 @@ namespace TalleNo.App
             /// <summary>
             /// Setting the same text again is skipped. Empty text hides the caption.
             /// </summary>
-            internal void bnk(string s)
+            internal void Caption(string s)
             {
                 if (this.cap.text == s)
                 {
@@ -468,7 +468,7 @@ namespace TalleNo.App
             /// time and while still unbuilt, a 0.55s heartbeat repeats so the waiting visibly stays
             /// alive.
             /// </summary>
-            internal float bnl(float tt)
+            internal float CoreBeat(float tt)
             {
                 float result = 0f;
                 foreach (float pulse in this.pulses)
@@ -479,9 +479,9 @@ namespace TalleNo.App
                         result = Mathf.Max(result, 1f - since / 0.38f);
                     }
                 }
-                if (tt > this.bnc() - 0.05f && !this.built)
+                if (tt > this.ImpactTime() - 0.05f && !this.built)
                 {
-                    float phase = (tt - this.bnc()) % 0.55f;
+                    float phase = (tt - this.ImpactTime()) % 0.55f;
                     if (phase >= 0f && phase < 0.38f)
                     {
                         result = Mathf.Max(result, 1f - phase / 0.38f);
@@ -493,14 +493,14 @@ namespace TalleNo.App
             /// Pool fill builds up in three steps (0.3, 0.3, 0.35) as each pulse lands. It is
             /// clamped to 1.
             /// </summary>
-            internal float bnm(float tt)
+            internal float PoolFill(float tt)
             {
                 return Mathf.Clamp01(ChatWindowUI.FK(tt, this.pulses[0], 0.2f) * 0.3f + ChatWindowUI.FK(tt, this.pulses[1], 0.2f) * 0.3f + ChatWindowUI.FK(tt, this.pulses[2], 0.2f) * 0.35f);
             }
             /// <summary>
             /// Pedestal item i rises 22px over 0.6s, staggered by index, then bobs.
             /// </summary>
-            internal Vector2 bnn(int i, float tt)
+            internal Vector2 MatPos(int i, float tt)
             {
                 Vector2 ped = this.peds[i];
                 return new Vector2(ped.x, ped.y - 22f * ChatWindowUI.FOut(ChatWindowUI.FK(tt, 0.1f + (float)i * 0.12f, 0.6f)) + Mathf.Sin(tt * 2.2f + (float)i * 2f) * 3f);
@@ -509,10 +509,10 @@ namespace TalleNo.App
             /// Any null result, burst, or missing reward is treated as failure. If the reward has
             /// no texture, its art element is used instead of the image pair.
             /// </summary>
-            internal void bno()
+            internal void Build()
             {
                 this.built = true;
-                AscendResult ascRes = this.bmz._ascRes;
+                AscendResult ascRes = this.owner._ascRes;
                 this.ok = (ascRes != null && !ascRes.burst && !string.IsNullOrEmpty(ascRes.reward));
                 this.reward = (this.ok ? ascRes.reward : null);
                 if (this.ok)
@@ -533,7 +533,7 @@ namespace TalleNo.App
             /// Closes the overlay. It can be called any number of times, and only the first call
             /// acts. Shard textures are destroyed here because the overlay owns them.
             /// </summary>
-            internal void bnp()
+            internal void Close()
             {
                 if (this.done)
                 {
@@ -546,8 +546,8 @@ namespace TalleNo.App
                     job.Pause();
                 }
                 this.over.RemoveFromHierarchy();
-                this.bmz._gacha = null;
-                this.bmz._ascAbort = null;
+                this.owner._gacha = null;
+                this.owner._ascAbort = null;
                 if (this.shards != null)
                 {
                     foreach (ChatWindowUI.FxShard shard in this.shards)
@@ -560,9 +560,9 @@ namespace TalleNo.App
                 }
                 // The held callback is taken and cleared before it runs, so it can never run
                 // twice. _ascQuiet is reset even if the callback throws.
-                Action ascHold = this.bmz._ascHold;
-                this.bmz._ascHold = null;
-                this.bmz._ascQuiet = true;
+                Action ascHold = this.owner._ascHold;
+                this.owner._ascHold = null;
+                this.owner._ascQuiet = true;
                 try
                 {
                     if (ascHold != null)
@@ -572,39 +572,39 @@ namespace TalleNo.App
                 }
                 finally
                 {
-                    this.bmz._ascQuiet = false;
+                    this.owner._ascQuiet = false;
                 }
-                this.bmz.ReopenAfterFx();
+                this.owner.ReopenAfterFx();
             }
             /// <summary>
             /// A tap closes the overlay once the buttons are showing. Before that it only requests
             /// a skip. The event is stopped so it does not reach the chat behind.
             /// </summary>
-            internal void bnq(ClickEvent e)
+            internal void OnClick(ClickEvent e)
             {
                 e.StopPropagation();
-                if (this.built && this.t >= this.bnf())
+                if (this.built && this.t >= this.EndTime())
                 {
-                    this.bnp();
+                    this.Close();
                     return;
                 }
                 this.skipReq = true;
             }
-            internal float bnr()
+            internal float TopOffset()
             {
                 return this.over.layout.height / 2f - 320f;
             }
             /// <summary>
-            /// Builds the result card. Rows are positioned relative to the stage top (bnr) and
+            /// Builds the result card. Rows are positioned relative to the stage top (TopOffset) and
             /// start their entry tween at the current t.
             /// </summary>
-            internal void bns()
+            internal void ShowResultText()
             {
-                ChatWindowUI.lh frame;
-                frame.oy = this.bnr();
+                ChatWindowUI.ResultTextOrigin frame;
+                frame.oy = this.TopOffset();
                 if (this.ok)
                 {
-                    Label banner = this.bnt("태초 승급!", "asc-banner", 86f, null, ref frame);
+                    Label banner = this.AddLabel("태초 승급!", "asc-banner", 86f, null, ref frame);
                     banner.AddToClassList("asc-pop");
                     banner.AddToClassList("asc-tae");
                     VisualElement tagRow = new VisualElement();
@@ -615,18 +615,18 @@ namespace TalleNo.App
                     this.ui.Add(tagRow);
                     Label tag = new Label(Rarities.Name(Rarity.태초));
                     tag.AddToClassList("asc-tag");
-                    this.bmz.RarityBg(tag, Rarity.태초);
+                    this.owner.RarityBg(tag, Rarity.태초);
                     tagRow.Add(tag);
-                    this.bnt(Items.NameOf(this.reward), "fx-rname", 430f, new Color?(Color.Lerp(this.LAVAL, Color.white, 0.45f)), ref frame);
-                    this.bnt(string.Concat(new string[]
+                    this.AddLabel(Items.NameOf(this.reward), "fx-rname", 430f, new Color?(Color.Lerp(this.LAVAL, Color.white, 0.45f)), ref frame);
+                    this.AddLabel(string.Concat(new string[]
                     {
                         "아티팩트 ",
-                        this.bmz._s.taechoNeed.ToString(),
+                        this.owner._s.taechoNeed.ToString(),
                         "개 + 월장석 ",
-                        this.bmz._s.taechoOre.ToString(),
+                        this.owner._s.taechoOre.ToString(),
                         "개 → 태초 · 미감정"
                     }), "fx-rsub", 460f, new Color?(new Color(0.93f, 0.84f, 0.78f)), ref frame);
-                    Label hint = this.bnt("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 486f, null, ref frame);
+                    Label hint = this.AddLabel("가방에 넣었어요 · 감정하면 옵션이 정해져요", "fx-hint", 486f, null, ref frame);
                     hint.style.left = (this.over.layout.width - 250f) / 2f;
                     hint.style.right = StyleKeyword.Auto;
                     return;
@@ -641,18 +641,18 @@ namespace TalleNo.App
                 failTag.AddToClassList("asc-tag");
                 failTag.style.backgroundColor = (Color)new Color32(91, 75, 72, byte.MaxValue);
                 failRow.Add(failTag);
-                this.bnt("승급 실패", "fx-rname", 410f, new Color?(Color.white), ref frame);
+                this.AddLabel("승급 실패", "fx-rname", 410f, new Color?(Color.white), ref frame);
                 string[] lines = new string[5];
                 lines[0] = "아티팩트 ";
-                lines[1] = this.bmz._s.taechoNeed.ToString();
+                lines[1] = this.owner._s.taechoNeed.ToString();
                 lines[2] = "개가 사라지고 월장석 ";
-                AscendResult ascRes = this.bmz._ascRes;
+                AscendResult ascRes = this.owner._ascRes;
                 lines[3] = ((ascRes != null) ? ascRes.refund : 0).ToString();
                 lines[4] = "개를 돌려받았어요";
-                this.bnt(string.Concat(lines), "fx-rsub", 440f, new Color?(new Color(0.85f, 0.8f, 0.78f)), ref frame);
+                this.AddLabel(string.Concat(lines), "fx-rsub", 440f, new Color?(new Color(0.85f, 0.8f, 0.78f)), ref frame);
                 // Uses the server's next chance when it is positive. Otherwise it assumes +10
                 // points, capped at 100%.
-                float nextChance = (this.bmz._ascRes != null && this.bmz._ascRes.nextChance > 0f) ? this.bmz._ascRes.nextChance : Mathf.Min(1f, this.chance0 + 0.1f);
+                float nextChance = (this.owner._ascRes != null && this.owner._ascRes.nextChance > 0f) ? this.owner._ascRes.nextChance : Mathf.Min(1f, this.chance0 + 0.1f);
                 VisualElement pityRow = new VisualElement();
                 pityRow.AddToClassList("asc-pity");
                 pityRow.pickingMode = PickingMode.Ignore;
@@ -669,7 +669,7 @@ namespace TalleNo.App
             /// Adds a label that ignores picking and stamps it with t so the per-frame loop tweens
             /// it in.
             /// </summary>
-            internal Label bnt(string txt, string cls, float y, Color? col, ref ChatWindowUI.lh frame)
+            internal Label AddLabel(string txt, string cls, float y, Color? col, ref ChatWindowUI.ResultTextOrigin frame)
             {
                 Label label = new Label(txt);
                 label.AddToClassList(cls);
@@ -684,13 +684,13 @@ namespace TalleNo.App
                 label.userData = this.t;
                 return label;
             }
-            internal void bnu()
+            internal void AddButtons()
             {
                 VisualElement row = new VisualElement();
                 row.AddToClassList("ap-btns");
                 row.style.position = Position.Absolute;
                 this.ui.Add(row);
-                Button okButton = new Button(new Action(this.bnp));
+                Button okButton = new Button(new Action(this.Close));
                 okButton.text = "확인";
                 okButton.AddToClassList("ap-btn");
                 okButton.AddToClassList("ap-ok");
@@ -700,9 +700,9 @@ namespace TalleNo.App
                 // enough.
                 int firstIdx = -1;
                 int count = 0;
-                for (int i = 0; i < this.bmz._s.bag.Count; i++)
+                for (int i = 0; i < this.owner._s.bag.Count; i++)
                 {
-                    ItemStack stack = this.bmz._s.bag[i];
+                    ItemStack stack = this.owner._s.bag[i];
                     ItemDef def = (stack == null) ? null : Items.Get(stack.id);
                     if (def != null && def.Kind == ItemKind.Equip && Items.RarityOf(stack.id) == Rarity.아티팩트 && !stack.@lock)
                     {
@@ -713,14 +713,14 @@ namespace TalleNo.App
                         }
                     }
                 }
-                if (count >= this.bmz._s.taechoNeed && this.bmz.BagCount("ore_moon") >= this.bmz._s.taechoOre)
+                if (count >= this.owner._s.taechoNeed && this.owner.BagCount("ore_moon") >= this.owner._s.taechoOre)
                 {
                     // The index is copied into a local so the button action captures this value.
                     int idx = firstIdx;
                     Button againButton = new Button(delegate
                     {
-                        this.bnp();
-                        this.bmz.ConfirmTaecho(idx);
+                        this.Close();
+                        this.owner.ConfirmTaecho(idx);
                     });
                     againButton.text = (this.ok ? "한 번 더 승급" : "다시 승급");
                     againButton.AddToClassList("ap-btn");
@@ -734,7 +734,7 @@ namespace TalleNo.App
             /// 0.05s before its beat. Each arc is drawn as three strokes, wide and faint to thin
             /// and bright. Each is a quadratic curve bent left, right or straight.
             /// </summary>
-            internal void bnv(Painter2D p, float w, float h)
+            internal void PaintCharge(Painter2D p, float w, float h)
             {
                 for (int i = 0; i < 3; i++)
                 {
@@ -742,7 +742,7 @@ namespace TalleNo.App
                     float progress = ChatWindowUI.FK(this.t, beat - 0.05f, 0.55f);
                     if (progress > 0f && progress < 1f)
                     {
-                        Vector2 from = this.bnn(i, this.t);
+                        Vector2 from = this.MatPos(i, this.t);
                         Vector2 to = new Vector2(190f, 262f);
                         float midX = (from.x + to.x) / 2f;
                         float bend;

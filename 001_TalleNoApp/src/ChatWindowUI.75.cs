@@ -5,20 +5,20 @@ using UnityEngine.UIElements;
 
 namespace TalleNo.App {
     public partial class ChatWindowUI : MonoBehaviour {
-        private sealed partial class le {
-            internal void bnw(Painter2D p, float w, float h) {
+        private sealed partial class TaechoFxScope {
+            internal void PaintRays(Painter2D p, float w, float h) {
                 if (!built) return;
                 // Success-only rays build up between the charge start and the reveal, then linger
                 // 0.2 s past the reveal so they overlap the burst instead of cutting out.
-                if (ok && t >= bnc() && t < bnd() + 0.2f) {
-                    float k = FK(t, bnc(), bnd() - bnc());
+                if (ok && t >= ImpactTime() && t < RevealTime() + 0.2f) {
+                    float k = FK(t, ImpactTime(), RevealTime() - ImpactTime());
                     // Eleven rays are drawn in two passes. The outer lava pass is longer and
                     // wider; the inner gold pass is 60% of its length and 0.7/1.6 of its width.
                     for (int i = 0; i < 11; i++) for (int dual = 0; dual < 2; dual++) {
                         float a = i * 6.283f / 11f + t * 0.7f + Mathf.Sin(i * 3.1f) * 0.3f;
                         float len = (60f + 170f * k) * (0.7f + 0.3f * Mathf.Sin(i * 1.7f)) * (dual == 0 ? 1f : 0.6f);
                         float sp = (0.03f + 0.03f * k) * (dual == 0 ? 1.6f : 0.7f);
-                        p.fillColor = WithA(dual == 0 ? LAVA : GOLD, (dual == 0 ? 0.28f : 0.6f) * FK(t, bnc(), 0.15f));
+                        p.fillColor = WithA(dual == 0 ? LAVA : GOLD, (dual == 0 ? 0.28f : 0.6f) * FK(t, ImpactTime(), 0.15f));
                         p.BeginPath();
                         p.MoveTo(new Vector2(190f, 262f));
                         p.LineTo(new Vector2(190f + Mathf.Cos(a - sp) * len, 262f + Mathf.Sin(a - sp) * len));
@@ -27,8 +27,8 @@ namespace TalleNo.App {
                         p.Fill();
                     }
                 }
-                if (ok && t >= bnd()) {
-                    float u = t - bnd();
+                if (ok && t >= RevealTime()) {
+                    float u = t - RevealTime();
                     for (int i = 0; i < 3; i++) {
                         float r = FK(u, i * 0.14f, 0.9f);
                         // Each ring is skipped before it starts and after it ends. The rings are
@@ -53,7 +53,7 @@ namespace TalleNo.App {
                     }
                 }
             }
-            internal void bnx(Painter2D p, float w, float h) {
+            internal void PaintParticles(Painter2D p, float w, float h) {
                 foreach (var q in parts) {
                     // lf runs from 1 at birth down to 0 at death and is used directly as alpha. A
                     // life of zero would divide by zero, and every spawn above gives life of at
@@ -73,21 +73,21 @@ namespace TalleNo.App {
             /// each fires exactly once per pass, even on a large step, and never fires again while
             /// time stands still.
             /// </summary>
-            internal void bny(float prev, float tt, float dt) {
-                for (int i = 0; i < 3; i++) { float b = beats[i] + 0.5f; if (prev < b && tt >= b) { bnj(190f, 262f, 16, CYAN, Color.white, 40f, 170f, 0, 0.5f, false); bni(2.0f, 0.15f); } }
+            internal void StepEvents(float prev, float tt, float dt) {
+                for (int i = 0; i < 3; i++) { float b = beats[i] + 0.5f; if (prev < b && tt >= b) { Burst(190f, 262f, 16, CYAN, Color.white, 40f, 170f, 0, 0.5f, false); Shake(2.0f, 0.15f); } }
                 // Later pulses shake harder: the shake strength grows by 3 per second after the
                 // first pulse, so a pulse 0.5 s later shakes at 2.5 + 1.5 = 4.
-                foreach (float b in pulses) { if (prev < b && tt >= b) { bni(2.5f + (b - pulses[0]) * 3f, 0.25f); bng(0.04f); bnh(new Color(1f, 0.3f, 0.1f), 0.14f, 0.35f); bnj(190f, 262f, 10, LAVAL, GOLD, 40f, 140f, 0, 0.45f, false); } }
-                if (built && ok && prev < bnd() && tt >= bnd()) {
-                    bng(0.16f); bni(12f, 0.55f); bnh(new Color(1f, 0.86f, 0.66f), 0.6f, 0.45f);
-                    bnj(190f, 262f, 90, GOLD, LAVAL, 160f, 560f, 260f, 1.1f, false);
-                    bnj(190f, 262f, 40, Color.white, LAVA, 80f, 300f, 60f, 0.8f, false);
+                foreach (float b in pulses) { if (prev < b && tt >= b) { Shake(2.5f + (b - pulses[0]) * 3f, 0.25f); HitStop(0.04f); Flash(new Color(1f, 0.3f, 0.1f), 0.14f, 0.35f); Burst(190f, 262f, 10, LAVAL, GOLD, 40f, 140f, 0, 0.45f, false); } }
+                if (built && ok && prev < RevealTime() && tt >= RevealTime()) {
+                    HitStop(0.16f); Shake(12f, 0.55f); Flash(new Color(1f, 0.86f, 0.66f), 0.6f, 0.45f);
+                    Burst(190f, 262f, 90, GOLD, LAVAL, 160f, 560f, 260f, 1.1f, false);
+                    Burst(190f, 262f, 40, Color.white, LAVA, 80f, 300f, 60f, 0.8f, false);
                     shards = PrismShards(coreB, 150, LAVAL);
                     foreach (var s in shards) { s.el = FxEl(shardBox, s.tex); FxPlace(s.el, 115f, 187f, 150f, 150f); s.el.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(s.sx, s.sy)); }
                 }
-                if (built && !ok && prev < bnc() + 0.5f && tt >= bnc() + 0.5f) {
-                    bni(6f, 0.4f); bng(0.06f);
-                    for (int i = 0; i < 50; i++) parts.Add(new FxQ { x = 190f + bnb() * 110f, y = 262f + bnb() * 110f, vx = bnb() * 60f, vy = 20f + bna() * 60f, g = 80f, life = 1.6f + bna(), sz = 1.2f + bna() * 1.4f, c = Color.Lerp(new Color(0.3f, 0.26f, 0.25f), new Color(0.55f, 0.5f, 0.48f), bna()), dull = true });
+                if (built && !ok && prev < ImpactTime() + 0.5f && tt >= ImpactTime() + 0.5f) {
+                    Shake(6f, 0.4f); HitStop(0.06f);
+                    for (int i = 0; i < 50; i++) parts.Add(new FxQ { x = 190f + RandSigned() * 110f, y = 262f + RandSigned() * 110f, vx = RandSigned() * 60f, vy = 20f + Rand01() * 60f, g = 80f, life = 1.6f + Rand01(), sz = 1.2f + Rand01() * 1.4f, c = Color.Lerp(new Color(0.3f, 0.26f, 0.25f), new Color(0.55f, 0.5f, 0.48f), Rand01()), dull = true });
                     shards = PrismShards(coreA, 150, new Color(0.35f, 0.3f, 0.3f));
                     foreach (var s in shards) { s.el = FxEl(shardBox, s.tex); FxPlace(s.el, 115f, 187f, 150f, 150f); s.el.style.transformOrigin = new StyleTransformOrigin(new TransformOrigin(s.sx, s.sy)); s.el.style.unityBackgroundImageTintColor = new Color(0.45f, 0.4f, 0.4f, 1f); }
                 }
@@ -95,7 +95,7 @@ namespace TalleNo.App {
                 // about 30 per second once a success has been revealed. The test assumes dt stays
                 // small (dt is at most 0.05, so the chance is at most 1.5), so at most one ember
                 // spawns per frame.
-                if (bna() < dt * (built && ok && tt >= bnd() ? 30f : 7f)) parts.Add(new FxQ { x = 20f + bna() * 340f, y = 560f, vx = bnb() * 14f, vy = -40f - bna() * 60f, g = 0f, life = 3f + bna() * 2f, sz = 0.9f + bna() * 1.1f, c = bna() < 0.5f ? LAVA : GOLD });
+                if (Rand01() < dt * (built && ok && tt >= RevealTime() ? 30f : 7f)) parts.Add(new FxQ { x = 20f + Rand01() * 340f, y = 560f, vx = RandSigned() * 14f, vy = -40f - Rand01() * 60f, g = 0f, life = 3f + Rand01() * 2f, sz = 0.9f + Rand01() * 1.1f, c = Rand01() < 0.5f ? LAVA : GOLD });
                 // The loop walks backwards so RemoveAt does not skip the next element. FxQ is
                 // written back into the list after it is changed, which implies it is a value
                 // type.
@@ -106,8 +106,8 @@ namespace TalleNo.App {
                     if (q.age >= q.life) parts.RemoveAt(i);
                 }
             }
-            internal void bnz() {
-                if (over.panel == null) { bnp(); return; }
+            internal void Tick() {
+                if (over.panel == null) { Close(); return; }
                 float realNow = Time.realtimeSinceStartup;
                 float realDelta = Mathf.Min(0.05f, realNow - lastReal);
                 lastReal = realNow;
@@ -119,23 +119,23 @@ namespace TalleNo.App {
                 // Fires only once the timeline reaches the point where the core should resolve and
                 // no result has arrived; after six seconds of accumulated waiting the overlay
                 // closes, so a missing reply cannot hold the window open forever.
-                if (!bmz._ascGot && t + dt >= bnc() - 0.05f) { wait += dt; if (wait > 6f) { bnp(); return; } }
-                if (bmz._ascGot && !built) bno();
+                if (!owner._ascGot && t + dt >= ImpactTime() - 0.05f) { wait += dt; if (wait > 6f) { Close(); return; } }
+                if (owner._ascGot && !built) Build();
                 // Skipping is honoured only after the result has been built, since the end state
                 // depends on it. Jumping straight to the button time clears particles, flashes and
                 // shakes and zeroes this frame's delta, so nothing scheduled between the old and
-                // new time is replayed by bny.
-                if (skipReq && built) { skipReq = false; if (t < bnf()) { t = bnf(); parts.Clear(); flashes.Clear(); shakes.Clear(); stopUntil = 0f; dt = 0f; fired.Add("skip"); } }
+                // new time is replayed by StepEvents.
+                if (skipReq && built) { skipReq = false; if (t < EndTime()) { t = EndTime(); parts.Clear(); flashes.Clear(); shakes.Clear(); stopUntil = 0f; dt = 0f; fired.Add("skip"); } }
                 float prev = t; t += dt;
-                bny(prev, t, dt);
+                StepEvents(prev, t, dt);
                 var r = over.layout; float w = r.width, h = r.height; if (w <= 0) return;
                 float sx = 0f, sy = 0f;
-                foreach (var s in shakes) { float u = (t - s.Item2) / s.Item3; if (u >= 0f && u < 1f) { sx += bnb() * 2f * s.Item1 * (1f - u); sy += bnb() * 2f * s.Item1 * (1f - u); } }
+                foreach (var s in shakes) { float u = (t - s.Item2) / s.Item3; if (u >= 0f && u < 1f) { sx += RandSigned() * 2f * s.Item1 * (1f - u); sy += RandSigned() * 2f * s.Item1 * (1f - u); } }
                 // The 380×640 design stage (centre 190, 320) is centred in the overlay, then
                 // offset by the summed shake. Each shake decays linearly over its own duration.
                 cam.style.translate = new StyleTranslate(new Translate(w / 2f - 190f + sx, h / 2f - 320f + sy));
                 float sT = FK(t, 0f, 0.5f);
-                float plsU = bnm(t), cDim = bnl(t);
+                float plsU = PoolFill(t), cDim = CoreBeat(t);
                 dim.style.opacity = 0.55f * (1 - sT) + 0.15f + 0.15f * plsU;
                 poolGlow.style.unityBackgroundImageTintColor = WithA(LAVA, (0.35f + 0.25f * Mathf.Sin(t * 5f) * 0.3f + 0.3f * plsU) * sT);
                 for (int i = 0; i < 3; i++) {
@@ -145,29 +145,29 @@ namespace TalleNo.App {
                     // s, and is hidden after that.
                     matEl[i].style.display = matGlow[i].style.display = vis ? DisplayStyle.Flex : DisplayStyle.None;
                     if (!vis) continue;
-                    var mp = bnn(i, t); float ms = 56f * (1f - 0.6f * fl);
+                    var mp = MatPos(i, t); float ms = 56f * (1f - 0.6f * fl);
                     FxPlace(matEl[i], mp.x - ms / 2f, mp.y - ms / 2f, ms, ms);
                     matEl[i].style.opacity = sT * (1 - fl);
                     float gS = 96f; FxPlace(matGlow[i], mp.x - gS / 2f, mp.y - gS / 2f, gS, gS);
                     matGlow[i].style.unityBackgroundImageTintColor = WithA(CYAN, (0.4f + 0.4f * fl) * sT * (1 - fl * 0.5f));
                 }
                 float coreAppear = FK(t, 1.8f, 0.45f);
-                float crshU = built && !ok ? FK(t, bnc(), 0.5f) : 0f;
-                float revU = built && ok && t >= bnd() ? 1f : 0f;
-                float condU = built && !ok && t >= bnc() + 0.5f ? 1f : 0f;
+                float crshU = built && !ok ? FK(t, ImpactTime(), 0.5f) : 0f;
+                float revU = built && ok && t >= RevealTime() ? 1f : 0f;
+                float condU = built && !ok && t >= ImpactTime() + 0.5f ? 1f : 0f;
                 // The core is hidden as soon as the result takes over, either through the success
                 // reveal or after the failure crumble. Shards then stand in for it.
                 bool coreShown = coreAppear > 0 && revU == 0 && condU == 0;
                 coreBox.style.display = coreShown ? DisplayStyle.Flex : DisplayStyle.None;
                 if (coreShown) {
                     float scale = (coreAppear < 1f ? Mathf.Lerp(0.2f, 1.06f, FOut(coreAppear)) - 0.06f * FK(t, 2.1f, 0.2f) : 1f)
-                        * (1f + 0.08f * cDim) + (built && ok ? 0.06f * FK(t, bnc(), bnd() - bnc()) : 0f);
-                    float jit = (built && ok ? FK(t, bnc(), bnd() - bnc()) * 3f : 0f)
-                              + (!built && t > bnc() ? 1.2f : 0f);
+                        * (1f + 0.08f * cDim) + (built && ok ? 0.06f * FK(t, ImpactTime(), RevealTime() - ImpactTime()) : 0f);
+                    float jit = (built && ok ? FK(t, ImpactTime(), RevealTime() - ImpactTime()) * 3f : 0f)
+                              + (!built && t > ImpactTime() ? 1.2f : 0f);
                     coreBox.style.scale = new StyleScale(new Scale(new Vector2(scale, scale)));
-                    coreBox.style.translate = new StyleTranslate(new Translate(bnb() * jit, Mathf.Sin(t * 1.6f) * 3f));
+                    coreBox.style.translate = new StyleTranslate(new Translate(RandSigned() * jit, Mathf.Sin(t * 1.6f) * 3f));
                     coreBox.style.opacity = FK(t, 1.8f, 0.2f);
-                    coreBEl.style.opacity = Mathf.Clamp01(plsU * 0.85f + 0.35f * cDim + (built && ok ? FK(t, bnc(), 0.3f) : 0f)) * (1f - crshU);
+                    coreBEl.style.opacity = Mathf.Clamp01(plsU * 0.85f + 0.35f * cDim + (built && ok ? FK(t, ImpactTime(), 0.3f) : 0f)) * (1f - crshU);
                     coreDark.style.unityBackgroundImageTintColor = new Color(0.14f, 0.12f, 0.12f, 0.85f * crshU);
                 }
                 float glowSize = 285f * (coreShown ? 1f + 0.25f * cDim : 0f);
@@ -178,7 +178,7 @@ namespace TalleNo.App {
                     // Shard time starts at the burst on success, and 0.5 s after the crumble start
                     // on failure. On failure the shards move less and fall under heavier gravity
                     // (520 against 300), so they drop rather than fly.
-                    float su = ok ? t - bnd() : t - (bnc() + 0.5f);
+                    float su = ok ? t - RevealTime() : t - (ImpactTime() + 0.5f);
                     float vis = 1f - FK(su, ok ? 0.5f : 0.9f, 0.5f);
                     foreach (var s in shards) {
                         s.el.style.display = vis > 0 ? DisplayStyle.Flex : DisplayStyle.None;
@@ -190,8 +190,8 @@ namespace TalleNo.App {
                         s.el.style.rotate = new StyleRotate(new Rotate(Angle.Degrees(s.w * (ok ? 3f : 1.2f) * su * 57.29578f)));
                     }
                 }
-                if (built && t >= bnd()) {
-                    float u = t - bnd();
+                if (built && t >= RevealTime()) {
+                    float u = t - RevealTime();
                     if (ok) {
                         float hp = FK(u, 0.05f, 0.7f);
                         float hs = 244f * Mathf.Lerp(0.6f, 1f, FOut(hp));
@@ -227,17 +227,17 @@ namespace TalleNo.App {
                 foreach (var f in flashes) { float fu = (t - f.Item3) / f.Item4; if (fu < 0f || fu > 1f) continue; float fOp = f.Item2 * (fu < 0.08f ? fu / 0.08f : 1f - (fu - 0.08f) / 0.92f); if (fOp > fa) { fa = fOp; fc = f.Item1; } }
                 flash.style.backgroundColor = fc; flash.style.opacity = fa;
                 // A light counts as gathered 0.5 s after its beat, which matches the absorb tween
-                // and the bny burst.
+                // and the burst that StepEvents fires.
                 int m = (t >= beats[0] + 0.5f ? 1 : 0) + (t >= beats[1] + 0.5f ? 1 : 0) + (t >= beats[2] + 0.5f ? 1 : 0);
                 // The caption is blank for the first 0.4 s. It counts gathered lights until the
                 // first pulse, and shows the core line until the reveal. The longer "almost there"
                 // line appears only while the reply is more than 0.3 s overdue.
-                bnk(t < 0.4f ? "" : t < pulses[0] ? "아티팩트의 빛을 모은다  " + m + " / 3" : (!built || t < bnd()) ? (!bmz._ascGot && wait > 0.3f ? "원초의 핵이 뛴다… 거의 다 됐어요" : "원초의 핵이 뛴다…") : "");
+                Caption(t < 0.4f ? "" : t < pulses[0] ? "아티팩트의 빛을 모은다  " + m + " / 3" : (!built || t < RevealTime()) ? (!owner._ascGot && wait > 0.3f ? "원초의 핵이 뛴다… 거의 다 됐어요" : "원초의 핵이 뛴다…") : "");
                 cap.style.top = h - 64f; cap.style.left = (w - 240f) / 2f; cap.style.right = StyleKeyword.Auto;
                 // The fired set makes the card and the buttons build exactly once, even though
                 // this runs every frame.
-                if (built && t >= bne() && !fired.Contains("card")) { fired.Add("card"); bns(); }
-                if (built && t >= bnf() && !fired.Contains("btn")) { fired.Add("btn"); bnu(); }
+                if (built && t >= SettleTime() && !fired.Contains("card")) { fired.Add("card"); ShowResultText(); }
+                if (built && t >= EndTime() && !fired.Contains("btn")) { fired.Add("btn"); AddButtons(); }
                 foreach (var c in ui.Children()) {
                     // Only children tagged with a float delay are animated, and the delay is the
                     // time each one starts.
@@ -257,7 +257,7 @@ namespace TalleNo.App {
                         c.style.translate = new StyleTranslate(new Translate(0f, 10f * (1f - FOut(v))));
                     }
                 }
-                skipTip.style.opacity = built && t >= bnf() ? 0f : 1f;
+                skipTip.style.opacity = built && t >= EndTime() ? 0f : 1f;
                 backCv.MarkDirtyRepaint(); raysCv.MarkDirtyRepaint(); frontCv.MarkDirtyRepaint();
             }
         }
@@ -265,7 +265,7 @@ namespace TalleNo.App {
         /// Closes the overlay before confirming, so the chosen index is sent after the effect is
         /// gone.
         /// </summary>
-        private sealed class li { public int at; public le boa; internal void bob() { boa.bnp(); boa.bmz.ConfirmTaecho(at); } }
+        private sealed class TaechoFxConfirm { public int at; public TaechoFxScope show; internal void Run() { show.Close(); show.owner.ConfirmTaecho(at); } }
         private sealed partial class TitleClaimFxState {
             public System.Random rnd;
             public bool done;

@@ -143,7 +143,7 @@ namespace TalleNo.App {
             public List<(float, float, float)> shakes;
             public float stopUntil;
             public float SY;
-            public Color oc;
+            public Color optColor;
             public float SX;
             public IVisualElementScheduledItem job;
             public float lastReal;
@@ -170,7 +170,7 @@ namespace TalleNo.App {
             public Label num;
             public float lo;
             public VisualElement fillEl;
-            public float kv;
+            public float gainK;
             public VisualElement mark;
             public Label stamp;
             public VisualElement btns;
@@ -276,7 +276,7 @@ namespace TalleNo.App {
                     for (int i = 0; i < 2; i++) {
                         float f = Prog(3.45f + i * 0.15f, 0.8f);
                         if (f <= 0f || f >= 1f) continue;
-                        p.strokeColor = WithA(Color.Lerp(oc, Color.white, 0.4f), 1f - f);
+                        p.strokeColor = WithA(Color.Lerp(optColor, Color.white, 0.4f), 1f - f);
                         p.lineWidth = 3f * (1f - f) + 1f;
                         p.BeginPath();
                         p.Arc(new Vector2(SX, cy), 16f + 200f * FOut(f), Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
@@ -288,7 +288,7 @@ namespace TalleNo.App {
                         for (int k = 0; k < 3; k++) {
                             float ang = t * 0.4f + i * 0.449f;
                             float len = 50f + 35f * k;
-                            p.fillColor = WithA(oc, 0.12f * ra);
+                            p.fillColor = WithA(optColor, 0.12f * ra);
                             p.BeginPath();
                             p.MoveTo(new Vector2(SX, cy));
                             p.LineTo(new Vector2(SX + Mathf.Cos(ang - 0.05f) * len, cy + Mathf.Sin(ang - 0.05f) * len));

@@ -48,7 +48,7 @@ namespace TalleNo.App
                 if (prevT < 2.75f && this.t >= 2.75f)
                 {
                     var gemPos = OrbPos(this.pick, this.t);
-                    Burst(gemPos.x, gemPos.y, 14, this.oc, 40f, 160f, 200f, 0.5f);
+                    Burst(gemPos.x, gemPos.y, 14, this.optColor, 40f, 160f, 200f, 0.5f);
                     this.shakes.Add((1.5f, this.t, 0.12f));
                 }
                 if (prevT < 3.45f && this.t >= 3.45f)
@@ -56,7 +56,7 @@ namespace TalleNo.App
                     this.shakes.Add((5f, this.t, 0.3f));
                     // Short hit-stop of 0.09 s real time at the moment the gem lands.
                     this.stopUntil = now + 0.09f;
-                    Burst(this.SX, this.SY, 46, this.oc, 90f, 340f, 260f, 0.8f);
+                    Burst(this.SX, this.SY, 46, this.optColor, 90f, 340f, 260f, 0.8f);
                 }
                 // Iterate backwards so RemoveAt does not skip the next particle. Particles are
                 // structs, so the modified copy must be written back before the age check.
@@ -97,7 +97,7 @@ namespace TalleNo.App
                 this.dim.style.opacity = 0.35f + 0.25f * Prog(0.2f, 0.6f) + 0.5f * (1f - fadeIn);
                 this.fire.style.unityBackgroundImageTintColor = new Color(1f, 0.51f, 0.2f, 0.22f * (0.85f + 0.15f * Mathf.Sin(this.t * 9f) * Mathf.Sin(this.t * 3.3f)));
                 ChatWindowUI.FxPlace(this.halo, 40f, 112f, 300f, 300f);
-                this.halo.style.unityBackgroundImageTintColor = landed ? ChatWindowUI.WithA(this.oc, 0.5f * (0.85f + 0.15f * Mathf.Sin(this.t * 4f))) : new Color(0.55f, 0.63f, 0.78f, 0.18f);
+                this.halo.style.unityBackgroundImageTintColor = landed ? ChatWindowUI.WithA(this.optColor, 0.5f * (0.85f + 0.15f * Mathf.Sin(this.t * 4f))) : new Color(0.55f, 0.63f, 0.78f, 0.18f);
                 // After landing, a single 8% swell: sin over 0..π as Prog(3.45, 0.35) goes 0→1, so
                 // the scale returns to 1 at 3.8.
                 float pulse = landed ? 1f + 0.08f * Mathf.Sin(Prog(3.45f, 0.35f) * Mathf.PI) : 1f;
@@ -105,12 +105,12 @@ namespace TalleNo.App
                 this.pickBox.style.scale = new StyleScale(new Scale(Vector2.one * pulse));
                 this.pickBox.style.opacity = fadeIn;
                 this.pickHot.style.opacity = landed ? 0.45f * (1f - Prog(3.45f, 0.9f)) : 0f;
-                this.pickHot.style.unityBackgroundImageTintColor = this.oc;
+                this.pickHot.style.unityBackgroundImageTintColor = this.optColor;
                 float sockY = this.SY + bob;
                 ChatWindowUI.FxPlace(this.sock, this.SX - 20f, sockY - 20f, 40f, 40f);
                 this.sock.style.opacity = fadeIn;
                 ChatWindowUI.FxPlace(this.sockGlow, this.SX - 34f, sockY - 34f, 68f, 68f);
-                this.sockGlow.style.unityBackgroundImageTintColor = landed ? ChatWindowUI.WithA(this.oc, 0.6f + 0.2f * Mathf.Sin(this.t * 5f)) : new Color(0.78f, 0.82f, 1f, (0.25f + 0.15f * Mathf.Sin(this.t * 6f)) * fadeIn);
+                this.sockGlow.style.unityBackgroundImageTintColor = landed ? ChatWindowUI.WithA(this.optColor, 0.6f + 0.2f * Mathf.Sin(this.t * 5f)) : new Color(0.78f, 0.82f, 1f, (0.25f + 0.15f * Mathf.Sin(this.t * 6f)) * fadeIn);
                 this.sockGem.style.display = landed ? DisplayStyle.Flex : DisplayStyle.None;
                 ChatWindowUI.FxPlace(this.sockGem, this.SX - 13f, sockY - 13f, 26f, 26f);
                 for (int gi = 0; gi < 3; gi++)
@@ -168,7 +168,7 @@ namespace TalleNo.App
                 }
                 else this.fly.style.display = DisplayStyle.None;
                 float flashT = Prog(3.45f, 0.45f);
-                this.flash.style.backgroundColor = Color.Lerp(this.oc, Color.white, 0.7f);
+                this.flash.style.backgroundColor = Color.Lerp(this.optColor, Color.white, 0.7f);
                 this.flash.style.opacity = landed && flashT < 1f ? 0.38f * (1f - flashT) : 0f;
                 this.title.style.top = camY + 88f; this.sub.style.top = camY + 116f;
                 this.title.style.opacity = this.sub.style.opacity = fadeIn;
@@ -177,17 +177,17 @@ namespace TalleNo.App
                 this.cap.style.top = height - 64f; this.cap.style.left = (width - 240f) / 2f; this.cap.style.right = StyleKeyword.Auto;
                 this.card.style.top = camY + 402f;
                 float cardA = Prog(3.75f, 0.25f);
-                // The gain count-up runs 3.85–4.75 through the easing wu; the number pulse at 4.75
+                // The gain count-up runs 3.85–4.75 through the easing EaseOut5; the number pulse at 4.75
                 // starts exactly as the fill ends.
-                float fillT = ChatWindowUI.wu(Prog(3.85f, 0.9f));
+                float fillT = ChatWindowUI.EaseOut5(Prog(3.85f, 0.9f));
                 this.card.style.opacity = cardA;
                 this.num.text = "+" + PickText(Mathf.Lerp(this.lo, this.b.gain, fillT));
                 float numScale = 1f + 0.25f * Mathf.Sin(Prog(4.75f, 0.3f) * Mathf.PI);
                 this.num.style.scale = new StyleScale(new Scale(Vector2.one * numScale));
                 // The bar is kept at least 3% wide so it stays visible at zero; the marker uses
                 // the unclamped value.
-                this.fillEl.style.width = UnityEngine.UIElements.Length.Percent(Mathf.Max(3f, this.kv * fillT * 100f));
-                this.mark.style.left = UnityEngine.UIElements.Length.Percent(this.kv * fillT * 100f);
+                this.fillEl.style.width = UnityEngine.UIElements.Length.Percent(Mathf.Max(3f, this.gainK * fillT * 100f));
+                this.mark.style.left = UnityEngine.UIElements.Length.Percent(this.gainK * fillT * 100f);
                 float stampT = Prog(4.8f, 0.35f);
                 this.stamp.style.top = camY + 396f; this.stamp.style.left = width / 2f + 96f;
                 this.stamp.style.opacity = Mathf.Clamp01(stampT / 0.5f);
@@ -219,7 +219,7 @@ namespace TalleNo.App
         /// <summary>
         /// Decorated bubble skin drawn on a separate element positioned over a chat bubble.
         /// </summary>
-        private sealed class mm
+        private sealed class BubbleSkinScope
         {
             public UnityEngine.UIElements.VisualElement deco;
             public string sp;
@@ -229,11 +229,11 @@ namespace TalleNo.App
             public float bw;
             public UnityEngine.UIElements.VisualElement row;
             public UnityEngine.UIElements.Label bub;
-            public void bqh(UnityEngine.UIElements.MeshGenerationContext ctx) { ChatWindowUI.DrawSkin(ctx, this.deco.contentRect, this.sp, this.t, this.mine, this.full, this.bw); }
+            public void DrawDeco(UnityEngine.UIElements.MeshGenerationContext ctx) { ChatWindowUI.DrawSkin(ctx, this.deco.contentRect, this.sp, this.t, this.mine, this.full, this.bw); }
             /// <summary>
             /// Keeps the decoration aligned with the bubble whenever layout changes.
             /// </summary>
-            public void bqi(UnityEngine.UIElements.GeometryChangedEvent evt)
+            public void OnGeometry(UnityEngine.UIElements.GeometryChangedEvent evt)
             {
                 var rowBox = this.row.worldBound; var bubBox = this.bub.worldBound;
                 // Layout can report zero or NaN bounds before the first pass; the decoration stays
@@ -249,59 +249,59 @@ namespace TalleNo.App
                 this.deco.MarkDirtyRepaint();
             }
         }
-        private sealed class ne
+        private sealed class BoxOpenScope
         {
             public string boxName;
             public string reward;
-            public ChatWindowUI brz;
+            public ChatWindowUI ui;
         }
-        private sealed class nf
+        private sealed class BoxBatchReport
         {
             public int n;
             public string summary;
             public string best;
             public TalleNo.Core.Rarity bestR;
             public System.Collections.Generic.List<ChatWindowUI.ToastLine> lines;
-            public ChatWindowUI.ne bsa;
+            public ChatWindowUI.BoxOpenScope boxOpen;
             /// <summary>
             /// Report for opening several boxes at once: one system line with the summary, and one
             /// toast for the best item.
             /// </summary>
-            public void bsb()
+            public void ReportMany()
             {
-                this.bsa.brz.Sys(this.bsa.boxName + " " + this.n + "개 — " + this.summary);
-                this.bsa.brz.Toast(TalleNo.Core.Items.NameOf(this.best), this.n + "개 중 가장 좋은 것 · " + TalleNo.Core.Rarities.Name(this.bestR) + "\n" + this.summary, true, TalleNo.Core.Rarities.Color(this.bestR), this.best, list: this.lines);
+                this.boxOpen.ui.Sys(this.boxOpen.boxName + " " + this.n + "개 — " + this.summary);
+                this.boxOpen.ui.Toast(TalleNo.Core.Items.NameOf(this.best), this.n + "개 중 가장 좋은 것 · " + TalleNo.Core.Rarities.Name(this.bestR) + "\n" + this.summary, true, TalleNo.Core.Rarities.Color(this.bestR), this.best, list: this.lines);
             }
         }
-        private sealed class ng
+        private sealed class BoxSingleReport
         {
             public string nm;
             public bool reeled;
-            public ChatWindowUI.ne bsc;
+            public ChatWindowUI.BoxOpenScope boxOpen;
             /// <summary>
             /// Report for opening a single box. The toast is skipped when reeled is set, but the
             /// system line is always written.
             /// </summary>
-            public void bsd()
+            public void ReportOne()
             {
-                bsc.brz.Sys(bsc.boxName + "에서 " + nm + TalleNo.Core.Josa.Ee(TalleNo.Core.Items.NameOf(bsc.reward)) + " 나왔습니다.");
-                if (!reeled) bsc.brz.Toast(nm, TalleNo.Core.Rarities.Name(TalleNo.Core.Items.RarityOf(bsc.reward)), true, TalleNo.Core.Rarities.Color(TalleNo.Core.Items.RarityOf(bsc.reward)), bsc.reward);
+                boxOpen.ui.Sys(boxOpen.boxName + "에서 " + nm + TalleNo.Core.Josa.Ee(TalleNo.Core.Items.NameOf(boxOpen.reward)) + " 나왔습니다.");
+                if (!reeled) boxOpen.ui.Toast(nm, TalleNo.Core.Rarities.Name(TalleNo.Core.Items.RarityOf(boxOpen.reward)), true, TalleNo.Core.Rarities.Color(TalleNo.Core.Items.RarityOf(boxOpen.reward)), boxOpen.reward);
             }
         }
-        private sealed class nx
+        private sealed class AvatarPickScope
         {
-            public ChatWindowUI btl;
+            public ChatWindowUI ui;
             public UnityEngine.UIElements.VisualElement pop;
             /// <summary>
             /// Builds one avatar cell. A locked cell is still clickable, but a click only shows a
             /// notice.
             /// </summary>
-            public UnityEngine.UIElements.VisualElement btm(int k, bool locked)
+            public UnityEngine.UIElements.VisualElement AvatarCell(int k, bool locked)
             {
-                var click = new ChatWindowUI.ny { btp = this, locked = locked, k = k };
+                var click = new ChatWindowUI.AvatarClickScope { picker = this, locked = locked, k = k };
                 var cell = new UnityEngine.UIElements.VisualElement();
                 cell.AddToClassList("avatar-pick");
-                if (k == this.btl._s.avatar) cell.AddToClassList("avatar-pick-on");
+                if (k == this.ui._s.avatar) cell.AddToClassList("avatar-pick-on");
                 var face = new UnityEngine.UIElements.VisualElement();
                 face.AddToClassList("avatar");
                 face.pickingMode = UnityEngine.UIElements.PickingMode.Ignore;
@@ -322,110 +322,110 @@ namespace TalleNo.App
                 lb.AddToClassList("avatar-pick-lb");
                 lb.pickingMode = UnityEngine.UIElements.PickingMode.Ignore;
                 cell.Add(lb);
-                cell.RegisterCallback<UnityEngine.UIElements.ClickEvent>(click.btr);
+                cell.RegisterCallback<UnityEngine.UIElements.ClickEvent>(click.OnClick);
                 return cell;
             }
-            public void bto(string h) { var sub = new UnityEngine.UIElements.Label(h); sub.AddToClassList("avatar-sec"); this.pop.Add(sub); }
+            public void AddSection(string h) { var sub = new UnityEngine.UIElements.Label(h); sub.AddToClassList("avatar-sec"); this.pop.Add(sub); }
         }
-        private sealed class ny
+        private sealed class AvatarClickScope
         {
             public bool locked;
             public int k;
-            public ChatWindowUI.nx btp;
-            public System.Action btq;
-            public void btr(UnityEngine.UIElements.ClickEvent e)
+            public ChatWindowUI.AvatarPickScope picker;
+            public System.Action cachedApply;
+            public void OnClick(UnityEngine.UIElements.ClickEvent e)
             {
                 // Stopped so the click does not reach the popup's background handler.
                 e.StopPropagation();
-                if (this.locked) { this.btp.btl.Notify("후원자 전용 프로필이에요"); return; }
-                this.btp.btl.ClosePop();
-                // btq is created on first use and cached, so repeated clicks pass the same
+                if (this.locked) { this.picker.ui.Notify("후원자 전용 프로필이에요"); return; }
+                this.picker.ui.ClosePop();
+                // cachedApply is created on first use and cached, so repeated clicks pass the same
                 // delegate. The bag-opening callback is passed as the alternative action.
-                this.btp.btl.Act(this.btq ?? (this.btq = this.bts), this.btp.btl.OpenBag);
+                this.picker.ui.Act(this.cachedApply ?? (this.cachedApply = this.ApplyAvatar), this.picker.ui.OpenBag);
             }
-            public void bts() { this.btp.btl._chat.SetAvatar(this.k); }
+            public void ApplyAvatar() { this.picker.ui._chat.SetAvatar(this.k); }
         }
-        // The tab row that buc adds its tabs to, passed by ref from DrawProfile.
-        private struct og { public UnityEngine.UIElements.VisualElement tabs; }
-        private sealed class od
+        // The tab row that AddPetTab adds its tabs to, passed by ref from DrawProfile.
+        private struct PetTabRow { public UnityEngine.UIElements.VisualElement tabs; }
+        private sealed class ProfileScope
         {
-            public ChatWindowUI btx;
+            public ChatWindowUI ui;
             public string name;
             public TalleNo.Core.EquipSlotEntry[] worn;
-            public void bty() { this.btx.DrawProfile(this.name, this.worn); }
-            public TalleNo.Core.EquipSlotEntry btz(TalleNo.Core.EquipSlot slot)
+            public void Redraw() { this.ui.DrawProfile(this.name, this.worn); }
+            public TalleNo.Core.EquipSlotEntry FindWorn(TalleNo.Core.EquipSlot slot)
             {
                 // The first entry matching the slot wins; null entries and a null array are
                 // treated as empty.
                 if (this.worn != null) foreach (var w in this.worn) if (w != null && w.slot == slot) return w;
                 return null;
             }
-            public UnityEngine.UIElements.VisualElement bua(TalleNo.Core.EquipSlot[] slots)
+            public UnityEngine.UIElements.VisualElement SlotColumn(TalleNo.Core.EquipSlot[] slots)
             {
                 var col = new UnityEngine.UIElements.VisualElement(); col.AddToClassList("doll2-col");
                 foreach (var slot in slots)
                 {
-                    var e = this.btz(slot);
-                    var cell = this.btx.MakeCell(e?.itemId, ChatWindowUI.SlotName(slot), 0, 30f, e?.plus ?? 0, false, e?.star ?? 0);
+                    var e = this.FindWorn(slot);
+                    var cell = this.ui.MakeCell(e?.itemId, ChatWindowUI.SlotName(slot), 0, 30f, e?.plus ?? 0, false, e?.star ?? 0);
                     cell.AddToClassList("doll2-slot");
                     // Only slots with an item get a detail popup on click. Empty slots are shown
                     // but inert.
                     if (e != null && !string.IsNullOrEmpty(e.itemId))
                     {
                         var self = e; var anchor = cell;
-                        cell.RegisterCallback<UnityEngine.UIElements.ClickEvent>(ev => { ev.StopPropagation(); this.btx.Place(this.btx.MakePop(self.itemId, self.plus, self.opt, self.graded, self.roll, bon: self.bon, cnt: self.cnt, star: self.star), anchor); });
+                        cell.RegisterCallback<UnityEngine.UIElements.ClickEvent>(ev => { ev.StopPropagation(); this.ui.Place(this.ui.MakePop(self.itemId, self.plus, self.opt, self.graded, self.roll, bon: self.bon, cnt: self.cnt, star: self.star), anchor); });
                     }
                     col.Add(cell);
                 }
                 return col;
             }
-            public void buc(int k, string text, ref ChatWindowUI.og a)
+            public void AddPetTab(int k, string text, ref ChatWindowUI.PetTabRow a)
             {
                 // Switching tabs redraws the whole profile, so the highlighted tab is derived from
                 // _profPetTab at build time.
-                var tab = new UnityEngine.UIElements.Button(() => { this.btx._profPetTab = k; this.btx.DrawProfile(this.name, this.worn); }) { text = text };
+                var tab = new UnityEngine.UIElements.Button(() => { this.ui._profPetTab = k; this.ui.DrawProfile(this.name, this.worn); }) { text = text };
                 tab.AddToClassList("bag-tab");
-                if (this.btx._profPetTab == k) tab.AddToClassList("bag-tab-on");
+                if (this.ui._profPetTab == k) tab.AddToClassList("bag-tab-on");
                 a.tabs.Add(tab);
             }
-            public void bud(string k, string v, bool last = false)
+            public void AddStatRow(string k, string v, bool last = false)
             {
                 var row = new UnityEngine.UIElements.VisualElement(); row.AddToClassList("prof-kv");
                 // The last row drops its bottom border so the list has no trailing divider.
                 if (last) row.style.borderBottomWidth = 0f;
                 var lb = new UnityEngine.UIElements.Label(k); lb.AddToClassList("prof-k"); row.Add(lb);
                 var vv = new UnityEngine.UIElements.Label(v); vv.AddToClassList("prof-v"); row.Add(vv);
-                this.btx._sheetBody.Add(row);
+                this.ui._sheetBody.Add(row);
             }
-            public void bue() { this.btx.OpenReport(this.name); }
+            public void ReportUser() { this.ui.OpenReport(this.name); }
         }
-        private sealed class oe
+        private sealed class ProfileSlotClickScope
         {
             public TalleNo.Core.EquipSlotEntry self;
             public UnityEngine.UIElements.VisualElement anchor;
-            public ChatWindowUI.od buf;
-            public void bug(UnityEngine.UIElements.ClickEvent ev) { ev.StopPropagation(); this.buf.btx.Place(this.buf.btx.MakePop(self.itemId, self.plus, self.opt, self.graded, self.roll, bon: self.bon, cnt: self.cnt, star: self.star), anchor); }
+            public ChatWindowUI.ProfileScope profile;
+            public void OnClick(UnityEngine.UIElements.ClickEvent ev) { ev.StopPropagation(); this.profile.ui.Place(this.profile.ui.MakePop(self.itemId, self.plus, self.opt, self.graded, self.roll, bon: self.bon, cnt: self.cnt, star: self.star), anchor); }
         }
-        private sealed class oh
+        private sealed class PetTabClickScope
         {
-            public int kk;
-            public ChatWindowUI.od buh;
-            public void bui() { this.buh.btx._profPetTab = this.kk; this.buh.btx.DrawProfile(this.buh.name, this.buh.worn); }
+            public int petTab;
+            public ChatWindowUI.ProfileScope profile;
+            public void SelectTab() { this.profile.ui._profPetTab = this.petTab; this.profile.ui.DrawProfile(this.profile.name, this.profile.worn); }
         }
-        private sealed class oi
+        private sealed class BlockToggleScope
         {
             public bool isBlocked;
-            public ChatWindowUI.od buj;
+            public ChatWindowUI.ProfileScope profile;
             /// <summary>
             /// Toggles the blocked state, then closes the sheet either way.
             /// </summary>
-            public void buk() { if (this.isBlocked) this.buj.btx._chat.Unblock(this.buj.name); else this.buj.btx._chat.Block(this.buj.name); this.buj.btx.CloseSheet(); }
+            public void ToggleBlock() { if (this.isBlocked) this.profile.ui._chat.Unblock(this.profile.name); else this.profile.ui._chat.Block(this.profile.name); this.profile.ui.CloseSheet(); }
         }
-        private sealed class oq
+        private sealed class TradeHistoryScope
         {
             public UnityEngine.UIElements.ScrollView sv;
-            public ChatWindowUI buv;
-            public void buw(string title, TalleNo.Net.MkHistRec[] list, bool mine)
+            public ChatWindowUI ui;
+            public void AddSection(string title, TalleNo.Net.MkHistRec[] list, bool mine)
             {
                 var sec = new UnityEngine.UIElements.Label(title); sec.AddToClassList("opt-title"); this.sv.Add(sec);
                 // A null list and an empty list are both shown as the "no trades" hint after the
@@ -437,12 +437,12 @@ namespace TalleNo.App
                     var def = TalleNo.Core.Items.Get(e.id); if (def == null) continue;
                     // In the personal list, a record counts as a sale when this player is the
                     // seller; otherwise it is a purchase.
-                    bool sold = mine && e.seller == this.buv._chat.MyName;
+                    bool sold = mine && e.seller == this.ui._chat.MyName;
                     var line = new UnityEngine.UIElements.VisualElement(); line.AddToClassList("mkh-row");
-                    var icon = this.buv.MakeCell(e.id, null, e.count, 22f, e.plus);
+                    var icon = this.ui.MakeCell(e.id, null, e.count, 22f, e.plus);
                     icon.AddToClassList("mkh-cell"); line.Add(icon);
                     var mid = new UnityEngine.UIElements.VisualElement(); mid.AddToClassList("mkh-col");
-                    var nm = new UnityEngine.UIElements.Label(TalleNo.Core.Items.NameOf(e.id) + (e.plus > 0 ? " +" + e.plus : "") + (e.count > 1 ? " ×" + e.count : "")); nm.AddToClassList("mkh-name"); this.buv.NameColor(nm, def.Rarity); mid.Add(nm);
+                    var nm = new UnityEngine.UIElements.Label(TalleNo.Core.Items.NameOf(e.id) + (e.plus > 0 ? " +" + e.plus : "") + (e.count > 1 ? " ×" + e.count : "")); nm.AddToClassList("mkh-name"); this.ui.NameColor(nm, def.Rarity); mid.Add(nm);
                     var when = new UnityEngine.UIElements.Label(ChatWindowUI.MsgTime(e.at).ToString("M/d HH:mm") + " · " + (mine ? (sold ? "판매 → " + e.buyer : "구매 ← " + e.seller) : e.seller + " → " + e.buyer)); when.AddToClassList("mkh-sub"); mid.Add(when);
                     line.Add(mid);
                     // A sale shows the net gain with a plus sign; purchases and public records
@@ -455,23 +455,23 @@ namespace TalleNo.App
                     if (e.card != null && !string.IsNullOrEmpty(e.card.id))
                     {
                         var c = e.card; line.AddToClassList("shout-click");
-                        line.RegisterCallback<UnityEngine.UIElements.ClickEvent>(ev => { ev.StopPropagation(); this.buv.ClosePop(); this.buv.ShowCardPop(c, false, "거래 당시 값"); });
+                        line.RegisterCallback<UnityEngine.UIElements.ClickEvent>(ev => { ev.StopPropagation(); this.ui.ClosePop(); this.ui.ShowCardPop(c, false, "거래 당시 값"); });
                     }
                     this.sv.Add(line);
                 }
             }
         }
-        private sealed class os
+        private sealed class TradeRecordClickScope
         {
             public TalleNo.Net.ItemShow c;
-            public ChatWindowUI.oq bux;
-            public void buz(UnityEngine.UIElements.ClickEvent e) { e.StopPropagation(); this.bux.buv.ClosePop(); this.bux.buv.ShowCardPop(this.c, false, "거래 당시 값"); }
+            public ChatWindowUI.TradeHistoryScope history;
+            public void OnClick(UnityEngine.UIElements.ClickEvent e) { e.StopPropagation(); this.history.ui.ClosePop(); this.history.ui.ShowCardPop(this.c, false, "거래 당시 값"); }
         }
 
-        private sealed partial class ou
+        private sealed partial class RenameDialog
         {
             public UnityEngine.UIElements.TextField tf;
-            public ChatWindowUI bve;
+            public ChatWindowUI ui;
             public bool first;
             public long cost;
         }

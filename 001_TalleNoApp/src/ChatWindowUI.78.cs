@@ -10,19 +10,19 @@ namespace TalleNo.App
     public partial class ChatWindowUI : MonoBehaviour
     {
         // ── 닉네임 ──
-        private sealed partial class ou
+        private sealed partial class RenameDialog
         {
             internal void Go()
             {
                 string v = tf.value.Trim();
                 // Trimmed length is checked, so "  a " fails even though it is four characters
                 // raw.
-                if (v.Length < 2) { bve.Toast("2자 이상", "닉네임은 2자 이상이어야 합니다", false); return; }
+                if (v.Length < 2) { ui.Toast("2자 이상", "닉네임은 2자 이상이어야 합니다", false); return; }
                 // The first rename is free; later ones need cost gold on hand. This is only a
                 // client pre-check, and the server call follows.
-                if (!first && bve._s.gold < cost) { bve.Toast("골드가 모자랍니다", cost.ToString("N0") + " 골드가 필요합니다", false); return; }
-                bve.ClosePop();
-                bve.Act(() => bve._chat.Rename(v));
+                if (!first && ui._s.gold < cost) { ui.Toast("골드가 모자랍니다", cost.ToString("N0") + " 골드가 필요합니다", false); return; }
+                ui.ClosePop();
+                ui.Act(() => ui._chat.Rename(v));
             }
 
             internal void OnKeyDown(KeyDownEvent e)

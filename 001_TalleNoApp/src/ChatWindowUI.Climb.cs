@@ -318,7 +318,7 @@ namespace TalleNo.App
                 blue = blue,
                 gold = gold,
                 labCol = labCol,
-                tr = tr,
+                trackRect = tr,
                 band = band,
                 chips = chips,
                 rew = rew,
@@ -348,7 +348,7 @@ namespace TalleNo.App
             public VisualElement bar, root, band, rew, bagBtn;
             public FxCanvas cv;
             public Color blue, gold, labCol;
-            public Rect tr;
+            public Rect trackRect;
             public List<VisualElement> chips;
             public Label rewCap;
             public System.Random rnd;

@@ -304,140 +304,140 @@ namespace TalleNo.App
                 }
             }
         }
-        private sealed class jh
+        private sealed class PetFuseRetry
         {
             public string[] sp3;
-            public int gr;
+            public int rarity;
             public string[] us;
-            public ChatWindowUI.PetFuseFxScope bgn;
-            public System.Action bgo;
-            public System.Action bgp;
-            public jh() { }
-            internal void bgq()
+            public ChatWindowUI.PetFuseFxScope show;
+            public System.Action fuse;
+            public System.Action send;
+            public PetFuseRetry() { }
+            internal void Run()
             {
-                bgn.Close();
-                bgn.owner.PetFuseFx(sp3, gr,
-                    new System.Action(bgr));
+                show.Close();
+                show.owner.PetFuseFx(sp3, rarity,
+                    new System.Action(SendFuse));
             }
-            internal void bgr()
+            internal void SendFuse()
             {
                 // The fuse request is passed lazily cached, so the same delegate is reused if this
                 // runs again.
-                bgn.owner.Act(bgo ?? (bgo = new System.Action(bgs)), new System.Action(bgn.owner.OpenPetSheet));
+                show.owner.Act(fuse ?? (fuse = new System.Action(DoFuse)), new System.Action(show.owner.OpenPetSheet));
             }
-            internal void bgs()
+            internal void DoFuse()
             {
-                bgn.owner._chat.PetFuse(us);
+                show.owner._chat.PetFuse(us);
             }
         }
-        private sealed class ji
+        private sealed class PetFuseEquip
         {
             public string u;
-            public ChatWindowUI.PetFuseFxScope bgt;
-            public System.Action bgu;
-            public ji() { }
-            internal void bgv()
+            public ChatWindowUI.PetFuseFxScope show;
+            public System.Action equip;
+            public PetFuseEquip() { }
+            internal void Run()
             {
-                bgt.Close();
-                bgt.owner.Act(bgu ?? (bgu = new System.Action(bgw)), new System.Action(bgt.owner.OpenPetSheet));
+                show.Close();
+                show.owner.Act(equip ?? (equip = new System.Action(DoEquip)), new System.Action(show.owner.OpenPetSheet));
             }
-            internal void bgw()
+            internal void DoEquip()
             {
-                bgt.owner._chat.PetEquip(u);
+                show.owner._chat.PetEquip(u);
             }
         }
-        private sealed class jk
+        private sealed class Pick3Scope
         {
-            public ChatWindowUI bgx;
+            public ChatWindowUI owner;
             public UnityEngine.UIElements.VisualElement over;
             public UnityEngine.UIElements.VisualElement row;
             public bool flipsStarted;
             public string[] cands;
             public bool started;
-            public jk() { }
-            internal void bgy(UnityEngine.UIElements.ClickEvent e)
+            public Pick3Scope() { }
+            internal void OnClick(UnityEngine.UIElements.ClickEvent e)
             {
                 e.StopPropagation();
                 // Once a pick is done, any click closes the overlay. During the intro, a click
                 // skips it.
-                if (bgx._pick3Done)
+                if (owner._pick3Done)
                 {
-                    bgx.Pick3Close();
+                    owner.Pick3Close();
                     return;
                 }
-                if (bgx._pick3Intro) bgx._pick3IntroSkip?.Invoke();
+                if (owner._pick3Intro) owner._pick3IntroSkip?.Invoke();
             }
-            internal void bgz(UnityEngine.UIElements.PointerDownEvent e)
+            internal void OnPointerDown(UnityEngine.UIElements.PointerDownEvent e)
             {
                 // Button 1 is the right mouse button. It closes the overlay only after the pick is
                 // done.
-                if (e.button == 1 && bgx._pick3Done) { e.StopPropagation(); bgx.Pick3Close(); }
+                if (e.button == 1 && owner._pick3Done) { e.StopPropagation(); owner.Pick3Close(); }
             }
-            internal void bha()
+            internal void SendPick()
             {
                 // With nothing selected, or the pick already sent, this does nothing. That keeps
                 // one send per overlay.
-                if (bgx._pick3Sel < 0 || bgx._pick3Sent) return;
-                bgx._pick3Sent = true;
-                bgx._pick3Ok.SetEnabled(false);
-                bgx._pick3Hint.text = "…";
+                if (owner._pick3Sel < 0 || owner._pick3Sent) return;
+                owner._pick3Sent = true;
+                owner._pick3Ok.SetEnabled(false);
+                owner._pick3Hint.text = "…";
                 // The selection is copied so the callback sends the value from the moment of the
                 // click, even if the field changes later.
-                int sel = bgx._pick3Sel;
-                bgx.Act(() => bgx._chat.Pick3(sel), bgx.OpenBag);
+                int sel = owner._pick3Sel;
+                owner.Act(() => owner._chat.Pick3(sel), owner.OpenBag);
             }
-            internal void bhb()
+            internal void StartFlips()
             {
                 // A stale callback from a replaced overlay, or a second call, must not reset the
                 // current one.
-                if (flipsStarted || bgx._pick3 != over) return;
+                if (flipsStarted || owner._pick3 != over) return;
                 flipsStarted = true;
-                bgx._pick3Intro = false; bgx._pick3IntroSkip = null;
-                bgx._pick3Hint.style.marginTop = new StyleLength(10f);
-                bgx._pick3Hint.text = "";
+                owner._pick3Intro = false; owner._pick3IntroSkip = null;
+                owner._pick3Hint.style.marginTop = new StyleLength(10f);
+                owner._pick3Hint.text = "";
                 for (int j2 = 0; j2 < cands.Length; j2++)
-                    bgx._pick3Cards[j2].style.opacity = new StyleFloat(1f);
-                bgx._pick3Ready = true;
-                bgx._pick3Cap.text = "카드를 눌러 확인하세요";
-                bgx._pick3Sub.style.visibility = Visibility.Hidden;
+                    owner._pick3Cards[j2].style.opacity = new StyleFloat(1f);
+                owner._pick3Ready = true;
+                owner._pick3Cap.text = "카드를 눌러 확인하세요";
+                owner._pick3Sub.style.visibility = Visibility.Hidden;
             }
-            internal void bhc(UnityEngine.UIElements.GeometryChangedEvent a)
+            internal void OnRowGeometry(UnityEngine.UIElements.GeometryChangedEvent a)
             {
                 // The deck is laid out from the row's measured size, so it waits for the first
                 // geometry pass with a non-zero width.
                 if (started || row.layout.width <= 0f) return;
                 started = true;
-                bgx.Pick3Deck(over, row, () => bhb());
+                owner.Pick3Deck(over, row, () => StartFlips());
             }
         }
-        private sealed class jl
+        private sealed class Pick3CardClick
         {
             public UnityEngine.UIElements.VisualElement card;
             public int at;
-            public ChatWindowUI.jk bhd;
-            public jl() { }
-            internal void bhe(UnityEngine.UIElements.ClickEvent e)
+            public ChatWindowUI.Pick3Scope parent;
+            public Pick3CardClick() { }
+            internal void OnClick(UnityEngine.UIElements.ClickEvent e)
             {
                 e.StopPropagation();
                 // A card holding a string has already been revealed, so a click selects it;
                 // otherwise the click flips it.
-                if (card.userData is string) bhd.bgx.Pick3Select(at);
-                else bhd.bgx.Pick3Flip(bhd.over, bhd.row, at);
+                if (card.userData is string) parent.owner.Pick3Select(at);
+                else parent.owner.Pick3Flip(parent.over, parent.row, at);
             }
         }
-        private sealed class jm
+        private sealed class Pick3Send
         {
             public int sel;
-            public ChatWindowUI.jk bhf;
-            public jm() { }
-            internal void bhg() { bhf.bgx._chat.Pick3(sel); }
+            public ChatWindowUI.Pick3Scope parent;
+            public Pick3Send() { }
+            internal void Send() { parent.owner._chat.Pick3(sel); }
         }
-        private sealed class jn
+        private sealed class Pick3DealRun
         {
             public float[] px;
             public float[] py;
             public UnityEngine.UIElements.VisualElement[] deck;
-            public ChatWindowUI bhh;
+            public ChatWindowUI owner;
             public UnityEngine.UIElements.VisualElement over;
             public UnityEngine.UIElements.VisualElement layer;
             public System.Action done;
@@ -449,28 +449,28 @@ namespace TalleNo.App
             public int[] order;
             public bool[] moved;
             public UnityEngine.Vector2[] slots;
-            public System.Action<float> bhi;
-            public System.Action<float> bhj;
-            public System.Action bhk;
-            public System.Action bhl;
-            public System.Action bhm;
-            public System.Action bhn;
-            public jn() { }
-            internal void bho(int i, float x, float y, float rot = 0f, float sc = 1f)
+            public System.Action<float> onSplit;
+            public System.Action<float> onRiffle;
+            public System.Action afterDeal;
+            public System.Action afterCut;
+            public System.Action afterRiffle;
+            public System.Action afterSplit;
+            public Pick3DealRun() { }
+            internal void Place(int i, float x, float y, float rot = 0f, float sc = 1f)
             { px[i] = x; py[i] = y;
               deck[i].style.left = x; deck[i].style.top = y;
               deck[i].style.rotate = new Rotate(Angle.Degrees(rot));
               deck[i].style.scale = new Scale(new Vector2(sc, sc)); }
-            internal void bhp()
+            internal void Finish()
             {
                 // If another overlay has replaced this one, its callback is dropped.
-                if (bhh._pick3 != over) return;
+                if (owner._pick3 != over) return;
                 layer.RemoveFromHierarchy();
                 done.Invoke();
             }
-            internal void bhq()
-            { if (skipped) return; skipped = true; bhp(); }
-            internal void bhr(float dur, float delay, System.Action<float> step, System.Action next)
+            internal void Skip()
+            { if (skipped) return; skipped = true; Finish(); }
+            internal void Tween(float dur, float delay, System.Action<float> step, System.Action next)
             {
                 // The start time is taken on the first tick, not when scheduled, so a delay set by
                 // StartingIn does not eat into the duration.
@@ -489,39 +489,39 @@ namespace TalleNo.App
                 if (delay > 0f) job.StartingIn((long)(delay * 1000f));
                 jobs.Add(job);
             }
-            internal void bhs(float k)
+            internal void RiseStep(float k)
             {
-                float e = zk(k);
+                float e = EaseOut3Raw(k);
                 for (int i = 0; i < 12; i++)
-                    bho(i, deckX + i * 1.2f, deckY - i * 2f + (over.layout.height + 20f - deckY) * (1f - e), (i - half) * 0.6f * e);
+                    Place(i, deckX + i * 1.2f, deckY - i * 2f + (over.layout.height + 20f - deckY) * (1f - e), (i - half) * 0.6f * e);
             }
-            internal void bht()
+            internal void StartSplit()
             {
-                bhr(0.35f, 0.15f, bhi ?? (bhi = new System.Action<float>(bhu)), bhn ?? (bhn = new System.Action(bhv)));
+                Tween(0.35f, 0.15f, onSplit ?? (onSplit = new System.Action<float>(SplitStep)), afterSplit ?? (afterSplit = new System.Action(StartRiffle)));
             }
-            internal void bhu(float k)
+            internal void SplitStep(float k)
             {
-                float e = zk(k);
+                float e = EaseOut3Raw(k);
                 for (int i = 0; i < 12; i++)
                 {
                     int dir = i < half ? -1 : 1;
                     // The two halves spread 70 units left and right. i % half restarts the
                     // stacking offsets within each half.
-                    bho(i, deckX + dir * 70f * e + i % half * 1.2f, deckY - i % half * 2f, dir * 8f * e);
+                    Place(i, deckX + dir * 70f * e + i % half * 1.2f, deckY - i % half * 2f, dir * 8f * e);
                 }
             }
-            internal void bhv()
+            internal void StartRiffle()
             {
-                bhr(0.55f, 0f, bhj ?? (bhj = new System.Action<float>(bhw)), bhm ?? (bhm = new System.Action(bhx)));
+                Tween(0.55f, 0f, onRiffle ?? (onRiffle = new System.Action<float>(RiffleStep)), afterRiffle ?? (afterRiffle = new System.Action(StartCut)));
             }
-            internal void bhw(float k)
+            internal void RiffleStep(float k)
             {
                 for (int n = 0; n < 12; n++)
                 {
                     int i = order[n];
                     int dir = i < half ? -1 : 1;
                     float s = n / 12f * 0.7f;
-                    float e = zk(Mathf.Clamp01((k - s) / 0.3f));
+                    float e = EaseOut3Raw(Mathf.Clamp01((k - s) / 0.3f));
                     // A card is moved to the top of the layer when it first starts moving, so the
                     // shuffled cards stack in riffle order.
                     if (!moved[n] && e > 0f)
@@ -529,14 +529,14 @@ namespace TalleNo.App
                         moved[n] = true;
                         layer.Add(deck[i]);
                     }
-                    bho(i, deckX + dir * 70f * (1f - e) + n * 0.6f, deckY - n * 1.6f - 18f * Mathf.Sin(e * Mathf.PI),
+                    Place(i, deckX + dir * 70f * (1f - e) + n * 0.6f, deckY - n * 1.6f - 18f * Mathf.Sin(e * Mathf.PI),
                         dir * 8f * (1f - e));
                 }
             }
-            internal void bhx()
+            internal void StartCut()
             {
-                var cut = new ChatWindowUI.jp();
-                cut.bic = this;
+                var cut = new ChatWindowUI.Pick3DeckCut();
+                cut.run = this;
                 // Re-adding the cards in order makes the layer's child order match the shuffled
                 // order before the cut.
                 for (int n = 0; n < 12; n++) layer.Add(deck[order[n]]);
@@ -545,30 +545,30 @@ namespace TalleNo.App
                 // Cutting swaps the lower and upper halves of the shuffled order.
                 for (int c = 0; c < half; c++) { cut.bot[c] = order[c]; cut.top[c] = order[c + half]; }
                 cut.swapped = false;
-                bhr(0.4f, 0.05f, new System.Action<float>(cut.bid), bhl ?? (bhl = new System.Action(bhy)));
+                Tween(0.4f, 0.05f, new System.Action<float>(cut.Step), afterCut ?? (afterCut = new System.Action(StartDeal)));
             }
-            internal void bhy()
+            internal void StartDeal()
             {
-                var tail = new ChatWindowUI.jq();
-                tail.bie = this;
-                bhh._pick3Sub.text = "세 장을 뽑습니다";
+                var tail = new ChatWindowUI.Pick3DealTail();
+                tail.run = this;
+                owner._pick3Sub.text = "세 장을 뽑습니다";
                 int[] slotCard = new int[slots.Length];
                 int n = layer.childCount;
                 for (int j = 0; j < slots.Length; j++)
                     slotCard[j] = System.Array.IndexOf(deck, layer[n - 1 - j]);
                 for (int j = 0; j < slots.Length; j++)
                 {
-                    var move = new ChatWindowUI.jr();
-                    move.bih = tail;
-                    move.ci = slotCard[j];
-                    move.jj = j;
-                    move.x0 = px[move.ci];
-                    move.y0 = py[move.ci];
+                    var move = new ChatWindowUI.Pick3CardFly();
+                    move.tail = tail;
+                    move.cardIndex = slotCard[j];
+                    move.slot = j;
+                    move.x0 = px[move.cardIndex];
+                    move.y0 = py[move.cardIndex];
                     move.tgt = slots[j];
-                    layer.Add(deck[move.ci]);
+                    layer.Add(deck[move.cardIndex]);
                     // Each card is dealt 0.25 s after the one before. Only the tail animation
                     // continues to the next step.
-                    bhr(0.42f, j * 0.25f, new System.Action<float>(move.bii), null);
+                    Tween(0.42f, j * 0.25f, new System.Action<float>(move.Step), null);
                 }
                 tail.rest = new System.Collections.Generic.List<int>();
                 for (int n2 = 0; n2 < 12; n2++)
@@ -577,72 +577,72 @@ namespace TalleNo.App
                 foreach (int i in tail.rest) tail.ry[i] = py[i];
                 // The rest of the deck clears 0.35 s after the last card is dealt, and then the
                 // deal finishes.
-                bhr(0.35f, slots.Length * 0.25f + 0.35f, new System.Action<float>(tail.bif), bhk ?? (bhk = new System.Action(bhz)));
+                Tween(0.35f, slots.Length * 0.25f + 0.35f, new System.Action<float>(tail.Step), afterDeal ?? (afterDeal = new System.Action(EndDeal)));
             }
-            internal void bhz()
-            { if (!skipped) { skipped = true; bhp(); } }
+            internal void EndDeal()
+            { if (!skipped) { skipped = true; Finish(); } }
         }
-        private sealed class jp
+        private sealed class Pick3DeckCut
         {
-            public ChatWindowUI.jn bic;
+            public ChatWindowUI.Pick3DealRun run;
             public int[] top;
             public int[] bot;
             public bool swapped;
-            public jp() { }
+            public Pick3DeckCut() { }
             // 떼기: 위 절반을 옆으로 뺐다가 아래 절반 밑으로 되돌려 넣는다.
-            internal void bid(float k)
+            internal void Step(float k)
             {
                 // At the midpoint, with the upper half furthest out, the lower half is moved to the
                 // top of the layer, so the upper half slides back in underneath it.
                 if (k >= 0.5f && !swapped)
                 {
                     swapped = true;
-                    foreach (int i in bot) bic.layer.Add(bic.deck[i]);
+                    foreach (int i in bot) run.layer.Add(run.deck[i]);
                 }
-                float e = zk(k), o = Mathf.Sin(k * Mathf.PI);
-                for (int c = 0; c < bic.half; c++)
+                float e = EaseOut3Raw(k), o = Mathf.Sin(k * Mathf.PI);
+                for (int c = 0; c < run.half; c++)
                 {
                     // Each card eases from its stack level before the cut to its level after it.
-                    float nt = Mathf.Lerp(bic.half + c, c, e), nb = Mathf.Lerp(c, bic.half + c, e);
-                    bic.bho(top[c], bic.deckX + 80f * o + nt * 0.6f, bic.deckY - 20f * o - nt * 1.6f, 6f * o);
-                    bic.bho(bot[c], bic.deckX + nb * 0.6f, bic.deckY - nb * 1.6f);
+                    float nt = Mathf.Lerp(run.half + c, c, e), nb = Mathf.Lerp(c, run.half + c, e);
+                    run.Place(top[c], run.deckX + 80f * o + nt * 0.6f, run.deckY - 20f * o - nt * 1.6f, 6f * o);
+                    run.Place(bot[c], run.deckX + nb * 0.6f, run.deckY - nb * 1.6f);
                 }
             }
         }
-        private sealed class jq
+        private sealed class Pick3DealTail
         {
-            public ChatWindowUI.jn bie;
+            public ChatWindowUI.Pick3DealRun run;
             public System.Collections.Generic.List<int> rest;
             public float[] ry;
-            public jq() { }
+            public Pick3DealTail() { }
             // 남은 덱은 아래로 빠지며 사라진다 — ry는 빠지기 전 높이.
-            internal void bif(float k)
+            internal void Step(float k)
             {
-                float e = zk(k);
-                float gone = bie.over.layout.height + 20f;
+                float e = EaseOut3Raw(k);
+                float gone = run.over.layout.height + 20f;
                 foreach (int i in rest)
                 {
-                    bie.bho(i, bie.px[i], Mathf.Lerp(ry[i], gone, e));
-                    bie.deck[i].style.opacity = new StyleFloat(1f - e);
+                    run.Place(i, run.px[i], Mathf.Lerp(ry[i], gone, e));
+                    run.deck[i].style.opacity = new StyleFloat(1f - e);
                 }
             }
         }
-        private sealed class jr
+        private sealed class Pick3CardFly
         {
-            public ChatWindowUI.jq bih;
-            public int ci;
-            public int jj;
+            public ChatWindowUI.Pick3DealTail tail;
+            public int cardIndex;
+            public int slot;
             public UnityEngine.Vector2 tgt;
             public float x0;
             public float y0;
-            public jr() { }
-            // 한 장이 호를 그리며 jj번째 자리(tgt)로 날아가 똑바로 선다.
-            internal void bii(float k)
+            public Pick3CardFly() { }
+            // 한 장이 호를 그리며 slot번째 자리(tgt)로 날아가 똑바로 선다.
+            internal void Step(float k)
             {
-                var d = bih.bie;
-                float e = zk(k);
-                float tilt = (jj - (d.slots.Length - 1) / 2f) * 8f * (1f - e);
-                d.bho(ci, Mathf.Lerp(x0, tgt.x, e), Mathf.Lerp(y0, tgt.y, e) - 40f * Mathf.Sin(k * Mathf.PI), tilt);
+                var d = tail.run;
+                float e = EaseOut3Raw(k);
+                float tilt = (slot - (d.slots.Length - 1) / 2f) * 8f * (1f - e);
+                d.Place(cardIndex, Mathf.Lerp(x0, tgt.x, e), Mathf.Lerp(y0, tgt.y, e) - 40f * Mathf.Sin(k * Mathf.PI), tilt);
             }
         }
     }

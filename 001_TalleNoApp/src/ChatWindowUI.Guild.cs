@@ -97,8 +97,8 @@ namespace TalleNo.App
             // trimming; maxLength caps it at 8) and the gold, closes the pop-up and then sends.
             var gc = new GuildCreateScope { owner = this, tf = tf, cost = cost, mode = "open" };
             var tabs = new VisualElement(); tabs.AddToClassList("bag-tabs"); tabs.style.marginTop = 4;
-            gc.mo = new Button(gc.SetOpen); gc.mo.text = "누구나 가입"; gc.mo.AddToClassList("bag-tab"); tabs.Add(gc.mo);
-            gc.ma = new Button(gc.SetApply); gc.ma.text = "가입 신청 받기"; gc.ma.AddToClassList("bag-tab"); gc.ma.style.marginLeft = 4; tabs.Add(gc.ma);
+            gc.openBtn = new Button(gc.SetOpen); gc.openBtn.text = "누구나 가입"; gc.openBtn.AddToClassList("bag-tab"); tabs.Add(gc.openBtn);
+            gc.applyBtn = new Button(gc.SetApply); gc.applyBtn.text = "가입 신청 받기"; gc.applyBtn.AddToClassList("bag-tab"); gc.applyBtn.style.marginLeft = 4; tabs.Add(gc.applyBtn);
             box.Add(tabs); gc.SetOpen();
             gc.emb = EmblemId(UnityEngine.Random.Range(0, EmblemCount));
             box.Add(HintRow("문장"));
@@ -125,8 +125,8 @@ namespace TalleNo.App
             box.Add(tf);
             var ge = new GuildEditScope { owner = this, tf = tf };
             var tabs = new VisualElement(); tabs.AddToClassList("bag-tabs"); tabs.style.marginTop = 4;
-            ge.mo = new Button(ge.SetOpen); ge.mo.text = "누구나 가입"; ge.mo.AddToClassList("bag-tab"); tabs.Add(ge.mo);
-            ge.ma = new Button(ge.SetApply); ge.ma.text = "가입 신청 받기"; ge.ma.AddToClassList("bag-tab"); ge.ma.style.marginLeft = 4; tabs.Add(ge.ma);
+            ge.openBtn = new Button(ge.SetOpen); ge.openBtn.text = "누구나 가입"; ge.openBtn.AddToClassList("bag-tab"); tabs.Add(ge.openBtn);
+            ge.applyBtn = new Button(ge.SetApply); ge.applyBtn.text = "가입 신청 받기"; ge.applyBtn.AddToClassList("bag-tab"); ge.applyBtn.style.marginLeft = 4; tabs.Add(ge.applyBtn);
             // Any mode other than "apply" is treated as open.
             box.Add(tabs); ge.SetMode(_guild.mode == "apply" ? "apply" : "open");
             // An emblem with no texture is sent as an empty string rather than the unknown id.

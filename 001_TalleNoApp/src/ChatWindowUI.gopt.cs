@@ -134,15 +134,15 @@ namespace TalleNo.App {
                 float sweep = ApK(t, 0.42f, 1.5f);
                 float prog = Mathf.Clamp01((sweep - 0.12f) / 0.88f);
                 float pa = Mathf.Clamp01((t - 0.2f) / 0.25f) * (1f - ApK(t, reveal, 0.16f));
-                pt.style.top = CY + 146f;
-                pt.style.opacity = pa;
-                pb.style.top = CY + 171f;
-                pb.style.left = CX - 75f;
-                pb.style.opacity = pa;
+                progText.style.top = CY + 146f;
+                progText.style.opacity = pa;
+                progBar.style.top = CY + 171f;
+                progBar.style.left = CX - 75f;
+                progBar.style.opacity = pa;
                 // The percentage follows the sweep progress; from 1.92 s, the end of the 1.5 s
                 // sweep, the text switches to the exclamation.
-                pt.text = t < 1.92f ? "살펴보는 중… " + Mathf.RoundToInt(prog * 100f) + "%" : "…!";
-                pbi.style.width = Length.Percent(prog * 100f);
+                progText.text = t < 1.92f ? "살펴보는 중… " + Mathf.RoundToInt(prog * 100f) + "%" : "…!";
+                progFill.style.width = Length.Percent(prog * 100f);
 
                 // 돋보기
                 if (t >= 0.42f && t < reveal + 0.26f) {
@@ -333,7 +333,7 @@ namespace TalleNo.App {
                         // The counting value is rounded to the option's display step (1, 0.1 or
                         // 0.01) so the digits never show more precision than the final value.
                         float shown = Mathf.Round((row.from + (row.v - row.from) * ce) / step) * step;
-                        float pct = Mathf.Lerp(row.bt, row.t, ce) * 100f;
+                        float pct = Mathf.Lerp(row.fromT, row.t, ce) * 100f;
                         string delta = "";
                         // The change marker appears only when a previous value exists and the row
                         // has landed. Differences under half a step count as unchanged.
@@ -371,9 +371,9 @@ namespace TalleNo.App {
                                 br = Mathf.Lerp(2f, 0f, u);
                                 ba = 1f;
                             }
-                            row.bd.style.opacity = ba;
-                            row.bd.style.scale = new Scale(Vector2.one * bs);
-                            row.bd.style.rotate = new Rotate(br);
+                            row.badge.style.opacity = ba;
+                            row.badge.style.scale = new Scale(Vector2.one * bs);
+                            row.badge.style.rotate = new Rotate(br);
                             float mkk = ApK(t, landAt, 0.26f);
                             row.mk.style.scale = new Scale(Vector2.one * Mathf.LerpUnclamped(1.8f, 1f, ApBack(mkk)));
                             float fade = ApK(t, landAt, 0.6f);
@@ -389,7 +389,7 @@ namespace TalleNo.App {
                             // so jumped-over rows stay silent.
                             if (!row.landed) {
                                 row.landed = true;
-                                Vector2 bp = CenterOf(row.bd);
+                                Vector2 bp = CenterOf(row.badge);
                                 if (row.g == 4) {
                                     Burst(bp.x, bp.y, 8, gc, new Color(1f, 0.91f, 0.66f), 20f, 50f);
                                 } else if (row.g == 3) {
@@ -397,7 +397,7 @@ namespace TalleNo.App {
                                 }
                             }
                         } else {
-                            row.bd.style.opacity = 0f;
+                            row.badge.style.opacity = 0f;
                             row.shine.style.display = DisplayStyle.None;
                         }
                     }
@@ -406,11 +406,11 @@ namespace TalleNo.App {
                     vrow.style.opacity = ApK(t, vAt, 0.2f);
                     float vk = ApK(t, vAt, 0.32f);
                     float vs = vk < 0.7f ? Mathf.Lerp(2f, 0.95f, vk / 0.7f) : Mathf.Lerp(0.95f, 1f, (vk - 0.7f) / 0.3f);
-                    vw.style.scale = new Scale(Vector2.one * vs);
-                    vw.style.opacity = Mathf.Clamp01(vk / 0.7f);
+                    verdictWord.style.scale = new Scale(Vector2.one * vs);
+                    verdictWord.style.opacity = Mathf.Clamp01(vk / 0.7f);
                     float pk = ApK(t, vAt + 0.22f, 0.25f);
-                    vp.style.opacity = pk;
-                    vp.style.translate = new Translate(-6f * (1f - pk), 0f);
+                    verdictPct.style.opacity = pk;
+                    verdictPct.style.translate = new Translate(-6f * (1f - pk), 0f);
                     if (hint != null) {
                         hint.style.opacity = ApK(t, vAt + 0.35f, 0.3f);
                     }
@@ -419,7 +419,7 @@ namespace TalleNo.App {
                     // times.
                     if (t >= vAt + 0.2f && !tierFx) {
                         tierFx = true;
-                        Vector2 vc = CenterOf(vw);
+                        Vector2 vc = CenterOf(verdictWord);
                         if (tier == 3) {
                             Burst(vc.x, vc.y, 14, new Color(1f, 0.79f, 0.24f), new Color(0.88f, 0.22f, 0.22f), 30f, 90f);
                             for (int n = 0; n < 60; n++) {
