@@ -339,7 +339,7 @@ namespace TalleNo.GameServer
         bool Online(Account a) => _on.Any(o => o.Acc == a);
 
         // A shout card (sys with shout{id,kind,…}) to everyone; the other fields are those the client's ShoutRow
-        // (ChatWindowUI.38.cs) reads for that kind. Kept by id for cheers and peeks.
+        // (ChatWindowUI.ShoutRows.cs) reads for that kind. Kept by id for cheers and peeks.
         readonly Dictionary<string, ShoutRec> _shouts = new Dictionary<string, ShoutRec>();
         public class ShoutRec { public Account By; public Dictionary<string, object> Card; public HashSet<string> Cheers = new HashSet<string>(); }
         long _shoutSeq;
