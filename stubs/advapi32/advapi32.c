@@ -1,6 +1,6 @@
 /* Stand-in for Windows' advapi32.dll on Linux, built by gcc into libadvapi32.dll.so. .NET binds the exact
    export names below (no A/W suffix) and passes text as UTF-16. Only the registry calls of the game client's
-   PrefsMigrate (001_TalleNoApp/src/PrefsMigrate.cs), over HKEY_CURRENT_USER only. A key is the folder that the
+   PrefsMigrate (TalleNoApp/src/PrefsMigrate.cs), over HKEY_CURRENT_USER only. A key is the folder that the
    PlayerPrefs stand-in (stubs/UnityEngine/PlayerPrefs.cs) keeps: HKCU\Software\<company>\<product> is
    <user data>/Software/<company>/<product>, where <user data> is $XDG_CONFIG_HOME (if absolute) else
    $HOME/.config, as .NET's ApplicationData. A value is one file in it, named as PlayerPrefs names it (the

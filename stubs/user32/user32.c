@@ -1,8 +1,8 @@
 /* Stand-in for Windows' user32.dll on Linux, built by gcc into libuser32.dll.so. .NET binds the exact
    export names below (no A/W suffix) and passes text as UTF-16.
-   - MessageBox, which TALLENO.exe (002_part/src/Launcher.cs) calls: prints caption and text to stderr and
+   - MessageBox, which TALLENO.exe (Launcher/src/Launcher.cs) calls: prints caption and text to stderr and
      answers OK (1), since there is no desktop to show a box on.
-   - The window calls of the game client's WindowShell and Notifier (001_TalleNoApp/src): there is no real
+   - The window calls of the game client's WindowShell and Notifier (TalleNoApp/src): there is no real
      window, only a plain window state that the calls read and change consistently. One main window (class
      UnityWndClass, this process's) with its rect, visible/minimised flags and styles; windows the program
      creates over its own registered classes (the toast card), whose window procedure is called for
