@@ -429,7 +429,7 @@ namespace TalleNo.App
                     if (p.nearMiss) {
                         _reelNearMiss = true;
                         _tutChestSeen = true;
-                        if (Simple || (object)_reel == null) TutAfterChest();
+                        if (Simple || _reel == null) TutAfterChest();
                     }
                     string reward = cr.reward;
                     string boxName = Items.NameOf(string.IsNullOrEmpty(cr.chest) ? "chest" : cr.chest);
@@ -502,7 +502,7 @@ namespace TalleNo.App
                     // The object cast tests the actual reference rather than Unity's overloaded
                     // null check. The reward and the chat lines wait for the reel to land when one
                     // exists.
-                    if ((object)_reel != null) ChestReelLand(reward, nn, landAndReward);
+                    if (_reel != null) ChestReelLand(reward, nn, landAndReward);
                     else landAndReward();
                     break;
                 }
@@ -704,7 +704,7 @@ namespace TalleNo.App
                     // The plaque effect runs only outside the simple mode and when no gacha screen
                     // is open. Otherwise a toast is used. The tier is clamped to 0 to 5 to index
                     // TierNames, and tiers 3, 4 and 5 raise the toast intensity.
-                    if (!Simple && (object)_gacha == null) TitlePlaqueFx(r);
+                    if (!Simple && _gacha == null) TitlePlaqueFx(r);
                     else Toast("칭호 획득!  [" + r.name + "]", TierNames[Mathf.Clamp(r.tier, 0, 5)] + " 등급 · 보상: " + got, true,
                         new Color?(TierColor(r.tier)), r.reward != null && r.reward.Length > 0 ? r.reward[0].id : null,
                         r.tier >= 5 ? 3 : r.tier >= 4 ? 2 : r.tier >= 3 ? 1 : 0);

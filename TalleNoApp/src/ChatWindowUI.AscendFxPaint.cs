@@ -60,7 +60,7 @@ namespace TalleNo.App
                 this.ui.Add(failRow);
                 Label failTag = new Label("실패");
                 failTag.AddToClassList("asc-tag");
-                failTag.style.backgroundColor = (Color)new Color32(91, 107, (byte)120, byte.MaxValue);
+                failTag.style.backgroundColor = (Color)new Color32(91, 107, 120, byte.MaxValue);
                 failRow.Add(failTag);
                 this.AddLabel("승급 실패", "fx-rname", 410f, new Color?(Color.white), ref offset);
                 // The refund line falls back when _ascRes is null: at least one prism shard, or
@@ -283,9 +283,9 @@ namespace TalleNo.App
                             // drawn after.
                             for (int j = 6; j >= 1; j--)
                             {
-                                p.fillColor = ChatWindowUI.WithA(Color.Lerp(this.matC, Color.white, 0.4f + 0.1f * (float)(6 - j)), 0.16f);
+                                p.fillColor = ChatWindowUI.WithA(Color.Lerp(this.matC, Color.white, 0.4f + 0.1f * (6 - j)), 0.16f);
                                 p.BeginPath();
-                                p.Arc(orb, 5f * (float)j, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
+                                p.Arc(orb, 5f * j, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
                                 p.Fill(FillRule.NonZero);
                             }
                             p.fillColor = Color.white;
@@ -306,9 +306,9 @@ namespace TalleNo.App
                         Color spokeColor = Color.HSVToRGB((k / 16f + this.t * 0.25f) % 1f, 0.6f, 1f);
                         for (int n = 0; n < 3; n++)
                         {
-                            float length = reach * (0.45f + 0.275f * (float)n);
+                            float length = reach * (0.45f + 0.275f * n);
                             float halfWidth = 0.034f;
-                            p.fillColor = ChatWindowUI.WithA(spokeColor, spokeAlpha * (0.55f - (float)n * 0.13f));
+                            p.fillColor = ChatWindowUI.WithA(spokeColor, spokeAlpha * (0.55f - n * 0.13f));
                             p.BeginPath();
                             p.MoveTo(new Vector2(190f, centerY));
                             p.LineTo(new Vector2(190f + Mathf.Cos(angle - halfWidth) * length, centerY + Mathf.Sin(angle - halfWidth) * length));
@@ -327,10 +327,10 @@ namespace TalleNo.App
                         // Each dot has its own phase offset, so the 24 dots reach the centre at
                         // staggered times; the cubed term keeps them near the outer edge for most
                         // of the cycle.
-                        float phase = (this.t * 1.3f + (float)l * 0.137f) % 1f;
-                        float angle = (float)l * 2.39f + this.t * 0.6f;
+                        float phase = (this.t * 1.3f + l * 0.137f) % 1f;
+                        float angle = l * 2.39f + this.t * 0.6f;
                         float radius = 150f * (1f - phase * phase * phase);
-                        Color dotColor = Color.HSVToRGB((float)(l * 47 % 360) / 360f, 0.45f, 1f);
+                        Color dotColor = Color.HSVToRGB(l * 47 % 360 / 360f, 0.45f, 1f);
                         p.fillColor = ChatWindowUI.WithA(dotColor, sparkle * Mathf.Sin(phase * 3.1415927f));
                         p.BeginPath();
                         p.Arc(new Vector2(190f + Mathf.Cos(angle) * radius, centerY + Mathf.Sin(angle) * radius), 1.6f + phase * 1.4f, Angle.Degrees(0f), Angle.Degrees(360f), ArcDirection.Clockwise);
@@ -359,7 +359,7 @@ namespace TalleNo.App
                         // Each crack starts 0.08 later than the one before it and takes 0.4 to
                         // grow; progress counts whole segments, so 2.5 on a four-point crack means
                         // two full segments and half of the third.
-                        float progress = ChatWindowUI.FK(this.t, ImpactTime() + (float)j * 0.08f, 0.4f) * (float)(crack.Length - 1);
+                        float progress = ChatWindowUI.FK(this.t, ImpactTime() + j * 0.08f, 0.4f) * (crack.Length - 1);
                         if (progress <= 0f)
                         {
                             continue;
@@ -378,7 +378,7 @@ namespace TalleNo.App
                         // the end.
                         if (whole < crack.Length - 1)
                         {
-                            p.LineTo(Vector2.Lerp(crack[whole], crack[whole + 1], progress - (float)whole));
+                            p.LineTo(Vector2.Lerp(crack[whole], crack[whole + 1], progress - whole));
                         }
                         p.Stroke();
                     }
@@ -401,7 +401,7 @@ namespace TalleNo.App
                 float bottomWidth = 26f + 60f * grow;
                 for (int i = 0; i < 5; i++)
                 {
-                    float spread = 1f + (float)i * 0.55f;
+                    float spread = 1f + i * 0.55f;
                     for (int j = 0; j < 16; j++)
                     {
                         float from = j / 16f;
@@ -426,11 +426,11 @@ namespace TalleNo.App
                 }
                 for (int k = 0; k < 14; k++)
                 {
-                    float phase = (this.t * 1.6f + (float)k * 0.19f) % 1f;
+                    float phase = (this.t * 1.6f + k * 0.19f) % 1f;
                     p.fillColor = new Color(0.86f, 0.98f, 1f, 0.85f * Mathf.Sin(phase * 3.1415927f) * appear);
                     // Each mote is nudged by -1 on both axes so the 2×3 rectangle sits near its
                     // point; the sideways offset grows with phase, so motes spread as they fall.
-                    ChatWindowUI.FxRect(p, 190f + Mathf.Sin((float)k * 7.3f) * bottomWidth * 0.7f * phase - 1f, Mathf.Lerp(top, bottom, phase) - 1f, 2f, 3f);
+                    ChatWindowUI.FxRect(p, 190f + Mathf.Sin(k * 7.3f) * bottomWidth * 0.7f * phase - 1f, Mathf.Lerp(top, bottom, phase) - 1f, 2f, 3f);
                 }
             }
 
@@ -450,11 +450,11 @@ namespace TalleNo.App
                     {
                         for (int j = 0; j < 3; j++)
                         {
-                            float angle = spin + (float)i * 6.283f / 24f;
+                            float angle = spin + i * 6.283f / 24f;
                             // Widths cycle every three rays and gold marks every fourth, so the
                             // fan looks uneven instead of regular.
-                            float halfWidth = 0.04f + 0.02f * (float)(i % 3);
-                            float length = 110f + 75f * (float)j;
+                            float halfWidth = 0.04f + 0.02f * (i % 3);
+                            float length = 110f + 75f * j;
                             p.fillColor = ChatWindowUI.WithA((i % 4 == 0 ? this.GOLD : this.CYANL), 0.14f * appear);
                             p.BeginPath();
                             p.MoveTo(center);
@@ -468,7 +468,7 @@ namespace TalleNo.App
                     {
                         // The four rings start 0.16 apart and each expands over 0.9; a ring draws
                         // only strictly between 0 and 1, so it leaves no full-size ring behind.
-                        float ring = ChatWindowUI.FK(elapsed, (float)k * 0.16f, 0.9f);
+                        float ring = ChatWindowUI.FK(elapsed, k * 0.16f, 0.9f);
                         if (ring > 0f && ring < 1f)
                         {
                             p.strokeColor = ChatWindowUI.WithA((k % 2 == 1 ? this.GOLD : this.CYANL), 1f - ring);
@@ -519,11 +519,11 @@ namespace TalleNo.App
                     {
                         // A period of 1.5 with a visible window of 1 keeps each star hidden a
                         // third of the time; on failure the 1.8 period leaves fewer, slower stars.
-                        float phase = (this.t * 0.9f + (float)i * 0.31f) % 1.5f;
+                        float phase = (this.t * 0.9f + i * 0.31f) % 1.5f;
                         if (phase <= 1f && elapsed >= 0.3f)
                         {
-                            float angle = (float)i * 2.4f;
-                            float radius = (84f + (float)(i * 17 % 60));
+                            float angle = i * 2.4f;
+                            float radius = (84f + i * 17 % 60);
                             ChatWindowUI.FxStar(p, center.x + Mathf.Cos(angle) * radius, center.y + Mathf.Sin(angle) * radius * 0.8f, 7f * Mathf.Sin(phase * 3.1415927f), phase * 2f, new Color(0.9f, 0.99f, 1f, Mathf.Sin(phase * 3.1415927f)));
                         }
                     }
@@ -531,10 +531,10 @@ namespace TalleNo.App
                 }
                 for (int j = 0; j < 6; j++)
                 {
-                    float phase = (this.t * 0.8f + (float)j * 0.41f) % 1.8f;
+                    float phase = (this.t * 0.8f + j * 0.41f) % 1.8f;
                     if (phase <= 1f && elapsed >= 0.8f)
                     {
-                        float angle = (float)j * 2.2f;
+                        float angle = j * 2.2f;
                         ChatWindowUI.FxStar(p, center.x + Mathf.Cos(angle) * 42f, center.y + Mathf.Sin(angle) * 34f, 5f * Mathf.Sin(phase * 3.1415927f), phase, new Color(0.92f, 0.92f, 1f, 0.8f * Mathf.Sin(phase * 3.1415927f)));
                     }
                 }

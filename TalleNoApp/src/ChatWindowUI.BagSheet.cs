@@ -78,7 +78,7 @@ namespace TalleNo.App
                 lv.RegisterCallback<ClickEvent>(OnLevelClick);
                 // The remaining XP is floored at zero, so an xp above need reads 0 rather than a
                 // negative number.
-                _tip.Attach(lv, "광부 레벨 — 다음 레벨까지 " + Mathf.Max(0f, (float)(_s.level.need - _s.level.xp)).ToString("N0") + " 경험치");
+                _tip.Attach(lv, "광부 레벨 — 다음 레벨까지 " + Mathf.Max(0f, _s.level.need - _s.level.xp).ToString("N0") + " 경험치");
                 hero.Add(lv);
             }
 

@@ -23,7 +23,7 @@ namespace TalleNo.App
                 {
                     // The toast icon is the refund ore if there is a refund, otherwise the first
                     // lost item, or none when the list is empty.
-                    Toast("승급 실패…", usedNames + "\n사라졌습니다" + ((r.refund > 0) ? ("\n월장석 " + r.refund + "개 돌려받음") : ""), false, (Color?)null, (r.refund > 0) ? "ore_moon" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
+                    Toast("승급 실패…", usedNames + "\n사라졌습니다" + ((r.refund > 0) ? ("\n월장석 " + r.refund + "개 돌려받음") : ""), false, null, (r.refund > 0) ? "ore_moon" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
                 }
                 return;
             }
@@ -46,7 +46,7 @@ namespace TalleNo.App
                 {
                     // Same failure rule as the primordial path, but the consolation here is prism
                     // ore.
-                    Toast("승급 실패…", usedNames + "\n사라졌습니다" + ((r.prism > 0) ? ("\n대신 프리즘 원석 " + r.prism + "개") : ""), false, (Color?)null, (r.prism > 0) ? "prism" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
+                    Toast("승급 실패…", usedNames + "\n사라졌습니다" + ((r.prism > 0) ? ("\n대신 프리즘 원석 " + r.prism + "개") : ""), false, null, (r.prism > 0) ? "prism" : ((r.used != null && r.used.Length != 0) ? r.used[0] : null));
                 }
                 return;
             }
@@ -117,10 +117,10 @@ namespace TalleNo.App
             {
                 string id = ids[j];
                 // Icons are staggered by 0.12 s so they do not overlap.
-                float delay = (float)j * BagFxGap;
+                float delay = j * BagFxGap;
                 // A single icon gets a little jitter. Several icons fan out 14 px apart around the
                 // centre. Example: with three icons, sides are −14, 0 and 14, each ±3.
-                float side = ((ids.Count == 1) ? UnityEngine.Random.Range(-6f, 6f) : (((float)j - (float)(ids.Count - 1) * 0.5f) * 14f + UnityEngine.Random.Range(-3f, 3f)));
+                float side = ((ids.Count == 1) ? UnityEngine.Random.Range(-6f, 6f) : ((j - (ids.Count - 1) * 0.5f) * 14f + UnityEngine.Random.Range(-3f, 3f)));
                 BagFlyOne(bagBtn, id, delay, side);
             }
         }
@@ -278,7 +278,7 @@ namespace TalleNo.App
             // Bonus ranges grow with the enhancement level in steps of bonusEvery, never below 1×.
             // Example: plus 15 with bonusEvery 5 gives 3×. Max(1, …) keeps a zero bonusEvery from
             // dividing by zero.
-            float scale = Mathf.Max(1f, (float)b.plus / (float)Mathf.Max(1, _s.bonusEvery));
+            float scale = Mathf.Max(1f, b.plus / (float)Mathf.Max(1, _s.bonusEvery));
             float lo = ((_s.bonusMin != null && _s.bonusMin.Length > pick) ? (_s.bonusMin[pick] * scale) : 0f);
             // With no max configured, the gain itself becomes the upper bound, so the bar lands at
             // the end.
@@ -510,7 +510,7 @@ namespace TalleNo.App
         private static UnityEngine.Color Hex(uint rgb, float a = 1f)
         {
             // Takes 0xRRGGBB; any upper byte is ignored.
-            return new Color((float)(rgb >> 16 & 0xFFu) / 255f, (float)(rgb >> 8 & 0xFFu) / 255f, (float)(rgb & 0xFFu) / 255f, a);
+            return new Color((rgb >> 16 & 0xFFu) / 255f, (rgb >> 8 & 0xFFu) / 255f, (rgb & 0xFFu) / 255f, a);
         }
     }
 }

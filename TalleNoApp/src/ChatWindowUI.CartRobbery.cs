@@ -142,7 +142,7 @@ namespace TalleNo.App
                 // _sheetKey is read at click time. After the block call, the dispatch sheet is
                 // reopened only if it is the sheet currently shown.
                 _robAlertB = new Button(() => Act(() => _chat.CartBlock(),
-                    _sheetKey == "disp" ? (Action)OpenDispatch : null)) { text = "막기" };
+                    _sheetKey == "disp" ? OpenDispatch : null)) { text = "막기" };
                 _robAlertB.AddToClassList("rob-alert-b");
                 _robAlert.Add(_robAlertB);
                 // 막기 버튼 말고 바 어디를 눌러도 파견 창을 연다.
@@ -150,7 +150,7 @@ namespace TalleNo.App
                 {
                     // The block button sits inside the bar, so its click bubbles up here.
                     // Returning early keeps a block press from also opening the dispatch sheet.
-                    if (e.target == (VisualElement)_robAlertB) return;
+                    if (e.target == _robAlertB) return;
                     e.StopPropagation(); OpenDispatch();
                 }, TrickleDown.NoTrickleDown);
             }

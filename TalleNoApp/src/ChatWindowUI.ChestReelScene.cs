@@ -313,7 +313,7 @@ namespace TalleNo.App
             }
             if (rar >= Rarity.Myth)
             {
-                var FCC = new UnityEngine.Color32[] { new UnityEngine.Color32((byte)255, (byte)201, (byte)60, (byte)255), new UnityEngine.Color32((byte)224, (byte)57, (byte)57, (byte)255), new UnityEngine.Color32((byte)79, (byte)179, (byte)232, (byte)255), new UnityEngine.Color32((byte)47, (byte)168, (byte)79, (byte)255), new UnityEngine.Color32((byte)155, (byte)107, (byte)224, (byte)255), new UnityEngine.Color32((byte)232, (byte)54, (byte)125, (byte)255) };
+                var FCC = new UnityEngine.Color32[] { new UnityEngine.Color32(255, 201, 60, 255), new UnityEngine.Color32(224, 57, 57, 255), new UnityEngine.Color32(79, 179, 232, 255), new UnityEngine.Color32(47, 168, 79, 255), new UnityEngine.Color32(155, 107, 224, 255), new UnityEngine.Color32(232, 54, 125, 255) };
                 // Confetti spans the reel's width and starts 20–100 px above the top. Each piece
                 // begins falling 0.3–0.7 s after the reveal.
                 var w = _reel.layout.width; var t0 = (float)Time.realtimeSinceStartup;

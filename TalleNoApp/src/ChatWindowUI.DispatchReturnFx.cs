@@ -95,7 +95,7 @@ namespace TalleNo.App
                         {
                             p.fillColor = new Color(0.6f, 0.55f, 0.5f, 0.07f * (1f - k));
                             p.BeginPath();
-                            p.Arc(new Vector2(b.x + Mathf.Sin(b.w * 3f) * 20f * k, b.y - 20f * k), (b.w + 14f * k) * (float)d / 4f, 0f, 360f);
+                            p.Arc(new Vector2(b.x + Mathf.Sin(b.w * 3f) * 20f * k, b.y - 20f * k), (b.w + 14f * k) * d / 4f, 0f, 360f);
                             p.Fill();
                         }
                     }
@@ -140,10 +140,10 @@ namespace TalleNo.App
                         // Each sparkle loops with a period of 1.2/0.9 ≈ 1.33 s, offset by 0.23 per
                         // star. It is hidden for the part of the cycle where o is over 1, and
                         // sin(o·π) grows and fades both its size and its alpha.
-                        float o = (t * 0.9f + (float)n * 0.23f) % 1.2f;
+                        float o = (t * 0.9f + n * 0.23f) % 1.2f;
                         if (!(o > 1f))
                         {
-                            FxStar(p, 110f + (float)n * 22f, 180f + (float)(n % 3) * 30f, 5f * Mathf.Sin(o * MathF.PI), o * 3f, new Color(1f, 0.95f, 0.8f, Mathf.Sin(o * MathF.PI)));
+                            FxStar(p, 110f + n * 22f, 180f + n % 3 * 30f, 5f * Mathf.Sin(o * MathF.PI), o * 3f, new Color(1f, 0.95f, 0.8f, Mathf.Sin(o * MathF.PI)));
                         }
                     }
                 }
@@ -195,7 +195,7 @@ namespace TalleNo.App
                                 // Start times are pushed back 0.3 s against the 0.35 s fall. The
                                 // first rock appears about 86% of the way down, and each later
                                 // rock starts 0.03 s behind the one before.
-                                rocks.Add(new Vector4(120f + (float)i * 12f, 0f, t - 0.3f + (float)i * 0.03f, Rnd()));
+                                rocks.Add(new Vector4(120f + i * 12f, 0f, t - 0.3f + i * 0.03f, Rnd()));
                             }
                             for (int j = 0; j < 26; j++)
                             {
@@ -329,13 +329,13 @@ namespace TalleNo.App
                     int count = loot.Count;
                     // Left edge of a row of 84 px tiles with 10 gaps, centred on
                     // the overlay.
-                    float rowLeft = width / 2f - ((float)(count * 84) + (float)(count - 1) * 10f) / 2f;
+                    float rowLeft = width / 2f - (count * 84 + (count - 1) * 10f) / 2f;
                     for (int k = 0; k < count; k++)
                     {
                         // The fly-in runs for 0.45 s and ends exactly at TL + k*0.12. That is
                         // when the same cell's scale-in begins, so each icon lands as its tile
                         // pops.
-                        float flyK = Prog(TL - 0.45f + (float)k * 0.12f, 0.45f);
+                        float flyK = Prog(TL - 0.45f + k * 0.12f, 0.45f);
                         bool flying = flyK > 0f && flyK < 1f;
                         fly[k].style.display = ((!flying) ? DisplayStyle.None : DisplayStyle.Flex);
                         if (flying)
@@ -343,24 +343,24 @@ namespace TalleNo.App
                             // The tile centre is its left edge plus k*94 plus half the 84 px tile
                             // width. Subtracting offX converts the overlay position into the
                             // shifted cam coordinates the flyer is drawn in.
-                            float tileX = rowLeft + (float)k * 94f + 42f - offX;
+                            float tileX = rowLeft + k * 94f + 42f - offX;
                             // Flyers start fanned 30 px apart around the cart centre (160, 190,
                             // 220 for the first three). They travel to y 436 along an arc that
                             // bows 90 px upward at the midpoint.
-                            float cax = Mathf.Lerp(190f + ((float)k - 1f) * 30f, tileX, flyK);
+                            float cax = Mathf.Lerp(190f + (k - 1f) * 30f, tileX, flyK);
                             float cay = Mathf.Lerp(220f, 436f, flyK) - Mathf.Sin(flyK * MathF.PI) * 90f;
                             ChatWindowUI.FxPlace(fly[k], cax - 17f, cay - 17f, 34f, 34f);
                             // 6 radians of spin in total; 57.29578 converts radians to degrees for
                             // Rotate.
                             fly[k].style.rotate = new Rotate(flyK * 6f * 57.29578f);
                         }
-                        float popK = Prog(TL + (float)k * 0.12f, 0.35f);
+                        float popK = Prog(TL + k * 0.12f, 0.35f);
                         // Clamped at zero so an easing value below zero can never give a negative
                         // scale.
                         cells[k].Item1.style.scale = new Scale(Vector2.one * Mathf.Max(0f, ChatWindowUI.FBack(popK)));
                         // The count ticks up from 0 to the final amount, starting 0.1 s after its
                         // tile pops. N0 adds group separators.
-                        cells[k].Item2.text = "×" + Mathf.RoundToInt(cells[k].Item3 * ChatWindowUI.FOut(Prog(TL + (float)k * 0.12f + 0.1f, 0.7f))).ToString("N0");
+                        cells[k].Item2.text = "×" + Mathf.RoundToInt(cells[k].Item3 * ChatWindowUI.FOut(Prog(TL + k * 0.12f + 0.1f, 0.7f))).ToString("N0");
                     }
                     float matK = Prog(TL + 0.5f, 0.3f);
                     mat.style.top = offY + 512f;
@@ -717,7 +717,7 @@ namespace TalleNo.App
                     band.pickingMode = PickingMode.Ignore;
                     band.style.flexGrow = 1f;
                     // Six bands stepping alpha by 0.184 up to 0.92 at the outer edge.
-                    float edgeK = (float)(right ? i : (5 - i)) / 5f;
+                    float edgeK = (right ? i : (5 - i)) / 5f;
                     band.style.backgroundColor = new Color(1f, 1f, 1f, edgeK * 0.92f);
                     fade.Add(band);
                 }

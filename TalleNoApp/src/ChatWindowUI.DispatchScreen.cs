@@ -17,7 +17,7 @@ namespace TalleNo.App
             if (list == null || list.Length == 0) return;
             // While another overlay holds _gacha, this retries every 400 ms until it clears, so
             // two full-screen scenes never stack.
-            if (_gacha != null) { _root.schedule.Execute((Action)(() => DispatchReturnFx(list))).ExecuteLater(400); return; }
+            if (_gacha != null) { _root.schedule.Execute(() => DispatchReturnFx(list)).ExecuteLater(400); return; }
             CloseToast();
 
             List<CartItem> loot = new List<CartItem>();

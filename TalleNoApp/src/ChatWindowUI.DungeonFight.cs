@@ -519,7 +519,7 @@ namespace TalleNo.App
                 // float can round large prices.
                 if (long.TryParse(e.newValue.Replace(",", ""), out long v))
                 {
-                    price = Mathf.Max(1, (int)Mathf.Min((float)v, 1e9f));
+                    price = Mathf.Max(1, (int)Mathf.Min(v, 1e9f));
                     ShowRecv();
                 }
             }

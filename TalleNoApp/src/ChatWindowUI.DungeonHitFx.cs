@@ -32,7 +32,7 @@ namespace TalleNo.App
                            id == "w_egg" ? new Color32(201, 106, 146, 255) :
                            id == "w_vault" ? new Color32(201, 154, 30, 255) :
                            id == "w_forge" ? new Color32(184, 110, 42, 255) :
-                           id == "w_all" ? new Color32(138, 111, 184, 255) : (Color?)null;
+                           id == "w_all" ? new Color32(138, 111, 184, 255) : null;
                 if (c != null) thumb.style.backgroundColor = c.Value;
             }
             return thumb;

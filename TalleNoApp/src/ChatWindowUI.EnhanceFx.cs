@@ -579,7 +579,7 @@ namespace TalleNo.App
             if (tab != _forgeTab) _fuseSel.Clear();
             _forgeTab = tab;
             OpenSheet(tab < 0 ? "조합" : ForgeTabNames[tab], null);
-            _reopen = tab < 0 ? (Action)OpenForgeHub : OpenForge;
+            _reopen = tab < 0 ? OpenForgeHub : OpenForge;
             // Until the state is loaded, only a hint is shown.
             if (!_s.loaded) { _sheetBody.Add(HintRow("들어와야 볼 수 있습니다.")); return; }
             // Readiness dots are computed for every tab, but only the hub uses them.

@@ -317,7 +317,7 @@ namespace TalleNo.App
                 for (int mat = 0; mat < N; mat++)
                 {
                     Vector3 pos = Mat(mat, t);
-                    float fade = ARamp(B0 + (float)mat * GAP - 0.35f, 0.3f);
+                    float fade = ARamp(B0 + mat * GAP - 0.35f, 0.3f);
                     // A material shrinks with the cube of its progress z. At z = 0 it is 52 px,
                     // and at z = 1 it is 20.8 px, when it disappears.
                     float size = 52f * (1f - 0.6f * pos.z * pos.z * pos.z);

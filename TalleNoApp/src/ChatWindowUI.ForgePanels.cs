@@ -160,7 +160,7 @@ namespace TalleNo.App
                 string id = r.id; int cmax = r.max;
                 // Rows that allow more than one chest open the quantity dialog. Otherwise, one
                 // chest is crafted straight away.
-                var go = PopButton("제작", cmax > 1 ? () => CraftDialog(id) : (System.Action)(() => CraftGo(id, 1)));
+                var go = PopButton("제작", cmax > 1 ? () => CraftDialog(id) : (() => CraftGo(id, 1)));
                 go.AddToClassList("forge-row-btn");
                 // The button follows the same rule as the hub's craftable count.
                 go.SetEnabled(enough && !capped);

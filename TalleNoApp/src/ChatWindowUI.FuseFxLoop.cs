@@ -306,14 +306,14 @@ namespace TalleNo.App
             // during a flip does nothing.
             if (phase != "offer" || doubles >= doubleMax) return;
             btns.style.display = DisplayStyle.None; owner._gcDouble = null; SetPhase("flip");
-            cap.text = "앞면이면 2배…"; ((VisualElement)cap).style.color = Color.white; cap2.text = "";
+            cap.text = "앞면이면 2배…"; cap.style.color = Color.white; cap2.text = "";
             owner._chat.GoldChest("double");
         }
 
         internal void OnTake()
         {
             if (phase != "offer") return; btns.style.display = DisplayStyle.None;
-            SetPhase("take"); cap.text = "받았습니다"; ((VisualElement)cap).style.color = Color.white; cap2.text = "";
+            SetPhase("take"); cap.text = "받았습니다"; cap.style.color = Color.white; cap2.text = "";
             owner._chat.GoldChest("take");
         }
     }

@@ -433,7 +433,7 @@ namespace TalleNo.App
                 }
                 // A need of zero or below shows an empty bar instead of dividing by zero. For
                 // example, xp 30 with need 120 gives k = 0.25.
-                var k = lv.need > 0 ? Mathf.Clamp01((float)lv.xp / (float)lv.need) : 0f;
+                var k = lv.need > 0 ? Mathf.Clamp01(lv.xp / (float)lv.need) : 0f;
                 var now = Time.realtimeSinceStartup;
                 // 레벨업 연출 중에는 바와 문구를 잠시 붙잡아 둔다.
                 if (_noticeBarFill != null && now >= _lvHoldBarUntil)
@@ -445,7 +445,7 @@ namespace TalleNo.App
                 {
                     _xpShownK = k;
                     _noticeXp.text = "<b>Lv." + lv.lv + "</b> · " + (k * 100f).ToString("0") + "% · 다음 레벨까지 " +
-                                     Mathf.Max(0f, (float)(lv.need - lv.xp)).ToString("N0") + " 경험치";
+                                     Mathf.Max(0f, lv.need - lv.xp).ToString("N0") + " 경험치";
                     _noticeXp.style.display = DisplayStyle.Flex;
                 }
             }

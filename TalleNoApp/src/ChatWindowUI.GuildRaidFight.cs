@@ -236,7 +236,7 @@ namespace TalleNo.App
                 long left = st.Item3 - st.Item2;
                 // The clamp keeps the bar width between 0 and 100 percent even when the stage
                 // values fall out of range.
-                fill.style.width = Length.Percent(UnityEngine.Mathf.Clamp01((float)left / (float)st.Item3) * 100f);
+                fill.style.width = Length.Percent(UnityEngine.Mathf.Clamp01(left / (float)st.Item3) * 100f);
                 hpl.text = st.Item1 + "단계 · " + ChatWindowUI.Big(left) + "  (" + UnityEngine.Mathf.CeilToInt(100f * left / st.Item3) + "%)";
                 tag.text = (string.IsNullOrEmpty(gname) ? "" : "[" + gname + "] ") + st.Item1 + "단계";
             }
@@ -250,7 +250,7 @@ namespace TalleNo.App
                 }
                 // The elapsed time is capped at limit so the bar and the seconds label never go
                 // below zero.
-                float spent = UnityEngine.Mathf.Min((float)limit, UnityEngine.Time.realtimeSinceStartup - tStart);
+                float spent = UnityEngine.Mathf.Min(limit, UnityEngine.Time.realtimeSinceStartup - tStart);
                 tfill.style.width = Length.Percent(UnityEngine.Mathf.Clamp01((limit - spent) / limit) * 100f);
                 // CeilToInt shows 1초 until the last fraction of a second has run out, and only
                 // reaches 0 at the limit.

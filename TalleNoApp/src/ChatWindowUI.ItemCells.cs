@@ -92,7 +92,7 @@ namespace TalleNo.App
             for (int r = 0; r <= 4; r++)
             {
                 int cp = FuseCandidates(r).Count / 3;
-                for (int i = 0; i < cp; i++) lots.Add((int)r);
+                for (int i = 0; i < cp; i++) lots.Add(r);
             }
             return lots;
         }
@@ -368,12 +368,12 @@ namespace TalleNo.App
             }
             return cell;
         }
-        static bool IsGear(string id) { var d=Core.Items.Get(id); return d!=null && d.Kind==Core.ItemKind.Equip && (int)d.Slot!=0; }
+        static bool IsGear(string id) { var d=Core.Items.Get(id); return d!=null && d.Kind==Core.ItemKind.Equip && d.Slot != 0; }
         /// <summary>
         /// Equipment with slot 0 needs +15 for an aura, any other slot needs +11; non-equipment
         /// never gets one.
         /// </summary>
-        static bool AuraOn(string id, int plus) { var d=Core.Items.Get(id); if (d==null||d.Kind!=Core.ItemKind.Equip) return false; return plus>=((int)d.Slot==0?15:11); }
+        static bool AuraOn(string id, int plus) { var d=Core.Items.Get(id); if (d==null||d.Kind!=Core.ItemKind.Equip) return false; return plus>=(d.Slot == 0?15:11); }
         static int AuraTier(string id, int plus) { // 0~1 파랑 / 2 보라 / 3 금색 / 4 무지개
             // Slotted gear maps +11..+15 to tiers 0..4 and stays at 4 above that; slot 0 uses
             // wider steps at 20, 25 and 30.

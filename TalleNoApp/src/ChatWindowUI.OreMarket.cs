@@ -94,7 +94,7 @@ namespace TalleNo.App
             // Kinds that are not on the market curve cost a flat price, so this divides gold by
             // price. A price of zero or less returns 0 to avoid dividing by zero. The result is
             // capped at 100000, the same bound as the loop below.
-            if (d.Kind != ItemKind.Ore || _s.market == null) return d.price <= 0 ? 0 : (int)Mathf.Min(100000f, (float)(gold / d.price)); // 장비/화철
+            if (d.Kind != ItemKind.Ore || _s.market == null) return d.price <= 0 ? 0 : (int)Mathf.Min(100000f, gold / d.price); // 장비/화철
             float mul = _s.market.buyMul > 0 ? _s.market.buyMul : 1f;
             long sum = 0; int n = 0;
             // The loop repeats the Quote rounding unit by unit, so the count it finds agrees with
@@ -426,7 +426,7 @@ namespace TalleNo.App
                 pr.AddToClassList("confirm-price");
                 row.Add(pr);
                 var stack = s;
-                ((VisualElement)row).RegisterCallback<ClickEvent>(ev => { ev.StopPropagation(); ShowDetailOver(stack); });
+                row.RegisterCallback<ClickEvent>(ev => { ev.StopPropagation(); ShowDetailOver(stack); });
                 list.Add(row);
             }
             pop.Add(list);

@@ -215,10 +215,10 @@ namespace TalleNo.App
                     {
                         int best = 0;
                         float bestDist = 1e+09f;
-                        float u = (float)x / (float)RW;
+                        float u = x / (float)RW;
                         // v is flipped because texture rows run bottom-up while the seeds are
                         // measured from the top.
-                        float v = 1f - (float)y / (float)RH;
+                        float v = 1f - y / (float)RH;
                         for (int s = 0; s < count; s++)
                         {
                             float du = u - seeds[s, 0];

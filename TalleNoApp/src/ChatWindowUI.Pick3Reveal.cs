@@ -41,7 +41,7 @@ namespace TalleNo.App
         {
             bool alive = _raid != null && _raid.alive;
             // hpMax is floored at 1 so a zero max does not divide by zero.
-            var b = DungeonTabButton("raid", "월드 레이드", alive ? Mathf.RoundToInt(100f * _raid.hp / Mathf.Max(1, (float)_raid.hpMax)) + "%" : "잠듦", _raidSel == 0, () => { _dgTab = 2; _raidSel = 0; OpenDungeons(); }, alive ? "dg-tab-b-raid" : null);
+            var b = DungeonTabButton("raid", "월드 레이드", alive ? Mathf.RoundToInt(100f * _raid.hp / Mathf.Max(1, _raid.hpMax)) + "%" : "잠듦", _raidSel == 0, () => { _dgTab = 2; _raidSel = 0; OpenDungeons(); }, alive ? "dg-tab-b-raid" : null);
             b.AddToClassList("dg-tab-raid");
             b.style.marginRight = 0;
             return b;
@@ -395,7 +395,7 @@ namespace TalleNo.App
             var flies = new List<(VisualElement replica, Label cap, float delay, bool bonus)>();
             for (int i = 0; i < gifts.Count; i++) {
                 var g = gifts[i];
-                var rep = g.id == "gold" ? GoldCoin(30f) : (VisualElement)new ItemArt(g.id, 30f);
+                var rep = g.id == "gold" ? GoldCoin(30f) : new ItemArt(g.id, 30f);
                 rep.pickingMode = PickingMode.Ignore;
                 rep.style.position = Position.Absolute; rep.style.opacity = 0f;
                 lay.Add(rep);

@@ -26,7 +26,7 @@ namespace TalleNo.App
             // Both costs are floored at 1, so the loop below always charges a positive amount,
             // even when the costs are zero or negative. The cheaper of the two prices is used, so
             // the allowed count is the most the gold could cover.
-            long step = (long)Mathf.Max(1f, Mathf.Min((float)g.cost, (float)g.costPlain));
+            long step = (long)Mathf.Max(1f, Mathf.Min(g.cost, g.costPlain));
             while (_enhTimes > 1 && _s.gold < BatchMax(step, _enhTimes)) _enhTimes--;   // 가진 골드로 감당할 수 있을 만큼 번을 낮춘다
             EnhanceBody(g, g.item);
         }

@@ -43,7 +43,7 @@ namespace TalleNo.App
             };
             GoldRamp = new (float, Color)[]
             {
-                (0f, new Color32(154, 100, (byte)16, 255)),
+                (0f, new Color32(154, 100, 16, 255)),
                 (0.45f, new Color32(255, 201, 58, 255)),
                 (0.8f, new Color32(255, 240, 160, 255)),
                 (1f, new Color32(255, 243, 184, 255)),

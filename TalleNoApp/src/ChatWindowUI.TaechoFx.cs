@@ -143,7 +143,7 @@ namespace TalleNo.App
                     // On failure, the target socket strobes hard and fades out over 0.2s, starting
                     // 0.2s after RevealAt.
                     float blink = this.built && !this.ok && i == this.to - 1 && this.t >= this.RevealAt() ? ((Mathf.Sin(this.t * 70f) > 0f) ? 1f : 0.15f) * (1f - ChatWindowUI.FK(this.t, this.RevealAt() + 0.2f, 0.2f)) : 1f;
-                    this.gemGlow[i].style.unityBackgroundImageTintColor = (lit ? ChatWindowUI.WithA(this.GOLD, 0.45f + 0.15f * Mathf.Sin(this.t * 4f + (float)i)) : ChatWindowUI.WithA(this.OC, (0.15f * Mathf.Max(0f, Mathf.Sin(this.t * 5f)) * (float)((i == this.to - 1) ? 1 : 0) + charge * 0.9f) * blink));
+                    this.gemGlow[i].style.unityBackgroundImageTintColor = (lit ? ChatWindowUI.WithA(this.GOLD, 0.45f + 0.15f * Mathf.Sin(this.t * 4f + i)) : ChatWindowUI.WithA(this.OC, (0.15f * Mathf.Max(0f, Mathf.Sin(this.t * 5f)) * ((i == this.to - 1) ? 1 : 0) + charge * 0.9f) * blink));
                     float glowSize = lit ? 44f : (30f + 80f * charge);
                     ChatWindowUI.FxPlace(this.gemGlow[i], this.sock[i].x - glowSize / 2f, this.sock[i].y - glowSize / 2f, glowSize, glowSize);
                 }
@@ -503,7 +503,7 @@ namespace TalleNo.App
             internal Vector2 MatPos(int i, float tt)
             {
                 Vector2 ped = this.peds[i];
-                return new Vector2(ped.x, ped.y - 22f * ChatWindowUI.FOut(ChatWindowUI.FK(tt, 0.1f + (float)i * 0.12f, 0.6f)) + Mathf.Sin(tt * 2.2f + (float)i * 2f) * 3f);
+                return new Vector2(ped.x, ped.y - 22f * ChatWindowUI.FOut(ChatWindowUI.FK(tt, 0.1f + i * 0.12f, 0.6f)) + Mathf.Sin(tt * 2.2f + i * 2f) * 3f);
             }
             /// <summary>
             /// Any null result, burst, or missing reward is treated as failure. If the reward has
@@ -775,7 +775,7 @@ namespace TalleNo.App
                             }
                             else
                             {
-                                col = Color.Lerp(this.CYAN, Color.white, (float)j * 0.4f);
+                                col = Color.Lerp(this.CYAN, Color.white, j * 0.4f);
                             }
                             p.strokeColor = ChatWindowUI.WithA(col, (1f - progress) * ((j == 0) ? 0.25f : ((j == 1) ? 0.6f : 0.9f)));
                             p.lineWidth = ((j == 0) ? 14f : ((j == 1) ? 5f : 1.8f));
@@ -783,7 +783,7 @@ namespace TalleNo.App
                             p.BeginPath();
                             for (int k = 0; k <= 16; k++)
                             {
-                                float s = Mathf.Lerp(tail, head, (float)k / 16f);
+                                float s = Mathf.Lerp(tail, head, k / 16f);
                                 Vector2 pt = (1f - s) * (1f - s) * from + 2f * (1f - s) * s * ctrl + s * s * to;
                                 if (k == 0)
                                 {
@@ -805,7 +805,7 @@ namespace TalleNo.App
                 {
                     for (int l = 0; l < 34; l++)
                     {
-                        float frac = (float)l / 34f;
+                        float frac = l / 34f;
                         float local = ChatWindowUI.FK(this.t, 0.6f + frac * 0.8f, 0.9f);
                         if (local > 0f && local < 1f)
                         {

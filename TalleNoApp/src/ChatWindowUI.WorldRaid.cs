@@ -425,7 +425,7 @@ namespace TalleNo.App
                 else if (d.d >= Math.Max(1, r.hpMax / 100)) { Shake(); }
                 _sheetBody.Add(row);
                 // 새 내용이 맨 아래에 닿도록 스크롤을 맞춥니다
-                ((ScrollView)_sheetBody).contentContainer.schedule.Execute(() => ((ScrollView)_sheetBody).ScrollTo(row)).ExecuteLater(0L);
+                _sheetBody.contentContainer.schedule.Execute(() => _sheetBody.ScrollTo(row)).ExecuteLater(0L);
                 // Ends on the tick that shows the last step rather than one interval later, so the
                 // result appears without an extra one-second wait.
                 if (i2 >= n) { job.Pause(); EndFight(); }

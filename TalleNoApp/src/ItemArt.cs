@@ -226,7 +226,7 @@ namespace TalleNo.App
         bool _hasAura;
         public Color? Aura
         {
-            get { return _hasAura ? (Color?)_aura : null; }
+            get { return _hasAura ? _aura : null; }
             // Setting null clears the flag but keeps the last colour stored. Both the image glow
             // and the vector redraw pick up the change.
             set { _hasAura = value.HasValue; if (value.HasValue) _aura = value.Value; RefreshGlow(); MarkDirtyRepaint(); }

@@ -45,8 +45,8 @@ namespace TalleNo.App
 
         public void Attach(VisualElement target, string text, Icon icon = null, Color? idle = null, Color? hover = null)
             => Attach(target, text, icon,
-                idle.HasValue ? (Func<Color>)(() => idle.Value) : () => Theme.ToolIcon,
-                hover.HasValue ? (Func<Color>)(() => hover.Value) : () => Theme.ToolIconHover);
+                idle.HasValue ? (() => idle.Value) : () => Theme.ToolIcon,
+                hover.HasValue ? (() => hover.Value) : () => Theme.ToolIconHover);
 
         /// 주어진 기본·호버 색 함수를 색을 입힐 때마다 다시 읽는다 (Retint 포함).
         public void Attach(VisualElement target, string text, Icon icon, Func<Color> idle, Func<Color> hover)
