@@ -357,9 +357,13 @@ namespace TalleNo.App
                 dopaM.style.marginRight = 0f;
                 modes.Add(dopaM);
                 _sheetBody.Add(modes);
+                // Armed scrolls are clamped to both owned count and per-try max before the odds and
+                // the stepper are built.
+                int cap = Mathf.Min(_s.scrollMax, _s.scrolls);
+                if (_armScrolls > cap) _armScrolls = cap;
                 // The bar and the send use the same scroll count, so the odds shown match what is
                 // sent.
-                int useScroll = Mathf.Min(_armScrolls, Mathf.Min(_s.scrollMax, _s.scrolls));
+                int useScroll = _armScrolls;
                 float ch = isPick ? _s.ChanceWith(useScroll) : g.ChanceWith(useScroll);
                 // Per-gear break settings win only when set (breakFrom > 0, a non-empty breakBy);
                 // otherwise the pickaxe-wide values apply.
@@ -413,10 +417,6 @@ namespace TalleNo.App
                     m.AddToClassList("hint");
                     _sheetBody.Add(m);
                 }
-                // Armed scrolls are clamped to both owned count and per-try max before the stepper
-                // is built.
-                int cap = Mathf.Min(_s.scrollMax, _s.scrolls);
-                if (_armScrolls > cap) _armScrolls = cap;
                 _sheetBody.Add(ScrollStepper(cap));
                 // The guard toggle is read from PlayerPrefs once per session; later changes live
                 // in _enhGuard.
