@@ -39,11 +39,15 @@ namespace TalleNo.App
 
         private void ApplyPng()
         {
+            // Draw is registered only when no PNG exists, so an icon never shows both the picture
+            // and the vectors.
             _png = PngOf(_kind);
             generateVisualContent -= Draw;
             if (_png != null)
             {
                 style.backgroundImage = new StyleBackground(_png);
+                // Contain fits the whole PNG inside the box, keeping its aspect ratio and cropping
+                // nothing.
                 style.backgroundSize = new BackgroundSize(BackgroundSizeType.Contain);
             }
             else
@@ -72,17 +76,7 @@ namespace TalleNo.App
             // does not take the click itself.
             pickingMode = PickingMode.Ignore;
 
-            // Draw is registered only when no PNG exists, so an icon never shows both the picture
-            // and the vectors.
-            _png = PngOf(kind);
-            if (_png != null)
-            {
-                style.backgroundImage = new StyleBackground(_png);
-                // Contain fits the whole PNG inside the box, keeping its aspect ratio and cropping
-                // nothing.
-                style.backgroundSize = new BackgroundSize(BackgroundSizeType.Contain);
-            }
-            else generateVisualContent += Draw;
+            ApplyPng();
         }
 
         private void Draw(MeshGenerationContext ctx)
