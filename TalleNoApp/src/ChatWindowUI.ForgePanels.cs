@@ -264,7 +264,7 @@ namespace TalleNo.App
                 // Text that does not parse leaves qty unchanged, and the field is rewritten to the
                 // last valid value. Parsed values are clamped to 1..maxN.
                 if (int.TryParse(e.newValue, out int v)) qty = Mathf.Clamp(v, 1, maxN);
-                field.SetValueWithoutNotify(qty.ToString());
+                refresh();
             });
             // The value is clamped again before sending, and the popup closes before the request
             // starts.

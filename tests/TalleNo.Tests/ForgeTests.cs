@@ -94,7 +94,9 @@ public sealed class ForgeTests : IDisposable
         var g = Smith();
         g.Do("click btn-forge", "click 상자 제작");
         g.See("sheet-body", "철광석 5개 · 보유 15 · 오늘 0/10 · 최대 3개");
-        g.Do("click 제작", "click 제작");
+        g.Do("click 제작", "type .qty-field 2");
+        g.See(".ore-dlg-line", "철광석 10개 → ");                // a typed count shows its cost at once
+        g.Do("type .qty-field 3", "click 제작");
         SeeAlert(g, "철광석 15개로 3번 두들겨 보물상자");
     }
 
