@@ -272,7 +272,7 @@ static class Launcher
 
     static void OpenDownloadPage()
     {
-        try { Process.Start(Server + "/download"); } catch { }
+        try { Process.Start(new ProcessStartInfo(Server + "/download") { UseShellExecute = true }); } catch { }
     }
 
     // 메인 모듈 경로가 이 폴더 것인 실행만 본다 — 경로를 읽지 못하면 실행 중으로 친다
@@ -316,7 +316,7 @@ static class Launcher
             var target = Path.Combine(gameDir, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             // 루트의 런처 파일(바탕화면 바로가기가 가리키는 것)은 .new 로 받아 재시작 때 자리바꿈 한다
-            if (rel.IndexOf('\\') < 0 && IsLauncherName(rel)) File.Copy(f, self + ".new", true);
+            if (rel.IndexOf('\\') < 0 && IsLauncherName(rel)) File.Copy(f, Path.Combine(Path.GetDirectoryName(self), LauncherName) + ".new", true);
             // 실행 중인 자기 자신은 덮어쓰기가 막힌다 → .new 로 두고 재시작 때 교체(아래 SwapSelfIfPending)
             else if (string.Equals(target, self, StringComparison.OrdinalIgnoreCase)) File.Copy(f, target + ".new", true);
             else File.Copy(f, target, true);

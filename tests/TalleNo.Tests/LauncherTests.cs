@@ -17,6 +17,7 @@ public sealed class LauncherTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("talleno-launcher-").FullName;
     string Game => Path.Combine(_dir, "Game");
     string Ran => Path.Combine(_dir, "ran.txt");
+    string _launcher = "TALLENO.exe";
 
     public LauncherTests()
     {
@@ -37,9 +38,10 @@ public sealed class LauncherTests : IDisposable
 
     (int code, string err) Run(params string[] args)
     {
-        var psi = new ProcessStartInfo(Path.Combine(_dir, "TALLENO.exe")) { WorkingDirectory = _dir, RedirectStandardError = true, UseShellExecute = false };
+        var psi = new ProcessStartInfo(Path.Combine(_dir, _launcher)) { WorkingDirectory = _dir, RedirectStandardError = true, UseShellExecute = false };
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["TMPDIR"] = Path.Combine(_dir, "tmp");
+        psi.Environment["PATH"] = Path.Combine(_dir, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");   // a test's own xdg-open, where it puts one
         using var p = Process.Start(psi);
         var err = p.StandardError.ReadToEnd();
         Assert.True(p.WaitForExit(60000));
@@ -132,8 +134,14 @@ public sealed class LauncherTests : IDisposable
 
         var (_, port2) = Serve(new());
         File.WriteAllText(Path.Combine(_dir, "server.txt"), "http://127.0.0.1:" + port2);
+        var opened = Path.Combine(_dir, "opened.txt");
+        Directory.CreateDirectory(Path.Combine(_dir, "bin"));
+        File.WriteAllText(Path.Combine(_dir, "bin", "xdg-open"), "#!/bin/sh\necho \"$1\" > '" + opened + "'\n");
+        File.SetUnixFileMode(Path.Combine(_dir, "bin", "xdg-open"), (UnixFileMode)0x1ED);
         Assert.Contains("너무 오래되어", Run().err);
         Assert.Equal("1.1", File.ReadAllText(Path.Combine(Game, "version.txt")));
+        for (var i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(50);
+        Assert.Equal("http://127.0.0.1:" + port2 + "/download", File.ReadAllText(opened).Trim());   // the page the message promises opens
     }
 
     [Fact]
@@ -182,6 +190,23 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(0, Run("-no-update").code);
         Assert.Equal(fresh, File.ReadAllBytes(Path.Combine(_dir, "TALLENO.exe")));
         Assert.False(File.Exists(Path.Combine(_dir, "TALLENO.exe.new")));
+    }
+
+    [Fact]
+    public void ALauncherStartedUnderItsOldNameKeepsTheNewLauncherThatAPatchBrings()
+    {
+        FakeGame(_dir);
+        File.WriteAllText(Path.Combine(_dir, "version.txt"), "1.1");
+        var fresh = File.ReadAllBytes(Path.Combine(_dir, "TALLENO.exe")).Concat(new byte[] { 0 }).ToArray();
+        File.WriteAllText(Path.Combine(_dir, "server.txt"), "http://127.0.0.1:" + Serve(new() { ["1.2"] = Zip(("TALLENO.exe", fresh)) }).port);
+        File.Move(Path.Combine(_dir, "TALLENO.exe"), Path.Combine(_dir, "광산 채팅방.exe"));
+        _launcher = "광산 채팅방.exe";
+        Assert.Equal(0, Run().code);                   // moves the game into Game/, renames itself and updates
+        Assert.Equal("1.2", File.ReadAllText(Path.Combine(Game, "version.txt")));
+
+        _launcher = "TALLENO.exe";
+        Assert.Equal(0, Run("-no-update").code);
+        Assert.Equal(fresh, File.ReadAllBytes(Path.Combine(_dir, "TALLENO.exe")));
     }
 
     [Fact]
